@@ -1,0 +1,10 @@
+namespace CalreNor
+{
+    /// <summary>
+    /// Holds no state and no behaviour.
+    /// </summary>
+    public class Common
+    {
+        public Common() { }
+    }
+}
