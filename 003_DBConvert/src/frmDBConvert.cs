@@ -8,8 +8,6 @@ using System.Data.SqlClient;
 using System.Data.Sql;
 using System.Data.OleDb;
 using Microsoft.Win32;
-using System.Security.Permissions;
-using System.Security.Principal;
 
 namespace DBConvert
 {
@@ -275,7 +273,7 @@ namespace DBConvert
 
                         // AddToDB returns the ExecuteNonQuery result, which is -1 for DDL. So 0
                         // can only mean the command threw, and any other value means success.
-                        if (AddToDB(strConnectionString_Master, sCreateDBQuery) == 0)
+                        if (AddToDB(strConnectionString_Master, sCreateDBQuery) != 0)
                         {
                             pnlSource.SendToBack();
                             pnlDestination.SendToBack();
@@ -315,7 +313,7 @@ namespace DBConvert
                                 {
                                     for (int i = 0; i < aViews.Length; i++)
                                     {
-                                        if (aTables[i] != "" && AddToDB(sConnString_SQLDB, aViews[i]) == 0)
+                                        if (aViews[i] != "" && AddToDB(sConnString_SQLDB, aViews[i]) == 0)
                                         {
                                             sCreateDBQuery = aViews[i].ToString();
                                             bProceed = false;

@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Starts one of the programs under Mono: ./start.sh DBConvert | GarleVik [ra] | FenneFen
+# Builds if needed, lays this machine's settings (settings/, pointing at 127.0.0.1 and folders
+# under run/) into run/, and runs on $DISPLAY, or under xvfb-run where there is none.
+set -eu
+cd "$(dirname "$0")"
+ROOT=$(pwd)
+NAME=${1:?usage: ./start.sh DBConvert|GarleVik|FenneFen [args]}
+shift
+EXE=$(ls "$ROOT"/0*/bin/Debug/net48/"$NAME".exe 2>/dev/null | head -1 || true)
+if [ -z "$EXE" ]; then
+    [ -f stubs/kernel32/build.sh ] && bash stubs/kernel32/build.sh
+    dotnet build Backup.sln -nologo -v q -clp:ErrorsOnly
+    EXE=$(ls "$ROOT"/0*/bin/Debug/net48/"$NAME".exe | head -1)
+fi
+
+mkdir -p run/data
+if [ ! -d run/registry ]; then
+    cp -r settings/registry run/registry
+    find run/registry -name values.xml -exec sed -i "s#@ROOT@#$ROOT#g" {} +
+fi
+export MONO_REGISTRY_PATH="$ROOT/run/registry"
+export MONO_IOMAP=all
+
+if [ -n "${DISPLAY:-}" ]; then
+    exec mono "$EXE" "$@"
+else
+    exec xvfb-run -a mono "$EXE" "$@"
+fi
