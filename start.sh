@@ -9,11 +9,12 @@ NAME=${1:?usage: ./start.sh DBConvert|GarleVik|FenneFen [args]}
 shift
 EXE=$(ls "$ROOT"/0*/bin/Debug/net48/"$NAME".exe 2>/dev/null | head -1 || true)
 if [ -z "$EXE" ]; then
-    [ -f stubs/kernel32/build.sh ] && bash stubs/kernel32/build.sh
     dotnet build Backup.sln -nologo -v q -clp:ErrorsOnly
     EXE=$(ls "$ROOT"/0*/bin/Debug/net48/"$NAME".exe | head -1)
 fi
 
+bash stubs/kernel32/build.sh
+export LD_LIBRARY_PATH="$ROOT/stubs/kernel32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 mkdir -p run/data
 if [ ! -d run/registry ]; then
     cp -r settings/registry run/registry

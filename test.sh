@@ -8,12 +8,14 @@ ROOT=$(pwd)
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
-command -v gcc >/dev/null || need+=(gcc)
+command -v gcc >/dev/null || need+=(gcc libc6-dev)
 if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null || exit 1
 fi
 
-[ -f stubs/kernel32/build.sh ] && { bash stubs/kernel32/build.sh || exit 1; }
+# kernel32's INI calls: a native stand-in, mapped in by each assembly's .config (<dllmap>).
+bash stubs/kernel32/build.sh || exit 1
+export LD_LIBRARY_PATH="$ROOT/stubs/kernel32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 dotnet build Backup.sln -nologo -v q -clp:ErrorsOnly || { echo "build failed"; exit 1; }
 

@@ -304,7 +304,7 @@ namespace RBExch2010
                         int i = 0;
                         AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Session, "Getting Exchange mailboxes");
                         bIsProcessing = true;
-                        Templist = new string[ExchMailBoxes.Count - 1];
+                        Templist = new string[System.Linq.Enumerable.Count(ExchMailBoxes, m => !m.Name.Contains("DiscoverySearchMailbox"))];
                         foreach (Exchange.Mailbox.Backup.Mailbox Mailbox in ExchMailBoxes)
                         {
                             if (!Mailbox.Name.Contains("DiscoverySearchMailbox"))
@@ -344,6 +344,7 @@ namespace RBExch2010
                             Templist[i] = f.Name;
                             i++;
                         }
+                        bIsProcessing = false;
                     }
                 }
                 else
@@ -367,6 +368,7 @@ namespace RBExch2010
                 AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Session, "Starting backup of Mailbox Item: " + Item);
                 AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Session, "BackupFilename: " + BackupFilename);
                 bBackupHasErrors = false;
+                bBackupSuccessful = false;
                 bBackupInProgress = true;
                 strSessionError = "";
                 if (!bMailboxesAvailable)
@@ -648,6 +650,7 @@ namespace RBExch2010
         {
             try
             {
+                isUKFormat = false;
                 string[] tempText;
                 string mailbxName = "";
                 IList<Exchange.Mailbox.Backup.Mailbox> mailboxes = GetMailBoxes();
@@ -1512,6 +1515,14 @@ namespace RBExch2010
         {
             set { bRestore = value; }
 
+        }
+
+        public void Close_RunSpace()
+        {
+            if (m_RExec != null)
+            {
+                m_RExec.Close_RunSpace();
+            }
         }
 
     }

@@ -220,7 +220,7 @@ namespace GarleVik {
                                 }
 
                                 Manager.WriteLog("Routine - Next Batch", 3);
-                                Manager.WriteLogs("Routine - Next Batch");
+                                Manager.WriteLog("Routine - Next Batch");
 
                                 log_counters();
 
@@ -287,7 +287,7 @@ namespace GarleVik {
                                 SC_LAST_DECRYPTED_COUNT = 0;
                                 SC_LAST_DECOMPRESSED_COUNT = 0;
 
-                                Manager.WriteLogs("After");
+                                Manager.WriteLog("After");
                                 log_counters();
                                 if (DBConn.DB_Type == 1) {
                                     if (Filters.USE_TEMP_DB) {

@@ -73,34 +73,34 @@ namespace GarleVik {
                 Manager.WriteLog("**********************************************");
                 Manager.WriteLog("Batch_Count                 - " + Counters.Batch_Count);
                 if (Counters.BASE_COUNT > 0)
-                    Manager.WriteLogs("BASE_COUNT                  - " + Counters.BASE_COUNT);
+                    Manager.WriteLog("BASE_COUNT                  - " + Counters.BASE_COUNT);
                 if (Counters.PATCH_COUNT > 0)
-                    Manager.WriteLogs("PATCH_COUNT                 - " + Counters.PATCH_COUNT);
+                    Manager.WriteLog("PATCH_COUNT                 - " + Counters.PATCH_COUNT);
                 if (Counters.Download_Done_Count > 0)
-                    Manager.WriteLogs("Download_Done_Count         - " + Counters.Download_Done_Count);
+                    Manager.WriteLog("Download_Done_Count         - " + Counters.Download_Done_Count);
                 if (Counters.Download_Error_Count > 0)
-                    Manager.WriteLogs("Download_Error_Count        - " + Counters.Download_Error_Count);
+                    Manager.WriteLog("Download_Error_Count        - " + Counters.Download_Error_Count);
                 if (Counters.Restore_Done_Count > 0)
-                    Manager.WriteLogs("Restore_Done_Count          - " + Counters.Restore_Done_Count);
+                    Manager.WriteLog("Restore_Done_Count          - " + Counters.Restore_Done_Count);
                 if (Counters.Restore_Error_Count > 0)
-                    Manager.WriteLogs("Restore_Error_Count         - " + Counters.Restore_Error_Count);
+                    Manager.WriteLog("Restore_Error_Count         - " + Counters.Restore_Error_Count);
                 if (Counters.Download_Done_Count_Overall > 0)
-                    Manager.WriteLogs("Download_Done_Count_Overall - " + Counters.Download_Done_Count_Overall);
+                    Manager.WriteLog("Download_Done_Count_Overall - " + Counters.Download_Done_Count_Overall);
                 if (Counters.Restore_Done_Count_Overall > 0)
-                    Manager.WriteLogs("Restore_Done_Count_Overall  - " + Counters.Restore_Done_Count_Overall);
+                    Manager.WriteLog("Restore_Done_Count_Overall  - " + Counters.Restore_Done_Count_Overall);
                 if (Counters.Restore_Error_Count_Overall > 0)
-                    Manager.WriteLogs("Restore_Error_Count_Overall  - " + Counters.Restore_Error_Count_Overall);
+                    Manager.WriteLog("Restore_Error_Count_Overall  - " + Counters.Restore_Error_Count_Overall);
                 if (Counters.RES_Restore_Done_Count > 0)
-                    Manager.WriteLogs("RES_Restore_Done_Count      - " + Counters.RES_Restore_Done_Count);
+                    Manager.WriteLog("RES_Restore_Done_Count      - " + Counters.RES_Restore_Done_Count);
                 try {
                     if (Counters.Bytes_Restored > 0)
-                        Manager.WriteLogs("Bytes_Restored              - " + Counters.Bytes_Restored);
+                        Manager.WriteLog("Bytes_Restored              - " + Counters.Bytes_Restored);
                     // As in log_Status, the overall byte total depends on the overall restore
                     // count being above zero.
                     if (Counters.Restore_Done_Count_Overall > 0)
-                        Manager.WriteLogs("Bytes_Restored_Overall      - " + Counters.Bytes_Restored_Overall);
+                        Manager.WriteLog("Bytes_Restored_Overall      - " + Counters.Bytes_Restored_Overall);
                     if (Counters.RES_Bytes_Restored > 0)
-                        Manager.WriteLogs("RES_Bytes_Restored          - " + Counters.RES_Bytes_Restored);
+                        Manager.WriteLog("RES_Bytes_Restored          - " + Counters.RES_Bytes_Restored);
                 }
                 catch {
                 }

@@ -9,7 +9,7 @@ using System.Security;
 using System.Security.Principal;
 using System.Windows.Forms;
 using Xceed.Zip;
-using static GalbeLixNET80.Manager;
+using static FenneFen.Manager;
 
 namespace GarleVik
 {

@@ -18,6 +18,32 @@ namespace GarleVik
         /// <summary>   True to use multiple session transfer. </summary>
         public static bool IsMultipleSessionTransfer { get; set; }
 
+        #region "Delete (FenneFen)"
+
+        /// <summary>
+        /// Levels the restore and delete code pass to Manager.WriteLog, on Manager.Log_Level's scale:
+        /// what goes to the log file at any level is Log_Standard.
+        /// </summary>
+        public enum LogType : int { File = 0, Box = 0, FILE_AND_DEBUG_LOG = 0, DEBUG_LOG_MED = 1, DEBUG_LOG = 2 }
+
+        /// <summary>   Delete locations by their place in the delete window's location list (All, Local, Cloud, Server, AmazonS3, GDrive, Wasabi). </summary>
+        public enum FT : int { HELIOS_FTP = 3, S3 = 4 }
+
+        /// <summary>   Index of the delete location chosen (FT). </summary>
+        public static int Delete_Location { get; set; }
+
+        public static bool IsMultipleSessionDelete { get; set; }
+        public static int MultipleSessionDeleteCount { get; set; } = 5;
+        public static bool SESSION_BATCH_COMPLETED { get; set; } = false;
+        public static bool DELETE_IN_PROGRESS { get; set; } = false;
+        public static bool DELETE_PATCH_IN_PROGRESS { get; set; } = false;
+        public static bool DELETE_EXCLUSIONS { get; set; } = false;
+        public static bool Resume_Delete { get; set; }
+        public static string ResumeDelete_INI { get; set; }
+        public static string ResumeDelete_Section_Name { get; set; }
+
+        #endregion
+
         /// <summary>   True to reverse split. </summary>
         public static bool REVERSE_SPLIT { get; set; }
 
@@ -268,6 +294,10 @@ namespace GarleVik
         public static string HowHeardLocks { get; set; }
         public static string AdminOverridePassword { get; set; }
 
+        /// <summary>   Cloud account ids (gDrive_Info.AccessKey) of the Amazon S3 and Dropbox locations. </summary>
+        public static string AmazonS3_ID { get; set; }
+        public static string Dropbox_ID { get; set; }
+
 
     }
 
@@ -280,6 +310,19 @@ namespace GarleVik
     {
         /// <summary>   Number of files selected. </summary>
         public static long Files_Selected { get; set; } = 0;
+
+        /// <summary>   An item's Stage while it still waits for its work (Stage 0). </summary>
+        public enum STAGES : int { NOT_RESTORED = 0 }
+
+        #region "Delete (FenneFen)"
+        public static long Delete_Done_Count { get; set; } = 0;
+        public static long Delete_Error_Count { get; set; } = 0;
+        public static double Bytes_Deleted { get; set; } = 0;
+        public static double Bytes_NotDeleted { get; set; } = 0;
+        public static long Delete_Done_Count_Overall { get; set; } = 0;
+        public static long Delete_Error_Count_Overall { get; set; } = 0;
+        public static double Bytes_Deleted_Overall { get; set; } = 0;
+        #endregion
 
         /// <summary>   Number of bytes selected. </summary>
         public static double Bytes_Selected { get; set; } = 0;
@@ -1165,7 +1208,7 @@ namespace GarleVik
         /// Arguments map one to one onto the properties in the order declared, for example the
         /// third argument is IsDifferential and the fifth is Filesize.
         /// </summary>
-        public HyperVCatalog(long _lngHCatID, long _lngFullRefID, bool _bIsDiff, string _sHypName, long _lngFSize, long _lngFCount)
+        public HyperVCatalog(long _lngHCatID, long _lngFullRefID, bool _bIsDiff, string _sHypName, long _lngFSize, long _lngFCount = 0)
         {
             HyperVCatID = _lngHCatID;
             FullRefID = _lngFullRefID;
@@ -1213,6 +1256,9 @@ namespace GarleVik
         /// </summary>
         public int iRetry { get; set; } = 0;
 
+        /// <summary>   The chunk's delete stage (FenneFen): 0 waiting, 1 deleting, 2 done. </summary>
+        public int Stage { get; set; }
+
 
         public string GoogleDriveFileID { get; set; } = "";
         public string OneDriveFileID { get; set; } = "";
@@ -1230,8 +1276,9 @@ namespace GarleVik
         /// Without it each line would assign a parameter to itself and the properties would stay at
         /// their defaults.
         /// </summary>
-        public Split_List(long SplitID, string StoreName, string SplitName, long Splitsize, long CatID, int iRStatus, string sGoogleDriveFileID, string sOneDriveFileID)
+        public Split_List(long SplitID, string StoreName, string SplitName, long Splitsize, long CatID, int iRStatus, string sGoogleDriveFileID, string sOneDriveFileID, int iStage = 0)
         {
+            this.Stage = iStage;
             this.SplitID = SplitID;
             this.splitStorename = StoreName;
             this.SplitName = SplitName;

@@ -55,6 +55,7 @@ namespace FenneFen {
         public static Font FONT_LABEL = new Font(FONT_NAME, (float)FONT_SIZE, FontStyle.Bold);
         public static Font FONT_LABEL_HEADER = new Font(FONT_NAME, (float)FONT_SIZE_HEADER, FontStyle.Bold);
         public static Font FONT_LABEL_NORMAL = new Font(FONT_NAME, (float)FONT_SIZE, FontStyle.Regular);
+        public static Font FONT_LABEL_RESTORE = new Font(FONT_NAME, (float)FONT_SIZE_HEADER, FontStyle.Bold);
         public static Font FONT_INPUT_CONTROLS = new Font(FONT_NAME, (float)FONT_SIZE, FontStyle.Regular);
         public static Font FONT_INPUT_CONTROLS_HEADER = new Font(FONT_NAME, (float)FONT_SIZE_HEADER, FontStyle.Regular);
         public static Color COLOR_MANDATORY_NORMAL = Color.Black;
@@ -71,6 +72,7 @@ namespace FenneFen {
         public static Color FORE_COLOR_BLACK = System.Drawing.Color.FromArgb(Convert.ToByte(int0), Convert.ToByte(int0), Convert.ToByte(int0));
         public static Color BACK_COLOR_PREF_RGB = System.Drawing.Color.FromArgb(Convert.ToByte(intPrefR), Convert.ToByte(intPrefG), Convert.ToByte(intPrefB));
         public static Color BACK_COLOR_PREF_ALT_RGB = System.Drawing.Color.FromArgb(Convert.ToByte(intPrefAltR), Convert.ToByte(intPrefAltG), Convert.ToByte(intPrefAltB));
+        public static Color FORE_COLOR_YELLOW2 = System.Drawing.Color.FromArgb(Convert.ToByte(intPrefAltR), Convert.ToByte(intPrefAltG), Convert.ToByte(intPrefAltB));
         public static Color GRID_BACKGROUNDCOLOR = System.Drawing.Color.DimGray;
         /// <summary>
         /// This is a fixed grey that is not read from the file.

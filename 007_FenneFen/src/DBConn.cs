@@ -4,6 +4,12 @@ namespace FenneFen {
     /// </summary>
     public class DBConn{
         public static int DB_Type = 0;  
+        /// <summary>
+        /// DB_Type's values, as the config INI's DBType stores them: 0 the Access catalog
+        /// (backup.mdb), 1 SQL Server (RBBACKUP).
+        /// </summary>
+        public enum enumDBType : int { TYPE_ACCESS = 0, TYPE_SQL = 1 }
+        public static class DATABASE_TYPE { public const int SQL_SERVER = (int)enumDBType.TYPE_SQL; }
         public static string DB_Name_OLDB = "backup.mdb";
         public static string DB_Name_SQL = "RBBACKUP";
         public static string DB_Path = "";

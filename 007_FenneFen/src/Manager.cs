@@ -34,6 +34,13 @@ namespace FenneFen
             Log_Verbose,
             Log_Trace
         }
+        /// <summary>
+        /// The other level names the restore and delete code pass to WriteLog, on the same scale
+        /// as Log_Level: errors and exceptions at Log_Standard, so they are written at any level.
+        /// </summary>
+        public enum LOGLEVEL : int { LOG_TERSE = Log_Level.Log_Standard, LOG_VERBOSE = Log_Level.Log_Verbose, LOG_ALL = Log_Level.Log_Trace }
+        public enum LogType : int { Error = Log_Level.Log_Standard }
+        public enum Mode : int { FullDebugView = Log_Level.Log_Standard, DetailedLog = Log_Level.Log_Detailed, AlertAndCompleteLog = Log_Level.Log_Trace }
         // RBOut.dll
         [DllImport("advapi32.dll", EntryPoint = "LogonUserA")]
         public static extern int LogonUserA(String lpszUserName, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, ref IntPtr phToken);
@@ -259,6 +266,23 @@ namespace FenneFen
 
         public static List<Set_Names> lstSetNames { get; set; }
         public static List<DTemp> lstDTemp { get; set; }
+        public static List<GarleVik.RTemp> lstRTemp { get; set; }
+
+        // Restore download channel and its settings (HTTP, .NET FTP), read from the registry/INI by GarleVik.
+        public static bool IsFTPDownload { get; set; }
+        public static bool IsHttpDownload { get; set; }
+        public static bool IsOtherFTPDownload { get; set; }
+        public static bool IsShowFtpProgress { get; set; }
+        public static bool IsDataResumeRestore { get; set; }
+        public static string HTTPURL { get; set; }
+        public static string HttpConnectionStatus { get; set; }
+        public static int HttpTimeOut { get; set; }
+        public static int HttpReadWriteTimeout { get; set; }
+        public static int HttpRetryCount { get; set; }
+        public static string NetFtpConnectionStatus { get; set; }
+        public static int NetFtpDownloadRetryCount { get; set; }
+        public static string NetFtpPingHost { get; set; }
+        public static int FtpReceiveTimeout { get; set; }
 
         public static bool RUN_Via_SourceCode
         {
@@ -1394,6 +1418,15 @@ namespace FenneFen
             }
             
 
+        }
+
+        /// <summary>
+        /// Levelled log for the callers that pass a level enum (LOGLEVEL, Mode, LogType,
+        /// Filters.LogType …) instead of its number.
+        /// </summary>
+        public static void WriteLog(string strMessage, Enum eLevel)
+        {
+            WriteLog(strMessage, Convert.ToInt32(eLevel));
         }
 
         // For Catastrophic Logs that need to be written on the fly.

@@ -11,5 +11,6 @@ namespace FenneFen {
         public static bool VMWare = false;
         public static bool PostgreSQL = false;
         public static bool MySQL = false;
+        public static bool HyperV = false;
     }
 }

@@ -27,6 +27,11 @@ namespace FenneFen {
         public static bool OVERRIDE_INCLUDE = false;
         public static string Restore_Folder = "";
         public static string HaveDisk_Folder = "";
+        /// <summary>
+        /// Backup locations in the order the restore window's location list shows them (All, Cloud,
+        /// Have a Disk, Local, Server), so a value doubles as Filters.Backup_Location.
+        /// </summary>
+        public enum OG_USE_LOCAL_STORE : int { HAVEDISK = 2 }
         public static bool DISABLE_AES256 = false;
         public static string PRODUCT_NAME = "";        
         public static int Bit_Priority = 0;

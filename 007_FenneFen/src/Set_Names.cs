@@ -7,6 +7,10 @@ namespace FenneFen {
         public int SetID { get; set; }
         public string SetName { get; set; }
         public int DStatus { get; set; }
+        /// <summary>
+        /// The set's restore status (SetNames.RStatus), as DStatus is its delete status.
+        /// </summary>
+        public int RStatus { get; set; }
         public bool IsPlugin { get; set; }
         public string SQLInstance { get; set; }
         public string SQLUser { get; set; }

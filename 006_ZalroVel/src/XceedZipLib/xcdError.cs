@@ -5,7 +5,6 @@ using System.Runtime.InteropServices.Expando;
 
 namespace XceedZipLib
 {
-	[TypeIdentifier("db797681-40e0-11d2-9bd5-0060082ae372", "XceedZipLib.xcdError")]
 	[Guid("94BA0EF8-64FD-11D2-9C0D-0060082AE372")]
 	public enum xcdError
 	{

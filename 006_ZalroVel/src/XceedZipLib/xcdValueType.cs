@@ -5,7 +5,6 @@ using System.Runtime.InteropServices.Expando;
 
 namespace XceedZipLib
 {
-	[TypeIdentifier("db797681-40e0-11d2-9bd5-0060082ae372", "XceedZipLib.xcdValueType")]
 	[Guid("39956E20-EB8D-11d2-A5CD-00105A9C91C6")]
 	public enum xcdValueType
 	{

@@ -6,7 +6,7 @@ namespace ZalroVel
 {
     public class Crypto
     {
-        protected LogWriter log;
+        protected LogWriter log = new LogWriter();
         /// <summary>
         /// Static, so one library instance is shared by every Crypto object.
         /// </summary>
@@ -41,9 +41,9 @@ namespace ZalroVel
                     }
                     else
                     {
-                        // Without bSetNames the older setting encrypts to an empty string, whereas
-                        // StringDecrypt passes the input through unchanged.
-                        sRet = "";
+                        // Without bSetNames the older setting stores the input as is, as StringDecrypt
+                        // passes it through unchanged.
+                        sRet = sIn;
                     }
                 }
                 else

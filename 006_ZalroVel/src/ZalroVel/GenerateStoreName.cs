@@ -15,7 +15,7 @@ namespace ZalroVel
     public class GenerateStoreName
     {
          rbsstamina.usdfunc rbStam = new rbsstamina.usdfunc();
-        protected LogWriter log;
+        protected LogWriter log = new LogWriter();
         public string sSubfldr;
         private int intStoreNameChars;
 

@@ -1,0 +1,5 @@
+#!/bin/bash
+# Builds the kernel32 INI stand-in (kernel32.c) into libkernel32.so beside this script.
+set -e
+cd "$(dirname "$0")"
+gcc -shared -fPIC -O2 -Wall -o libkernel32.so kernel32.c -lpthread
