@@ -546,9 +546,9 @@ namespace VelreVel
         private int ElapsedMilliSeconds = 0;
         public System.Diagnostics.Stopwatch swTransDB = new System.Diagnostics.Stopwatch();
         private INIFile ini_Culture = null;
-        public string sculturepath = string.Empty;
+        public string sCulturePath = string.Empty;
         public string sServerQuotaErrordisplay = "";
-        public string sculture = string.Empty;
+        public string sCulture = string.Empty;
         public int NumberOfConcurrentSessions = 2;
         private string sTrans_DBError = "";
         public string sTCServerQuotaError = "";
@@ -558,7 +558,7 @@ namespace VelreVel
         private ZipEvents events = new ZipEvents();
         private Xceed.Compression.CompressionMethod CompMethod = Xceed.Compression.CompressionMethod.Deflated;
         private Xceed.Zip.EncryptionMethod EncMethod = Xceed.Zip.EncryptionMethod.WinZipAes;
-        private clsDESBytes desBytes = new clsDESBytesClass();
+        private clsDESBytes desNEW = new clsDESBytesClass();
         private string gen_Name_Temp = "";
         private string gen_Name_Server = "";
         private string sEncryptedFilepath = "";
@@ -585,9 +585,9 @@ namespace VelreVel
             {
                 if (strNpLog == "True" || strNpLog == "Trans")
                 {
-                    this.WriteLogFile("Calling CurrentServer().");
-                    this.WriteLogFile("CurrentServer() --> bFailsafe : " + bFailsafe.ToString());
-                    this.WriteLogFile("CurrentServer() --> strFTPURL : " + strFTPURL.ToString());
+                    WriteLogFile("Calling CurrentServer().");
+                    WriteLogFile("CurrentServer() --> bFailsafe : " + bFailsafe.ToString());
+                    WriteLogFile("CurrentServer() --> strFTPURL : " + strFTPURL.ToString());
                 }
 
                 // The list is split only on the first, non-failsafe call. mIPArray and
@@ -634,10 +634,10 @@ namespace VelreVel
 
             if (strNpLog == "True" || strNpLog == "Trans")
             {
-                this.WriteLogFile("Calling ReadString().");
-                this.WriteLogFile("ReadString() --> sSection : " + sSection.ToString());
-                this.WriteLogFile("ReadString() --> sKey : " + sKey.ToString());
-                this.WriteLogFile("ReadString() --> sFile : " + sFile.ToString());
+                WriteLogFile("Calling ReadString().");
+                WriteLogFile("ReadString() --> sSection : " + sSection.ToString());
+                WriteLogFile("ReadString() --> sKey : " + sKey.ToString());
+                WriteLogFile("ReadString() --> sFile : " + sFile.ToString());
             }
 
             try
@@ -662,10 +662,10 @@ namespace VelreVel
             {
                 // Both a missing file and a missing key give null.
                 result = null;
-                this.WriteLogFile("Excp(ReadString()). Ex -- " + ex.Message.ToString());
-                this.WriteLogFile("ReadString() --> sSection : " + sSection.ToString());
-                this.WriteLogFile("ReadString() --> sKey : " + sKey.ToString());
-                this.WriteLogFile("ReadString() --> sFile : " + sFile.ToString());
+                WriteLogFile("Excp(ReadString()). Ex -- " + ex.Message.ToString());
+                WriteLogFile("ReadString() --> sSection : " + sSection.ToString());
+                WriteLogFile("ReadString() --> sKey : " + sKey.ToString());
+                WriteLogFile("ReadString() --> sFile : " + sFile.ToString());
             }
 
             return result;
@@ -736,7 +736,7 @@ namespace VelreVel
         {
             if (strNpLog == "True" || strNpLog == "Trans")
             {
-                this.WriteLogFile("Calling Logout().");
+                WriteLogFile("Calling Logout().");
             }
 
             try
@@ -763,7 +763,7 @@ namespace VelreVel
         {
             if (strNpLog == "True" || strNpLog == "Trans")
             {
-                this.WriteLogFile("Calling DxStringEncrypt().");
+                WriteLogFile("Calling DxStringEncrypt().");
             }
 
             String strRet = null;
@@ -771,7 +771,7 @@ namespace VelreVel
             {
                 if (strNpLog == "True" || strNpLog == "Trans")
                 {
-                    this.WriteLogFile("DxStringEncrypt(). --> strInput : " + strInput);
+                    WriteLogFile("DxStringEncrypt(). --> strInput : " + strInput);
                 }
                 // Any failure returns "" rather than null, so callers get a string either way.
                 strRet = DxxDecrypt(strInput, strKey);
@@ -795,8 +795,8 @@ namespace VelreVel
 
             if (strNpLog == "True" || strNpLog == "Trans")
             {
-                this.WriteLogFile("Calling DoMkdir().");
-                this.WriteLogFile("DoMkdir(). --> dirname : " + dirname);
+                WriteLogFile("Calling DoMkdir().");
+                WriteLogFile("DoMkdir(). --> dirname : " + dirname);
             }
 
             // Errors are discarded, so an existing folder or a refused MKD leaves the caller to
@@ -915,13 +915,13 @@ namespace VelreVel
                 {
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        this.WriteLogFile("ConnectFTP(). Connected successfully");
+                        WriteLogFile("ConnectFTP(). Connected successfully");
                     }
                 }
                 else
                 {
                     result = false;
-                    this.WriteLogFile("ConnectFTP(). Connection failed!");
+                    WriteLogFile("ConnectFTP(). Connection failed!");
                 }
 				
                 this.ST_AttemptWindow = "";

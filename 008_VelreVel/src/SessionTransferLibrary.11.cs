@@ -77,7 +77,7 @@ namespace VelreVel
 						ST_AttemptWindow = DateTime.Now.ToString();
                         ST_ServerStatus = "Connecting to server...";
 						WriteLogFile("Trying to Connect to " + ST_ProductName + " server...", 2, 0);
-						strTempServer = CurrentServer();
+						strTempServer = CurrentServer(false);
 						while (blnSuccess == false)
 						{
 							WriteLogFile("ConnectHSFTP() --> While Begin()", 3, 1);

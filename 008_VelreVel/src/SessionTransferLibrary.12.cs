@@ -4,7 +4,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Collections.Generic;
-using RBTransferNet;
 using Xceed.Zip;
 using Xceed.FileSystem;
 using Xceed.Compression;

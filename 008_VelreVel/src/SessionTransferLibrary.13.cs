@@ -19,43 +19,17 @@ namespace VelreVel
     public partial class SessionTransferLibrary
     {
         #region Vairables
-        public int LogLevel { get; set; }
         #region RBClient
-        public static string strVersion;
 
-        public string BackupLogPath;
         #endregion
         #region S3 Class
-        public static bool IsDropboxTransfer { get; set; }
-        public static String Dropbox_AccessKey { get; set; }
-        public static String Dropbox_SecretKey { get; set; }
-        public static String Dropbox_RedirectUri { get; set; }
-        public static String Dropbox_RefreshToken { get; set; }
-        public static String Dropbox_AccessToken { get; set; }
-        public static Int32 Dropbox_ChunkSize { get; set; }
-        public static Int32 Dropbox_RetryCount { get; set; }
 
-        public static bool IsWasabiTransfer { get; set; }
-        public static bool IsS3Transfer { get; set; }
-        public static String rbAWSRegionEndpoint { get; set; }
-        public static String rbAWSAccessKey { get; set; }
-        public static String rbAWSSecretKey { get; set; }
-        public static String rbAWSBucketName { get; set; }
-        public static String FtpUsernName { get; set; }
         #endregion
         #region Google Drive
-        public static bool IsGoogleDriveTransfer { get; set; }
-        public static String GoogleDriveJasonName { get; set; }
-        public static String GoogleDriveRootFolderID { get; set; }
-        public static bool IsOneDriveTransfer { get; set; }
-        public static String GoogleDriveFileID { get; set; }
-        public static String OneDriveFileID { get; set; }
         #endregion
         #region FTP Transfer
-        private Ftp ftpClnt;
         #endregion
         #region BAckup Session
-        public string BackupProgressStatus;
         #endregion
 
         // RB PE 14 - Added variables to set the retry for file
@@ -63,34 +37,15 @@ namespace VelreVel
         /// <summary>
         /// Maximum FTP file transfer retry
         /// </summary>
-        private Int64 mlngFTPFileRetry;
         #region DO NOT RE-WRITE - OneDrive Files transfer from OneDrive to Backup Server
-        string sOneDriveDownloadFileText;
-        bool IsOneDriveDownloadFile;
         #endregion
 
         #region Private
-        private string sFTPDirectory;
         #endregion
         #region RESTORE
-        public string OriTransferStatus { get; set; }
-		public string TransferStatus { get; set; }
-		public string TransferError { get; set; }
-		public int TransferProgress { get; set; }
         #endregion
         #region Public
-        public string strNpLog;
-        public int Throttle;
-        public int Timeout;
-        public bool bUsePassive;
-        public bool bRestartSupported;
-        public int intIntegrityMaxRetry;
-        public bool bOverrideTransfer;
-        public bool bTransferwithOldClient;
         private static string strLog;
-        public long ST_LogSize { get; set; }
-        public long FTPFileRetry { get; set; }
-        public int FTPFileRetryAfter { get; set; }
         #endregion
         #endregion Variables
         #region Functions File & Folder
@@ -761,7 +716,7 @@ namespace VelreVel
                     // The size reported by the server is compared with the prepared (compressed or
                     // encrypted) size, not the original size, because the prepared file is what
                     // was uploaded.
-                    OrigSize = this.VerifyServer((AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName));
+                    OrigSize = this.VerifyServer((AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName), 0);
                     if (OrigSize != lngTraPrepSize)
                     {
                         // A smaller remote file is left in place before the retry so a resumed Put
@@ -829,7 +784,7 @@ namespace VelreVel
                         long IcdOrigSize = 0;
                         // This is the same size check as on the connected path, done after
                         // reconnecting and uploading.
-                        IcdOrigSize = this.VerifyServer((AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName));
+                        IcdOrigSize = this.VerifyServer((AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName), 0);
                         if (IcdOrigSize != lngTraPrepSize)
                         {
                             if (IcdOrigSize > lngTraPrepSize)

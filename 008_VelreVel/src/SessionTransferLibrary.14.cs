@@ -10,7 +10,6 @@ using System.Security;
 using Delimon.Win32.IO;
 using System.IO;
 using Dart.PowerTCP.Ftp;
-using Dart.PowerTCP.FtpS;
 using Xceed.Zip;
 using Xceed.FileSystem;
 using CryptoSysAPI;
@@ -367,12 +366,6 @@ namespace VelreVel
         private bool OnlyHexInString(string test)
         {
             return System.Text.RegularExpressions.Regex.IsMatch(test, @"\A\b[0-9a-fA-F]+\b\Z");
-        }
-
-        private static string HidePassword(string sConnString)
-        {
-            if (string.IsNullOrEmpty(sConnString)) return sConnString;
-            return Regex.Replace(sConnString, "pwd=[^;]*", "pwd=****", RegexOptions.IgnoreCase);
         }
 
         /// <summary>
@@ -954,6 +947,11 @@ namespace VelreVel
         {
             get { return sServerQuotaError; }
             set { sServerQuotaError = value; }
+        }
+        public string ST_ServerQuotaErrdisplay
+        {
+            get { return sServerQuotaErrordisplay; }
+            set { sServerQuotaErrordisplay = value; }
         }
 
         /// <summary>

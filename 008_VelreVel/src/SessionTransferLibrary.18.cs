@@ -7,11 +7,8 @@ using System.Net.NetworkInformation;
 using System.Windows.Forms;
 
 using Dart.PowerTCP.Ftp; 
-using Xceed.Compression.Formats;
 using Xceed.FileSystem;
 using Xceed.Zip;
-using Xceed.FileSystem.ZipFileSystem;
-using RBTransferPlugins;
 
 namespace VelreVel
 {

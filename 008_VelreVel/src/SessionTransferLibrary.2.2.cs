@@ -190,6 +190,9 @@ namespace VelreVel
             get { return sBBExtension; }
             set { sBBExtension = value; }
         }
+        public int ST_SendRetryCount { get; set; }
+        public int ST_ReTransferCount { get; set; }
+        public bool ST_BackupStatus { get; set; }
 
     }
 

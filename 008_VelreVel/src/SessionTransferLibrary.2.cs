@@ -14,22 +14,17 @@ using System.Windows.Forms;
 using RBSysLibNet82;
 using System.Data.OleDb;
 using System.Threading.Tasks;
-using DiCrSysAPI;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices.ComTypes;
 using System.ServiceProcess;
 using System.Drawing;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using Dart.PowerTCP;
 using Dart.PowerTCP.Ftp;
 using Dart.Ftp;
 using Xceed.Zip;
 using Xceed.Compression;
 using Xceed.FileSystem;
-using DES = Interop.DESBytes.Interop_DESBytes;
-using delDateTime = Delimon.Win32.IO.DateTime;
-using RBLogReaderWriter;
 using System.Drawing.Imaging;
 using System.Runtime.ConstrainedExecution;
 
@@ -751,14 +746,16 @@ namespace VelreVel
             int id = 0;
             // Each session runs synchronously on a thread-pool task. A failure inside one session
             // ends only that task, and it is handled here instead of faulting WhenAll.
+            SessionOperations ops = new SessionOperations(this);
             return Task.Run(() =>
             {
                 try
                 {
-                    (new SessionOperations(this)).StartTransfer(ftp, transferQueue, remotePath);
+                    ops.StartTransfer(ftp, transferQueue, remotePath);
                 }
                 catch (Exception ex)
                 {
+                    intFileID = ops.intFileID;
                     WriteLogFile("Excp(StartTransfer()). Ex -- " + ex.ToString().ToString(), 0, 1, 3, "");
                     if (strNpLog == "True") WriteLogFile("StartTransfer() --> Begin (Ex. Block - Before sChgPath declaration)", 0, 1, 0, "");
                     string sReplyMessage;
@@ -912,6 +909,111 @@ namespace VelreVel
             // Only the value of a "pwd=" key is masked, up to the next semicolon, ignoring case.
             // For example "uid=a;pwd=x1;" becomes "uid=a;pwd=****;".
             return Regex.Replace(sConnStr, "pwd=[^;]*", "pwd=****", RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>
+        /// Re-queues a temp-catalog row: sets its [Status] (for example "I") by [ID] in the Access
+        /// temp catalog. Returns true when a row was changed.
+        /// </summary>
+        private bool UpdateDB_MDB(string sConnString, int intFileID, int iStage, string sStatus, string sStartTime, string sEndTime, string sError, string sErrorCode, string sMsgID, string sSubFolder, long lngSize)
+        {
+            try
+            {
+                using (OleDbConnection con = new OleDbConnection(sConnString))
+                using (OleDbCommand cmd = new OleDbCommand("Update [Catalog_Temp] Set [Status] = ? Where [ID] = ?", con))
+                {
+                    cmd.Parameters.AddWithValue("@Status", sStatus);
+                    cmd.Parameters.AddWithValue("@ID", intFileID);
+                    con.Open();
+                    return cmd.ExecuteNonQuery() > 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteLogFile("Excp(UpdateDB_MDB(" + sMsgID + ")). Ex -- " + ex.Message, 0, 1, intFileID, sSubFolder);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The same as UpdateDB_MDB on the SQL Server temp table.
+        /// </summary>
+        private bool UpdateDB_SQL(string sConnString, int intFileID, int iStage, string sStatus, string sStartTime, string sEndTime, string sError, string sErrorCode, string sMsgID, string sSubFolder, long lngSize)
+        {
+            try
+            {
+                using (SqlConnection con = new SqlConnection(sConnString))
+                using (SqlCommand cmd = new SqlCommand("Update [" + (SqlTempTableName ?? "").Replace("]", "]]") + "] Set [Status] = @Status Where [ID] = @ID", con))
+                {
+                    cmd.Parameters.AddWithValue("@Status", sStatus);
+                    cmd.Parameters.AddWithValue("@ID", intFileID);
+                    con.Open();
+                    return cmd.ExecuteNonQuery() > 0;
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteLogFile("Excp(UpdateDB_SQL(" + sMsgID + ")). Ex -- " + ex.Message, 0, 1, intFileID, sSubFolder);
+                return false;
+            }
+        }
+
+        private void ftp_Progress(object sender, Dart.Ftp.ProgressEventArgs e)
+        {
+            try
+            {
+                if (e.Item.Status == CopyStatus.Aborted || e.Item.Status == CopyStatus.Failed)
+                    WriteLogFile("ftp_Progress(A/F) => " + e.Item.RemotePath, 0, 1);
+            }
+            catch (Exception exi)
+            {
+                WriteLogFile("Excp(ftp_Progress) - " + exi.Message, 0, 1);
+            }
+        }
+
+        private void ftp_Error(object sender, Dart.Ftp.ErrorEventArgs e)
+        {
+            try
+            {
+                WriteLogFile("ftp_Error() - " + e.ToString(), 0, 1);
+            }
+            catch (Exception exi)
+            {
+                WriteLogFile("Excp(ftp_Error) - " + exi.Message, 0, 1);
+            }
+        }
+
+        private void ftp_Connection_StateChanged(object sender, EventArgs e)
+        {
+            try
+            {
+                if (strNpLog == "True" || strNpLog == "Session")
+                    WriteLogFile("ftp_Connection_StateChanged() => Connected : " + ((Dart.Ftp.Ftp)sender).Connected, 0, 1);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Adds each command and reply to the day's trace file when tracing is on, with the PASS
+        /// argument masked.
+        /// </summary>
+        private void ftp_ControlConnection_Log(object sender, Dart.Ftp.DataEventArgs e)
+        {
+            try
+            {
+                if (ST_EnableTrace)
+                {
+                    string sLogData = e.Text;
+                    if (e.Sent && sLogData.StartsWith("PASS ", StringComparison.OrdinalIgnoreCase))
+                        sLogData = "PASS *****";
+                    File.AppendAllText(AppendBS(ST_LOGFolder) + "Trace" + DateTime.Now.ToString("ddMMyyyy") + ".log", (e.Sent ? "SEND: " : "RECV:") + sLogData + Environment.NewLine);
+                }
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 }

@@ -12,10 +12,8 @@ using RBSysLibNet82;
 using Dart.PowerTCP.Ftp;
 using Dart.Ftp;
 using DESBytes;
-using FileCryptography;
 using Xceed.Compression;
 using Xceed.FileSystem;
-using Xceed.Compression.Formats;
 using Xceed.Zip;
 
 

@@ -11,7 +11,6 @@ using Xceed.FileSystem;
 using Xceed.Compression;
 using System.Diagnostics;
 using System.Security.Cryptography;
-using IOPath = Delimon.Win32.IO.Path;
 using IOFile = Delimon.Win32.IO.File;
 using IODirectory = Delimon.Win32.IO.Directory;
 using System.Data.SqlClient;
@@ -116,7 +115,7 @@ namespace VelreVel
                                 WriteLogFile("Session_ConnectHSFTP(). => ST_ServerStatus : " + ST_ServerStatus);
                             }
                             
-                            string strURL = CurrentServer();
+                            string strURL = CurrentServer(false);
                             
                             while (!bresult)
                             {

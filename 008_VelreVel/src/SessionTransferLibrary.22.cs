@@ -8,7 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Delimon.Win32.IO;
 
-using DIMENSIONS;
 using System.Windows.Forms;
 
 using System.Collections.Concurrent;

@@ -1,7 +1,4 @@
 using Dart.Ftp;
-using diCrSysAPI;
-using RBSysLib = RBSysLibNet82.Methods;
-using RBTransferPlugins;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -154,10 +154,10 @@ namespace VelreVel
                     }
                     #endregion -- Log --
 
-                    ftp.Put(sFile, this.AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName, Synchronize.None);
+                    ftp.Put(sFile, AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName, Synchronize.None);
                     long PutedSize = 0;
 
-                    PutedSize = Session_VerifyServer(ftp, this.AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName, 0, 0);
+                    PutedSize = Session_VerifyServer(ftp, AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName, 0, 0);
 
                     if (PutedSize != lngTraPrepSize)
                     {
@@ -167,7 +167,7 @@ namespace VelreVel
                             {
                                 if (ftp.Connected)
                                 {
-                                    ftp.Delete(this.AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName);
+                                    ftp.Delete(AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName);
                                 }
                                 else
                                 {
@@ -175,7 +175,7 @@ namespace VelreVel
 
                                     if (this.SessioN_ConnectFTP(ftp, "Session_RetryIntegrityFailedFiles"))
                                     {
-                                        ftp.Delete(this.AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName);
+                                        ftp.Delete(AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName);
                                     }
 
                                     #endregion -- FTP Session Check --
@@ -267,9 +267,9 @@ namespace VelreVel
 
                         #endregion -- Log --
 
-                        ftp.Put(sFile, this.AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName, Synchronize.None);
+                        ftp.Put(sFile, AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName, Synchronize.None);
                         long PutedSize = 0;
-                        PutedSize = Session_VerifyServer(ftp, this.AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName, 0, 0);
+                        PutedSize = Session_VerifyServer(ftp, AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName, 0, 0);
 
                         if (PutedSize != lngTraPrepSize)
                         {
@@ -279,7 +279,7 @@ namespace VelreVel
                                 {
                                     if (ftp.Connected)
                                     {
-                                        ftp.Delete(this.AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName);
+                                        ftp.Delete(AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName);
                                     }
                                     else
                                     {
@@ -287,7 +287,7 @@ namespace VelreVel
 
                                         if (this.SessioN_ConnectFTP(ftp, "Session_RetryIntegrityFailedFiles"))
                                         {
-                                            ftp.Delete(this.AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName);
+                                            ftp.Delete(AppendFS(this.sFTPDirectory, sSubFolder) + sDestFileName);
                                         }
                                         #endregion -- FTP Session Check --
                                     }
@@ -621,12 +621,12 @@ namespace VelreVel
                         objPatchCMD.ExecuteNonQuery();
                         if (string.IsNullOrEmpty(sFileName_tobe_Deleted) == false)
                         {
-                            this.DelFileAndFolder(this.AppendBS(this.ST_BITBACKUP_TEMPPATH) + sFileName_tobe_Deleted);
+                            this.DelFileAndFolder(AppendBS(this.ST_BITBACKUP_TEMPPATH) + sFileName_tobe_Deleted);
                         }
 
                         if (string.IsNullOrEmpty(LastBaseName) == false)
                         {
-                            this.DelFileAndFolder(this.AppendBS(this.ST_BITBACKUP_TEMPPATH) + LastBaseName);
+                            this.DelFileAndFolder(AppendBS(this.ST_BITBACKUP_TEMPPATH) + LastBaseName);
                         }
                         objPatchCMD.Dispose();
                     }
@@ -671,7 +671,7 @@ namespace VelreVel
                             this.WriteBackupErrorinSessioninfo(this.sTrans_DBError);
                         }
 
-                        this.WriteLogFile("Excp(UpdatePatch_MDB(con.Close))." + " Ex -- " + ex.Message.ToString(), 0, 1, 0, "");
+                        WriteLogFile("Excp(UpdatePatch_MDB(con.Close))." + " Ex -- " + ex.Message.ToString(), 0, 1, 0, "");
                     }
                 }
 
@@ -774,12 +774,12 @@ namespace VelreVel
                 {
                     if (string.IsNullOrEmpty(sFileName_tobe_Deleted) == false)
                     {
-                        this.DelFileAndFolder(this.AppendBS(this.ST_BITBACKUP_TEMPPATH) + sFileName_tobe_Deleted);
+                        this.DelFileAndFolder(AppendBS(this.ST_BITBACKUP_TEMPPATH) + sFileName_tobe_Deleted);
                     }
 
                     if (string.IsNullOrEmpty(LastBaseName) == false)
                     {
-                        this.DelFileAndFolder(this.AppendBS(this.ST_BITBACKUP_TEMPPATH) + LastBaseName);
+                        this.DelFileAndFolder(AppendBS(this.ST_BITBACKUP_TEMPPATH) + LastBaseName);
                     }
 
                     #region log

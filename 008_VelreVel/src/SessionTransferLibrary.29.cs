@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.OleDb;
 using Xceed.Zip;
 using Dart.PowerTCP.Ftp;
-using Dart.PowerTCP.Sockets;
 using Xceed.Compression;
 using Xceed.FileSystem;
 using System.Windows.Forms;

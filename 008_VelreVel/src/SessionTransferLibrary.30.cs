@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Data.SqlClient;
 using System.Data;
@@ -18,13 +19,47 @@ namespace VelreVel
     public partial class SessionTransferLibrary
     {
         /// <summary>
+        /// One upload session's state: the outer library (eh) and the item being transferred.
+        /// </summary>
+        private sealed class SessionOperations
+        {
+            private readonly SessionTransferLibrary eh;
+            internal int intFileID;
+            private int iRecCount = 0;
+            private long lngBBCatID = 0;
+            private string sDestFileName = "";
+            private string sSourcePath = "";
+            private string sorgFilePath = "";
+            private string sTfrSubFolder = "";
+            private long intLPathID = 0;
+            private long lngTraOrigSize = 0;
+            private long lngTraPrepSize = 0;
+            private string sProcessStage = "";
+            private string sFilePathforBitBackup = "";
+            private string Extension = "";
+            private bool bRetryInteg = false;
+            private bool IsPluginFile = false;
+            private string sPlugin = "";
+            private string sBatchConnStrMDB = string.Empty;
+            private string sTransConnStr = string.Empty;
+            private DataTable dtSplt = new DataTable();
+            private long CatID = 0;
+            private string sBasePatchName = "";
+            private int intPatchCount = 0;
+            private int intPatchStatus = 0;
+            private string sLastBaseName = "";
+            private string sBBOrigName = "";
+
+            public SessionOperations(SessionTransferLibrary eh) { this.eh = eh; }
+
+        /// <summary>
         /// Drains transferQueue over one FTP session and uploads each queued file or split set.
         /// Connected sessions are reused. Each item is verified by size and then recorded in the
         /// catalog. The method stops on cancel, on a lost connection or on a protocol error.
         /// </summary>
-        public void StartTransfer(Ftp ftp)
+        public void StartTransfer(Ftp ftp, ConcurrentQueue<FtpTransfer> transferQueue, string remotePath)
         {
-            int intFileID = 0;
+            intFileID = 0;
             try
             {
                 Response response = null;
@@ -1917,6 +1952,7 @@ namespace VelreVel
             if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 25", 0, 1);
         }
+        }
 
         /// <summary>
         /// Returns a uniform value in 0..maxExclusive-1 by rejection sampling. Draws at or above
@@ -1942,19 +1978,5 @@ namespace VelreVel
             }
         }
 
-        /// <summary>
-        /// Hides pwd or password values before a connection string is logged. For example,
-        /// "Server=s;pwd=abc;Trusted_Connection=False" becomes
-        /// "Server=s;pwd=****;Trusted_Connection=False".
-        /// </summary>
-        private static string MaskConnectionPassword(string connectionString)
-        {
-            // Null or empty input is returned unchanged, so callers may pass either.
-            if (string.IsNullOrEmpty(connectionString))
-                return connectionString;
-            // The match is case-insensitive and runs up to the next ';'. Every occurrence is
-            // masked, and the key keeps its original spelling through $1.
-            return System.Text.RegularExpressions.Regex.Replace(connectionString, "(?i)(pwd|password)=[^;]*", "$1=****");
-        }
     }
 }

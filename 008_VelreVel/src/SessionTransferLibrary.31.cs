@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using Xceed.Compression;
-using Xceed.Compression.Formats;
 using Xceed.Zip;
 
 namespace VelreVel
@@ -59,6 +58,8 @@ namespace VelreVel
 
 		private sealed partial class p
 		{
+			internal SessionTransferLibrary eh;
+			internal string sFilePathforBitBackup;
 			internal bool en(DataRow myRow)
 			{
 				// Matches a row only when its FileName column equals sFilePathforBitBackup

@@ -85,6 +85,21 @@ namespace VelreVel
             }
         }
 
+		public static void WriteLogFile(string strmessage)
+		{
+			WriteLogFile(strmessage, 0, DEBUG_LOG);
+		}
+
+		public static void WriteLogFile(string strmessage, int nLevel)
+		{
+			WriteLogFile(strmessage, nLevel, DEBUG_LOG);
+		}
+
+		public static void WriteLogFile(string strmessage, DebugLevel nLevel)
+		{
+			WriteLogFile(strmessage, (int)nLevel, DEBUG_LOG);
+		}
+
 		/// <summary>
 		/// Adds a trailing backslash unless one is already there. For example, "C:\Temp" and
 		/// "C:\Temp\" both give "C:\Temp\".

@@ -8,7 +8,6 @@ using TriState = System.Windows.Forms.CheckState;
 using Xceed.Zip;
 using System.Windows.Forms;
 using System.Data;
-using diCrSysAPINet;
 using Dart.PowerTCP.Ftp;
 using Xceed.Compression;
 using System.Runtime.InteropServices.ComTypes;

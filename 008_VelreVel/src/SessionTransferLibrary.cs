@@ -13,7 +13,7 @@ namespace VelreVel
         /// Every slot starts as null until a session is assigned to it, and valid indexes run from
         /// 0 to 99997.
         /// </summary>
-        public Dart.Ftp.Ftp[] Ftpsessions = new Dart.Ftp.Ftp[maxValue];
+        public Dart.Ftp.Ftp[] Ftpsessions = null;
 
         /// <summary>
         /// These cloud target flags and names are static, so a value set for one transfer is seen
@@ -40,6 +40,11 @@ namespace VelreVel
 
         /* For One Drive File ID uploading */
         static string sOneDriveFileID;
+
+        // Backing fields of the static cloud settings (Dropbox, S3/Wasabi) below.
+        static string sDropbox_AccessKey, sDropbox_SecretKey, sDropbox_RedirectUri, sDropbox_RefreshToken, sDropbox_AccessToken;
+        static int iDropbox_ChunkSize, iDropbox_Timeout, iDropbox_RetryCount;
+        static string sAWSRegionEndpoint, sAWSAccessKey, sAWSSecretKey, sAWSBucketName, sFtpUsernName;
 
         int iTotalChunckCount;
         int iTotalChunckTransferCount;
@@ -73,6 +78,15 @@ namespace VelreVel
         /// </summary>
         private const int BACKUP_LOG = 0;
         private const int DEBUG_LOG = 1;
+        // Tries and wait (ms) for an Access operation that finds the database locked.
+        private const int MDB_RETRY_COUNT = 5;
+        private const int MDB_DELAY = 1000;
+        // Backs LogLevel; read by the static WriteLogFile.
+        private static int intLogLevel;
+        public bool isBMR = false;
+        // Folder of the per-file logs of WriteLogFile.
+        private static string strFileLog;
+        public static string SplitTemp;
         static long lngLogSize;
         private long mlngFilesTransferred;
         private long mlngBytesTransferred;

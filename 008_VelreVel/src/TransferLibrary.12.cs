@@ -7,19 +7,14 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Delimon.Win32.IO;
-using Delimon.Win32.IO.Compression;
-using Delimon.Win32.IO.Compression.Zip;
 using Xceed.Compression;
-using Xceed.Compression.Formats;
 using Xceed.FileSystem;
 using Xceed.Zip;
 using Dart.PowerTCP.Ftp;
-using Dart.PowerTCP.Sockets;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Net.Security;
 using System.Security.Authentication;
-using RBSysLibNet;
 using rbTransferPlugins;
 
 namespace VelreVel
@@ -28,76 +23,6 @@ namespace VelreVel
 	{
         #region "Properties"
         
-        public static string strBackupLog;
-        public string BackupLogPath;
-        public string BackupProgressStatus;
-        public bool IsReverseSplit { get; set; }        
-        public string SQLBTempConnString { get; set; }        
-        public string ActiveSQLTempDBConnString { get; set; }        
-        public string SqlTempTableName { get; set; }        
-        public string SqlTempDatabaseName { get; set; }        
-        public bool IsSQLTempDatabase { get; set; }        
-        public bool TransCompleted { get; set; }        
-        public string BatchStatus { get; set; }        
-        public string ST_DBTempConnString { get; set; }
-        public long mlngLogSize;
-        private static long lngLogSize;
-        private long mlngFilesTransferred;
-        private long mlngBytesTransferred;
-        private long mlngFTPBytesTransferred;
-        private long mlngFTPBytesDownloaded;
-        private long mlngFTPFileRetry;
-        private long mlngBytesPrepared;
-        private long mlngFilesNotTransferred;
-        private long mlngBytesNotTransferred;
-        private bool bEnableTrace;
-        private long catID;
-        public int intDisconnectFTPAfter;
-        public string strNpLog;
-        public int SetID;
-        public int DBType;
-        public string SQLServerName;
-        public string SQLUserName;
-        public string SQLPassword;
-        public string MDBPath;
-        public string MDBName;
-        private int mlngFileRetryAfter;
-        public string SR_TempDBLocation;
-        public string SR_TempDBName;
-        public string strServerTransferStatus;
-        public string sAttemptWindow;
-        public string sServerQuotaError;
-        public string sServerStatus;
-        public bool bOverrideNGTransfer;
-        public string sProductName;
-        public bool isPrepCompleted;
-        public string sLoginRcdID;
-        public string sAltSerialNo;
-        public bool bBitBackup;
-        public bool bOverrideHS;
-        public int intPatchMode;
-        public string sServerURL;
-        public string sPort;
-        public bool bVerifyEach;
-        public bool bVerifyBaseFileinServer;
-        public bool bVerifyFileinServer;
-        public bool bUsePassive;
-        public string sWelcomeMessage;
-        public string sLOGFolder;
-        public string sFileExt;
-        public bool bWKey;
-        public int intIntegrityMaxRetry;
-        public string sTransferProgress;
-        private string Conn_Timeout;
-        private int intCommandTimeOut;
-        private int intConnectionTimeOut;
-
-        public Stopwatch swTransDB;
-        private string sTrans_DBError;                                
-
-        public string sTCServerQuotaError;        
-        public bool bTestConn;
-        private bool bRestore;
         #endregion
 
         #region "Transfer Methods"
@@ -391,6 +316,12 @@ namespace VelreVel
             {
                 sServerQuotaError = value;
             }
+        }
+
+        public string ST_ServerQuotaErrdisplay
+        {
+            get { return sServerQuotaErrordisplay; }
+            set { sServerQuotaErrordisplay = value; }
         }
 
         public string TC_ServerQuotaError

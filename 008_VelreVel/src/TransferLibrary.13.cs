@@ -3,7 +3,6 @@ using System.Data.Common;
 using System.Data.OleDb;
 using System.Windows.Forms;
 using System.Data.SqlClient;
-using diCrSysAPINet;
 
 
 
@@ -29,13 +28,13 @@ namespace VelreVel
             // Elapsed will read a stopwatch that was never started.
             if (this.strNpLog == "DB" || this.strNpLog == "DB-Trans")
             {
-                this.WriteLogFile("Calling ClearCatalogTempforServerTransfer_MDB() => Begin.", 0, 0);
+                WriteLogFile("Calling ClearCatalogTempforServerTransfer_MDB() => Begin.", 0, 0);
                 this.swTransDB.Start();
             }
 
             if (this.strNpLog == "True" || this.strNpLog == "Trans")
             {
-                this.WriteLogFile("Calling ClearCatalogTempforServerTransfer_MDB().", 0);
+                WriteLogFile("Calling ClearCatalogTempforServerTransfer_MDB().", 0);
             }
 
             string strSQL = "";
@@ -92,7 +91,7 @@ namespace VelreVel
                                                     int iReturn1 = sqlCommand.ExecuteNonQuery();
                                                     if (this.strNpLog == "True" || this.strNpLog == "Trans")
                                                     {
-                                                        this.WriteLogFile("ClearSplitTempforServerTransfer_MDB() --> query Results: iReturn : " + iReturn1, 0);
+                                                        WriteLogFile("ClearSplitTempforServerTransfer_MDB() --> query Results: iReturn : " + iReturn1, 0);
                                                     }
                                                 }
 
@@ -113,7 +112,7 @@ namespace VelreVel
                                                 this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                             }
 
-                                            this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Excp.Message.ToString(), 0);
+                                            WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Excp.Message.ToString(), 0);
                                         }
 
                                         try
@@ -131,7 +130,7 @@ namespace VelreVel
                                                 this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                             }
 
-                                            this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(con.Close)). Ex -- " + Excp.Message.ToString(), 0, 1);
+                                            WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(con.Close)). Ex -- " + Excp.Message.ToString(), 0, 1);
                                         }
                                     }
                                 }
@@ -169,9 +168,9 @@ namespace VelreVel
                             if (this.strNpLog == "True" || this.strNpLog == "Trans")
                             {
 
-                                this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> sConnString : " + MaskConnStringSecrets(sConnString), 0);
-                                this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query : " + strSQL, 0);
-                                this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> intFileID : " + intFileID.ToString(), 0);
+                                WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> sConnString : " + MaskConnStringSecrets(sConnString), 0);
+                                WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query : " + strSQL, 0);
+                                WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> intFileID : " + intFileID.ToString(), 0);
                             }
 
                             // The connection is opened here, after the split block. If the split
@@ -189,7 +188,7 @@ namespace VelreVel
                                         int iReturn2 = sqlCommand.ExecuteNonQuery();
                                         if (this.strNpLog == "True" || this.strNpLog == "Trans")
                                         {
-                                            this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query Results: iReturn : " + iReturn2, 0);
+                                            WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query Results: iReturn : " + iReturn2, 0);
                                         }
                                     }
 
@@ -211,7 +210,7 @@ namespace VelreVel
                                     this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                 }
 
-                                this.WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Excp.Message.ToString(), 0);
+                                WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Excp.Message.ToString(), 0);
                             }
 
                             try
@@ -230,7 +229,7 @@ namespace VelreVel
                                     this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                 }
 
-                                this.WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(con.Close)). Ex -- " + Excp.Message.ToString(), 0, 1);
+                                WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(con.Close)). Ex -- " + Excp.Message.ToString(), 0, 1);
                             }
                         }
                     }
@@ -261,7 +260,7 @@ namespace VelreVel
                                                         int iReturn3 = odc.ExecuteNonQuery();
                                                         if (this.strNpLog == "True" || this.strNpLog == "Trans")
                                                         {
-                                                            this.WriteLogFile("ClearSplitTempforServerTransfer_MDB() --> query Results: iReturn : " + iReturn3, 0);
+                                                            WriteLogFile("ClearSplitTempforServerTransfer_MDB() --> query Results: iReturn : " + iReturn3, 0);
                                                         }
                                                     }
                                                     odc.Dispose();
@@ -279,7 +278,7 @@ namespace VelreVel
                                                     if (intCatTempTries < MDB_RETRY_COUNT)
                                                         throw;
                                                     else
-                                                        this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
+                                                        WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
                                                 }
                                                 else if (Excp.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                                 {
@@ -295,7 +294,7 @@ namespace VelreVel
                                                         continue;
                                                     }
                                                     else
-                                                        this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
+                                                        WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
                                                 }
                                                 else if (Excp.Message.ToString().ToLower().Contains("system resource exceeded") ||
                                                     Excp.Message.ToString().ToLower().Contains("unspecified error") ||
@@ -305,7 +304,7 @@ namespace VelreVel
                                                     this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                                 }
 
-                                                this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Excp.Message.ToString(), 0);
+                                                WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Excp.Message.ToString(), 0);
                                                 // Any error that is not retried ends this loop.
                                                 // Closing and the catalogue statement still follow.
                                                 break;
@@ -327,7 +326,7 @@ namespace VelreVel
                                                 this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                             }
 
-                                            this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(con.Close)). Ex -- " + Excp.Message.ToString(), 0);
+                                            WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(con.Close)). Ex -- " + Excp.Message.ToString(), 0);
                                         }
                                     }
                                 }
@@ -361,9 +360,9 @@ namespace VelreVel
 
                             if (this.strNpLog == "True" || this.strNpLog == "Trans")
                             {
-                                this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> sConnString : " + MaskConnStringSecrets(sConnString), 0);
-                                this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query : " + strSQL, 0);
-                                this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> intFileID : " + intFileID.ToString(), 0);
+                                WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> sConnString : " + MaskConnStringSecrets(sConnString), 0);
+                                WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query : " + strSQL, 0);
+                                WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> intFileID : " + intFileID.ToString(), 0);
                             }
 
                             try
@@ -398,7 +397,7 @@ namespace VelreVel
                                             int iReturn4 = cmd.ExecuteNonQuery();
                                             if (this.strNpLog == "True" || this.strNpLog == "Trans")
                                             {
-                                                this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query Results: iReturn : " + iReturn4, 0);
+                                                WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query Results: iReturn : " + iReturn4, 0);
                                             }
                                         }
                                         cmd.Dispose();
@@ -413,7 +412,7 @@ namespace VelreVel
                                         if (intCatTempTries < MDB_RETRY_COUNT)
                                             throw;
                                         else
-                                            this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
+                                            WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
                                     }
                                     else if (Excp.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                     {
@@ -424,7 +423,7 @@ namespace VelreVel
                                             continue;
                                         }
                                         else
-                                            this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
+                                            WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
                                     }
                                     else if (Excp.Message.ToString().ToLower().Contains("system resource exceeded") ||
                                         Excp.Message.ToString().ToLower().Contains("unspecified error") ||
@@ -434,7 +433,7 @@ namespace VelreVel
                                         this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                     }
 
-                                    this.WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Excp.Message.ToString(), 0);
+                                    WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(ExecuteNonQuery)). Ex -- " + Excp.Message.ToString(), 0);
                                     break;
                                 }
                             }
@@ -455,7 +454,7 @@ namespace VelreVel
                                     this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                 }
 
-                                this.WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(con.Close)). Ex -- " + Excp.Message.ToString(), 0);
+                                WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB(con.Close)). Ex -- " + Excp.Message.ToString(), 0);
                             }
                         }
                     }
@@ -466,11 +465,11 @@ namespace VelreVel
                     if (this.strNpLog == "DB" || this.strNpLog == "DB-Trans")
                     {
                         this.swTransDB.Stop();
-                        string sswTransDB = TransferLibrary.FormattedTimeFromMilliSecond(this.swTransDB.Elapsed);
-                        this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() => swTransDB : " + sswTransDB, 0, 0);
+                        string sswTransDB = FormattedTimeFromMilliSecond(this.swTransDB.Elapsed);
+                        WriteLogFile("ClearCatalogTempforServerTransfer_MDB() => swTransDB : " + sswTransDB, 0, 0);
 
-                        this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() => End.", 0, 0);
-                        this.WriteLogFile(" ", 0, 0);
+                        WriteLogFile("ClearCatalogTempforServerTransfer_MDB() => End.", 0, 0);
+                        WriteLogFile(" ", 0, 0);
                     }
 
                     // True means no exception reached the outer catch. Statement errors caught and
@@ -491,7 +490,7 @@ namespace VelreVel
                             continue;
                         }
                         else
-                            this.WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
+                            WriteLogFile("Excp(ClearSplitTempforServerTransfer_MDB(DB)).. Ex -- " + Excp.Message.ToString(), 0);
                     }
                     else if (Excp.Message.ToString().ToLower().Contains("system resource exceeded") ||
                          Excp.Message.ToString().ToLower().Contains("unspecified error") ||
@@ -501,21 +500,21 @@ namespace VelreVel
                         this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                     }
 
-                    this.WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB()). Ex -- " + Excp.Message.ToString(), 0);
+                    WriteLogFile("Excp(ClearCatalogTempforServerTransfer_MDB()). Ex -- " + Excp.Message.ToString(), 0);
                     // The connection string is logged only through MaskConnStringSecrets, so
                     // password values never reach the log.
-                    this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> sConnString : " + MaskConnStringSecrets(sConnString), 0);
-                    this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query : " + strSQL, 0);
+                    WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> sConnString : " + MaskConnStringSecrets(sConnString), 0);
+                    WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> query : " + strSQL, 0);
 
                     this.sTransferProgress = "";
                     if (this.strNpLog == "DB" || this.strNpLog == "DB-Trans")
                     {
                         this.swTransDB.Stop();
-                        string sswTransDB = TransferLibrary.FormattedTimeFromMilliSecond(this.swTransDB.Elapsed);
-                        this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() => swTransDB : " + sswTransDB, 0, 0);
+                        string sswTransDB = FormattedTimeFromMilliSecond(this.swTransDB.Elapsed);
+                        WriteLogFile("ClearCatalogTempforServerTransfer_MDB() => swTransDB : " + sswTransDB, 0, 0);
 
-                        this.WriteLogFile("ClearCatalogTempforServerTransfer_MDB() => End.", 0, 0);
-                        this.WriteLogFile(" ", 0, 0);
+                        WriteLogFile("ClearCatalogTempforServerTransfer_MDB() => End.", 0, 0);
+                        WriteLogFile(" ", 0, 0);
                     }
 
                     return false;

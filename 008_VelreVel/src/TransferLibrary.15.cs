@@ -1,4 +1,3 @@
-using Dart.Net.Ftp;
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -13,16 +12,9 @@ using System.Windows.Forms;
 
 using Microsoft.Win32;
 
-using RbEncryption;
 using System.Runtime.InteropServices;
-using NSMetaData;
-using DocumentLockManager.Core_Namespace;
-using DocumentLockManager.Core_Namespace.Locking;
 using System.Runtime.Remoting.Contexts;
 using Dart.Ftp;
-using Aspera.AsperaFasp.FaspManager;
-using FASPManagerTransfer;
-using RBBMRLib;
 using Dart.PowerTCP.Ftp;
 using System.Net.Security;
 

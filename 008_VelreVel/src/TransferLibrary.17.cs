@@ -1,7 +1,4 @@
 using Dart.Ftp;
-using RBLic;
-using RBPlugins;
-using RBSecurity;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,12 +12,9 @@ using System.Text.RegularExpressions;
 using System.Timers;
 using System.Windows.Forms;
 using Xceed.Compression;
-using Xceed.Compression.Formats;
 using Xceed.Zip;
-using Xceed.Technologies.IO;
 using Delimon.Win32.IO;
 using Dart.PowerTCP.Ftp;
-using SecuritySolution;
 
 namespace VelreVel
 {

@@ -1,12 +1,9 @@
 using System;
-using Dart.Net.Ftp;
-using diCryption;
 using Delimon.Win32.IO;
 using System.IO;
 using System.Data;
 using System.Data.SqlClient;
 using System.Data.OleDb;
-using QuadaVio.SysLibNet;
 using Xceed.Zip;
 using Xceed.FileSystem;
 using System.Linq;

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Data.OleDb;
 using System.Data.SqlClient;
-using velreVelPlugins;
 using System.Security.Cryptography;
 using System.Data.Common;
 using System.Security.Cryptography.X509Certificates;
@@ -14,9 +13,7 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using Dart.PowerTCP.Ftp;
 using System.Windows.Forms.VisualStyles;
-using VelreVel.Schedular.Models;
 using VelreVel;
-using RalmeRel;
 
 namespace VelreVel
 {		

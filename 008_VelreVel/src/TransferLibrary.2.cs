@@ -1,8 +1,6 @@
 using Delimon.Win32.IO;
 using Dart.PowerTCP.Ftp;
-using diCrSysAPINet;
 using Microsoft.Win32;
-using velreVelPlugins;
 using System;
 using System.Data;
 using System.Data.OleDb;

@@ -6,7 +6,6 @@ using System.Security.AccessControl;
 using System.Net.NetworkInformation;
 using System.Threading;
 using Delimon.Win32.IO;
-using DDBackup;
 using System.Security.Cryptography;
 using Dart.PowerTCP.Ftp;
 using RBSysLibNet82;
@@ -947,7 +946,7 @@ namespace VelreVel
 
                 sync_Errormsg = sException;
 
-                this.WriteLogFile("Excp(sync_VerifyFileinServer()). -- Ex : " + sException);
+                WriteLogFile("Excp(sync_VerifyFileinServer()). -- Ex : " + sException);
 
                 WriteLogFile("sync_VerifyFileinServer(). --> sSubFolder : " + sSubFolder, 0);
                 WriteLogFile("sync_VerifyFileinServer(). --> sFileName : " + sFileName, 0);
@@ -1000,7 +999,7 @@ namespace VelreVel
 
                 sync_Errormsg = sException;
 
-                this.WriteLogFile("Excp(sync_DeleteFileinServer()). -- Ex : " + sException);
+                WriteLogFile("Excp(sync_DeleteFileinServer()). -- Ex : " + sException);
                 WriteLogFile("sync_DeleteFileinServer(). --> sSubFolder : " + sSubFolder, 0);
                 WriteLogFile("sync_DeleteFileinServer(). --> sFileName : " + sFileName, 0);
 
@@ -1052,7 +1051,7 @@ namespace VelreVel
 
                 this.sync_Errormsg = sException;
 
-                this.WriteLogFile("Excp(sync_DeleteAllFileinServer()). -- Ex : " + sException);
+                WriteLogFile("Excp(sync_DeleteAllFileinServer()). -- Ex : " + sException);
 
                 WriteLogFile("sync_DeleteAllFileinServer(). --> sSubFolder : " + sSubFolder, 0);
                 WriteLogFile("sync_DeleteAllFileinServer(). --> sFileName : " + sFileName, 0);

@@ -476,7 +476,7 @@ namespace VelreVel
                 ST_ServerStatus = "Connecting to server...";
                 // Convert.ToInt32 throws on a non-numeric port, which the catch turns into a false
                 // result.
-                bStatus = RW_ConnectToServer(serverURL, Convert.ToInt32(ServerPort), ref bTempServer);
+                bStatus = ConnectToServer(serverURL, Convert.ToInt32(ServerPort), ref bTempServer);
                 if (bStatus)
                 {
                     if (this.strNpLog == "True" | this.strNpLog == "Trans")
@@ -676,7 +676,7 @@ namespace VelreVel
                         }
 
                         //Connect To Server
-                        bStatus = RW_ConnectToServer(strURL, Convert.ToInt32(strPort), ref bTempServer);
+                        bStatus = ConnectToServer(strURL, Convert.ToInt32(strPort), ref bTempServer);
 
                         WriteLogFile("RW_ConnectFTP() --> Connected to server, Result : " + bStatus.ToString(), 2, 1);
                         if (bStatus) WriteLogFile("RW_ConnectFTP() --> Connected to server.", 0, 0);

@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.Data.OleDb;
 using Dart.PowerTCP.Ftp;
 using Xceed.Compression;
-using Xceed.Compression.Formats;
 using Xceed.Zip;
 
 namespace VelreVel

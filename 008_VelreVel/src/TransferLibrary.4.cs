@@ -697,19 +697,6 @@ namespace VelreVel
         #endregion
         #endregion
 
-        /// <summary>
-        /// Hides password values before a connection string is written to the log. Null or empty
-        /// input is returned unchanged.
-        /// </summary>
-        private static string MaskConnStringPassword(string connString)
-        {
-            if (string.IsNullOrEmpty(connString))
-                return connString;
-            // This is case-insensitive and keeps the key as written. For example, "Jet
-            // OLEDB:Database Password=abc;Mode=1" becomes "Jet OLEDB:Database
-            // Password=****;Mode=1", and "PWD = x" becomes "PWD=****".
-            return Regex.Replace(connString, @"(?i)(password|pwd)\s*=\s*[^;]*", "$1=****");
-        }
     }
     #endregion
 }

@@ -14,8 +14,6 @@ using System.Net.Sockets;
 using System.Diagnostics;
 using System.Data.SqlClient;
 using DESBytes;
-using diCrSys_API_NetWrapper;
-using velreVelPlugins;
 namespace VelreVel
 {
     public partial class TransferLibrary
@@ -250,9 +248,9 @@ namespace VelreVel
 
         #region Culture
         INIFile ini_Culture = null;
-        public string sculturepath = string.Empty;
+        public string sCulturePath = string.Empty;
         public string sServerQuotaErrordisplay = "";
-        public string sculture = string.Empty;
+        public string sCulture = string.Empty;
 
         #endregion
 
@@ -274,7 +272,7 @@ namespace VelreVel
         ZipEvents events = new ZipEvents();
         CompressionMethod CompMethod = CompressionMethod.Deflated;
         EncryptionMethod EncMethod = EncryptionMethod.WinZipAes;
-        clsDESBytes desBytes = new clsDESBytes();
+        clsDESBytes desNEW = new clsDESBytes();
         string gen_Name_Temp = "";
         string gen_Name_Server = "";
         string sEncryptedFilepath = "";
@@ -282,6 +280,8 @@ namespace VelreVel
         string mUnSecureKey = "";
         string mHexKey = "";
         string mSecureKey = "";
+
+        public delegate void ZipProgess(string filename, long bytesprocessed, long totalbytes);
 
         public event ZipProgess zipprogressevent = (sFileName, lngDone, lngTotal) => { };
 

@@ -15,9 +15,7 @@ using System.Data;
 using System.Text;
 using System.Security.Principal;
 using System.Net.Security;
-using RBSyncro;
 using System.Diagnostics;
-using RBTransferPlugins;
 
 namespace VelreVel
 {

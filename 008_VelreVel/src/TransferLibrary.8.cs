@@ -8,14 +8,11 @@ using Xceed.Compression;
 using System.Data.SqlClient;
 using Xceed.FileSystem;
 using System.Net.Mail;
-using diCrSysAPINet;			//used for DESBytes access in velreVel dll
 using Xceed.Zip;
 using System.Threading;
 using System.Linq;
 using System.Runtime.InteropServices;
-using shared = velreVelPlugins.Shared;
 using Dart.PowerTCP.Ftp;
-using Dart.PowerTCP;
 
 
 namespace VelreVel

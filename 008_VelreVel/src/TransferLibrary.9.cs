@@ -11,7 +11,6 @@ using XComp = Xceed.Compression;
 using XZip = Xceed.Zip;
 using XFS = Xceed.FileSystem;
 
-using VelreVelPlugins;
 using Dart.PowerTCP.Ftp;
 
 namespace VelreVel

@@ -14,8 +14,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
-using RBSysLibNET;
-using RBCCommon;
 using System.Collections.Concurrent;
 
 namespace VelreVel
@@ -37,6 +35,11 @@ namespace VelreVel
 
         static string sGoogleDriveFileID = "";
         static string sOneDriveFileID = "";
+
+        // Backing fields of the static cloud settings (Dropbox, S3/Wasabi) below.
+        static string sDropbox_AccessKey, sDropbox_SecretKey, sDropbox_RedirectUri, sDropbox_RefreshToken, sDropbox_AccessToken;
+        static int iDropbox_ChunkSize, iDropbox_Timeout, iDropbox_RetryCount;
+        static string sAWSRegionEndpoint, sAWSAccessKey, sAWSSecretKey, sAWSBucketName, sFtpUsernName;
 
         private int iTotalChunckCount = 0;
         private int iTotalChunckTransferCount = 0;
@@ -64,6 +67,13 @@ namespace VelreVel
 
         private const int BACKUP_LOG = 0;
         private const int DEBUG_LOG = 1;
+        // Tries and wait (ms) for an Access operation that finds the database locked.
+        private const int MDB_RETRY_COUNT = 5;
+        private const int MDB_DELAY = 1000;
+        // Backs LogLevel; read by the static WriteLogFile.
+        private static int intLogLevel;
+        public bool isBMR = false;
+        private bool AdvFTPServer = false;
         public string BackupProgressStatus = "";
 
         public long mlngLogSize = 0;
@@ -647,6 +657,34 @@ namespace VelreVel
             { }
             finally
             { }
+        }
+
+        public static void WriteLogFile(string strmessage)
+        {
+            WriteLogFile(strmessage, 0, DEBUG_LOG);
+        }
+
+        public static void WriteLogFile(string strmessage, int nLevel)
+        {
+            WriteLogFile(strmessage, nLevel, DEBUG_LOG);
+        }
+
+        public string FormattedTimeFromMilliSecond(TimeSpan t)
+        {
+            string r = "";
+
+            #region Formatted time string
+            try
+            {
+                t = new TimeSpan(ElapsedDays, ElapsedHours, ElapsedMinutes, ElapsedSeconds, ElapsedMilliSeconds).Add(swTransDB.Elapsed);
+                r = string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}:{4:D2}", t.Days, t.Hours, t.Minutes, t.Seconds, t.Milliseconds);
+            }
+            catch (System.Exception)
+            {
+            }
+            #endregion
+
+            return r;
         }
         #endregion
 

@@ -27,6 +27,9 @@ namespace Dart.Ftp
         public override string ToString() => raw;
     }
 
+    /// <summary>A server reply, as a type; the callers only declare it.</summary>
+    public class FtpReply { }
+
     public class ProtocolException : Exception
     {
         public ProtocolException(string message) : base(message) { }
@@ -171,6 +174,9 @@ namespace Dart.Ftp
     {
         private readonly SynchronizationContext context = SynchronizationContext.Current;
         public event EventHandler UserState;
+        public event EventHandler<ErrorEventArgs> Error;
+
+        protected void OnError(Exception ex) => Error?.Invoke(this, new ErrorEventArgs(ex));
 
         public void Start(WaitCallback worker, object state) => ThreadPool.QueueUserWorkItem(worker, state);
 
@@ -207,7 +213,6 @@ namespace Dart.Ftp
         public int Timeout { get => core.Timeout; set => core.Timeout = value; }
 
         public event EventHandler<ProgressEventArgs> Progress;
-        public event EventHandler<ErrorEventArgs> Error;
         public event EventHandler DataIsBusyChanged;
 
         public Features Features
@@ -387,7 +392,7 @@ namespace Dart.Ftp
         private T Run<T>(Func<T> f)
         {
             try { return f(); }
-            catch (Exception ex) { Error?.Invoke(this, new ErrorEventArgs(ex)); throw; }
+            catch (Exception ex) { OnError(ex); throw; }
         }
 
         protected override void Dispose(bool disposing)

@@ -240,7 +240,7 @@ namespace FtpServer
         /// <summary>
         /// USER was "[AltSerial$$$]login$V.version[[RcdID]]" encrypted with cCryptoSys under the greeting's key,
         /// with "x[ÿtoken]$$@$$key" after it when the client chose or repeats the key; PASS the password the same way.
-        /// Plain values are taken as they are.
+        /// DxxDecrypt-scrambled and plain values are taken too.
         /// </summary>
         private void Login(string account)
         {
@@ -254,13 +254,22 @@ namespace FtpServer
             string p = pass;
             at = p.LastIndexOf("$$@$$");
             if (at >= 0) p = p.Substring(0, at);
-            string login = Decrypt(u, k), password = Decrypt(p, k);
-            int s = login.IndexOf("$$$");
-            if (s >= 0) login = login.Substring(s + 3);
-            int v = login.IndexOf("$V.");
-            if (v >= 0) login = login.Substring(0, v);
-            Account a = Program.Accounts.FirstOrDefault(x => x.Login.Equals(login, StringComparison.OrdinalIgnoreCase) && x.Password == password && x.Group == account);
-            if (a == null) { Log(peer + " login refused for '" + login + "'"); Reply("530 Login incorrect."); return; }
+            string login = null;
+            Account a = null;
+            // cCryptoSys' string cipher, else its DxxDecrypt scrambler (the older greeting path), else plain.
+            foreach (Func<string, string> decode in new Func<string, string>[] { t => Decrypt(t, k), t => new RBSysLibNet82.cCryptoSys().DxxDecrypt(t, k), t => t })
+            {
+                string password = decode(p);
+                login = decode(u);
+                if (login == null || password == null) continue;
+                int s = login.IndexOf("$$$");
+                if (s >= 0) login = login.Substring(s + 3);
+                int v = login.IndexOf("$V.");
+                if (v >= 0) login = login.Substring(0, v);
+                a = Program.Accounts.FirstOrDefault(x => x.Login.Equals(login, StringComparison.OrdinalIgnoreCase) && x.Password == password && x.Group == account);
+                if (a != null) break;
+            }
+            if (a == null) { Log(peer + " login refused for '" + (login ?? user) + "'"); Reply("530 Login incorrect."); return; }
             if (a.RefuseCode != 0) { Log(peer + " login of '" + login + "' refused with " + a.RefuseCode); Reply(a.RefuseCode + " " + Refusal(a.RefuseCode)); return; }
             loggedIn = true; cwd = "/";
             Log(peer + " logged in as '" + login + "' (" + account + ")");
@@ -280,11 +289,11 @@ namespace FtpServer
             }
         }
 
-        /// <summary>The product's own string decryption (cCryptoSys); a value it cannot read is taken as plain text.</summary>
+        /// <summary>The product's own string decryption (cCryptoSys); null for a value it cannot read.</summary>
         private static string Decrypt(string text, string key)
         {
             try { return new RBSysLibNet82.cCryptoSys().stringDecrypt(text, key); }
-            catch { return text; }
+            catch { return null; }
         }
 
         private void OpenPassive(string cmd)

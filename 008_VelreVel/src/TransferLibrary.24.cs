@@ -1,0 +1,1196 @@
+// Copied from SessionTransferLibrary.9.cs and SessionTransferLibrary.10.cs: the same catalog
+// helpers, which TransferLibrary calls too.
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Data.OleDb;
+using System.Data.SqlClient;
+using System.Threading;
+
+namespace VelreVel
+{
+    public partial class TransferLibrary
+    {
+        //Get Transferstatus 
+        private void SelectFromBBCatalog(long BBCatID, string sTransConnString)
+        {
+            // Builds the query by concatenation, which is safe only because BBCatID is a long and
+            // cannot carry SQL text.
+            string sSQLSel = "";
+            DataTable dt = new DataTable();
+
+            sSQLSel = "SELECT * FROM [BBCatalog] WHERE [BBCatID] = " + BBCatID;
+            if (strNpLog == "True" || strNpLog == "Trans")
+            {
+                WriteLogFile("SelectFromBBCatalog => Query: " + sSQLSel.ToString());
+            }
+
+            // DBType 0 reads the Access catalog through OLE DB, and 1 reads SQL Server. Any other
+            // value leaves dt empty, so none of the catalog fields below are touched.
+            if (DBType == 0)
+            {
+                int iMDBRetryCount = 0;
+                int iMDBUpdateRetryCount = 0;
+                OleDbConnection oleConnection = null;
+                OleDbCommand oleCmd = null;
+
+                // Each pass opens a fresh connection. A retry leaves by "continue", and the
+                // finally block below still closes the previous connection first, so connections
+                // are not left open across retries.
+                while (true)
+                {
+                    try
+                    {
+                        oleConnection = new OleDbConnection(sTransConnString);
+                        oleConnection.Open();
+                        try
+                        {
+                            oleCmd = new OleDbCommand();
+                            oleCmd.Connection = oleConnection;
+                            oleCmd.CommandText = sSQLSel;
+                            oleCmd.CommandTimeout = this.intCommandTimeOut;
+                            OleDbDataAdapter oldAdp = new OleDbDataAdapter(oleCmd);
+                            oldAdp.Fill(dt);
+                            oldAdp.Dispose();
+                        }
+
+                        catch (Exception oleExcep)
+                        {
+                            // The two Access lock messages have separate counters, so each can be
+                            // retried MDB_RETRY_COUNT times, sleeping MDB_DELAY between tries.
+                            // Once a counter is used up, the error is only logged and the loop
+                            // breaks with dt possibly empty.
+                            if (oleExcep.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                            {
+                                if (iMDBRetryCount < MDB_RETRY_COUNT)
+                                {
+                                    System.Threading.Thread.Sleep(MDB_DELAY);
+                                    iMDBRetryCount++;
+                                    continue;
+                                }
+                                else
+                                {
+                                    WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + oleExcep.Message.ToString());
+
+                                }
+                            }
+                            else if (oleExcep.Message.ToString().ToLower().Contains("could not update; currently locked") == true)
+                            {
+                                if (iMDBUpdateRetryCount < MDB_RETRY_COUNT)
+                                {
+                                    System.Threading.Thread.Sleep(MDB_DELAY);
+
+                                    iMDBUpdateRetryCount++;
+                                    continue;
+                                }
+                                else
+                                {
+                                    WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + oleExcep.Message.ToString());
+                                }
+                            }
+                            else
+                            {
+                                // Only these resource or unspecified errors are recorded in the
+                                // session info as a backup error. Other failures are only written
+                                // to the log.
+                                if (
+                                    oleExcep.Message.ToString().ToLower().Contains("system resource exceeded") ||
+                                    oleExcep.Message.ToString().ToLower().Contains("unspecified error") ||
+                                    oleExcep.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                {
+                                    sTrans_DBError = oleExcep.Message.ToString();
+                                    WriteBackupErrorinSessioninfo(sTrans_DBError);
+                                }
+                            }
+                            WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + oleExcep.Message.ToString());
+                            WriteLogFile("Excp(SelectFromBBCatalog()) Query: " + sSQLSel.ToString());
+                        }
+
+                        finally
+                        {
+                            // This runs on success, on error and before every "continue".
+                            // oleConnection is non-null here because the constructor succeeded
+                            // before the inner try.
+                            oleConnection.Close();
+                            oleConnection.Dispose();
+                        }
+                    }
+                    catch (Exception excep)
+                    {
+                        // This outer catch handles failures from creating or opening the
+                        // connection. It shares iMDBRetryCount with the inner handler, so the
+                        // combined "placed in a state" retries never exceed MDB_RETRY_COUNT.
+                        if (excep.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                        {
+                            if (iMDBRetryCount < MDB_RETRY_COUNT)
+                            {
+                                System.Threading.Thread.Sleep(MDB_DELAY);
+                                iMDBRetryCount++;
+                                continue;
+                            }
+                            else
+                            {
+                                WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + excep.Message.ToString());
+                            }
+                        }
+                        else
+                        {
+                            if (
+                                excep.Message.ToString().ToLower().Contains("system resource exceeded") ||
+                                excep.Message.ToString().ToLower().Contains("unspecified error") ||
+                                excep.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                            {
+                                sTrans_DBError = excep.Message.ToString();
+                                WriteBackupErrorinSessioninfo(sTrans_DBError);
+                            }
+                        }
+
+                        WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + excep.Message.ToString());
+                    }
+
+                    // Reached after a success, a non-retryable error or exhausted retries, so the
+                    // loop runs once unless a retry "continue" fires.
+                    break;
+                }
+
+            }
+            else if (DBType == 1)
+            {
+                SqlCommand sqlCmdSel = new SqlCommand();
+                SqlConnection sqlConnSel = new SqlConnection(sTransConnString);
+                // The connection is opened before the try, so a failure to open the SQL Server
+                // connection is not caught by the handlers below.
+                sqlConnSel.Open();
+                try
+                {
+                    try
+                    {
+                        try
+                        {
+                            sqlCmdSel.Connection = sqlConnSel;
+                            sqlCmdSel.CommandText = sSQLSel;
+                            sqlCmdSel.CommandTimeout = this.intCommandTimeOut;
+                            SqlDataAdapter sqlAdp = new SqlDataAdapter(sqlCmdSel);
+                            sqlAdp.Fill(dt);
+                            sqlAdp.Dispose();
+                        }
+                        catch (Exception excptn)
+                        {
+                            WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + excptn.Message.ToString());
+                            WriteLogFile("Excp(SelectFromBBCatalog()) Query: " + sSQLSel.ToString());
+                        }
+                    }
+                    finally
+                    {
+                        sqlConnSel.Close();
+                        sqlConnSel.Dispose();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + ex.Message.ToString());
+                }
+            }
+
+            try
+            {
+                // The fields are only assigned when a row was returned. With no row,
+                // BBCatIDStatus, the chunk counts and BBOrigName keep whatever values they had
+                // before this call.
+                if (dt != null)
+                {
+                    if (dt.Rows.Count > 0)
+                    {
+                        // Empty or DBNull columns map to 0 or "". A non-numeric value makes
+                        // Convert.ToInt32 throw into the final catch, leaving that field and every
+                        // later one in this order unchanged.
+                        if (string.IsNullOrEmpty(dt.Rows[0]["Status"].ToString()))
+                            BBCatIDStatus = 0;
+                        else
+                            BBCatIDStatus = Convert.ToInt32(dt.Rows[0]["Status"].ToString());
+
+                        // FileSize and FileCount hold chunk counts here, not byte or file counts.
+                        if (string.IsNullOrEmpty(dt.Rows[0]["FileSize"].ToString()))
+                            TotalChunckTransferCount = 0;
+                        else
+                            TotalChunckTransferCount = Convert.ToInt32(dt.Rows[0]["FileSize"].ToString()); // for chuncks we have used this in agent settings
+
+                        if (string.IsNullOrEmpty(dt.Rows[0]["FileCount"].ToString()))
+                            TotalChunckCount = 0;
+                        else
+                            TotalChunckCount = Convert.ToInt32(dt.Rows[0]["FileCount"].ToString()); // for chuncks we have used this in agent settings
+
+                        //SubFileName
+                        if (string.IsNullOrEmpty(dt.Rows[0]["FileName"].ToString()))
+                            BBOrigName = "";
+                        else
+                            BBOrigName = Convert.ToString(dt.Rows[0]["FileName"].ToString()); // for chuncks we have used this in agent settings
+
+                        if (strNpLog == "True" || strNpLog == "Trans")
+                        {
+                            WriteLogFile("SelectFromBBCatalog => BBCatIDStatus: " + BBCatIDStatus.ToString());
+                            WriteLogFile("SelectFromBBCatalog => TotalChunckTransferCount: " + TotalChunckTransferCount.ToString());
+                            WriteLogFile("SelectFromBBCatalog => TotalChunckCount: " + TotalChunckCount.ToString());
+                            WriteLogFile("SelectFromBBCatalog => BBOrigName: " + BBOrigName.ToString());
+                        }
+
+                    }
+                }
+            }
+            catch (Exception exc)
+            {
+                WriteLogFile("Excp(SelectFromBBCatalog()) Final Ex: " + exc.Message.ToString());
+            }
+            finally
+            {
+                try
+                {
+                    dt.Dispose();
+                }
+                catch (Exception) { }
+            }
+        }
+
+        /// <summary>
+        /// Returns the file's last write time as a string for the catalog. The time is clamped
+        /// between 1900 and 2108. SQL Server gets a fixed US-style format; Access gets the current
+        /// culture's default format.
+        /// </summary>
+        private string getModifiedFileDateTime(string filename)
+        {
+            string strClientLastModified = "";
+            DateTime dFileModifyDt;
+            DateTime dtMaxDate = DateTime.Parse("01/01/2108");
+
+            try
+            {
+                Delimon.Win32.IO.FileInfo fi = new Delimon.Win32.IO.FileInfo(filename);
+                dFileModifyDt = fi.LastWriteTimeUtc;
+            }
+            catch (Exception)
+            {
+                // If the file cannot be read, the current UTC time is used, so the caller always
+                // gets a date.
+                dFileModifyDt = System.DateTime.UtcNow;
+            }
+
+            // Raises times before noon on 1 Jan 1900 to that value, so an out-of-range date such
+            // as DateTime.MinValue never reaches the database.
+            if (dFileModifyDt < Convert.ToDateTime("01/01/1900 11:59:00 AM"))
+            {
+                dFileModifyDt = Convert.ToDateTime("01/01/1900 11:59:00 AM");
+            }
+
+            dFileModifyDt = dFileModifyDt.ToUniversalTime();
+            try
+            {
+                // A time after 2108 is replaced by the local current time. The file's own write
+                // time is reset to match, so the next read gives the same value. Failures to set
+                // it are ignored.
+                if (dFileModifyDt > dtMaxDate)
+                {
+                    dFileModifyDt = System.DateTime.Now;
+                    try
+                    {
+                        System.IO.File.SetLastWriteTime(filename, dFileModifyDt);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            // The SQL Server form looks like "03/07/2024 2:05:09 PM". The Access form follows the
+            // machine's culture.
+            if (DBType == 1)
+                strClientLastModified = dFileModifyDt.ToString("MM/dd/yyyy h:mm:ss tt");
+            else
+                strClientLastModified = dFileModifyDt.ToString();
+
+            return strClientLastModified;
+        }
+
+        #region "Database function implementation"
+      
+        /// <summary>
+        /// Runs one statement and returns true only when it affects at least one row. Zero rows, or
+        /// any failure, gives false, so callers cannot tell "nothing matched" from "failed".
+        /// </summary>
+        private bool Docrudoperation(string sTransConnString, string query)
+        {
+            //---Performance : Session Backup--------
+            if (strNpLog == "DB" || strNpLog == "DB-Trans")
+            {
+                WriteLogFile("Calling Docrudoperation() => Begin.", 0, 0);
+                WriteLogFile("Docrudoperation() => query : " + query, 0, 0);
+                swTransDB.Start();
+            }
+            //---Performance : Session Backup--------
+
+            bool bRetValue = false;
+
+            if (strNpLog == "True" || strNpLog == "Trans")
+            {
+                WriteLogFile("Calling Docrudoperation().", 0, 1);
+                WriteLogFile("Docrudoperation() --> sTransConnString : " + MaskConnStringSecrets(sTransConnString), 0, 1);
+            }
+
+            int iTryCount = 0;
+            int iCurTime = 0;
+
+            // The outer loop exists to reconnect. Each pass opens a fresh connection, and the
+            // final break leaves it after a single pass unless a retry branch continues.
+            while (true)
+            {
+                bool bReconnect = false;
+                try
+                {
+                    // The SQL Server path has no retry. An error is logged and recorded, and the
+                    // method returns false after one attempt.
+                    if (IsSQLTempDatabase == true)
+                    {
+                        using (SqlConnection connSQL = new SqlConnection(sTransConnString))
+                        {
+                            connSQL.Open();
+
+                            using (SqlCommand cmdTrans = new SqlCommand(query, connSQL))
+                            {
+                                try
+                                {
+                                    // Serializes statement execution across threads that share
+                                    // this instance. The connection open happens outside the lock,
+                                    // so only the execute step is exclusive.
+                                    lock (this)
+                                    {
+                                        cmdTrans.CommandTimeout = intCommandTimeOut;
+                                        bRetValue = ((cmdTrans.ExecuteNonQuery() > 0) ? true : false);
+                                    }
+                                    cmdTrans.Dispose();
+                                }
+                                catch (Exception ex1)
+                                {
+                                    bRetValue = false;
+                                    // Only these three message fragments are written to the
+                                    // session info as backup errors. Other failures are logged but
+                                    // leave sTrans_DBError untouched.
+                                    if (ex1.Message.ToString().ToLower().Contains("system resource exceeded") || ex1.Message.ToString().ToLower().Contains("unspecified error") || ex1.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                    {
+                                        sTrans_DBError = ex1.Message.ToString();
+                                        WriteBackupErrorinSessioninfo(sTrans_DBError);
+                                    }
+                                    WriteLogFile("Excp(Docrudoperation()). Ex -- " + ex1.Message.ToString(), 0, 1);
+                                    WriteLogFile("Docrudoperation() --> Trans. ConnString : " + MaskConnStringSecrets(sTransConnString), 0, 1);
+                                    WriteLogFile("Docrudoperation() --> Query : " + query, 0, 1);
+                                }
+                            }
+
+                            try
+                            {
+                                connSQL.Close();
+                                connSQL.Dispose();
+                            }
+                            catch (Exception ex2)
+                            {
+                                bRetValue = false;
+                                if (ex2.Message.ToString().ToLower().Contains("system resource exceeded") || ex2.Message.ToString().ToLower().Contains("unspecified error") || ex2.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                {
+                                    sTrans_DBError = ex2.Message.ToString();
+                                    WriteBackupErrorinSessioninfo(sTrans_DBError);
+                                }
+                                WriteLogFile("Excp(Docrudoperation(con.Close)). Ex -- " + ex2.Message.ToString(), 0, 1);
+                            }
+                        }
+
+                    }
+                    else
+                    {
+                        using (OleDbConnection conTrans = new OleDbConnection(sTransConnString))
+                        {
+                            conTrans.Open();
+
+                            // The inner loop retries the command on the same open connection.
+                            // Leaving it with bReconnect set makes the outer loop open a new
+                            // connection instead.
+                            while (true)
+                            {
+                                using (OleDbCommand cmdTrans = new OleDbCommand(query, conTrans))
+                                {
+                                    try
+                                    {
+                                        lock (this)
+                                        {
+                                            cmdTrans.CommandTimeout = intCommandTimeOut;
+                                            bRetValue = ((cmdTrans.ExecuteNonQuery() > 0) ? true : false);
+                                        }
+                                        cmdTrans.Dispose();
+                                    }
+                                    catch (Exception ex1)
+                                    {
+                                        bRetValue = false;
+                                        // Messages are matched as lowercase substrings, so the
+                                        // checks depend on the provider's English error text.
+                                        if (ex1.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                                        {
+                                            // iTryCount and iCurTime are separate budgets, each
+                                            // capped at MDB_RETRY_COUNT. A statement can therefore
+                                            // wait up to about twice MDB_RETRY_COUNT times
+                                            // MDB_DELAY before giving up.
+                                            if (iTryCount < MDB_RETRY_COUNT)
+                                            {
+                                                Thread.Sleep(MDB_DELAY);
+                                                iTryCount = iTryCount + 1;
+                                                // Jumps out of the inner loop so the using block
+                                                // disposes this connection before the outer loop
+                                                // opens a new one.
+                                                bReconnect = true;
+                                                break;
+                                            }
+                                            else
+                                            {
+                                                WriteLogFile("Excp(Docrudoperation(DB)).. Ex -- " + ex1.Message.ToString(), 0, 1);
+                                            }
+                                        }
+
+                                        // A plain "if", not "else if", so a message matching both
+                                        // the state check and the lock check is tested here too
+                                        // once the state retries are spent.
+                                        if (ex1.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                        {
+                                            if (iCurTime < MDB_RETRY_COUNT)
+                                            {
+                                                Thread.Sleep(MDB_DELAY);
+                                                iCurTime = iCurTime + 1;
+                                                // Goes back to the top of the inner loop on the same
+                                                // connection, skipping the close below.
+                                                continue;
+                                            }
+                                            else
+                                            {
+                                                WriteLogFile("Excp(Docrudoperation(DB)).. Ex -- " + ex1.Message.ToString(), 0, 1);
+                                            }
+                                        }
+                                        else if (ex1.Message.ToString().ToLower().Contains("system resource exceeded") || ex1.Message.ToString().ToLower().Contains("unspecified error") || ex1.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                        {
+                                            sTrans_DBError = ex1.Message.ToString();
+                                            WriteBackupErrorinSessioninfo(sTrans_DBError);
+                                        }
+                                        WriteLogFile("Excp(Docrudoperation()). Ex -- " + ex1.Message.ToString(), 0, 1);
+                                        WriteLogFile("Docrudoperation() --> Trans. ConnString : " + MaskConnStringSecrets(sTransConnString), 0, 1);
+                                        WriteLogFile("Docrudoperation() --> Query : " + query, 0, 1);
+                                    }
+                                }
+
+                                try
+                                {
+                                    conTrans.Close();
+                                    conTrans.Dispose();
+                                }
+                                catch (Exception ex2)
+                                {
+                                    bRetValue = false;
+                                    if (ex2.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                                    {
+                                        if (iTryCount < MDB_RETRY_COUNT)
+                                        {
+                                            Thread.Sleep(MDB_DELAY);
+                                            iTryCount = iTryCount + 1;
+                                            bReconnect = true;
+                                            break;
+                                        }
+                                        else
+                                        {
+                                            WriteLogFile("Excp(Docrudoperation(DB)).. Ex -- " + ex2.Message.ToString(), 0, 1);
+                                        }
+                                    }
+
+                                    if (ex2.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                    {
+                                        if (iCurTime < MDB_RETRY_COUNT)
+                                        {
+                                            Thread.Sleep(MDB_DELAY);
+                                            iCurTime = iCurTime + 1;
+                                            continue;
+                                        }
+                                        else
+                                        {
+                                            WriteLogFile("Excp(Docrudoperation(DB)).. Ex -- " + ex2.Message.ToString(), 0, 1);
+                                        }
+                                    }
+                                    else if (ex2.Message.ToString().ToLower().Contains("system resource exceeded") || ex2.Message.ToString().ToLower().Contains("unspecified error") || ex2.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                    {
+                                        sTrans_DBError = ex2.Message.ToString();
+                                        WriteBackupErrorinSessioninfo(sTrans_DBError);
+                                    }
+                                    WriteLogFile("Excp(Docrudoperation(con.Close)). Ex -- " + ex2.Message.ToString(), 0, 1);
+                                }
+                                // After one attempt, whether it succeeded or failed without a
+                                // retry, the inner loop ends.
+                                break;
+                            }
+                        }
+
+                        // Set only by the state-by-user branches. It restarts the outer loop,
+                        // which opens a fresh connection with the counters kept, so the retry
+                        // budget is not reset.
+                        if (bReconnect)
+                            continue;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // Covers failures outside the command, such as Open. The state-by-user case
+                    // retries with a new connection; other errors are logged once and end the
+                    // loop.
+                    if (ex.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                    {
+                        if (iTryCount < MDB_RETRY_COUNT)
+                        {
+                            Thread.Sleep(MDB_DELAY);
+                            iTryCount = iTryCount + 1;
+                            continue;
+                        }
+                        else
+                        {
+                            WriteLogFile("Excp(Docrudoperation(DB)).. Ex -- " + ex.Message.ToString(), 0, 1);
+                        }
+                    }
+                    else if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error") || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                    {
+                        sTrans_DBError = ex.Message.ToString();
+                        WriteBackupErrorinSessioninfo(sTrans_DBError);
+                    }
+                    WriteLogFile("Excp(Docrudoperation()). Ex -- " + ex.Message.ToString(), 0, 1);
+                    WriteLogFile("Docrudoperation() --> Trans. ConnString : " + MaskConnStringSecrets(sTransConnString), 0, 1);
+                    WriteLogFile("Docrudoperation() --> Query : " + query, 0, 1);
+                }
+                // Reached after a successful pass or an exhausted retry. bRetValue holds the last
+                // outcome.
+                break;
+            }
+
+            //---Performance : Session Backup--------
+            if (strNpLog == "DB" || strNpLog == "DB-Trans")
+            {
+                swTransDB.Stop();
+                string strTime = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+
+                WriteLogFile("Docrudoperation() => swTransDB : " + strTime, 0, 0);
+                WriteLogFile("Docrudoperation() => End.", 0, 0);
+                WriteLogFile(" ", 0, 0);
+            }
+            //---Performance : Session Backup--------
+
+            return bRetValue;
+        }
+        
+        /// <summary>
+        /// Same row-count rule as Docrudoperation, always over SqlClient and with no retry. Any
+        /// failure logs and returns false.
+        /// </summary>
+        private bool Docrudoperation_SQL(string sTransConnString, string query)
+        {
+            //---Performance : Session Backup--------
+            if (strNpLog == "DB" || strNpLog == "DB-Trans")
+            {
+                WriteLogFile("Calling Docrudoperation_SQL() => Begin.", 0, 0);
+                WriteLogFile("Docrudoperation_SQL() => query : " + query, 0, 0);
+                swTransDB.Start();
+            }
+            //---Performance : Session Backup--------
+
+            bool bRetValue = false;
+
+            if (strNpLog == "True" || strNpLog == "Trans")
+            {
+                WriteLogFile("Calling Docrudoperation_SQL().", 0, 1);
+                WriteLogFile("Docrudoperation_SQL() --> sTransConnString : " + MaskConnStringSecrets(sTransConnString), 0, 1);
+            }
+
+            try
+            {
+                using (SqlConnection connSQL = new SqlConnection(sTransConnString))
+                {
+                    connSQL.Open();
+
+                    using (SqlCommand cmdTrans = new SqlCommand(query, connSQL))
+                    {
+                        try
+                        {
+                            lock (this)
+                            {
+                                cmdTrans.CommandTimeout = intCommandTimeOut;
+                                bRetValue = ((cmdTrans.ExecuteNonQuery() > 0) ? true : false);
+                            }
+                            cmdTrans.Dispose();
+                        }
+                        catch (Exception ex)
+                        {
+                            bRetValue = false;
+                            if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error") || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                            {
+                                sTrans_DBError = ex.Message.ToString();
+                                WriteBackupErrorinSessioninfo(sTrans_DBError);
+                            }
+                            WriteLogFile("Excp(Docrudoperation_SQL()). Ex -- " + ex.Message.ToString(), 0, 1);
+                            WriteLogFile("Docrudoperation_SQL() --> Trans. ConnString : " + MaskConnStringSecrets(sTransConnString), 0, 1);
+                            WriteLogFile("Docrudoperation_SQL() --> Query : " + query, 0, 1);
+                        }
+                    }
+
+                    try
+                    {
+                        connSQL.Close();
+                        connSQL.Dispose();
+                    }
+                    catch (Exception ex)
+                    {
+                        bRetValue = false;
+                        if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error") || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                        {
+                            sTrans_DBError = ex.Message.ToString();
+                            WriteBackupErrorinSessioninfo(sTrans_DBError);
+                        }
+                        WriteLogFile("Excp(Docrudoperation_SQL(con.Close)). Ex -- " + ex.Message.ToString(), 0, 1);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteLogFile("Excp(Docrudoperation_SQL()). Ex -- " + ex.Message.ToString(), 0, 1);
+                WriteLogFile("Docrudoperation_SQL() --> Trans. ConnString : " + MaskConnStringSecrets(sTransConnString), 0, 1);
+                WriteLogFile("Docrudoperation_SQL() --> Query : " + query, 0, 1);
+            }
+
+            //---Performance : Session Backup--------
+            if (strNpLog == "DB" || strNpLog == "DB-Trans")
+            {
+                swTransDB.Stop();
+                string strTime = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+
+                WriteLogFile("Docrudoperation_SQL() => swTransDB : " + strTime, 0, 0);
+                WriteLogFile("Docrudoperation_SQL() => End.", 0, 0);
+                WriteLogFile(" ", 0, 0);
+            }
+            //---Performance : Session Backup--------
+
+            return bRetValue;
+        }
+
+        /// <summary>
+        /// Returns true whenever no exception reaches the outer catch, even if the command failed
+        /// twice or affected no rows. The row count is only logged.
+        /// </summary>
+        private bool InsertPrimaerySplitData(string sConnString, string query)
+        {
+            //---Performance : Session Backup--------
+            if (strNpLog == "DB" || strNpLog == "DB-Trans")
+            {
+                WriteLogFile("Calling InsertPrimaerySplitData() => Begin.", 0, 0);
+                swTransDB.Start();
+            }
+            //---Performance : Session Backup--------
+
+            if (strNpLog == "True" || strNpLog == "Trans")
+            {
+                WriteLogFile("Calling InsertPrimaerySplitData().", 0, 1);
+            }
+
+            try
+            {
+                using (OleDbConnection conTrans = new OleDbConnection(sConnString))
+                {
+                    conTrans.Open();
+
+                    try
+                    {
+                        using (OleDbCommand cmdTrans = new OleDbCommand(query, conTrans))
+                        {
+                            cmdTrans.CommandTimeout = intCommandTimeOut;
+                            int iReturn = cmdTrans.ExecuteNonQuery();
+                            if (strNpLog == "True" || strNpLog == "Trans")
+                            {
+                                WriteLogFile("InsertPrimaerySplitData() --> query Results: iReturn : " + iReturn, 0, 1);
+                            }
+                            cmdTrans.Dispose();
+                        }
+                    }
+                    catch (Exception ex1)
+                    {
+                        if (ex1.Message.ToString().ToLower().Contains("system resource exceeded") || ex1.Message.ToString().ToLower().Contains("unspecified error") || ex1.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                        {
+                            sTrans_DBError = ex1.Message.ToString();
+                            WriteBackupErrorinSessioninfo(sTrans_DBError);
+                        }
+                        WriteLogFile("Excp(InsertPrimaerySplitData(command)). Ex -- " + ex1.Message.ToString(), 0, 1);
+                        conTrans.Close();
+                        conTrans.Dispose();
+                        // Reopens the same connection object after Dispose. An exception here
+                        // escapes to the outer catch, which returns false.
+                        conTrans.Open();
+                        try
+                        {
+                            using (OleDbCommand cmdTrans = new OleDbCommand(query, conTrans))
+                            {
+                                cmdTrans.CommandTimeout = intCommandTimeOut;
+                                cmdTrans.ExecuteNonQuery();
+                                cmdTrans.Dispose();
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error") || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                            {
+                                // Records the first attempt's message, not the second's, when the
+                                // second attempt fails with a tracked error.
+                                sTrans_DBError = ex1.Message.ToString();
+                                WriteBackupErrorinSessioninfo(sTrans_DBError);
+                            }
+                        }
+                    }
+
+                    try
+                    {
+                        conTrans.Close();
+                        conTrans.Dispose();
+                    }
+                    catch (Exception ex)
+                    {
+                        if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error") || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                        {
+                            sTrans_DBError = ex.Message.ToString();
+                            WriteBackupErrorinSessioninfo(sTrans_DBError);
+                        }
+                        WriteLogFile("Excp(InsertPrimaerySplitData(con.Close)). Ex -- " + ex.Message.ToString(), 0, 1);
+                    }
+                }
+
+                //---Performance : Session Backup--------
+                if (strNpLog == "DB" || strNpLog == "DB-Trans")
+                {
+                    swTransDB.Stop();
+                    string strTime = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+
+                    WriteLogFile("InsertPrimaerySplitData() => swTransDB : " + strTime, 0, 0);
+                    WriteLogFile("InsertPrimaerySplitData() => End.", 0, 0);
+                    WriteLogFile(" ", 0, 0);
+                }
+                //---Performance : Session Backup--------
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error") || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                {
+                    sTrans_DBError = ex.Message.ToString();
+                    WriteBackupErrorinSessioninfo(sTrans_DBError);
+                }
+                WriteLogFile("Excp(InsertPrimaerySplitData()). Ex -- " + ex.Message.ToString(), 0, 1);
+                WriteLogFile("InsertPrimaerySplitData() --> sConnString : " + MaskConnStringSecrets(sConnString), 0, 1);
+                WriteLogFile("InsertPrimaerySplitData() --> query : " + query, 0, 1);
+
+                //---Performance : Session Backup--------
+                if (strNpLog == "DB" || strNpLog == "DB-Trans")
+                {
+                    swTransDB.Stop();
+                    string strTime = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+
+                    WriteLogFile("InsertPrimaerySplitData() => swTransDB : " + strTime, 0, 0);
+                    WriteLogFile("InsertPrimaerySplitData() => End.", 0, 0);
+                    WriteLogFile(" ", 0, 0);
+                }
+                //---Performance : Session Backup--------
+
+                return false;
+            }
+        }
+
+        #endregion
+
+        #region "Helper function implementation"
+        /// <summary>
+        /// Three modes. A catalog-table row gets Status 2, dates and a chunk count. The last file
+        /// of a BBCatalog entry gets a date stamp, size and Status 2. Any other file only updates
+        /// the BBCatalog size. A catalog-table success also clears the archive flag of the source
+        /// file when it is not a plugin.
+        /// </summary>
+        private bool UpdateToBBCatalog(long BBCatID, int TotalChunckCount, int TotalChunckTransferCount, string BBOriginalName, string Extension, bool IsCatalogTable, bool IsLastFile, string sTransConnString, bool IsPlugin)
+        {
+            bool bRetVal = false;
+            string query = "";
+            string qryRetry = "";
+            bool IsZeroRowAffected = false;
+            string strTime = "";
+            string strDate = "";
+            // Single quotes are doubled because the extension is concatenated into a SQL string
+            // literal. For example, ab'c becomes ab''c.
+            string strExtension = (Extension ?? "").Replace("'", "''");
+
+            if (IsCatalogTable)
+            {
+                if (IsPlugin)
+                {
+                    // Plugin entries are stamped with the current UTC time. ToUniversalTime on a
+                    // value that is already UTC leaves it unchanged.
+                    DateTime utcTimeNow = DateTime.UtcNow;
+                    utcTimeNow = utcTimeNow.ToUniversalTime();
+                    // DBType 1 gets a fixed US-style pattern. Other types use the current
+                    // culture's default format, so the text stored depends on machine settings.
+                    if (DBType == 1)
+                        strDate = utcTimeNow.ToString("MM/dd/yyyy h:mm:ss tt");
+                    else
+                        strDate = utcTimeNow.ToString();
+                }
+                else
+                //--Use File DateTime
+                {
+                    strDate = getModifiedFileDateTime(BBOriginalName);
+                }
+                // DateStamp uses local time while ModifiedDate for plugins uses UTC.
+                strTime = System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt");
+
+                query = "UPDATE [Catalog]" +
+                          " SET [Status] = 2" +
+                            ", [ModifiedDate] = '" + strDate + "'" +
+                            ", [DateStamp] = '" + strTime +
+                            "', [BBChunkCount] = " + TotalChunckTransferCount +
+                        " WHERE [BBCatID] = " + BBCatID +
+                        " AND [Extension] = '" + strExtension + "'";
+
+                // A second pass runs only for the catalog table, 2 seconds after the first. It
+                // touches only rows still in Status 3, and zero rows there counts as success.
+                // Example: if the first pass set 1 row and the retry matches 0, the result is
+                // true.
+                qryRetry = "UPDATE [Catalog]" +
+                          " SET [Status] = 2" +
+                            ", [ModifiedDate] = '" + strDate + "'" +
+                            ", [DateStamp] = '" + strTime +
+                            "', [BBChunkCount] = " + TotalChunckTransferCount +
+                        " WHERE [BBCatID] = " + BBCatID +
+                        " AND [Status] = 3" +
+                        " AND [Extension] = '" + strExtension + "'";
+            }
+            else if (IsLastFile)
+            {
+                if (IsPlugin)
+                {
+                    DateTime utcTimeNow = DateTime.UtcNow;
+                    utcTimeNow = utcTimeNow.ToUniversalTime();
+                    if (DBType == 1)
+                        strDate = utcTimeNow.ToString("MM/dd/yyyy h:mm:ss tt");
+                    else
+                        strDate = utcTimeNow.ToString();
+                }
+                else
+                //--Use File DateTime
+                {
+                    strDate = getModifiedFileDateTime(BBOriginalName);
+                }
+
+                if (strNpLog == "True" || strNpLog == "Trans")
+                    WriteLogFile("UpdateToBBCatalog => BBOriginalName-ModifiedFileDateTime: " + strDate.ToString(), 0, 1);
+
+                query = "UPDATE [BBCatalog]" +
+                        " SET [DateStamp] = '" + strDate + "'" +
+                        ", [FileSize] = " + TotalChunckTransferCount +
+                        ", [Status] = 2" +
+                        " WHERE [BBCatID] = " + BBCatID;
+            }
+            else
+            {
+                query = "UPDATE [BBCatalog]" +
+                        " SET [FileSize] = " + TotalChunckTransferCount +
+                        " WHERE [BBCatID] = " + BBCatID;
+            }
+
+
+            if (strNpLog == "True" || strNpLog == "Trans")
+                WriteLogFile("UpdateToBBCatalog => Query: " + query.ToString(), 0, 1);
+
+            while (true)
+            {
+                if (IsZeroRowAffected)
+                {
+                    if (strNpLog == "True" || strNpLog == "Trans")
+                        WriteLogFile("UpdateToBBCatalog => QueryRetry: " + qryRetry.ToString(), 0, 1);
+                }
+
+                // Both retry budgets restart at zero on each outer pass, so the zero-row retry
+                // pass gets its own MDB_RETRY_COUNT attempts.
+                int iTryCount = 0;
+                int iCurTime = 0;
+
+                // Only DBType 0 and 1 run anything. Any other value skips both branches and
+                // returns false.
+                if (DBType == 0)
+                {
+                    bool bRetryQuery = false;
+                    while (true)
+                    {
+                        OleDbConnection conTrans = null;
+                        try
+                        {
+                            conTrans = new OleDbConnection(sTransConnString);
+
+                            if (conTrans.State == ConnectionState.Open)
+                            {
+                                conTrans.Close();
+                            }
+
+                            conTrans.Open();
+
+                            bool bReconnect = false;
+                            while (true)
+                            {
+                                try
+                                {
+                                    using (OleDbCommand cmdTrans = new OleDbCommand())
+                                    {
+                                        cmdTrans.Connection = conTrans;
+                                        if (IsZeroRowAffected)
+                                            cmdTrans.CommandText = qryRetry;
+                                        else
+                                            cmdTrans.CommandText = query;
+
+                                        // A timeout of 0 makes the command wait without limit,
+                                        // unlike the configurable timeout used elsewhere.
+                                        cmdTrans.CommandTimeout = 0;
+                                        int retVal = cmdTrans.ExecuteNonQuery();
+                                        if (strNpLog == "True" || strNpLog == "Trans")
+                                            WriteLogFile("UpdateToBBCatalog => retVal: " + retVal.ToString(), 0, 1);
+
+                                        if (retVal != 0)
+                                        {
+                                            bRetVal = true;
+                                        }
+                                        else
+                                        {
+                                            bRetVal = false;
+                                        }
+
+                                        // On the retry pass, zero rows means the first pass
+                                        // already moved the row out of Status 3, so it is treated
+                                        // as success.
+                                        if (IsZeroRowAffected)
+                                            if (retVal == 0) bRetVal = true;
+
+                                        cmdTrans.Dispose();
+                                    }
+                                }
+                                catch (Exception exTrans)
+                                {
+                                    if (exTrans.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                                    {
+                                        if (iTryCount < MDB_RETRY_COUNT)
+                                        {
+                                            Thread.Sleep(MDB_DELAY);
+                                            iTryCount = iTryCount + 1;
+                                            bReconnect = true;
+                                            break;
+                                        }
+                                        else
+                                        {
+                                            WriteLogFile("Excp(UpdateToBBCatalog(DB)).. Ex 1-- " + exTrans.Message.ToString(), 0, 1);
+                                        }
+                                    }
+
+                                    // The finally below closes the connection even when the lock
+                                    // branch continues the inner loop. The next attempt then fails
+                                    // with this message, and this branch is what reconnects.
+                                    if (exTrans.Message.ToString().ToLower().Contains("requires an open and available connection"))
+                                    {
+                                        if (iTryCount < MDB_RETRY_COUNT)
+                                        {
+                                            Thread.Sleep(MDB_DELAY);
+                                            iTryCount = iTryCount + 1;
+                                            bReconnect = true;
+                                            break;
+                                        }
+                                        else
+                                        {
+                                            WriteLogFile("Excp(UpdateToBBCatalog(DB)).. Ex 2-- " + exTrans.Message.ToString(), 0, 1);
+                                        }
+                                    }
+
+                                    if (exTrans.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                    {
+                                        if (iCurTime < MDB_RETRY_COUNT)
+                                        {
+                                            Thread.Sleep(MDB_DELAY);
+                                            iCurTime = iCurTime + 1;
+                                            continue;
+                                        }
+                                        else
+                                        {
+                                            WriteLogFile("Excp(UpdateToBBCatalog(DB)).. Ex 3-- " + exTrans.Message.ToString(), 0, 1);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        if (exTrans.Message.ToString().ToLower().Contains("system resource exceeded") || exTrans.Message.ToString().ToLower().Contains("unspecified error") || exTrans.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                        {
+                                            sTrans_DBError = exTrans.Message.ToString();
+                                            WriteBackupErrorinSessioninfo(sTrans_DBError);
+                                        }
+                                        WriteLogFile("Excp(UpdateToBBCatalog()) Ex: " + exTrans.Message.ToString(), 0, 1);
+                                        if (IsZeroRowAffected)
+                                            WriteLogFile("Excp(UpdateToBBCatalog()) QueryRetry: " + qryRetry.ToString(), 0, 1);
+                                        else
+                                            WriteLogFile("Excp(UpdateToBBCatalog()) Query: " + query.ToString(), 0, 1);
+                                    }
+                                }
+                                finally
+                                {
+                                    // Runs on every exit from the try, including the continue and
+                                    // break in the retry branches, so each inner attempt ends with
+                                    // the connection closed.
+                                    conTrans.Close();
+                                    conTrans.Dispose();
+                                }
+                                break;
+                            }
+
+                            if (bReconnect)
+                                continue;
+
+                            // The retry query runs after the first catalog pass whatever that pass
+                            // returned. A first-pass success is only kept when the retry then
+                            // reports true.
+                            if (IsCatalogTable && (!IsZeroRowAffected))
+                            {
+                                IsZeroRowAffected = true;
+                                Thread.Sleep(2000);
+                                bRetryQuery = true;
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            // Failures creating or opening the connection land here. Only the
+                            // state-by-user case retries; everything else ends this pass.
+                            if (ex.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                            {
+                                if (iTryCount < MDB_RETRY_COUNT)
+                                {
+                                    Thread.Sleep(MDB_DELAY);
+                                    iTryCount = iTryCount + 1;
+                                    continue;
+                                }
+                                else
+                                {
+                                    WriteLogFile("Excp(UpdateToBBCatalog(DB)).. Ex 4-- " + ex.Message.ToString(), 0, 1);
+                                }
+                            }
+                            else
+                            {
+                                if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error") || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                {
+                                    sTrans_DBError = ex.Message.ToString();
+                                    WriteBackupErrorinSessioninfo(sTrans_DBError);
+                                }
+                                WriteLogFile("Excp(UpdateToBBCatalog()) Ex: " + ex.Message.ToString(), 0, 1);
+                            }
+                        }
+                        break;
+                    }
+
+                    if (bRetryQuery)
+                        continue;
+                }
+                else if (DBType == 1)
+                {
+                    SqlCommand cmdTrans;
+                    SqlConnection conTrans = new SqlConnection(sTransConnString);
+
+                    // Open is outside the try blocks, so a connection failure on SQL Server
+                    // propagates to the caller instead of returning false.
+                    conTrans.Open();
+                    try
+                    {
+                        try
+                        {
+                            if (IsZeroRowAffected)
+                                cmdTrans = new SqlCommand(qryRetry, conTrans);
+                            else
+                                cmdTrans = new SqlCommand(query, conTrans);
+
+                            cmdTrans.CommandType = CommandType.Text;
+                            cmdTrans.CommandTimeout = 0;
+                            int retVal = cmdTrans.ExecuteNonQuery();
+                            if (strNpLog == "True" || strNpLog == "Trans")
+                                WriteLogFile("UpdateToBBCatalog => retVal: " + retVal.ToString(), 0, 1);
+
+                            if (retVal != 0)
+                            {
+                                bRetVal = true;
+                            }
+                            else
+                            {
+                                bRetVal = false;
+                            }
+
+                            if (IsZeroRowAffected)
+                                if (retVal == 0) bRetVal = true;
+
+                            cmdTrans.Dispose();
+                        }
+                        catch (Exception exTrans)
+                        {
+                            WriteLogFile("Excp(UpdateToBBCatalog()) Ex: " + exTrans.Message.ToString(), 0, 1);
+                            if (IsZeroRowAffected)
+                                WriteLogFile("Excp(UpdateToBBCatalog()) QueryRetry: " + qryRetry.ToString(), 0, 1);
+                            else
+                                WriteLogFile("Excp(UpdateToBBCatalog()) Query: " + query.ToString(), 0, 1);
+                        }
+                        finally
+                        {
+                            conTrans.Close();
+                            conTrans.Dispose();
+                        }
+
+                        // Same two-pass rule as the OLE DB branch. The continue restarts the outer
+                        // loop with the Status 3 query on a new connection.
+                        if (IsCatalogTable && (!IsZeroRowAffected))
+                        {
+                            IsZeroRowAffected = true;
+                            Thread.Sleep(2000);
+                            continue;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteLogFile("Excp(UpdateToBBCatalog()) Ex: " + ex.Message.ToString(), 0, 1);
+                    }
+                }
+                break;
+            }
+
+            if (strNpLog == "True" || strNpLog == "Trans")
+            {
+                WriteLogFile("UpdateToBBCatalog => BBOriginalName: " + BBOriginalName.ToString(), 0, 1);
+                WriteLogFile("UpdateToBBCatalog => bReturn: " + bRetVal.ToString(), 0, 1);
+                WriteLogFile("UpdateToBBCatalog => IsCatalogTable: " + IsCatalogTable.ToString(), 0, 1);
+            }
+            // The archive flag is cleared only after the catalog-table update reports success, so
+            // a failed update leaves the file marked for backup again.
+            if (IsCatalogTable & bRetVal)
+            {
+                if (strNpLog == "True" || strNpLog == "Trans")
+                {
+                    WriteLogFile("UpdateToBBCatalog => BBOriginalName: " + BBOriginalName.ToString(), 0, 1);
+                    WriteLogFile("UpdateToBBCatalog => bReturn: " + bRetVal.ToString(), 0, 1);
+                    WriteLogFile("UpdateToBBCatalog => IsCatalogTable: " + IsCatalogTable.ToString(), 0, 1);
+                }
+                // Plugin entries and empty names have no source file flag to reset.
+                if (!IsPlugin)
+                    if (!string.IsNullOrEmpty(BBOriginalName))
+                        ResetArchieveBit(BBOriginalName);
+            }
+
+            return bRetVal;
+        }
+        #endregion
+    }
+}
