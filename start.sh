@@ -15,16 +15,21 @@ fi
 
 bash stubs/kernel32/build.sh
 export LD_LIBRARY_PATH="$ROOT/stubs/kernel32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
-mkdir -p run/data
-if [ ! -d run/registry ]; then
-    cp -r settings/registry run/registry
-    find run/registry -name values.xml -exec sed -i "s#@ROOT@#$ROOT#g" {} +
-fi
+mkdir -p run/data run/restore run/transfer run/cloud run/ftproot
+mkdir -p run/registry
+cp -r settings/registry/. run/registry/
+find run/registry -name values.xml -exec sed -i "s#@ROOT@#$ROOT#g" {} +
 export MONO_REGISTRY_PATH="$ROOT/run/registry"
 export MONO_IOMAP=all
 
+# The backup FTP server stand-in, for the restore and delete programs.
+if [ "$NAME" != DBConvert ]; then
+    mono stubs/FtpServer/bin/Debug/net48/FtpServer.exe port=2121 root="$ROOT/run/ftproot" "user=backup;backup;backup" &
+    trap 'kill $! 2>/dev/null' EXIT
+fi
+
 if [ -n "${DISPLAY:-}" ]; then
-    exec mono "$EXE" "$@"
+    mono "$EXE" "$@"
 else
-    exec xvfb-run -a mono "$EXE" "$@"
+    xvfb-run -a mono "$EXE" "$@"
 fi

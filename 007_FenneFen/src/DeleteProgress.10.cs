@@ -1,27 +1,14 @@
 namespace FenneFen
 {
-    using CbtHook;
     using Dart.PowerTCP.Ftp;
-    using diCrSysAPINet;
-    using FenneFen.Properties;
-    using RBEncryption;
-    using RBExch2010;
-    using RBFTPTransfer;
-    using RBInstances;
     using RBSysLibNet82;
     using VelreVel;
-    using RBTransfer.Common;
-    using RBTransferPlugins;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
     using System.Drawing;
     using System.Windows.Forms;
-    using Wpf.filesearch;
     using Xceed.FileSystem;
-    using Xceed.Zip.Archive;
-    using Xceed.Zip.ArchiveEnumeratorOptions;
-    using Xceed.Zip.ArchiveEvents;
 
     public partial class DeleteProgress : Form
     {

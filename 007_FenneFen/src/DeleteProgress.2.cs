@@ -12,7 +12,6 @@ using DartFtp;
 using RBSysLibNet82;
 using System.Runtime.InteropServices;
 using System.Text;
-using RBTransferPlugins;
 using System.Windows.Forms.VisualStyles;
 
 using Delimon.Win32.IO;
@@ -408,17 +407,17 @@ namespace FenneFen
                                  foreach (string sip in sIPsArray)
                                  {
                                      string sPort = strServerPort;
-                                     if (strServerIP.Contains(":"))
+                                     if (sip.Contains(":"))
                                      {
-                                         string[] ips = strServerIP.Trim().Split(':');
+                                         string[] ips = sip.Trim().Split(':');
                                          sPort = ips[1];
                                      }
                                      Manager.WriteLog("Address - (" + sip + ", " + sPort + ")");
-                                     bStatus = ConnectToServer(sip, Convert.ToInt32(sPort));
+                                     bStatus = ConnectToServer(sip.Split(':')[0], Convert.ToInt32(sPort));
 
                                      if (bStatus)
                                      {
-                                         strServerIP = sip;
+                                         strServerIP = sip.Split(':')[0];
                                          strServerPort = sPort;
                                          break;
                                      }
@@ -743,7 +742,7 @@ namespace FenneFen
             var cryptogenver = new System.Version(12, 0, 0, 0);
             try
             {
-                RegistryKey hklmBaseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                RegistryKey hklmBaseKey = Registry.LocalMachine;
                 RegistryKey hklmSubKey = hklmBaseKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 WFolder = hklmSubKey.GetValue("ClientDB").ToString(); ;
                 Cfolder = System.IO.Path.Combine(WFolder, "BackupSetUp.ini");
@@ -1025,7 +1024,7 @@ namespace FenneFen
 
         public void LoadRegValues()
         {
-            RegistryKey hklmBaseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+            RegistryKey hklmBaseKey = Registry.LocalMachine;
             RegistryKey hklmSubKey = hklmBaseKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
 
             object s;

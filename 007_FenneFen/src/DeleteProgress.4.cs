@@ -538,9 +538,9 @@ namespace FenneFen
                                 }
 
                                 if (lngRecCount > 0)
-                                    sQuery = "UPDATE RBBACKUP.dbo.RTEMP SET [STATUS] = 2, [RestoredCount] = " + (Curr_Item.RecordsCount - lngRecCount) + ", [RestoredSize] = " + (Curr_Item.RecordsSize - lngRecSize) + " WHERE SNo = " + Curr_Item.SNo;
+                                    sQuery = "UPDATE RBBACKUP.dbo.DTemp SET [STATUS] = 2, [DeletedCount] = " + (Curr_Item.RecordsCount - lngRecCount) + ", [DeletedSize] = " + (Curr_Item.RecordsSize - lngRecSize) + " WHERE SNo = " + Curr_Item.SNo;
                                 else
-                                    sQuery = "UPDATE RBBACKUP.dbo.RTEMP SET [STATUS] = 3, [RestoredCount] = " + Curr_Item.RecordsCount + ", [RestoredSize] = " + Curr_Item.RecordsSize + " WHERE SNo = " + Curr_Item.SNo;
+                                    sQuery = "UPDATE RBBACKUP.dbo.DTemp SET [STATUS] = 3, [DeletedCount] = " + Curr_Item.RecordsCount + ", [DeletedSize] = " + Curr_Item.RecordsSize + " WHERE SNo = " + Curr_Item.SNo;
 
                                 iCount = set_Data(sQuery);
                                 #endregion
@@ -587,7 +587,7 @@ namespace FenneFen
                     // F_RBBACKUP/F_CATALOG, the existing table is reused.
                     if (!Manager.lstDTemp.Any(obj => (obj.DBName == CurrentDBName && obj.TableName == CurrentDBTableName)))
                     {
-                        sQuery = "SELECT * FROM [RTEMP] WHERE [STATUS] = 2";
+                        sQuery = "SELECT * FROM [DTemp] WHERE [STATUS] = 2";
                         DataTable dt = get_Data(sQuery);
                         if (dt != null)
                         {
@@ -608,7 +608,7 @@ namespace FenneFen
                                 // WHERE 1 = 2 copies the column layout of RCatalogDflt but no
                                 // rows. The INSERT below depends on that column order, because it
                                 // lists no target columns.
-                                sQuery = "SELECT * INTO F_RBBACKUP.dbo.F_CATALOG FROM RBBACKUP.dbo.[RCatalogDflt] WHERE 1 = 2";
+                                sQuery = "SELECT * INTO F_RBBACKUP.dbo.F_CATALOG FROM RBBACKUP.dbo.[DCatalogDflt] WHERE 1 = 2";
                                 iCount = set_Data(sQuery);
 
                                 Manager.WriteLog("MNB=>Table added - " + sTempDBName + iTempDBCounter + ".dbo." + sTempDBTableName + iTempDBTableCounter);
@@ -644,7 +644,7 @@ namespace FenneFen
 
                                 // Registers the retry table in RTEMP with zero counts and status
                                 // 1. Status 1 is what the lookup below searches for.
-                                sQuery = "INSERT INTO [RBBACKUP].dbo.[RTemp] VALUES('" + CurrentDBName + "', '" + CurrentDBTableName + "', 0, 0, 0, 0, 0, 0, 1)";
+                                sQuery = "INSERT INTO [RBBACKUP].dbo.[DTemp] VALUES('" + CurrentDBName + "', '" + CurrentDBTableName + "', 0, 0, 0, 0, 0, 0, 1)";
                                 iCount = set_Data(sQuery);
                             }
                         }

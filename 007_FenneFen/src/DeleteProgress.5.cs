@@ -130,7 +130,7 @@ namespace FenneFen
                 // The RTemp rows are deleted here, but the temporary database names are taken
                 // afterwards from Manager.lstDTemp. So that list has to have been filled by
                 // get_RTemp_Info beforehand.
-                sQuery = "DELETE FROM [RBBACKUP].dbo.[RTemp];";
+                sQuery = "DELETE FROM [RBBACKUP].dbo.[DTemp];";
                 iCount = set_Data(sQuery);
 
                 // When Manager.RUN_Via_SourceCode is false, the reset runs on its own thread with
@@ -203,8 +203,8 @@ namespace FenneFen
             try
             {
                 Manager.WriteLog("CALLING get_RTemp_Info()...");
-                string sQuery = @"SELECT [SNo], [DBName], [TableName], ID_From, ID_To, RecordsCount, RecordsSize,  RestoredCount, RestoredSize, [Status] " +
-                @" FROM RBBACKUP.dbo.RTEMP " +
+                string sQuery = @"SELECT [SNo], [DBName], [TableName], ID_From, ID_To, RecordsCount, RecordsSize,  DeletedCount, DeletedSize, [Status] " +
+                @" FROM RBBACKUP.dbo.DTemp " +
                 " ORDER BY SNo";
                 Manager.WriteLog("sQuery - " + sQuery);
 
@@ -226,8 +226,8 @@ namespace FenneFen
                                 long lID_To = Convert.ToInt64(dtRTemp.Rows[iRowCnt]["ID_To"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iRowCnt]["ID_To"]));
                                 long lRecordsCount = Convert.ToInt64(dtRTemp.Rows[iRowCnt]["RecordsCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iRowCnt]["RecordsCount"]));
                                 long lRecordsSize = Convert.ToInt64(dtRTemp.Rows[iRowCnt]["RecordsSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iRowCnt]["RecordsSize"]));
-                                long lRestoredCount = Convert.ToInt64(dtRTemp.Rows[iRowCnt]["RestoredCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iRowCnt]["RestoredCount"]));
-                                long lRestoredSize = Convert.ToInt64(dtRTemp.Rows[iRowCnt]["RestoredSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iRowCnt]["RestoredSize"]));
+                                long lRestoredCount = Convert.ToInt64(dtRTemp.Rows[iRowCnt]["DeletedCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iRowCnt]["DeletedCount"]));
+                                long lRestoredSize = Convert.ToInt64(dtRTemp.Rows[iRowCnt]["DeletedSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iRowCnt]["DeletedSize"]));
                                 int iStatus = Convert.ToInt32(dtRTemp.Rows[iRowCnt]["Status"] == DBNull.Value ? 0 : Convert.ToInt32(dtRTemp.Rows[iRowCnt]["Status"]));
                                 Manager.WriteLog("SNo-" + lSNo + "; DBName-" + sDBName + "; TableName-" + sTableName  + "; ID_From-" + lID_From + "; ID_To-" + lID_To);
                                 Manager.WriteLog("RecordsCount-" + lRecordsCount + "; RecordsSize-" + lRecordsSize + "; RestoredCount-" + lRestoredCount
@@ -437,9 +437,6 @@ namespace FenneFen
             try
             {
                 Application.DoEvents();
-                // PAUSE_RESTORE is cleared on every tick, so the pause check right below always
-                // passes.
-                Filters.PAUSE_RESTORE = false;
                 if (Filters.PAUSE_RESTORE == false)
                 {
                     if (bFirstTime)

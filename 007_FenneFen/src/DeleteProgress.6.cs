@@ -2,34 +2,27 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Drawing;
-using rbSS;
 using System.Threading;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using RBSchedule;
 using System.Data.OleDb;
 using rbEncrypt;
 using RBSysLibNet82;
-using AmazonS3;
 using Microsoft.Win32;
-using static rbEncrypt.Filters;
+using static GarleVik.Filters;
 using Delimon.Win32.IO;
-using AmazonS3.Generic;
-using rbEncrypt.rbDES;
 
 namespace FenneFen
 {
     public partial class DeleteProgress : Form
     {
-        Thread thMain;
         rbTransferPlugins.rbTransferPlugin objGDrive;
         rbTransferPlugins.rbTransferPlugin objAWS3;
         rbTransferPlugins.rbTransferPlugin objDbx;
         List<gDrive_Info> gDriveList;
 
         private DeleteList cCurrItem;
-        private static bool MT_CHECK1;
         private void Delete_Routine(DeleteList item)
         {
             try
@@ -58,15 +51,11 @@ namespace FenneFen
 
                             if (!Manager.RUN_Via_SourceCode)
                             {
-                                // This lambda captures the field cCurrItem rather than the
-                                // parameter, so the thread works on whatever cCurrItem holds when
-                                // it runs. The callers must have set it to this item before this
-                                // point.
-                                thMain = new Thread(() => get_PatchFiles_Info(cCurrItem), MAX_STACK_SIZE);
+                                thMain = new Thread(() => get_PatchFiles_Info(item), MAX_STACK_SIZE);
                                 thMain.Start();
                             }
                             else
-                                get_PatchFiles_Info(cCurrItem);
+                                get_PatchFiles_Info(item);
 
                             DELETE_IN_PROGRESS = false;
                         }
@@ -124,11 +113,11 @@ namespace FenneFen
 
                                 if (!Manager.RUN_Via_SourceCode)
                                 {
-                                    thMain = new Thread(() => get_PatchFiles_Info(cCurrItem), MAX_STACK_SIZE);
+                                    thMain = new Thread(() => get_PatchFiles_Info(item), MAX_STACK_SIZE);
                                     thMain.Start();
                                 }
                                 else
-                                    get_PatchFiles_Info(cCurrItem);
+                                    get_PatchFiles_Info(item);
 
                                 DELETE_IN_PROGRESS = false;
                             }
@@ -157,11 +146,11 @@ namespace FenneFen
 
                         if (!Manager.RUN_Via_SourceCode)
                         {
-                            thMain = new Thread(() => get_PatchFiles_Info(cCurrItem), MAX_STACK_SIZE);
+                            thMain = new Thread(() => get_PatchFiles_Info(item), MAX_STACK_SIZE);
                             thMain.Start();
                         }
                         else
-                            get_PatchFiles_Info(cCurrItem);
+                            get_PatchFiles_Info(item);
 
                         DELETE_IN_PROGRESS = false;
                     }

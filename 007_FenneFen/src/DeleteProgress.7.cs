@@ -6,9 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
-using RBCodeLibrary;
-using RBCodeLibrary.GlobalCart;
-using System.Speech.Synthesis;
 using System.Security.Cryptography;
 
 
@@ -218,7 +215,7 @@ namespace FenneFen
                     Manager.WriteLog("All Patches Deleted - (" + item.CatID + ") => " + item.OrigName, Filters.LogType.FILE_AND_DEBUG_LOG);
                     // Now delete the main file/folder
                     if (item.RS_SKIP_BASEFILE_DELETE == false)
-                        Delete_All_Locations(item);
+                        Delete_All_Locations(item, false);
                     else
                     {
                         Manager.WriteLog("RS_SKIP_BASEFILE_DELETE - (" + item.CatID + ") => " + item.OrigName, Filters.LogType.FILE_AND_DEBUG_LOG);

@@ -11,15 +11,12 @@ using System.Threading;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using VelreVel;
-using RBDataEngine;
 using System.Diagnostics;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Data.SqlClient;
 using System.Data.OleDb;
-using DiCrSysAPI.BLL;
 using Xceed.Zip;
-using RBInstanceCollection;
 using Microsoft.VisualBasic;
 using System.Security;
 

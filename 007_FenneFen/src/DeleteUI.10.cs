@@ -7,20 +7,14 @@ using System.IO;
 using System.Resources;
 using System.Windows.Forms;
 
-using RBCommonSystem;
-using RBCommonSystem.WorkShiftSchedule;
-using RBCore;
 using Delimon.Win32.IO;
 using Xceed.Zip;
 using File = System.IO.File;
 using Xceed.FileSystem;
-using GarleVik.Common.CloudBackup;
-using GarleVik.Common.SQLServer;
 using Environment = System.Environment;
 
 using System.Security.Cryptography;
 using System.Security.Principal;
-using EnDecrypt = rbEncrypt.EnDecrypt;
 using System.Diagnostics.Eventing.Reader;
 
 namespace FenneFen

@@ -4,17 +4,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RBSecurity;
 using System.Threading;
 using System.Data;
 using System.Drawing;
 using System.Windows.Forms;
 using Delimon.Win32.IO;
-using RBCommon;
-using RBCommon.Common;
-using RBSettingsUtility;
-using RBCodeProject;
-using RBCloudTransfer;
 #endregion
 
 namespace FenneFen

@@ -5,10 +5,6 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using System.Linq;
-using RBSecurity;
-using RBCore;
-using Alchemy;
-using Alchemy.Classes;
 
 namespace FenneFen
 {

@@ -5,14 +5,9 @@ using System.IO;
 using System.Net.Security;
 using System.Threading;
 using System.Windows.Forms;
-using Core_Maths;
-using RBCore;
-using RBSecurity;
 using VelreVel;
 using Control = System.Windows.Forms.Control;
 using NotifyIcon = System.Windows.Forms.NotifyIcon;
-using RBCrypt;
-using RBEncrypt;
 
 namespace FenneFen
 {

@@ -9,10 +9,6 @@ using System.Linq;
 using System.Runtime;
 using System.Threading;
 using System.Windows.Forms;
-using RBUSERMESSAGE;
-using RBProcessHandler;
-using RBSettingsLibraryNet82;
-using ASTVIEWCLASSLib;
 namespace FenneFen
 {
     public partial class DeleteUI : Form
@@ -52,9 +48,9 @@ namespace FenneFen
         private void cmbBackupLocation_SelectedIndexChanged(object sender, EventArgs e)
         {
             // Restore Documents : not using Have_Disk_Folder for this selection only;
-            if (this.cmbDeleteLocation.SelectedIndex == 8)
+            if (this.cmbDeleteLocation.SelectedIndex == 7)
             {
-                // With RestoreAll on, the controls are left untouched even for index 8.
+                // With RestoreAll on, the controls are left untouched even for index 7.
                 if (!Manager.RestoreAll)
                 {
                     // A folder stored in RKey is used as is, with no prompt. The dialog opens only

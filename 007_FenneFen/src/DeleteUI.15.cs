@@ -5,14 +5,9 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Data.SqlClient;
 
-using FenneFen.Properties;
 
-using RBCommon;
-using RBCloudLibrary;
 
-using RBSetting;
 
-using Resources.GDriveResources.GHelper;
 
 namespace FenneFen
 {

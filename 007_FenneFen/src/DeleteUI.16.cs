@@ -2,14 +2,10 @@ using System;
 using System.Data;
 using System.Text;
 using System.Windows.Forms;
-using RBSettings;
 using Microsoft.Win32;
 using Xceed.Zip;
 using Xceed.FileSystem;
 using Xceed.Compression;
-using RBSysLibNet;
-using RBSysLibNet.DateTimeNet;
-using RBSysLibNet.FileOperations;
 
 namespace FenneFen
 {

@@ -5,17 +5,11 @@ using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 
-using RBSysLibNet;
-using diCrSysNetAPI;
 using Xceed.Zip;
 using Xceed.FileSystem;
 
 
-using DartFTP;
-using DartFTP.DartFTPLib;
-using RBFTPTransfer;
 using VelreVel;
-using rbExchCOM;
 
 
 
@@ -26,21 +20,13 @@ namespace FenneFen
         #region ***** Variables *****
 
         //Multi-threading
-        Thread thMain;
-        Thread thSub;
-        string sMsg1 = "", sMsg2, sStatusMain = "";
-        string sStatusSub = "";
+        string sMsg1 = "";
         public static TreeNode tnCurrentNode;
         static bool bOTHER_EVENT_IN_PROGRESS;
 
-        bool bExecutingResumeQUery = false;
-        bool bShowProgress = false;
 
         //Elapsed Time Variables
-        Stopwatch swElapsed = new Stopwatch();
-        public bool bLoadCustom;
         //Language
-        string langfile;
         #endregion ***** Variables *****
 
         #region  ***** Tick  Event ************************************************

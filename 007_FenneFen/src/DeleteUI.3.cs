@@ -9,7 +9,6 @@ using System.IO;
 using System.Windows.Forms;
 
 using rbInstances;
-using RBSetMngr;
 
 
 namespace FenneFen
@@ -21,7 +20,7 @@ namespace FenneFen
             try
             {
                 Manager.WriteLog("CALLING get_RTemp_Info()...");
-                string sQuery = "SELECT [SNo], [DBName], [TableName], ID_From, ID_To, RecordsCount, RecordsSize,  RestoredCount, RestoredSize, [Status] FROM RBBACKUP.dbo.RTEMP";
+                string sQuery = "SELECT [SNo], [DBName], [TableName], ID_From, ID_To, RecordsCount, RecordsSize,  DeletedCount, DeletedSize, [Status] FROM RBBACKUP.dbo.DTemp";
                 Manager.WriteLog("sQuery - " + sQuery);
                 DataTable dtRTemp = get_Data(sQuery);
                 List<DTemp> lstRTemp = new List<DTemp>();
@@ -44,8 +43,8 @@ namespace FenneFen
                                 long _ID_To = Convert.ToInt64(dtRTemp.Rows[iIndex]["ID_To"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["ID_To"]));
                                 long _RecordsCount = Convert.ToInt64(dtRTemp.Rows[iIndex]["RecordsCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["RecordsCount"]));
                                 long _RecordsSize = Convert.ToInt64(dtRTemp.Rows[iIndex]["RecordsSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["RecordsSize"]));
-                                long _RestoredCount = Convert.ToInt64(dtRTemp.Rows[iIndex]["RestoredCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["RestoredCount"]));
-                                long _RestoredSize = Convert.ToInt64(dtRTemp.Rows[iIndex]["RestoredSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["RestoredSize"]));
+                                long _RestoredCount = Convert.ToInt64(dtRTemp.Rows[iIndex]["DeletedCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["DeletedCount"]));
+                                long _RestoredSize = Convert.ToInt64(dtRTemp.Rows[iIndex]["DeletedSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["DeletedSize"]));
                                 int _Status = Convert.ToInt32(dtRTemp.Rows[iIndex]["Status"] == DBNull.Value ? 0 : Convert.ToInt32(dtRTemp.Rows[iIndex]["Status"]));
 
                                 lstRTemp.Add(new DTemp(_Sno, _DBName, _TableName, _ID_From, _ID_To, _RecordsCount, _RecordsSize, _RestoredCount, _RestoredSize, _Status));
@@ -142,7 +141,7 @@ namespace FenneFen
                 }
                 else    //USE_MULTICORE
                 {
-                    string sQuery = "SELECT * FROM [RTemp] ";
+                    string sQuery = "SELECT * FROM [DTemp] ";
                     Manager.WriteLog("sQuery - " + sQuery);
                     DataTable dtRTemp = get_Data(sQuery);
                     List<DTemp> lstRTemp = new List<DTemp>();
@@ -164,8 +163,8 @@ namespace FenneFen
 
                                     long _RecordsCount = Convert.ToInt64(dtRTemp.Rows[iIndex]["RecordsCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["RecordsCount"]));
                                     long _RecordsSize = Convert.ToInt64(dtRTemp.Rows[iIndex]["RecordsSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["RecordsSize"]));
-                                    long _RestoredCount = Convert.ToInt64(dtRTemp.Rows[iIndex]["RestoredCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["RestoredCount"]));
-                                    long _RestoredSize = Convert.ToInt64(dtRTemp.Rows[iIndex]["RestoredSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["RestoredSize"]));
+                                    long _RestoredCount = Convert.ToInt64(dtRTemp.Rows[iIndex]["DeletedCount"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["DeletedCount"]));
+                                    long _RestoredSize = Convert.ToInt64(dtRTemp.Rows[iIndex]["DeletedSize"] == DBNull.Value ? 0 : Convert.ToInt64(dtRTemp.Rows[iIndex]["DeletedSize"]));
                                     int _Status = Convert.ToInt32(dtRTemp.Rows[iIndex]["Status"] == DBNull.Value ? 0 : Convert.ToInt32(dtRTemp.Rows[iIndex]["Status"]));
 
                                     lstRTemp.Add(new DTemp(_Sno, _DBName, _TableName, _ID_From, _ID_To, _RecordsCount, _RecordsSize, _RestoredCount, _RestoredSize, _Status));

@@ -1,4 +1,3 @@
-using rbWinUI;
 using System;
 using System.Data.Odbc;
 using System.Data.OleDb;

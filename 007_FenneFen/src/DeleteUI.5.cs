@@ -9,12 +9,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.VisualBasic;
-using RBCommonSupport;
-using RBFilters;
-using RBInstances;
-using RBSecurity;
-using RBSetting;
-using RBWinInet;
 namespace FenneFen
 {
     public partial class DeleteUI : Form

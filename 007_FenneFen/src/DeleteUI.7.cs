@@ -4,11 +4,6 @@ using System.Drawing;
 using System.Linq.Expressions;
 using System.Security.Principal;
 using System.Windows.Forms;
-using rbCatalog;
-using rbCommon;
-using rbLog;
-using rbSettings;
-using rbSets;
 
 namespace FenneFen
 {
@@ -403,6 +398,8 @@ namespace FenneFen
                 cmbDeleteLocation.Items.Add("AmazonS3");
                 cmbDeleteLocation.Items.Add("GDrive");
                 cmbDeleteLocation.Items.Add("Wasabi");
+                cmbDeleteLocation.Items.Add("HaveDisk");
+                cmbDeleteLocation.Items.Add("Dropbox");
                 // Index 0 is "All", so the screen opens with no location filter.
                 cmbDeleteLocation.SelectedIndex = 0;
                 // The drop-down width is computed after the items are added, because it depends on

@@ -9,7 +9,6 @@ using System.Xml.Serialization;
 using Xceed.Zip;
 using System.Drawing;
 using System.Data.SqlTypes;
-using fenneFenEngine;
 
 namespace FenneFen
 {

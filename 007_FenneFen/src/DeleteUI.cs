@@ -6,10 +6,6 @@ using System.Threading;
 using System.Runtime.InteropServices;
 
 
-using rbSys;
-using rbAgent;
-using RBCommon;
-using rbConfig;
 using Dart.PowerTCP.Ftp;
 
 namespace FenneFen
@@ -22,7 +18,6 @@ namespace FenneFen
         private Thread th_BindTreeView = null;
         private Point offset;
         private const string strTopNode = "Data Files";
-        private string sMsg1;
 
         private Panel pnlImageMain;
         internal Button btnDelete;

@@ -1,0 +1,241 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using FenneFen;
+using GarleVik;
+using Microsoft.Win32;
+using Xunit;
+using static Tests.Reflect;
+
+namespace Tests.FenneFen
+{
+    /// <summary>
+    /// The delete program (FenneFen) through its own forms and routines. The catalog (SQL Server or
+    /// Access) does not run here, so the tests give DeleteProgress its work items directly, as its
+    /// batch loader does, and check the stored copies it removes: on the stand-in FTP server
+    /// (stubs/FtpServer), in the local, shared and have-a-disk folders.
+    /// </summary>
+    public class FenneFenTests : IDisposable
+    {
+        static readonly string Folder = Path.Combine(Path.GetTempPath(), "fennefen-test");
+        static readonly string ServerRoot = Path.Combine(Folder, "ftproot");
+        const int Port = 2127;
+        static Process server;
+
+        public FenneFenTests()
+        {
+            Directory.CreateDirectory(Folder);
+            Manager.LogFile = Path.Combine(Folder, "DeleteLog.log");
+            Manager.RUN_Via_SourceCode = true;      // the routines run on the calling thread
+            // No catalog server runs here: the catalog updates after each delete fail at once and are logged.
+            DBConn.DB_Type = 1;
+            DBConn.Conn_String = "Data Source=127.0.0.1,1;Initial Catalog=RBBACKUP;User ID=sa;Password=none;Connect Timeout=1";
+            Filters.Delete_Location = 0;
+            Filters.IsMultipleSessionDelete = false;
+            Filters.HaveDisk_Location = Filters.Local_Location = Filters.Cloud_Location = "";
+        }
+
+        public void Dispose() { }
+
+        /// <summary>The stand-in backup server on 127.0.0.1:Port, account backup/backup/backup, and the client's settings for it.</summary>
+        static void StartServer()
+        {
+            Preferences.ServerURL = "127.0.0.1";
+            Preferences.FTPPort = Port.ToString();
+            Preferences.FTPLogin = Preferences.FTPPassword = Preferences.Authentication = "backup";
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings\Plugins")) { }
+            if (server != null && !server.HasExited) return;
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FtpServer.exe");
+            server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" port=" + Port + " \"root=" + ServerRoot + "\" user=backup;backup;backup") { UseShellExecute = false });
+            EventHandler stop = (s, e) => { try { server.Kill(); } catch { } };
+            AppDomain.CurrentDomain.DomainUnload += stop;
+            AppDomain.CurrentDomain.ProcessExit += stop;
+            for (int i = 0; i < 50; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", Port)) return; } catch (SocketException) { Thread.Sleep(100); }
+            }
+        }
+
+        /// <summary>A stored file as Add_To_Collection makes it, with the places that hold it.</summary>
+        static DeleteList Item(long catID, string subFolder, string storeName, bool server = false, bool local = false, bool cloud = false, bool haveDisk = false)
+        {
+            return new DeleteList(catID, 0, 0, DateTime.Now, DateTime.Now, 1, ".txt", "/" + subFolder + "/", "1111", false, true, 0, "", 0, 0, "a.txt", @"C:\data\a.txt",
+                storeName, @"C:\data\a.txt", "", 0, 0, 0, "", "", "", "", "Set1", 10, 10, 0, false, 0, "00000", "", "", 0, 0, 0, 0, 0,
+                local, cloud, server, haveDisk, false, false, false, false, 0, 0, 0, 0, 0);
+        }
+
+        static string Stored(string root, string subFolder, string storeName)
+        {
+            string dir = Path.Combine(root, subFolder);
+            Directory.CreateDirectory(dir);
+            string file = Path.Combine(dir, storeName);
+            File.WriteAllText(file, "stored copy");
+            return file;
+        }
+
+        [Fact]
+        public void DeleteWindow_IsBuiltWithItsControlsAndLocations()
+        {
+            using (var form = new DeleteUI())
+            {
+                Call(form, "BindBackupLocation");
+                var locations = Get<ComboBox>(form, "cmbDeleteLocation");
+                Assert.Equal(new[] { "All", "Local", "Cloud", "Server", "AmazonS3", "GDrive", "Wasabi", "HaveDisk", "Dropbox" }, locations.Items.Cast<string>());
+                Assert.NotNull(Get<SuperGrid>(form, "sgFiles"));
+                Assert.NotNull(Get<TreeView>(form, "tvwSelection"));
+            }
+        }
+
+        [Fact]
+        public void SingleSession_DeletesTheFileFromTheServer()
+        {
+            StartServer();
+            string file = Stored(ServerRoot, "set1", "S1.zqx");
+            using (var form = new DeleteProgress())
+            {
+                Filters.Delete_Location = 3;
+                var item = Item(11, "set1", "S1.zqx", server: true);
+                Call(form, "Delete_All_Locations", item, false, "", false);
+                Assert.False(File.Exists(file));
+            }
+        }
+
+        [Fact]
+        public void MultiSession_DeletesTheQueuedFilesFromTheServer()
+        {
+            StartServer();
+            string f1 = Stored(ServerRoot, "set2", "M1.zqx"), f2 = Stored(ServerRoot, "set2", "M2.zqx");
+            using (var form = new DeleteProgress())
+            {
+                Filters.Delete_Location = 3;
+                Filters.IsMultipleSessionDelete = true;
+                Filters.MultipleSessionDeleteCount = 2;
+                var items = new[] { Item(21, "set2", "M1.zqx", server: true), Item(22, "set2", "M2.zqx", server: true) }.ToList();
+                Get<System.Collections.Generic.List<DeleteList>>(form, "lstDelColl").AddRange(items);
+                Call(form, "MultipleSessionDelete");
+                for (int i = 0; i < 100 && (File.Exists(f1) || File.Exists(f2)); i++) Thread.Sleep(100);
+                Assert.False(File.Exists(f1));
+                Assert.False(File.Exists(f2));
+                Assert.True(Filters.SESSION_BATCH_COMPLETED);
+            }
+        }
+
+        [Fact]
+        public void LocalSharedAndHaveDiskCopies_AreDeleted()
+        {
+            Filters.Local_Location = Path.Combine(Folder, "local");
+            Filters.Cloud_Location = Path.Combine(Folder, "shared");
+            Filters.HaveDisk_Location = Path.Combine(Folder, "disk");
+            string local = Stored(Filters.Local_Location, "set3", "L1.zqx"), shared = Stored(Filters.Cloud_Location, "set3", "L1.zqx"), disk = Stored(Filters.HaveDisk_Location, "set3", "L1.zqx");
+            using (var form = new DeleteProgress())
+            {
+                var item = Item(31, "set3", "L1.zqx", local: true, cloud: true, haveDisk: true);
+                Assert.True((bool)Call(form, "Delete_All_Locations", item, false, "", false));
+                Assert.False(File.Exists(local) || File.Exists(shared) || File.Exists(disk));
+            }
+        }
+
+        [Fact]
+        public void OneLocationChosen_LeavesTheOtherCopies()
+        {
+            Filters.Local_Location = Path.Combine(Folder, "local");
+            Filters.HaveDisk_Location = Path.Combine(Folder, "disk");
+            string local = Stored(Filters.Local_Location, "set4", "H1.zqx"), disk = Stored(Filters.HaveDisk_Location, "set4", "H1.zqx");
+            using (var form = new DeleteProgress())
+            {
+                Filters.Delete_Location = 7;     // HaveDisk in the delete window's location list
+                Call(form, "Delete_All_Locations", Item(41, "set4", "H1.zqx", local: true, haveDisk: true), false, "", false);
+                Assert.False(File.Exists(disk));
+                Assert.True(File.Exists(local));
+            }
+        }
+
+        [Fact]
+        public void BatchLoader_TakesThePlacesFromTheLocationFlags()
+        {
+            var dt = new DataTable();
+            foreach (string c in new[] { "ID", "StoreName", "SubFolder", "BackupLocation", "CloudBackupLocation", "OrigName", "Patch" }) dt.Columns.Add(c);
+            dt.Rows.Add("51", "A.zqx", "/s/", "1000", "10010", @"C:.txt", "0");     // server; S3 and Wasabi
+            dt.Rows.Add("52", "B.zqx", "/s/", "0110", "00001", @"C:.txt", "1");     // local and shared; Dropbox
+            Filters.HaveDisk_Location = Path.Combine(Folder, "disk");
+            using (var form = new DeleteProgress())
+            {
+                Call(form, "Add_To_Collection", dt.CreateDataReader());
+                var list = Get<System.Collections.Generic.List<DeleteList>>(form, "cDeleteList");
+                Assert.Equal(2, list.Count);
+                Assert.True(list[0].Server && list[0].HaveDisk && list[0].AmazonS3 && list[0].Wasabi && !list[0].Local && !list[0].Dropbox);
+                Assert.True(list[1].Local && list[1].Cloud && list[1].Dropbox && !list[1].Server && !list[1].HaveDisk && list[1].Patch == 1);
+                Assert.False(Get<bool>(form, "bFetchingItemsFromDB"));
+            }
+        }
+
+        [Fact]
+        public void Pause_StopsTheDeleteTimer()
+        {
+            using (var form = new DeleteProgress())
+            {
+                Filters.PAUSE_RESTORE = true;
+                try { Call(form, "tmrDelete_Tick", form, EventArgs.Empty); }
+                finally { Filters.PAUSE_RESTORE = false; }
+                Assert.True(Get<bool>(form, "bFirstTime"));
+            }
+        }
+
+        [Fact]
+        public void VersionedFile_ReadsItsOwnVersions()
+        {
+            using (var form = new DeleteProgress())
+            {
+                var item = Item(61, "set6", "V1.zqx", local: true);
+                item.Patch = 1;
+                Call(form, "Delete_Routine", item);
+                Assert.Equal(1, item.PatchInfo);      // its versions are being read (the catalog query itself fails here)
+                Assert.Contains("gPIQ:N: " + item.OrigName, File.ReadAllText(Manager.LogFile));    // the version query is built for this item
+            }
+        }
+
+        [Fact]
+        public void Login_FailsOverToTheNextServerOfTheList()
+        {
+            StartServer();
+            Preferences.ServerURL = "127.0.0.1:1;127.0.0.1:" + Port;
+            try
+            {
+                using (var form = new DeleteProgress())
+                    Assert.True((bool)Call(form, "DoLogin", false));
+            }
+            finally { Preferences.ServerURL = "127.0.0.1"; }
+        }
+
+        [Fact]
+        public void Load_PreparesTheCloudClientsAndStartsTheTimer()
+        {
+            using (var form = new DeleteProgress())
+            {
+                Raise(form, "RestoreProgress_Load");
+                Assert.NotNull(Get<object>(form, "objAWS3"));
+                Assert.NotNull(Get<object>(form, "objGDrive"));
+                Assert.NotNull(Get<object>(form, "objDbx"));
+                Assert.True(Get<System.Windows.Forms.Timer>(form, "tmrDelete").Enabled);
+                Get<System.Windows.Forms.Timer>(form, "tmrDelete").Enabled = false;
+            }
+        }
+
+        [Theory]
+        [InlineData("000000000000100000000", true)]
+        [InlineData("000000000000200000000", true)]
+        [InlineData("000000000000000000000", false)]
+        [InlineData("0000000000001", false)]     // 20 characters or fewer: no lock data
+        public void ModuleLock_IsTheThirteenthFlagOfHowHeard(string howHeard, bool locked)
+        {
+            Preferences.HowHeardLocks = howHeard;
+            try { Assert.Equal(locked, DeleteUI.Switch(13)); }
+            finally { Preferences.HowHeardLocks = null; }
+        }
+    }
+}
