@@ -15,7 +15,7 @@ namespace CalreNor
     public class CalreNor
     {
         // Objects...
-        protected LogWriter log;
+        protected LogWriter log = new LogWriter();
         private Schedule Sch_Prop = new Schedule();
         private FTPClient objFtp = new FTPClient();
         private List<Files_List> lstFiles = new List<Files_List>();
@@ -716,9 +716,6 @@ namespace CalreNor
             {
                 log.WriteLog("Excp(get_Files_List) - " + Excp.Message.ToString(), LOG3, DEBUG_LOG, "SP");
             }
-            // Clearing the audit table here means the set loop calling this reads Rows from a null
-            // table after the first KLV file pass. The outer catch then ends that loop.
-            dtBackupAuditInfo = null;
         }
 
         /// <summary>
@@ -1581,7 +1578,7 @@ namespace CalreNor
                     // anything. A count of zero means nothing of that extension remains, so the
                     // server folder can go.
                     qryStmt = " SELECT COUNT(*) FROM [CATALOG] " +
-                              " WHERE [SubFolder] LIKE '//" + Escape_Quotes(sXt) + "*'" +
+                              " WHERE [SubFolder] LIKE '//" + Escape_Quotes(sXt) + (DBConn.DB_Type == 0 ? "*'" : "%'") +
                               "   AND SetNameID = " + BackupSet_Info.SetNameID;
                     log.WriteLog("QUERY     : " + qryStmt, LOG3, DEBUG_LOG, "SP");
                     iCount = CalreNorDAL.get_Count(qryStmt);
@@ -1881,13 +1878,13 @@ namespace CalreNor
                                     if (sBS_Filepath == sFilepath)   // File path
                                     {
                                         // Both paths match
-                                        if (sType == "1") // Unmarked/Excluded
+                                        if (sStatus == "1") // Unmarked/Excluded
                                         {
                                             log.WriteLog("File is unmarked(excluded) - " + sFilepath, LOG3, DEBUG_LOG, "SP");
                                             bRet = true;
                                             break;
                                         }
-                                        else if (sType == "2") // Marked/Included - do nothing
+                                        else if (sStatus == "2") // Marked/Included - do nothing
                                         {
                                             log.WriteLog("File is marked(included) - " + sFilepath, LOG3, DEBUG_LOG, "SP");
                                             bRet = false;
@@ -1917,14 +1914,14 @@ namespace CalreNor
                                     if ((sBS_Folder.Length <= sF_Folder.Length) && (sF_Folder.Contains(sBS_Folder)))
                                     {
                                         log.WriteLog("Case - 1", LOG3, DEBUG_LOG, "SP");
-                                        if (sType == "1") // Unmarked/Excluded
+                                        if (sStatus == "1") // Unmarked/Excluded
                                         {
                                             // match found folder
                                             log.WriteLog("Folder is unmarked(excluded) - " + sFilepath, LOG3, DEBUG_LOG, "SP");
                                             bRet = true;
                                             break;
                                         }
-                                        else if (sType == "2") // Marked/Included - do nothing
+                                        else if (sStatus == "2") // Marked/Included - do nothing
                                         {
                                             // match found folder
                                             log.WriteLog("Folder is marked(included) - " + sFilepath, LOG3, DEBUG_LOG, "SP");
@@ -2205,7 +2202,9 @@ namespace CalreNor
         {
             // This only resolves the system drive root and writes nothing, so the debug calls
             // before the log exists have no effect.
-            string sSystemDrive = System.IO.Path.GetPathRoot(System.Environment.SystemDirectory);
+            // Mono gives an empty SystemDirectory, whose GetPathRoot throws and ended the constructor
+            // before Load_Registry; with the separator added the root is the same on Windows.
+            string sSystemDrive = System.IO.Path.GetPathRoot(System.Environment.SystemDirectory + @"\");
         }
 
         /// <summary>

@@ -14,10 +14,10 @@ namespace CalreNor
     public class CalreNorDAL
     {
         /// <summary>
-        /// Used by delete_Entry and get_Count to record errors. It is never assigned in this class,
-        /// so those catch blocks rely on it being set elsewhere before they run.
+        /// Used by delete_Entry and get_Count to record errors. It was never assigned, so those
+        /// catch blocks threw a NullReferenceException to the purge instead of returning 0.
         /// </summary>
-        private static LogWriter log;
+        private static LogWriter log = new LogWriter();
 
         /*
          * Function :   get_Data()
