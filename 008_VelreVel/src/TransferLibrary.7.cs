@@ -482,7 +482,7 @@ namespace VelreVel
                                         WriteLogFile("ConnectToServer(). --> sEncryptedPass : ****", 0, 1);
                                         WriteLogFile("ConnectToServer(). --> itPosKey : 1", 0, 1);
                                     }
-                                    Login(strURL, intPort, strPrefix, strSuffix, sAccount, ref bOKToRun);
+                                    bReturn = Login(strURL, intPort, strPrefix, strSuffix, sAccount, ref bOKToRun);
                                 }
                                 else
                                 {
@@ -536,7 +536,7 @@ namespace VelreVel
                                             WriteLogFile("ConnectToServer(). --> itPosKey : 2", 0, 1);
                                         }
 
-                                        Login(strURL, intPort, sFinalLogin, sFinalPassword, sAccount, ref bOKToRun);
+                                        bReturn = Login(strURL, intPort, sFinalLogin, sFinalPassword, sAccount, ref bOKToRun);
                                     }
                                     else if (intPosKey < 0)
                                     {
@@ -544,7 +544,7 @@ namespace VelreVel
                                         {
                                             WriteLogFile("ConnectToServer(). --> itPosKey : 3", 0, 1);
                                         }
-                                        Login(strURL, intPort, sFinalLogin, sFinalPassword, sAccount, ref bOKToRun);
+                                        bReturn = Login(strURL, intPort, sFinalLogin, sFinalPassword, sAccount, ref bOKToRun);
                                     }
                                 }
 
@@ -555,7 +555,7 @@ namespace VelreVel
                                 {
                                     WriteLogFile("ConnectToServer(). --> itPosKey : 4", 0, 1);
                                 }
-                                Login(strURL, intPort, sFinalLogin, sFinalPassword, sAccount, ref bOKToRun);
+                                bReturn = Login(strURL, intPort, sFinalLogin, sFinalPassword, sAccount, ref bOKToRun);
                             }
                         }
                         else
@@ -574,7 +574,7 @@ namespace VelreVel
                             {
                                 WriteLogFile("ConnectToServer(). --> itPosKey : 5", 0, 1);
                             }
-                            Login(strURL, intPort, sFinalLogin, sFinalPassword);
+                            bReturn = Login(strURL, intPort, sFinalLogin, sFinalPassword);
                         }
                     }
                     else
@@ -594,13 +594,13 @@ namespace VelreVel
                         {
                             WriteLogFile("ConnectToServer(). --> itPosKey : 6", 0, 1);
                         }
-                        Login(strURL, intPort, sFinalLogin, sFinalPassword);
+                        bReturn = Login(strURL, intPort, sFinalLogin, sFinalPassword);
                     }
 
                     //GET DIRECTORY
                     sFTPDirectory = "/";
 
-                    if (sFTPDirectory != "")
+                    if (sFTPDirectory != "" && bReturn)
                     {
                         bReturn = true;
                         intConnectAttempt = 0;

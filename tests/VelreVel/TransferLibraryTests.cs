@@ -13,7 +13,7 @@ namespace Tests.VelreVel
     {
         public readonly int Port;
         public readonly string Root;
-        private readonly Process server;
+        private Process server;
 
         public FtpServerFixture()
         {
@@ -23,6 +23,19 @@ namespace Tests.VelreVel
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            Start();
+        }
+
+        /// <summary>Stops the server and starts it again on the same port: every open connection is dropped.</summary>
+        public void Restart()
+        {
+            server.Kill();
+            server.WaitForExit(5000);
+            Start();
+        }
+
+        private void Start()
+        {
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FtpServer.exe");
             server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" port=" + Port + " root=\"" + Path.Combine(Root, "ftp") +
                 "\" user=backup;backup;backup user=held;held;held;531") { UseShellExecute = false, RedirectStandardOutput = true });
@@ -62,6 +75,14 @@ namespace Tests.VelreVel
             return path;
         }
 
+        private string ServerFile(string path, string text)
+        {
+            string full = Path.Combine(srv.Root, "ftp", path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            File.WriteAllText(full, text);
+            return full;
+        }
+
         [Fact]
         public void ConnectHSFTP_logs_in_with_the_encrypted_login()
         {
@@ -76,7 +97,17 @@ namespace Tests.VelreVel
         {
             var t = Client(url: "127.0.0.1:1;127.0.0.1:" + srv.Port);
             Assert.True(t.ConnectHSFTP());
+            Assert.Equal(srv.Port.ToString(), t.ST_Port);
             t.DisConnectFTP();
+        }
+
+        [Fact]
+        public void A_wrong_password_is_refused()
+        {
+            var t = Client();
+            t.Password = "wrong";
+            Assert.False(t.ConnectHSFTP());
+            Assert.Equal("530 Login incorrect.", t.TC_ServerQuotaError);
         }
 
         [Fact]
@@ -86,7 +117,7 @@ namespace Tests.VelreVel
             var t = Client("held");
             t.sCulturePath = ini;
             t.sCulture = "Deutsch";
-            t.ConnectHSFTP();
+            Assert.False(t.ConnectHSFTP());
             Assert.Equal("531 Account Suspended.", t.ST_ServerQuotaError);
             Assert.Equal("Konto gesperrt", t.ST_ServerQuotaErrdisplay);
         }
@@ -106,6 +137,48 @@ namespace Tests.VelreVel
         }
 
         [Fact]
+        public void TC_TransferFiletoServer_stores_with_the_extension_and_TC_VerifyFileinServer_checks_the_size()
+        {
+            var t = Client();
+            t.ST_FileExt = "1";
+            Assert.True(t.ConnectHSFTP());
+            t.DoMakeDirectory("tc");
+            string file = LocalFile("d.txt", "twelve bytes");
+            Assert.True(t.TC_TransferFiletoServer(file, "tc", "d.txt", 0, 60, file, 12));
+            Assert.Equal("twelve bytes", File.ReadAllText(Path.Combine(srv.Root, "ftp", "tc", "d.txt1")));
+            Assert.True(t.TC_VerifyFileinServer("tc", "d.txt1", 12));
+            Assert.False(t.TC_VerifyFileinServer("tc", "d.txt1", 13));
+            Assert.Equal("File not exist in server.", t.sync_Errormsg);
+            t.DisConnectFTP();
+        }
+
+        [Fact]
+        public void An_upload_resumes_at_the_size_already_on_the_server()
+        {
+            var t = Client();
+            Assert.True(t.ConnectHSFTP());
+            string remote = ServerFile("rs/r.txt", "XXXXX");
+            string file = LocalFile("r.txt", "hello world");
+            Assert.True(t.TransferFiletoServer(file, "rs", "r.txt", 0, 60, file, 11));
+            Assert.Equal("XXXXX world", File.ReadAllText(remote));
+            t.DisConnectFTP();
+        }
+
+        [Fact]
+        public void An_upload_after_a_dropped_connection_is_retried_on_a_new_login()
+        {
+            var t = Client();
+            Assert.True(t.ConnectHSFTP());
+            t.DoMakeDirectory("drop");
+            srv.Restart();
+            string file = LocalFile("e.txt", "sent again");
+            Assert.True(t.TransferFiletoServer(file, "drop", "e.txt", 0, 60, file, 10));
+            Assert.Equal("sent again", File.ReadAllText(Path.Combine(srv.Root, "ftp", "drop", "e.txt")));
+            Assert.True(t.IsFTPConnected());
+            t.DisConnectFTP();
+        }
+
+        [Fact]
         public void Rename_list_download_and_delete_on_the_server()
         {
             var t = Client();
@@ -115,13 +188,63 @@ namespace Tests.VelreVel
             Assert.True(t.TransferFiletoServer(file, "ops", "b.txt", 0, 60, file, 10));
             Assert.True(t.sync_RenameFileinServer("ops", "b.txt", "c.txt"));
             Assert.Contains(t.sync_GetServerFiles("ops", true, true), f => f.Name == "c.txt" && f.Size == 10);
+            Assert.Contains(t.sync_GetServerFolders(), f => f.Name == "ops");
             string back = Path.Combine(srv.Root, "c.txt");
             Assert.True(t.TC_DownloadFileinServer("ops", "c.txt", back));
             Assert.Equal("restore me", File.ReadAllText(back));
             Assert.True(t.sync_DeleteFileinServer("ops", "c.txt"));
             Assert.False(File.Exists(Path.Combine(srv.Root, "ftp", "ops", "c.txt")));
+            Assert.False(t.TC_DeleteFileinServer("ops", "c.txt"));
             Assert.True(t.sync_DeleteFolderinServer("ops"));
             Assert.False(Directory.Exists(Path.Combine(srv.Root, "ftp", "ops")));
+            t.DisConnectFTP();
+        }
+
+        [Fact]
+        public void sync_DeleteFolderinServerSync_keeps_a_folder_that_holds_a_base_backup()
+        {
+            var t = Client();
+            Assert.True(t.ConnectHSFTP());
+            string b = ServerFile("b1/backup!c}(B).b1", "base");
+            ServerFile("b1/f.dat1", "data");
+            Assert.False(t.sync_DeleteFolderinServerSync("b1"));
+            Assert.True(File.Exists(b));
+            File.Delete(b);
+            Assert.True(t.sync_DeleteFolderinServerSync("b1"));
+            Assert.False(Directory.Exists(Path.GetDirectoryName(b)));
+            t.DisConnectFTP();
+        }
+
+        [Fact]
+        public void GetServerLatestFolder_records_the_recovery_database_of_DR_ini()
+        {
+            var t = Client();
+            t.MDBPath = Path.Combine(srv.Root, "mdb");
+            Directory.CreateDirectory(t.MDBPath);
+            ServerFile("DR.ini", "[DR]\r\nSubFolder=0425\r\nPatchDB=False\r\nBaseMDB=0425/base.mdb\r\nLastUpdated=2026-12-01 10:00\r\n");
+            ServerFile("0425/base.mdb", "catalog");
+            Assert.True(t.ConnectHSFTP());
+            Assert.Equal("0425", t.GetServerLatestFolder());
+            var ini = new INIFile(Path.Combine(t.MDBPath, "Database.ini"));
+            Assert.Equal("Completed", ini.IniReadValue("Database", "Status"));
+            Assert.Equal("base.mdb", ini.IniReadValue("Database", "LatestMDB"));
+            Assert.Equal("7", ini.IniReadValue("Database", "FileSize"));
+            Assert.False(File.Exists(Path.Combine(t.MDBPath, "DR.ini")));
+            t.DisConnectFTP();
+        }
+
+        [Fact]
+        public void The_session_info_file_goes_up_is_checked_and_comes_back()
+        {
+            var t = Client();
+            Assert.True(t.ConnectHSFTP());
+            string local = LocalFile("%session$info.ini", "[Session]\r\nRcdID=42\r\n");
+            Assert.True(t.SendSessionInfo(local, "%session$info.ini"));
+            Assert.True(t.CheckSessionInfo("%session$info.ini"));
+            Assert.False(t.CheckSessionInfo("none.ini"));
+            string back = Path.Combine(srv.Root, "back.ini");
+            Assert.True(t.DownloadSessionInfo("%session$info.ini", back));
+            Assert.Equal(File.ReadAllText(local), File.ReadAllText(back));
             t.DisConnectFTP();
         }
     }
