@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Com.Vellelio.RbComp;
-using Com.Vellelio.RbComp.Plugins.TransferPlugins;  // For RB Transfer.
 
 namespace ScanLibrary
 {

@@ -4,8 +4,6 @@ using System.Collections;
 using System.Diagnostics;
 using System.ServiceProcess;
 using Microsoft.Win32;
-using BCMDM;
-using cRBStam;
 using rbCompress;
 
 namespace ScanLibrary

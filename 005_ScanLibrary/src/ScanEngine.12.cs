@@ -159,7 +159,7 @@ namespace ScanLibrary
 
 							if (bCanceled)
 							{
-								vssLib.CancelBackup();
+								vssLib?.CancelBackup();
 								mcPrepSet.VssOpenFileBackupFinished = true;
 								mcPrepSet.VssFileCopyErrorCount =
 									mcPrepSet.VssRequiredFileCount;

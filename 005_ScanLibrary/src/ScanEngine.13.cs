@@ -12,7 +12,6 @@ namespace ScanLibrary
     using Microsoft.Win32;
     using rbCompress;
     using rbstam;
-    using RemExchClient;
     using System.ServiceProcess;
     using Xceed.FileSystem;
 
@@ -1020,7 +1019,7 @@ namespace ScanLibrary
         /// </summary>
         public void Initiate_TempDB_Connection()
         {
-            this._DBFullPath = ScanEngine.AppendBS(this.sdbPath_MDB) + this.sdbName_MDB;
+            this._DBFullPath = ScanEngine.AppendBS(this.DBPath_MDB) + this.DBName_MDB;
             if (this.strNpLog == "Prep-DB" || this.strNpLog == "PrepP" || this.strNpLog == "True")
             {
                 clsLog.WriteLog("[Debug-Prep] - Initiate_TempDB_Connection: Begin", 0, 2);

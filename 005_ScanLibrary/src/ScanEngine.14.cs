@@ -6,38 +6,24 @@ using System.Threading.Tasks;
 
 using System.Data.SqlClient;
 using Microsoft.Win32;
-using NorreLin;
-using DataAccess;
-using VssHelpers;
-using Xceed.Compression.Formats;
 using Xceed.FileSystem;
 using Xceed.Zip;
 using Xceed.Compression;
-using VaultLibrary;
-using static VaultLibrary.ProcessUsingMicrosoft;
-using static VaultLibrary.Process_SevenZip;
 
 using System.Data.Common;
 
 using ScanLibrary;
-using Vault.Client.V3_1_1638;
 
-using rbAPI;
 
 using RemoteExchClient;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Security.Principal;
-using Policies;
-using QueueLibrary;
 using System.Timers;
 using System.ServiceProcess;
 using System.Security.Cryptography;
-using rbDataAccessLibrary;
 
 using Microsoft.VisualBasic.Devices;
-using rbCommon;
-using rbClientLibrary;
 
 namespace ScanLibrary
 {
@@ -58,7 +44,7 @@ namespace ScanLibrary
                 sMPStatus = "Running";
 
                 if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
-                    clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed: sBackupProgressStatus --> " + sBackupProgressStatus.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                    clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed: sBackupProgressStatus --> " + sBackupProgressStatus.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
 
                 // DestCount holds whatever the last getDestinationPathOnlyCompression call left.
                 // The drive check runs only when one local, cloud or C2D destination is written to
@@ -77,7 +63,7 @@ namespace ScanLibrary
                             // Setting Cancel here makes the status test below skip compression for
                             // this call and for every later call.
                             sBackupProgressStatus = "Cancel";
-                            clsLog.WriteLog("WARN: Destination drive [" + sDriveLetter + "] for " + LocalPath.ToString() + " not found or inaccessible ", (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_1);
+                            clsLog.WriteLog("WARN: Destination drive [" + sDriveLetter + "] for " + LocalPath.ToString() + " not found or inaccessible ", (int)clsLog.LogLevels.Level_1, (int)clsLog.LogTypes.File);
                         }
                     }
                     else if (bIsCloudTrans == true)
@@ -87,7 +73,7 @@ namespace ScanLibrary
                         {
                             bIsDriveMissing = true;
                             sBackupProgressStatus = "Cancel";
-                            clsLog.WriteLog("WARN: Destination drive [" + sDriveLetter + "] for " + CloudPath.ToString() + " not found or inaccessible ", (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_1);
+                            clsLog.WriteLog("WARN: Destination drive [" + sDriveLetter + "] for " + CloudPath.ToString() + " not found or inaccessible ", (int)clsLog.LogLevels.Level_1, (int)clsLog.LogTypes.File);
                         }
                     }
                     else if (bIsC2DTrans == true)
@@ -97,15 +83,15 @@ namespace ScanLibrary
                         {
                             bIsDriveMissing = true;
                             sBackupProgressStatus = "Cancel";
-                            clsLog.WriteLog("WARN: Destination drive [" + sDriveLetter + "] for " + TempPathLocation_C2D.ToString() + " not found or inaccessible ", (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_1);
+                            clsLog.WriteLog("WARN: Destination drive [" + sDriveLetter + "] for " + TempPathLocation_C2D.ToString() + " not found or inaccessible ", (int)clsLog.LogLevels.Level_1, (int)clsLog.LogTypes.File);
                         }
                     }                    
                 }
 
                 if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
                 {
-                    clsLog.WriteLog("ParallelProcess_Xceed() --> sBackupProgressStatus : " + sBackupProgressStatus, (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
-                    clsLog.WriteLog("ParallelProcess_Xceed() --> bIsPausePrepration : " + bIsPausePrepration.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                    clsLog.WriteLog("ParallelProcess_Xceed() --> sBackupProgressStatus : " + sBackupProgressStatus, (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
+                    clsLog.WriteLog("ParallelProcess_Xceed() --> bIsPausePrepration : " + bIsPausePrepration.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
                 }
 
                 // A cancelled run does no work and only sets bTransTmr.
@@ -133,13 +119,13 @@ namespace ScanLibrary
                         {
                             try
                             {
-                                clsLog.WriteLog("[DELETING VSS FILE] " + currItem.VssOriginalFilename, (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_0);
+                                clsLog.WriteLog("[DELETING VSS FILE] " + currItem.VssOriginalFilename, (int)clsLog.LogLevels.Level_0, (int)clsLog.LogTypes.File);
                                 if (File.Exists(currItem.VssOriginalFilename))
                                     File.Delete(currItem.VssOriginalFilename);
                             }
                             catch (Exception ex)
                             {
-                                clsLog.WriteLog("[DEBUG] Error in vss file deletion, excp: " + ex.Message, (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_1);
+                                clsLog.WriteLog("[DEBUG] Error in vss file deletion, excp: " + ex.Message, (int)clsLog.LogLevels.Level_1, (int)clsLog.LogTypes.File);
                             }
                         }
 
@@ -161,9 +147,9 @@ namespace ScanLibrary
                                 sSubFolderforCompress = currItem.SubFolder.ToString();
 
                                 if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
-                                    clsLog.WriteLog("[Debug-Prep] - currItem.EncryptMethod = " + currItem.EncryptMethod.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                                    clsLog.WriteLog("[Debug-Prep] - currItem.EncryptMethod = " + currItem.EncryptMethod.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
 
-                                clsLog.WriteLog("PREPARE    : " + currItem.OriginalName.ToString(), (int)clsLog.LogTypes.Backup, (int)clsLog.LogLevels.Level_1);
+                                clsLog.WriteLog("PREPARE    : " + currItem.OriginalName.ToString(), (int)clsLog.LogLevels.Level_1, (int)clsLog.LogTypes.Backup);
 
                                 try
                                 {
@@ -172,7 +158,7 @@ namespace ScanLibrary
                                     // so they do not all start at once.
                                     int randomNumber = ParallelRandom.Next(1500, 2000);
                                     if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
-                                        clsLog.WriteLog("Parallel Process Random Number1 : " + randomNumber.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_0);
+                                        clsLog.WriteLog("Parallel Process Random Number1 : " + randomNumber.ToString(), (int)clsLog.LogLevels.Level_0, (int)clsLog.LogTypes.File);
 
                                     for (int intCount = 0; intCount <= randomNumber; intCount++)
                                     {
@@ -184,14 +170,14 @@ namespace ScanLibrary
                                     randomNumber = randomNumber + 10;
 
                                     if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
-                                        clsLog.WriteLog("Parallel Process Random Number2 : " + randomNumber.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_0);
+                                        clsLog.WriteLog("Parallel Process Random Number2 : " + randomNumber.ToString(), (int)clsLog.LogLevels.Level_0, (int)clsLog.LogTypes.File);
 
                                     Thread.Sleep(randomNumber);
                                     CompressFiles_New(currItem);
                                 }
                                 catch (Exception exc)
                                 {
-                                    clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed - Error CompressFiles_New : " + exc.Message.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_1);
+                                    clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed - Error CompressFiles_New : " + exc.Message.ToString(), (int)clsLog.LogLevels.Level_1, (int)clsLog.LogTypes.File);
                                 }
 
                                 currThreadCount++;
@@ -203,11 +189,11 @@ namespace ScanLibrary
                         }
                         if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
                         {
-                            clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed: IntFileProcess --> " + IntFileProcess.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
-                            clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed: currItem.OriginalSize --> " + currItem.OriginalSize.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                            clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed: IntFileProcess --> " + IntFileProcess.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
+                            clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed: currItem.OriginalSize --> " + currItem.OriginalSize.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
                         }
                         if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
-                            clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed: currItem.OriginalName --> " + currItem.OriginalName.ToString() + " (" + currItem.OriginalSize.ToString() + ")", (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                            clsLog.WriteLog("[Debug-Prep] - ParallelProcess_Xceed: currItem.OriginalName --> " + currItem.OriginalName.ToString() + " (" + currItem.OriginalSize.ToString() + ")", (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
                     }
                 }
                 else
@@ -220,7 +206,7 @@ namespace ScanLibrary
             catch (Exception ex)
             {
                 sMPStatus = "Error";
-                clsLog.WriteLog("Excp(ParallelProcess_Xceed) => Ex : " + ex.Message.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                clsLog.WriteLog("Excp(ParallelProcess_Xceed) => Ex : " + ex.Message.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
             }
         }
 
@@ -234,7 +220,7 @@ namespace ScanLibrary
             }
             catch (Exception exe)
             {
-                clsLog.WriteLog("Excp(MultiProcessor) => Ex : " + exe.Message.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                clsLog.WriteLog("Excp(MultiProcessor) => Ex : " + exe.Message.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
             }
         }
 
@@ -248,7 +234,7 @@ namespace ScanLibrary
             }
             catch (Exception exe)
             {
-                clsLog.WriteLog("Excp(MultiProcessor_Xceed) => Ex : " + exe.Message.ToString(), (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                clsLog.WriteLog("Excp(MultiProcessor_Xceed) => Ex : " + exe.Message.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
             }
         }
 
@@ -263,7 +249,7 @@ namespace ScanLibrary
             DestCount = 0;
 
             if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
-                clsLog.WriteLog("getDestinationPathOnlyCompression - Begin", (int)clsLog.LogTypes.Backup, (int)clsLog.LogLevels.Level_2);
+                clsLog.WriteLog("getDestinationPathOnlyCompression - Begin", (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.Backup);
 
             string retStr = "";
 
@@ -312,15 +298,15 @@ namespace ScanLibrary
 
                 if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
                 {
-                    clsLog.WriteLog("getDestinationPathOnlyCompression - DestCount = " + DestCount.ToString(), (int)clsLog.LogTypes.Backup, (int)clsLog.LogLevels.Level_2);
-                    clsLog.WriteLog("getDestinationPathOnlyCompression - Destination Location = " + retStr.ToString(), (int)clsLog.LogTypes.Backup, (int)clsLog.LogLevels.Level_2);
+                    clsLog.WriteLog("getDestinationPathOnlyCompression - DestCount = " + DestCount.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.Backup);
+                    clsLog.WriteLog("getDestinationPathOnlyCompression - Destination Location = " + retStr.ToString(), (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.Backup);
                 }
 
                 return retStr;
             }
             catch (Exception ex)
             {
-                clsLog.WriteLog("Error in getDestinationPathOnlyCompression(), excp = " + ex.Message, (int)clsLog.LogTypes.File, (int)clsLog.LogLevels.Level_2);
+                clsLog.WriteLog("Error in getDestinationPathOnlyCompression(), excp = " + ex.Message, (int)clsLog.LogLevels.Level_2, (int)clsLog.LogTypes.File);
                 return retStr;
             }
         }

@@ -79,8 +79,8 @@ namespace ScanLibrary
 
                     // With more than one destination, each enabled destination is checked and none
                     // of them cancels on its own. Only driveCheckFailed decides at the end. A
-                    // reachable drive clears the flag and a missing cloud or copy-to-disk drive
-                    // leaves it as it was, so the outcome follows the last destination checked.
+                    // reachable drive clears the flag and a missing one sets it, so the outcome
+                    // follows the last destination checked.
                     if (DestCount > 1 && !bIsServerTrans)
                     {
                         if (bIsLocalTrans == true)
@@ -102,8 +102,7 @@ namespace ScanLibrary
                             if (Directory.Exists(drive) == false)
                             {
                                 clsLog.WriteLog("WARN: Destination drive [" + drive + "] for CloudService Path not found or inaccessible ", 0, 1);
-                                if (driveCheckFailed == false) driveCheckFailed = false;
-                                else driveCheckFailed = true;
+                                driveCheckFailed = true;
                             }
                             else
                             {
@@ -116,8 +115,7 @@ namespace ScanLibrary
                             if (Directory.Exists(drive) == false)
                             {
                                 clsLog.WriteLog("WARN: Destination drive [" + drive + "] for Copy-to-Disk Path not found or inaccessible ", 0, 1);
-                                if (driveCheckFailed == false) driveCheckFailed = false;
-                                else driveCheckFailed = true;
+                                driveCheckFailed = true;
                             }
                             else
                             {
@@ -553,7 +551,7 @@ namespace ScanLibrary
                                             {
                                                 try
                                                 {
-                                                    if (objExistSplit.Rows.Count > 0 && !IsServerTrans)
+                                                    if (objExistSplit.Rows.Count > 0 && !bIsServerTrans)
                                                     {
                                                         //Insert Into Source
                                                         for (int j1 = 0; j1 < objExistSplit.Rows.Count; j1++)
@@ -572,7 +570,7 @@ namespace ScanLibrary
 
                                                 try
                                                 {
-                                                    if (objExistSplit.Rows.Count > 0 && !IsServerTrans)
+                                                    if (objExistSplit.Rows.Count > 0 && !bIsServerTrans)
                                                     {
                                                         // If even one split row fails to copy, the temp rows
                                                         // are kept, so no split part is lost from both
@@ -594,7 +592,7 @@ namespace ScanLibrary
                                                 {
                                                     if (!string.IsNullOrEmpty(czip.SplitTemp))
                                                     {
-                                                        if (!IsServerTrans)
+                                                        if (!bIsServerTrans)
                                                         {
                                                             if (Directory.Exists(czip.SplitTemp))
                                                             {
@@ -1056,7 +1054,7 @@ namespace ScanLibrary
                                             {
                                                 try
                                                 {
-                                                    if (objExistSplit.Rows.Count > 0 && !IsServerTrans)
+                                                    if (objExistSplit.Rows.Count > 0 && !bIsServerTrans)
                                                     {
                                                         //Insert Into Source
                                                         for (int j1 = 0; j1 < objExistSplit.Rows.Count; j1++)
@@ -1075,7 +1073,7 @@ namespace ScanLibrary
 
                                                 try
                                                 {
-                                                    if (objExistSplit.Rows.Count > 0 && !IsServerTrans)
+                                                    if (objExistSplit.Rows.Count > 0 && !bIsServerTrans)
                                                     {
                                                         if (objExistSplit.Rows.Count == Splitcount)
                                                         {
@@ -1094,7 +1092,7 @@ namespace ScanLibrary
                                                 {
                                                     if (!string.IsNullOrEmpty(czip.SplitTemp))
                                                     {
-                                                        if (!IsServerTrans)
+                                                        if (!bIsServerTrans)
                                                         {
                                                             if (Directory.Exists(czip.SplitTemp))
                                                             {

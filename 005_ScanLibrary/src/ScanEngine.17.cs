@@ -4,13 +4,11 @@ using System.Data;
 using System.Data.SqlClient;
 using System.ServiceProcess;
 using System.Data.OleDb;
-using RBCommon;
 using ScanLibrary;
 using System.Data.Common;
 using System.Runtime.CompilerServices;
 using System.Timers;
 using Delimon.Win32.IO;
-using RbTransferPlugins;
 using System.IO.MemoryMappedFiles;
 using System.Net.NetworkInformation;
 
@@ -173,7 +171,7 @@ namespace ScanLibrary
                 czip.FileCount = CompItem.FileCount;
 
                 /// Database filename is used for - all modifications made for CPM
-                string strDbName = sActive_TransDB_Name.Substring(0, sActive_TransDB_Name.LastIndexOf('.'));
+                string strDbName = Active_TransDB_Name.Substring(0, Active_TransDB_Name.LastIndexOf('.'));
 
                 /// If encryption method=10 (No Encryption and No Compression)
                 if (intEncryptMethod == 10)
@@ -218,7 +216,7 @@ namespace ScanLibrary
                 {
                     if (CompItem.Split == true)
                     {
-                        clsLog.WriteLog("DESTINATION FILE NAME[1]  = " + sActive_TransDB_Name.ToString(), 0, 2);
+                        clsLog.WriteLog("DESTINATION FILE NAME[1]  = " + Active_TransDB_Name.ToString(), 0, 2);
                         string strSplitDbName = strDbName + "-" + CompItem.CatID;
                         czip.Destination = AppendBS(TempPath) + AppendBS("split") + AppendBS(strSplitDbName) + CompItem.CompressedName;
                         czip.SplitTemp = AppendBS(TempPath) + AppendBS("split") + AppendBS(strSplitDbName);

@@ -173,7 +173,7 @@ namespace ScanLibrary
 					// Only the S3 and Google Drive paths stage through TempPath\Cache. The cache
 					// copy is deleted once the uploads have been tried, whether they succeeded or
 					// not.
-					if (IsServerTrans == false) {
+					if (bIsServerTrans == false) {
 						string origfilenamewithpath = "";
 						//s3
 						if (IsS3Transfer || IsGoogleDriveTransfer || IsOneDriveTransfer) {
@@ -211,9 +211,9 @@ namespace ScanLibrary
 							// upload and are shared by every instance of the plugin.
 							rbTransferPlugins.rbTransferPlugin.ClientVersion = strVersion;
 							rbTransferPlugins.rbTransferPlugin.DebugLog = clsLog.strPrepLog;
-							rbTransferPlugins.rbTransferPlugin.BackupLog = BackupLog;
-							rbTransferPlugins.rbTransferPlugin.SessionLog = SessionLog;
-							rbTransferPlugins.rbTransferPlugin.LogLevel = LogLevel;
+							rbTransferPlugins.rbTransferPlugin.BackupLog = strBackupLog;
+							rbTransferPlugins.rbTransferPlugin.SessionLog = strSessionLog;
+							rbTransferPlugins.rbTransferPlugin.LogLevel = intLogLevel;
 							rbTransferPlugins.rbTransferPlugin.LogSize = clsLog.dblLogSize;
 
 							rbTransferPlugins.rbTransferPlugin.rbAWSAccessKey = rbAWSAccessKey;
@@ -250,9 +250,9 @@ namespace ScanLibrary
 
 							rbTransferPlugins.rbTransferPlugin.ClientVersion = strVersion;
 							rbTransferPlugins.rbTransferPlugin.DebugLog = clsLog.strPrepLog;
-							rbTransferPlugins.rbTransferPlugin.BackupLog = BackupLog;
-							rbTransferPlugins.rbTransferPlugin.SessionLog = SessionLog;
-							rbTransferPlugins.rbTransferPlugin.LogLevel = LogLevel;
+							rbTransferPlugins.rbTransferPlugin.BackupLog = strBackupLog;
+							rbTransferPlugins.rbTransferPlugin.SessionLog = strSessionLog;
+							rbTransferPlugins.rbTransferPlugin.LogLevel = intLogLevel;
 							rbTransferPlugins.rbTransferPlugin.LogSize = clsLog.dblLogSize;
 							rbTransferPlugins.rbTransferPlugin.GoogleDriveJasonName = GoogleDriveJasonName;
 

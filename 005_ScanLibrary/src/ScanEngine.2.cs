@@ -13,14 +13,10 @@ using System.ServiceProcess;
 using System.Diagnostics;
 using System.Linq;
 using System.Security.Principal;
-using Delimon.Win32.IO.Support;
 using Delimon.Win32.IO;
-using Delimon.Win32.IO.IsolatedStorage;
 using Xceed.FileSystem;
 using Xceed.Compression;
 using Xceed.Zip;
-using ScanLibrary.ExchangeEngine.PSTExporter;
-using ScanDatabaseLibrary;
 
 namespace ScanLibrary
 {
@@ -70,7 +66,7 @@ namespace ScanLibrary
                         clsLog.WriteLog("Calling InsertCatalogforPerpBatch_MDB()...sTempDBName = " + sTempDBName.ToString(), (int)enTrace.Detail, (int)enModule.ScanDll);
                         clsLog.WriteLog("Calling InsertCatalogforPerpBatch_MDB()...DB_Path = " + DB_Path.ToString(), (int)enTrace.Detail, (int)enModule.ScanDll);
                         clsLog.WriteLog("Calling InsertCatalogforPerpBatch_MDB()...IsScanCompleted = " + IsScanCompleted.ToString(), (int)enTrace.Detail, (int)enModule.ScanDll);
-                        clsLog.WriteLog("Calling InsertCatalogforPerpBatch_MDB()...bIsResumeLast = " + bIsResumeLast.ToString(), (int)enTrace.Detail, (int)enModule.ScanDll);
+                        clsLog.WriteLog("Calling InsertCatalogforPerpBatch_MDB()...IsResumeLast = " + IsResumeLast.ToString(), (int)enTrace.Detail, (int)enModule.ScanDll);
                     }
 
                     // TFS-488 : Sept-27-2017 incremental values of bytes prepared were accumulating into lngBytesPrepared

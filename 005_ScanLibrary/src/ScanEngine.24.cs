@@ -69,7 +69,7 @@ namespace ScanLibrary
                         }
                         else
                         {
-                            bResult = true;
+                            bResult = false;
                         }
                         oda.Dispose();
                     }

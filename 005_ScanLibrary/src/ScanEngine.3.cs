@@ -6,7 +6,6 @@ using System.IO;
 using System.Security.Cryptography;
 using DBModule;
 using VssLibrary;
-using VssEngineInterface;
 using Microsoft.VisualBasic;
 using System.Linq;
 

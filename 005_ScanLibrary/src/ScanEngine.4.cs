@@ -27,8 +27,8 @@ namespace ScanLibrary
             {
                 rbCompress.xzip.BackupType = SBackup_Type;
                 rbCompress.xzip.sFileExtension = SFext;
-                rbCompress.xzip.sPluginType = sBit_Backuptype;
-                rbCompress.xzip.Bit_BackupType = SplgnType;
+                rbCompress.xzip.sPluginType = SplgnType;
+                rbCompress.xzip.Bit_BackupType = sBit_Backuptype;
                 rbCompress.xzip.sFileCount = FileCount;
                 rbCompress.xzip.ChunkSize = ChunkSize;
             }
@@ -115,19 +115,19 @@ namespace ScanLibrary
 
             try
             {
-                strLocalPath = regBK.GetValue("LocalTransferPath").ToString();
+                LocalPath = regBK.GetValue("LocalTransferPath").ToString();
             }
             catch
             {
-                strLocalPath = "";
+                LocalPath = "";
             }
             try
             {
-                strCloudPath = regBK.GetValue("CSPath").ToString();
+                CloudPath = regBK.GetValue("CSPath").ToString();
             }
             catch
             {
-                strCloudPath = "";
+                CloudPath = "";
             }
 
             string slogSize = string.Empty;
@@ -161,11 +161,11 @@ namespace ScanLibrary
 
             try
             {
-                strAppFolder = regBK.GetValue("ClientDB").ToString();
+                sAppFolder = regBK.GetValue("ClientDB").ToString();
             }
             catch
             {
-                strAppFolder = "";
+                sAppFolder = "";
             }
 
             FileSystemEvents fileEvents = new FileSystemEvents();

@@ -5,9 +5,6 @@ using System.IO;
 using Microsoft.VisualBasic;
 using DBModule;
 using rbCompress;
-using VSSFramework;
-using ShieldLibrary;
-using RBProcess;
 namespace ScanLibrary
 {
     public partial class ScanEngine

@@ -8,10 +8,7 @@ using System.Timers;
 using System.Diagnostics;
 using System.Windows;
 using Microsoft.VisualBasic;
-using VssSDKNet;
-using rbLoggingTransfer;
 using RBDBModule;
-using Configuration;
 using Xceed.FileSystem;
 
 namespace ScanLibrary

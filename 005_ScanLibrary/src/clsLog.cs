@@ -35,7 +35,7 @@ namespace ScanLibrary
         /// Verbose Text logging
         /// </summary>
         /// <param name="strmessage"></param>
-        public static void WriteLog(string strmessage, int nLevel, int LogType)
+        public static void WriteLog(string strmessage, int nLevel = 0, int LogType = 2)
         {
             try
             {
@@ -190,5 +190,29 @@ namespace ScanLibrary
             }
         }
 
+        // The level and log-file names the files pass (their numbers are the ones WriteLog
+        // switches on: level 0 always written, 3 debug detail; type 0 session log, 1 backup log,
+        // 2 verbose scan log, as the plain-number calls beside them write the same messages).
+        public enum LogLevel { LOG_NORMAL = 0, LOG_MAX = 3 }
+        public enum LogType { ERROR = 1, IMPORTANT = 2 }
+        public enum LogLevels { Level_0 = 0, Level_1 = 1, Level_2 = 2 }
+        public enum LogTypes { Backup = 1, File = 2 }
+
+        public static void WriteLog(string strmessage, LOG_LEVELS nLevel, LOG_TYPE LogType)
+        {
+            WriteLog(strmessage, (int)nLevel, (int)LogType);
+        }
+
+    }
+
+    public enum LOG_LEVELS { Error = 0, Info = 1, Debug = 3 }
+    public enum LOG_TYPE { General = 0, Backup = 1, Prep = 2 }
+    public enum enTrace { Detail = 0, Debug = 3 }
+    public enum enModule { ScanEngine = 1, ScanDll = 2 }
+
+    public static class clsLogMessage
+    {
+        public enum LogMessageType { WriteToFileInDetail = 1, WriteToFileDebugEnhance = 3 }
+        public enum LogPriority { Essensial = 1, Critical = 2, NonEssensial = 2 }
     }
 }

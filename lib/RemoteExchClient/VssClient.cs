@@ -18,7 +18,7 @@ namespace RemoteExchClient
     public class VssClient
     {
         volatile bool bRunning, bSuccess, bCancel;
-        string sError = "";
+        protected string sError = "";
 
         public bool isBackupRunning { get { return bRunning; } }
         public bool BackupSuccess { get { return bSuccess; } }
