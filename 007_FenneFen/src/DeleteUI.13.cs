@@ -904,7 +904,7 @@ namespace FenneFen
                     Filters.Restore_Location = "";
                 }
 
-                if (cmbDeleteLocation.SelectedIndex != 2)
+                if (cmbDeleteLocation.SelectedIndex != 7)
                     Filters.HaveDisk_Location = "";
             }
             catch (Exception exp)

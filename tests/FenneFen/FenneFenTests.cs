@@ -226,6 +226,119 @@ namespace Tests.FenneFen
             }
         }
 
+        /// <summary>The delete window with its lists bound as its load does: the sets as BindBackupSets gives them.</summary>
+        static DeleteUI Window()
+        {
+            var form = new DeleteUI();
+            foreach (string picker in new[] { "dtpFrom", "dtpTo" })
+                Get<DateTimePicker>(form, picker).Handle.ToString();     // made as in the shown window: Mono's picker has no Text before
+            Call(form, "BindDate");
+            Call(form, "BindBackupLocation");
+            var sets = Get<ComboBox>(form, "cmbBackupset");
+            sets.ValueMember = "SetID";
+            sets.DisplayMember = "SetName";
+            sets.DataSource = new System.Collections.Generic.List<Set_Names> { new Set_Names { SetID = 0, SetName = "All" }, new Set_Names { SetID = 4, SetName = "Docs" } };
+            return form;
+        }
+
+        /// <summary>Search for *.doc in set Docs, on the local disk, between two dates.</summary>
+        static void Choose(DeleteUI form, DateTime from, DateTime to)
+        {
+            Get<TextBox>(form, "txtSearchString").Text = "*.doc";
+            Get<ComboBox>(form, "cmbBackupset").SelectedIndex = 1;
+            Get<ComboBox>(form, "cmbDeleteLocation").SelectedIndex = 1;
+            Get<ComboBox>(form, "cmbDate").SelectedIndex = 4;
+            Get<DateTimePicker>(form, "dtpFrom").Value = from;
+            Get<DateTimePicker>(form, "dtpTo").Value = to;
+        }
+
+        [Fact]
+        public void Search_FiltersBySetDateRangeAndLocation()
+        {
+            DateTime from = DateTime.Today.AddDays(-30), to = DateTime.Today.AddDays(10);
+            var en = new System.Globalization.CultureInfo("en-US");
+            using (var form = Window())
+            {
+                Choose(form, from, to);
+                string where = (string)Call(form, "get_Filters_Info");
+                Assert.Equal("([FileName] LIKE N'%.doc%') AND  ([SetNameID] = 4) AND  (([DateStamp] >='" + from.ToString(en) + "') AND ([DateStamp] <= '"
+                    + to.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(en) + "')) AND  (SUBSTRING([BackupLocation],2,1)='1') ", where);
+            }
+        }
+
+        [Fact]
+        public void HaveDiskLocation_IsKeptWhenTheSearchStarts()
+        {
+            RKey.HaveDisk_Folder = Path.Combine(Folder, "disk");
+            try
+            {
+                using (var form = Window())
+                {
+                    Get<ComboBox>(form, "cmbDeleteLocation").SelectedIndex = 7;     // HaveDisk: its folder comes from the settings
+                    Call(form, "set_Filter_Variables");
+                    Assert.Equal(7, Filters.Backup_Location);
+                    Assert.Equal(RKey.HaveDisk_Folder, Filters.HaveDisk_Location);
+                }
+            }
+            finally { RKey.HaveDisk_Folder = ""; }
+        }
+
+        [Fact]
+        public void GridRows_AreMarkedForDeleteByTheirCatalogIDs()
+        {
+            var dt = new DataTable();       // the columns of the grid query
+            dt.Columns.Add("Select", typeof(bool));
+            foreach (string c in new[] { "CatID", "Filename", "FullPath", "DateStamp", "PlugIn", "FILES" }) dt.Columns.Add(c);
+            dt.Rows.Add(false, "71", "a.doc", @"C:\d\a.doc", "", "", "a.doc");
+            dt.Rows.Add(false, "72", "b.doc", @"C:\d\b.doc", "", "", "b.doc");
+            dt.Rows.Add(false, "73", "chain", "", "", "RSplit", "");
+            using (var form = Window())
+            {
+                form.Handle.ToString();
+                var grid = Get<SuperGrid>(form, "sgFiles");
+                Call(form, "Grid_Add_Columns");         // bound as the window's grid binder does
+                Call(form, "Add_Header_CheckBox");
+                Application.DoEvents();
+                grid.AutoGenerateColumns = false;
+                grid.SetPagedDataSource(dt, Get<BindingNavigator>(form, "bindingNavigator1"));
+                Manager.Grid_RowClick = false;
+                Get<CheckBox>(form, "checkboxHeader").Checked = true;      // mark all
+                Call(form, "sgFiles_CellContentClick", grid, new DataGridViewCellEventArgs(0, 1));     // then unmark b.doc
+                string log = File.ReadAllText(Manager.LogFile);
+                Assert.Contains("UPDATE [CATALOG] SET [Delete] = -1 WHERE [ID] IN (71,72)", log);
+                Assert.Contains("UPDATE [CATALOG] SET [Delete] = -1 WHERE [BBCatID] IN (73)", log);
+                Assert.Contains("UPDATE [CATALOG] SET [Delete] = 0 WHERE [ID] = 72", log);
+            }
+        }
+
+        [Fact]
+        public void Resume_BringsBackTheFiltersSavedAtDelete()
+        {
+            Filters.ResumeDelete_INI = "ResumeDelete.ini";      // as the window's load names it
+            Filters.ResumeDelete_Section_Name = "Resume";
+            DateTime from = DateTime.Today.AddDays(-30), to = DateTime.Today.AddDays(10);
+            using (var form = Window())
+            {
+                Choose(form, from, to);
+                Get<CheckBox>(form, "chkLatest").Checked = false;
+                Get<CheckBox>(form, "chkExceptLatest").Checked = true;
+                Call(form, "set_Resume_Info");
+            }
+            Assert.True(File.Exists(Path.Combine(Application.StartupPath, "ResumeDelete.ini")));
+            using (var form = Window())
+            {
+                Call(form, "get_Resume_Info");
+                Assert.Equal("*.doc", Get<TextBox>(form, "txtSearchString").Text);
+                Assert.Equal("Docs", Get<ComboBox>(form, "cmbBackupset").Text);
+                Assert.Equal(1, Get<ComboBox>(form, "cmbDeleteLocation").SelectedIndex);
+                Assert.Equal(4, Get<ComboBox>(form, "cmbDate").SelectedIndex);
+                Assert.Equal(from, Get<DateTimePicker>(form, "dtpFrom").Value.Date);
+                Assert.Equal(to, Get<DateTimePicker>(form, "dtpTo").Value.Date);
+                Assert.False(Get<CheckBox>(form, "chkLatest").Checked);
+                Assert.True(Get<CheckBox>(form, "chkExceptLatest").Checked);
+            }
+        }
+
         [Theory]
         [InlineData("000000000000100000000", true)]
         [InlineData("000000000000200000000", true)]
