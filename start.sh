@@ -23,6 +23,8 @@ cp -r settings/registry/. run/registry/
 find run/registry -name values.xml -exec sed -i "s#@ROOT@#$ROOT#g" {} +
 export MONO_REGISTRY_PATH="$ROOT/run/registry"
 export MONO_IOMAP=all
+# The windows take the system drive from %windir%.
+export windir='C:\Windows'
 
 # The backup FTP server stand-in, for the restore and delete programs.
 if [ "$NAME" != DBConvert ]; then

@@ -16,7 +16,6 @@ using CryptoSysAPI;
 using System.Linq;
 using System.Text;
 using RBExch2010;
-using RBSysLib;
 
 
 namespace GarleVik

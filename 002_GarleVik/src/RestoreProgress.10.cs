@@ -8,27 +8,17 @@ using System.Data;
 using System.Data.OleDb;
 using MySql.Data.MySqlClient;
 using Npgsql;
-using RBSecurity;
-using RBSetting;
-using RBR;
 using System.Net.NetworkInformation;
 using System.Management;
-using CompressUtil;
 
 using Microsoft.Win32;
 using ADODB;
 using System.Linq;
 using System.Security.Cryptography;
 using Xceed.Compression;
-using CymeTix;
 
-using GarleVik.Properties;
-using rbInterface;
 using rbInstances;
 using static VelreVel.RBWebClient;
-using RBNetworks;
-using rbRest;
-using rbdrive;
 using VelreVel;
 using static VelreVel.RBOneDrive;
 using static VelreVel.RBBoxDrive;
@@ -41,7 +31,6 @@ using static VelreVel.RBGCSDrive;
 using static VelreVel.RBAzureClass;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
-using rbWeb.Util;
 using System.Security.Policy;
 namespace GarleVik {
     public partial class RestoreProgress : Form {

@@ -16,7 +16,6 @@ using rbhttpdownload;
 using rbInstances;
 using rbsBMR;
 using RBSysLibNet82;
-using RBSysLibNet82.Log;
 using VelreVel;
 using VssLibrary;
 using System.Data.SqlClient;

@@ -15,30 +15,14 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using MySql.Data.MySqlClient;
 using Npgsql;
-using rbCore;
-using rbGlobal;
-using GarleVik.GlobalV1;
-using GarleVik.My;
 using Console = System.Console;
-using rbTransfer;
-using GarleVik.Properties;
-using cbtHook;
 using System.Data.OleDb;
-using diCrSysAPINet;
 using rbsBMR;
 using rbInstances;
 using VssLibrary;
-using WindowsHook;
-using RulesInfo;
 
-using rbRestLib;
 
-using rbRestPlugins;
-using SqlNativeBackup;
-using RBSQLBackup;
 
-using rbOrasBackupLibrary;
-using transaction = rbGlobal.transaction;
 
 
 namespace GarleVik {

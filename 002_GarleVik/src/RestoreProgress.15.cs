@@ -7,11 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Threading;
 using System.Threading.Tasks;
-using RBCommon;
-using RBSecurity;
-using static RBCommon.CommonUtility;
-using static RBCommon.CommonLs;
-using Parameters = RBCommon.Parameters;
 using System.Linq.Expressions;
 
 namespace GarleVik

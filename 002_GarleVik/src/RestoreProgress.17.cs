@@ -13,7 +13,6 @@ using Dart.PowerTCP.Ftp;
 
 using Delimon.Win32.IO;
 
-using RBS.BMR;
 using RBSysLibNet82;
 
 namespace GarleVik

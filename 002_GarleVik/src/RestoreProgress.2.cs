@@ -18,7 +18,6 @@ using System.Timers;
 using Npgsql;
 using MySql.Data.MySqlClient;
 using MySql.Data;
-using MySqlX.XDevAPI.Relational;
 using System.Data.SqlClient;
 
 
@@ -202,10 +201,10 @@ namespace GarleVik
                                 // The default level is set before the read, so a value that fails
                                 // to parse keeps it. Any Int16 is accepted by the cast, even if it
                                 // matches no named level.
-                                Manager.LogLevel = LogLevel.RESTORE_STARTUP_STAGES1;
+                                Manager.LogLevel = (int)LogLevel.RESTORE_STARTUP_STAGES1;
                                 strValue = GetIniFileString(Filters.INI_ConfigDB, "Login", "LogLevel", "3");
                                 if (!string.IsNullOrEmpty(strValue))
-                                    Manager.LogLevel = (LogLevel)Convert.ToInt16(strValue);
+                                    Manager.LogLevel = Convert.ToInt16(strValue);
                                 Manager.WriteLog("LOG_LEVEL(ConfigDB) - " + Manager.LogLevel);
                             }
                             catch { }

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows.Forms;
 using Delimon.Win32.IO;
 using RBSysLibNet82;
-using DriveType = RBSysLibNet82.DriveType;
 
 namespace GarleVik
 {

@@ -10,9 +10,6 @@ namespace GarleVik
     public partial class RestoreProgress : Form
     {
         Thread thMain = null;
-        List<Split_List> SplitRestoreList;
-        List<RestoreList> cRestoreList;
-        private static List<SplitIDs> lstSplitIDs;
 
         /// <summary>
         /// Escapes text for XML as decimal character references: code units below 32, the five
@@ -278,7 +275,7 @@ namespace GarleVik
 
                                         // Chunks are de-duplicated by splitID, so a split shared
                                         // between calls is added once.
-                                        if (SplitRestoreList.Count(x => x.splitID == lngSplitID) == 0)
+                                        if (SplitRestoreList.Count(x => x.SplitID == lngSplitID) == 0)
                                             SplitRestoreList.Add(new Split_List(lngSplitID, strSName, strFName, lngFilesize, lngCID, iRStatus, strGID, strMSID));
                                     }
                                 }
@@ -294,7 +291,7 @@ namespace GarleVik
                                 // SplitRestoreList holds chunks of every catalog loaded so far.
                                 // Any chunk not at Status 1 triggers a download; otherwise the
                                 // entry is marked failed.
-                                if (oChunkList.Count(x => x.Status != 1) > 0)
+                                if (oChunkList.Count(x => x.RStatus != 1) > 0)
                                 {
                                     lock (obj)
                                     {

@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.Security.Cryptography;
-using DiaSym;
-using rba;
 using System.Linq;
 using Delimon.Win32.IO;
 using Microsoft.Win32;

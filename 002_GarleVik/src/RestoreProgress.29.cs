@@ -318,7 +318,7 @@ namespace GarleVik
                                         {
                                             try
                                             {
-                                                string sCopyTo = set_Dest_Path(item);
+                                                string sCopyTo = set_Dest_Path(item, false);
                                                 Manager.WriteLog("SC-1 => " + sLOG + sCopyTo);
 
                                                 try

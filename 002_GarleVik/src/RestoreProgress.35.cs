@@ -12,7 +12,6 @@ using System.Threading;
 using System.Windows.Forms;
 using ADODB;
 using Delimon.Win32.IO;
-using DiCryptSysWrapper;
 using VelreVel;
 using Xceed.FileSystem;
 using Xceed.Zip;

@@ -12,21 +12,12 @@ using System.Security.Principal;
 using System.Data;
 using System.Data.SqlClient;
 using System.Web;
-using MSXML2;
-using DtsRuntimeWrap;
 using Microsoft.Win32;
-using Deltaware.Data.SqlClient;
-using DARTFTPLib;
 using Delimon.Win32.IO;
-using Delimon.Win32.IO.LongPathExtension;
 using Dart.PowerTCP.Ftp;
 using Svg;
 using NpgsqlTypes;
-using diCrSysAPINet;
-using RBEncrypt;
 using System.Linq;
-using GarleVik.Controls_SplitCtrl;
-using System.Data.SQLite;
 using System.Xml.Serialization;
 #endregion
 

@@ -13,10 +13,8 @@ using System.Windows.Forms;
 using System.Security.Principal;
 using Microsoft.Win32;
 using Delimon.Win32.IO;
-using rbCommonCSNet3;
 using Xceed.Zip;
 using Xceed.FileSystem;
-using diCrSysAPINet;
 
 namespace GarleVik
 {

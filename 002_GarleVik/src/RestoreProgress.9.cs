@@ -1,4 +1,3 @@
-using CbtHook;
 using Delimon.Win32.IO;
 
 using Microsoft.VisualBasic.Devices;

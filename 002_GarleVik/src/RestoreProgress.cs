@@ -50,9 +50,6 @@ namespace GarleVik
 		[DllImport("ADDLL.dll", EntryPoint="ADRestore")]
 		public static extern bool ADRestore(string ServerName, string BackupPath);
 
-		//for FTP Restore
-		[DllImport("rdll.dll", EntryPoint="Restore")]
-		public static extern bool Restore(string BackupPath);
 
 		//for Patch Restore
 		[DllImport("PWCE2A.DLL",EntryPoint = "PwaEnableThreadMode")]
@@ -73,14 +70,12 @@ namespace GarleVik
 		#region Variables declaration
 		System.Collections.Generic.List<HyperVCatalog> lstHypeVCat = new System.Collections.Generic.List<HyperVCatalog>();
 
-		private System.Timers.Timer timerStallCheck = null;
 		/// <summary>
-		/// Static, so it is shared by every RestoreProgress instance, unlike timerStallCheck, which
-		/// belongs to one form.
+		/// The stall-check timer under the name the restore loop uses: the one the form creates
+		/// and starts as timerStallCheck (it was a second, never-assigned timer).
 		/// </summary>
-		static System.Timers.Timer tmrStallCheck = null;
+		System.Timers.Timer tmrStallCheck => timerStallCheck;
 
-		System.Threading.Thread thMain;
 		System.Threading.Thread thBase;
 		System.Threading.Thread thSub;
 		System.Threading.Thread thCounters;
@@ -189,19 +184,6 @@ namespace GarleVik
 		rbTransferPlugins.rbTransferPlugin objDbx = new rbTransferPlugins.rbTransferPlugin();
 
 		List<gDrive_Info> gDriveList = new List<gDrive_Info>();
-		/// <summary>
-		/// This struct exposes auto-properties, so an element read from gDriveList is a copy.
-		/// Change a field on a local and store the whole value back into the list. Assigning
-		/// through the indexer does not compile.
-		/// </summary>
-		public struct gDrive_Info
-		{
-			public long RESID { get; set; }
-			public string FILENAME { get; set; }
-			public string FILENAMEwithPath { get; set; }
-			public string destDbkFile { get; set; }
-			public string VERSIONINFO { get; set; }
-		};
 
 		public struct AWS3_Info
 		{
@@ -221,17 +203,6 @@ namespace GarleVik
 		}
 
 		List<Split_List> SplitRestoreList = new List<Split_List>();
-		/// <summary>
-		/// This is a value type. Setting status on an element taken from SplitRestoreList changes
-		/// only the copy until that element is written back.
-		/// </summary>
-		public struct Split_List
-		{
-			public int intid;
-			public string mdstFilePath;
-			public bool status;
-			public string FileName;
-		}
 
 		RestoreList rlist = new RestoreList();
 

@@ -13,7 +13,7 @@ namespace GarleVik
 {
     public partial class RestoreProgress : Form
     {
-        private void Add_To_Collection(OleDbDataReader oleReader)
+        private void Add_To_Collection(System.Data.Common.DbDataReader oleReader)
         {
             long l_valid_count = 0;
             try

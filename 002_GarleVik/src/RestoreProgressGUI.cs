@@ -11,12 +11,6 @@ namespace GarleVik
 {
     public partial class RestoreProgress: Form
     {
-        /// <summary>
-        /// Native restore entry point taking the backup path. Its result is a plain bool, so no
-        /// failure detail comes back through this call.
-        /// </summary>
-        [DllImport("rdll.dll")]
-        public static extern bool Restore(string BackupPath);
         private static bool AdvFTPServer = false;
         private static bool bConnectivityCheck = false, bFTPConnectFirstTime = true;
         private static List<SplitIDs> lstSplitIDs = new List<SplitIDs>();
@@ -26,43 +20,6 @@ namespace GarleVik
 
         #region WFD
 
-        private Timer tmrRestore;
-        private ToolTip tooltipInfoRLocation;
-        private ToolTip tooltipInfoFileInProgress;
-        private ToolTip tooltipInfoBLocation;
-        private Timer tmrProgress;
-        private Timer tmrCounters;
-        private Panel pnlMain;
-        private Label lblpause;
-        private Label lblWorkInProgress;
-        internal Button btnPause;
-        private ProgressBar pbStatus;
-        private Label lblProgress;
-        private Label StatuslblTime;
-        private Label lblStatus;
-        private Label lblLine3;
-        private Label lblLine1;
-        private Label lblRestored;
-        private Label lblSelected;
-        private CircularProgressBar cpRestored;
-        private Panel pnltopPanel;
-        private LinkLabel lnkNotRestored;
-        private Label lblBLocationcolon;
-        private CheckBox chkCloseRestoreFinish;
-        private Label lblbackupsetcolon;
-        private Label lblBackupLocation;
-        private LinkLabel lbtnMinimize;
-        private LinkLabel lbtnClose;
-        private Label lblBackupSet;
-        private Label lblBackupSetName;
-        private CircularProgressBar cpSelected;
-        private Label lblBLocation;
-        private Label lblRlocationcolon;
-        private LinkLabel lnklblRestoreLocation;
-        private Label lblRLocation;
-        private Label lblExpressRestore;
-        private System.Windows.Forms.Timer tmrConnectivity;
-        private IContainer components;
 
         /// <summary>
         /// Only tmrConnectivity is enabled here, so it ticks every second from construction; the

@@ -5,9 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 
 using RBSysLibNet82;
-using rbEncrypt.rbKey;
 using Dart.PowerTCP.Ftp;
-using RBarrayList;
 using rbFTPTransfer;
 using rbEncrypt;
 
@@ -49,7 +47,7 @@ namespace GarleVik
                         // The split list is always filtered by CatID, even when bBase matched the
                         // item by bsCatID. The base pieces are therefore expected to be stored
                         // under the same ID that was passed in.
-                        List<Split_List> lstSplit = SplitRestoreList.FindAll(f => f.CatID == lngCatID);
+                        List<Split_List> lstSplit = SplitRestoreList.FindAll(f => f.SplitCatID == lngCatID);
 
                         // FindAll returns an empty list, never null, so a file with no pieces
                         // skips the else branch below. It then reaches the all-done check with 0

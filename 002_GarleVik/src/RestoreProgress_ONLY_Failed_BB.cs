@@ -6,14 +6,6 @@ namespace GarleVik
 	using System.Runtime.InteropServices;
 	using System.Threading;
 	using System.Linq;
-	using diCore;
-	using diEvents;
-	using diFilters;
-	using diPreferences;
-	using diDetails;
-	using diManager;
-	using diMsgLib;
-	using GarleVik.diCounters;
 	using Microsoft.VisualBasic.PowerPacks;
 	using Delimon.Win32.IO;
 	using System.ServiceProcess;
@@ -23,10 +15,6 @@ namespace GarleVik
 	public partial class RestoreProgress
 	{
 		System.Timers.Timer timerStallCheck = new System.Timers.Timer();
-		Thread thMain = null;
-
-		[DllImport("rdll.dll", EntryPoint = "Restore")]
-		public static extern bool Restore(string BackupPath);
 
 		/// <summary>
 		/// Reads the optional Settings.ini next to the executable, applies log and stall-check
@@ -42,7 +30,7 @@ namespace GarleVik
 				{
 					Manager.WriteLog("Settings.ini Exist.");
 					// Counters are reset only when a settings file is present.
-					Reset_Counters();
+					Reset_Counters(0);
 					Log_Counters_Info();
 
 					sINITempVal = GetIniFileString(INIFile, "Restore", "LogLevel", "");

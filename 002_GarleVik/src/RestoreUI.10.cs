@@ -14,7 +14,6 @@ using Microsoft.VisualBasic.PowerPacks;
 using System.Security.Cryptography;
 using System.Resources;
 using System.Text.RegularExpressions;
-using RBCommonOSChecker;
 
 namespace GarleVik
 {

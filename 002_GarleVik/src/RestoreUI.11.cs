@@ -8,7 +8,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing;
 using System.Data;
 using System.Data.OleDb;
-using SuperGrid;
 using System.Net.Sockets;
 
 namespace GarleVik

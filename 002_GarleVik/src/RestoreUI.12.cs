@@ -1,8 +1,4 @@
 using Microsoft.VisualBasic.PowerPacks;
-using RBCloudAPI;
-using RBSecurity;
-using rbInstances.XCloudFunctions;
-using RBUtility;
 using System;
 using System.Data;
 using System.Drawing;

@@ -9,10 +9,7 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 
 using Delimon.Win32.IO;
-using RBSetting;
-using RBCore;
 using VelreVel;
-using GarleVik.Properties;
 
 
 namespace GarleVik

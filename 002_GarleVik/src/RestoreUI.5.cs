@@ -19,9 +19,6 @@ namespace GarleVik
         private ComboBox cmbDate;
         private ComboBox cmbBackupLocation;
         private ComboBox cmbBackupset;
-        private List<Set_Names> lstSetNames = new List<Set_Names>();
-        public bool bLoadCustom;
-        private string langfile;
 
         /// <summary>
         /// Ensures the catalog schema is current, then fills the backup-set combo. The SetNames

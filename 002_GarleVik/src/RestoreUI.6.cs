@@ -15,12 +15,10 @@ namespace GarleVik
         internal Button btnRestore;
         private Label lblSearch;
         private Label lblDate;
-        private ComboBox cmbDate;
         private DateTimePicker dtpFrom;
         private Label lblBytesSelected;
         private Label lblDtFrom;
         private CheckBox chkLatest;
-        private ComboBox cmbBackupLocation;
         private Label lblSize;
         private Label lblFiles;
         private Label lblbackupset;
@@ -29,7 +27,6 @@ namespace GarleVik
         private DateTimePicker dtpTo;
         private Label lblRestoreLocation;
 
-        private ComboBox cmbBackupset;
         private Label txtHaveDiskLocation;
 
         private TextBox txtSearchString;

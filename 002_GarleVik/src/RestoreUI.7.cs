@@ -7,12 +7,6 @@ using System.IO;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using AU;
-using RBCrypto;
-using GarleVik.Properties;
-using RBSysLibNet;
-using RBSetting;
-using rbhypervLibrary;
 
 namespace GarleVik
 {

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Net.NetworkInformation;
 using System.IO;
-using ZalroVia.SysLib;
 using Microsoft.VisualBasic;
 using Dart.PowerTCP.Ftp;
 using ADODB;

@@ -21,14 +21,11 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
 
-using Microsoft.VisualBasic.PowerPacks.Printing.Compatibility.VB6;
 using Microsoft.VisualBasic;
 
 using GarleVik;
-using RBSetting;
 
 using Exchange;
-using Hyperv;
 
 #endregion
 

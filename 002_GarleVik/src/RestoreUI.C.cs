@@ -16,7 +16,6 @@ using Delimon.Win32.IO;
 
 using System.Diagnostics;
 
-using RBSetting;
 using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;

@@ -12,7 +12,6 @@ using System.Data.SqlClient;
 using Svg;
 using Npgsql;
 using System.IO;
-using GarleVik.DataSets;
 using GarleVik;
 
 namespace GarleVik

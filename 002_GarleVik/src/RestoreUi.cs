@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using RBExch2010;
-using GarleVik.Properties;
 
 namespace GarleVik
 {
@@ -16,8 +15,6 @@ namespace GarleVik
         private Size frmsize;
 
         private Point p;
-        private const int WM_NCHITTEST = 0x84;
-        private const int HTBOTTOMRIGHT = 17;
         private Rectangle sizeGripRectangle;
 
         private RBExch2010.session rExch2010;
@@ -31,30 +28,6 @@ namespace GarleVik
 
         private const string strTopNode = "Data Files";
         private string sMsg1;
-        internal Button btnRestore;
-        private Label lblSearch;
-        private Label lblDate;
-        private ComboBox cmbDate;
-        private DateTimePicker dtpFrom;
-        private Label lblBytesSelected;
-        private Label lblDtFrom;
-        private CheckBox chkLatest;
-        private ComboBox cmbBackupLocation;
-        private Label lblSize;
-        private Label lblFiles;
-        private Label lblbackupset;
-        private Label lblDtTo;
-        private Label txtRestoreLocation;
-        private DateTimePicker dtpTo;
-        private Label lblRestoreLocation;
-        private ComboBox cmbBackupset;
-        private Label txtHaveDiskLocation;
-        private TextBox txtSearchString;
-        private Label lblHaveDiskLocation;
-        internal Button btnSearch;
-        internal Button btnAdd;
-        private Label lblFilesSelected;
-        internal Button btnChangeLocation;
         private TextBox txtSearchFile;
         internal Button btnPrevBatch;
         internal Button btnNextBatch;
@@ -84,9 +57,6 @@ namespace GarleVik
         private Microsoft.VisualBasic.PowerPacks.ShapeContainer shapeContainer6;
         private Label lblBottom;
         private Label lblLeft;
-        internal Button btnHDBrowse;
-        private CheckBox cbRestoretoOG;
-        private Label lblBackupLocation;
         private ToolStripStatusLabel tsDBType;
         private TreeView tvwSelection;
         private TableLayoutPanel tlpTop;

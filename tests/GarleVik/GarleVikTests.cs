@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using GarleVik;
+using Microsoft.Win32;
+using Xunit;
+using static Tests.Reflect;
+
+namespace Tests.GarleVik
+{
+    // The restore program's windows, opened the way Program.Main opens them. The catalog is the
+    // Access one (DBType 0): under Mono its OleDb calls fail at once, so each window loads empty.
+    public class GarleVikTests
+    {
+        static readonly string Folder = Path.Combine(Path.GetTempPath(), "garlevik-test");
+
+        /// <summary>The settings the programs read (the other parts' tests share the registry, so they are laid before each window).</summary>
+        static void Settings()
+        {
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("windir", @"C:\Windows");
+            foreach (string vendor in new[] { "Quantum Tech, Inc.", "FennoVik, Inc." })
+                using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\" + vendor + @"\Remote Backup\Settings"))
+                {
+                    key.SetValue("ApplicationFolder", Folder);
+                    key.SetValue("LogFolder", Folder);
+                    key.SetValue("DBType", "0");
+                    key.SetValue("Culture", "English US");
+                }
+        }
+
+        /// <summary>Runs Program.Main with the arguments; returns the type of the window it opened (closed once shown).</summary>
+        static string RunMain(params string[] args)
+        {
+            Settings();
+            string opened = null;
+            EventHandler idle = null;
+            idle = (s, e) =>
+            {
+                // the window Main opened (another part's test may have left one of its own open)
+                Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Assembly == typeof(RestoreUI).Assembly);
+                if (form == null) return;
+                Application.Idle -= idle;
+                opened = form.GetType().Name;
+                Assert.True(form.Visible);
+                form.Close();
+            };
+            Application.Idle += idle;
+            typeof(RestoreUI).Assembly.EntryPoint.Invoke(null, new object[] { args });
+            Application.Idle -= idle;
+            return opened;
+        }
+
+        static string ResetIni => Path.Combine(Application.StartupPath, "DR", "ResetRControl.ini");
+
+        [Fact]
+        public void Main_WithoutArgument_OpensTheRestoreWindow()
+        {
+            File.Delete(ResetIni);
+            Assert.Equal("RestoreUI", RunMain());
+            Assert.True(Filters.RTYPE_CLIENT);
+        }
+
+        [Fact]
+        public void Main_WithRa_OpensRestoreAll()
+        {
+            File.Delete(ResetIni);
+            Assert.Equal("RestoreAll", RunMain("ra"));
+            Assert.True(Filters.RTYPE_CLIENT_RALL);
+            Assert.Equal("", Filters.INI_ConfigDB);
+        }
+
+        [Fact]
+        public void Main_ResetRControlIni_OverridesTheArgument_AndIsDeleted()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ResetIni));
+            File.WriteAllText(ResetIni, "[Login]\r\nConfingDBini=\r\nRestoreALL=True\r\n");
+            Assert.Equal("RestoreAll", RunMain("ra"));
+            Assert.True(Filters.RTYPE_SERVER_RALL);
+            Assert.False(File.Exists(ResetIni));
+
+            File.WriteAllText(ResetIni, "[Login]\r\nRestoreALL=False\r\n");
+            Assert.Equal("RestoreUI", RunMain("ra"));
+            Assert.True(Filters.RTYPE_CLIENT);
+        }
+
+        [Fact]
+        public void RestoreProgress_Opens()
+        {
+            Settings();
+            using (var form = new RestoreProgress())
+            {
+                form.Show();
+                Application.DoEvents();
+                Assert.True(form.Visible);
+                Assert.NotNull(Get<CircularProgressBar>(form, "cpRestored"));
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void Switch_LocksTheModule_WhenItsLockCharacterIsSet()
+        {
+            Preferences.HowHeardLocks = "000001000000000000000";
+            Assert.True(RestoreUI.Switch(6));
+            Preferences.HowHeardLocks = "000002000000000000000";
+            Assert.True(RestoreUI.Switch(6));
+            Preferences.HowHeardLocks = "000000100000000000000";
+            Assert.False(RestoreUI.Switch(6));
+            Preferences.HowHeardLocks = "000001";
+            Assert.False(RestoreUI.Switch(6));
+            Preferences.HowHeardLocks = "";
+        }
+    }
+}
