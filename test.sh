@@ -9,6 +9,8 @@ need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 command -v gcc >/dev/null || need+=(gcc libc6-dev)
+# the plug-in restore tests start private PostgreSQL and MariaDB servers on 127.0.0.1
+{ ls /usr/lib/postgresql/*/bin/initdb && [ -x /usr/sbin/mariadbd ]; } >/dev/null 2>&1 || need+=(postgresql mariadb-server)
 if [ ${#need[@]} -gt 0 ]; then
     apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null || exit 1
 fi

@@ -80,7 +80,7 @@ namespace GarleVik
                     string strExchange;
 
                     // An empty machine name opens the local machine's registry.
-                    Microsoft.Win32.RegistryKey rDLPKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                    Microsoft.Win32.RegistryKey rDLPKey = Microsoft.Win32.Registry.LocalMachine;
 
                     rkey = rDLPKey.OpenSubKey("Software\\Example Vendor\\Remote Backup\\Plugins\\Exchange Server");
 

@@ -486,7 +486,7 @@ namespace GarleVik
                 Manager.Filters_Filename = "";
                 if (!String.IsNullOrEmpty(sWild))
                 {
-                    Manager.Filters_Filename = sWild;
+                    Manager.Filters_Filename = sWild = "(" + sWild + ")";      // the patterns are ORed among themselves only
 
                     if (!String.IsNullOrEmpty(sFullQuery))
                         sFullQuery = sFullQuery + " AND " + sWild;
@@ -659,7 +659,7 @@ namespace GarleVik
                 Manager.Filters_Filename = "";
                 if (!String.IsNullOrEmpty(sWild))
                 {
-                    Manager.Filters_Filename = sWild;
+                    Manager.Filters_Filename = sWild = "(" + sWild + ")";      // the patterns are ORed among themselves only
 
                     if (!String.IsNullOrEmpty(sFullQuery))
                         sFullQuery = sFullQuery + " AND " + sWild;

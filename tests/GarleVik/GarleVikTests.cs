@@ -19,6 +19,8 @@ namespace Tests.GarleVik
         /// <summary>The settings the programs read (the other parts' tests share the registry, so they are laid before each window).</summary>
         static void Settings()
         {
+            // DB_Type is static and RestoreAll's Load only ever sets it to 1 (SQL Server, which waits without end here).
+            FenneFen.DBConn.DB_Type = 0;
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("windir", @"C:\Windows");
             foreach (string vendor in new[] { "Quantum Tech, Inc.", "FennoVik, Inc." })
