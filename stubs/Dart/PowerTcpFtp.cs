@@ -128,6 +128,7 @@ namespace Dart.PowerTCP.Ftp
         public event FtpProgressEventHandler Progress;
         public event SegmentEventHandler Trace;
         public event EventHandler ConnectedChanged;
+        /// <summary>Raised when an asynchronous get ends (never by the blocking Get, which writes the file itself).</summary>
         public event FileEventHandler EndGet;
 
         /// <summary>Opens the control connection only (no login) and returns the greeting.</summary>
@@ -190,7 +191,6 @@ namespace Dart.PowerTCP.Ftp
                 f.Length = fs.Length;
             }
             f.Status = FtpFileStatus.Finished;
-            EndGet?.Invoke(this, new FileEventArgs { State = localFile });
             return f;
         }
 

@@ -20,7 +20,7 @@ namespace Tests.GarleVik
         static void Settings()
         {
             // DB_Type is static and RestoreAll's Load only ever sets it to 1 (SQL Server, which waits without end here).
-            FenneFen.DBConn.DB_Type = 0;
+            global::FenneFen.DBConn.DB_Type = 0;
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("windir", @"C:\Windows");
             foreach (string vendor in new[] { "Quantum Tech, Inc.", "FennoVik, Inc." })

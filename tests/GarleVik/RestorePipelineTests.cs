@@ -1,0 +1,315 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using FenneFen;
+using GarleVik;
+using Xunit;
+using static Tests.Reflect;
+
+namespace Tests.GarleVik
+{
+    /// <summary>
+    /// The restore pipeline (RestoreProgress) as its timers join it: the catalog rows of the marked
+    /// files go through Add_To_Collection, then Download_Routine, Decrypt_Routine, Decompress_Routine
+    /// and Item_Status_Success run until each item is placed or failed. The files are prepared as the
+    /// backup does it (rbCompress.xzip, AES with the catalog key) and put on the stand-in FTP server,
+    /// in a local folder or behind a small HTTP listener. The catalog is the Access one: its updates
+    /// fail at once under Mono and are logged.
+    /// </summary>
+    public class RestorePipelineTests
+    {
+        const string Key = "ENCRYPTION_KEY_PLACEHOLDER";
+        static readonly string Folder = Path.Combine(Path.GetTempPath(), "garlevik-restore");
+        static readonly string ServerRoot = Path.Combine(Folder, "ftproot");
+        static readonly string Out = Path.Combine(Folder, "out");
+        static int port;
+        static Process server;
+
+        public RestorePipelineTests()
+        {
+            Directory.CreateDirectory(Folder);
+            Manager.LogFile = Path.Combine(Folder, "RestoreLog.log");
+            Manager.RUN_Via_SourceCode = true;
+            Manager.IsHttpDownload = Manager.IsOtherFTPDownload = false;
+            Manager.IsFTPDownload = true;
+            Manager.NetFtpPingHost = "127.0.0.1";      // the INI's [http] NetFtpPingHost: the connection check pings it
+            Manager.LogLevel = 4;
+            DBConn.DB_Type = 0;
+            Preferences.TempPath = Path.Combine(Folder, "temp") + "/";
+            foreach (string dir in new[] { Out, Path.Combine(Folder, "temp") }) try { Directory.Delete(dir, true); } catch { }
+            Directory.CreateDirectory(Path.Combine(Folder, "temp", "Cache"));     // as the window's load makes it
+            Filters.Restore_Location = Out + "\\";
+            Filters.Original_Location = false;
+            Filters.HaveDisk_Location = Filters.Local_Location = Filters.Cloud_Location = "";
+            Filters.IsMultipleSessionTransfer = false;
+            Filters.RTYPE_DISK = Filters.RTYPE_SERVER = Filters.RTYPE_WEB = false;
+            Filters.DOWNLOAD_IN_PROGRESS = false;
+            Counters.Download_Done_Count = Counters.Download_Error_Count = Counters.Batch_Count = 0;
+        }
+
+        /// <summary>The stand-in backup server on 127.0.0.1 (account backup/backup/backup) and the client's settings for it.</summary>
+        static void StartServer()
+        {
+            if (server == null || server.HasExited)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FtpServer.exe");
+                server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" port=" + port + " \"root=" + ServerRoot + "\" user=backup;backup;backup") { UseShellExecute = false, RedirectStandardOutput = true });
+                server.StandardOutput.ReadLine();
+                EventHandler stop = (s, e) => { try { server.Kill(); } catch { } };
+                AppDomain.CurrentDomain.DomainUnload += stop;
+                AppDomain.CurrentDomain.ProcessExit += stop;
+            }
+            Preferences.ServerURL = "127.0.0.1";
+            Preferences.FTPPort = port.ToString();
+            Preferences.FTPLogin = Preferences.FTPPassword = Preferences.Authentication = "backup";
+        }
+
+        /// <summary>A source file, prepared as the backup does (compressed, AES with the key) into folder\subFolder\store.</summary>
+        static (byte[] data, long prepSize) Prepare(string folder, string subFolder, string store, int size)
+        {
+            var data = new byte[size];
+            new Random(size).NextBytes(data);
+            string src = Path.Combine(Folder, "src", store);
+            Directory.CreateDirectory(Path.GetDirectoryName(src));
+            File.WriteAllBytes(src, data);
+            string dest = Path.Combine(folder, subFolder, store);
+            new rbCompress.xzip { Source = src, FileCount = 1, EncryptMethod = 9, CompPassword = Key, Destination = dest }.ProcessZip();
+            return (data, new FileInfo(dest).Length);
+        }
+
+        /// <summary>The catalog row of a marked file, as get_Data_MDB reads it (Attributes holds the file key, encrypted).</summary>
+        static DataTable Rows(params (long id, string subFolder, string store, string origName, long origSize, long prepSize, string location)[] rows)
+        {
+            var dt = new DataTable();
+            foreach (string c in new[] { "ID", "HyperVCatID", "LongPathID", "LPathID", "BBCatID", "DateStamp", "ModifiedDate", "SetNameID", "Extension", "SubFolder",
+                "BackupLocation", "Restore", "RStatus", "OrigName", "File", "Filename", "Attributes", "StoreMethod", "StoreName", "EncryptMethod", "OrigSize", "PrepSize",
+                "TrfResult", "PrepResult", "Patch", "DependentFolder", "FullPFolder", "PatchName", "BasePatchName", "Plugin", "BitBackupModule", "Split", "SplitCount",
+                "CloudBackupLocation", "GoogleDriveFileID", "OneDriveFileID", "S3ID", "DBXID", "ODID", "GDID" }) dt.Columns.Add(c);
+            string key = Key;
+            string attributes = new DESBytes.clsDESBytesClass().EncryptBYTES(ref key);
+            foreach (var r in rows)
+            {
+                var row = dt.NewRow();
+                row["ID"] = r.id; row["SetNameID"] = 1; row["SubFolder"] = "/" + r.subFolder + "/"; row["BackupLocation"] = r.location; row["Restore"] = "True";
+                row["OrigName"] = r.origName; row["Filename"] = Path.GetFileName(r.origName); row["Attributes"] = attributes; row["StoreMethod"] = 1;
+                row["StoreName"] = r.store; row["EncryptMethod"] = 9; row["OrigSize"] = r.origSize; row["PrepSize"] = r.prepSize; row["Patch"] = 0;
+                dt.Rows.Add(row);
+            }
+            return dt;
+        }
+
+        /// <summary>Loads the rows and runs the stages as tmrRestore_Tick joins them, until every item is placed or has failed.</summary>
+        static List<RestoreList> Restore(RestoreProgress form, DataTable rows)
+        {
+            var list = Load(form, rows);
+            for (int pass = 0; pass < 10 * list.Count && list.Any(i => i.Stage < 10 && !Failed(i)); pass++)
+            {
+                if (Filters.IsMultipleSessionTransfer) { Call(form, "Session_Download"); Thread.Sleep(500); }
+                else Call(form, "Download_Routine");
+                Call(form, "Decrypt_Routine", list.FindAll(i => i.Stage == 2));
+                Call(form, "Decompress_Routine", list.FindAll(i => i.Stage == 4));
+                Call(form, "Item_Status_Success");
+            }
+            return list;
+        }
+
+        /// <summary>The catalog reader: like OleDb's, the count read before the first row (RowCount, a column it lacks) throws IndexOutOfRange and leaves the reader usable (a DataTableReader turns invalid).</summary>
+        class Reader : System.Data.Common.DbDataReader
+        {
+            readonly DataTableReader r;
+            bool started;
+            public Reader(DataTable dt) { r = dt.CreateDataReader(); }
+            public override bool Read() { started = true; return r.Read(); }
+            public override object this[string name] => started ? r[name] : throw new IndexOutOfRangeException(name);
+            public override object this[int i] => r[i];
+            public override int Depth => 0; public override int FieldCount => r.FieldCount; public override bool HasRows => r.HasRows;
+            public override bool IsClosed => r.IsClosed; public override int RecordsAffected => -1; public override bool NextResult() => false;
+            public override bool GetBoolean(int i) => r.GetBoolean(i); public override byte GetByte(int i) => r.GetByte(i); public override char GetChar(int i) => r.GetChar(i);
+            public override long GetBytes(int i, long o, byte[] b, int bo, int n) => r.GetBytes(i, o, b, bo, n); public override long GetChars(int i, long o, char[] b, int bo, int n) => r.GetChars(i, o, b, bo, n);
+            public override string GetDataTypeName(int i) => r.GetDataTypeName(i); public override DateTime GetDateTime(int i) => r.GetDateTime(i); public override decimal GetDecimal(int i) => r.GetDecimal(i);
+            public override double GetDouble(int i) => r.GetDouble(i); public override Type GetFieldType(int i) => r.GetFieldType(i); public override float GetFloat(int i) => r.GetFloat(i);
+            public override Guid GetGuid(int i) => r.GetGuid(i); public override short GetInt16(int i) => r.GetInt16(i); public override int GetInt32(int i) => r.GetInt32(i);
+            public override long GetInt64(int i) => r.GetInt64(i); public override string GetName(int i) => r.GetName(i); public override int GetOrdinal(string n) => r.GetOrdinal(n);
+            public override string GetString(int i) => r.GetString(i); public override object GetValue(int i) => r.GetValue(i); public override int GetValues(object[] v) => r.GetValues(v);
+            public override bool IsDBNull(int i) => r.IsDBNull(i); public override System.Collections.IEnumerator GetEnumerator() => r.GetEnumerator();
+        }
+
+        /// <summary>The batch loader's part: the rows become the items of cRestoreList.</summary>
+        static List<RestoreList> Load(RestoreProgress form, DataTable rows)
+        {
+            Counters.Files_Selected = rows.Rows.Count;
+            Counters.Restore_Done_Count_Overall = Counters.Restore_Done_Count = Counters.Restore_Error_Count = 0;
+            Call(form, "Add_To_Collection", new Reader(rows));
+            return Get<List<RestoreList>>(form, "cRestoreList");
+        }
+
+        static bool Failed(RestoreList i) => i.DOWNLOAD_FAILED || i.DECRYPT_FAILED || i.DECOMPESS_FAILED;
+
+        /// <summary>The restored file: restored elsewhere than its original place, it goes under a folder named for the restore's start.</summary>
+        static byte[] Placed(string name) => File.ReadAllBytes(Directory.GetFiles(Out, name, SearchOption.AllDirectories).Single());
+
+        [Theory]
+        [InlineData(true)]      // the .NET FTP client (DownloadFile_NET_FTP)
+        [InlineData(false)]     // the older client (DownloadFile_OLD_FTP)
+        public void SingleSessionFtp_RestoresTheFileByteForByte(bool netFtp)
+        {
+            StartServer();
+            Manager.IsFTPDownload = netFtp;
+            // The older client's settings come from LoadRegValues, whose RegistryKey.OpenRemoteBaseKey Mono lacks; the web
+            // restore type (RType=web) skips it.
+            Filters.RTYPE_WEB = !netFtp;
+            string name = netFtp ? "a.doc" : "b.doc";
+            var (data, prep) = Prepare(ServerRoot, "set1", name + ".rbx", 50000);
+            using (var form = new RestoreProgress())
+            {
+                var list = Restore(form, Rows((101, "set1", name + ".rbx", @"C:\data\" + name, data.Length, prep, "1000")));
+                Assert.Equal(10, list[0].Stage);        // placed; its catalog update (Access) fails here
+                Assert.Equal(data, Placed(name));
+            }
+        }
+
+        [Fact]
+        public void Http_RestoresTheFileFromTheWebServer()
+        {
+            var (data, prep) = Prepare(ServerRoot, "set4", "f.pdf.rbx", 40000);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int httpPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var web = new HttpListener();       // the restore's HTTP server: the stored files under their set folders
+            web.Prefixes.Add("http://127.0.0.1:" + httpPort + "/");
+            web.Start();
+            new Thread(() =>
+            {
+                while (web.IsListening)
+                    try
+                    {
+                        var ctx = web.GetContext();
+                        string file = Path.Combine(ServerRoot, ctx.Request.Url.AbsolutePath.TrimStart('/'));
+                        if (File.Exists(file)) { byte[] b = File.ReadAllBytes(file); ctx.Response.ContentLength64 = b.Length; if (ctx.Request.HttpMethod != "HEAD") ctx.Response.OutputStream.Write(b, 0, b.Length); }
+                        else if (!Directory.Exists(file)) ctx.Response.StatusCode = 404;
+                        ctx.Response.Close();
+                    }
+                    catch { }
+            }) { IsBackground = true }.Start();
+            Manager.IsHttpDownload = true;
+            Manager.HTTPURL = "http://127.0.0.1:" + httpPort + "/";      // restoreconfig.ini's URL
+            try
+            {
+                using (var form = new RestoreProgress())
+                {
+                    var list = Restore(form, Rows((401, "set4", "f.pdf.rbx", @"C:\data\f.pdf", data.Length, prep, "1000")));
+                    Assert.Equal(10, list[0].Stage);
+                    Assert.Equal(data, Placed("f.pdf"));
+                }
+            }
+            finally { web.Stop(); }
+        }
+
+        [Fact]
+        public void MultiSessionFtp_RestoresTheQueuedFiles()
+        {
+            StartServer();
+            var (g, gprep) = Prepare(ServerRoot, "set5", "g.bin.rbx", 30000);
+            var (h, hprep) = Prepare(ServerRoot, "set5", "h.bin.rbx", 20000);
+            Filters.IsMultipleSessionTransfer = true;
+            Filters.MultipleSessionTransferCount = 2;
+            try
+            {
+                using (var form = new RestoreProgress())
+                {
+                    var list = Restore(form, Rows((501, "set5", "g.bin.rbx", @"C:\data\g.bin", g.Length, gprep, "1000"), (502, "set5", "h.bin.rbx", @"C:\data\h.bin", h.Length, hprep, "1000")));
+                    Assert.All(list, i => Assert.Equal(10, i.Stage));
+                    Assert.Equal(g, Placed("g.bin"));
+                    Assert.Equal(h, Placed("h.bin"));
+                }
+            }
+            finally { Filters.IsMultipleSessionTransfer = false; }
+        }
+
+        [Fact]
+        public void InterruptedDownload_ResumesFromWhatTheCacheHolds()
+        {
+            StartServer();
+            var (data, prep) = Prepare(ServerRoot, "set6", "k.doc.rbx", 60000);
+            string stored = Path.Combine(ServerRoot, "set6", "k.doc.rbx");
+            byte[] prepared = File.ReadAllBytes(stored);
+            int half = prepared.Length / 2;
+            File.WriteAllBytes(Path.Combine(Folder, "temp", "Cache", "k.doc.rbx.zqx"), prepared.Take(half).ToArray());    // what the broken restore left
+            File.WriteAllBytes(stored, new byte[half].Concat(prepared.Skip(half)).ToArray());       // a full download would now give a broken file
+            using (var form = new RestoreProgress())
+            {
+                Restore(form, Rows((601, "set6", "k.doc.rbx", @"C:\data\k.doc", data.Length, prep, "1000")));
+                Assert.Equal(data, Placed("k.doc"));
+            }
+        }
+
+        [Fact]
+        public void SplitAndVersionedItems_GoToTheirCatalogLookups()
+        {
+            using (var form = new RestoreProgress())
+            {
+                var rows = Rows((701, "set7", "s.pst.rbx", @"C:\data\s.pst", 9000, 9000, "1000"), (702, "set7", "v.doc.rbx", @"C:\data\v.doc", 9000, 9000, "1000"));
+                rows.Rows[0]["Split"] = "True"; rows.Rows[0]["SplitCount"] = 3;
+                rows.Rows[1]["Patch"] = 2;
+                var list = Load(form, rows);
+                Call(form, "Download_Routine");
+                Filters.DOWNLOAD_IN_PROGRESS = false;
+                list[1].bsStage = 0;
+                Call(form, "Download_Routine");
+                string log = File.ReadAllText(Manager.LogFile);
+                Assert.True(list[0].Split_NotExistInBB);     // its chunks are looked up in [Split_Data] (the catalog: Access, which fails here)
+                Assert.Contains("No split data found for ID => (701)", log);
+                Assert.Matches(@"DOWNLOAD :: \(702\).*\r?\n.*Excp\(get_Data\)", log);     // a version: its base file is looked up (get_BaseFile_Info) before its own download
+            }
+        }
+
+        [Fact]
+        public void LocalAndHaveDiskCopies_AreRestoredWithoutTheServer()
+        {
+            Filters.Local_Location = Path.Combine(Folder, "local");
+            var (local, lprep) = Prepare(Filters.Local_Location, "set2", "c.xls.rbx", 30000);
+            using (var form = new RestoreProgress())
+            {
+                var list = Restore(form, Rows((201, "set2", "c.xls.rbx", @"C:\data\c.xls", local.Length, lprep, "0100")));
+                Assert.Equal(10, list[0].Stage);
+                Assert.Equal(local, Placed("c.xls"));
+            }
+            Filters.Local_Location = "";
+            Filters.HaveDisk_Location = Path.Combine(Folder, "disk");
+            var (disk, dprep) = Prepare(Filters.HaveDisk_Location, "set2", "d.xls.rbx", 20000);
+            using (var form = new RestoreProgress())
+            {
+                Restore(form, Rows((202, "set2", "d.xls.rbx", @"C:\data\d.xls", disk.Length, dprep, "1000")));
+                Assert.Equal(disk, Placed("d.xls"));
+            }
+        }
+
+        [Fact]
+        public void WrongKeyAndMissingFile_FailTheirItems()
+        {
+            StartServer();
+            var (data, prep) = Prepare(ServerRoot, "set3", "e.txt.rbx", 10000);
+            using (var form = new RestoreProgress())
+            {
+                var rows = Rows((301, "set3", "e.txt.rbx", @"C:\data\e.txt", data.Length, prep, "1000"), (302, "set3", "gone.txt.rbx", @"C:\data\gone.txt", 100, 100, "1000"));
+                string wrong = "another key";
+                rows.Rows[0]["Attributes"] = new DESBytes.clsDESBytesClass().EncryptBYTES(ref wrong);
+                var list = Restore(form, rows);
+                Assert.True(list[0].DECRYPT_FAILED);
+                Assert.True(list[1].DOWNLOAD_FAILED);
+                Assert.False(Directory.Exists(Out) && Directory.GetFiles(Out, "*.txt", SearchOption.AllDirectories).Any());
+            }
+        }
+    }
+}
