@@ -109,6 +109,7 @@ namespace Tests.FenneFen
         public void MultiSession_DeletesTheQueuedFilesFromTheServer()
         {
             StartServer();
+            Global.Ftpsessions = null;      // the sessions array is shared by the programs: none from another test's server
             string f1 = Stored(ServerRoot, "set2", "M1.zqx"), f2 = Stored(ServerRoot, "set2", "M2.zqx");
             using (var form = new DeleteProgress())
             {

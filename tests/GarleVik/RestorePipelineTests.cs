@@ -220,6 +220,7 @@ namespace Tests.GarleVik
         public void MultiSessionFtp_RestoresTheQueuedFiles()
         {
             StartServer();
+            Global.Ftpsessions = null;      // the sessions array is shared by the programs: none from another test's server
             var (g, gprep) = Prepare(ServerRoot, "set5", "g.bin.rbx", 30000);
             var (h, hprep) = Prepare(ServerRoot, "set5", "h.bin.rbx", 20000);
             Filters.IsMultipleSessionTransfer = true;
