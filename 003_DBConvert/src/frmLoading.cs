@@ -4,11 +4,14 @@ using System.Windows.Forms;
 namespace DBConvert
 {
     /// <summary>
-    /// Splash shown while the Access catalog is read before the conversion.
+    /// Splash shown while the Access catalog is read before the conversion; frmUpdatingIndex is the
+    /// same splash with its own text.
     /// </summary>
     public class frmLoading : Form
     {
-        public frmLoading()
+        public frmLoading() : this("Loading, please wait...") { }
+
+        protected frmLoading(string sText)
         {
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             StartPosition = FormStartPosition.CenterScreen;
@@ -16,7 +19,7 @@ namespace DBConvert
             ShowInTaskbar = false;
             TopMost = true;
             Text = "RBackup Database Conversion Wizard";
-            Controls.Add(new Label { Text = "Loading, please wait...", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
+            Controls.Add(new Label { Text = sText, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter });
         }
     }
 }
