@@ -9,6 +9,9 @@ need=()
 command -v mono >/dev/null || need+=(mono-complete)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 command -v gcc >/dev/null || need+=(gcc libc6-dev)
+# the close test starts the restore program with start.sh and clicks through the X server
+command -v xdotool >/dev/null || need+=(xdotool)
+fc-list 2>/dev/null | grep -q "Nimbus Sans" || need+=(fonts-urw-base35)
 # the plug-in restore tests start private PostgreSQL and MariaDB servers on 127.0.0.1
 { ls /usr/lib/postgresql/*/bin/initdb && [ -x /usr/sbin/mariadbd ]; } >/dev/null 2>&1 || need+=(postgresql mariadb-server)
 if [ ${#need[@]} -gt 0 ]; then

@@ -16,9 +16,11 @@ namespace rbCompress
     ///    (password CompPassword) that DecryptFile_XceedAES extracts; 10 = compression only;
     ///    other methods: the zip is encrypted with RBSysLibNet82.cCryptoSys.EncryptFile (key
     ///    CompPassword), which the restore's cCryptoSys.DecryptFile reads.
-    ///  - Split: a split file (bSplit, SplitTemp set) is cut into ChunkSize parts, each encrypted
-    ///    on its own, named "&lt;store&gt;.001" … (".001.zip" for AES, ".001.enc" for the others) in the cache
-    ///    folder (TempPathLocation\SubFolder), with a [Split] row each in the temp DB.
+    ///  - Split: a split file (bSplit, SplitTemp set) is saved as a split zip of ChunkSize parts
+    ///    in SplitTemp ("&lt;store&gt;.z01" … "&lt;store&gt;.zip", which the restore's decompress_Chunks
+    ///    opens by its .zip part), each part encrypted on its own (".z01.zip" for AES, ".z01.enc"
+    ///    for the others) into the cache folder (TempPathLocation\SubFolder), with a [Split] row
+    ///    each in the temp DB (SplitName: the part, StoreName: its prepared name).
     ///  - The prepared file (or parts) is copied to each chosen destination (local, cloud, C2D).
     /// Progress and results go back through the events; a source that cannot be read raises
     /// zipfileexception with the file-system message, an encryption failure encError.
@@ -104,27 +106,25 @@ namespace rbCompress
                 {
                     string cache = Path.Combine(TempPathLocation ?? Path.GetDirectoryName(Destination), SubFolder ?? "");
                     Directory.CreateDirectory(cache);
-                    long chunk = ChunkSize > 0 ? ChunkSize : zsize;
-                    byte[] buffer = new byte[65536];
-                    using (var input = File.OpenRead(zipped))
+                    string spanned = Path.Combine(SplitTemp, store + ".zip");
+                    Directory.CreateDirectory(SplitTemp);
+                    int parts;
+                    using (var split = Ionic.Zip.ZipFile.Read(zipped))
                     {
-                        for (int n = 1; n == 1 || input.Position < zsize; n++)
-                        {
-                            string part = Path.Combine(SplitTemp, store + "." + n.ToString("000"));
-                            using (var output = File.Create(part))
-                            {
-                                long left = chunk;
-                                int read;
-                                while (left > 0 && (read = input.Read(buffer, 0, (int)Math.Min(buffer.Length, left))) > 0) { output.Write(buffer, 0, read); left -= read; }
-                            }
-                            string prepared = Encrypt(part, part + (EncryptMethod == XCEED_AES ? ".zip" : EncryptMethod == COMPRESS_ONLY ? "" : ".enc"));
-                            string name = Path.GetFileName(prepared);
-                            long psize = new FileInfo(prepared).Length;
-                            File.Copy(prepared, Path.Combine(cache, name), true);
-                            CopyToDestinations(prepared);
-                            cbytes += psize;
-                            AddSplitRow(name, store, psize);
-                        }
+                        split.MaxOutputSegmentSize = (int)Math.Min(ChunkSize, int.MaxValue);     // 0: one part
+                        split.Save(spanned);
+                        parts = Math.Max(1, split.NumberOfSegmentsForMostRecentSave);
+                    }
+                    for (int n = 1; n <= parts; n++)
+                    {
+                        string part = n < parts ? Path.ChangeExtension(spanned, ".z" + n.ToString("00")) : spanned;
+                        string prepared = Encrypt(part, part + (EncryptMethod == XCEED_AES ? ".zip" : EncryptMethod == COMPRESS_ONLY ? "" : ".enc"));
+                        string name = Path.GetFileName(prepared);
+                        long psize = new FileInfo(prepared).Length;
+                        File.Copy(prepared, Path.Combine(cache, name), true);
+                        CopyToDestinations(prepared);
+                        cbytes += psize;
+                        AddSplitRow(part, name, psize);
                     }
                     File.Delete(zipped);
                 }

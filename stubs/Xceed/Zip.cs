@@ -131,6 +131,9 @@ namespace Xceed.Zip
         {
             if (open != null) return open;
             if (!ZipFile.Exists || ZipFile.Size == 0) return new Ionic.Zip.ZipFile();
+            // a split archive (name.z01 … beside name.zip): its parts are read by their file names
+            if (ZipFile is DiskFile && File.Exists(Path.ChangeExtension(ZipFile.FullName, ".z01")))
+                return Ionic.Zip.ZipFile.Read(ZipFile.FullName);
             Stream stream;
             try { stream = ZipFile.OpenRead(); }
             catch (Exception ex) { throw new FileSystemIOException("The file item could not be opened for reading.", ex); }

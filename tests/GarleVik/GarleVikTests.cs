@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using GarleVik;
 using Microsoft.Win32;
@@ -114,6 +116,45 @@ namespace Tests.GarleVik
             Preferences.HowHeardLocks = "000001";
             Assert.False(RestoreUI.Switch(6));
             Preferences.HowHeardLocks = "";
+        }
+
+        /// <summary>The visible X windows with this name (Mono gives each control a window named by its text).</summary>
+        static string[] Windows(string name) =>
+            DbServers.Sh("xdotool search --onlyvisible --name '" + name + "' || true").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
+        static string WaitFor(string name)
+        {
+            for (int i = 0; i < 240; i++, Thread.Sleep(500))
+                if (Windows(name).Length > 0) return Windows(name)[0];
+            throw new TimeoutException(name);
+        }
+
+        static void Click(string window) => DbServers.Sh("xdotool mousemove --window " + window + " 5 5 click 1");
+
+        // The close job from the program's start: RestoreAll started by start.sh on the test's display, its X
+        // link clicked through the X server, the question answered No, then Yes. Under Mono the process
+        // ends by its own Kill (Mono names other managed processes mono-sgen, so only this one is found).
+        [Fact]
+        public void Close_AskedNo_KeepsTheWindow_Yes_EndsTheProgram()
+        {
+            string start = Path.Combine(DbServers.Scripts, "..", "..", "start.sh");
+            string[] before = Windows("^X$");
+            using (Process program = Process.Start(new ProcessStartInfo("bash", "'" + start + "' GarleVik ra") { UseShellExecute = false }))
+            try
+            {
+                WaitFor("^Restore All$");
+                string close = Windows("^X$").Except(before).Single();
+                Click(close);
+                Click(WaitFor("^No$"));
+                Assert.False(program.WaitForExit(3000));
+                Click(close);
+                Click(WaitFor("^Yes$"));
+                Assert.True(program.WaitForExit(30000));
+            }
+            finally
+            {
+                DbServers.Sh("pkill -f 'GarleVik.exe ra' || true");
+            }
         }
     }
 }

@@ -256,6 +256,38 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void SplitFile_IsRejoinedFromItsChunks()
+        {
+            StartServer();
+            var data = new byte[200000];
+            new Random(7).NextBytes(data);
+            string src = Path.Combine(Folder, "src", "s.pst");
+            Directory.CreateDirectory(Path.GetDirectoryName(src));
+            File.WriteAllBytes(src, data);
+            rbCompress.xzip.bSplit = true;          // the backup's split: a split zip of 64 KB parts, each encrypted, into the set's folder
+            rbCompress.xzip.ChunkSize = 65536;
+            try
+            {
+                new rbCompress.xzip { Source = src, FileCount = 1, EncryptMethod = 9, CompPassword = Key, SplitTemp = Path.Combine(Folder, "split"),
+                    Destination = Path.Combine(Folder, "split", "s.pst.rbx"), TempPathLocation = ServerRoot, SubFolder = "set8" }.ProcessZip();
+            }
+            finally { rbCompress.xzip.bSplit = false; rbCompress.xzip.ChunkSize = 0; }
+            string[] parts = Directory.GetFiles(Path.Combine(ServerRoot, "set8"), "s.pst.rbx.z*.zip").OrderBy(p => p, StringComparer.Ordinal).ToArray();
+            using (var form = new RestoreProgress())
+            {
+                var rows = Rows((801, "set8", "s.pst.rbx", @"C:\data\s.pst", data.Length, parts.Sum(p => new FileInfo(p).Length), "1000"));
+                rows.Rows[0]["Split"] = "True"; rows.Rows[0]["SplitCount"] = parts.Length;
+                // the chunks' [Split_Data] rows, as get_ChunkNames reads them from the catalog (Access, which fails here)
+                Get<List<Split_List>>(form, "SplitRestoreList").AddRange(parts.Select((p, n) =>
+                    new Split_List(8010 + n, Path.GetFileName(p), Path.Combine(Folder, "split", Path.GetFileNameWithoutExtension(p)), new FileInfo(p).Length, 801, 0, "", "")));
+                form.DoLogin(true);         // a restore's first login fetches restoreconfig.ini and drops its client (the chunk download would wait minutes for a new one)
+                var list = Restore(form, rows);
+                Assert.True(parts.Length > 1);
+                Assert.Equal(data, Placed("s.pst"));
+            }
+        }
+
+        [Fact]
         public void SplitAndVersionedItems_GoToTheirCatalogLookups()
         {
             using (var form = new RestoreProgress())

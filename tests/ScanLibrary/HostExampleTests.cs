@@ -69,7 +69,7 @@ namespace ScanLibrary.Tests
             Assert.True(engine.bPrepTmr);
             Assert.Contains("StartPreparation", File.ReadAllText(Path.Combine(work, "rbPrep.log")));
             Assert.True(done);
-            Assert.Equal(4, Directory.GetFiles(Path.Combine(work, "Cache"), "report.doc.rbx.00?.zip").Length);
+            Assert.Equal(4, Directory.GetFiles(Path.Combine(work, "Cache"), "report.doc.rbx.z*.zip").Length);
             Assert.True(prepared > data.Length);
             rbCompress.xzip.bSplit = false;
             Directory.Delete(work, true);

@@ -134,24 +134,18 @@ namespace ScanLibrary.Tests
         [Fact]
         public void CompressFiles_New_SplitsAFileOverTheSplitSizeIntoParts()
         {
-            string src = Source("mail.pst", 20000);
-            rbCompress.xzip.ChunkSize = 4096;
+            string src = Source("mail.pst", 200000);
+            rbCompress.xzip.ChunkSize = 65536;
 
             Prepare(src, 9, split: true);
 
-            var parts = Directory.GetFiles(root, "mail.pst.rbx.*.zip").OrderBy(p => p).ToList();
-            Assert.True(parts.Count > 1);
-            Assert.Equal("mail.pst.rbx.001.zip", Path.GetFileName(parts[0]));
+            // a split zip (.z01 … .zip), each part encrypted on its own, read back as the restore's decrypt_Chunks and decompress_Chunks do
+            var parts = Directory.GetFiles(root, "mail.pst.rbx.z*.zip");
+            Assert.True(parts.Length > 1);
             string restore = Path.Combine(root, "Split");
-            using (var joined = File.Create(Path.Combine(root, "joined.zip")))
-                foreach (string part in parts)
-                {
-                    Decrypt(part, restore, Key);
-                    byte[] data = File.ReadAllBytes(Path.Combine(restore, Path.GetFileNameWithoutExtension(part)));
-                    Assert.True(data.Length <= 4096);
-                    joined.Write(data, 0, data.Length);
-                }
-            Assert.Equal(File.ReadAllBytes(src), Decompress(Path.Combine(root, "joined.zip"), Key));
+            foreach (string part in parts) Decrypt(part, restore, Key);
+            Assert.Equal(65536, new FileInfo(Path.Combine(restore, "mail.pst.rbx.z01")).Length);
+            Assert.Equal(File.ReadAllBytes(src), Decompress(Path.Combine(restore, "mail.pst.rbx.zip"), Key));
         }
 
         [Fact]
