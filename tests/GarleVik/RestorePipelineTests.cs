@@ -288,6 +288,49 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void VersionedFile_BaseAndPatchAreRestoredForApplyPatch()
+        {
+            StartServer();
+            Preferences.PatchRefPath = Path.Combine(Folder, "bitbackup") + "\\";
+            try { Directory.Delete(Path.Combine(Folder, "bitbackup"), true); } catch { }
+            Directory.CreateDirectory(Path.Combine(Folder, "bitbackup", "Restore"));      // as the window's load makes it
+            var (data, prep) = Prepare(ServerRoot, "set9", "v.doc.rbx", 30000);           // the base: the file's full backup
+            var (patch, pprep) = Prepare(ServerRoot, "set9", "v.doc.2.rbx", 5000);        // the version's patch (any bytes: no patch engine runs here)
+            Filters.Most_Recent_Version = true;         // the latest version (else each file goes under a folder for its date)
+            try
+            {
+                using (var form = new RestoreProgress())
+                {
+                    var rows = Rows((902, "set9", "v.doc.2.rbx", @"C:\data\v.doc", patch.Length, pprep, "1000"));
+                    rows.Rows[0]["Patch"] = 2;
+                    var list = Load(form, rows);
+                    var item = list[0];
+                    // the base's FULLCATALOG row (no [Patch] row), as get_BaseFile_Info sets it from the catalog (Access, which fails here)
+                    item.bsCatID = 901; item.bsExt = ".doc"; item.bsSubFolder = "/set9/"; item.bsStoreName = "v.doc.rbx"; item.bsEncryptMethod = 9;
+                    item.bsAttributes = Key; item.bsBasePatchName = ""; item.bsBackupLocation = "1000"; item.bsOrigSize = data.Length; item.bsPrepSize = prep;
+                    item.bsBASE_FILE = Preferences.PatchRefPath; item.bsPATCH_FILE = Preferences.PatchRefPath + "Restore\\v.doc.2.rbp";
+                    // the stages as tmrRestore_Tick and tmrCounters_Tick pick them: a version's base before plain items
+                    for (int pass = 0; pass < 12 && item.Stage < 7 && !Failed(item) && !item.bsDOWNLOAD_FAILED; pass++)
+                    {
+                        Call(form, "Download_Routine");
+                        Call(form, "Decrypt_Routine", list.FindAll(i => i.Patch == 2 && i.Stage >= 4 && i.bsStage == 2 || i.Stage == 2));
+                        Call(form, "Decompress_Routine", list.FindAll(i => i.Patch == 2 && i.Stage >= 6 && i.bsStage == 4 || i.Stage == 4));
+                        Call(form, "Item_Status_Success");
+                        Call(form, "Item_Staus_BitBackup", list.FindAll(i => i.Patch == 2 && i.bsStage >= 4 && i.Stage < 8));
+                    }
+                    Assert.Equal(data, File.ReadAllBytes(item.bsBASE_FILE));      // ApplyPatch's strSource
+                    Assert.Equal(patch, File.ReadAllBytes(item.bsPATCH_FILE));    // ApplyPatch's strPatch
+                    // ApplyPatch's first call, RegistryKey.OpenRemoteBaseKey, throws under Mono before its try (and its "Base :" line):
+                    // Apply_Patch_Routine only logs that, so the item stays taken (Stage 7) and is not marked BB_APPLYPATCH_FAILED
+                    Assert.Matches(@"ApplyPatch => \(902\).*\r?\n.*Excp\(Apply_Patch_Routine\) - The method or operation is not implemented", File.ReadAllText(Manager.LogFile));
+                    Assert.Equal(7, item.Stage);
+                    Assert.False(item.BB_APPLYPATCH_FAILED);
+                }
+            }
+            finally { Filters.Most_Recent_Version = false; }
+        }
+
+        [Fact]
         public void SplitAndVersionedItems_GoToTheirCatalogLookups()
         {
             using (var form = new RestoreProgress())
