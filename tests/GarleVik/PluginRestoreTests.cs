@@ -105,7 +105,7 @@ namespace Tests.GarleVik
             var crypto = new cCryptoSys();
             string u = crypto.stringEncrypt(user, ""), p = crypto.stringEncrypt(pass, "");
             return Restore(new Set_Names { SetID = 81, SetName = "db", PSQLInstance = "127.0.0.1", PSQLPort = port, PSQLUser = u, PSQLPass = p,
-                MySQLInstance = "127.0.0.1", MySQLPort = port, MySQLUser = u, MySQLPass = p }, new RestoreList { Plugin = plugin, OrigName = dump }, "Other_SQL_Restore", plugin);
+                MySQLInstance = "127.0.0.1", MySQLPort = port, MySQLUser = u, MySQLPass = p }, new RestoreList { Plugin = plugin, OrigName = dump }, "Other_SQL_Restore", plugin, 7L);
         }
 
         /// <summary>Runs one plug-in restore routine of RestoreProgress on one item (CatID 7) of backup set 81.</summary>
@@ -117,7 +117,8 @@ namespace Tests.GarleVik
             using (var form = new RestoreProgress())
             {
                 Get<List<RestoreList>>(form, "cRestoreList").Add(item);
-                return (bool)Call(form, routine, args.Concat(new object[] { 7L }).ToArray());
+                Assert.NotEqual(IntPtr.Zero, form.Handle); // its window, as the running program has it: status lines go through Invoke
+                return (bool)Call(form, routine, args);
             }
         }
 
@@ -174,7 +175,7 @@ namespace Tests.GarleVik
             try
             {
                 Assert.False(Restore(new Set_Names { SetID = 81, SQLInstance = Environment.MachineName, SQLUser = "sa", SQLPass = "x" },
-                    new RestoreList { Plugin = "SQL Server", OrigName = @"C:\Data\sales.bak", DCMP_DEST = backup }, "RestoreSQLDB"));
+                    new RestoreList { Plugin = "SQL Server", OrigName = @"C:\Data\sales.bak", DCMP_DEST = backup }, "RestoreSQLDB", 7L));
             }
             finally
             {
@@ -186,6 +187,66 @@ namespace Tests.GarleVik
             Assert.True(log.Contains("sQuery - RESTORE DATABASE [sales]  FROM DISK = N'" + work + "\\Backup\\sales\\Diff/sales.rbsql'  WITH REPLACE"), log);
             Assert.Contains("Excp(ExecQuery)", log);
             Assert.Contains("Database restore failed - sales", log);
+        }
+
+        [Fact]
+        public void ExchangeRestore_ConnectsThroughTheExchangePowerShellSession()
+        {
+            // the plug-in's settings (Exchange 2010, plain credentials); no redirect folder: the restore goes to the server
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\" + RKey.REMOTE_BACKUP_EXCHANGE_SERVER))
+                foreach (var v in new[] { "ServerName=exch01", "UNEncrypt=true", @"Username=corp\admin", "Password=pw", "exch2010=true" })
+                    key.SetValue(v.Split('=')[0], v.Split('=')[1]);
+            Filters.Restore_Location = Filters.EXCH_REDIRECT_LOCATION = "";
+            string temp = Preferences.TempPath;
+            Preferences.TempPath = @"C:\Temp\Rbackup\"; // the program's default
+            Counters.ExchRestoreCount = 1; // the pipeline counts the item before the call
+            try
+            {
+                // true: the restore failed
+                Assert.True(Restore(new Set_Names { SetID = 81 }, new RestoreList { Plugin = "Exchange Server", File = "Bob", OrigName = @"C:\Temp\Exchange Server\MailBoxes\Bob.rbexag" }, "ExchangeRestore", 7L));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + RKey.REMOTE_BACKUP_EXCHANGE_SERVER);
+                Counters.ExchRestoreCount = 0;
+                Preferences.TempPath = temp;
+            }
+            string log = File.ReadAllText(Manager.LogFile);
+            Assert.True(log.Contains("Exchange 2010 detected") && log.Contains(@"strUser : corp.local\admin"), log);
+            Assert.True(log.Contains("Error connecting to Exchange 2010: "), log);
+            Assert.Contains("System.Management.Automation", log); // Windows PowerShell, which opens the runspace, is not here
+        }
+
+        [Fact]
+        public void HyperVRestore_ImportsTheMachineThroughPowerShell()
+        {
+            // a full backup's files all placed: the pipeline passes the .vmcx's path and no differential
+            var item = new RestoreList { Plugin = "Hyperv", File = "VM1", OrigName = @"C:\Temp\VM1\Virtual Machines\1.vmcx" };
+            Assert.False(Restore(new Set_Names { SetID = 81 }, item, "RestoreHyperVMachine", item, "VM1", item.OrigName, ""));
+            string log = File.ReadAllText(Manager.LogFile);
+            Assert.True(log.Contains("Hyperv: sDiffVmcxPath is empty."), log);
+            Assert.Contains("Hyperv: HV_Status - Failed: ", log); // powershell.exe (Import-VM) is not on this machine
+        }
+
+        [Fact]
+        public void FullImageRestore_StartsTheImageRestoreTool()
+        {
+            // the downloaded image of D:, and the BMR tool where the settings name it: a file, but no program this machine runs
+            string image = Path.Combine(work, "D.vhd"), tool = Path.Combine(work, "rbBMR.exe"), settings = @"SOFTWARE\" + RKey.REMOTE_BACKUP_SETTINGS;
+            File.WriteAllText(image, "vhd");
+            File.WriteAllText(tool, "");
+            using (var key = Registry.LocalMachine.CreateSubKey(settings)) key.SetValue("bmrFilePath", tool);
+            try
+            {
+                Assert.False(Restore(new Set_Names { SetID = 81 }, new RestoreList { Plugin = "Full Image Backup", OrigName = "D:.vhd", DCMP_DEST = image }, "FIBRestore", 7L));
+            }
+            finally
+            {
+                using (var key = Registry.LocalMachine.CreateSubKey(settings)) key.DeleteValue("bmrFilePath");
+            }
+            string log = File.ReadAllText(Manager.LogFile);
+            Assert.True(log.Contains("BMR-ExePath      : " + tool) && log.Contains("BMR-VolumeName   : D:\n"), log);
+            Assert.Contains("Volume Restore failed - 2 => D:.vhd", log); // 2: the tool could not be started
         }
     }
 }
