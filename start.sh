@@ -21,10 +21,15 @@ mkdir -p run/data run/restore run/transfer run/cloud run/ftproot
 mkdir -p run/registry
 cp -r settings/registry/. run/registry/
 find run/registry -name values.xml -exec sed -i "s#@ROOT@#$ROOT#g" {} +
+# BackupSetUp.ini: the restore program reads it beside itself and in the registry's ClientDB folder (run/data).
+cp settings/BackupSetUp.ini run/data/
+cp settings/BackupSetUp.ini "$(dirname "$EXE")/"
 export MONO_REGISTRY_PATH="$ROOT/run/registry"
 export MONO_IOMAP=all
 # The windows take the system drive from %windir%.
 export windir='C:\Windows'
+# The stand-in for Windows' cmd.exe, which runs the restore program's MySQL batch.
+export PATH="$ROOT/stubs/cmd:$PATH"
 
 # The backup FTP server stand-in, for the restore and delete programs.
 if [ "$NAME" != DBConvert ]; then

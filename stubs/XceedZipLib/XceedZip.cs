@@ -1,7 +1,7 @@
 // Stand-in for the XceedZip COM control (XceedZipLib.XceedZip, Xceed Zip Compression Library),
 // with the members that the restore side calls: License, FilesToProcess, ZipFilename,
 // UnzipToFolder, Unzip and GetErrorDescription. It unzips through the Xceed.Zip stand-in (on
-// DotNetZip). License keeps the key as given; nothing is checked. The enums xcdError and
+// DotNetZip). License grants no licence: it answers false whatever the key. The enums xcdError and
 // xcdValueType come from 006_ZalroVel (src/XceedZipLib), so it is built by XceedZipLib.csproj.
 using System;
 using System.IO;
@@ -15,11 +15,11 @@ namespace XceedZipLib
     {
         string licenseKey;
 
-        /// <summary>Keeps the key as given; the stand-in has no licensing.</summary>
+        /// <summary>Keeps the key as given and answers false for any key: the stand-in grants no licence.</summary>
         public bool License(string key)
         {
             licenseKey = key;
-            return true;
+            return false;
         }
 
         /// <summary>Names or masks of the files to unzip, separated by '|' or line breaks; empty means all.</summary>

@@ -139,7 +139,8 @@ namespace Tests.GarleVik
         {
             string start = Path.Combine(DbServers.Scripts, "..", "..", "start.sh");
             string[] before = Windows("^X$");
-            using (Process program = Process.Start(new ProcessStartInfo("bash", "'" + start + "' GarleVik ra") { UseShellExecute = false }))
+            // in a process group of its own (setsid), so that only what this test started is ended below
+            using (Process program = Process.Start(new ProcessStartInfo("setsid", "bash '" + start + "' GarleVik ra") { UseShellExecute = false }))
             try
             {
                 WaitFor("^Restore All$");
@@ -153,7 +154,7 @@ namespace Tests.GarleVik
             }
             finally
             {
-                DbServers.Sh("pkill -f 'GarleVik.exe ra' || true");
+                DbServers.Sh("kill -- -" + program.Id + " 2>/dev/null || true");
             }
         }
     }

@@ -75,10 +75,9 @@ namespace Tests.GarleVik
             this.servers = servers;
             bin = Path.Combine(work, "client", "bin");
             Directory.CreateDirectory(bin);
-            // the client folder as the program finds it: mysql.exe and pg_restore.exe (Debian's), and cmd.exe
-            DbServers.Sh($"ln -s \"$(command -v mariadb)\" '{bin}/mysql.exe' && ln -s '{servers.Env["PGBIN"]}/pg_restore' '{bin}/pg_restore.exe'" +
-                         $" && cp '{DbServers.Scripts}/cmd.exe' '{bin}/' && chmod +x '{bin}/cmd.exe'");
-            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            // the client folder as the program finds it: mysql.exe and pg_restore.exe (Debian's); cmd.exe's stand-in on PATH, as start.sh puts it
+            DbServers.Sh($"ln -s \"$(command -v mariadb)\" '{bin}/mysql.exe' && ln -s '{servers.Env["PGBIN"]}/pg_restore' '{bin}/pg_restore.exe'");
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(DbServers.Scripts, "..", "..", "stubs", "cmd") + ":" + path);
             // mysql.exe's folder in Windows form: the batch is built from its '\\' segments
             File.WriteAllText(setupIni, $"[NGClient]\r\nMySQLExePath={bin.Replace('/', '\\')}\\mysql.exe\r\nPSQLExePath={bin}/pg_restore.exe\r\n");
             Filters.Most_Recent_Version = true;
@@ -184,7 +183,8 @@ namespace Tests.GarleVik
                     key.DeleteValue("InstalledInstances");
             }
             string log = File.ReadAllText(Manager.LogFile);
-            Assert.True(log.Contains("sQuery - RESTORE DATABASE [sales]  FROM DISK = N'" + work + "\\Backup\\sales\\Diff/sales.rbsql'  WITH REPLACE"), log);
+            // the stand-in grants no licence, so UnZip_File answers false and the query is run with an empty disk path
+            Assert.Contains("sQuery - RESTORE DATABASE [sales]  FROM DISK = N''  WITH REPLACE", log);
             Assert.Contains("Excp(ExecQuery)", log);
             Assert.Contains("Database restore failed - sales", log);
         }
