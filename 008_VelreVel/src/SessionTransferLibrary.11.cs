@@ -673,7 +673,7 @@ namespace VelreVel
                                         WriteLogFile("ConnectToServer(). --> sEncryptedPass : ********", 0, 1);
                                         WriteLogFile("ConnectToServer(). --> itPosKey : 1", 0, 1);
                                     }
-                                    Login(strURL, intPort, EncryptedLogin, EncryptedPassword, sAccount, ref bOKToRun);
+                                    blnSuccess = Login(strURL, intPort, EncryptedLogin, EncryptedPassword, sAccount, ref bOKToRun);
                                 }
                                 else
                                 {
@@ -730,7 +730,7 @@ namespace VelreVel
                                             WriteLogFile("ConnectToServer(). --> sFinalPassword : ********", 0, 1);
                                             WriteLogFile("ConnectToServer(). --> itPosKey : 2", 0, 1);
                                         }
-                                        Login(strURL, intPort, strlogin, strPassword, sAccount, ref bOKToRun);
+                                        blnSuccess = Login(strURL, intPort, strlogin, strPassword, sAccount, ref bOKToRun);
                                     }
                                     else if (itPosKey < 0)
                                     {
@@ -738,7 +738,7 @@ namespace VelreVel
                                         {
                                             WriteLogFile("ConnectToServer(). --> itPosKey : 3", 0, 1);
                                         }
-                                        Login(strURL, intPort, strlogin, strPassword, sAccount, ref bOKToRun);
+                                        blnSuccess = Login(strURL, intPort, strlogin, strPassword, sAccount, ref bOKToRun);
                                     }
                                 }
                             }
@@ -748,7 +748,7 @@ namespace VelreVel
                                 {
                                     WriteLogFile("ConnectToServer(). --> itPosKey : 4", 0, 1);
                                 }
-                                Login(strURL, intPort, strlogin, strPassword, sAccount, ref bOKToRun);
+                                blnSuccess = Login(strURL, intPort, strlogin, strPassword, sAccount, ref bOKToRun);
                             }
                         }
                         else
@@ -767,7 +767,7 @@ namespace VelreVel
                             {
                                 WriteLogFile("ConnectToServer(). --> itPosKey : 5", 0, 1);
                             }
-                            Login(strURL, intPort, strlogin, strPassword);
+                            blnSuccess = Login(strURL, intPort, strlogin, strPassword);
                         }
                     }
                     else
@@ -788,10 +788,10 @@ namespace VelreVel
                         {
                             WriteLogFile("ConnectToServer(). --> itPosKey : 6", 0, 1);
                         }
-                        Login(strURL, intPort, strlogin, strPassword);
+                        blnSuccess = Login(strURL, intPort, strlogin, strPassword);
                     }
                     sFTPDirectory = "/";
-                    if (sFTPDirectory != "")
+                    if (sFTPDirectory != "" && blnSuccess)
 					{
 						blnSuccess = true;
 						intConnectAttempt = 0;

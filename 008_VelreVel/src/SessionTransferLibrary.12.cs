@@ -93,12 +93,13 @@ namespace VelreVel
                 strResponse = SendCommandToServer(ftpClnt, "ACCT " + sAcct);
                 strCode = getFtpCode(strResponse);
                 // Any ACCT reply other than 230 is turned into quota and account messages, and the
-                // method returns false. miFailsafeIX and strFTPURL are set before the reply is
-                // checked.
+                // method returns false. miFailsafeIX and strFTPURL are set, and the refused
+                // connection is closed, before the reply is checked.
                 if ((strCode != "230"))
                 {
                     miFailsafeIX = -1;
                     strFTPURL = serverURL;
+                    Logout();
                     ini_Culture = new INIFile(sCulturePath);
 
                     // With no culture path, or an INI file with no path, the fixed English texts
@@ -148,9 +149,10 @@ namespace VelreVel
                         }
                         else if (strCode == "530")
                         {
-                            // For 530 only TC_ServerQuotaError is set and nothing is written to
-                            // the log. The two ST_ fields keep whatever they held before.
+                            // For 530 TC_ServerQuotaError and sFTPError are set and nothing is
+                            // written to the log. The two ST_ fields keep whatever they held before.
                             TC_ServerQuotaError = "530 Login incorrect.";
+                            sFTPError = strResponse;
                             return false;
                         }
                         else
@@ -214,6 +216,7 @@ namespace VelreVel
                             else if (strCode == "530")
                             {
                                 TC_ServerQuotaError = "530 Login incorrect.";
+                                sFTPError = strResponse;
                                 return false;
                             }
                             else
@@ -267,6 +270,7 @@ namespace VelreVel
                             else if (strCode == "530")
                             {
                                 TC_ServerQuotaError = "530 Login incorrect.";
+                                sFTPError = strResponse;
                                 return false;
                             }
                             else

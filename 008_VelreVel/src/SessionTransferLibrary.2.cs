@@ -657,8 +657,9 @@ namespace VelreVel
                 if (strNpLog == "True" || strNpLog == "Trans") WriteLogFile("DoTransfers(). --> 1.4", 0, 1, 0, "");
 
                 // This line is reached whether or not any rows were processed, so the status reads
-                // "Completed" even when nothing was queued.
-                ST_TransferStatus = "Completed";
+                // "Completed" even when nothing was queued; a pass that could not connect stays
+                // "Disconnected".
+                if (ST_TransferStatus != "Disconnected") ST_TransferStatus = "Completed";
                 sTransferProgress = "";
                 if (strNpLog == "True" || strNpLog == "Trans" || strNpLog == "Session")
                 {
@@ -766,8 +767,6 @@ namespace VelreVel
 
                     if (strNpLog == "True")
                     {
-                        // intFileID is never assigned in this method, so every log line and record
-                        // update in this block uses ID 0.
                         WriteLogFile("StartTransfer(" + intFileID.ToString() + "). --> OTransferStatus : " + ST_TransferStatus, 0, 1, 0, "");
                         WriteLogFile("StartTransfer(" + intFileID.ToString() + "). --> ST_ReTransferCount : " + ST_ReTransferCount, 0, 1, 0, "");
                         WriteLogFile("StartTransfer(" + intFileID.ToString() + "). --> ST_SendRetryCount : " + ST_SendRetryCount, 0, 1, 0, "");

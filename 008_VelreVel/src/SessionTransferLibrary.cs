@@ -10,8 +10,8 @@ namespace VelreVel
 
         private const int maxValue = 99998;
         /// <summary>
-        /// Every slot starts as null until a session is assigned to it, and valid indexes run from
-        /// 0 to 99997.
+        /// Null until DoTransfers stores the sessions it builds for its first upload pass; later
+        /// passes reuse them.
         /// </summary>
         public Dart.Ftp.Ftp[] Ftpsessions = null;
 

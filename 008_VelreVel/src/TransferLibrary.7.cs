@@ -787,6 +787,7 @@ namespace VelreVel
 
                     miFailsafeIX = -1;
                     strFTPURL = serverURL;
+                    Logout();
 
                     //ML Line Ignore
                     this.ini_Culture = new INIFile(this.sCulturePath);
@@ -828,6 +829,7 @@ namespace VelreVel
                         if (strCode == "530")
                         {
                             TC_ServerQuotaError = "530 Login incorrect.";
+                            sFTPError = sResponse;
                             return false; //return No Need to Advertize
                         }
 
@@ -887,6 +889,7 @@ namespace VelreVel
                             if (strCode == "530")
                             {
                                 TC_ServerQuotaError = "530 Login incorrect.";
+                                sFTPError = sResponse;
                                 return false; //return No Need to Advertize
                             }
                             WriteLogFile("Excp(Login())(530 Else). Err. Server did not respond Properly, Response : " + sResponse,0,1);
@@ -938,6 +941,7 @@ namespace VelreVel
                             if (strCode == "530")
                             {
                                 TC_ServerQuotaError = "530 Login incorrect.";
+                                sFTPError = sResponse;
                                 return false; //return No Need to Advertize
                             }
                             WriteLogFile("Excp(Login())(530 Else). Err. Server did not respond Properly, Response : " + sResponse,0,1);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using VelreVel;
 using Xunit;
@@ -16,6 +17,39 @@ namespace Tests.VelreVel
 
         public SessionTransferLibraryTests(FtpServerFixture srv) { this.srv = srv; }
 
+        private string Cache => Path.Combine(srv.Root, "cache");
+
+        private SessionTransferLibrary Client(string password)
+        {
+            string logs = Path.Combine(srv.Root, "stlogs");
+            Directory.CreateDirectory(logs);
+            return new SessionTransferLibrary
+            {
+                IsRestore = true, strNpLog = "", Version = "14.00.000", ST_LOGFolder = logs, BackupLogPath = Path.Combine(logs, "backup.log"),
+                serverURL = "127.0.0.1", ServerPort = srv.Port.ToString(), Username = "backup", Password = password, AccountGroup = "backup",
+                bOverrideHS = true, ST_OverrideHS = true, bUsePassive = true, ST_LogSize = 1000000, ST_VerifyFileinServer = true,
+                SR_TemPath = Cache, MDBPath = logs, MDBName = "RBBACKUP.mdb", DBType = 0
+            };
+        }
+
+        /// <summary>The rows DoTransfers reads from the temp catalog, given as its objDTtransfer: one per file written to the cache's folder.</summary>
+        private DataTable Rows(SessionTransferLibrary st, string folder, int count)
+        {
+            Directory.CreateDirectory(Path.Combine(Cache, folder));
+            var rows = new DataTable();
+            foreach (string c in new[] { "ID", "StoreName", "SubFolder", "Filename", "OrigSize", "PrepSize", "BBOrigName", "BBCatID", "ProcessStage", "LPathID",
+                "Extension", "Plugin", "OneDriveDownloadFileID", "Split", "CatID", "SetNameID", "Status", "GoogleDriveFileID", "OneDriveFileID" })
+                rows.Columns.Add(c, c == "Split" ? typeof(bool) : typeof(object));
+            for (int j = 0; j < count; j++)
+            {
+                string text = "file number " + j;
+                File.WriteAllText(Path.Combine(Cache, folder, "f" + j + ".dat"), text);
+                rows.Rows.Add(j + 1, "f" + j + ".dat", folder, @"C:\data\f" + j + ".txt", text.Length, text.Length, "", "", "3", 0, ".txt", "", "", false, 0, 1, 1, "", "");
+            }
+            typeof(SessionTransferLibrary).GetField("objDTtransfer", Private).SetValue(st, rows);
+            return rows;
+        }
+
         /// <summary>
         /// DoTransfers' pass without its catalog read: the rows it reads from the temp catalog are given as
         /// objDTtransfer, the queue is built from them as ST.2 builds it, and a session drains it through
@@ -25,36 +59,20 @@ namespace Tests.VelreVel
         [Fact]
         public void A_session_uploads_the_queue_and_marks_each_row_transferred()
         {
-            string cache = Path.Combine(srv.Root, "cache"), logs = Path.Combine(srv.Root, "stlogs");
-            Directory.CreateDirectory(Path.Combine(cache, "s1"));
-            Directory.CreateDirectory(logs);
-            var st = new SessionTransferLibrary
-            {
-                IsRestore = true, strNpLog = "", Version = "14.00.000", ST_LOGFolder = logs, BackupLogPath = Path.Combine(logs, "backup.log"),
-                serverURL = "127.0.0.1", ServerPort = srv.Port.ToString(), Username = "backup", Password = "backup", AccountGroup = "backup",
-                bOverrideHS = true, ST_OverrideHS = true, bUsePassive = true, ST_LogSize = 1000000, ST_VerifyFileinServer = true,
-                SR_TemPath = cache, MDBPath = logs, MDBName = "RBBACKUP.mdb", DBType = 0
-            };
+            var st = Client("backup");
             Assert.True(st.ConnectHSFTP());
             Assert.True(st.DoMakeDirectory("s1"));
 
-            var rows = new DataTable();
-            foreach (string c in new[] { "ID", "StoreName", "SubFolder", "Filename", "OrigSize", "PrepSize", "BBOrigName", "BBCatID", "ProcessStage", "LPathID",
-                "Extension", "Plugin", "OneDriveDownloadFileID", "Split", "CatID", "SetNameID", "Status", "GoogleDriveFileID", "OneDriveFileID" })
-                rows.Columns.Add(c, c == "Split" ? typeof(bool) : typeof(object));
+            DataTable rows = Rows(st, "s1", 3);
             Type itemType = typeof(SessionTransferLibrary).GetNestedType("FtpTransfer", BindingFlags.NonPublic);
             object queue = Activator.CreateInstance(typeof(System.Collections.Concurrent.ConcurrentQueue<>).MakeGenericType(itemType));
             for (int j = 0; j < 3; j++)
             {
-                string text = "file number " + j;
-                File.WriteAllText(Path.Combine(cache, "s1", "f" + j + ".dat"), text);
-                rows.Rows.Add(j + 1, "f" + j + ".dat", "s1", @"C:\data\f" + j + ".txt", text.Length, text.Length, "", "", "3", 0, ".txt", "", "", false, 0, 1, 1, "", "");
                 object item = Activator.CreateInstance(itemType);
                 itemType.GetField("dtID").SetValue(item, j);
                 itemType.GetField("StoreName").SetValue(item, "f" + j + ".dat");
                 queue.GetType().GetMethod("Enqueue").Invoke(queue, new[] { item });
             }
-            typeof(SessionTransferLibrary).GetField("objDTtransfer", Private).SetValue(st, rows);
 
             MethodInfo start = typeof(SessionTransferLibrary).GetMethod("StartTransfer", Private, null,
                 new[] { typeof(Dart.Ftp.Ftp), queue.GetType(), typeof(string) }, null);
@@ -70,6 +88,18 @@ namespace Tests.VelreVel
                 Assert.Equal("2", rows.Rows[j]["Status"].ToString());
             }
             st.DisConnectFTP();
+        }
+
+        [Fact]
+        public void A_refused_login_ends_the_pass_refused_with_nothing_uploaded()
+        {
+            var st = Client("wrong");
+            Rows(st, "r1", 1);
+            st.StartTransferThread();
+            Assert.True(((Thread)typeof(SessionTransferLibrary).GetField("SR_TransferThread", Private).GetValue(st)).Join(60000));
+            Assert.NotEqual("Completed", st.ST_TransferStatus);
+            Assert.Equal("530 Login incorrect.", st.TC_ServerQuotaError);
+            Assert.False(File.Exists(Path.Combine(srv.Root, "ftp", "r1", "f0.dat")));
         }
     }
 }

@@ -102,12 +102,17 @@ namespace Tests.VelreVel
         }
 
         [Fact]
-        public void A_wrong_password_is_refused()
+        public void A_wrong_password_is_refused_on_every_call_and_on_a_server_list()
         {
             var t = Client();
             t.Password = "wrong";
             Assert.False(t.ConnectHSFTP());
             Assert.Equal("530 Login incorrect.", t.TC_ServerQuotaError);
+            Assert.False(t.IsFTPConnected());
+            Assert.False(t.ConnectHSFTP());
+            t = Client(url: "127.0.0.1:1;127.0.0.1:" + srv.Port);
+            t.Password = "wrong";
+            Assert.False(t.ConnectHSFTP());
         }
 
         [Fact]
