@@ -21,306 +21,15 @@ namespace VelreVel
     {
         #region Private - Session Transfer
 
-        //Get Transferstatus 
-        private void SelectFromBBCatalog(long BBCatID, string sTransConnString)
-        {
-            // Builds the query by concatenation, which is safe only because BBCatID is a long and
-            // cannot carry SQL text.
-            string sSQLSel = "";
-            DataTable dt = new DataTable();
-
-            sSQLSel = "SELECT * FROM [BBCatalog] WHERE [BBCatID] = " + BBCatID;
-            if (strNpLog == "True" || strNpLog == "Trans")
-            {
-                WriteLogFile("SelectFromBBCatalog => Query: " + sSQLSel.ToString());
-            }
-
-            // DBType 0 reads the Access catalog through OLE DB, and 1 reads SQL Server. Any other
-            // value leaves dt empty, so none of the catalog fields below are touched.
-            if (DBType == 0)
-            {
-                int iMDBRetryCount = 0;
-                int iMDBUpdateRetryCount = 0;
-                OleDbConnection oleConnection = null;
-                OleDbCommand oleCmd = null;
-
-                // Each pass opens a fresh connection. A retry leaves by "continue", and the
-                // finally block below still closes the previous connection first, so connections
-                // are not left open across retries.
-                while (true)
-                {
-                    try
-                    {
-                        oleConnection = new OleDbConnection(sTransConnString);
-                        oleConnection.Open();
-                        try
-                        {
-                            oleCmd = new OleDbCommand();
-                            oleCmd.Connection = oleConnection;
-                            oleCmd.CommandText = sSQLSel;
-                            oleCmd.CommandTimeout = this.intCommandTimeOut;
-                            OleDbDataAdapter oldAdp = new OleDbDataAdapter(oleCmd);
-                            oldAdp.Fill(dt);
-                            oldAdp.Dispose();
-                        }
-
-                        catch (Exception oleExcep)
-                        {
-                            // The two Access lock messages have separate counters, so each can be
-                            // retried MDB_RETRY_COUNT times, sleeping MDB_DELAY between tries.
-                            // Once a counter is used up, the error is only logged and the loop
-                            // breaks with dt possibly empty.
-                            if (oleExcep.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
-                            {
-                                if (iMDBRetryCount < SessionTransferLibrary.MDB_RETRY_COUNT)
-                                {
-                                    System.Threading.Thread.Sleep(SessionTransferLibrary.MDB_DELAY);
-                                    iMDBRetryCount++;
-                                    continue;
-                                }
-                                else
-                                {
-                                    WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + oleExcep.Message.ToString());
-
-                                }
-                            }
-                            else if (oleExcep.Message.ToString().ToLower().Contains("could not update; currently locked") == true)
-                            {
-                                if (iMDBUpdateRetryCount < SessionTransferLibrary.MDB_RETRY_COUNT)
-                                {
-                                    System.Threading.Thread.Sleep(SessionTransferLibrary.MDB_DELAY);
-
-                                    iMDBUpdateRetryCount++;
-                                    continue;
-                                }
-                                else
-                                {
-                                    WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + oleExcep.Message.ToString());
-                                }
-                            }
-                            else
-                            {
-                                // Only these resource or unspecified errors are recorded in the
-                                // session info as a backup error. Other failures are only written
-                                // to the log.
-                                if (
-                                    oleExcep.Message.ToString().ToLower().Contains("system resource exceeded") ||
-                                    oleExcep.Message.ToString().ToLower().Contains("unspecified error") ||
-                                    oleExcep.Message.ToString().ToLower().Contains("could not update; currently locked"))
-                                {
-                                    sTrans_DBError = oleExcep.Message.ToString();
-                                    WriteBackupErrorinSessioninfo(sTrans_DBError);
-                                }
-                            }
-                            WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + oleExcep.Message.ToString());
-                            WriteLogFile("Excp(SelectFromBBCatalog()) Query: " + sSQLSel.ToString());
-                        }
-
-                        finally
-                        {
-                            // This runs on success, on error and before every "continue".
-                            // oleConnection is non-null here because the constructor succeeded
-                            // before the inner try.
-                            oleConnection.Close();
-                            oleConnection.Dispose();
-                        }
-                    }
-                    catch (Exception excep)
-                    {
-                        // This outer catch handles failures from creating or opening the
-                        // connection. It shares iMDBRetryCount with the inner handler, so the
-                        // combined "placed in a state" retries never exceed MDB_RETRY_COUNT.
-                        if (excep.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
-                        {
-                            if (iMDBRetryCount < SessionTransferLibrary.MDB_RETRY_COUNT)
-                            {
-                                System.Threading.Thread.Sleep(SessionTransferLibrary.MDB_DELAY);
-                                iMDBRetryCount++;
-                                continue;
-                            }
-                            else
-                            {
-                                WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + excep.Message.ToString());
-                            }
-                        }
-                        else
-                        {
-                            if (
-                                excep.Message.ToString().ToLower().Contains("system resource exceeded") ||
-                                excep.Message.ToString().ToLower().Contains("unspecified error") ||
-                                excep.Message.ToString().ToLower().Contains("could not update; currently locked"))
-                            {
-                                sTrans_DBError = excep.Message.ToString();
-                                WriteBackupErrorinSessioninfo(sTrans_DBError);
-                            }
-                        }
-
-                        WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + excep.Message.ToString());
-                    }
-
-                    // Reached after a success, a non-retryable error or exhausted retries, so the
-                    // loop runs once unless a retry "continue" fires.
-                    break;
-                }
-
-            }
-            else if (DBType == 1)
-            {
-                SqlCommand sqlCmdSel = new SqlCommand();
-                SqlConnection sqlConnSel = new SqlConnection(sTransConnString);
-                // The connection is opened before the try, so a failure to open the SQL Server
-                // connection is not caught by the handlers below.
-                sqlConnSel.Open();
-                try
-                {
-                    try
-                    {
-                        try
-                        {
-                            sqlCmdSel.Connection = sqlConnSel;
-                            sqlCmdSel.CommandText = sSQLSel;
-                            sqlCmdSel.CommandTimeout = this.intCommandTimeOut;
-                            SqlDataAdapter sqlAdp = new SqlDataAdapter(sqlCmdSel);
-                            sqlAdp.Fill(dt);
-                            sqlAdp.Dispose();
-                        }
-                        catch (Exception excptn)
-                        {
-                            WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + excptn.Message.ToString());
-                            WriteLogFile("Excp(SelectFromBBCatalog()) Query: " + sSQLSel.ToString());
-                        }
-                    }
-                    finally
-                    {
-                        sqlConnSel.Close();
-                        sqlConnSel.Dispose();
-                    }
-                }
-                catch (Exception ex)
-                {
-                    WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + ex.Message.ToString());
-                }
-            }
-
-            try
-            {
-                // The fields are only assigned when a row was returned. With no row,
-                // BBCatIDStatus, the chunk counts and BBOrigName keep whatever values they had
-                // before this call.
-                if (dt != null)
-                {
-                    if (dt.Rows.Count > 0)
-                    {
-                        // Empty or DBNull columns map to 0 or "". A non-numeric value makes
-                        // Convert.ToInt32 throw into the final catch, leaving that field and every
-                        // later one in this order unchanged.
-                        if (string.IsNullOrEmpty(dt.Rows[0]["Status"].ToString()))
-                            BBCatIDStatus = 0;
-                        else
-                            BBCatIDStatus = Convert.ToInt32(dt.Rows[0]["Status"].ToString());
-
-                        // FileSize and FileCount hold chunk counts here, not byte or file counts.
-                        if (string.IsNullOrEmpty(dt.Rows[0]["FileSize"].ToString()))
-                            TotalChunckTransferCount = 0;
-                        else
-                            TotalChunckTransferCount = Convert.ToInt32(dt.Rows[0]["FileSize"].ToString()); // for chuncks we have used this in agent settings
-
-                        if (string.IsNullOrEmpty(dt.Rows[0]["FileCount"].ToString()))
-                            TotalChunckCount = 0;
-                        else
-                            TotalChunckCount = Convert.ToInt32(dt.Rows[0]["FileCount"].ToString()); // for chuncks we have used this in agent settings
-
-                        //SubFileName
-                        if (string.IsNullOrEmpty(dt.Rows[0]["FileName"].ToString()))
-                            BBOrigName = "";
-                        else
-                            BBOrigName = Convert.ToString(dt.Rows[0]["FileName"].ToString()); // for chuncks we have used this in agent settings
-
-                        if (strNpLog == "True" || strNpLog == "Trans")
-                        {
-                            WriteLogFile("SelectFromBBCatalog => BBCatIDStatus: " + BBCatIDStatus.ToString());
-                            WriteLogFile("SelectFromBBCatalog => TotalChunckTransferCount: " + TotalChunckTransferCount.ToString());
-                            WriteLogFile("SelectFromBBCatalog => TotalChunckCount: " + TotalChunckCount.ToString());
-                            WriteLogFile("SelectFromBBCatalog => BBOrigName: " + BBOrigName.ToString());
-                        }
-
-                    }
-                }
-            }
-            catch (Exception exc)
-            {
-                WriteLogFile("Excp(SelectFromBBCatalog()) Final Ex: " + exc.Message.ToString());
-            }
-            finally
-            {
-                try
-                {
-                    dt.Dispose();
-                }
-                catch (Exception) { }
-            }
-        }
-
-        /// <summary>
-        /// Returns the file's last write time as a string for the catalog. The time is clamped
-        /// between 1900 and 2108. SQL Server gets a fixed US-style format; Access gets the current
-        /// culture's default format.
-        /// </summary>
-        private string getModifiedFileDateTime(string filename)
-        {
-            string strClientLastModified = "";
-            DateTime dFileModifyDt;
-            DateTime dtMaxDate = DateTime.Parse("01/01/2108");
-
-            try
-            {
-                Delimon.Win32.IO.FileInfo fi = new Delimon.Win32.IO.FileInfo(filename);
-                dFileModifyDt = fi.LastWriteTimeUtc;
-            }
-            catch (Exception)
-            {
-                // If the file cannot be read, the current UTC time is used, so the caller always
-                // gets a date.
-                dFileModifyDt = System.DateTime.UtcNow;
-            }
-
-            // Raises times before noon on 1 Jan 1900 to that value, so an out-of-range date such
-            // as DateTime.MinValue never reaches the database.
-            if (dFileModifyDt < Convert.ToDateTime("01/01/1900 11:59:00 AM"))
-            {
-                dFileModifyDt = Convert.ToDateTime("01/01/1900 11:59:00 AM");
-            }
-
-            dFileModifyDt = dFileModifyDt.ToUniversalTime();
-            try
-            {
-                // A time after 2108 is replaced by the local current time. The file's own write
-                // time is reset to match, so the next read gives the same value. Failures to set
-                // it are ignored.
-                if (dFileModifyDt > dtMaxDate)
-                {
-                    dFileModifyDt = System.DateTime.Now;
-                    try
-                    {
-                        System.IO.File.SetLastWriteTime(filename, dFileModifyDt);
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-            }
-            catch (Exception)
-            {
-            }
-            // The SQL Server form looks like "03/07/2024 2:05:09 PM". The Access form follows the
-            // machine's culture.
-            if (DBType == 1)
-                strClientLastModified = dFileModifyDt.ToString("MM/dd/yyyy h:mm:ss tt");
-            else
-                strClientLastModified = dFileModifyDt.ToString();
-
-            return strClientLastModified;
-        }
+        #region TransferLibraryBase: this class's own members for the shared methods
+        protected override void OwnWriteLogFile(string strmessage, int nLevel, int LogType) { WriteLogFile(strmessage, nLevel, LogType); }
+        protected override void OwnWriteBackupErrorinSessioninfo(string strError) { WriteBackupErrorinSessioninfo(strError); }
+        protected override string OwnFormattedTimeFromMilliSecond(TimeSpan t) { return FormattedTimeFromMilliSecond(t); }
+        protected override string OwnAppendBS(string strA) { return AppendBS(strA); }
+        protected override void OwnResetArchieveBit(string filePath) { ResetArchieveBit(filePath); }
+        protected override DataTable OwnGetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName) { return GetData_SQL(sSQL, sServerName, sUserName, sPassword, sDBName, srcTableName); }
+        protected override int OwnDeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword) { return DeleteRecordstoSQLDB(strQuery, strDBName, strSerName, strUserName, strPassword); }
+        #endregion
 
         //Method to throttle session
         public void ThrottleFtp(Ftp myFtp, int maxRate)
@@ -377,7 +86,6 @@ namespace VelreVel
         //Added for MSSQL OutPut parameter test
         private string _sqlTempTableName = string.Empty;
         private string _sqlTempDatabaseName = string.Empty;
-        private bool bIsSqlTempDatabase = false;
 
         private bool Bnext = false;
 
@@ -396,8 +104,6 @@ namespace VelreVel
         /// </summary>
         string strNewHotsiteURL = ".relay.transfer-server.example:2774";
 
-        // BBOrigName - file name from BBCatalog --> FileName
-        private string sBBOrigName = string.Empty;
         private string sBBExtension = string.Empty;        
 
         public SqlConnection DB_SQL_Connection = new SqlConnection(); //Transfer : Memory Clean Up
@@ -440,7 +146,6 @@ namespace VelreVel
         //v11.0.0.0 FTP_16012012 Cloud Pool 24 hour , For Failsafer
         System.Threading.Thread BatchThread = null;
 
-        public string strNpLog = string.Empty;
         public string strTransferQueueSort = string.Empty;
         public int intTransferContainer = 0;
         public bool bOverrideMemoryThreshold = false;
@@ -458,12 +163,8 @@ namespace VelreVel
         public string Version = null;
         public int SetID = 0;
         public string TempPathLocation = null;
-        public int DBType = 0;
         private bool bIsSPInsert = false;
-        public string SQLServerName = null;
         public string SQLDBName = "RBBACKUP";
-        public string SQLUserName = null;
-        public string SQLPassword = null;
         public string MDBPath = null;
         public string MDBName = null;
         public long FileID = 0;
@@ -524,7 +225,6 @@ namespace VelreVel
         /// This text is a connection-string fragment, meant to be appended with its leading ';'.
         /// </summary>
         private string Conn_Timeout = ";Connection Timeout=0";
-        private int intCommandTimeOut = 0;
         private int intConnectionTimeOut = 0;
         private string IsTraCom = "";
         private string sTraStat = "";
@@ -544,13 +244,11 @@ namespace VelreVel
         private int ElapsedMinutes = 0;
         private int ElapsedSeconds = 0;
         private int ElapsedMilliSeconds = 0;
-        public System.Diagnostics.Stopwatch swTransDB = new System.Diagnostics.Stopwatch();
         private INIFile ini_Culture = null;
         public string sCulturePath = string.Empty;
         public string sServerQuotaErrordisplay = "";
         public string sCulture = string.Empty;
         public int NumberOfConcurrentSessions = 2;
-        private string sTrans_DBError = "";
         public string sTCServerQuotaError = "";
         public bool bTestConn = false;
         private bool bRestore = false;

@@ -84,11 +84,6 @@ namespace VelreVel
             get { return _sqlTempDatabaseName; }
             set { _sqlTempDatabaseName = value; }
         }
-        public bool IsSQLTempDatabase
-        {
-            get { return bIsSqlTempDatabase; }
-            set { bIsSqlTempDatabase = value; }
-        }
         public static bool IsWasabiTransfer
         {
             get { return bIsWasabiTransfer; }
@@ -158,32 +153,11 @@ namespace VelreVel
             set { sOneDriveFileID = value; }
         }
 
-        public int TotalChunckCount
-        {
-            get { return iTotalChunckCount; }
-            set { iTotalChunckCount = value; }
-        }
-        public int TotalChunckTransferCount
-        {
-            get { return iTotalChunckTransferCount; }
-            set { iTotalChunckTransferCount = value; }
-        }
-
-        public int BBCatIDStatus
-        {
-            get { return iBBCatIDStatus; }
-            set { iBBCatIDStatus = value; }
-        }
         public long BBCatID
         {
             get { return iBBCatID; }
             set { iBBCatID = value; }
 
-        }
-        public string BBOrigName
-        {
-            get { return sBBOrigName; }
-            set { sBBOrigName = value; }
         }
         public string BBExtension
         {

@@ -8,7 +8,9 @@ using System.Threading;
 
 namespace VelreVel
 {
-    public partial class SessionTransferLibrary
+    // Part of TransferLibraryBase (TransferLibraryBase.cs): the catalog methods both
+    // TransferLibrary and SessionTransferLibrary call.
+    public partial class TransferLibraryBase
     {
         #region "Database function implementation"
       
@@ -16,7 +18,7 @@ namespace VelreVel
         /// Runs one statement and returns true only when it affects at least one row. Zero rows, or
         /// any failure, gives false, so callers cannot tell "nothing matched" from "failed".
         /// </summary>
-        private bool Docrudoperation(string sTransConnString, string query)
+        protected bool Docrudoperation(string sTransConnString, string query)
         {
             //---Performance : Session Backup--------
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
@@ -287,7 +289,7 @@ namespace VelreVel
         /// Same row-count rule as Docrudoperation, always over SqlClient and with no retry. Any
         /// failure logs and returns false.
         /// </summary>
-        private bool Docrudoperation_SQL(string sTransConnString, string query)
+        protected bool Docrudoperation_SQL(string sTransConnString, string query)
         {
             //---Performance : Session Backup--------
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
@@ -544,7 +546,7 @@ namespace VelreVel
         /// the BBCatalog size. A catalog-table success also clears the archive flag of the source
         /// file when it is not a plugin.
         /// </summary>
-        private bool UpdateToBBCatalog(long BBCatID, int TotalChunckCount, int TotalChunckTransferCount, string BBOriginalName, string Extension, bool IsCatalogTable, bool IsLastFile, string sTransConnString, bool IsPlugin)
+        protected bool UpdateToBBCatalog(long BBCatID, int TotalChunckCount, int TotalChunckTransferCount, string BBOriginalName, string Extension, bool IsCatalogTable, bool IsLastFile, string sTransConnString, bool IsPlugin)
         {
             bool bRetVal = false;
             string query = "";

@@ -5,7 +5,7 @@ using Dart.Ftp;
 namespace VelreVel
 {
     #region Class SessionTransfer
-    public partial class SessionTransferLibrary
+    public partial class SessionTransferLibrary : TransferLibraryBase
     {
 
         private const int maxValue = 99998;
@@ -46,10 +46,6 @@ namespace VelreVel
         static int iDropbox_ChunkSize, iDropbox_Timeout, iDropbox_RetryCount;
         static string sAWSRegionEndpoint, sAWSAccessKey, sAWSSecretKey, sAWSBucketName, sFtpUsernName;
 
-        int iTotalChunckCount;
-        int iTotalChunckTransferCount;
-
-        int iBBCatIDStatus;
         long iBBCatID;
 
         public static string strBackupLog;
@@ -78,9 +74,6 @@ namespace VelreVel
         /// </summary>
         private const int BACKUP_LOG = 0;
         private const int DEBUG_LOG = 1;
-        // Tries and wait (ms) for an Access operation that finds the database locked.
-        private const int MDB_RETRY_COUNT = 5;
-        private const int MDB_DELAY = 1000;
         // Backs LogLevel; read by the static WriteLogFile.
         private static int intLogLevel;
         public bool isBMR = false;

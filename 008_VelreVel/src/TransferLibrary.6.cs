@@ -34,7 +34,6 @@ namespace VelreVel
         bool bIsReverseSplit = false;
         private string _sqlTempTableName = string.Empty;
         private string _sqlTempDatabaseName = string.Empty;
-        private bool bIsSqlTempDatabase = false;
         bool Bnext = false;
         long lngTransBytes = 0;
         bool bVerifyFile = false;
@@ -43,7 +42,6 @@ namespace VelreVel
 
         string strHotsiteURL = ";hotsite1.backup-host.example:2774";
         string strNewHotsiteURL = ".ddns.backup-net.example";
-        string sBBOrigName = string.Empty;
         string sBBExtension = string.Empty;
         public SqlConnection DB_SQL_Connection = new SqlConnection();
         int SQLAffectedRows = 0;
@@ -78,8 +76,6 @@ namespace VelreVel
         //NP Batch
         Thread BatchThread = null;
         
-        //NP Log
-        public string strNpLog = string.Empty;
         public string strTransferStatus = "Ready";
         public string strBatchStatus = "Ready";
         public string strTransferError = "";
@@ -97,13 +93,9 @@ namespace VelreVel
         public string Version = null;
         public int SetID = 0;
         public string TempPathLocation = null;
-        public int DBType = 0;
         bool bIsSPInsert = false;
          //Datebase settings (SQL Server settings) 
-        public string SQLServerName = null;
         public string SQLDBName = "RBBACKUP";
-        public string SQLUserName = null;
-        public string SQLPassword = null;
         //MDB Settings ( Local Database Settings )
         public string MDBPath = null;
         public string MDBName = null;
@@ -211,7 +203,6 @@ namespace VelreVel
         public string sTransferProgress = "";
         //Timeout changes -- START
         string Conn_Timeout = ";Connection Timeout=0";
-        int intCommandTimeOut = 0;
         int intConnectionTimeOut = 0;
         //Timeout changes -- END
 
@@ -243,7 +234,6 @@ namespace VelreVel
         int ElapsedMinutes = 0;
         int ElapsedSeconds = 0;
         int ElapsedMilliSeconds = 0;
-        public Stopwatch swTransDB = new Stopwatch();
         #endregion
 
         #region Culture
@@ -251,13 +241,6 @@ namespace VelreVel
         public string sCulturePath = string.Empty;
         public string sServerQuotaErrordisplay = "";
         public string sCulture = string.Empty;
-
-        #endregion
-
-        #region TransDB
-
-
-        string sTrans_DBError = "";
 
         #endregion
 

@@ -18,7 +18,7 @@ using System.Collections.Concurrent;
 
 namespace VelreVel
 {
-    public partial class TransferLibrary
+    public partial class TransferLibrary : TransferLibraryBase
     {
         static bool bIsDropboxTransfer = false;
         private string sSQLBTempConnString;
@@ -41,9 +41,6 @@ namespace VelreVel
         static int iDropbox_ChunkSize, iDropbox_Timeout, iDropbox_RetryCount;
         static string sAWSRegionEndpoint, sAWSAccessKey, sAWSSecretKey, sAWSBucketName, sFtpUsernName;
 
-        private int iTotalChunckCount = 0;
-        private int iTotalChunckTransferCount = 0;
-        private Int32 iBBCatIDStatus = 0;
         private Int64 iBBCatID = 0;
 
         #region -- Log File information  --
@@ -67,9 +64,6 @@ namespace VelreVel
 
         private const int BACKUP_LOG = 0;
         private const int DEBUG_LOG = 1;
-        // Tries and wait (ms) for an Access operation that finds the database locked.
-        private const int MDB_RETRY_COUNT = 5;
-        private const int MDB_DELAY = 1000;
         // Backs LogLevel; read by the static WriteLogFile.
         private static int intLogLevel;
         public bool isBMR = false;
@@ -403,11 +397,6 @@ namespace VelreVel
             set { _sqlTempDatabaseName = value; }
 
         }
-        public bool IsSQLTempDatabase
-        {
-            set { bIsSqlTempDatabase = value; }
-            get { return bIsSqlTempDatabase; }
-        }
 
         public static bool IsWasabiTransfer
         {
@@ -535,42 +524,6 @@ namespace VelreVel
             }
         }
 
-        public int TotalChunckCount
-        {
-            get
-            {
-                return iTotalChunckCount;
-            }
-            set
-            {
-                iTotalChunckCount = value;
-            }
-        }
-
-        public int TotalChunckTransferCount
-        {
-            get
-            {
-                return iTotalChunckTransferCount;
-            }
-            set
-            {
-                iTotalChunckTransferCount = value;
-            }
-        }
-
-        public int BBCatIDStatus
-        {
-            get
-            {
-                return iBBCatIDStatus;
-            }
-            set
-            {
-                iBBCatIDStatus = value;
-            }
-        }
-
         public Int64 BBCatID
         {
             get
@@ -580,18 +533,6 @@ namespace VelreVel
             set
             {
                 iBBCatID = value;
-            }
-        }
-
-        public string BBOrigName
-        {
-            get
-            {
-                return sBBOrigName;
-            }
-            set
-            {
-                sBBOrigName = value;
             }
         }
 

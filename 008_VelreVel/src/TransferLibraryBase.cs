@@ -1,25 +1,394 @@
-// Copied from TransferLibrary.21.cs: the long-path helpers, which SessionTransferLibrary calls too.
 using System;
-using System.Windows.Forms;
 using System.Data;
-using System.IO;
-using System.Security.AccessControl;
-using System.Net.NetworkInformation;
-using System.Threading;
-using Delimon.Win32.IO;
-using System.Security.Cryptography;
-using RBSysLibNet82;
-using System.Data.SqlClient;
 using System.Data.OleDb;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.Threading;
 
 namespace VelreVel
 {
-    public partial class SessionTransferLibrary
+    /// <summary>
+    /// What TransferLibrary and SessionTransferLibrary share: the catalog and long-path methods
+    /// both call (the rest of them stand in SessionTransferLibrary.9.cs) and the settings and
+    /// state those methods read. A catalog error still goes to the log of the class that ran it.
+    /// </summary>
+    public abstract partial class TransferLibraryBase
     {
+        public string strNpLog = string.Empty;
+        public int DBType = 0;
+        public string SQLServerName = null;
+        public string SQLUserName = null;
+        public string SQLPassword = null;
+        protected int intCommandTimeOut = 0;
+        public Stopwatch swTransDB = new Stopwatch();
+        protected string sTrans_DBError = "";
+        // Tries and wait (ms) for an Access operation that finds the database locked.
+        protected const int MDB_RETRY_COUNT = 5;
+        protected const int MDB_DELAY = 1000;
+
+        private bool bIsSqlTempDatabase = false;
+        private int iTotalChunckCount = 0;
+        private int iTotalChunckTransferCount = 0;
+        private int iBBCatIDStatus = 0;
+        // BBOrigName - file name from BBCatalog --> FileName
+        private string sBBOrigName = string.Empty;
+
+        public bool IsSQLTempDatabase
+        {
+            get { return bIsSqlTempDatabase; }
+            set { bIsSqlTempDatabase = value; }
+        }
+
+        public int TotalChunckCount
+        {
+            get { return iTotalChunckCount; }
+            set { iTotalChunckCount = value; }
+        }
+        public int TotalChunckTransferCount
+        {
+            get { return iTotalChunckTransferCount; }
+            set { iTotalChunckTransferCount = value; }
+        }
+
+        public int BBCatIDStatus
+        {
+            get { return iBBCatIDStatus; }
+            set { iBBCatIDStatus = value; }
+        }
+
+        public string BBOrigName
+        {
+            get { return sBBOrigName; }
+            set { sBBOrigName = value; }
+        }
+
+        #region Each class's own members
+        // Each class answers these with its own members of the same names (its own log and log
+        // settings, session info, archive-bit reset and RBBACKUP access). The shared methods call
+        // them by those names through the private members below. LogType 1 is the debug log;
+        // FileID is 0 in every call here (no per-file log).
+        protected abstract void OwnWriteLogFile(string strmessage, int nLevel, int LogType);
+        protected abstract void OwnWriteBackupErrorinSessioninfo(string strError);
+        protected abstract string OwnFormattedTimeFromMilliSecond(TimeSpan t);
+        protected abstract string OwnAppendBS(string strA);
+        protected abstract void OwnResetArchieveBit(string filePath);
+        protected abstract DataTable OwnGetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName);
+        protected abstract int OwnDeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword);
+
+        private void WriteLogFile(string strmessage, int nLevel = 0, int LogType = 1, int FileID = 0, string sSubFolder = "") { OwnWriteLogFile(strmessage, nLevel, LogType); }
+        private void WriteBackupErrorinSessioninfo(string strError) { OwnWriteBackupErrorinSessioninfo(strError); }
+        private string FormattedTimeFromMilliSecond(TimeSpan t) { return OwnFormattedTimeFromMilliSecond(t); }
+        private string AppendBS(string strA) { return OwnAppendBS(strA); }
+        private void ResetArchieveBit(string filePath) { OwnResetArchieveBit(filePath); }
+        private DataTable GetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName) { return OwnGetData_SQL(sSQL, sServerName, sUserName, sPassword, sDBName, srcTableName); }
+        private int DeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword) { return OwnDeleteRecordstoSQLDB(strQuery, strDBName, strSerName, strUserName, strPassword); }
+        #endregion
+
+        //Get Transferstatus 
+        protected void SelectFromBBCatalog(long BBCatID, string sTransConnString)
+        {
+            // Builds the query by concatenation, which is safe only because BBCatID is a long and
+            // cannot carry SQL text.
+            string sSQLSel = "";
+            DataTable dt = new DataTable();
+
+            sSQLSel = "SELECT * FROM [BBCatalog] WHERE [BBCatID] = " + BBCatID;
+            if (strNpLog == "True" || strNpLog == "Trans")
+            {
+                WriteLogFile("SelectFromBBCatalog => Query: " + sSQLSel.ToString());
+            }
+
+            // DBType 0 reads the Access catalog through OLE DB, and 1 reads SQL Server. Any other
+            // value leaves dt empty, so none of the catalog fields below are touched.
+            if (DBType == 0)
+            {
+                int iMDBRetryCount = 0;
+                int iMDBUpdateRetryCount = 0;
+                OleDbConnection oleConnection = null;
+                OleDbCommand oleCmd = null;
+
+                // Each pass opens a fresh connection. A retry leaves by "continue", and the
+                // finally block below still closes the previous connection first, so connections
+                // are not left open across retries.
+                while (true)
+                {
+                    try
+                    {
+                        oleConnection = new OleDbConnection(sTransConnString);
+                        oleConnection.Open();
+                        try
+                        {
+                            oleCmd = new OleDbCommand();
+                            oleCmd.Connection = oleConnection;
+                            oleCmd.CommandText = sSQLSel;
+                            oleCmd.CommandTimeout = this.intCommandTimeOut;
+                            OleDbDataAdapter oldAdp = new OleDbDataAdapter(oleCmd);
+                            oldAdp.Fill(dt);
+                            oldAdp.Dispose();
+                        }
+
+                        catch (Exception oleExcep)
+                        {
+                            // The two Access lock messages have separate counters, so each can be
+                            // retried MDB_RETRY_COUNT times, sleeping MDB_DELAY between tries.
+                            // Once a counter is used up, the error is only logged and the loop
+                            // breaks with dt possibly empty.
+                            if (oleExcep.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                            {
+                                if (iMDBRetryCount < MDB_RETRY_COUNT)
+                                {
+                                    System.Threading.Thread.Sleep(MDB_DELAY);
+                                    iMDBRetryCount++;
+                                    continue;
+                                }
+                                else
+                                {
+                                    WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + oleExcep.Message.ToString());
+
+                                }
+                            }
+                            else if (oleExcep.Message.ToString().ToLower().Contains("could not update; currently locked") == true)
+                            {
+                                if (iMDBUpdateRetryCount < MDB_RETRY_COUNT)
+                                {
+                                    System.Threading.Thread.Sleep(MDB_DELAY);
+
+                                    iMDBUpdateRetryCount++;
+                                    continue;
+                                }
+                                else
+                                {
+                                    WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + oleExcep.Message.ToString());
+                                }
+                            }
+                            else
+                            {
+                                // Only these resource or unspecified errors are recorded in the
+                                // session info as a backup error. Other failures are only written
+                                // to the log.
+                                if (
+                                    oleExcep.Message.ToString().ToLower().Contains("system resource exceeded") ||
+                                    oleExcep.Message.ToString().ToLower().Contains("unspecified error") ||
+                                    oleExcep.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                                {
+                                    sTrans_DBError = oleExcep.Message.ToString();
+                                    WriteBackupErrorinSessioninfo(sTrans_DBError);
+                                }
+                            }
+                            WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + oleExcep.Message.ToString());
+                            WriteLogFile("Excp(SelectFromBBCatalog()) Query: " + sSQLSel.ToString());
+                        }
+
+                        finally
+                        {
+                            // This runs on success, on error and before every "continue".
+                            // oleConnection is non-null here because the constructor succeeded
+                            // before the inner try.
+                            oleConnection.Close();
+                            oleConnection.Dispose();
+                        }
+                    }
+                    catch (Exception excep)
+                    {
+                        // This outer catch handles failures from creating or opening the
+                        // connection. It shares iMDBRetryCount with the inner handler, so the
+                        // combined "placed in a state" retries never exceed MDB_RETRY_COUNT.
+                        if (excep.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
+                        {
+                            if (iMDBRetryCount < MDB_RETRY_COUNT)
+                            {
+                                System.Threading.Thread.Sleep(MDB_DELAY);
+                                iMDBRetryCount++;
+                                continue;
+                            }
+                            else
+                            {
+                                WriteLogFile("Excp(SelectFromBBCatalog(DB)).. Ex -- " + excep.Message.ToString());
+                            }
+                        }
+                        else
+                        {
+                            if (
+                                excep.Message.ToString().ToLower().Contains("system resource exceeded") ||
+                                excep.Message.ToString().ToLower().Contains("unspecified error") ||
+                                excep.Message.ToString().ToLower().Contains("could not update; currently locked"))
+                            {
+                                sTrans_DBError = excep.Message.ToString();
+                                WriteBackupErrorinSessioninfo(sTrans_DBError);
+                            }
+                        }
+
+                        WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + excep.Message.ToString());
+                    }
+
+                    // Reached after a success, a non-retryable error or exhausted retries, so the
+                    // loop runs once unless a retry "continue" fires.
+                    break;
+                }
+
+            }
+            else if (DBType == 1)
+            {
+                SqlCommand sqlCmdSel = new SqlCommand();
+                SqlConnection sqlConnSel = new SqlConnection(sTransConnString);
+                // The connection is opened before the try, so a failure to open the SQL Server
+                // connection is not caught by the handlers below.
+                sqlConnSel.Open();
+                try
+                {
+                    try
+                    {
+                        try
+                        {
+                            sqlCmdSel.Connection = sqlConnSel;
+                            sqlCmdSel.CommandText = sSQLSel;
+                            sqlCmdSel.CommandTimeout = this.intCommandTimeOut;
+                            SqlDataAdapter sqlAdp = new SqlDataAdapter(sqlCmdSel);
+                            sqlAdp.Fill(dt);
+                            sqlAdp.Dispose();
+                        }
+                        catch (Exception excptn)
+                        {
+                            WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + excptn.Message.ToString());
+                            WriteLogFile("Excp(SelectFromBBCatalog()) Query: " + sSQLSel.ToString());
+                        }
+                    }
+                    finally
+                    {
+                        sqlConnSel.Close();
+                        sqlConnSel.Dispose();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    WriteLogFile("Excp(SelectFromBBCatalog()) Ex: " + ex.Message.ToString());
+                }
+            }
+
+            try
+            {
+                // The fields are only assigned when a row was returned. With no row,
+                // BBCatIDStatus, the chunk counts and BBOrigName keep whatever values they had
+                // before this call.
+                if (dt != null)
+                {
+                    if (dt.Rows.Count > 0)
+                    {
+                        // Empty or DBNull columns map to 0 or "". A non-numeric value makes
+                        // Convert.ToInt32 throw into the final catch, leaving that field and every
+                        // later one in this order unchanged.
+                        if (string.IsNullOrEmpty(dt.Rows[0]["Status"].ToString()))
+                            BBCatIDStatus = 0;
+                        else
+                            BBCatIDStatus = Convert.ToInt32(dt.Rows[0]["Status"].ToString());
+
+                        // FileSize and FileCount hold chunk counts here, not byte or file counts.
+                        if (string.IsNullOrEmpty(dt.Rows[0]["FileSize"].ToString()))
+                            TotalChunckTransferCount = 0;
+                        else
+                            TotalChunckTransferCount = Convert.ToInt32(dt.Rows[0]["FileSize"].ToString()); // for chuncks we have used this in agent settings
+
+                        if (string.IsNullOrEmpty(dt.Rows[0]["FileCount"].ToString()))
+                            TotalChunckCount = 0;
+                        else
+                            TotalChunckCount = Convert.ToInt32(dt.Rows[0]["FileCount"].ToString()); // for chuncks we have used this in agent settings
+
+                        //SubFileName
+                        if (string.IsNullOrEmpty(dt.Rows[0]["FileName"].ToString()))
+                            BBOrigName = "";
+                        else
+                            BBOrigName = Convert.ToString(dt.Rows[0]["FileName"].ToString()); // for chuncks we have used this in agent settings
+
+                        if (strNpLog == "True" || strNpLog == "Trans")
+                        {
+                            WriteLogFile("SelectFromBBCatalog => BBCatIDStatus: " + BBCatIDStatus.ToString());
+                            WriteLogFile("SelectFromBBCatalog => TotalChunckTransferCount: " + TotalChunckTransferCount.ToString());
+                            WriteLogFile("SelectFromBBCatalog => TotalChunckCount: " + TotalChunckCount.ToString());
+                            WriteLogFile("SelectFromBBCatalog => BBOrigName: " + BBOrigName.ToString());
+                        }
+
+                    }
+                }
+            }
+            catch (Exception exc)
+            {
+                WriteLogFile("Excp(SelectFromBBCatalog()) Final Ex: " + exc.Message.ToString());
+            }
+            finally
+            {
+                try
+                {
+                    dt.Dispose();
+                }
+                catch (Exception) { }
+            }
+        }
+
+        /// <summary>
+        /// Returns the file's last write time as a string for the catalog. The time is clamped
+        /// between 1900 and 2108. SQL Server gets a fixed US-style format; Access gets the current
+        /// culture's default format.
+        /// </summary>
+        private string getModifiedFileDateTime(string filename)
+        {
+            string strClientLastModified = "";
+            DateTime dFileModifyDt;
+            DateTime dtMaxDate = DateTime.Parse("01/01/2108");
+
+            try
+            {
+                Delimon.Win32.IO.FileInfo fi = new Delimon.Win32.IO.FileInfo(filename);
+                dFileModifyDt = fi.LastWriteTimeUtc;
+            }
+            catch (Exception)
+            {
+                // If the file cannot be read, the current UTC time is used, so the caller always
+                // gets a date.
+                dFileModifyDt = System.DateTime.UtcNow;
+            }
+
+            // Raises times before noon on 1 Jan 1900 to that value, so an out-of-range date such
+            // as DateTime.MinValue never reaches the database.
+            if (dFileModifyDt < Convert.ToDateTime("01/01/1900 11:59:00 AM"))
+            {
+                dFileModifyDt = Convert.ToDateTime("01/01/1900 11:59:00 AM");
+            }
+
+            dFileModifyDt = dFileModifyDt.ToUniversalTime();
+            try
+            {
+                // A time after 2108 is replaced by the local current time. The file's own write
+                // time is reset to match, so the next read gives the same value. Failures to set
+                // it are ignored.
+                if (dFileModifyDt > dtMaxDate)
+                {
+                    dFileModifyDt = System.DateTime.Now;
+                    try
+                    {
+                        System.IO.File.SetLastWriteTime(filename, dFileModifyDt);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            // The SQL Server form looks like "03/07/2024 2:05:09 PM". The Access form follows the
+            // machine's culture.
+            if (DBType == 1)
+                strClientLastModified = dFileModifyDt.ToString("MM/dd/yyyy h:mm:ss tt");
+            else
+                strClientLastModified = dFileModifyDt.ToString();
+
+            return strClientLastModified;
+        }
+
         /// <summary>
         /// To get HUGE path folder path to backup or restore..
         /// </summary>   
-        private string ST_GetFileName_256_MDB(string sConnString, long iLongPathID)
+        protected string ST_GetFileName_256_MDB(string sConnString, long iLongPathID)
         {
             string sDirName = "";
             string sFileName = "";
@@ -57,7 +426,7 @@ namespace VelreVel
 
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        WriteLogFile("ST_GetFileName_256_MDB() --> sConnString : " + MaskConnectionPassword(sConnString), 0);
+                        WriteLogFile("ST_GetFileName_256_MDB() --> sConnString : " + MaskConnStringForLog(sConnString), 0);
                         WriteLogFile("ST_GetFileName_256_MDB() --> query : " + query, 0);
                     }
 
@@ -205,7 +574,7 @@ namespace VelreVel
                 }
                 WriteLogFile("Excp(ST_GetFileName_256_MDB()). Ex -- " + ex.Message.ToString());
 
-                WriteLogFile("ST_GetFileName_256_MDB() --> sConnString : " + MaskConnectionPassword(sConnString), 0);
+                WriteLogFile("ST_GetFileName_256_MDB() --> sConnString : " + MaskConnStringForLog(sConnString), 0);
                 WriteLogFile("ST_GetFileName_256_MDB() --> query : " + query, 0);
 
 
@@ -227,7 +596,7 @@ namespace VelreVel
         /// This is the SQL Server counterpart of the Access lookup. It reads from the RBBACKUP
         /// database through GetData_SQL and does not retry on locks.
         /// </summary>
-        private string ST_GetFileName_256_SQL(long iLongPathID)
+        protected string ST_GetFileName_256_SQL(long iLongPathID)
         {
             string sDirName = "";
             string sFileName = "";
@@ -321,7 +690,7 @@ namespace VelreVel
         /// This deletes the LongPaths256 row for the given ID. The retry logic sits only on the
         /// close step, so a failure in ExecuteNonQuery goes straight to the outer catch.
         /// </summary>
-        private bool DeleteLongPath256_MDB(string sConnString, long intLPathID)
+        protected bool DeleteLongPath256_MDB(string sConnString, long intLPathID)
         {
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {
@@ -348,7 +717,7 @@ namespace VelreVel
                     query = "Delete from [LongPaths256] Where [LPathID] = " + intLPathID.ToString();
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
-                        WriteLogFile("DeleteLongPath256_MDB() --> sConnString : " + MaskConnectionPassword(sConnString), 0);
+                        WriteLogFile("DeleteLongPath256_MDB() --> sConnString : " + MaskConnStringForLog(sConnString), 0);
                         WriteLogFile("DeleteLongPath256_MDB() --> query : " + query, 0);
                     }
 
@@ -442,7 +811,7 @@ namespace VelreVel
                 }
                 WriteLogFile("Excp(DeleteLongPath256_MDB()). Ex -- " + ex.Message.ToString());
 
-                WriteLogFile("DeleteLongPath256_MDB() --> sConnString : " + MaskConnectionPassword(sConnString), 0);
+                WriteLogFile("DeleteLongPath256_MDB() --> sConnString : " + MaskConnStringForLog(sConnString), 0);
                 WriteLogFile("DeleteLongPath256_MDB() --> query : " + query, 0);
 
                 if (strNpLog == "DB" || strNpLog == "DB-Trans")
@@ -463,7 +832,7 @@ namespace VelreVel
         /// This returns true only when DeleteRecordstoSQLDB reports a count above zero. An ID with
         /// no matching row therefore yields false, unlike the Access version.
         /// </summary>
-        private bool DeleteLongPath256_SQL(long intLPathID)
+        protected bool DeleteLongPath256_SQL(long intLPathID)
         {
             try
             {
@@ -527,6 +896,32 @@ namespace VelreVel
                 }
 
                 return false;
+            }
+        }
+
+        protected static string MaskConnStringForLog(string sConnString)
+        {
+            try
+            {
+                System.Data.Common.DbConnectionStringBuilder builder = new System.Data.Common.DbConnectionStringBuilder();
+                // DbConnectionStringBuilder accepts both SQL Server and OLE DB connection strings,
+                // so the one mask serves both branches. Keys are matched without regard to case,
+                // so "PWD" or "password" are masked too.
+                builder.ConnectionString = sConnString;
+                // Only these three key names are replaced with asterisks. Any other key that
+                // carries a secret is written to the log as it stands.
+                foreach (string sKey in new string[] { "Password", "Pwd", "Jet OLEDB:Database Password" })
+                {
+                    if (builder.ContainsKey(sKey))
+                        builder[sKey] = "*****";
+                }
+                return builder.ConnectionString;
+            }
+            catch (Exception)
+            {
+                // A connection string that cannot be parsed is logged as empty rather than as raw
+                // text, so a malformed string holding a password never reaches the log.
+                return "";
             }
         }
     }
