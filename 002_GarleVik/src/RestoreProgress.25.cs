@@ -474,7 +474,7 @@ namespace GarleVik
 
             // If the settings key is missing, sksubKey is null and GetValue throws outside the
             // try, which ends the whole call.
-            RegistryKey myHKLM = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+            RegistryKey myHKLM = Microsoft.Win32.Registry.LocalMachine;
             RegistryKey sksubKey = myHKLM.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
             // The loop runs again only when the destination is locked by another process. That
             // retry has no delay or limit, so a file that stays locked keeps it spinning.

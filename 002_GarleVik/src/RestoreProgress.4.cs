@@ -523,7 +523,7 @@ namespace GarleVik
 
             try
             {
-                RegistryKey regKeyRoot = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                RegistryKey regKeyRoot = Microsoft.Win32.Registry.LocalMachine;
 
                 RegistryKey regKeyAppRoot = regKeyRoot.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings");
 

@@ -46,7 +46,7 @@ namespace GarleVik
             Manager.WriteLog(logprefix + "ConnectToServer()...");
             try
             {
-                RegistryKey regmach = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                RegistryKey regmach = Microsoft.Win32.Registry.LocalMachine;
                 RegistryKey regkey = regmach.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
                 fpath = regkey.GetValue("ClientDB").ToString();
                 cpath = Path.Combine(fpath, "BackupSetUp.ini");
@@ -395,7 +395,7 @@ namespace GarleVik
 
         public void LoadRegValues()
         {
-            RegistryKey rkRoot = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+            RegistryKey rkRoot = Microsoft.Win32.Registry.LocalMachine;
             RegistryKey rkSubKey = rkRoot.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
             try
             {

@@ -187,14 +187,14 @@ namespace GarleVik
                         Manager.WriteLog("FC-ChildComplete");
 
                         this.BeginInvoke(new Action(() => {
-                            if (Manager.Status == "Bind Grid")
+                            if (Manager.Status == "BIND-GRID")
                             {
                                 tnCurrentNode.Collapse();
 
                             }
                         }));
                              
-                        if (Manager.Status == "Bind Grid")
+                        if (Manager.Status == "BIND-GRID")
                             if (Manager.SubStatus == "Updating SubFolders")  Manager.SubStatus = "BindGrid Complete";
 
                         this.BeginInvoke(new Action(() => { 

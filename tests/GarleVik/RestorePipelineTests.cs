@@ -165,9 +165,6 @@ namespace Tests.GarleVik
         {
             StartServer();
             Manager.IsFTPDownload = netFtp;
-            // The older client's settings come from LoadRegValues, whose RegistryKey.OpenRemoteBaseKey Mono lacks; the web
-            // restore type (RType=web) skips it.
-            Filters.RTYPE_WEB = !netFtp;
             string name = netFtp ? "a.doc" : "b.doc";
             var (data, prep) = Prepare(ServerRoot, "set1", name + ".rbx", 50000);
             using (var form = new RestoreProgress())
@@ -233,6 +230,10 @@ namespace Tests.GarleVik
                     Assert.All(list, i => Assert.Equal(10, i.Stage));
                     Assert.Equal(g, Placed("g.bin"));
                     Assert.Equal(h, Placed("h.bin"));
+                    // the restore's own Dart client (ftpClient, made by SetFtpProperties) logged in: only its ACCT's 230 lets Login
+                    // fetch restoreconfig.ini with it, and that first fetch then drops the client, as the code does
+                    Assert.False(Get<bool>(form, "bFirstTimeDoLogin"));
+                    Assert.Null(Get<Dart.PowerTCP.Ftp.Ftp>(form, "ftpClient"));
                 }
             }
             finally { Filters.IsMultipleSessionTransfer = false; }
@@ -294,6 +295,7 @@ namespace Tests.GarleVik
             Preferences.PatchRefPath = Path.Combine(Folder, "bitbackup") + "\\";
             try { Directory.Delete(Path.Combine(Folder, "bitbackup"), true); } catch { }
             Directory.CreateDirectory(Path.Combine(Folder, "bitbackup", "Restore"));      // as the window's load makes it
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Quantum Tech, Inc.\Remote Backup\Settings").Close();   // the client's settings key, where ApplyPatch reads Priority
             var (data, prep) = Prepare(ServerRoot, "set9", "v.doc.rbx", 30000);           // the base: the file's full backup
             var (patch, pprep) = Prepare(ServerRoot, "set9", "v.doc.2.rbx", 5000);        // the version's patch (any bytes: no patch engine runs here)
             Filters.Most_Recent_Version = true;         // the latest version (else each file goes under a folder for its date)
@@ -320,11 +322,12 @@ namespace Tests.GarleVik
                     }
                     Assert.Equal(data, File.ReadAllBytes(item.bsBASE_FILE));      // ApplyPatch's strSource
                     Assert.Equal(patch, File.ReadAllBytes(item.bsPATCH_FILE));    // ApplyPatch's strPatch
-                    // ApplyPatch's first call, RegistryKey.OpenRemoteBaseKey, throws under Mono before its try (and its "Base :" line):
-                    // Apply_Patch_Routine only logs that, so the item stays taken (Stage 7) and is not marked BB_APPLYPATCH_FAILED
-                    Assert.Matches(@"ApplyPatch => \(902\).*\r?\n.*Excp\(Apply_Patch_Routine\) - The method or operation is not implemented", File.ReadAllText(Manager.LogFile));
+                    // ApplyPatch reads Priority and goes on to the patch engine: PwaApplyPatch (PWCE2A.DLL, BitBackupModule 0) is not
+                    // here, so it returns false and Apply_Patch_Routine marks the item failed; it stays at Stage 7
+                    Assert.Matches(@"Destfile  : .*\r?\n.*ApplyPatch failed : C:\\data\\v\.doc", File.ReadAllText(Manager.LogFile));
                     Assert.Equal(7, item.Stage);
-                    Assert.False(item.BB_APPLYPATCH_FAILED);
+                    Assert.True(item.BB_APPLYPATCH_FAILED);
+                    Assert.Equal("ApplyPatch failed.", item.Exception);
                 }
             }
             finally { Filters.Most_Recent_Version = false; }
