@@ -23,12 +23,7 @@ namespace VelreVel
 
         #region TransferLibraryBase: this class's own members for the shared methods
         protected override void OwnWriteLogFile(string strmessage, int nLevel, int LogType) { WriteLogFile(strmessage, nLevel, LogType); }
-        protected override void OwnWriteBackupErrorinSessioninfo(string strError) { WriteBackupErrorinSessioninfo(strError); }
-        protected override string OwnFormattedTimeFromMilliSecond(TimeSpan t) { return FormattedTimeFromMilliSecond(t); }
         protected override string OwnAppendBS(string strA) { return AppendBS(strA); }
-        protected override void OwnResetArchieveBit(string filePath) { ResetArchieveBit(filePath); }
-        protected override DataTable OwnGetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName) { return GetData_SQL(sSQL, sServerName, sUserName, sPassword, sDBName, srcTableName); }
-        protected override int OwnDeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword) { return DeleteRecordstoSQLDB(strQuery, strDBName, strSerName, strUserName, strPassword); }
         #endregion
 
         //Method to throttle session
@@ -239,11 +234,6 @@ namespace VelreVel
         private int SambaRetryCNT = 0;
         private Dart.Ftp.Listing lstEntriesNew = null;
         private int SambaFileRetryCNT = 0;
-        private int ElapsedDays = 0;
-        private int ElapsedHours = 0;
-        private int ElapsedMinutes = 0;
-        private int ElapsedSeconds = 0;
-        private int ElapsedMilliSeconds = 0;
         private INIFile ini_Culture = null;
         public string sCulturePath = string.Empty;
         public string sServerQuotaErrordisplay = "";

@@ -626,7 +626,7 @@ namespace VelreVel
         #endregion
 
         #region reset argentBit
-        private void ResetArchieveBit(string filePath)
+        protected override void ResetArchieveBit(string filePath)
         {
             try
             {
@@ -687,7 +687,7 @@ namespace VelreVel
         }
         #endregion
 
-        private void WriteBackupErrorinSessioninfo(string strError)
+        protected override void WriteBackupErrorinSessioninfo(string strError)
         {
             try
             {

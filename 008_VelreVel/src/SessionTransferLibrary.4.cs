@@ -1011,7 +1011,7 @@ namespace VelreVel
 		/// <summary>
         /// Delete record from SQl Database
         /// </summary>
-        int DeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword)
+        protected override int DeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword)
         {
 
             if (strNpLog == "DB" || strNpLog == "DB-Trans")

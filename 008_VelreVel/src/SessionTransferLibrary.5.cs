@@ -716,7 +716,7 @@ namespace VelreVel
         /// It also sets gSQLConnectionString, and in one case SQLBTempConnString, as side effects
         /// that later calls rely on.
         /// </summary>
-        private DataTable GetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName)
+        protected override DataTable GetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName)
         {
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {

@@ -679,7 +679,7 @@ namespace VelreVel
 		/// it. Nothing is changed for differential runs, in patch mode, or when ST_ArchieveBit is
 		/// false.
 		/// </summary>
-		private void ResetArchieveBit(string filePath)
+		protected override void ResetArchieveBit(string filePath)
 		{
 			try
 			{
@@ -758,7 +758,7 @@ namespace VelreVel
 		/// Records the first recognised DB error kind under [Error] BackupError in the session ini
 		/// beside the MDB. Null or empty input writes nothing.
 		/// </summary>
-		private void WriteBackupErrorinSessioninfo(string strError)
+		protected override void WriteBackupErrorinSessioninfo(string strError)
 		{
 			try
 			{

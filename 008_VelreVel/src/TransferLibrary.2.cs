@@ -250,7 +250,7 @@ namespace VelreVel
         /// <param name="strUserName">SQL User Name  to Connection</param>
         /// <param name="strPassword">SQL User Password to Connection</param>
         /// <returns>Returns an integer value (affectedRecord)</returns>
-        private int DeleteRecordstoSQLDB(string strQuery, string strDBName,
+        protected override int DeleteRecordstoSQLDB(string strQuery, string strDBName,
                 string strSerName, string strUserName, string strPassword)
         {
             if (strNpLog == "DB" || strNpLog == "DB-Trans")

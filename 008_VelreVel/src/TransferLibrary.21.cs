@@ -369,12 +369,7 @@ namespace VelreVel
 
         #region TransferLibraryBase: this class's own members for the shared methods
         protected override void OwnWriteLogFile(string strmessage, int nLevel, int LogType) { WriteLogFile(strmessage, nLevel, LogType); }
-        protected override void OwnWriteBackupErrorinSessioninfo(string strError) { WriteBackupErrorinSessioninfo(strError); }
-        protected override string OwnFormattedTimeFromMilliSecond(TimeSpan t) { return FormattedTimeFromMilliSecond(t); }
         protected override string OwnAppendBS(string strA) { return AppendBS(strA); }
-        protected override void OwnResetArchieveBit(string filePath) { ResetArchieveBit(filePath); }
-        protected override DataTable OwnGetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName) { return GetData_SQL(sSQL, sServerName, sUserName, sPassword, sDBName, srcTableName); }
-        protected override int OwnDeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword) { return DeleteRecordstoSQLDB(strQuery, strDBName, strSerName, strUserName, strPassword); }
         #endregion
 
         /// <summary>

@@ -173,7 +173,7 @@ namespace VelreVel
         /// logins are used only when both user name and password are set; otherwise Windows
         /// authentication is used.
         /// </summary>
-        private DataTable GetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName)
+        protected override DataTable GetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName)
         {
             if (strNpLog == "DB" || strNpLog == "DB-Trans")
             {

@@ -228,14 +228,6 @@ namespace VelreVel
         #endregion
 
 
-        # region Datetime variable
-        int ElapsedDays = 0;
-        int ElapsedHours = 0;
-        int ElapsedMinutes = 0;
-        int ElapsedSeconds = 0;
-        int ElapsedMilliSeconds = 0;
-        #endregion
-
         #region Culture
         INIFile ini_Culture = null;
         public string sCulturePath = string.Empty;

@@ -610,23 +610,6 @@ namespace VelreVel
             WriteLogFile(strmessage, nLevel, DEBUG_LOG);
         }
 
-        public string FormattedTimeFromMilliSecond(TimeSpan t)
-        {
-            string r = "";
-
-            #region Formatted time string
-            try
-            {
-                t = new TimeSpan(ElapsedDays, ElapsedHours, ElapsedMinutes, ElapsedSeconds, ElapsedMilliSeconds).Add(swTransDB.Elapsed);
-                r = string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}:{4:D2}", t.Days, t.Hours, t.Minutes, t.Seconds, t.Milliseconds);
-            }
-            catch (System.Exception)
-            {
-            }
-            #endregion
-
-            return r;
-        }
         #endregion
 
         #region - Misc Utility Methds -

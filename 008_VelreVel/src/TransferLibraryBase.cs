@@ -32,6 +32,11 @@ namespace VelreVel
         private int iBBCatIDStatus = 0;
         // BBOrigName - file name from BBCatalog --> FileName
         private string sBBOrigName = string.Empty;
+        private int ElapsedDays = 0;
+        private int ElapsedHours = 0;
+        private int ElapsedMinutes = 0;
+        private int ElapsedSeconds = 0;
+        private int ElapsedMilliSeconds = 0;
 
         public bool IsSQLTempDatabase
         {
@@ -63,26 +68,38 @@ namespace VelreVel
         }
 
         #region Each class's own members
-        // Each class answers these with its own members of the same names (its own log and log
-        // settings, session info, archive-bit reset and RBBACKUP access). The shared methods call
-        // them by those names through the private members below. LogType 1 is the debug log;
+        // Each class overrides these with its own members (session info, archive-bit reset and
+        // RBBACKUP access). Their logs and AppendBS are static, so the shared methods reach them
+        // through the Own hooks and the private members below. LogType 1 is the debug log;
         // FileID is 0 in every call here (no per-file log).
+        protected abstract void WriteBackupErrorinSessioninfo(string strError);
+        protected abstract void ResetArchieveBit(string filePath);
+        protected abstract DataTable GetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName);
+        protected abstract int DeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword);
         protected abstract void OwnWriteLogFile(string strmessage, int nLevel, int LogType);
-        protected abstract void OwnWriteBackupErrorinSessioninfo(string strError);
-        protected abstract string OwnFormattedTimeFromMilliSecond(TimeSpan t);
         protected abstract string OwnAppendBS(string strA);
-        protected abstract void OwnResetArchieveBit(string filePath);
-        protected abstract DataTable OwnGetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName);
-        protected abstract int OwnDeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword);
 
         private void WriteLogFile(string strmessage, int nLevel = 0, int LogType = 1, int FileID = 0, string sSubFolder = "") { OwnWriteLogFile(strmessage, nLevel, LogType); }
-        private void WriteBackupErrorinSessioninfo(string strError) { OwnWriteBackupErrorinSessioninfo(strError); }
-        private string FormattedTimeFromMilliSecond(TimeSpan t) { return OwnFormattedTimeFromMilliSecond(t); }
         private string AppendBS(string strA) { return OwnAppendBS(strA); }
-        private void ResetArchieveBit(string filePath) { OwnResetArchieveBit(filePath); }
-        private DataTable GetData_SQL(string sSQL, string sServerName, string sUserName, string sPassword, string sDBName, string srcTableName) { return OwnGetData_SQL(sSQL, sServerName, sUserName, sPassword, sDBName, srcTableName); }
-        private int DeleteRecordstoSQLDB(string strQuery, string strDBName, string strSerName, string strUserName, string strPassword) { return OwnDeleteRecordstoSQLDB(strQuery, strDBName, strSerName, strUserName, strPassword); }
         #endregion
+
+        public string FormattedTimeFromMilliSecond(TimeSpan t)
+        {
+            string r = "";
+
+            #region Formatted time string
+            try
+            {
+                t = new TimeSpan(ElapsedDays, ElapsedHours, ElapsedMinutes, ElapsedSeconds, ElapsedMilliSeconds).Add(swTransDB.Elapsed);
+                r = string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}:{4:D2}", t.Days, t.Hours, t.Minutes, t.Seconds, t.Milliseconds);
+            }
+            catch (System.Exception)
+            {
+            }
+            #endregion
+
+            return r;
+        }
 
         //Get Transferstatus 
         protected void SelectFromBBCatalog(long BBCatID, string sTransConnString)
