@@ -18,8 +18,9 @@ namespace ZalroVel.Tests
         [InlineData(4, 2, "Exchange Server(VSS)", "PC")]
         public void StoreNameCreate_NamesAFileByTypeAndPlugin(int iType, int iBitType, string sPlugin, string sLetters)
         {
-            // The drive code is read from the text before the first ':', here the "/" of /tmp.
-            string sDir = Path.Combine(Path.GetTempPath(), "zv" + Guid.NewGuid().ToString("N"), "C:");
+            // The drive code is read from the text before the first ':', here the "/" of /tmp. A fixed
+            // path keeps the CRC away from "0", which the product widens to eight zeros.
+            string sDir = Path.Combine(Path.GetTempPath(), "zv-storename-" + iType + iBitType, "C:");
             Directory.CreateDirectory(sDir);
             string sFile = Path.Combine(sDir, "my report.doc");
             File.WriteAllText(sFile, "hello!");
