@@ -872,7 +872,7 @@ namespace VelreVel
                                          WriteLogFile("Session_ConnectToServer(). --> sEncryptedPass : ********");
                                          WriteLogFile("Session_ConnectToServer(). --> itPosKey : 1");
                                      }
-                                     Session_Login(ftp, strURL, intPort, sEncryptedName, sEncryptedPass, sAccount, ref bOKToRun);
+                                     bresult = Session_Login(ftp, strURL, intPort, sEncryptedName, sEncryptedPass, sAccount, ref bOKToRun);
                                  }
                                  else
                                  {
@@ -935,7 +935,7 @@ namespace VelreVel
                                          {
                                              WriteLogFile("Session_ConnectToServer(). --> itPosKey : 2");
                                          }
-                                         Session_Login(ftp, strURL, intPort, sUser, sPwd, sAccount, ref bOKToRun);
+                                         bresult = Session_Login(ftp, strURL, intPort, sUser, sPwd, sAccount, ref bOKToRun);
                                      }
                                      else if (itPosKey < 0)
                                      {
@@ -943,7 +943,7 @@ namespace VelreVel
                                          {
                                              WriteLogFile("Session_ConnectToServer(). --> itPosKey : 3");
                                          }
-                                         Session_Login(ftp, strURL, intPort, sUser, sPwd, sAccount, ref bOKToRun);
+                                         bresult = Session_Login(ftp, strURL, intPort, sUser, sPwd, sAccount, ref bOKToRun);
                                      }
                                  }
                              }
@@ -953,7 +953,7 @@ namespace VelreVel
                                  {
                                      WriteLogFile("Session_ConnectToServer(). --> itPosKey : 4");
                                  }
-                                 Session_Login(ftp, strURL, intPort, sUser, sPwd, sAccount, ref bOKToRun);
+                                 bresult = Session_Login(ftp, strURL, intPort, sUser, sPwd, sAccount, ref bOKToRun);
                              }
                          }
                          else
@@ -972,7 +972,7 @@ namespace VelreVel
                              {
                                  WriteLogFile("Session_ConnectToServer(). --> itPosKey : 5");
                              }
-                             Session_Login(ftp, strURL, intPort, sUser, sPwd);
+                             bresult = Session_Login(ftp, strURL, intPort, sUser, sPwd);
                          }
                      }
                      else
@@ -993,12 +993,12 @@ namespace VelreVel
                          {
                              WriteLogFile("Session_ConnectToServer(). --> itPosKey : 6");
                          }
-                         Session_Login(ftp, strURL, intPort, sUser, sPwd);
+                         bresult = Session_Login(ftp, strURL, intPort, sUser, sPwd);
                      }
 
                      sFTPDirectory = "/";
 
-                     if (sFTPDirectory != "")
+                     if (sFTPDirectory != "" && bresult)
                      {
                          bresult = true;
                          intConnectAttempt = 0;

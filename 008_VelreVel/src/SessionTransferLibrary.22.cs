@@ -102,12 +102,13 @@ namespace VelreVel
                 Response = SendCommandToServer(ftp, "ACCT " + sAcct);
                 sCode = getFtpCode(Response);
                 // Every non-230 reply to ACCT ends here, and every branch below returns false.
-                // miFailsafeIX and strFTPURL are reset before the reply code is examined, so they
-                // change for bad logins as well as quota errors.
+                // miFailsafeIX and strFTPURL are reset, and the refused connection is closed,
+                // before the reply code is examined, so they change for bad logins as well as quota errors.
                 if (sCode != "230")
                 {
                     miFailsafeIX = -1;
                     strFTPURL = serverURL;
+                    Session_Logout(ftp);
 
                     ini_Culture = new INIFile(sCulturePath);
 

@@ -101,5 +101,17 @@ namespace Tests.VelreVel
             Assert.Equal("530 Login incorrect.", st.TC_ServerQuotaError);
             Assert.False(File.Exists(Path.Combine(srv.Root, "ftp", "r1", "f0.dat")));
         }
+
+        /// <summary>ConnectFTP logs in through Session_ConnectToServer: a refused login answers false, also on a second call, and the right password true.</summary>
+        [Fact]
+        public void ConnectFTP_answers_false_for_a_wrong_password_and_true_for_the_right_one()
+        {
+            var st = Client("wrong");
+            Assert.False(st.ConnectFTP());
+            Assert.False(st.ConnectFTP());
+            var ok = Client("backup");
+            Assert.True(ok.ConnectFTP());
+            ok.DisConnectFTP();
+        }
     }
 }
