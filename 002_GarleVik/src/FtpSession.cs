@@ -186,6 +186,7 @@ namespace GarleVik
                         {
                             ftp.SetDirectory("/");
                             Listing lstItems = ftp.List("", "", ListType.Full);
+                            ftpList.Clear();
                             if (lstItems != null)
                             {
                                 if (lstItems.Count > 0)
@@ -197,7 +198,7 @@ namespace GarleVik
                                             if (lst.Type == EntryType.Directory)
                                             {
                                                 ftp.SetDirectory(lst.FullName);
-                                                ftpList = ftp.ListDirectoryTree("", "", true);
+                                                ftpList.AddRange(ftp.ListDirectoryTree("", "", true));
                                             }
                                         }
                                     }
@@ -713,6 +714,8 @@ namespace GarleVik
                     }
                     catch (Exception z)
                     { }
+                    if (!ftp.Connected)
+                        ReConnectFTP(ftp);
                     if (ftp.Connected)
                     {
                         while (!downloadQueue.IsEmpty)
@@ -839,7 +842,6 @@ namespace GarleVik
                                                     if (lngLocalFileSize == 0)
                                                     {
                                                         Manager.WriteLog("SD-5.1.1 lngLocalFileSize=0 " + sCatid);
-                                                        ftpDownload.iRetry = 0;
                                                         if (ftpDownload.iRetry < RETRY_LIMIT)
                                                         {
                                                             Thread.Sleep(3000);
@@ -850,7 +852,7 @@ namespace GarleVik
                                                     }
                                                     if ((lngLocalFileSize > 0) && (lngServerFileSize != lngLocalFileSize))
                                                     {
-                                                        System.IO.FileStream fileStreamf = new System.IO.FileStream(ftpDownload.DownloadPath, System.IO.FileMode.Append);
+                                                        using (System.IO.FileStream fileStreamf = new System.IO.FileStream(ftpDownload.DownloadPath, System.IO.FileMode.Append))
                                                         if (lngServerFileSize != lngLocalFileSize)
                                                         {
                                                             try
@@ -1029,6 +1031,8 @@ namespace GarleVik
                     }
                     catch (Exception z)
                     { }
+                    if (!ftp.Connected)
+                        ReConnectFTP(ftp);
                     if (ftp.Connected)
                     {
                         while (!downloadQueue.IsEmpty)
@@ -1132,7 +1136,6 @@ namespace GarleVik
                                                     if (lngLocalFileSize == 0)
                                                     {
                                                         Manager.WriteLog("SSD-5.1.1 lngLocalFileSize=0 " + sCatid);
-                                                        ftpDownload.iRetry = 0;
                                                         if (ftpDownload.iRetry < RETRY_LIMIT)
                                                         {
                                                             Thread.Sleep(3000);
