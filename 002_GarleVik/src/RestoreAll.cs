@@ -117,7 +117,7 @@ namespace GarleVik
             string regKey = "";
             try
             {
-                regKey = ReadRegistry(Registry.LocalMachine, "SOFTWARE\\" + Path, Key, sDefault);
+                regKey = ReadRegistry(Registry.LocalMachine, "SOFTWARE\\" + Path, Key, "");
                 if (regKey == "" || regKey == null)
                     regKey = ReadRegistry(Registry.LocalMachine, "SOFTWARE\\Wow6432Node\\" + Path, Key, sDefault);
             }
@@ -572,8 +572,14 @@ namespace GarleVik
                         }
                     }
                 }
-                catch (Exception )
-                { }
+                catch (Exception ex)
+                {
+                    Manager.WriteLog("Excp(Load-Auth) - " + ex.Message.ToString(), 0);
+                    try { System.Environment.Exit(1); } catch { }
+                    try { System.Windows.Forms.Application.ExitThread(); } catch { }
+                    try { System.Windows.Forms.Application.Exit(); } catch { }
+                    try { this.Close(); } catch { }
+                }
                 #endregion
 
                 if (!string.IsNullOrEmpty(RKey.HaveDisk_Folder))
@@ -797,7 +803,7 @@ namespace GarleVik
             string tempPath = string.Empty;
             try
             {
-                if (cmbBkupLocation.Text == "Have a Disk")
+                if (cmbBkupLocation.SelectedIndex == 2)
                 {
                     if (!string.IsNullOrEmpty(RKey.HaveDisk_Folder))
                     {
@@ -1463,7 +1469,7 @@ namespace GarleVik
                             set_Data(sSQL);
 
                             //Update RStatus Value default
-                            sSQL = "UPDATE [Catalog] SET [RStatus] = 0,  BitBackupModule = 0, [Split] = false, SplitCount = 0, GoogleDriveFileID = '', OneDriveFileID = '' CloudBackupLocation = ''";
+                            sSQL = "UPDATE [Catalog] SET [RStatus] = 0,  BitBackupModule = 0, [Split] = 0, SplitCount = 0, GoogleDriveFileID = '', OneDriveFileID = '', CloudBackupLocation = ''";
                             if (set_Data(sSQL) > 0)
                                 Manager.WriteLog("RStatus column added sucessfully in Catalog.");
                             else
@@ -1580,10 +1586,10 @@ namespace GarleVik
                         else if (sTableName == "LongPaths256")
                         {
                             sQry = "CREATE TABLE [dbo].[LongPaths256]([LPathID] [BIGINT] IDENTITY(1,1) NOT NULL,";
-                            sQry += "[SourceFolder] [nvarchar(MAX)] NULL,";
-                            sQry += "[SourceFile] [nvarchar(MAX)] NULL,";
-                            sQry += "[DestFolder] [nvarchar(MAX)] NULL,";
-                            sQry += "[DestFile] [nvarchar(MAX)] NULL,";
+                            sQry += "[SourceFolder] [nvarchar](MAX) NULL,";
+                            sQry += "[SourceFile] [nvarchar](MAX) NULL,";
+                            sQry += "[DestFolder] [nvarchar](MAX) NULL,";
+                            sQry += "[DestFile] [nvarchar](MAX) NULL,";
                             sQry += "[SetNameID] [int] NULL,";
                             sQry += "[Extension] [VARCHAR](10) NULL,";
                             sQry += "PRIMARY KEY (LPathID))";
@@ -1651,7 +1657,7 @@ namespace GarleVik
                         }
                         else if (sTableName == "LongPaths256")
                         {
-                            sQry = "CREATE TABLE [dbo].[LongPaths256](";
+                            sQry = "CREATE TABLE [LongPaths256](";
                             sQry += "[LPathID] Autoincrement,";
                             sQry += "[SourceFolder] Memo,";
                             sQry += "[SourceFile] Memo,";
@@ -3170,7 +3176,7 @@ namespace GarleVik
                         sStrTemp_Date = " (([DateStamp] >= " + sFDate + ")  AND ([DateStamp] <= " + sTDT + ")) ";
                         break;
                     case 2:
-                        sStrTemp_Date = " ([DateStamp] <= " + sFDate + ") ";
+                        sStrTemp_Date = " ([DateStamp] <= " + sTDT + ") ";
                         break;
                     case 3:
                         sStrTemp_Date = " ([DateStamp] >=" + sFDate + ") ";
@@ -3387,7 +3393,7 @@ namespace GarleVik
                         sDateQry = " (([DateStamp] >= " + sFDate + ")  AND ([DateStamp] <= " + sStartsDate + ")) ";
                         break;
                     case 2:
-                        sDateQry = " ([DateStamp] <= " + sFDate + ") ";
+                        sDateQry = " ([DateStamp] <= " + sStartsDate + ") ";
                         break;
                     case 3:
                         sDateQry = " ([DateStamp] >=" + sFDate + ") ";
