@@ -232,7 +232,7 @@ namespace GarleVik {
                 if (string.IsNullOrEmpty(sRestPath)) sRestPath = @"C:\Temp\RBackup";
                 Manager.WriteLog("Hyperv: RestorePath - " + sRestPath);
                 // A full .vmcx path is required. The differential path is optional.
-                if (string.IsNullOrEmpty(sFullVmcxPath)) { Manager.WriteLog("Hyperv: sFullVmcxPath is empty."); return false; }
+                if (string.IsNullOrEmpty(sFullVmcxPath)) { Manager.WriteLog("Hyperv: sFullVmcxPath is empty."); HYPERV_RESTORE_IN_PROGRESS = false; return false; }
                 if (string.IsNullOrEmpty(sDiffVmcxPath)) { Manager.WriteLog("Hyperv: sDiffVmcxPath is empty."); }
                 try {
                     // Any earlier "Restored-<name>" folder is removed so files left from an older
