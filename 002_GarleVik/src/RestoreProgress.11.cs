@@ -174,9 +174,12 @@ namespace GarleVik
                                                     // "C:\a\b.txt" loaded at 14:05:09 on 2 March becomes
                                                     // "C:\a\b(yyyyMMdd-140509).txt" with that day's
                                                     // date. Two duplicates renamed within the same
-                                                    // second get identical names.
+                                                    // second get a further counter in the suffix.
                                                     string sDate = ModDate.ToString("yyyyMMdd-HHmmss");
                                                     sTempName = String.Format("{0}({1}){2}", sFile, sDate, sExt);
+                                                    int iDup = 1;
+                                                    while (cRestoreList.Exists(x => x.OrigName == sTempName))
+                                                        sTempName = String.Format("{0}({1}-{2}){3}", sFile, sDate, iDup++, sExt);
                                                 }
                                                 // Plugin items and base or patch items (BUPatch 1 or
                                                 // 2) keep their stored name, since the rename is
@@ -225,8 +228,9 @@ namespace GarleVik
                                         AddStatus("Loading files(" + lSNo + "), please wait...");
                                     #endregion
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
+                                    Manager.WriteLog("Excp(AppendList) - Row " + i + " - " + ex.Message.ToString(), 0);
                                 }
                             }
                             #endregion
@@ -236,9 +240,9 @@ namespace GarleVik
                     Manager.WriteLog("Batch Count - (" + dtFiles.Rows.Count + "; " + cRestoreList.Count + "); DBNo => " + CURRENT_DB_NUMBER);
                     // The outer loop only ends when every row of the table produced exactly one
                     // entry; if duplicate CatIDs or rows that failed to parse make the counts
-                    // differ, the list is logged, cleared and rebuilt after a three second wait.
-                    // Because the same table is re-read each pass, a persistent mismatch keeps
-                    // this loop running with the UI pumped by Do_While_Delay.
+                    // differ, the list is logged, cleared and rebuilt once after a three second wait.
+                    // Because the same table is re-read each pass, a mismatch on the second pass
+                    // ends the loop keeping the distinct entries built.
                     if (dtFiles.Rows.Count == cRestoreList.Count)
                     {
                         break;
@@ -260,6 +264,8 @@ namespace GarleVik
                         }
                         Manager.WriteLog("IDs => " + sTemp);
 
+                        if (bReturn)
+                            break;
                         cRestoreList.Clear();
                         Do_While_Delay(3000);
 
