@@ -409,9 +409,11 @@ namespace GarleVik {
                                 try {
                                     tmrRestore.Enabled = false;
                                     Update_Success_RStatus();
-                                    tmrRestore.Enabled = true;
                                 }
                                 catch {
+                                }
+                                finally {
+                                    tmrRestore.Enabled = true;
                                 }
                                 
                                 // Failed files get exactly one retry pass. RETRY_FAILED_ROUTINE is
