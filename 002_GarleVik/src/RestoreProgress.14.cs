@@ -30,7 +30,7 @@ namespace GarleVik
                         // 0) are fetched first. Only when none are left does the code try base
                         // files that are still below stage 2, and after that the patch files
                         // themselves.
-                        List<RestoreList> BaseCheck = cRestoreList.FindAll(item => item.Patch == 2 && item.bsCatID > 0 && item.bsStage == 0).ToList();
+                        List<RestoreList> BaseCheck = cRestoreList.FindAll(item => item.Patch == 2 && item.bsCatID > 0 && item.bsStage == 0 && !item.bsDOWNLOAD_FAILED).ToList();
                         if (BaseCheck != null)
                         {
                             Manager.WriteLog("MC-P => BASE CHECK(C) - " + BaseCheck.Count);
