@@ -119,14 +119,13 @@ namespace GarleVik
                                     else
                                     {
                                         sSubFolder = DownloadItem.FullPFolder.Trim('/');
-                                        sSubFolder = DownloadItem.bsSubFolder.Trim('/');
                                     }
 
                                     sFullFile = AppendBS(sSubFolder) + item.splitStorename;
                                 }
 
                                 Manager.WriteLog("DSCS => S(" + item.SplitID + ") => " + item.splitStorename);
-                                DownloadItem.Stage = 1;
+                                if (!bBase) DownloadItem.Stage = 1;
 
                                 objSession.downloadQueue.Enqueue(new FtpDownload()
                                 {
@@ -138,7 +137,7 @@ namespace GarleVik
                                     SubFolder = sSubFolder,
                                     Download = true,
                                     DownloadPath = AppendBS(Preferences.TempPath) + "Cache\\" + item.splitStorename + ".zqx",
-                                    lstItem = DownloadItem, lstItemSplit = item, bBase = false
+                                    lstItem = DownloadItem, lstItemSplit = item, bBase = bBase
                                 });
                             }
                             catch (Exception ex) { Manager.WriteLog("Excp(1) - " + sMethodName + ex.Message.ToString(), 0); }
@@ -276,11 +275,12 @@ namespace GarleVik
                         try
                         {
                             // do parallel download and add to queue (synced with main list)
+                            bool bItemBase = bBase;
                             if (item.Patch > 0 && item.Stage >= 2 && item.bsCatID > 0)
                             {
-                                bBase = true;
+                                bItemBase = true;
                             }
-                            if (!bBase)
+                            if (!bItemBase)
                             {
                                 Manager.WriteLog("DSN => (" + item.CatID + ") => " + item.StoreName);
                                 item.Stage = 1;
