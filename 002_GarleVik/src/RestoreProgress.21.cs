@@ -182,10 +182,10 @@ namespace GarleVik
                                                         try
                                                         {
                                                             // Joining the root and the original path can double
-                                                            // a separator. Collapsing every "\\" also turns a
-                                                            // leading UNC "\\" into a single "\".
-                                                            sDirPath = sDirPath.Replace(@"\\", @"\");
-                                                            sDestionation = sDestionation.Replace(@"\\", @"\");
+                                                            // a separator. Every "\\" is collapsed, but a
+                                                            // leading UNC "\\" is kept.
+                                                            sDirPath = (sDirPath.StartsWith(@"\\") ? @"\" : "") + sDirPath.Replace(@"\\", @"\");
+                                                            sDestionation = (sDestionation.StartsWith(@"\\") ? @"\" : "") + sDestionation.Replace(@"\\", @"\");
                                                             Manager.WriteLog("=> PN => LP => sDestPath => " + sDestionation);
                                                         }
                                                         catch { }
@@ -489,6 +489,7 @@ namespace GarleVik
                                     if (Counters.RETRY_FAILED_ROUTINE || Counters.Files_Selected < 5000)
                                     {
                                         Task tkCmp = Delete_Data(update_Item, 12);
+                                        tkCmp.Wait();
                                         if (tkCmp.IsCompleted)
                                         {
                                             update_Item.Stage = 12;
