@@ -273,7 +273,7 @@ namespace GarleVik
                                         sDir = Path.GetDirectoryName(sDestFile);
 
                                         string y = Path.GetFileName(sDestFile);
-                                        sDestFile = Path.Combine(sDir, sDS) + "\\\\" + y;
+                                        sDestFile = Path.Combine(sDir, sDS);
                                         
                                         if (!Directory.Exists(sDestFile))
                                             Directory.CreateDirectory(sDestFile);
@@ -357,11 +357,10 @@ namespace GarleVik
 
                                     // The trailing dot limits the pattern to files named
                                     // "<base>.<ext>". For example, "data." matches data.001,
-                                    // data.002 and so on in all subfolders. Any other file whose
-                                    // path contains that text is deleted too.
+                                    // data.002 and so on in the source folder.
                                     sSourceFile = Path.GetFileNameWithoutExtension(sSource) + ".";
-                                    var directoryfiles = System.IO.Directory.EnumerateFiles(sDestinationFile, "*.*", System.IO.SearchOption.AllDirectories)
-                                              .Where(s => s.Contains(sSourceFile));
+                                    var directoryfiles = System.IO.Directory.EnumerateFiles(sDestinationFile, "*.*", System.IO.SearchOption.TopDirectoryOnly)
+                                              .Where(s => System.IO.Path.GetFileName(s).StartsWith(sSourceFile, StringComparison.Ordinal));
                                     if (directoryfiles != null)
                                     {
                                         // Count() enumerates the directory once, and the foreach
