@@ -468,6 +468,7 @@ namespace GarleVik
             bool ReturnParams = false;
             long iSizeBase = 0;
             long iSizePatch = 0;
+            int iLockRetry = 0;
 
             int i = 0;
             i = iBiBackupModule;
@@ -477,7 +478,7 @@ namespace GarleVik
             RegistryKey myHKLM = Microsoft.Win32.Registry.LocalMachine;
             RegistryKey sksubKey = myHKLM.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
             // The loop runs again only when the destination is locked by another process. That
-            // retry has no delay or limit, so a file that stays locked keeps it spinning.
+            // retry waits a second between tries and gives up after 30 tries.
             while (true)
             {
                 object x = sksubKey.GetValue("Priority", "0");
@@ -540,8 +541,8 @@ namespace GarleVik
                         lResult = PwaApplyPatch(strPatch, strSource, strDest);
                         patchRunning = PwaGetRunningStatus();
                         // If the library finishes but the file never appears or stays in use,
-                        // ReturnParams never becomes true and this loop does not end, because the
-                        // status is not read again on that path.
+                        // ReturnParams stays false; the status is read again after a pause, up to
+                        // 30 times.
                         while (ReturnParams == false)
                         {
                             Manager.WriteLog("mStat - " + patchRunning);
@@ -590,6 +591,16 @@ namespace GarleVik
                                             Manager.WriteLog("File in use  - " + strDest, 0);
                                     }
                                 }
+                                if (!ReturnParams)
+                                {
+                                    if (++iLockRetry > 30)
+                                    {
+                                        Manager.WriteLog("Excp(ApplyPatch) : output not ready - " + strDest, 0);
+                                        return false;
+                                    }
+                                    Do_While_Delay(1000);
+                                    patchRunning = PwaGetRunningStatus();
+                                }
                             }
                             else
                             {
@@ -601,8 +612,9 @@ namespace GarleVik
                 }
                 catch (Exception ex)
                 {
-                    if (ex.Message.Contains("The process cannot access the file because it is being used by another process"))
+                    if (ex.Message.Contains("The process cannot access the file because it is being used by another process") && ++iLockRetry <= 30)
                     {
+                        Do_While_Delay(1000);
                         continue;
                     }
                     else
