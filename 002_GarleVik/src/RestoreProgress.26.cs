@@ -50,7 +50,7 @@ namespace GarleVik
                 // Credentials are added only when both user and password are set; otherwise
                 // Windows authentication alone is used.
                 if (!string.IsNullOrEmpty(SQLProp.SQLUser) && !string.IsNullOrEmpty(SQLProp.SQLPass))
-                    sConn = "Data Source = " + SQLProp.SQLInstance + "; Initial Catalog = master; Integrated Security=SSPI; User ID = " + SQLProp.SQLUser + "; Password = " + SQLProp.SQLPass;
+                    sConn = "Data Source = " + SQLProp.SQLInstance + "; Initial Catalog = master; User ID = " + SQLProp.SQLUser + "; Password = " + SQLProp.SQLPass;
                 Manager.WriteLog("SQLConn : " + HidePassword(sConn));
 
                 // An instance that is not in the enumerated list gives back an empty string, which
@@ -389,8 +389,8 @@ namespace GarleVik
                                 " RESTORE DATABASE [" + SqlName(strString) + "] " +
                                 " FROM DISK = N'" + SqlText(sSQLFile) + "' " +
                                 " WITH RECOVERY";
-                            // With both log files present, every statement ends in NORECOVERY, so
-                            // the last log restore also ends in NORECOVERY.
+                            // With both log files present, every statement but the last ends in
+                            // NORECOVERY, and the last log restore brings the database online.
                             if (Delimon.Win32.IO.File.Exists(sTRNFile))
                             {
                                 sQuery = "RESTORE DATABASE [" + SqlName(strString) + "] " +
@@ -404,7 +404,7 @@ namespace GarleVik
                                 " WITH NORECOVERY" +
                                 " RESTORE LOG [" + SqlName(strString) + "] " +
                                 " FROM DISK = N'" + SqlText(sTRNFile) + "' " +
-                                " WITH NORECOVERY"; 
+                                " WITH RECOVERY"; 
                             }
                             else
                                 Manager.WriteLog("File not exist - " + sTRNFile, 0);
@@ -646,19 +646,19 @@ namespace GarleVik
                     {
                         sConn = "Provider=SQLNCLI10;Server=" + SQLNames.SQLInstance + ";Database=master;Trusted_Connection=yes;";
                         if (!string.IsNullOrEmpty(SQLNames.SQLUser) && !string.IsNullOrEmpty(SQLNames.SQLPass))
-                            sConn += "User Id=" + SQLNames.SQLUser + ";password=" + SQLNames.SQLPass + ";";
+                            sConn = sConn.Replace("Trusted_Connection=yes;", "") + "User Id=" + SQLNames.SQLUser + ";password=" + SQLNames.SQLPass + ";";
                     }
                     else if (SQLSuccess == "3")
                     {
                         sConn = "Provider=SQLNCLI11;Server=" + SQLNames.SQLInstance + ";Database=master;Trusted_Connection=yes;";
                         if (!string.IsNullOrEmpty(SQLNames.SQLUser) && !string.IsNullOrEmpty(SQLNames.SQLPass))
-                            sConn += "User Id=" + SQLNames.SQLUser + ";password=" + SQLNames.SQLPass + ";";
+                            sConn = sConn.Replace("Trusted_Connection=yes;", "") + "User Id=" + SQLNames.SQLUser + ";password=" + SQLNames.SQLPass + ";";
                     }
                     else
                     {
                         sConn = "Provider=SQLNCLI;Server=" + SQLNames.SQLInstance + ";Integrated security=SSPI;database=master;";
                         if (!string.IsNullOrEmpty(SQLNames.SQLUser) && !string.IsNullOrEmpty(SQLNames.SQLPass))
-                            sConn += "User Id=" + SQLNames.SQLUser + ";password=" + SQLNames.SQLPass + ";";
+                            sConn = sConn.Replace("Integrated security=SSPI;", "") + "User Id=" + SQLNames.SQLUser + ";password=" + SQLNames.SQLPass + ";";
                     }
                     Manager.WriteLog("SQL-Conn - " + HidePassword(sConn));
                     Manager.WriteLog("SQL-Timeout - " + RKey.SQL_Timeout);
@@ -755,11 +755,10 @@ namespace GarleVik
                         {
                             if (sNewPath != "")
                                 bNewPathSet = true;
-                            // sNewPath is always overwritten with RKey.SQL_Path here whether or
-                            // not a redirect was set, so the redirect value only sets bNewPathSet.
-                            // An SQL path shorter than 3 characters throws, and the catch clears
+                            // sNewPath keeps the redirect when one is set and its drive exists;
+                            // otherwise RKey.SQL_Path is used.
+                            // A path shorter than 3 characters throws, and the catch clears
                             // sNewPath, but sMsg keeps its earlier value.
-                            sNewPath = RKey.SQL_Path;
                             if (bNewPathSet)
                             {
                                 if (!Directory.Exists(sNewPath.Substring(0, 3)))
