@@ -25,6 +25,7 @@ namespace GarleVik
             private bool Other_SQL_Restore(string sPlugIn, long lngCatID)
             {
                 bool bResult = false;
+                string sBatchFile = "";
                 Manager.WriteLog("CALLING Other_SQL_Restore()...", 4);
 
                 try
@@ -90,6 +91,7 @@ namespace GarleVik
                         // The batch file is named after the database and written next to the
                         // executable. The same path is rebuilt into sfileName below so it can be
                         // run and deleted afterwards.
+                        sBatchFile = AppendBS(Application.StartupPath) + sFilename + ".bat";
                         System.IO.StreamWriter SW = new System.IO.StreamWriter(AppendBS(Application.StartupPath) + sFilename + ".bat");
                         string sPath = Path.GetDirectoryName(Filters.MYSQL_EXE_Path);
                         string[] sPath1 = sPath.Split('\\');
@@ -229,11 +231,7 @@ namespace GarleVik
                         oProcess.EnableRaisingEvents = true;
                         oProcess.StartInfo.Verb = "runas";
                         oProcess.Start();
-
-                        // Int32.MaxValue milliseconds is about 24.8 days, which in practice means
-                        // waiting until the client exits.
-                        oProcess.WaitForExit(Int32.MaxValue);
-                        int iExitCode = oProcess.ExitCode;
+                        oProcess.BeginOutputReadLine();
 
                         string sRestoreMsg = string.Empty;
                         while (!oProcess.StandardError.EndOfStream)
@@ -248,6 +246,11 @@ namespace GarleVik
                             else
                                 Manager.WriteLog("Processing backup...");
                         }
+
+                        // Int32.MaxValue milliseconds is about 24.8 days, which in practice means
+                        // waiting until the client exits.
+                        oProcess.WaitForExit(Int32.MaxValue);
+                        int iExitCode = oProcess.ExitCode;
 
                         if (sPlugIn == "MySQL")
                         {
@@ -265,15 +268,14 @@ namespace GarleVik
                         }
                         Manager.WriteLog("ExitCode - " + iExitCode, 0);
 
-                        // A nonzero exit code counts as failure only when stderr had text. A
-                        // silent nonzero exit still falls through to success.
-                        if (!string.IsNullOrEmpty(sRestoreMsg) && iExitCode != 0)
+                        // A nonzero exit code counts as failure, and any stderr text is logged.
+                        if (iExitCode != 0)
                             Manager.WriteLog("Excp(Other_SQL_Restore) - " + sRestoreMsg, 0);
 
                         else
                         {
                             // On success the dump and the batch file are removed. The batch file
-                            // is deleted only if the dump still existed.
+                            // is also removed after every run.
                             bResult = true;
                         if (System.IO.File.Exists(SQLItem.OrigName))
                         {
@@ -300,6 +302,15 @@ namespace GarleVik
                 catch (Exception ex1)
                 {
                     Manager.WriteLog("Excp(Other_SQL_Restore) - " + ex1.Message.ToString(), 0);
+                }
+                finally
+                {
+                    try
+                    {
+                        if (!string.IsNullOrEmpty(sBatchFile) && System.IO.File.Exists(sBatchFile))
+                            System.IO.File.Delete(sBatchFile);
+                    }
+                    catch { }
                 }
 
                 Counters.MYSQLDB_RESTORE_IN_PROGRESS = false;
