@@ -186,7 +186,7 @@ namespace GarleVik
                         //get items to restore
                         RestoreList item = cRestoreList.FirstOrDefault(obj => obj.Plugin == "Exchange Server" && obj.CatID == lngCatID && obj.EXCH_STAGE == 0 && obj.EXCH_STAGE != 4);
 
-                        if (item.EXCH_STAGE != 4)
+                        if (item != null && item.EXCH_STAGE != 4)
                         {
                             bool bRetryEXCH = false;
                             // This loop runs a second pass only through continue, when bRetryEXCH
@@ -435,7 +435,7 @@ namespace GarleVik
                                     try
                                     {
                                         // The move only happens when the target folder check
-                                        // passes. Otherwise bError keeps its current value.
+                                        // passes. Otherwise bError is set.
                                         if (check_Directory_Exist(Delimon.Win32.IO.Path.GetDirectoryName(strPSTPath)))
                                         {
                                             Delimon.Win32.IO.File.Move(item.DCMP_DEST, strPSTPath);
@@ -452,8 +452,16 @@ namespace GarleVik
                                                 bError = true;
                                             }
                                         }
+                                        else
+                                        {
+                                            bError = true;
+                                        }
                                     }
-                                    catch { }
+                                    catch (Exception ex)
+                                    {
+                                        Manager.WriteLog("Excp(PST format) " + ex.Message.ToString(), 0);
+                                        bError = true;
+                                    }
                                 }
                                 else
                                 {
@@ -783,7 +791,7 @@ namespace GarleVik
             // than 4), across all catalogs.
             RestoreList item = cRestoreList.FirstOrDefault(obj => obj.Plugin == "Exchange Server" && obj.EXCH_STAGE != 4);
 
-            item.SubStatus = "UnPacking " + sPlugin + " Files...";
+            if (item != null) item.SubStatus = "UnPacking " + sPlugin + " Files...";
 
             Xceed.FileSystem.DiskFolder dfDest;
 
@@ -818,12 +826,12 @@ namespace GarleVik
             }
             catch (Exception ex)
             {
-                item.SubStatus = "Error in unpacking " + sPlugin + " Files, Error: " + ex.Message;
+                if (item != null) item.SubStatus = "Error in unpacking " + sPlugin + " Files, Error: " + ex.Message;
                 
                 return false;
             }
 
-            item.SubStatus = "Restoring " + sPlugin + "..";
+            if (item != null) item.SubStatus = "Restoring " + sPlugin + "..";
 
             try
             {
@@ -877,7 +885,7 @@ namespace GarleVik
 
             if (bResult)
             {
-                item.SubStatus = sPlugin + " restore finished successfully.";
+                if (item != null) item.SubStatus = sPlugin + " restore finished successfully.";
                 
                 try
                 {
@@ -899,7 +907,7 @@ namespace GarleVik
                 }
                 catch (Exception ex) { }
             }
-            else item.SubStatus = sPlugin + " restore failed. Error: " + rRestoreObj.GetSessionError() + ".Check the EventLog for more information.";
+            else if (item != null) item.SubStatus = sPlugin + " restore failed. Error: " + rRestoreObj.GetSessionError() + ".Check the EventLog for more information.";
 
             return bResult;
         }
