@@ -388,7 +388,8 @@ namespace GarleVik
                                         }
                                         // A zero-size item always returns here, even when both
                                         // attempts failed. A failed item has DOWNLOAD_FAILED set
-                                        // but DOWNLOAD_IN_PROGRESS still true.
+                                        // and DOWNLOAD_IN_PROGRESS cleared.
+                                        Filters.DOWNLOAD_IN_PROGRESS = false;
                                         return;
                                     }
                                 }
