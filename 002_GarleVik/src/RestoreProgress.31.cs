@@ -195,7 +195,7 @@ namespace GarleVik
                 Manager.WriteLog(item.CatID + "-" + item.DependentFolder);
 
                 int iBitBackupModule = item.BitBackupModule;
-                DataTable ds = this.get_Data(getBaseInfo_Query(item.OrigName, item.SetNameID, item.DependentFolder));
+                DataTable ds = this.get_Data(getSQLBaseInfo_Query(item.OrigName, item.SetNameID, item.DependentFolder));
 
                 if (ds != null)
                 {
