@@ -336,12 +336,11 @@ namespace GarleVik
 
                                 if (item.InvalidDecryptionPasswordException || item.bsInvalidDecryptionPasswordException)
                                 {
-                                    string sNewKey = item.HKEY_VALUE;
+                                    string sNewKey = sHKEY_VALUE;
                                     Manager.WriteLog("sNewKey(N) - ***", 4);
 
                                     cCryptoSys cCrypto2 = new cCryptoSys();
-                                    // This call uses the item's HKEY_VALUE even when bBase is
-                                    // true, not bsHKEY_VALUE.
+                                    // This call uses the stored key of the part being decrypted.
                                     bDecryptStatus = cCrypto2.DecryptFile(ref snBlockCipher, ref sEFilename, ref sDFilename, ref bDummy, ref sNewKey, ref bDummy);
                                     Manager.WriteLog("bDecryptStatus(2.1) : " + bDecryptStatus.ToString());
                                 }
@@ -354,7 +353,7 @@ namespace GarleVik
                                 // stored key, then an empty key.
                                 if (bDecryptStatus)
                                 {
-                                    sHKEY_VALUE = item.HKEY_VALUE;
+                                    if (!bBase) sHKEY_VALUE = item.HKEY_VALUE; else sHKEY_VALUE = item.bsHKEY_VALUE;
                                     Manager.WriteLog("sNewKey(N) - ***", 4);
 
                                     cCryptoSys cCrypto3 = new cCryptoSys();
@@ -631,12 +630,11 @@ namespace GarleVik
 
                 Manager.WriteLog("=> DecompressFile() => " + lngCatID);
                 // Items that already failed decompression are skipped. When nothing matches, the
-                // method returns, but the flag it resets is DecryptionInProgress, not
-                // DecompressionInProgress.
+                // method clears DecompressionInProgress and returns.
                 RestoreList DCompItem = (cRestoreList.Where(obj => obj.CatID.Equals(lngCatID) && !obj.DECOMPESS_FAILED)).FirstOrDefault();
                 if (DCompItem == null)
                 {
-                    Counters.DecryptionInProgress = false;
+                    Counters.DecompressionInProgress = false;
                     return;
                 }
 
@@ -723,7 +721,7 @@ namespace GarleVik
                     DCompItem.DCMP_STATUS = Decompress_Xceed(DCompItem, false);
                     // An UNKNOWN result from Xceed starts the RBSysLib fallback once per item,
                     // with CryptoSys_Status acting as a guard. A success there sets bRBSSuccess,
-                    // but the else-if branches below are not reached in this call.
+                    // and the result is then handled by the branches below.
                     if (DCompItem.DCMP_STATUS == (int)mdlRestore.STATUS.UNKNOWN)
                     {
                         try
@@ -735,23 +733,30 @@ namespace GarleVik
                                 if (Decompress_RBSysLib(DCompItem, false))
                                 {
                                     bRBSSuccess = true;
+                                    DCompItem.DCMP_STATUS = (int)mdlRestore.STATUS.COMPLETED;
                                 }
                             }
                             else if (DCompItem.CryptoSys_Status == "InProgress")
                             {
                                 // If another call already set InProgress, this waits in steps of 1
-                                // second while the status reads Completed.
+                                // second while the status reads InProgress.
                                 do
                                 {
                                     Do_While_Delay(1000);
-                                } while (DCompItem.CryptoSys_Status == "Completed");
+                                } while (DCompItem.CryptoSys_Status == "InProgress");
+                            }
+                            else if (DCompItem.CryptoSys_Status == "Completed" && !DCompItem.DECOMPESS_FAILED)
+                            {
+                                // Decompress_Xceed already ran the fallback for this item, and it
+                                // worked.
+                                bRBSSuccess = true;
                             }
                         }
                         catch
                         {
                         }
                     }
-                    else if (DCompItem.DCMP_STATUS == (int)mdlRestore.STATUS.COMPLETED || bRBSSuccess)
+                    if (DCompItem.DCMP_STATUS == (int)mdlRestore.STATUS.COMPLETED || bRBSSuccess)
                     {
                         // Ignore, Proceed with the file
                         if (File.Exists(DCompItem.DCMP_SOURCE))
