@@ -26,6 +26,7 @@ public partial class RestoreProgress : System.Windows.Forms.Form
         short iPhase = 0;
         sUnZipFile = "";
         string sEncKey = "";
+        int iOpenRetry = 0;
 
         sDestPath = sDestPath.Trim();
         // Keeps the full trimmed destination, because sDestPath is cut down to its directory below
@@ -43,11 +44,11 @@ public partial class RestoreProgress : System.Windows.Forms.Form
             // is kept.
             if (iPatch == 2)
             {
-                sFilename = Delimon.Win32.IO.Path.GetFileName(sDestPath);
-                sDestPath = Delimon.Win32.IO.Path.GetDirectoryName(sDestPath);
+                sFilename = Delimon.Win32.IO.Path.GetFileName(sDestPathVHD);
+                sDestPath = Delimon.Win32.IO.Path.GetDirectoryName(sDestPathVHD);
             }
             else
-                sDestPath = Delimon.Win32.IO.Path.GetDirectoryName(sDestPath);
+                sDestPath = Delimon.Win32.IO.Path.GetDirectoryName(sDestPathVHD);
 
             Manager.WriteLog("sPlugIn - " + sPlugIn);
             // Only plug-in restores reach this block; sPlugIn must not be null here, because Trim
@@ -214,9 +215,13 @@ public partial class RestoreProgress : System.Windows.Forms.Form
                         else if (excp.Message.ToString().Contains("The file item could not be opened for reading"))
                         {
                             // The archive can still be held open by another process, so wait and
-                            // start the whole pass again.
-                            DelaySeconds(10);
-                            continue;
+                            // start the whole pass again, at most twice.
+                            if (iOpenRetry < 2)
+                            {
+                                iOpenRetry += 1;
+                                DelaySeconds(10);
+                                continue;
+                            }
                         }
 
                         Manager.WriteLog("Excp(Decompress_Xceed_Split-1) => File: " + sFilepath + " Error: " + excp.Message.ToString(), 0);
@@ -264,7 +269,7 @@ public partial class RestoreProgress : System.Windows.Forms.Form
                     if ((AppendBS(sTemp) + sFilename).Length > 238)
                     {
                         Manager.WriteLog("Long filename - " + sFilename, 3);
-                        sFilename = Guid.NewGuid().ToString() + sFilename.Substring(sFilename.LastIndexOf('.'));
+                        sFilename = Guid.NewGuid().ToString() + (sFilename.LastIndexOf('.') >= 0 ? sFilename.Substring(sFilename.LastIndexOf('.')) : "");
                     }
 
                     // After an invalid-characters retry, the source file name is used unchanged in
@@ -592,6 +597,7 @@ public partial class RestoreProgress : System.Windows.Forms.Form
                             if (check_Directory_Exist(sDestPath))
                             {
                                 string sFilenameB = Delimon.Win32.IO.Path.GetFileName(sFilepath);
+                                string sStagedFile = sNewDestfile;
                                 sNewDestfile = Increment_Filename_If_Exists(AppendBS(sDestPath) + sFilenameB);
 
                                 iPhase = 5;
@@ -600,12 +606,12 @@ public partial class RestoreProgress : System.Windows.Forms.Form
                                 // The copy runs only when the free-name lookup gave a different
                                 // path. If the paths are the same, the staged file is already at
                                 // the final path.
-                                if (AppendBS(sTemp) + sFilenameB != sNewDestfile)
+                                if (sStagedFile != sNewDestfile)
                                 {
                                     Manager.WriteLog("filename differs..");
                                     try
                                     {
-                                        Delimon.Win32.IO.File.Copy(AppendBS(sTemp) + sFilenameB, sNewDestfile, true);
+                                        Delimon.Win32.IO.File.Copy(sStagedFile, sNewDestfile, true);
 
                                         if (Delimon.Win32.IO.File.Exists(sNewDestfile))
                                         {
@@ -614,17 +620,17 @@ public partial class RestoreProgress : System.Windows.Forms.Form
                                             Manager.WriteLog("X-DCMP PHASE : " + iPhase + " : " + sUnZipFile);
                                         }
                                     }
-                                    catch{ }
+                                    catch { throw; }
                                 }
                                 else
-                                    sUnZipFile = AppendBS(sTemp) + sFilenameB;
+                                    sUnZipFile = sStagedFile;
 
                                 try
                                 {
-                                    Manager.WriteLog("DELETING : " + AppendBS(sTemp) + sFilename);
+                                    Manager.WriteLog("DELETING : " + sStagedFile);
                                     // Removes the staged output, which can be under its GUID name,
                                     // after the copy to the destination.
-                                    Delimon.Win32.IO.File.Delete(AppendBS(sTemp) + sFilename);
+                                    Delimon.Win32.IO.File.Delete(sStagedFile);
                                 }
                                 catch{}
                             }
