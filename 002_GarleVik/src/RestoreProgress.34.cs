@@ -70,8 +70,8 @@ namespace GarleVik
 				// On a retry pass the key is already transformed, so strKeyEncrypted keeps the
 				// value computed on the first pass. It is used as the key when bRetryDecompress is
 				// set.
-				if (!item.InvalidDecryptionPasswordException)
-					strKeyEncrypted = EncryptString(sKey);
+				if (string.IsNullOrEmpty(strKeyEncrypted))
+					strKeyEncrypted = EncryptString(bBase ? item.bsAttributes : item.Attributes);
 				Manager.WriteLog("sKeyEncrypted(N) - (hidden)", 4);
 
 				string sLogPrefix = "(" + item.CatID + ") => ";
@@ -230,9 +230,18 @@ namespace GarleVik
 						if (File.Exists(checkFileDCMP_DESTFilename))
 						{
 							Manager.WriteLog("NE & NC File Exists: True - " + checkFileDCMP_DESTFilename, 3);
-							item.DECOMPESS_FAILED = false;
-							item.DCMP_STATUS = 2;
-							item.Stage = 6;
+							if (bBase)
+							{
+								item.bsDECOMPESS_FAILED = false;
+								item.bsDCMP_STATUS = 2;
+								item.bsStage = 6;
+							}
+							else
+							{
+								item.DECOMPESS_FAILED = false;
+								item.DCMP_STATUS = 2;
+								item.Stage = 6;
+							}
 							bStartDecomp = true;
 							ret = 2;
 						}
@@ -573,7 +582,7 @@ namespace GarleVik
 														Manager.WriteLog("Retry decompress for 'The decryption password is invalid'", 0);
 														if (iTryCount == 2)
 														{
-															sKey = EncryptAndCheck(sKey);
+															strKeyEncrypted = EncryptAndCheck(sKey);
 															Manager.WriteLog(sLogPrefix + "sEncKey(NN) - (hidden) >> " + iTryCount, 4);
 														}
 
@@ -816,9 +825,9 @@ namespace GarleVik
 				}
 				catch (Exception ex)
 				{
-					// An invalid-character error reruns the outer loop with bUnicode set. Since
-					// bUnicode is never reset, this can repeat if the error persists.
-					if (ex.Message.ToString().Contains("The file name contains invalid characters."))
+					// An invalid-character error reruns the outer loop with bUnicode set. A second
+					// such error is treated as a failure.
+					if (!bUnicode && ex.Message.ToString().Contains("The file name contains invalid characters."))
 					{
 						Manager.WriteLog(sLogPrefix + "Unicode file - " + sFilepath, 0);
 						bUnicode = true;
