@@ -190,19 +190,20 @@ namespace GarleVik
 						// Destinations longer than 238 characters, or items with a long-path ID,
 						// are unpacked into a LongPaths folder under the temp path using the
 						// stored name. DestPathTooLong records only the first case.
-						if (item.DCMP_DEST.Length > 238)
+						var sLongDest = bBase ? item.bsDCMP_DEST : item.DCMP_DEST;
+						if (sLongDest.Length > 238)
 						{
-							Manager.WriteLog(sStatus + "Path exceeds 238 characters - " + item.DCMP_DEST);
+							Manager.WriteLog(sStatus + "Path exceeds 238 characters - " + sLongDest);
 							sCStr = AppendBS(Preferences.TempPath) + "LongPaths";
-							sFilename = item.StoreName;
+							sFilename = bBase ? item.bsStoreName : item.StoreName;
 							item.DestPathTooLong = true;
 							Manager.WriteLog(sStatus + "NewPath - " + sCStr);
 						}
 						else if (item.LPathID > 0)
 						{
 							sCStr = AppendBS(Preferences.TempPath) + "LongPaths";
-							sFilename = item.StoreName;
-							Manager.WriteLog(sStatus + "LP-sDestPath - " + item.DCMP_DEST);
+							sFilename = bBase ? item.bsStoreName : item.StoreName;
+							Manager.WriteLog(sStatus + "LP-sDestPath - " + sLongDest);
 							Manager.WriteLog(sStatus + "LP-Filename - " + sFilename);
 						}
 
@@ -495,7 +496,7 @@ namespace GarleVik
 				}
 				catch (Exception e)
 				{
-					if (e.Message.ToString().Contains("The file name contains invalid characters."))
+					if (!UCode && e.Message.ToString().Contains("The file name contains invalid characters."))
 					{
 						Manager.WriteLog(sStatus + "Unicode file - " + sFilepath, 0);
 						UCode = true;
@@ -669,8 +670,13 @@ namespace GarleVik
 								}
 							}
 						}
-					}
 
+						bStatus = File.Exists(sDest);
+					}
+				}
+
+				if (bStatus)
+				{
 					Manager.WriteLog(sStatus + "Decompressed(Syslib) - " + sDest, 0);
 				if (!bBase) {
 						Manager.WriteLog("DECOMPRESSED : " + item.OrigName + " => " + sStatus + " => " + sDest, 0);
