@@ -495,12 +495,24 @@ namespace GarleVik
                         }
 
                         // A non-empty ST_ServerStatus is treated as not ready. Reconnection is
-                        // retried every 500 ms for as long as it stays non-empty, with no limit.
-                        while (!string.IsNullOrEmpty(objTransfer.ST_ServerStatus))
+                        // retried once after 500 ms; if it stays non-empty, the item is marked failed.
+                        if (!string.IsNullOrEmpty(objTransfer.ST_ServerStatus))
                         {
                             Do_While_Delay(500);
                             Manager.WriteLog(sSuffixText + "ST_ServerStatus - " + objTransfer.ST_ServerStatus, 0);
                             ConnectToServer();
+                            if (!string.IsNullOrEmpty(objTransfer.ST_ServerStatus))
+                            {
+                                Manager.WriteLog(sSuffixText + "FAILED(DOWNLOAD) - " + SMSG + item.OrigName, 0);
+                                if (bBase)
+                                    item.bsDOWNLOAD_FAILED = true;
+                                else
+                                    item.DOWNLOAD_FAILED = true;
+                                Filters.DOWNLOAD_IN_PROGRESS = false;
+                                FTPDownload_In_Progress = false;
+                                Manager.WriteLog(sSuffixText + "DownloadFile_TL END");
+                                return;
+                            }
                         }
                         // The remote path is the trimmed subfolder plus the store name. The local
                         // copy goes to <TempPath>\Cache\<store name>.zqx.
