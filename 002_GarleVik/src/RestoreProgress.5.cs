@@ -72,9 +72,9 @@ namespace GarleVik
                             CheckInternetConnection();
                             this.Refresh();
 
-                            // This blocks until a login succeeds, with no limit on the number of
-                            // tries. The retry counter does not advance while it waits.
-                            do { bLogin = DoLogin(true); } while (bLogin == false);
+                            // One login is tried per pass. A failed login is counted as a retry
+                            // by the connection check below.
+                            bLogin = DoLogin(true);
                         }
                     }
                     catch (Exception exFTP99)
@@ -436,7 +436,7 @@ namespace GarleVik
                     }
                     else
                     {
-                        // Not connected even after the login loop. This counts as a retry, and the
+                        // Not connected even after the login attempt. This counts as a retry, and the
                         // item is only marked failed once the limit is passed.
                         if (retry_nos > Manager.NetFtpDownloadRetryCount)
                         {
@@ -533,13 +533,10 @@ namespace GarleVik
                             CheckInternetConnection();
                             this.Refresh();
 
-                            do
-                            {
-                                // DoEvents pumps UI messages while the unbounded login loop runs,
-                                // so the form stays responsive.
-                                Application.DoEvents();
-                                bLogin = DoLogin(true);
-                            } while (bLogin == false);
+                            // DoEvents pumps UI messages before the login attempt, so the form
+                            // stays responsive. A failed login is counted as a retry below.
+                            Application.DoEvents();
+                            bLogin = DoLogin(true);
                         }
                     }
                     catch (Exception exFTP99)
