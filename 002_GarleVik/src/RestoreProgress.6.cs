@@ -197,10 +197,10 @@ namespace GarleVik
                                         }
                                         catch (Exception excp)
                                         {
-                                            // An exception without an inner exception throws again
-                                            // here. That is caught by the handler further out,
+                                            // The exception is passed on to the handler further out,
                                             // which starts the retry path.
                                             Manager.WriteLog("Excp(GetFTPFile): " + excp.InnerException.Message.ToString(), 3);
+                                            throw;
                                         }
 
                                         Manager.WriteLog("DNTC[P-6.1] " + sStorename, 3);
@@ -496,7 +496,8 @@ namespace GarleVik
             return _ipAddress;
         }
         /// <summary>
-        /// Blocks until a login succeeds, with no limit on attempts. The check uses ftpClient while
+        /// Blocks until a login succeeds or the server rejects the credentials with 530, with no
+        /// limit on other attempts. The check uses ftpClient while
         /// the login may connect ftpClientNet instead.
         /// </summary>
         private void connect_Server()
@@ -509,7 +510,7 @@ namespace GarleVik
                 {
                     Manager.WriteLog("Connecting to Server...");
                     bLogin = DoLogin(false);
-                } while (!bLogin);
+                } while (!bLogin && !(FtpError != null && FtpError.StartsWith("530")));
 
                 Manager.WriteLog("Connect Server - End");
             }
@@ -539,7 +540,8 @@ namespace GarleVik
         /// </summary>
         public bool DoLogin(bool bPrompt)
         {
-            // Tries servers until one connects, the user cancels, or a 530 reply stops the loop.
+            // Tries servers until one connects, the user cancels, a 530 reply stops the loop, or
+            // the list is used up without a prompt.
             // Returns true if connected. The session URL and port are recorded only on success.
             bRestoreinProgress = true;
             string strMsgTitle = string.Empty;
@@ -900,14 +902,18 @@ namespace GarleVik
                                 }
                                 else
                                 {
-                                    // When the list is used up and no prompt is shown, FailSafe
-                                    // keeps its old value, so the loop starts again at that entry
-                                    // and keeps retrying until it connects or gets a 530.
+                                    // When the list is used up and no prompt is shown, the loop
+                                    // ends and the failed login is returned to the caller.
                                     if(!FtpError.Contains("Object reference not"))
                                         AddStatus(FtpError);
+                                    break;
                                 }
                             }
                         }
+                        // A failed connect that left no error text ends the loop the same way
+                        // once the list is used up.
+                        else if (string.IsNullOrEmpty(strTempServer))
+                            break;
                     }
                 }
 
@@ -1333,12 +1339,12 @@ namespace GarleVik
             {
                 if (!(sReply == null))
                 {
-                    // Replies that begin with a carriage return carry the code three characters
-                    // in, so "\r\n 226..." style text is read from index 3. A reply shorter than
+                    // Replies that begin with a carriage return carry the code after the line
+                    // break, so "\r\n226..." style text is read from index 2. A reply shorter than
                     // the code throws, and null is returned.
                     if (sReply.StartsWith("\r"))
                     {
-                        sRetStr = sReply.Substring(3, 3);
+                        sRetStr = sReply.Substring(2, 3);
                     }
                     else
                     {
