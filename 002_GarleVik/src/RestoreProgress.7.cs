@@ -215,7 +215,7 @@ namespace GarleVik
                                     {
                                         UserName = UserName + "$$@$$" + ldVal1;
                                     }
-                                    Manager.WriteLog("Enc: " + UserName);
+                                    Manager.WriteLog("Enc: " + (string.IsNullOrEmpty(tokenstring) ? UserName : UserName.Replace(tokenstring, "****")));
                                     Manager.WriteLog(logprefix + "calling Login()..");
                                     Login(strURL, intPort, UserName, PassReply, sAccount);
                                 }
@@ -282,6 +282,7 @@ namespace GarleVik
                         {
                             Manager.WriteLog(logprefix + "Excp(ConnectToServer) - " + (Ex.InnerException ?? Ex).Message.ToString(), 0);
                             Manager.WriteLog(logprefix + "Excp(StackTrace) - " + Ex.StackTrace.ToString(), 0);
+                            throw;
                         }
                     }
                     else
@@ -399,7 +400,7 @@ namespace GarleVik
             RegistryKey rkSubKey = rkRoot.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
             try
             {
-                if (rkSubKey.SubKeyCount > 0)
+                if (rkSubKey.ValueCount > 0)
                 {
                     object objKey;
                     objKey = rkSubKey.GetValue("ForcePassive");
