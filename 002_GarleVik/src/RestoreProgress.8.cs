@@ -87,7 +87,7 @@ namespace GarleVik
                     }
 
                     //Get max id from catalog
-                    sQuery = "SELECT IsNull(MAX([ID]), 0) AS MaxCID FROM [RBBACKUP].dbo.[Catalog] WHERE [RESTORE] = 1";
+                    sQuery = "SELECT IsNull(MAX([ID]), 0) AS MaxCID FROM [RBBACKUP].dbo.[Catalog] WHERE [RESTORE] = 1 AND [STATUS] = 2";
                     dt = get_Data(sQuery);
                     if (dt != null)
                     {
