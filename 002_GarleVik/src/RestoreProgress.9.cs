@@ -729,6 +729,7 @@ namespace GarleVik
 				{
 					Manager.WriteLog("dtRTemp.Count - " + dt.Rows.Count);
 					lngTotalFilesSelected = 0;
+					lngTotalBytesSelected = 0;
 					lngTotalFilesRestored = 0;
 					lngTotalBytesRestored = 0;
 					if (dt.Rows.Count > 0)
@@ -794,8 +795,8 @@ namespace GarleVik
 							}
 						}
 						// The selected file count is kept only when the resume INI shows
-						// UpdateTempDB=End. Otherwise it is reset to 0. The byte total is never
-						// reset here and keeps accumulating.
+						// UpdateTempDB=End. Otherwise it is reset to 0. The byte total is not
+						// reset here and keeps this call's sum.
 						if (!bResume)
 							lngTotalFilesSelected = 0;
 						Manager.WriteLog("TotalFilesSelected: " + lngTotalFilesSelected + " => Size: " + lngTotalBytesSelected);
