@@ -105,33 +105,31 @@ namespace GarleVik
                         bool bValue = false;
                         dtHTTPCheck = DateTime.Now;
                         this.Refresh();
-                        // Repeats DoLogin until it succeeds, with no limit. After a successful
-                        // login, the FTP client object of whichever kind is active is disconnected
-                        // and set to null, followed by a 3-second wait.
-                        do
+                        // One login is tried per pass; a failed one is tried again after the
+                        // next 15 minutes. After a successful login, the FTP client object of
+                        // whichever kind is active is disconnected and set to null, followed by
+                        // a 3-second wait.
+                        bValue = DoLogin(true);
+                        if (bValue)
                         {
-                            bValue = DoLogin(true);
-                            if (bValue)
+                            // free previous connection
+                            if (Manager.IsFTPDownload)
                             {
-                                // free previous connection
-                                if (Manager.IsFTPDownload)
-                                {
-                                    ftpClientNet.FtpConnected = false;
-                                    ftpClientNet.DisConnect();
-                                    Manager.WriteLog("set ftpClientNet null - dana(13)", 3);
-                                    ftpClientNet = null;
-                                    Manager.WriteLog("set ftpClientNet null - DFH", 3);
-                                    Do_While_Delay(3000);
-                                }
-                                else
-                                {
-                                    ftpClient.Dispose();
-                                    ftpClient.Close();
-                                    ftpClient = null;
-                                    Do_While_Delay(3000);
-                                }
+                                ftpClientNet.FtpConnected = false;
+                                ftpClientNet.DisConnect();
+                                Manager.WriteLog("set ftpClientNet null - dana(13)", 3);
+                                ftpClientNet = null;
+                                Manager.WriteLog("set ftpClientNet null - DFH", 3);
+                                Do_While_Delay(3000);
                             }
-                        } while (bValue == false);
+                            else
+                            {
+                                ftpClient.Dispose();
+                                ftpClient.Close();
+                                ftpClient = null;
+                                Do_While_Delay(3000);
+                            }
+                        }
                     }
                     // Clears the connection status shown to the user once any reconnect work is
                     // done.
@@ -225,11 +223,14 @@ namespace GarleVik
                                 bDownloadStatus = true;
                             else
                             {
-                                // Once retries are used up, a short file is only logged here.
-                                // bDownloadStatus keeps whatever DownloadFileHTTP returned, so a
-                                // short file can still be marked as downloaded if the call
-                                // reported true.
-                                if (iRetryCount > Manager.HttpRetryCount) Manager.WriteLog("Excp(file not download in full size) Filename: " + sOrigName, 0);
+                                // Once retries are used up, a short file is logged here and the
+                                // download is treated as failed, whatever DownloadFileHTTP
+                                // returned.
+                                if (iRetryCount > Manager.HttpRetryCount)
+                                {
+                                    Manager.WriteLog("Excp(file not download in full size) Filename: " + sOrigName, 0);
+                                    bDownloadStatus = false;
+                                }
                                 else
                                 {
                                     // Sets both reconnect steps for the next pass, so the retry
@@ -495,13 +496,10 @@ namespace GarleVik
                             else AddStatus("Connecting to server...");
                             this.Refresh();
                             Manager.WriteLog("FTP => Connect Server - Start",3);
-                            // Retries login with no limit while pumping messages.
-                            do
-                            {
-                                Application.DoEvents();
-                                bLogin = DoLogin(true);
-                            }
-                            while (bLogin == false);
+                            // One login is tried per pass while pumping messages. A failed
+                            // login fails the transfer steps below, which mark the item.
+                            Application.DoEvents();
+                            bLogin = DoLogin(true);
                             Manager.WriteLog("FTP => Connect Server - End", 3);
                         }
                     }
@@ -763,11 +761,9 @@ namespace GarleVik
                                     downloadFile = ftpClient.Get(strRemoteFile, sDestination);
                                 }
                             }
-                            // downloadFile.Count is added to the size that was read from the
-                            // server, not to the local length. With a server size of 1000 and
-                            // Count of 1000, the total is 2000, which passes the "not less than
-                            // expected" test.
-                            lngDownloadSize = lngDownloadSize + downloadFile.Count;
+                            // The total is the length of the local file after the transfer,
+                            // which is then compared with the expected size.
+                            lngDownloadSize = new System.IO.FileInfo(sDestination).Length;
 
                             Manager.WriteLog(str + "9 => " + sShowList + lngDownloadSize, 3);
                             if (lngDownloadSize < Convert.ToInt64(dPrepSize))
