@@ -382,9 +382,9 @@ namespace GarleVik {
                                 ref dummy, ref sNewKey_N, ref dummy);
 
                             Manager.WriteLog("bDecryptStatus(2) : " + success);
-                            if (bBase)
+                            if (!success && bBase)
                                 item.bsInvalidDecryptionPasswordException = true;
-                            else
+                            else if (!success)
                                 item.InvalidDecryptionPasswordException = true;
                         }
 
