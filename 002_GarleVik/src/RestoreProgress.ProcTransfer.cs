@@ -196,7 +196,7 @@ namespace GarleVik
                                         case (int)EncryptionMethod.XceedAES:
                                             if (rItem.InvalidDecryptionPasswordException || rItem.bsInvalidDecryptionPasswordException)
                                             {
-                                                iRc = DecryptFile_XceedAES(items.DCRP_SOURCE, items.DCMP_SOURCE, sPassword, Catalog_Info);
+                                                iRc = DecryptFile_XceedAES(items.DCRP_SOURCE, items.DCMP_SOURCE, HKEY_VALUE, Catalog_Info);
                                             }
                                             else
                                                 iRc = DecryptFile_XceedAES(items.DCRP_SOURCE, items.DCMP_SOURCE, sPassword, Catalog_Info);
@@ -224,7 +224,7 @@ namespace GarleVik
                                             }
                                             else
                                             {
-                                                iRc = DecryptFile_XceedAES(items.DCRP_SOURCE, items.DCMP_SOURCE, sPassword, Catalog_Info);
+                                                iRc = DecryptFile_XceedAES(items.DCRP_SOURCE, items.DCMP_SOURCE, HKEY_VALUE, Catalog_Info);
                                                 if (File.Exists(items.DCMP_SOURCE) || iRc == 0)
                                                 {
                                                     if (bBase)
@@ -279,7 +279,7 @@ namespace GarleVik
                                             bool bDecryptStatus = false;
                                             if (rItem.InvalidDecryptionPasswordException || rItem.bsInvalidDecryptionPasswordException)
                                             {
-                                                string sNewKey = rItem.HKEY_VALUE;
+                                                string sNewKey = HKEY_VALUE;
                                                 Manager.WriteLog("sNewKey(N) - ****", 3);
                                                 bDecryptStatus = oCrypto.DecryptFile(ref iMethod, ref sSourceFile, ref sDestFile, ref bRemoveExt, ref sNewKey, ref bRemoveExt);
                                                 Manager.WriteLog("bDecryptStatus(2) : " + bDecryptStatus);
@@ -293,7 +293,7 @@ namespace GarleVik
                                             // output file counts as success.
                                             if (bDecryptStatus)
                                             {
-                                                string sNewKey = rItem.HKEY_VALUE;
+                                                string sNewKey = HKEY_VALUE;
                                                 Manager.WriteLog("sNewKey(N) - ****", 3);
                                                 bDecryptStatus = oCrypto.DecryptFile(ref iMethod, ref sSourceFile, ref sDestFile, ref bRemoveExt, ref sNewKey, ref bRemoveExt);
                                                 Manager.WriteLog("bDecryptStatus(3) : " + bDecryptStatus);
@@ -576,7 +576,7 @@ namespace GarleVik
                             {
                                 sDir2 = Path.GetDirectoryName(zDestPath);
                                 string sFileOnly = Path.GetFileName(zDestPath);
-                                zDestPath = Path.Combine(sDir2, sDateFolder) + @"\\" + sFileOnly;
+                                zDestPath = Path.Combine(sDir2, sDateFolder);
                                 if (!Directory.Exists(zDestPath)) Directory.CreateDirectory(zDestPath);
                                 zDestPath = Path.Combine(zDestPath, sFileOnly);
                             }
