@@ -528,16 +528,18 @@ namespace GarleVik
                         Manager.WriteLog("RETRY_FAILED_ROUTINE(ATC1):" + Counters.RETRY_FAILED_ROUTINE);
                     }
                     else
+                    {
                         Counters.MDB_RETRY++;
 
-                    if (!Manager.RUN_Via_SourceCode)
-                    {
-                        thMain = new Thread(() => Add_To_Collection(get_Data_MDB()), Filters.MAX_STACK_SIZE);
-                        thMain.Start();
+                        if (!Manager.RUN_Via_SourceCode)
+                        {
+                            thMain = new Thread(() => Add_To_Collection(get_Data_MDB()), Filters.MAX_STACK_SIZE);
+                            thMain.Start();
+                        }
+                        else
+                            Add_To_Collection(get_Data_MDB());
+                        return;
                     }
-                    else
-                        Add_To_Collection(get_Data_MDB());
-                    return;
                 }
             }
             catch (Exception ex)
