@@ -193,7 +193,7 @@ namespace GarleVik
                                     // For folder sources, the piece is used in place. DCRP_SOURCE
                                     // points at the existing file under the configured root, and
                                     // nothing is copied into the cache.
-                                    if (DownloadItem.HaveDisk && !bFileExist)
+                                    if ((bBase ? DownloadItem.bsHaveDisk : DownloadItem.HaveDisk) && !bFileExist)
                                     {
                                         if (File.Exists(AppendBS(Filters.HaveDisk_Location) + DownloadFile))
                                         {
@@ -206,7 +206,7 @@ namespace GarleVik
                                         else { Manager.WriteLog("File not exist(HaveADisk) - " + AppendBS(Filters.HaveDisk_Location) + DownloadFile, 1); }
                                     }
 
-                                    if (DownloadItem.Local && !bFileExist)
+                                    if ((bBase ? DownloadItem.bsLocal : DownloadItem.Local) && !bFileExist)
                                     {
                                         if (File.Exists(AppendBS(Filters.Local_Location) + DownloadFile))
                                         {
@@ -219,7 +219,7 @@ namespace GarleVik
                                         else { Manager.WriteLog("File not exist(Local) - " + AppendBS(Filters.Local_Location) + DownloadFile, 1); }
                                     }
 
-                                    if (DownloadItem.Cloud && !bFileExist)
+                                    if ((bBase ? DownloadItem.bsCloud : DownloadItem.Cloud) && !bFileExist)
                                     {
                                         if (File.Exists(AppendBS(Filters.Cloud_Location) + DownloadFile))
                                         {
@@ -235,7 +235,7 @@ namespace GarleVik
                                     // The cloud sources download into TempPath\Cache under the
                                     // store name plus ".zqx". The HTTP and FTP paths write to the
                                     // same cache file name.
-                                    if (DownloadItem.GDrive && !bFileExist)
+                                    if ((bBase ? DownloadItem.bsGDrive : DownloadItem.GDrive) && !bFileExist)
                                     {
                                         try
                                         {
@@ -317,7 +317,7 @@ namespace GarleVik
                                         catch (Exception ex) { Manager.WriteLog("Excp(GDrive) - " + ex.Message.ToString(), 0); }
                                     }
 
-                                    if (DownloadItem.AmazonS3 && !bFileExist)
+                                    if ((bBase ? DownloadItem.bsAmazonS3 : DownloadItem.AmazonS3) && !bFileExist)
                                     {
                                         try
                                         {
@@ -368,7 +368,7 @@ namespace GarleVik
                                         catch (Exception ex) { Manager.WriteLog("Excp(AmazonS3) - " + ex.Message.ToString(), 0); }
                                     }
 
-                                    if (DownloadItem.Dropbox && !bFileExist)
+                                    if ((bBase ? DownloadItem.bsDropbox : DownloadItem.Dropbox) && !bFileExist)
                                     {
                                         try
                                         {
@@ -421,7 +421,7 @@ namespace GarleVik
                                         // It keeps status 1, and the file fails at the all-done
                                         // check.
                                         if (Filters.RTYPE_DISK || Filters.RTYPE_SERVER) { }
-                                        else if (DownloadItem.Server)
+                                        else if (bBase ? DownloadItem.bsServer : DownloadItem.Server)
                                         {
                                             Manager.WriteLog("DC[" + lngCatID + "]" + " => " + rc + "4 - " + DownloadFile);
                                             Manager.WriteLog("DOWNLOADING => " + cno + DownloadItem.OrigName);
