@@ -82,15 +82,7 @@ namespace GarleVik
                             {
                                 if (!sSearchString.Equals("*.*"))
                                 {
-                                    if (!Manager.RUN_Via_SourceCode)
-                                    {
-                                        thMain = new Thread(() => getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked));
-                                        thMain.Start();
-                                    }
-                                    else
-                                    {
-                                        getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked);
-                                    }
+                                    getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked);
                                 }
                             }                                                    
 
@@ -146,15 +138,7 @@ namespace GarleVik
                             {
                                 if (!sSearchString1.Equals("*.*"))
                                 {
-                                    if (!Manager.RUN_Via_SourceCode)
-                                    {
-                                        thMain = new Thread(() => getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked));
-                                        thMain.Start();
-                                    }
-                                    else
-                                    {
-                                        getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked);
-                                    }
+                                    getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked);
                                 }
                             }
 
@@ -305,7 +289,7 @@ namespace GarleVik
                                 {
                       
                                     Manager.WriteLog("CCN : " + tnChild.Text, 4);
-                                    if (iUpdated_ChildCount <= iSelectedNode_ChildCount)
+                                    if (iUpdated_ChildCount < iSelectedNode_ChildCount)
                                         iUpdated_ChildCount++;
 
                                     tnChild.Checked = bChecked;
