@@ -60,6 +60,7 @@ namespace GarleVik
                 checkboxHeader.Size = new Size(22, 20);
                 checkboxHeader.Location = new Point(50, 10);
                 checkboxHeader.BackColor = colors.FORE_COLOR_RGB;
+                checkboxHeader.CheckedChanged -= new EventHandler(checkboxHeader_CheckedChanged);
                 checkboxHeader.CheckedChanged += new EventHandler(checkboxHeader_CheckedChanged);
                 btnSelectAll.Click += new EventHandler(btnSelectAll_Click);
 
@@ -159,7 +160,7 @@ namespace GarleVik
                                             }
                                             catch (Exception ex1)
                                             {
-                                                Manager.WriteLog("Excp(checkboxHeader_CheckedChanged) - Invalid cast" + ex1.InnerException.ToString());
+                                                Manager.WriteLog("Excp(checkboxHeader_CheckedChanged) - Invalid cast" + ex1.Message.ToString());
                                             }
 
                                             // An empty column 6 falls back to column 7 to decide
@@ -406,7 +407,7 @@ namespace GarleVik
                                             }
                                             catch (Exception ex1)
                                             {
-                                                Manager.WriteLog("Excp(Grid_CheckAll) - " + ex1.InnerException.ToString());
+                                                Manager.WriteLog("Excp(Grid_CheckAll) - " + ex1.Message.ToString());
                                             }
 
                                             if (string.IsNullOrEmpty(bBlock.Value.ToString()))
@@ -474,12 +475,9 @@ namespace GarleVik
                             Boolean bStatus = ((System.Windows.Forms.CheckBox)sgFiles.Controls.Find("cbSelect", true)[0]).Checked;
                             if (!string.IsNullOrEmpty(sCatIDs) || !string.IsNullOrEmpty(sBBCatIDs))
                             {
-                                // The value passed to GHEvents_MarkFiles is the opposite of the
-                                // header checkbox state.
-                                if (bStatus)
-                                    bStatus = false;
-                                else
-                                    bStatus = true;
+                                // The value passed to GHEvents_MarkFiles is always true, matching
+                                // the records set to selected above.
+                                bStatus = true;
 
                                 Manager.WriteLog("SG-HeaderCheck Count : " + lstCatIDs_In_Grid.Count);
                                 if (!Manager.RUN_Via_SourceCode)
@@ -611,11 +609,11 @@ namespace GarleVik
                     // Status 1 with the current set when files are selected. Otherwise the status
                     // is cleared with (0, 0), and any failure there is ignored.
                     Update_SetNames_Status(1, Manager.SetNameID);
-                    btnRestore.Enabled = true;
+                    BeginInvoke((Action)(() => btnRestore.Enabled = true));
                 }
                 else
                 {
-                    btnRestore.Enabled = false;
+                    BeginInvoke((Action)(() => btnRestore.Enabled = false));
 
                     try
                     {
