@@ -605,7 +605,9 @@ namespace GarleVik {
                                         // gives 2.
                                         iCustom_GridCounter = dtFiles.Rows.Count /  Manager.Grid_PageSize;
                                         
+                                        bindingNavigatorMoveNextItem.Click -= bindingNavigatorMoveNextItem_Click;
                                         bindingNavigatorMoveNextItem.Click += bindingNavigatorMoveNextItem_Click;
+                                        bindingNavigatorMovePreviousItem.Click -= bindingNavigatorMovePreviousItem_Click;
                                         bindingNavigatorMovePreviousItem.Click += bindingNavigatorMovePreviousItem_Click;
 
                                         // Moving forward and then back refreshes the navigator
@@ -845,12 +847,8 @@ namespace GarleVik {
                     {
                         if (dtFiles.Rows.Count > 0)
                         {
-                            // The value written for a selected row depends on the database type:
-                            // -1 when DB_Type is 0 and 0 otherwise.
-                            if (DBConn.DB_Type == 0)
-                                sStatus = "-1";
-                            else
-                                sStatus = "0";
+                            // A selected row is written as -1 (marked) on every database type.
+                            sStatus = "-1";
 
                             var q = from r in dtFiles.AsEnumerable().Cast<DataRow>()
                                     where r.Field<bool>("Select")
