@@ -208,7 +208,7 @@ namespace GarleVik
                 {
                     // This page refresh is skipped when the row count equals
                     // Counters.Files_Selected.
-                    if (dtFiles.Rows.Count != Counters.Files_Selected)
+                    if (dtFiles != null && dtFiles.Rows.Count != Counters.Files_Selected)
                     {
                         // BeginInvoke queues the work on the UI thread, so it runs after this
                         // method returns and the binding is in place.
@@ -220,6 +220,8 @@ namespace GarleVik
                                 // rows with a page size of 1000 gives 2. A page size of 0 throws,
                                 // and the catch below logs it.
                                 iCustom_GridCounter = (dtFiles.Rows.Count / Manager.Grid_PageSize);
+                                bindingNavigatorMoveNextItem.Click -= new EventHandler(bindingNavigatorMoveNextItem_Click);
+                                bindingNavigatorMovePreviousItem.Click -= new EventHandler(bindingNavigatorMovePreviousItem_Click);
                                 bindingNavigatorMoveNextItem.Click += new EventHandler(bindingNavigatorMoveNextItem_Click);
                                 bindingNavigatorMovePreviousItem.Click += new EventHandler(bindingNavigatorMovePreviousItem_Click);
                                 // The next and previous handlers are called directly one after the
@@ -241,13 +243,13 @@ namespace GarleVik
                     Manager.WriteLog("Excp- " + ex.Message.ToString(), 4);
                 }
 
-                Manager.WriteLog("GBP 11 - " + dtFiles.Rows.Count, 4);
+                Manager.WriteLog("GBP 11 - " + (dtFiles != null ? dtFiles.Rows.Count : 0), 4);
 
                 /********************* BATCH ********************/
                 if (Manager.Status == "GE-NextBatch")
                 {
                         Manager.WriteLog("GBP-Batch-1", 4);
-                        if (dtFiles.Rows.Count != Counters.Files_Selected)
+                        if (dtFiles != null && dtFiles.Rows.Count != Counters.Files_Selected)
                         {
                             this.BeginInvoke((Action)(() =>
                             {
@@ -584,6 +586,8 @@ namespace GarleVik
                                     // Integer division, so a last partial page is not counted. For
                                     // example, 2500 rows over 1000 gives 2.
                                     iCustom_GridCounter = (dtFiles.Rows.Count / Manager.Grid_PageSize);
+                                    bindingNavigatorMoveNextItem.Click -= new EventHandler(bindingNavigatorMoveNextItem_Click);
+                                    bindingNavigatorMovePreviousItem.Click -= new EventHandler(bindingNavigatorMovePreviousItem_Click);
                                     bindingNavigatorMoveNextItem.Click += new EventHandler(bindingNavigatorMoveNextItem_Click);
                                     bindingNavigatorMovePreviousItem.Click += new EventHandler(bindingNavigatorMovePreviousItem_Click);
                                     bindingNavigatorMoveNextItem_Click(this.bindingNavigator1, EventArgs.Empty);
