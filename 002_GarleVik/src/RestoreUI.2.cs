@@ -139,10 +139,11 @@ namespace GarleVik
                         {
                             if (Delimon.Win32.IO.File.Exists(Filters.ResumeRestore_INI))
                             {
-                                // Convert.ToBoolean throws on anything but "true" or "false", in
-                                // any case. That lands in the outer catch with SubStatus already
-                                // "Resume Checking", so neither the prompt nor the reset runs.
-                                Filters.FORCE_RESUME = Convert.ToBoolean(GetIniFileString(Filters.ResumeRestore_INI, Filters.ResumeRestore_Section_Name, "ForceResume", "False"));
+                                // "true", "1" or "yes", trimmed and in any case, turns this on.
+                                // Any other value turns it off without throwing, so the prompt or
+                                // the reset below still runs.
+                                string sForceResume = (GetIniFileString(Filters.ResumeRestore_INI, Filters.ResumeRestore_Section_Name, "ForceResume", "False") ?? "").Trim().ToLower();
+                                Filters.FORCE_RESUME = sForceResume == "true" || sForceResume == "1" || sForceResume == "yes";
                             }
                         }
 
@@ -831,9 +832,9 @@ namespace GarleVik
                             sLogLevel = GetIniFileString(ini, Filters.INI_ConfigDB_Section, "ReverseSplit", "True");
                             if (!string.IsNullOrEmpty(sLogLevel))
                             {
-                                if (sLogLevel.Trim().ToLower() == "true") Filters.REVERSE_SPLIT = true;
+                                if (sLogLevel.Trim().ToLower() == "false") Filters.REVERSE_SPLIT = false;
+                                else Filters.REVERSE_SPLIT = true;
                             }
-                            Filters.REVERSE_SPLIT = true;
                         }
                         catch
                         {
