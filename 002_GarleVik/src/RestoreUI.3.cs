@@ -796,11 +796,11 @@ namespace GarleVik
                         Counters.Bytes_Selected = Manager.lstRTemp.Sum(x => x.RecordsSize);
                     }
 
-                    // The restored columns are subtracted from the totals, the same as the
+                    // The records not yet restored are subtracted from the totals, the same as the
                     // single-core "still marked" count. For example, 1000 records with 400
-                    // restored gives 600.
-                    lclFilesMarked = Manager.lstRTemp.Sum(x => x.RestoredCount);
-                    lclBytesMarked = Manager.lstRTemp.Sum(x => x.RestoredSize);
+                    // restored leaves 600 marked, giving 400 done.
+                    lclFilesMarked = Manager.lstRTemp.Sum(x => x.RecordsCount - x.RestoredCount);
+                    lclBytesMarked = Manager.lstRTemp.Sum(x => x.RecordsSize - x.RestoredSize);
 
                     Manager.WriteLog("Files_Selected - " + Counters.Files_Selected);
                     Manager.WriteLog("Bytes_Selected - " + Counters.Bytes_Selected);
