@@ -72,7 +72,7 @@ namespace GarleVik
 
                 if (!Manager.RUN_Via_SourceCode)
                 {
-                    thMain = new Thread(new ThreadStart(() => Reset_Other_Controls()));
+                    thMain = new Thread(new ThreadStart(() => this.Invoke((Action)(() => Reset_Other_Controls()))));
                     thMain.Start();
                 }
                 else
@@ -186,7 +186,7 @@ namespace GarleVik
                         sDateFilter = " (([DateStamp] >= " + sFromStart + ")  AND ([DateStamp] <= " + sFromEnd + ")) ";
                         break;
                     case 2:
-                        sDateFilter = " ([DateStamp] <= " + sFromStart + ") ";
+                        sDateFilter = " ([DateStamp] <= " + sFromEnd + ") ";
                         break;
                     case 3:
                         sDateFilter = " ([DateStamp] >=" + sFromStart + ") ";
