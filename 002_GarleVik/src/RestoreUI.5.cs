@@ -276,7 +276,7 @@ namespace GarleVik
                             // The existing Catalog rows get neutral values, meaning not resumable,
                             // not split and no cloud IDs, so that filters comparing against 0 or
                             // '' also match older entries.
-                            sSQL = "UPDATE [Catalog] SET [RStatus] = 0,  BitBackupModule = 0, [Split] = false, SplitCount = 0, GoogleDriveFileID = '', OneDriveFileID = '', CloudBackupLocation = ''";
+                            sSQL = "UPDATE [Catalog] SET [RStatus] = 0,  BitBackupModule = 0, [Split] = 0, SplitCount = 0, GoogleDriveFileID = '', OneDriveFileID = '', CloudBackupLocation = ''";
                             if (set_Data(sSQL) > 0)
                                 Manager.WriteLog("RStatus column added sucessfully in Catalog.");
                             else
@@ -372,7 +372,7 @@ namespace GarleVik
                         }
                         else if (sTableName == "LongPaths256")
                         {
-                            sCreateSQL = "CREATE TABLE [dbo].[LongPaths256]([LPathID] [BIGINT] IDENTITY(1,1) NOT NULL,[SourceFolder] [nvarchar(MAX)] NULL,[SourceFile] [nvarchar(MAX)] NULL,[DestFolder] [nvarchar(MAX)] NULL,[DestFile] [nvarchar(MAX)] NULL,[SetNameID] [int] NULL,[Extension] [VARCHAR](10) NULL,PRIMARY KEY (LPathID)) ON [PRIMARY]";
+                            sCreateSQL = "CREATE TABLE [dbo].[LongPaths256]([LPathID] [BIGINT] IDENTITY(1,1) NOT NULL,[SourceFolder] [nvarchar](MAX) NULL,[SourceFile] [nvarchar](MAX) NULL,[DestFolder] [nvarchar](MAX) NULL,[DestFile] [nvarchar](MAX) NULL,[SetNameID] [int] NULL,[Extension] [VARCHAR](10) NULL,PRIMARY KEY (LPathID)) ON [PRIMARY]";
                         }
                         else if (sTableName == "BBCatalog")
                         {
@@ -401,7 +401,7 @@ namespace GarleVik
                         }
                         else if (sTableName == "LongPaths256")
                         {
-                            sCreateSQL = "CREATE TABLE [dbo].[LongPaths256]([LPathID] Autoincrement,[SourceFolder] Memo,[SourceFile] Memo,[DestFolder] Memo,[DestFile] Memo,[SetNameID] Number,[Extension] Text(10))";
+                            sCreateSQL = "CREATE TABLE [LongPaths256]([LPathID] Autoincrement,[SourceFolder] Memo,[SourceFile] Memo,[DestFolder] Memo,[DestFile] Memo,[SetNameID] Number,[Extension] Text(10))";
                         }
                         else if (sTableName == "BBCatalog")
                         {
@@ -442,15 +442,15 @@ namespace GarleVik
                     string sCreateSQL = "";
                     if (DBConn.DB_Type == 1)
                     {
-                        sCreateSQL = "CREATE TABLE [dbo].[Split_Data]([CloudID] [int] IDENTITY(1,1) NOT NULL,[CloudType] [int],[SplitName] nvarchar(255) NOT NULL,[SetID] [int],[AccessKey] nvarchar(255),[SecretKey] nvarchar(255),[BucketName] nvarchar(255),[Region] nvarchar(255),[VersionNo] nvarchar(15),[Status] [int],[CreatedDate] nvarchar(30),[UpdatedDate] nvarchar(30),PRIMARY KEY (SplitID)) ON [PRIMARY]";
+                        sCreateSQL = "CREATE TABLE [dbo].[CloudDrive]([CloudID] [int] IDENTITY(1,1) NOT NULL,[CloudType] [int] NOT NULL,[SetID] [int] NOT NULL,[AccessKey] [VARCHAR](255) NOT NULL,[SecretKey] [VARCHAR](255) NULL,[BucketName] [VARCHAR](255) NULL,[Region] [VARCHAR](255) NULL,[RootFolder] [VARCHAR](255) NULL,[VersionNo] [VARCHAR](255) NULL,[Status] [int] NOT NULL,[CreatedDate] [datetime] NULL,[UpdatedDate] [datetime] NULL,PRIMARY KEY (CloudID)) ON [PRIMARY]";
                     }
                     else
                     {
-                        sCreateSQL = "CREATE TABLE [dbo].[Split_Data]([CloudID] [AutoNumber],[CloudType] [Number],[SetID] [Number],[AccessKey] Text(255),[SecretKey] Text(255),[BucketName] Text(255),[Region] Text(255),[VersionNo] Text(15),[Status] [Number],[CreatedDate] Text(30),[UpdatedDate] Text(30),PRIMARY KEY (SplitID)) ON [PRIMARY]";
+                        sCreateSQL = "CREATE TABLE [CloudDrive]([CloudID] Number,[CloudType] Number,[SetID] Number,[AccessKey] Text(255), [SecretKey] Text(255), [BucketName] Text(255), [Region] Text(255), [RootFolder] Text(255), [VersionNo] Text(255), [Status] Number)";
                     }
                     if (set_Data(sCreateSQL) > 0)
                     {
-                        sSQL = "SELECT TOP 1 * FROM [Split_Data]";
+                        sSQL = "SELECT TOP 1 * FROM [CloudDrive]";
                         dtCloudDrive = get_Data(sSQL);
                     }
                 }
