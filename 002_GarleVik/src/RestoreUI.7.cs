@@ -687,7 +687,8 @@ namespace GarleVik
                 sResult = GetIniFileString(Manager.BkupSetUp_INI_Path, "NGClient", "ReverseSplit", "True");
                 if (!string.IsNullOrEmpty(sResult))
                 {
-                    if (sResult.Trim().ToLower() == "true") Filters.REVERSE_SPLIT = true;
+                    if (sResult.Trim().ToLower() == "false") Filters.REVERSE_SPLIT = false;
+                    else Filters.REVERSE_SPLIT = true;
                 }
                 Manager.WriteLog("ReverseSplit : " + Filters.REVERSE_SPLIT.ToString());
 
