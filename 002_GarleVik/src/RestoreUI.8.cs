@@ -445,7 +445,7 @@ namespace GarleVik
                         sQuery = " (([DateStamp] >= " + sFrom + ")  AND ([DateStamp] <= " + sFromTime + ")) ";
                         break;
                     case 2:
-                        sQuery = " ([DateStamp] <= " + sFrom + ") ";
+                        sQuery = " ([DateStamp] <= " + sFromTime + ") ";
                         break;
                     case 3:
                         sQuery = " ([DateStamp] >=" + sFrom + ") ";
@@ -620,7 +620,7 @@ namespace GarleVik
                         sQuery = " (([DateStamp] >= " + sFrom + ")  AND ([DateStamp] <= " + sFromTime + ")) ";
                         break;
                     case 2:
-                        sQuery = " ([DateStamp] <= " + sFrom + ") ";
+                        sQuery = " ([DateStamp] <= " + sFromTime + ") ";
                         break;
                     case 3:
                         sQuery = " ([DateStamp] >=" + sFrom + ") ";
@@ -990,9 +990,11 @@ namespace GarleVik
                     else
                         sQuery_BindTree = sQuery_BindTree.Replace(" AND (LPATHID = 0 OR LPATHID IS NULL)", "");
 
-                    // Removes the FC. alias that get_Filters_Info adds in RestoreAll mode, because
+                    // Removes the FC. or C. alias that get_Filters_Info adds in RestoreAll mode, because
                     // this query reads the table without an alias.
                     sQuery_BindTree = sQuery_BindTree.Replace("FC.", "");
+                    if (Manager.RestoreAll && DBConn.DB_Type == 1)
+                        sQuery_BindTree = sQuery_BindTree.Replace("C.[", "[");
                     Manager.WriteLog("sQuery - " + sQuery_BindTree);
                 }
 
