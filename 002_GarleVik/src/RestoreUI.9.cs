@@ -156,9 +156,10 @@ namespace GarleVik
                             sFoldersNew = sFoldersNew.Trim();
                             sPath = " WHERE (" + sFoldersNew + ") ";
                         }
-                        else if (!sPath.EndsWith("\\"))
+                        else
                         {
-                            sPath += "\\";
+                            if (!sPath.EndsWith("\\"))
+                                sPath += "\\";
                             if (DBConn.DB_Type == 0)
                                 sPath = " WHERE ([FileName] LIKE '" + sPath.Replace("'", "''") + "%') ";
                             else
@@ -169,7 +170,10 @@ namespace GarleVik
                     // latest-version subquery need it, and later steps append more filters to
                     // sPath.
                     sLPFilename = sPath;
-                    sPath = sPath + sPlugIn;
+                    if (string.IsNullOrEmpty(sPath) && !bIsPlugIn)
+                        sPath = " WHERE " + sPlugIn.Substring(5);
+                    else
+                        sPath = sPath + sPlugIn;
                 }
                 // For plug-in nodes, sPlugIn now holds the whole WHERE clause. Later checks for
                 // "[Plugin] LIKE 'Hyperv%'" rely on this.
@@ -816,7 +820,8 @@ namespace GarleVik
                         if (chkLatest.Checked)
                             sCmdText = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) AND [DATESTAMP] IN " +
                                        "( SELECT MAX([DATESTAMP]) FROM [Catalog] WHERE " + sRSFilter + sPlugIn + " BBCatID IN " +
-                                       "( SELECT BBCatID FROM BBCatalog " + sRSFilename_New + ") " + sCatalogFilters + " GROUP BY [BBCatID])";
+                                       "( SELECT BBCatID FROM BBCatalog " + sRSFilename_New + ") " + sCatalogFilters + " GROUP BY [BBCatID])" +
+                                       " AND " + sRSFilter + sPlugIn + " BBCatID IN ( SELECT BBCatID FROM BBCatalog " + sRSFilename_New + ") " + sCatalogFilters;
                         else
                             sCmdText = "UPDATE [CATALOG] SET " + sStatus + " WHERE([Status] = 2) AND " + sRSFilter + sPlugIn + " BBCatID " +
                                        "IN ( SELECT BBCatID FROM BBCatalog " + sRSFilename_New + ") " + sCatalogFilters;
@@ -826,7 +831,8 @@ namespace GarleVik
                         if (chkLatest.Checked)
                             sCmdText = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) AND [DATESTAMP] IN " +
                                        "( SELECT Last([DATESTAMP]) FROM [Catalog] WHERE " + sRSFilter + sPlugIn + " BBCatID IN " +
-                                       "( SELECT BBCatID FROM BBCatalog " + sRSFilename_New + ") " + sCatalogFilters + " GROUP BY [BBCatID])";
+                                       "( SELECT BBCatID FROM BBCatalog " + sRSFilename_New + ") " + sCatalogFilters + " GROUP BY [BBCatID])" +
+                                       " AND " + sRSFilter + sPlugIn + " BBCatID IN ( SELECT BBCatID FROM BBCatalog " + sRSFilename_New + ") " + sCatalogFilters;
                         else
                             sCmdText = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) AND " + sRSFilter + sPlugIn + " BBCatID " +
                                        "IN ( SELECT BBCatID FROM BBCatalog " + sRSFilename_New + ") " + sCatalogFilters;
@@ -844,16 +850,15 @@ namespace GarleVik
                     if (!string.IsNullOrEmpty(sRSFilter))
                         sRSFilter = " AND " + sRSFilter.Replace(" AND ", "");
                     // This clears [Restore] on marked rows that have a BBCatID but no BBCatalog
-                    // entry matching the current filters. UPDATE ... FROM with an alias is SQL
-                    // Server syntax, and this statement is sent for every DB_Type.
-                    sCmdText = "UPDATE C SET [Restore] = 0 " +
-                               "FROM [CATALOG] C " +
-                               "WHERE C.BBCatID <> 0 " +
-                               "AND (C.[Restore] = 1 OR C.[Restore] = -1) " +     // limit to rows that are currently marked
+                    // entry matching the current filters. The statement uses plain UPDATE syntax,
+                    // and it is sent for every DB_Type.
+                    sCmdText = "UPDATE [CATALOG] SET [Restore] = 0 " +
+                               "WHERE [CATALOG].BBCatID <> 0 " +
+                               "AND ([CATALOG].[Restore] = 1 OR [CATALOG].[Restore] = -1) " +     // limit to rows that are currently marked
                                "AND NOT EXISTS (     " +
-                               "SELECT 1 FROM BBCatalog B " + sRSFilename_New +
+                               "SELECT 1 FROM BBCatalog B " + (string.IsNullOrEmpty(sRSFilename_New) ? " WHERE 1 = 1 " : sRSFilename_New) +
                                sRSFilter +
-                               "    AND B.BBCatID = C.BBCatID " +
+                               "    AND B.BBCatID = [CATALOG].BBCatID " +
                                ")";
 
 
