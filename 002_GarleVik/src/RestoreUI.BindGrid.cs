@@ -364,12 +364,12 @@ namespace GarleVik
 
                         // The CatID min and max of the loaded rows become the keyset bounds for
                         // the next Previous or Next query. Reverse-split rows carry their BBCatID
-                        // in CatID, so they also affect these bounds. For example, rows with
+                        // in CatID, so they are left out of these bounds. For example, rows with
                         // CatIDs 40, 41 and 95 give lngMinCatID 40 and lngMaxCatID 95.
-                        object lngMax_CatID = dtFiles.AsEnumerable().Max(row => row["CatID"]);
+                        object lngMax_CatID = dtFiles.AsEnumerable().Where(row => Convert.ToString(row["FILES"]) != "RSplit").Max(row => row["CatID"]);
                         lngMaxCatID = Convert.ToInt32(lngMax_CatID);
 
-                        object lngMin_CatID = dtFiles.AsEnumerable().Min(row => row["CatID"]);
+                        object lngMin_CatID = dtFiles.AsEnumerable().Where(row => Convert.ToString(row["FILES"]) != "RSplit").Min(row => row["CatID"]);
                         lngMinCatID = Convert.ToInt32(lngMin_CatID);
 
                         Manager.WriteLog("BG 6 => " + dtFiles.Rows.Count);
@@ -801,10 +801,9 @@ namespace GarleVik
 
                                         try
                                         {
-                                            // Only a long CatID is tried here. With an int column
-                                            // the match throws, bMatch stays false, and every
-                                            // Hyper-V row goes down the delete path.
-                                            bMatch = dt_eachDisk.AsEnumerable().Any(row => lngID == row.Field<long>("CatID"));
+                                            // CatID is converted to long, so the match works
+                                            // whichever column type the backend uses.
+                                            bMatch = dt_eachDisk.AsEnumerable().Any(row => lngID == Convert.ToInt64(row["CatID"]));
                                         }
                                         catch { }
 
@@ -1097,8 +1096,8 @@ namespace GarleVik
                     {
                         // When not every row is selected, the pager handlers are attached and then
                         // run as a Next followed by a Previous, which refreshes the current page.
-                        // Attaching again on every bind adds one more handler each time, so one
-                        // later click runs the handler once per bind.
+                        // Any earlier attachment is removed first, so one later click runs each
+                        // handler once.
                         if(dtFiles.Rows.Count != Counters.Files_Selected)
                         {
                             this.BeginInvoke((Action)(() =>
@@ -1106,6 +1105,8 @@ namespace GarleVik
                                 try
                                 {
                                     iCustom_GridCounter = dtFiles.Rows.Count / Manager.Grid_PageSize;
+                                    bindingNavigatorMoveNextItem.Click -= new EventHandler(bindingNavigatorMoveNextItem_Click);
+                                    bindingNavigatorMovePreviousItem.Click -= new EventHandler(bindingNavigatorMovePreviousItem_Click);
                                     bindingNavigatorMoveNextItem.Click +=new EventHandler(bindingNavigatorMoveNextItem_Click);
                                     bindingNavigatorMovePreviousItem.Click += new EventHandler(bindingNavigatorMovePreviousItem_Click);
 
