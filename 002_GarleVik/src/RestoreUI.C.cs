@@ -27,7 +27,7 @@ namespace GarleVik
         /// <summary>
         /// Handles one batch of up to 200000 catalogue rows that have a long-path entry (LPathID
         /// &gt; 0), starting after lngFileIndexCatID. The caller repeats it until lngFileIndexCatID
-        /// comes back as 0, so this method must leave 0 only when a batch is empty.
+        /// comes back as 0, so this method leaves 0 when a batch is empty or cannot be read.
         /// </summary>
         private void Update_FileIndex_MDB_LongPath256()
         {
@@ -64,12 +64,13 @@ namespace GarleVik
                 catch (Exception exp)
                 {
                     Manager.WriteLog("Excp(Update_FileIndex_MDB_LongPath256) OleDbDataAdapter Fill() - " + exp.Message.ToString(), 0);
+                    lngFileIndexCatID = 0;
                 }
 
                 Manager.WriteLog("Phase - 2");
 
                 string lpath = "";
-                if (MyDataset != null)
+                if (MyDataset != null && MyDataset.Tables.Count > 0)
                 {
                     // An empty batch ends the caller's loop by setting lngFileIndexCatID to 0.
                     if (MyDataset.Tables[0].Rows.Count > 0)
@@ -84,6 +85,9 @@ namespace GarleVik
                             // the batch.
                             try
                             {
+                                if (i == MyDataset.Tables[0].Rows.Count - 1)
+                                    lngFileIndexCatID = Convert.ToInt32(MyDataset.Tables[0].Rows[i]["ID"]);
+
                                 lpath = Convert.ToString(MyDataset.Tables[0].Rows[i]["SourceFolder"]);
 
                                 if (!string.IsNullOrEmpty(lpath))
@@ -96,7 +100,7 @@ namespace GarleVik
                                         int fileindex = 0;
 
                                         // The resume point is taken from the last row of the batch
-                                        // only, and only when that row passes the checks above.
+                                        // only, and is also set above even when that row fails these checks.
                                         if (i == MyDataset.Tables[0].Rows.Count - 1)
                                             lngFileIndexCatID = Convert.ToInt32(MyDataset.Tables[0].Rows[i]["ID"]);
 
@@ -138,6 +142,7 @@ namespace GarleVik
             catch (Exception exp)
             {
                 Manager.WriteLog("Excp(Update_FileIndex_MDB_LongPath256) - " + exp.Message.ToString(), 0);
+                lngFileIndexCatID = 0;
             }
         }
 
@@ -180,6 +185,7 @@ namespace GarleVik
                 catch (Exception exp)
                 {
                     Manager.WriteLog("Excp(Update_FileIndex_MDB) OleDbDataAdapter Fill() - " + exp.Message.ToString(), 0);
+                    lngFileIndexCatID = 0;
                 }
 
                 Manager.WriteLog("Phase - 2");
@@ -187,7 +193,7 @@ namespace GarleVik
                 string lpath = "";
                 int fileindex = 0;
 
-                if (MyDataset != null)
+                if (MyDataset != null && MyDataset.Tables.Count > 0)
                 {
                     if (MyDataset.Tables[0].Rows.Count > 0)
                     {
@@ -267,6 +273,7 @@ namespace GarleVik
             catch (Exception exp)
             {
                 Manager.WriteLog("Excp(Update_FileIndex_MDB) - " + exp.Message.ToString(), 0);
+                lngFileIndexCatID = 0;
             }
         }
 
@@ -413,7 +420,8 @@ namespace GarleVik
                                     // catalogue.
                                     lngFileIndexCatID = 0;
                                     // Each call moves lngFileIndexCatID past its batch and leaves
-                                    // 0 when nothing is left, which ends the loop.
+                                    // 0 when nothing is left or the batch cannot be read, which
+                                    // ends the loop.
                                     do
                                     {
                                         Update_FileIndex_MDB();
