@@ -136,12 +136,14 @@ namespace GarleVik
                         sgFiles.SetPagedDataSource(dtFiles, bindingNavigator1);
                     }));
                     sgFiles.ClearSelection();
+                    checkboxHeader.CheckedChanged -= new EventHandler(checkboxHeader_CheckedChanged);
                     checkboxHeader.CheckedChanged += new EventHandler(checkboxHeader_CheckedChanged);
                 }
                 else
                 {
                     sgFiles.SetPagedDataSource(dtFiles, bindingNavigator1);
                     sgFiles.ClearSelection();
+                    checkboxHeader.CheckedChanged -= new EventHandler(checkboxHeader_CheckedChanged);
                     checkboxHeader.CheckedChanged += new EventHandler(checkboxHeader_CheckedChanged);
                 }
 
@@ -160,6 +162,8 @@ namespace GarleVik
                                 checkboxHeader.Checked = false;
                                 iCustom_GridCounter = dtFiles.Rows.Count / Manager.Grid_PageSize;
 
+                                bindingNavigatorMoveNextItem.Click -= bindingNavigatorMoveNextItem_Click;
+                                bindingNavigatorMovePreviousItem.Click -= bindingNavigatorMovePreviousItem_Click;
                                 bindingNavigatorMoveNextItem.Click += bindingNavigatorMoveNextItem_Click;
                                 bindingNavigatorMovePreviousItem.Click += bindingNavigatorMovePreviousItem_Click;
 
