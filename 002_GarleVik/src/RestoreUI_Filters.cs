@@ -157,6 +157,7 @@ namespace GarleVik
 									ef.Delete();
 								}
 
+								dtFolders.AcceptChanges();
 								if (bLoadCustom) AddStatus(getcultureText(langfile, "GarleVik", "statusMSG37", "Loading Hyper-V files") + "...");
 								else AddStatus("Loading Hyper-V files...");
 
@@ -209,6 +210,7 @@ namespace GarleVik
 									ef.Delete();
 								}
 
+								dtFolders.AcceptChanges();
 								if (bLoadCustom) AddStatus(getcultureText(langfile, "GarleVik", "statusMSG38", "Loading VMWare files") + "...");
 								else AddStatus("Loading VMWare files...");
 
@@ -424,9 +426,9 @@ namespace GarleVik
 						// present.
 						Manager.Filters_SetName = sWhrStr;
 						if (!string.IsNullOrEmpty(sWhrDate))
-							sWhrDate = sWhrDate + " AND " + sWhrStr;
+							sWhrDate = sWhrDate + " AND (" + sWhrStr + ")";
 						else
-							sWhrDate = " WHERE " + sWhrStr;
+							sWhrDate = " WHERE (" + sWhrStr + ")";
 					}
 
 					if (!string.IsNullOrEmpty(stdt))
@@ -517,7 +519,7 @@ namespace GarleVik
 								"AND BB.BBCatID = C.BBCatID ";
 				}
 				
-                if (Manager.ResumeRestore) if (lngSetNameID > 0) sQuery += " AND [BBCatID] IN (SELECT BBCatID FROM [CATALOG] WHERE (([RESTORE] = 1) OR ([RESTORE] = -1)))"; else sQuery += " WHERE [BBCatID] IN (SELECT BBCatID FROM [CATALOG] WHERE (([RESTORE] = 1) OR ([RESTORE] = -1)))";
+                if (Manager.ResumeRestore) if (lngSetNameID > 0) sQuery += " AND BB.[BBCatID] IN (SELECT BBCatID FROM [CATALOG] WHERE (([RESTORE] = 1) OR ([RESTORE] = -1)))"; else sQuery += " WHERE BB.[BBCatID] IN (SELECT BBCatID FROM [CATALOG] WHERE (([RESTORE] = 1) OR ([RESTORE] = -1)))";
 
                 DataTable dt = null;
 				dt = get_Data(sQuery);
