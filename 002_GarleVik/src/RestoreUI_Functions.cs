@@ -408,7 +408,9 @@ namespace GarleVik
                                 bindingNavigatorCountItem.Text = "of " + iCustom_GridCounter.ToString();
                                 // Stepping forward and then back again refreshes the navigator on
                                 // the current page using these handlers.
+                                bindingNavigatorMoveNextItem.Click -= bindingNavigatorMoveNextItem_Click;
                                 bindingNavigatorMoveNextItem.Click += bindingNavigatorMoveNextItem_Click;
+                                bindingNavigatorMovePreviousItem.Click -= bindingNavigatorMovePreviousItem_Click;
                                 bindingNavigatorMovePreviousItem.Click += bindingNavigatorMovePreviousItem_Click;
                                 bindingNavigatorMoveNextItem_Click(bindingNavigator1, EventArgs.Empty);
                                 bindingNavigatorMovePreviousItem_Click(bindingNavigator1, EventArgs.Empty);
