@@ -486,11 +486,11 @@ namespace CalreNor
                                 if (!dr["Storename"].Equals(DBNull.Value) && Convert.ToString(dr["Storename"]) != "")
                                     storename = Convert.ToString(dr["Storename"]);
 
-                                // PrepSize goes through Convert.ToInt32, so sizes above
-                                // Int32.MaxValue (about 2 GB) throw. Because this method rethrows,
-                                // one such row aborts the whole read.
+                                // PrepSize goes through Convert.ToInt64, so sizes above
+                                // Int32.MaxValue (about 2 GB) are read in full. Because this method
+                                // rethrows, one unreadable row aborts the whole read.
                                 if (!dr["PrepSize"].Equals(DBNull.Value) && Convert.ToString(dr["PrepSize"]) != "")
-                                    prepsize = Convert.ToInt32(dr["PrepSize"]);
+                                    prepsize = Convert.ToInt64(dr["PrepSize"]);
 
                                 if (!dr["SubFolder"].Equals(DBNull.Value) && Convert.ToString(dr["SubFolder"]) != "")
                                     subfolder = Convert.ToString(dr["SubFolder"]);
@@ -605,7 +605,7 @@ namespace CalreNor
                                     storename = Convert.ToString(dr["Storename"]);
 
                                 if (!dr["PrepSize"].Equals(DBNull.Value) && Convert.ToString(dr["PrepSize"]) != "")
-                                    prepsize = Convert.ToInt32(dr["PrepSize"]);
+                                    prepsize = Convert.ToInt64(dr["PrepSize"]);
 
                                 if (!dr["SubFolder"].Equals(DBNull.Value) && Convert.ToString(dr["SubFolder"]) != "")
                                     subfolder = Convert.ToString(dr["SubFolder"]);
