@@ -93,10 +93,11 @@ namespace ScanLibrary
                 if (is64Bit)
                 {
                     // A cancel that arrives before the session starts counts every required file
-                    // as a copy error. The loop below still runs afterwards.
+                    // as a copy error, and no snapshot is started.
                     if (bCanceled)
                     {
                         vssLib64.CancelBackup();
+                        mcPrepSet.VssOpenFileBackupFinished = true;
                         // Setting the error count equal to the required count makes the whole
                         // open-file set count as failed.
                         mcPrepSet.VssFileCopyErrorCount = mcPrepSet.VssRequiredFileCount;
@@ -106,6 +107,7 @@ namespace ScanLibrary
                 {
                     if (bCanceled)
                     {
+                        mcPrepSet.VssOpenFileBackupFinished = true;
                         mcPrepSet.VssFileCopyErrorCount = mcPrepSet.VssRequiredFileCount;
                     }
                 }
@@ -123,7 +125,7 @@ namespace ScanLibrary
                 //Start VSS session.    
                 int i = 1;
                 clsLog.WriteLog("[DEBUG] BCVssOpenFilesProcess64FBF - bOpenFilesBackupInProgress= " + bOpenFilesBackupInProgress.ToString(), 3, 2);
-                if (!bOpenFilesBackupInProgress)
+                if (!bOpenFilesBackupInProgress && !bCanceled)
                 {
                     string[] arrStrVss;
                     foreach (KeyValuePair<string, cFile> kvp in colVssOpenFilesList)
@@ -192,6 +194,9 @@ namespace ScanLibrary
                             // Blocks this thread until the helper exits, and there is no timeout.
                             // The status file is read only after that.
                             pVssStarter.WaitForExit();
+                            // The helper has exited, so it is no longer running even if it did not
+                            // rewrite the status before exiting.
+                            ini_vss.IniWriteValue("VSSBackup", "BackupRunning", "False");
                         }
                         strVss = string.Empty;
                         // Set after each file. The status block below then runs once all files are
@@ -635,11 +640,12 @@ namespace ScanLibrary
                             vssLib = new VssLibrary.Session();
                         }
                         Phase = 8;
-                        // A cancel before the start counts every required file as a copy error.
-                        // The start below still proceeds.
+                        // A cancel before the start counts every required file as a copy error,
+                        // and the session is not started.
                         if (bCanceled)
                         {
                             vssLib.CancelBackup();
+                            mcPrepSet.VssOpenFileBackupFinished = true;
                             mcPrepSet.VssFileCopyErrorCount = mcPrepSet.VssRequiredFileCount;
                         }
 
@@ -655,7 +661,7 @@ namespace ScanLibrary
                         int i = 1;
                         // Guards against starting a second session while one is already in
                         // progress.
-                        if (!bOpenFilesBackupInProgress)
+                        if (!bOpenFilesBackupInProgress && !bCanceled)
                         {
                             // Unlike the per-file 64-bit path, all files go into one array and one
                             // snapshot call. The array was sized to vssCount, so i - 1 stays
