@@ -248,11 +248,12 @@ namespace ScanLibrary
 
                         nStep = 8;
 
-                        // A cancel before the copy starts marks all required files as errors but
-                        // does not return, so the code below can still start the copy.
+                        // A cancel before the copy starts marks all required files as errors, and
+                        // the copy is not started.
                         if (bCanceled)
                         {
                             vssLib.CancelBackup();
+                            mcPrepSet.VssOpenFileBackupFinished = true;
                             mcPrepSet.VssFileCopyErrorCount = mcPrepSet.VssRequiredFileCount;
                         }
 
@@ -281,9 +282,8 @@ namespace ScanLibrary
                             clsLog.WriteLog("[DEBUG] BCVssOpenFilesProcess32 - bOpenFilesBackupInProgress= " + bOpenFilesBackupInProgress, (int)clsLog.LogLevel.LOG_MAX, (int)clsLog.LogType.IMPORTANT);
                         
                         // Guards against starting a second copy if an earlier call set this flag
-                        // but did not reach the started flag below, for example because
-                        // PerformVSSVolumeBackup threw.
-                        if (!bOpenFilesBackupInProgress)
+                        // but did not reach the started flag below.
+                        if (!bOpenFilesBackupInProgress && !bCanceled)
                         {
                             foreach (var fi in ffOpenFiles)
                             {
@@ -299,8 +299,7 @@ namespace ScanLibrary
                             }
                                 
                             // Set before the copy call and the started flag after it. If the call
-                            // throws, this flag stays true and the started flag stays false, so
-                            // later calls neither poll nor restart.
+                            // throws, the catch block clears this flag so a later call can restart.
                             bOpenFilesBackupInProgress = true;
                             // The temp folder is passed both as the first and as the third
                             // argument.
@@ -316,10 +315,13 @@ namespace ScanLibrary
             }
             catch (Exception ex)
             {
-                // Every failure, including folder creation and snapshot start, is only logged with
-                // the stage number. The method never rethrows, so callers cannot tell from the
-                // call itself that a stage failed.
+                // Every failure, including folder creation and snapshot start, is logged with
+                // the stage number; a failed snapshot start also clears the in-progress flag. The
+                // method never rethrows, so callers cannot tell from the call itself that a stage
+                // failed.
                 clsLog.WriteLog("(BCVssOpenFilesProcess32() - exception: " + ex.Message + " in Phase " + Convert.ToString(nStep), (int)clsLog.LogLevel.LOG_NORMAL, (int)clsLog.LogType.ERROR);
+                if (nStep == 9)
+                    bOpenFilesBackupInProgress = false;
             }
         }
     }
