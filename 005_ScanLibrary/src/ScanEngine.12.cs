@@ -465,8 +465,9 @@ namespace ScanLibrary
 
 						if (bCanceled)
 						{
-							// After a cancel, every required file is counted as a copy error, but
-							// the launch still goes ahead below.
+							// After a cancel, every required file is counted as a copy error, and
+							// nothing is launched below.
+							mcPrepSet.VssOpenFileBackupFinished = true;
 							mcPrepSet.VssFileCopyErrorCount = mcPrepSet.VssRequiredFileCount;
 						}
 
@@ -498,7 +499,7 @@ namespace ScanLibrary
 						}
 
 						bOpenFilesBackupInProgress = false;
-						if (!bOpenFilesBackupInProgress)
+						if (!bOpenFilesBackupInProgress && !bCanceled)
 						{
 							string strRequiredFiles = string.Empty;
 
@@ -579,6 +580,9 @@ namespace ScanLibrary
 							// This call blocks until the helper exits. The started flag is set
 							// only afterwards, so the next call moves to collecting results.
 							prcN.WaitForExit();
+							// The helper has exited, so it is no longer running even if it did not
+							// rewrite the status before exiting.
+							iniWrite.IniWriteValue("VSSBackup", "BackupRunning", "False");
 							mcPrepSet.VssOpenFileBackupStarted = true;
 
 							if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
@@ -820,6 +824,7 @@ namespace ScanLibrary
 					if (!bReturn)
 					{
 						clsLog.WriteLog("(AppendCatalog error)" + dbMod.LastError, 0, 2);
+						return false;
 					}
 					else
 					{
@@ -937,8 +942,7 @@ namespace ScanLibrary
 			}
 
 			DateTime dtnow = DateTime.Now;
-			// "hh" is the 12-hour clock, so 14:05 and 02:05 both give "0205".
-			sDateTime = Strings.Format(dtnow, "yyyyMMdd") + Strings.Format(dtnow, "hhmm");
+			sDateTime = Strings.Format(dtnow, "yyyyMMdd") + Strings.Format(dtnow, "HHmm");
 
 			sCountIndex = lCount.ToString("0000000");
 
