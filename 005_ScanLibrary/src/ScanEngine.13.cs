@@ -82,7 +82,7 @@ namespace ScanLibrary
                 DateTime now = DateTime.Now;
                 // The date and time are joined with no separator, for example 20240105 followed by
                 // 0930 gives twelve digits.
-                dateStamp = Strings.Format(now, "yyyyMMdd") + Strings.Format(now, "hhmm");
+                dateStamp = Strings.Format(now, "yyyyMMdd") + Strings.Format(now, "HHmm");
 
                 // The counter is padded to 7 digits, so 42 becomes "0000042". Values over 9999999
                 // simply print wider and shift every field after them.
@@ -544,7 +544,7 @@ namespace ScanLibrary
                 {
                     strExFile = Strings.Left(excludeFile, strExFile.Length - 2); //to cut off "\*" in case this is a subdirectory exclusion
                 }
-                if (strExFile.StartsWith(selectFolder))
+                if (strExFile.StartsWith(ScanEngine.AppendBS(selectFolder)))
                 {
                     strAppendedString += strAppendedString == string.Empty ? (Path.GetFileName(strExFile)) + "*" : "|" + (Path.GetFileName(strExFile)) + "*";
                 }
@@ -999,7 +999,7 @@ namespace ScanLibrary
                             }
                             else
                             {
-                                this._ConnString = "Provider=SQLOLEDB;Data Source=" + this.sDBServer + ";Initial Catalog=" + this.sDBDatabase + ";UserId=" + this.sDBUser + ";Password=" + this.sDBPass + ";Connection Timeout=" + this.intConnectionTimeOut.ToString() + ";";
+                                this._ConnString = "Provider=SQLOLEDB;Data Source=" + this.sDBServer + ";Initial Catalog=" + this.sDBDatabase + ";User ID=" + this.sDBUser + ";Password=" + this.sDBPass + ";Connection Timeout=" + this.intConnectionTimeOut.ToString() + ";";
                             }
                         }
                     }
@@ -1148,7 +1148,7 @@ namespace ScanLibrary
         {
             try
             {
-                IntFileProcess += 1;
+                int intCurrIndex = System.Threading.Interlocked.Increment(ref IntFileProcess);
                 this.sMPStatus = "Running";
                 if (this.strNpLog == "Prep" || this.strNpLog == "PrepP" || this.strNpLog == "True")
                 {
@@ -1209,19 +1209,22 @@ namespace ScanLibrary
                         cFile currItem = new cFile();
                         // The item is read after the cancel and pause checks, so a cancelled run
                         // never indexes the list.
-                        currItem = (cFile)this.arrCompItems[IntFileProcess];
+                        currItem = (cFile)this.arrCompItems[intCurrIndex];
                         System.Threading.Thread.Sleep(10);
 
                         // This guard means a file name already in slstMPProcessingFiles is never
                         // prepared twice. A repeat returns at once and leaves sMPStatus at
                         // "Running".
-                        if (!slstMPProcessingFiles.Exists(element => element == currItem.OriginalName.ToString()))
+                        lock (slstMPProcessingFiles)
                         {
-                            slstMPProcessingFiles.Add(currItem.OriginalName.ToString());
-                        }
-                        else
-                        {
-                            return;
+                            if (!slstMPProcessingFiles.Exists(element => element == currItem.OriginalName.ToString()))
+                            {
+                                slstMPProcessingFiles.Add(currItem.OriginalName.ToString());
+                            }
+                            else
+                            {
+                                return;
+                            }
                         }
 
                         // The VSS copy is deleted only once compression and the VSS backup have
@@ -1283,6 +1286,11 @@ namespace ScanLibrary
                                     this.mcPrepSet.IncrementFilesLoaded();
                                 }
                             }
+                            else
+                            {
+                                lock (slstMPProcessingFiles)
+                                    slstMPProcessingFiles.Remove(currItem.OriginalName.ToString());
+                            }
                         }
 
                         if (this.strNpLog == "Prep" || this.strNpLog == "PrepP" || this.strNpLog == "True")
@@ -1293,8 +1301,9 @@ namespace ScanLibrary
 
 
                         //END: Preperation Process
-                        if (Array.Exists(this.slstMPProcessedFiles.ToArray(), element => element == currItem.OriginalName.ToString()) == false)
-                            this.slstMPProcessedFiles.Add(currItem.OriginalName.ToString());
+                        lock (slstMPProcessedFiles)
+                            if (Array.Exists(this.slstMPProcessedFiles.ToArray(), element => element == currItem.OriginalName.ToString()) == false)
+                                this.slstMPProcessedFiles.Add(currItem.OriginalName.ToString());
 
                         if (this.strNpLog == "Prep" || this.strNpLog == "PrepP" || this.strNpLog == "True")
                         {
