@@ -40,7 +40,7 @@ namespace ScanLibrary
             {
                 // The counter is bumped before anything else, so an index is used up even when
                 // this call later cancels, pauses or returns early.
-                IntFileProcess++;
+                int intCurrIndex = Interlocked.Increment(ref IntFileProcess);
                 sMPStatus = "Running";
 
                 if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
@@ -102,15 +102,18 @@ namespace ScanLibrary
                     if (sBackupProgressStatus != "Pause" || bIsPausePrepration == false)
                     {
                         cFile currItem = new cFile();
-                        currItem = (cFile)arrCompItems[IntFileProcess];
+                        currItem = (cFile)arrCompItems[intCurrIndex];
 
                         // The list of original names guards against the same file being prepared
                         // twice. A duplicate returns at once, so sMPStatus stays "Running" for
                         // that call.
-                        if (!slstMPProcessingFiles.Exists(element => element == currItem.OriginalName.ToString()))
-                            slstMPProcessingFiles.Add(currItem.OriginalName.ToString());
-                        else
-                            return;
+                        lock (slstMPProcessingFiles)
+                        {
+                            if (!slstMPProcessingFiles.Exists(element => element == currItem.OriginalName.ToString()))
+                                slstMPProcessingFiles.Add(currItem.OriginalName.ToString());
+                            else
+                                return;
+                        }
 
                         // The VSS copy is deleted only once compression has finished and the
                         // snapshot was both needed and finished. A failed delete is logged and
@@ -185,6 +188,11 @@ namespace ScanLibrary
                                 // mcPrepSet may be absent, in which case no progress is reported.
                                 if (mcPrepSet != null)
                                     mcPrepSet.IncrementFilesLoaded();
+                            }
+                            else
+                            {
+                                lock (slstMPProcessingFiles)
+                                    slstMPProcessingFiles.Remove(currItem.OriginalName.ToString());
                             }
                         }
                         if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
