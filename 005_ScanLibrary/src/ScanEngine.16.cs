@@ -55,6 +55,7 @@ namespace ScanLibrary
                     // checked once here before the loop rather than per item.
                     if (DestCount > 1 && !bIsServerTrans)
                     {
+                        driveCheckFailed = false;
                         if (bIsLocalTrans)
                         {
                             string strRootPath = Path.GetPathRoot(AppendBS(LocalPath));
@@ -78,7 +79,7 @@ namespace ScanLibrary
                                                 LOG_LEVELS.Error, LOG_TYPE.Backup);
                                 if (!driveCheckFailed)
                                 {
-                                    driveCheckFailed = false;
+                                    driveCheckFailed = true;
                                 }
                                 else
                                 {
@@ -87,7 +88,7 @@ namespace ScanLibrary
                             }
                             else
                             {
-                                driveCheckFailed = false;
+                                // A failure recorded for an earlier destination is kept.
                             }
                         }
                         if (bIsC2DTrans)
@@ -100,7 +101,7 @@ namespace ScanLibrary
                                                 LOG_LEVELS.Error, LOG_TYPE.Backup);
                                 if (!driveCheckFailed)
                                 {
-                                    driveCheckFailed = false;
+                                    driveCheckFailed = true;
                                 }
                                 else
                                 {
@@ -109,7 +110,7 @@ namespace ScanLibrary
                             }
                             else
                             {
-                                driveCheckFailed = false;
+                                // A failure recorded for an earlier destination is kept.
                             }
                         }
                     }
