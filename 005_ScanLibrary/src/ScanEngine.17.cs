@@ -650,7 +650,7 @@ namespace ScanLibrary
                         }
                         if (CompItem.VssBackupRequired == false)
                         {
-                            System.IO.File.Copy(CompItem.OriginalName, AppendBS(TempPathLocation_C2D) + CompItem.SubFolder.Replace("/", "") + CompItem.EncryptedName, true);
+                            System.IO.File.Copy(CompItem.OriginalName, AppendBS(AppendBS(TempPathLocation_C2D) + CompItem.SubFolder.Replace("/", "")) + CompItem.EncryptedName, true);
                         }
                         else
                         {
@@ -662,7 +662,7 @@ namespace ScanLibrary
                             }
 
                             System.IO.File.Move(CompItem.VssBackupFile, CompItem.VssOriginalFilename);
-                            System.IO.File.Copy(CompItem.VssOriginalFilename, AppendBS(TempPathLocation_C2D) + CompItem.SubFolder.Replace("/", "") + CompItem.EncryptedName, true);
+                            System.IO.File.Copy(CompItem.VssOriginalFilename, AppendBS(AppendBS(TempPathLocation_C2D) + CompItem.SubFolder.Replace("/", "")) + CompItem.EncryptedName, true);
                         }
                     }
                     else
@@ -699,8 +699,9 @@ namespace ScanLibrary
                 }
                 catch (Exception excp)
                 {
-                    /// On Failure, mark the file as Prepared, so that we do not retry
-                    /// skipping this file, means like the preparation is done successfully.
+                    /// On Failure, pass the error on to the outer handler, which retries
+                    /// the file or counts it as not prepared.
+                    throw;
                 }
                 /// for faster processing, plus eliminated the wasted intermediate loops
                 /// which is getting triggered due to unwanted cyclic processing
