@@ -160,10 +160,10 @@ namespace ScanLibrary
                                 clsLog.WriteLog("[Debug-Prep] NEC - C2D - CompItem.VssOriginalFilename = " + CompItem.VssOriginalFilename.ToString(), 0, 2);
                             }
                             // If server transfer has already restored this same file,
-                            // VssBackupFile no longer exists, so this second Move throws. The same
-                            // applies to the cloud and local restores below. Control then goes to
-                            // the outer catch, and the file is handled as failed or as a retry.
-                            System.IO.File.Move(CompItem.VssBackupFile, CompItem.VssOriginalFilename);
+                            // VssBackupFile no longer exists, so the Move is skipped. The same
+                            // applies to the cloud and local restores below.
+                            if (!bIsServerTrans)
+                                System.IO.File.Move(CompItem.VssBackupFile, CompItem.VssOriginalFilename);
                             System.IO.File.Copy(CompItem.VssOriginalFilename, AppendBS(TempPathLocation_C2D) + CompItem.SubFolder.Replace("/", "") + "\\" + CompItem.EncryptedName, true);
                         }
 
@@ -186,7 +186,8 @@ namespace ScanLibrary
                                 clsLog.WriteLog("[Debug-Prep] NEC - Cloud - CompItem.VssBackupFile = " + CompItem.VssBackupFile.ToString(), 0, 2);
                                 clsLog.WriteLog("[Debug-Prep] NEC - Cloud - CompItem.VssOriginalFilename = " + CompItem.VssOriginalFilename.ToString(), 0, 2);
                             }
-                            System.IO.File.Move(CompItem.VssBackupFile, CompItem.VssOriginalFilename);
+                            if (!(bIsServerTrans || (bIsC2DTrans && TempPathLocation_C2D != "")))
+                                System.IO.File.Move(CompItem.VssBackupFile, CompItem.VssOriginalFilename);
                             System.IO.File.Copy(CompItem.VssOriginalFilename, AppendBS(CloudPath) + CompItem.SubFolder.Replace("/", "") + "\\" + CompItem.EncryptedName, true);
                         }
 
@@ -209,7 +210,8 @@ namespace ScanLibrary
                                 clsLog.WriteLog("[Debug-Prep] NEC - Local - CompItem.VssBackupFile = " + CompItem.VssBackupFile.ToString(), 0, 2);
                                 clsLog.WriteLog("[Debug-Prep] NEC - Local - CompItem.VssOriginalFilename = " + CompItem.VssOriginalFilename.ToString(), 0, 2);
                             }
-                            System.IO.File.Move(CompItem.VssBackupFile, CompItem.VssOriginalFilename);
+                            if (!(bIsServerTrans || (bIsC2DTrans && TempPathLocation_C2D != "") || (bIsCloudTrans && CloudPath != "")))
+                                System.IO.File.Move(CompItem.VssBackupFile, CompItem.VssOriginalFilename);
                             System.IO.File.Copy(CompItem.VssOriginalFilename, AppendBS(LocalPath) + CompItem.SubFolder.Replace("/", "") + "\\" + CompItem.EncryptedName, true);
                         }
                     }
@@ -532,6 +534,7 @@ namespace ScanLibrary
                             sPrep_DBError = exlocalTrans.Message.ToString();
                             WriteBackupErrorinSessioninfo(sPrep_DBError);
                         }
+                        clsLog.WriteLog("[Debug Prep] - Copy_No_Enc_Comp_Files - Catalog Error = " + exlocalTrans.ToString(), 0, 1);
                     }
                 }
 
@@ -640,6 +643,7 @@ namespace ScanLibrary
                             sPrep_DBError = exCopy_No_Enc_Comp_Files.Message.ToString();
                             WriteBackupErrorinSessioninfo(sPrep_DBError);
                         }
+                        clsLog.WriteLog("[Debug Prep] - Copy_No_Enc_Comp_Files - Catalog Error = " + exCopy_No_Enc_Comp_Files.ToString(), 0, 1);
                     }
                 }
 
