@@ -125,21 +125,6 @@ namespace ScanLibrary
                                 CatFilename = dtCatTemp.Rows[i]["Filename"].ToString();
                                 CatSubFolder = dtCatTemp.Rows[i]["SubFolder"].ToString();
 
-                                try
-                                {
-                                    // Any existing entry for the same set, subfolder and file
-                                    // name, or the same set, subfolder and store name, is removed
-                                    // before the insert, so running the batch again does not leave
-                                    // duplicates. If the removal fails, the error is only logged
-                                    // and the insert still goes ahead.
-                                    RemoveCatalogTempEntry(CatSetNameID, CatSubFolder, CatFilename,sConnString);
-                                    RemoveCatalogTempEntryStoreName(CatSetNameID, CatSubFolder, CatStoreName,sConnString);
-                                }
-                                catch (Exception exRemove)
-                                {
-                                    clsLog.WriteLog("Calling InsertCatalogforPerpBatch_MDB() --> RemoveCatalogTempEntry -- Error : " + exRemove.ToString(), (int)enTrace.Detail, (int)enModule.ScanEngine);
-                                }
-
                                 // The column list is rebuilt for every row because PatchName and
                                 // Plugin appear only when the row has a value for them. The values
                                 // list and the parameters use the same tests. OLE DB binds
@@ -497,6 +482,7 @@ namespace ScanLibrary
 
                                                 if (total_OrgSize_KB < TempSpaces)
                                                 {
+                                                    RemoveCatalogTempEntries(CatSetNameID, CatSubFolder, CatFilename, CatStoreName, sConnString);
                                                     // lockthis serialises this write with other code
                                                     // that takes the same lock. DoEvents lets the
                                                     // Windows Forms message loop run between rows.
@@ -535,6 +521,7 @@ namespace ScanLibrary
                                         {
                                             // With no queue limit set, the insert runs under the
                                             // same lock as the limited path above.
+                                            RemoveCatalogTempEntries(CatSetNameID, CatSubFolder, CatFilename, CatStoreName, sConnString);
                                             lock (lockthis)
                                             {
                                                 objCommand.ExecuteNonQuery();
@@ -707,6 +694,23 @@ namespace ScanLibrary
                 }
 
                 return false;
+            }
+        }
+
+        // Any existing entry for the same set, subfolder and file name, or the same set,
+        // subfolder and store name, is removed just before the insert runs, so running the
+        // batch again does not leave duplicates. If the removal fails, the error is only logged
+        // and the insert still goes ahead.
+        private void RemoveCatalogTempEntries(Int64 CatSetNameID, String CatSubFolder, String CatFilename, String CatStoreName, string sConnString)
+        {
+            try
+            {
+                RemoveCatalogTempEntry(CatSetNameID, CatSubFolder, CatFilename,sConnString);
+                RemoveCatalogTempEntryStoreName(CatSetNameID, CatSubFolder, CatStoreName,sConnString);
+            }
+            catch (Exception exRemove)
+            {
+                clsLog.WriteLog("Calling InsertCatalogforPerpBatch_MDB() --> RemoveCatalogTempEntry -- Error : " + exRemove.ToString(), (int)enTrace.Detail, (int)enModule.ScanEngine);
             }
         }
         #endregion
