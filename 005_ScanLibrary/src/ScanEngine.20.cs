@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.OleDb;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 
 namespace ScanLibrary
@@ -239,7 +240,7 @@ namespace ScanLibrary
                 // the four string values go through parameters. The date uses a month-first format
                 // with a 12-hour clock and AM/PM marker, so the database must read it that way.
                 strSql = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode]) Values ('"
-                + DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + iSetID + ",?,?,?,?," + sErrorCode + ")";
+                + DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "'," + iSetID + ",?,?,?,?," + sErrorCode + ")";
                 objCmd.Parameters.AddWithValue("@Extension", strDBExt);
                 objCmd.Parameters.AddWithValue("@File", sFile);
                 objCmd.Parameters.AddWithValue("@Filename", sFileName);
