@@ -5,6 +5,7 @@ using System.IO;
 using System.ServiceProcess;
 using System.Data.OleDb;
 using System.Data.SqlClient;
+using System.Globalization;
 using Microsoft.Win32;
 
 using System.Security.AccessControl;
@@ -101,7 +102,7 @@ namespace ScanLibrary
                 if (intDBType == 0)
                     cmddel1.Parameters.AddWithValue("@DateStamp", objDT.Rows[count]["DateStamp"].ToString());
                 else
-                    cmddel1.Parameters.AddWithValue("@DateStamp", Convert.ToDateTime(objDT.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
+                    cmddel1.Parameters.AddWithValue("@DateStamp", Convert.ToDateTime(objDT.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
                 // Numeric columns fall back to 0 when the cell text is empty, because
                 // Convert.ToInt32 would throw on an empty string. Text that is present but not a
                 // number still throws, and the outer catch turns that into a false result.
@@ -300,7 +301,7 @@ namespace ScanLibrary
                 if (intDBType == 0)
                     cmddel1.Parameters.AddWithValue("@ModifiedDate", objDT.Rows[count]["ModifiedDate"].ToString());
                 else
-                    cmddel1.Parameters.AddWithValue("@ModifiedDate", Convert.ToDateTime(objDT.Rows[count]["ModifiedDate"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
+                    cmddel1.Parameters.AddWithValue("@ModifiedDate", Convert.ToDateTime(objDT.Rows[count]["ModifiedDate"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
 
                 if (objDT.Rows[count]["PatchResult"].ToString() == "")
                 {
