@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using rbCompress;
 using rbTransferPlugins;
 using System.Diagnostics;
+using System.Globalization;
 using Microsoft.VisualBasic;
 
 namespace ScanLibrary
@@ -112,11 +113,11 @@ namespace ScanLibrary
                         // one that does not parse throws to the catch below.
                         if (string.IsNullOrEmpty(objDT.Rows[count]["DateStamp"].ToString()))
                         {
-                            dbCommand.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt")));
+                            dbCommand.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
                         }
                         else
                         {
-                            dbCommand.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(objDT.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
+                            dbCommand.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(objDT.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
                         }
                         if (string.IsNullOrEmpty(objDT.Rows[count]["SetNameID"].ToString()))
                         {
@@ -363,11 +364,11 @@ namespace ScanLibrary
 
                         if (string.IsNullOrEmpty(objDT.Rows[count]["ModifiedDate"].ToString()))
                         {
-                            dbCommand.Parameters.AddWithValue("@_ModifiedDate", Convert.ToDateTime(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt")));
+                            dbCommand.Parameters.AddWithValue("@_ModifiedDate", Convert.ToDateTime(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
                         }
                         else
                         {
-                            dbCommand.Parameters.AddWithValue("@_ModifiedDate", Convert.ToDateTime(objDT.Rows[count]["ModifiedDate"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
+                            dbCommand.Parameters.AddWithValue("@_ModifiedDate", Convert.ToDateTime(objDT.Rows[count]["ModifiedDate"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
                         }
 
                         if (string.IsNullOrEmpty(objDT.Rows[count]["PatchResult"].ToString()))
@@ -634,7 +635,7 @@ namespace ScanLibrary
                     }
                     else
                     {
-                        strQry = strQry + "'" + Convert.ToDateTime(objDT.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt") + "', ";
+                        strQry = strQry + "'" + Convert.ToDateTime(objDT.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "', ";
                     }
 
                     if (objDT.Rows[count]["SetNameID"].ToString() == "")
@@ -973,7 +974,7 @@ namespace ScanLibrary
                     }
                     else
                     {
-                        strQry = strQry + "'" + Convert.ToDateTime(objDT.Rows[count]["ModifiedDate"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt") + "', ";
+                        strQry = strQry + "'" + Convert.ToDateTime(objDT.Rows[count]["ModifiedDate"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "', ";
                     }
 
                     if (objDT.Rows[count]["PatchResult"].ToString() == "")
@@ -1069,15 +1070,15 @@ namespace ScanLibrary
                         strQry += "0, ";
                     }
                     // No leading comma is needed, because the Split value above already ended with
-                    // ", ". A DBNull BitBackupModule or SplitCount is written as 0.
-                    strQry += (Convert.ToInt16(objDT.Rows[count]["BitBackupModule"] == DBNull.Value ? 0 : Convert.ToInt16(objDT.Rows[count]["BitBackupModule"])));
+                    // ", ". A DBNull or empty BitBackupModule, or a DBNull SplitCount, is written as 0.
+                    strQry += (Convert.ToInt16(string.IsNullOrEmpty(objDT.Rows[count]["BitBackupModule"].ToString()) ? 0 : Convert.ToInt16(objDT.Rows[count]["BitBackupModule"])));
                     strQry += ", " + (Convert.ToInt64(objDT.Rows[count]["SplitCount"] == DBNull.Value ? 0 : Convert.ToInt64(objDT.Rows[count]["SplitCount"])) + ", ");
                     strQry = strQry + "'" + objDT.Rows[count]["CloudBackupLocation"].ToString().Replace("'", "''") + "', ";
-                    // S3ID, ODID and GDID have no empty default here. An empty or non-numeric
-                    // value throws to the outer catch, and no row is inserted.
-                    strQry = strQry + Convert.ToInt32(objDT.Rows[count]["S3ID"].ToString()) + ", ";
-                    strQry = strQry + Convert.ToInt32(objDT.Rows[count]["ODID"].ToString()) + ", ";
-                    strQry = strQry + Convert.ToInt32(objDT.Rows[count]["GDID"].ToString()) + ", ";
+                    // S3ID, ODID and GDID are written as 0 when empty. A non-numeric value
+                    // throws to the outer catch, and no row is inserted.
+                    strQry = strQry + (objDT.Rows[count]["S3ID"].ToString() == "" ? 0 : Convert.ToInt32(objDT.Rows[count]["S3ID"].ToString())) + ", ";
+                    strQry = strQry + (objDT.Rows[count]["ODID"].ToString() == "" ? 0 : Convert.ToInt32(objDT.Rows[count]["ODID"].ToString())) + ", ";
+                    strQry = strQry + (objDT.Rows[count]["GDID"].ToString() == "" ? 0 : Convert.ToInt32(objDT.Rows[count]["GDID"].ToString())) + ", ";
                     strQry = strQry + "'" + objDT.Rows[count]["OneDriveFileID"].ToString().Replace("'", "''") + "', ";
                     // The last value has no trailing comma. The closing parenthesis is added just
                     // below.
