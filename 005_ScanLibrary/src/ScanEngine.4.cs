@@ -134,7 +134,7 @@ namespace ScanLibrary
             // LogSize is in megabytes with a minimum of 50. For example, 80 gives 80*1024*1024 =
             // 83,886,080 bytes. A value under 50, a non-numeric value or an empty value gives 50
             // MB = 52,428,800 bytes.
-            slogSize = regBK.GetValue("LogSize", "0").ToString();
+            slogSize = (regBK != null) ? regBK.GetValue("LogSize", "0").ToString() : "0";
             if (!string.IsNullOrEmpty(slogSize))
             {
                 int tryval;
@@ -353,9 +353,10 @@ namespace ScanLibrary
                                 // A "Full" row takes BasePatchName from the Patch table on the
                                 // temp connection. Any other row uses the PatchName column
                                 // directly. If the Full lookup returns nothing or fails,
-                                // strPatchName keeps its value from the previous row.
+                                // strPatchName stays empty.
                                 if (strPluginFullPFolder == "Full")
                                 {
+                                    strPatchName = "";
                                     // Single quotes in the file name are doubled so the name stays
                                     // one SQL string literal, e.g. O'Neil.txt becomes O''Neil.txt.
                                     string sqry = "SELECT  BasePatchName FROM Patch WHERE FileName = '" + sFullName.Replace("'", "''") + "' AND SetNameID = " + lngSetID + ";";
@@ -627,7 +628,7 @@ namespace ScanLibrary
                                 // catalog.
                                 try
                                 {
-                                    if ((File.GetAttributes(sFullName) & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
+                                    if (Directory.Exists(sFullName))
                                     {
                                         clsLog.WriteLog("PREP WARN-1: This is directory not file " + sFullName.ToString(), 0, 0);
                                     }
