@@ -215,6 +215,7 @@ namespace ScanLibrary
                                         // do full backup (BasePatchFile)
                                         DelFileAndFolder(AppendBS(BitBackupRefPath) + szBasePatchName);
                                         szBasePatchName = GenBaseFileName(filename, strExtension, schFilesToProcess, false);
+                                        strBasePatchName = szBasePatchName;
 
                                         // In these branches 1 marks a full copy and 2 marks a
                                         // patch. lngCatID is reset for a new base.
@@ -259,6 +260,7 @@ namespace ScanLibrary
                                             return true;
                                         }
                                         iPhase = 10;
+                                        oleReader.Close();
                                         // Exists comes from the FileInfo taken earlier, which
                                         // already showed the base present.
                                         if (BasePatchFile.Exists)
@@ -275,6 +277,7 @@ namespace ScanLibrary
                                     else
                                     {
                                         iPhase = 11;
+                                        if (oleReader != null) oleReader.Close();
                                         // New file as Full Backup
                                         szBasePatchName = GenBaseFileName(filename, strExtension, schFilesToProcess, false);
                                         PatchType = 1;
@@ -302,6 +305,7 @@ namespace ScanLibrary
                             }
                             else
                             {
+                                dbrFiles.Close();
                                 boolExcluded = true;
                                 clsLog.WriteLog("FILE EXCLUDED: " + filename + " Reason: " + strReason, 0, 0);
                                 return boolSelected;
@@ -312,6 +316,7 @@ namespace ScanLibrary
                             // With no usable history row, or for a plugin file, the file is backed
                             // up as a full copy.
                             iPhase = 13;
+                            if (dbrFiles != null) dbrFiles.Close();
                             // New file as Full Backup
                             szBasePatchName = GenBaseFileName(filename, strExtension, schFilesToProcess, false);
                             PatchType = 1;
@@ -364,6 +369,7 @@ namespace ScanLibrary
             switch (sExt)
             {
                 case "rbss":
+                case "rbsss":
                     retVal = "System State";
                     break;
                 case "rbad":
@@ -402,7 +408,7 @@ namespace ScanLibrary
             string sFileName = "";
             retVal = FileExtensionOnly(sfilename);
             // check if the extension is a plugin extension first
-            if (retVal == "rbsss" || retVal == "rbad" || retVal == "rbexag" || retVal == "rbsp" || retVal == "rbexvss" || retVal == "rbadvss")
+            if (retVal == "rbsss" || retVal == "rbad" || retVal == "rbexag" || retVal == "rbsp" || retVal == "rbexvss" || retVal == "rbadvss" || retVal == "rbsql")
             {
                 sFileName = OnlyFileName(FileNameOnly(sfilename));
             }
