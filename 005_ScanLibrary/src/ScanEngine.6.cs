@@ -321,6 +321,7 @@ namespace ScanLibrary
 
                             mcPrepSet.AddFileToVSSCollection(fitem);
                             if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True") clsLog.WriteLog("File Added to collection", 0, 2);
+                            return;
                         }
                     }
                     else
@@ -379,10 +380,7 @@ namespace ScanLibrary
                     {
                         try
                         {
-                            // GetAttributes throws for a path that does not exist. The empty catch
-                            // then skips the warning and the count, but an exception record is
-                            // still written below.
-                            if ((File.GetAttributes(fname) & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
+                            if (Directory.Exists(fname))
                             {
                                 clsLog.WriteLog("PREP WARN-3: This is directory not file " + fname.ToString(), 0, 0);
                             }
