@@ -226,7 +226,7 @@ namespace ScanLibrary
                     {
                         try
                         {
-                            if ((File.GetAttributes(fname) & FileAttributes.Directory) == FileAttributes.Directory)
+                            if (Directory.Exists(fname))
                             {
                                 clsLog.WriteLog("PREP WARN-3: This is directory not file " + fname.ToString(), 0, 0);
                             }
@@ -437,11 +437,11 @@ namespace ScanLibrary
                 #region FullBackup
                 if (IsOneLocation)
                 {
-                    sQry = "Delete From [Catalog] Where SetNameID=" + lngSetID + " And (ProcessStage='0' OR ProcessStage='1') And Filename='" + sFileName.Replace(@"'", @"''") + @"'";
+                    sQry = "Delete From [Catalog] Where SetNameID=" + lSetID + " And (ProcessStage='0' OR ProcessStage='1') And Filename='" + sFileName.Replace(@"'", @"''") + @"'";
                 }
                 else
                 {
-                    sQry = "Delete From [Catalog_Temp] Where SetNameID=" + lngSetID + " And (ProcessStage='0' OR ProcessStage='1') And Filename='" + sFileName.Replace(@"'", @"''") + @"'";
+                    sQry = "Delete From [Catalog_Temp] Where SetNameID=" + lSetID + " And (ProcessStage='0' OR ProcessStage='1') And Filename='" + sFileName.Replace(@"'", @"''") + @"'";
                 }
                 #endregion FullBackup
 
@@ -519,11 +519,11 @@ namespace ScanLibrary
                 #region FullBackup
                 if (IsOneLocation)
                 {
-                    sQry = "Delete From [Catalog] Where SetNameID=" + lngSetID + " And SubFolder='" + (sSubFolder ?? string.Empty).Replace(@"'", @"''") + "' And (ProcessStage='0' OR ProcessStage='1') And Filename='" + sFileName.Replace(@"'", @"''") + @"'";
+                    sQry = "Delete From [Catalog] Where SetNameID=" + lSetID + " And SubFolder='" + (sSubFolder ?? string.Empty).Replace(@"'", @"''") + "' And (ProcessStage='0' OR ProcessStage='1') And Filename='" + sFileName.Replace(@"'", @"''") + @"'";
                 }
                 else
                 {
-                    sQry = "Delete From [Catalog_Temp] Where SetNameID=" + lngSetID + " And SubFolder='" + (sSubFolder ?? string.Empty).Replace(@"'", @"''") + "' And (ProcessStage='0' OR ProcessStage='1') And Filename='" + sFileName.Replace(@"'", @"''") + @"'";
+                    sQry = "Delete From [Catalog_Temp] Where SetNameID=" + lSetID + " And SubFolder='" + (sSubFolder ?? string.Empty).Replace(@"'", @"''") + "' And (ProcessStage='0' OR ProcessStage='1') And Filename='" + sFileName.Replace(@"'", @"''") + @"'";
                 }
                 #endregion FullBackup
 
