@@ -14,7 +14,7 @@ namespace ScanLibrary
     public partial class ScanEngine
     {
         /// <summary>
-        /// Removes the rows for one stored item in the current set, but only while they are at
+        /// Removes the rows for one stored item in the given set, but only while they are at
         /// ProcessStage '0' or '1'; rows at any other stage stay. Errors are logged and, for the
         /// recognised database messages, recorded for the session; nothing is thrown to the caller.
         /// </summary>
@@ -51,11 +51,11 @@ namespace ScanLibrary
                 {
                     // ProcessStage is compared as text, so the quotes around the stage values must
                     // stay.
-                    strDelete = "Delete From [Catalog] Where SetNameID=" + lngSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And StoreName=?";
+                    strDelete = "Delete From [Catalog] Where SetNameID=" + lSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And StoreName=?";
                 }
                 else
                 {
-                    strDelete = "Delete From [Catalog_Temp] Where SetNameID=" + lngSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And StoreName=?";
+                    strDelete = "Delete From [Catalog_Temp] Where SetNameID=" + lSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And StoreName=?";
                 }
                 // OleDb binds "?" placeholders by position, and the parameter names are ignored.
                 // These two calls must stay in the same order as SubFolder and StoreName appear in
