@@ -446,6 +446,7 @@ namespace ScanLibrary
                             {
                                  // canceled so kill backup
                                 vssLib64.CancelBackup();
+                                mcPrepSet.VssOpenFileBackupFinished = true;
                                 mcPrepSet.VssFileCopyErrorCount = mcPrepSet.VssRequiredFileCount;
                             }
 
@@ -463,7 +464,7 @@ namespace ScanLibrary
                             int iCounter = 1;
                             if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True") clsLog.WriteLog("[DEBUG] BCVssOpenFilesProcess64 - bOpenFilesBackupInProgress= " + bOpenFilesBackupInProgress.ToString(), 0, 2);
                             bOpenFilesBackupInProgress = false;
-                            if (!bOpenFilesBackupInProgress)
+                            if (!bOpenFilesBackupInProgress && !bCanceled)
                             {
                                 foreach (var cFileItem in colOpenFiles)
                                 {
