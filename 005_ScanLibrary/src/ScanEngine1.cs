@@ -45,9 +45,12 @@ namespace ScanLibrary
             // in this mode.
             if (Multiprocessor)
             {
-                if (!slstMPProcessedFiles.Exists((delegate (String element) { return element == storename.ToString(); })))
+                lock (slstMPProcessedFiles)
                 {
-                    slstMPProcessedFiles.Add(storename.ToString());
+                    if (!slstMPProcessedFiles.Exists((delegate (String element) { return element == storename.ToString(); })))
+                    {
+                        slstMPProcessedFiles.Add(storename.ToString());
+                    }
                 }
                 return;
             }
@@ -533,6 +536,8 @@ namespace ScanLibrary
                             sPrep_DBError = exs.Message.ToString();
                             WriteBackupErrorinSessioninfo(sPrep_DBError);
                         }
+                        clsLog.WriteLog("[Debug Prep] - EncFinished - Catalog Error = " + exs.ToString(), 0, 1);
+                        throw;
                     }
 
                     if (bIsServerTrans)
@@ -659,9 +664,9 @@ namespace ScanLibrary
                     catch (Exception)
                     { }
                     if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
-                    { clsLog.WriteLog("[Debug-Prep] EncFinished: Invoke RemoveCatalogEntry --> [SetID] " + lngSetID.ToString() + " [SubFolder] " + sSubFolderforCompress.ToString() + " [Storename] " + storename.ToString(), 0, 2); }
+                    { clsLog.WriteLog("[Debug-Prep] EncFinished: Invoke RemoveCatalogEntry --> [SetID] " + lngSetID.ToString() + " [SubFolder] " + sSubFolderforCompress + " [Storename] " + storename.ToString(), 0, 2); }
 
-                    clsLog.WriteLog("[Debug-Prep] Invoke RemoveCatalogEntry[5] for SetID " + lngSetID.ToString() + " [SubFolder] " + sSubFolderforCompress.ToString() + " [FileName] " + filename.ToString(), 3, 2);
+                    clsLog.WriteLog("[Debug-Prep] Invoke RemoveCatalogEntry[5] for SetID " + lngSetID.ToString() + " [SubFolder] " + sSubFolderforCompress + " [FileName] " + filename.ToString(), 3, 2);
 
                     string sStoreName = string.Empty;
 
