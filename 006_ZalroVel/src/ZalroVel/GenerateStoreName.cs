@@ -8,7 +8,7 @@ namespace ZalroVel
 {
     /// <summary>
     /// Builds the stored names for backed-up files. The StoreNameCreate layout is
-    /// [name_]yyyyMMddhhmm.&lt;crc&gt;&lt;12-digit size&gt;&lt;7-digit count&gt;&lt;drive
+    /// [name_]yyyyMMddHHmm.&lt;crc&gt;&lt;12-digit size&gt;&lt;7-digit count&gt;&lt;drive
     /// code&gt;&lt;type letter&gt;&lt;plugin letter&gt;&lt;N&gt;&lt;last 3 chars of sExt&gt;,
     /// ending in .rbx, or .vhd for BMR.
     /// </summary>
@@ -117,7 +117,7 @@ namespace ZalroVel
 
             #region "Changed 20110425-0310"
             DateTime dtNow = System.DateTime.Now;
-            strdttm = Strings.Format(dtNow, "yyyyMMdd") + Strings.Format(dtNow, "hhmm");
+            strdttm = Strings.Format(dtNow, "yyyyMMdd") + Strings.Format(dtNow, "HHmm");
             #endregion
             // The count is zero-padded to seven digits, so 42 gives "0000042". Counts above
             // 9999999 widen the field.
@@ -362,7 +362,7 @@ namespace ZalroVel
 
             #region "Changed 20110425-0310"
             DateTime dtNow = System.DateTime.Now;
-            strdttm = Strings.Format(dtNow, "yyyyMMdd") + Strings.Format(dtNow, "hhmm");
+            strdttm = Strings.Format(dtNow, "yyyyMMdd") + Strings.Format(dtNow, "HHmm");
             #endregion
             sCount = lFileCount.ToString("0000000");
 
@@ -754,7 +754,7 @@ namespace ZalroVel
             string catflag;
             #region "Changed 20110425-0305"
             DateTime dtNow = System.DateTime.Now;
-            strdttm = Strings.Format(dtNow, "yyyyMMdd") + Strings.Format(dtNow, "hhmm");
+            strdttm = Strings.Format(dtNow, "yyyyMMdd") + Strings.Format(dtNow, "HHmm");
             #endregion
             sCount = lCount.ToString("0000000");
 
@@ -953,7 +953,7 @@ namespace ZalroVel
             string catflag;
             #region "Changed 20110425-0305"
             DateTime dtNow = System.DateTime.Now;
-            strdttm = Strings.Format(dtNow, "yyyyMMdd") + Strings.Format(dtNow, "hhmm");
+            strdttm = Strings.Format(dtNow, "yyyyMMdd") + Strings.Format(dtNow, "HHmm");
             #endregion
             sCount = lCount.ToString("0000000");
 
