@@ -77,14 +77,14 @@ namespace FenneFen
                     }
 
                     // This is the stop target for the loop below. It is the highest ID of all rows
-                    // marked for deletion, with no STATUS filter.
-                    sQry = "SELECT MAX([ID]) AS MaxCID FROM [RBBACKUP].dbo.[Catalog] WHERE [DELETE] = 1";
+                    // marked for deletion with STATUS 2, the same rows the batches copy.
+                    sQry = "SELECT MAX([ID]) AS MaxCID FROM [RBBACKUP].dbo.[Catalog] WHERE [DELETE] = 1 AND [STATUS] = 2";
                     DataTable dtMaxCID = get_Data(sQry);
                     if (dtMaxCID != null)
                     {
                         if (dtMaxCID.Rows.Count > 0)
                         {
-                            // A NULL MAX (no rows marked for deletion) makes Convert.ToInt32 throw
+                            // A NULL MAX (no such rows marked for deletion) makes Convert.ToInt32 throw
                             // into the outer catch, so nothing is staged.
                             lngMaxCatID_MainDB = Convert.ToInt32(dtMaxCID.Rows[0]["MaxCID"]);
                         }
