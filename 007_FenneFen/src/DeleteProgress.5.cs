@@ -851,8 +851,8 @@ namespace FenneFen
                     Manager.WriteLog("DeleteQueue Count => " + objSession.deleteQueue.Count);
                     // When the queue from an earlier batch is not yet empty, nothing is enqueued.
                     // The items still go through Delete_Routine below.
-                    if (objSession.deleteQueue.Count > 0)
-                        return;
+                    bool bQueuePending = objSession.deleteQueue.Count > 0;
+                    if (!bQueuePending)
                     foreach (DeleteList stItem in lstDelColl)
                     {
                         try
@@ -881,7 +881,7 @@ namespace FenneFen
                         }
                     }
                     Manager.WriteLog("Queue.Count(S) => " + objSession.deleteQueue.Count);
-                    if (objSession.deleteQueue.Count > 0)
+                    if (!bQueuePending && objSession.deleteQueue.Count > 0)
                     {
                         objSession.AddToSessionQueue();
                         Manager.WriteLog("Added to Queue => " + objSession.deleteQueue.Count);
