@@ -408,8 +408,8 @@ namespace FenneFen
                                 bool b_dstLocal = false, b_dstRRI = false, b_dstRRI2 = false, b_dstFTP = false, b_dstS3 = false,
                                          b_dstGD = false, b_dstOD_Biz = false, b_dstDBX = false;
                                 // The local, RRI and FTP flags are read only when
-                                // CloudBackupLocation is not empty.
-                                if (!string.IsNullOrEmpty(sCloudBackupLocation))
+                                // BackupLocation is not empty.
+                                if (!string.IsNullOrEmpty(backup_loc_flags))
                                 {
                                     try
                                     {
