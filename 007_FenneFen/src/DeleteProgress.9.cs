@@ -777,7 +777,7 @@ namespace FenneFen
                 if (Reply.StartsWith("\r") == true)
                 {
                     mFTPReplyCode = Reply.Substring(3, 3);
-                    mFTPReplyString = Reply.Substring(3, Reply.Length - 2);
+                    mFTPReplyString = Reply.Substring(3, Reply.Length - 3);
                 }
                 else
                 {
