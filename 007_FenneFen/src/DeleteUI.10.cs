@@ -48,7 +48,7 @@ namespace FenneFen
 
                 if (Isexists)
                 {
-                    if (this.RunRegSvr32("RBSysLibNet82.dll.dll", Rb_Ins_Dir, regsvr32ExePath))
+                    if (this.RunRegSvr32("RBSysLibNet82.dll", Rb_Ins_Dir, regsvr32ExePath))
                     {
                         Manager.WriteLog("RBSysLibNet82.dll dll registered successfully.", 3);
                     }
@@ -289,8 +289,8 @@ namespace FenneFen
                 // Upper bound for case 4: 23:59:59 on the To day, so the whole last day is
                 // included.
                 EndDT = dtpTo.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
-                // Upper bound for the single-day range in case 1: 23:59:59 on the From day, so
-                // rows stamped at any time on that day still match.
+                // Upper bound for the single-day range in case 1 and for case 2: 23:59:59 on the
+                // From day, so rows stamped at any time on that day still match.
                 InclDT = dtpFrom.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
 
                 // SQL Server takes dates as quoted strings while Access needs #...# literals; the
@@ -317,9 +317,7 @@ namespace FenneFen
                         sOrg = " (([DateStamp] >= " + BeginDT + ")  AND ([DateStamp] <= " + InclDT + ")) ";
                         break;
                     case 2: // были до выбранного дня вкл
-                        // Compares against midnight at the start of the chosen day, so rows
-                        // stamped later that same day fall outside this filter.
-                        sOrg = " ([DateStamp] <= " + BeginDT + ") ";
+                        sOrg = " ([DateStamp] <= " + InclDT + ") ";
                         break;
                     case 3:  // были во или после выбранного дня
                         sOrg = " ([DateStamp] >=" + BeginDT + ") ";
@@ -529,7 +527,7 @@ namespace FenneFen
                         sOrg = " (([DateStamp] >= " + sBegin + ")  AND ([DateStamp] <= " + sIncl + ")) ";
                         break;
                     case 2: // были до выбранного дня вкл
-                        sOrg = " ([DateStamp] <= " + sBegin + ") ";
+                        sOrg = " ([DateStamp] <= " + sIncl + ") ";
                         break;
                     case 3:  // были во или после выбранного дня
                         sOrg = " ([DateStamp] >=" + sBegin + ") ";
