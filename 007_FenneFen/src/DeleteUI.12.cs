@@ -179,7 +179,10 @@ namespace FenneFen
                     // The path-only filter is kept without the plug-in clause. The long-path and
                     // BBCatalog updates reuse it after column names are rewritten.
                     strPathFilter = sPath;
-                    sPath += sPlugIn;
+                    if (string.IsNullOrEmpty(sPath) && !bIsPlugIn)
+                        sPath = " WHERE (([Plugin] = '') Or ([Plugin] IS NULL))";
+                    else
+                        sPath += sPlugIn;
                 }
 
                 // For plug-in nodes, sPlugIn now holds the full WHERE fragment, and the later
@@ -354,7 +357,8 @@ namespace FenneFen
                                 // All-but-latest picks the complement of FCLatest, but only among
                                 // rows without a long path (LPathID = 0) and, if a set is chosen,
                                 // within that set.
-                                strUpdateQry = "UPDATE [CATALOG] C SET C." + sStatus + " WHERE C.[BBCatID] = 0 AND LPathID = 0 " + strSetNameFilter + " AND C.[ID] NOT IN "
+                                strUpdateQry = "UPDATE [CATALOG] C SET C." + sStatus + " WHERE C.[BBCatID] = 0 AND LPathID = 0 " + strSetNameFilter
+                            + " AND C.[ID] IN (SELECT [ID] FROM [CATALOG] " + sPath.Replace("[OrigName]", "[FileName]") + " (LPathID = 0 OR LPathID IS NULL)) AND C.[ID] NOT IN "
                             + " (SELECT FCL.[ID] FROM FCLatest FCL " + sWhereClause + ")";
                             }
                         }
@@ -412,7 +416,7 @@ namespace FenneFen
                             {
                                 strSetNameFilter = strSetNameFilter.Replace("C.", "");
                                 strUpdateQry = "UPDATE [CATALOG] SET " + sStatus + " WHERE [BBCatID] = 0 AND LPathID = 0 " + strSetNameFilter + " AND [ID] IN "
-                                    + " (SELECT [ID] FROM [CATALOG] WHERE [BBCatID] = 0 AND LPathID = 0 " + strSetNameFilter + " AND [ID] NOT IN "
+                                    + " (SELECT [ID] FROM [CATALOG] " + sPath + " [BBCatID] = 0 AND LPathID = 0 " + strSetNameFilter + " AND [ID] NOT IN "
                                     + " (SELECT MAX([ID]) AS ID FROM [CATALOG] " + sPath + " (LPathID = 0 OR LPathID IS NULL) "
                                     + " AND ([Status] = 2) GROUP BY " + sGroupBy_Field + "))";
                             }
@@ -651,12 +655,11 @@ namespace FenneFen
                         + strCatalogFilters;
                     else if (chkExceptLatest.Checked)
                     {
-                        // All-but-latest reuses strCondition inside the subquery and appends AND.
-                        // With no set and no path filter, strCondition is empty and that AND has
-                        // no WHERE in front of it.
+                        // All-but-latest reuses strCondition inside the subquery and appends AND,
+                        // or WHERE when strCondition is empty.
                         strUpdateQry = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) " + strSetNameID + " AND LPathID IN "
                     + " ( SELECT LPathID FROM LONGPATHS256 " + strCondition
-                    + " AND LPathID NOT IN ( SELECT MAX(LPathID) FROM LONGPATHS256 " + strCondition + " GROUP BY (SourceFolder + '\\' + SourceFile))) "
+                    + (string.IsNullOrEmpty(strCondition) ? " WHERE" : " AND") + " LPathID NOT IN ( SELECT MAX(LPathID) FROM LONGPATHS256 " + strCondition + " GROUP BY (SourceFolder + '\\' + SourceFile))) "
                     + strCatalogFilters;
                     }
                     else
@@ -676,7 +679,7 @@ namespace FenneFen
                     {
                         strUpdateQry = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) " + strSetNameID + " AND LPathID IN "
                     + " ( SELECT LPathID FROM LONGPATHS256 " + strCondition
-                    + " AND LPathID NOT IN ( SELECT Last(LPathID) FROM LONGPATHS256 " + strCondition + " GROUP BY (SourceFolder + '\\' + SourceFile))) "
+                    + (string.IsNullOrEmpty(strCondition) ? " WHERE" : " AND") + " LPathID NOT IN ( SELECT Last(LPathID) FROM LONGPATHS256 " + strCondition + " GROUP BY (SourceFolder + '\\' + SourceFile))) "
                     + strCatalogFilters;
                     }
                     else
@@ -886,7 +889,7 @@ namespace FenneFen
                 string strCondition = "";
 
                 if(!string.IsNullOrEmpty(strSetNameFilter) || !string.IsNullOrEmpty(strPathFilter))
-                    strCondition = " WHERE ([Status] = 2) AND " + strSetNameFilter + strPathFilter;
+                    strCondition = " WHERE ([Status] = 2) AND " + strSetNameFilter + ((!string.IsNullOrEmpty(strSetNameFilter) && !string.IsNullOrEmpty(strPathFilter)) ? " AND " : "") + strPathFilter;
                 else
                     strCondition = " WHERE ([Status] = 2) ";
 
@@ -917,6 +920,8 @@ namespace FenneFen
                             sPlugIn = sPlugIn.Replace("WHERE", "").Trim();
                             if (sPlugIn.ToLower().EndsWith("and"))
                                 sPlugIn = sPlugIn.Substring(0, sPlugIn.Length - 4) + " AND ";
+                            else
+                                sPlugIn = sPlugIn + " AND ";
                         }
                         else
                         {
@@ -951,12 +956,14 @@ namespace FenneFen
 
                 if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
-                    // Rows are matched by DATESTAMP value. Any Status 2 row with the same
-                    // timestamp as a chosen row is marked too, even if it is in another BBCatalog.
+                    // Rows are matched by DATESTAMP value. For the latest version they must also
+                    // belong to a chosen BBCatalog; all-but-latest marks any Status 2 row with the
+                    // same timestamp as a chosen row, even if it is in another BBCatalog.
                     if (chkLatest.Checked)
                         strUpdateQry = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) AND [DATESTAMP] IN "
                         + " ( SELECT MAX([DATESTAMP]) FROM [Catalog] WHERE " + strSetNameFilter + sPlugIn + " BBCatID IN "
-                        + " ( SELECT BBCatID FROM BBCatalog " + strPathFilter + ") " + strCatalogFilters + " GROUP BY [BBCatID])";
+                        + " ( SELECT BBCatID FROM BBCatalog " + strPathFilter + ") " + strCatalogFilters + " GROUP BY [BBCatID])"
+                        + " AND " + strSetNameFilter + sPlugIn + " BBCatID IN ( SELECT BBCatID FROM BBCatalog " + strPathFilter + ") " + strCatalogFilters;
                     else if (chkExceptLatest.Checked)
                         strUpdateQry = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) " + strSetNameID + " AND [DATESTAMP] IN "
                         + " ( SELECT [DATESTAMP] FROM [Catalog] " + strCondition + " AND BBCatID > 0 AND [DATESTAMP] NOT IN "
@@ -971,7 +978,8 @@ namespace FenneFen
                     if (chkLatest.Checked)
                         strUpdateQry = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) AND [DATESTAMP] IN "
                         + " ( SELECT Last([DATESTAMP]) FROM [Catalog] WHERE " + strSetNameFilter + sPlugIn + " BBCatID IN "
-                        + " ( SELECT BBCatID FROM BBCatalog " + strPathFilter + ") " + strCatalogFilters + " GROUP BY [BBCatID])";
+                        + " ( SELECT BBCatID FROM BBCatalog " + strPathFilter + ") " + strCatalogFilters + " GROUP BY [BBCatID])"
+                        + " AND " + strSetNameFilter + sPlugIn + " BBCatID IN ( SELECT BBCatID FROM BBCatalog " + strPathFilter + ") " + strCatalogFilters;
                     else if (chkExceptLatest.Checked)
                         strUpdateQry = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) " + strSetNameID + " AND [DATESTAMP] IN "
                         + " ( SELECT [DATESTAMP] FROM [Catalog] " + strCondition + " AND BBCatID > 0 AND [DATESTAMP] NOT IN "
