@@ -86,6 +86,7 @@ namespace FenneFen
                                         getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked));
 
                                     thMain.Start();
+                                    thMain.Join();
                                 }                                
                                 else
                                     getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked);
@@ -147,6 +148,7 @@ namespace FenneFen
                                         getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked));
 
                                     thMain.Start();
+                                    thMain.Join();
                                 }                                
                                 else
                                     getCountAtLevel(tn, tnCurrentNode.Level, e.Node.Checked);
@@ -295,7 +297,7 @@ namespace FenneFen
                                     Manager.WriteLog("CCN : " + tnChild.Text, 4);
 
                                     //Added the next IF condition as failsafe for verified used catalog with wrong counts
-                                    if (iUpdated_ChildCount <= iSelectedNode_ChildCount)
+                                    if (iUpdated_ChildCount < iSelectedNode_ChildCount)
                                         iUpdated_ChildCount++;
 
                                     tnChild.Checked = bChecked;
