@@ -347,6 +347,7 @@ namespace FenneFen
             Prompts.FLAT_FILES = false;
             Prompts.PostgreSQL = false;
             Prompts.MySQL = false;
+            Prompts.VMWare = false;
             try
             {
                 Manager.WriteLog("Calling check_PlugIns_Exist()..");
@@ -456,7 +457,7 @@ namespace FenneFen
             Application.DoEvents();
             if (!Manager.RUN_Via_SourceCode)
             {
-                thMain = new Thread(() => Reset_Other_Controls());
+                thMain = new Thread(() => this.Invoke((Action)(() => Reset_Other_Controls())));
                 thMain.Start();
             }
             else
