@@ -389,9 +389,10 @@ namespace FenneFen
                                 iCustom_GridCounter = dtFiles.Rows.Count / Manager.Grid_PageSize;
                                 this.bindingNavigatorCountItem.Text = "of " + iCustom_GridCounter;
 
-                                // Each time this block runs, the click handlers are added again
-                                // without being removed first, so a later click can fire them more
-                                // than once.
+                                // Each time this block runs, the click handlers are removed before
+                                // being added again, so a later click fires them only once.
+                                this.bindingNavigatorMoveNextItem.Click -= new System.EventHandler(this.bindingNavigatorMoveNextItem_Click);
+                                this.bindingNavigatorMovePreviousItem.Click -= new System.EventHandler(this.bindingNavigatorMovePreviousItem_Click);
                                 this.bindingNavigatorMoveNextItem.Click += new System.EventHandler(this.bindingNavigatorMoveNextItem_Click);
                                 this.bindingNavigatorMovePreviousItem.Click += new System.EventHandler(this.bindingNavigatorMovePreviousItem_Click);
                                 
@@ -534,9 +535,9 @@ namespace FenneFen
                                     DataView dv = new DataView(dtFiles);
                                     dtFilter = dtFiles.DefaultView.ToTable();
                                     // The local filter matches FullPath only, while the DB query
-                                    // matches the original name. The DataView LIKE also treats *
-                                    // and % as wildcards.
-                                    dv.RowFilter = "[FullPath] LIKE '%" + txtSearchFile.Text.Replace("'", "''") + "%'";
+                                    // matches the original name. Typed *, %, [ and ] characters
+                                    // are bracketed so they match literally.
+                                    dv.RowFilter = "[FullPath] LIKE '%" + System.Text.RegularExpressions.Regex.Replace(txtSearchFile.Text.Replace("'", "''"), @"[\[\]\*%]", "[$0]") + "%'";
 
                                     dtFilter = dv.ToTable();
 
