@@ -265,9 +265,9 @@ namespace FenneFen
                 string sFileName = "";
 
 
-                // If Fill threw, the DataSet has no table and Tables[0] throws. The outer catch
-                // then logs it and lngFileIndexCatID keeps its old value.
-                if ((dsCat != null) && (dsCat.Tables[0].Rows.Count > 0))
+                // If Fill threw, the DataSet has no table, so the else branch sets
+                // lngFileIndexCatID to 0 and the caller's loop ends.
+                if ((dsCat != null) && (dsCat.Tables.Count > 0) && (dsCat.Tables[0].Rows.Count > 0))
                 {
                     for (int iIndex = 0; iIndex < dsCat.Tables[0].Rows.Count; iIndex++)
                     {
@@ -275,14 +275,13 @@ namespace FenneFen
                         try
                         {
                             sFileName = Convert.ToString(dsCat.Tables[0].Rows[iIndex]["SourceFolder"]);
+                            // The cursor advances on the last row of the batch whatever its path
+                            // is, so the paging loop moves past rows without a backslash.
+                            if (iIndex == (dsCat.Tables[0].Rows.Count - 1))
+                                lngFileIndexCatID = Convert.ToInt32(dsCat.Tables[0].Rows[iIndex]["ID"]);
                             if (!string.IsNullOrEmpty(sFileName) && sFileName.Contains("\\"))
                             {
                                 long iCatalogID = 0; int iFileIndex = 0;
-                                // The cursor only advances when the last row of the batch has a
-                                // backslash in its path. If that last row fails the check, the
-                                // cursor is not updated for this batch.
-                                if (iIndex == (dsCat.Tables[0].Rows.Count - 1))
-                                    lngFileIndexCatID = Convert.ToInt32(dsCat.Tables[0].Rows[iIndex]["ID"]);
                                 // For long-path rows, FileIndex is the full folder length. With
                                 // "C:\Data\Sub" it is 11, where the file name would start after
                                 // the folder.
@@ -359,7 +358,7 @@ namespace FenneFen
                 int iFileIndex = 0;
 
 
-                if ((dsCat != null) && (dsCat.Tables[0].Rows.Count > 0))
+                if ((dsCat != null) && (dsCat.Tables.Count > 0) && (dsCat.Tables[0].Rows.Count > 0))
                 {
                     for (int iIndex = 0; iIndex < dsCat.Tables[0].Rows.Count; iIndex++)
                     {
@@ -382,7 +381,7 @@ namespace FenneFen
                             }
                             try
                             {
-                                // Unlike the long-path version, the cursor advances on the last
+                                // As in the long-path version, the cursor advances on the last
                                 // row whatever its file name is. This is what lets the paging loop
                                 // move past rows without a backslash.
                                 if (iIndex == (dsCat.Tables[0].Rows.Count - 1))
