@@ -27,8 +27,8 @@ namespace FenneFen
             //DP7.1.2 Dynamic VIEW Vs Dynamic Table usage here
             try
             {
-                // The view is dropped before being recreated; on a first run the drop fails, and
-                // the empty catch below also skips creating the view.
+                // The view is dropped before being recreated; on a first run the drop fails
+                // inside set_Data, which catches it, and the view is still created.
                 String Q1 = "DROP VIEW FULLCATALOG";
                 if (set_Data(Q1) > 0) Manager.WriteLog("VIEW FULLCATALOG Dropped.");
 
