@@ -224,13 +224,15 @@ namespace FenneFen
                     lstCatIDs_In_Grid.Clear();
 
                     // Min and max CatID become the keyset bounds for the next Previous or Next
-                    // click. Appended reverse-split rows carry BBCatID in CatID, so they also
-                    // affect these bounds.
+                    // click. Appended reverse-split rows carry BBCatID in CatID, so they are
+                    // left out of these bounds.
                     object objMax = dtFiles.AsEnumerable()
+                                .Where(row => Convert.ToString(row["FILES"]) != "RSplit")
                                 .Max(row => row["CatID"]);
                     lngMaxCatID = Convert.ToInt32(objMax);
 
                     object objMin = dtFiles.AsEnumerable()
+                                .Where(row => Convert.ToString(row["FILES"]) != "RSplit")
                                 .Min(row => row["CatID"]);
                     lngMinCatID = Convert.ToInt32(objMin);
 
@@ -756,9 +758,11 @@ namespace FenneFen
                                 // Integer division gives the number of full pages. For example,
                                 // 250 rows at 100 per page gives 2.
                                 iCustom_GridCounter = dtFiles.Rows.Count / Manager.Grid_PageSize;
+                                bindingNavigatorMoveNextItem.Click -= new EventHandler(bindingNavigatorMoveNextItem_Click);
                                 bindingNavigatorMoveNextItem.Click += new EventHandler(bindingNavigatorMoveNextItem_Click);
+                                bindingNavigatorMovePreviousItem.Click -= new EventHandler(bindingNavigatorMovePreviousItem_Click);
                                 bindingNavigatorMovePreviousItem.Click += new EventHandler(bindingNavigatorMovePreviousItem_Click);
-                                // The handlers are attached again on every bind and then invoked
+                                // The handlers are attached once per bind and then invoked
                                 // once each, to refresh the navigator state for the new data.
                                 bindingNavigatorMoveNextItem_Click(bindingNavigator1, EventArgs.Empty);
                                 bindingNavigatorMovePreviousItem_Click(bindingNavigator1, EventArgs.Empty);
