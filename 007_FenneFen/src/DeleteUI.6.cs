@@ -286,7 +286,7 @@ namespace FenneFen
 
             try
             {
-                KeyValue = ReadRegistry(Registry.LocalMachine, "SOFTWARE\\" + Path, Key, sDefault);
+                KeyValue = ReadRegistry(Registry.LocalMachine, "SOFTWARE\\" + Path, Key, "");
 
                 //On 64 bit OS, registry path is pointing to "SOFTWARE\Wow6432Node"
                 if ((KeyValue == "") || (KeyValue == null))
@@ -927,9 +927,9 @@ namespace FenneFen
 
                             set_Data(sQuery);
 
-                            // Access Yes/No accepts false; the Schedule update at line 917 uses 0,
-                            // which both engines accept.
-                            sQuery = "UPDATE [Catalog] SET [RStatus] = 0,  BitBackupModule = 0, [Split] = false, SplitCount = 0, GoogleDriveFileID = '', OneDriveFileID = '', CloudBackupLocation = ''";
+                            // [Split] is set to 0, as in the Schedule update at line 917, which
+                            // both engines accept.
+                            sQuery = "UPDATE [Catalog] SET [RStatus] = 0,  BitBackupModule = 0, [Split] = 0, SplitCount = 0, GoogleDriveFileID = '', OneDriveFileID = '', CloudBackupLocation = ''";
                             if (set_Data(sQuery) > 0)
                                 Manager.WriteLog("RStatus column added sucessfully in Catalog.");
                             else
