@@ -50,7 +50,7 @@ namespace FenneFen
                         else if (sTableName == "LongPaths256")
 
                         {
-                            sQuery = "CREATE TABLE [dbo].[LongPaths256]([LPathID] [BIGINT] IDENTITY(1,1) NOT NULL,[SourceFolder] [nvarchar(MAX)] NULL,[SourceFile] [nvarchar(MAX)] NULL,[DestFolder] [nvarchar(MAX)] NULL,[DestFile] [nvarchar(MAX)] NULL,[SetNameID] [int] NULL,[Extension] [VARCHAR](10) NULL,PRIMARY KEY (LPathID)) ON [PRIMARY]";
+                            sQuery = "CREATE TABLE [dbo].[LongPaths256]([LPathID] [BIGINT] IDENTITY(1,1) NOT NULL,[SourceFolder] [nvarchar](MAX) NULL,[SourceFile] [nvarchar](MAX) NULL,[DestFolder] [nvarchar](MAX) NULL,[DestFile] [nvarchar](MAX) NULL,[SetNameID] [int] NULL,[Extension] [VARCHAR](10) NULL,PRIMARY KEY (LPathID)) ON [PRIMARY]";
                         }
                         else if (sTableName == "BBCatalog")
 
@@ -80,7 +80,7 @@ namespace FenneFen
                         else if (sTableName == "LongPaths256")
 
                         {
-                            sQuery = "CREATE TABLE [dbo].[LongPaths256]([LPathID] Autoincrement,[SourceFolder] Memo,[SourceFile] Memo,[DestFolder] Memo,[DestFile] Memo,[SetNameID] Number,[Extension] Text(10))";
+                            sQuery = "CREATE TABLE [LongPaths256]([LPathID] Autoincrement,[SourceFolder] Memo,[SourceFile] Memo,[DestFolder] Memo,[DestFile] Memo,[SetNameID] Number,[Extension] Text(10))";
                         }
                         else if (sTableName == "BBCatalog")
 
@@ -109,8 +109,8 @@ namespace FenneFen
         }
 
         /// <summary>
-        /// Probes CloudDrive. When the probe returns null it runs a CREATE, then re-reads
-        /// Split_Data. It adds RStatus to Split_Data only if the table that was read has at least
+        /// Probes CloudDrive. When the probe returns null it creates CloudDrive, then re-reads
+        /// it. It adds RStatus to Split_Data only if the table that was read has at least
         /// one row.
         /// </summary>
         private void check_CloudDrive_table()
@@ -127,15 +127,15 @@ namespace FenneFen
                     string sQuery = "";
                     if (DBConn.DB_Type == 1)
                     {
-                        sQuery = "CREATE TABLE [dbo].[Split_Data]([CloudID] [int] IDENTITY(1,1) NOT NULL,[CloudType] [int],[SplitName] nvarchar(255) NOT NULL,[SetID] [int],[AccessKey] nvarchar(255),[SecretKey] nvarchar(255),[BucketName] nvarchar(255),[Region] nvarchar(255),[VersionNo] nvarchar(15),[Status] [int],[CreatedDate] nvarchar(30),[UpdatedDate] nvarchar(30),PRIMARY KEY (SplitID)) ON [PRIMARY]";
+                        sQuery = "CREATE TABLE [dbo].[CloudDrive]([CloudID] [int] IDENTITY(1,1) NOT NULL,[CloudType] [int] NOT NULL,[SetID] [int] NOT NULL,[AccessKey] [VARCHAR](255) NOT NULL,[SecretKey] [VARCHAR](255) NULL,[BucketName] [VARCHAR](255) NULL,[Region] [VARCHAR](255) NULL,[RootFolder] [VARCHAR](255) NULL,[VersionNo] [VARCHAR](255) NULL,[Status] [int] NOT NULL,[CreatedDate] [datetime] NULL,[UpdatedDate] [datetime] NULL,PRIMARY KEY (CloudID)) ON [PRIMARY]";
                     }
                     else
                     {
-                        sQuery = "CREATE TABLE [dbo].[Split_Data]([CloudID] [AutoNumber],[CloudType] [Number],[SetID] [Number],[AccessKey] Text(255),[SecretKey] Text(255),[BucketName] Text(255),[Region] Text(255),[VersionNo] Text(15),[Status] [Number],[CreatedDate] Text(30),[UpdatedDate] Text(30),PRIMARY KEY (SplitID)) ON [PRIMARY]";
+                        sQuery = "CREATE TABLE [CloudDrive]([CloudID] Number,[CloudType] Number,[SetID] Number,[AccessKey] Text(255), [SecretKey] Text(255), [BucketName] Text(255), [Region] Text(255), [RootFolder] Text(255), [VersionNo] Text(255), [Status] Number)";
                     }
                     if (set_Data(sQuery) > 0)
                     {
-                        sQuery1 = "SELECT TOP 1 * FROM [Split_Data]";
+                        sQuery1 = "SELECT TOP 1 * FROM [CloudDrive]";
                         dTable = get_Data(sQuery1);
                     }
                 }
