@@ -41,10 +41,10 @@ namespace FenneFen
                     lblHaveDiskLocation.Text = getcultureText(langfile, "GarleVik", "RUI_lblHaveDiskLocation", "Have-A-Disk Location") + " :";
                     btnSearch.Text = getcultureText(langfile, "GarleVik", "RUI_btnSearch", "Search");
                     btnAdd.Text = getcultureText(langfile, "GarleVik", "RUI_btnAdd", "Clear");
-                    btnDelete.Text = getcultureText(langfile, "GarleVik", "RUI_btnRestore", "Start Restore");
+                    btnDelete.Text = getcultureText(langfile, "GarleVik", "RUI_btnDelete", "Start Delete");
                     lblFiles.Text = getcultureText(langfile, "GarleVik", "RUI_lblFiles", "Selected File(s)");
                     lblSize.Text = getcultureText(langfile, "GarleVik", "RUI_lblSize", "Selected Size");
-                    lblHeader.Text = getcultureText(langfile, "GarleVik", "RUI_lblHeader", "Restore Files");
+                    lblHeader.Text = getcultureText(langfile, "GarleVik", "RUI_lblDeleteHeader", "Delete Files");
                     btnPrevBatch.Text = getcultureText(langfile, "GarleVik", "RUI_btnPrevBatch", "Previous Batch");
                     btnNextBatch.Text = getcultureText(langfile, "GarleVik", "RUI_btnNextBatch", "Next Batch");
                 }
@@ -637,12 +637,12 @@ namespace FenneFen
 
                 //Changed to default true - On 07/5/2013
                 Filters.REVERSE_SPLIT = true;
-                // Only "true" is acted on, and it matches the default. Any other value, including
-                // "false", leaves the reverse split on.
+                // Reverse split stays on unless the value is exactly "false".
                 sTemp = GetIniFileString(Manager.BkupSetUp_INI_Path, "NGClient", "ReverseSplit", "True");
                 if (!string.IsNullOrEmpty(sTemp))
                 {
-                    if (sTemp.Trim().ToLower() == "true") Filters.REVERSE_SPLIT = true;
+                    if (sTemp.Trim().ToLower() == "false") Filters.REVERSE_SPLIT = false;
+                    else Filters.REVERSE_SPLIT = true;
                 }
                 Manager.WriteLog("ReverseSplit : " + Filters.REVERSE_SPLIT.ToString());
 
