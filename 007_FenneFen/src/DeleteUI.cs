@@ -203,8 +203,13 @@ namespace FenneFen
                         try { this.Close(); } catch { }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Manager.WriteLog("Excp(Load-Auth) - " + ex.Message.ToString(), 0);
+                    try { Environment.Exit(1); } catch { }
+                    try { Application.ExitThread(); } catch { }
+                    try { Application.Exit(); } catch { }
+                    try { this.Close(); } catch { }
                 }
 
                 EnableControls(false);
