@@ -81,7 +81,7 @@ namespace FenneFen
                 {
                     if (sReply.StartsWith("\r"))
                     {
-                        strCode = sReply.Substring(3, 3);
+                        strCode = sReply.Substring(2, 3);
                     }
                     else
                     {
@@ -391,6 +391,8 @@ namespace FenneFen
                 {
                     Manager.WriteLog("StartDelete()... => " + deleteQueue.Count);
                     iPhase = 1;
+                    if (ftp.Connected == false)
+                        ftp = ReconnectFTP(ftp);
                     if ((ftp.Connected == true))
                     {
                         while (!deleteQueue.IsEmpty)
