@@ -117,7 +117,7 @@ namespace FenneFen {
             swTxt.Close();
 
             // With backup equal to 1, the old file becomes path_bak, replacing any earlier backup.
-            // Without it, the final Move throws because path still exists.
+            // Without it, the old file is deleted before the final Move.
             if (backup == 1)
             {
                 if (System.IO.File.Exists(this.path + "_bak")) 
@@ -126,6 +126,10 @@ namespace FenneFen {
                     System.IO.File.Delete(this.path + "_bak"); 
                 }
                 System.IO.File.Move(this.path, this.path + "_bak");
+            }
+            else
+            {
+                System.IO.File.Delete(this.path);
             }
 
             System.IO.File.Move(pathTxt, this.path);
