@@ -6,6 +6,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Security.Cryptography;
+using System.Globalization;
 
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
@@ -1244,9 +1245,9 @@ namespace FenneFen
                     int pos = sIn.LastIndexOf('.');
                     if (pos >= 0)
                     {
-                        sOut = sIn.Substring(pos - 8, 2) + sIn.Substring(pos - 6, 2) + sIn.Substring(pos - 12, 4);
-                        sOutTime = sIn.Substring(pos - 4, 2) + sIn.Substring(pos - 2, 2);
-                        dtOut = Convert.ToDateTime(sOut + " " + sOutTime);
+                        sOut = sIn.Substring(pos - 8, 2) + "/" + sIn.Substring(pos - 6, 2) + "/" + sIn.Substring(pos - 12, 4);
+                        sOutTime = sIn.Substring(pos - 4, 2) + ":" + sIn.Substring(pos - 2, 2);
+                        dtOut = Convert.ToDateTime(sOut + " " + sOutTime, CultureInfo.InvariantCulture);
                     }
                 }
             }
