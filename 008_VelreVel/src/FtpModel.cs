@@ -282,14 +282,18 @@ namespace VelreVel
                 string remotePath = parameters[0].ToString();
                 string localPath = parameters[1].ToString();
                 
-                // The worker opens its own connection and closes it after the transfer, so each
-                // Get or Put session is self-contained.
-                this.Connect();
+                // The worker opens its own connection and closes it after the transfer when the
+                // client is not already connected; an existing connection is reused and kept open.
+                bool ownsConnection = !ftp.Connected;
+                if (ownsConnection)
+                    this.Connect();
                 ftp.Get(remotePath, localPath, Synchronize.Off);
-                this.ftp.Close();
+                if (ownsConnection)
+                    this.ftp.Close();
             }
-            catch (Exception )
+            catch (Exception ex)
             {
+                WriteLogFile("Error in executeGetSessionWorker(). Err : " + ex.Message, 0, DEBUG_LOG);
             }
         }
 
