@@ -248,15 +248,19 @@ namespace VelreVel
                         FtpTransfer currentOperation;
                         if (transferQueue.TryDequeue(out currentOperation))
                         {
+                            iRetryCount = 0;
+                            string sRemoteName = currentOperation.SubFolder == "" ? currentOperation.RemotePath : currentOperation.SubFolder + "/" + currentOperation.RemotePath;
                             #region CreateDirectory
                             if (currentOperation.SubFolder != "")
                             {
-                                if (!lstSubDir.Contains(currentOperation.SubFolder))
+                                lock (lstSubDir)
                                 {
-                                    // Not awaited, so the upload below can run before the
-                                    // directory exists; lstSubDir is shared by all sessions
-                                    // without a lock.
-                                    CreateDirectoryAsync(ftp, remotePath + currentOperation.SubFolder);
+                                    if (!lstSubDir.Contains(remotePath + currentOperation.SubFolder))
+                                    {
+                                        // Waits for the directory before the upload below;
+                                        // lstSubDir is shared by all sessions under this lock.
+                                        CreateDirectoryAsync(ftp, remotePath + currentOperation.SubFolder).Wait();
+                                    }
                                 }
                             }
                             #endregion
@@ -291,7 +295,7 @@ namespace VelreVel
                                     // Compares the local file size with the remote size, and
                                     // uploads again while they differ.
                                     lngFileTransferedSize = new FileInfo(currentOperation.LocalPath.ToString()).Length;
-                                    lngOriginalFileSize = ftp.GetSize(currentOperation.RemotePath);
+                                    lngOriginalFileSize = ftp.GetSize(sRemoteName);
                                     if (lngOriginalFileSize == lngFileTransferedSize)
                                     {
                                         break;
@@ -301,12 +305,11 @@ namespace VelreVel
                                     if (lngOriginalFileSize > lngFileTransferedSize)
                                     {
                                         //Have to remove file if origfilesize more than file transfered..
-                                        ftp.Delete(currentOperation.RemotePath + "/" +  currentOperation.LocalPath);
+                                        ftp.Delete(sRemoteName);
                                         
                                         iRetryCount++;
-                                        // iRetryCount is shared by all files handled by this
-                                        // session, so after three retries in total, later
-                                        // mismatches are no longer retried.
+                                        // iRetryCount is reset for each file, so each file
+                                        // gets at most three retries.
                                         bPutAgain = iRetryCount < 4;
                                         break;
                                     }
@@ -323,14 +326,14 @@ namespace VelreVel
                                             ftp.SetType(FileType.Image);
 
                                             // Get size of remote file from the server
-                                            long fileSize = ftp.GetSize(currentOperation.RemotePath);
+                                            long fileSize = ftp.GetSize(sRemoteName);
 
                                             // Open the local file, move to current size and
                                             // upload the remaining data
                                             using (FileStream fs = File.OpenRead(currentOperation.LocalPath))
                                             {
                                                 fs.Position = fileSize;
-                                                ftp.Put(fs, currentOperation.RemotePath, fileSize, StoreType.Store);
+                                                ftp.Put(fs, sRemoteName, fileSize, StoreType.Store);
                                             }
                                         }
                                         else
