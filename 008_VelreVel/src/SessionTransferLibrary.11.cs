@@ -182,7 +182,7 @@ namespace VelreVel
                             Int32 intPort;
 							try
 							{
-								intPort = Convert.ToInt32(ServerPort);
+								intPort = Convert.ToInt32(strPort);
 							}
 							catch
 							{
@@ -347,6 +347,10 @@ namespace VelreVel
 				}
                 try
                 {
+                    ftpClnt.Progress -= new EventHandler<ProgressEventArgs>(ftp_Progress);
+                    ftpClnt.Error -= new EventHandler<ErrorEventArgs>(ftp_Error);
+                    ftpClnt.Connection.StateChanged -= new System.EventHandler(ftp_Connection_StateChanged);
+                    ftpClnt.Connection.Log -= new System.EventHandler<DataEventArgs>(ftp_ControlConnection_Log);
                     ftpClnt.Progress += new EventHandler<ProgressEventArgs>(ftp_Progress);
                     ftpClnt.Error += new EventHandler<ErrorEventArgs>(ftp_Error);
                     ftpClnt.Connection.StateChanged += new System.EventHandler(ftp_Connection_StateChanged);
@@ -646,7 +650,10 @@ namespace VelreVel
                                     }
                                     catch (Exception ex) { }
 
-                                    lngEncrypKey = Convert.ToInt32(orgEncrypKeTemp);
+                                    if (bWKey)
+                                    {
+                                        lngEncrypKey = Convert.ToInt32(orgEncrypKeTemp);
+                                    }
                                     if (strNpLog == "True" || strNpLog == "Trans")
                                     {
                                         WriteLogFile("ConnectToServer(). --> orgEncrypKey : " + lngEncrypKey.ToString(), 0, 1);
@@ -707,7 +714,7 @@ namespace VelreVel
                                         }
                                         catch (Exception ex) { }
 
-                                        lngEncrypKey = Convert.ToInt32(orgEncrypKeTemp);
+                                        lngEncrypKey = bWKey ? Convert.ToInt32(orgEncrypKeTemp) : lngPosKey / 13;
                                         strlogin = LibObj.stringEncrypt(strlogin, Convert.ToString(lngEncrypKey));
                                         if (bWKey)
                                         {
