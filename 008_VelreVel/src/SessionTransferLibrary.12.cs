@@ -425,7 +425,7 @@ namespace VelreVel
 
         /// <summary>
         /// Returns the three-character reply code, or null when the reply is null. A reply starting
-        /// with "\r" is read from index 3, which skips the leading line break. A reply too short
+        /// with "\r" is read from index 2, which skips the leading line break. A reply too short
         /// for the substring throws, and that exception is caught, so the result is null.
         /// </summary>
         private string getFtpCode(string sReply)
@@ -443,7 +443,7 @@ namespace VelreVel
                 {
                     if (sReply.StartsWith("\r"))
                     {
-                        strCode = sReply.Substring(3, 3);
+                        strCode = sReply.Substring(2, 3);
                     }
                     else
                     {
@@ -487,7 +487,7 @@ namespace VelreVel
                 ftpStatus = GetFTPReply(ex.Message.ToString());
                 WriteLogFile("Excp(SendCommandToServer()). Reply: " + ftpStatus + ", Ex : " + ex.Message, 0);
             }
-            return rspResponse.ToString();
+            return rspResponse == null ? null : rspResponse.ToString();
         }
 
         private bool DoCheckRestart()
