@@ -247,6 +247,7 @@ namespace VelreVel
                 {
                     if (strNpLog == "True" || strNpLog == "Trans")
                         WriteLogFile("Calling RetryIntegrityFailedFileswithOldClient(). Step 8", 0, 1, 0, "");
+                    if (BackupProgressStatus == "Cancel") return false;
                 }
 
                 if (ConnectHSFTP())
@@ -256,6 +257,7 @@ namespace VelreVel
 
                 long FTPLenVf = 0;
                 FTPLenVf = VerifyServer(AppendFS(sFTPDirectory, sSubFolder) + sDestFileName, lngTraPrepSize);
+                blnRetryIntegrityFailedFileswithOldClient = (FTPLenVf == lngTraPrepSize);
 
             }
             catch (Exception exRetryIntegrityFailed)
@@ -266,6 +268,7 @@ namespace VelreVel
                 {
                     return false;
                 }
+                return false;
             }
 
             return blnRetryIntegrityFailedFileswithOldClient;
