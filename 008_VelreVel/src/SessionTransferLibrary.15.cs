@@ -89,28 +89,28 @@ namespace VelreVel
                         // [ID]".
                         sql = @"SELECT TOP " + NoofFiles.ToString() + " * " +
                                 "FROM " + SQLAllTableName + " " +
-                                "WHERE [IsScan] = 1 AND [IsPrep] = 1 AND SetNameID = " + SetID + " " +
+                                "WHERE [IsScan] = 1 AND [IsPrep] = 1 AND ProcessStage In('2', '4') AND SetNameID = " + SetID + " " +
                                 "ORDER BY [ID]";
                     }
                     else if (strTransferQueueSort.ToLower() == "asc")
                     {
                         sql = @"SELECT TOP " + NoofFiles.ToString() + " * " +
                                 "FROM " + SQLAllTableName + " " +
-                                "WHERE [IsScan] = 1 AND [IsPrep] = 1 AND SetNameID = " + SetID + " " +
+                                "WHERE [IsScan] = 1 AND [IsPrep] = 1 AND ProcessStage In('2', '4') AND SetNameID = " + SetID + " " +
                                 "ORDER BY [PrepSize]";
                     }
                     else if (strTransferQueueSort.ToLower() == "desc")
                     {
                         sql = @"SELECT TOP " + NoofFiles.ToString() + " * " +
                                 "FROM " + SQLAllTableName + " " +
-                                "WHERE [IsScan] = 1 AND [IsPrep] = 1 AND SetNameID = " + SetID + " " +
+                                "WHERE [IsScan] = 1 AND [IsPrep] = 1 AND ProcessStage In('2', '4') AND SetNameID = " + SetID + " " +
                                 "ORDER BY [PrepSize] DESC";
                     }
                     else
                     {
                         sql = @"SELECT TOP " + NoofFiles.ToString() + " * " +
                                 "FROM " + SQLAllTableName + " " +
-                                "WHERE [IsScan] = 1 AND [IsPrep] = 1 AND SetNameID = " + SetID + " " +
+                                "WHERE [IsScan] = 1 AND [IsPrep] = 1 AND ProcessStage In('2', '4') AND SetNameID = " + SetID + " " +
                                 "ORDER BY [ID]";
                     }
 
