@@ -98,6 +98,7 @@ namespace VelreVel
                                     {
                                         conn.Close();
                                         conn.Dispose();
+                                        conn.ConnectionString = sConnString;
                                     }
                                     catch (Exception ex)
                                     {
@@ -282,6 +283,7 @@ namespace VelreVel
                                     {
                                         conn.Close();
                                         conn.Dispose();
+                                        conn.ConnectionString = sConnString;
                                     }
                                     catch (Exception ex)
                                     {
@@ -333,7 +335,7 @@ namespace VelreVel
                             conn.Open();
                         }
                         catch
-                        { }
+                        { throw; }
                         // The below While loop is to retry the execution if the database is currently locked by an different user.
 
                         while (true)
