@@ -296,7 +296,7 @@ namespace VelreVel
                                         BBOrigName = "";
                                         // A DBNull BBCatID counts as 0, so SelectFromBBCatalog
                                         // runs only for positive ids.
-                                        BBCatID = Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]));
+                                        BBCatID = string.IsNullOrEmpty(objDTtransfer.Rows[count]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]);
                                         if (BBCatID > 0)
                                         {
                                             SelectFromBBCatalog(BBCatID, sTransConnString);
