@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
@@ -123,7 +124,7 @@ namespace VelreVel
                 DataView view = new DataView(objDTtransfer);
                 // The filter value doubles any single quote because DataView.RowFilter takes a
                 // string literal. A store name like O'Neil becomes 'O''Neil' in the expression.
-                view.RowFilter = "StoreName = '" + Convert.ToString(objDTtransfer.Rows[0]["StoreName"]).Replace("'", "''") + "'";
+                view.RowFilter = "StoreName = '" + Convert.ToString(sStoreName).Replace("'", "''") + "'";
                 // ToTable copies the rows. Writes to dt after this point do not reach
                 // objDTtransfer.
                 dt = view.ToTable();
@@ -233,7 +234,7 @@ namespace VelreVel
                                 // round trip drops fractional seconds, so 12:03:07.845 is stored
                                 // as 12:03:07.
                                 if (string.IsNullOrEmpty(dt.Rows[count]["DateStamp"].ToString()))
-                                    cmd.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt")));
+                                    cmd.Parameters.AddWithValue("@_DateStamp", DateTime.ParseExact(System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), "MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
                                 else
                                     cmd.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(dt.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
 
@@ -599,9 +600,8 @@ namespace VelreVel
                                 TotalChunckTransferCount = 0;
                                 BBOrigName = "";
             
-                                // A DBNull BBCatID counts as 0, which skips all block-backup work.
-                                // An empty string that is not DBNull makes ToInt64 throw here.
-                                BBCatID = Convert.ToInt64(dt.Rows[count]["BBCatID"] == DBNull.Value ? 0 : (Convert.ToInt64(dt.Rows[count]["BBCatID"])));
+                                // A DBNull or empty BBCatID counts as 0, which skips all block-backup work.
+                                BBCatID = string.IsNullOrEmpty(dt.Rows[count]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(dt.Rows[count]["BBCatID"]);
 
                                 if (BBCatID > 0)
                                 {
@@ -1130,7 +1130,7 @@ namespace VelreVel
                                     TotalChunckCount = 0;
                                     TotalChunckTransferCount = 0;
                                     BBOrigName = "";
-                                    BBCatID = Convert.ToInt64(dt.Rows[count]["BBCatID"] == DBNull.Value ? 0 : (Convert.ToInt64(dt.Rows[count]["BBCatID"])));
+                                    BBCatID = string.IsNullOrEmpty(dt.Rows[count]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(dt.Rows[count]["BBCatID"]);
 
                                     if (BBCatID > 0)
                                     {
