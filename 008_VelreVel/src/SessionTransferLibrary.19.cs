@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Net.Sockets;
 using Dart.PowerTCP.Ftp;
@@ -106,7 +107,7 @@ namespace VelreVel
                                 // parse uses the current culture, so a DateStamp the culture
                                 // cannot read throws and no row is written.
                                 if (String.IsNullOrEmpty(objDTtransfer.Rows[count]["DateStamp"].ToString()))
-                                    cmdSP.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt")));
+                                    cmdSP.Parameters.AddWithValue("@_DateStamp", DateTime.ParseExact(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), "MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
                                 else
                                     cmdSP.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(objDTtransfer.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
 
@@ -458,9 +459,9 @@ namespace VelreVel
                                 TotalChunckCount = 0;
                                 TotalChunckTransferCount = 0;
                                 BBOrigName = "";
-                                // A DBNull BBCatID counts as 0, which skips all chunk bookkeeping
-                                // for the row.
-                                BBCatID = Convert.ToInt64((objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value) ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]));
+                                // A DBNull or empty BBCatID counts as 0, which skips all chunk
+                                // bookkeeping for the row.
+                                BBCatID = string.IsNullOrEmpty(objDTtransfer.Rows[count]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]);
                                 if (BBCatID > 0)
                                 {
                                     SelectFromBBCatalog(BBCatID, sTransConnectionString);
@@ -931,7 +932,7 @@ namespace VelreVel
                                     BBOrigName = "";
                                     // The counters are reset and reloaded as in the procedure
                                     // path, before the insert is executed.
-                                    BBCatID = Convert.ToInt64((objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value) ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]));
+                                    BBCatID = string.IsNullOrEmpty(objDTtransfer.Rows[count]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]);
                                     if (BBCatID > 0)
                                     {
                                         SelectFromBBCatalog(BBCatID, sTransConnectionString);
@@ -940,11 +941,14 @@ namespace VelreVel
                                     lock (this)
                                     {
                                         cmd.CommandTimeout = intCommandTimeOut;
-                                        // With bSplit, ExecuteScalar is used and iQry_Result stays
-                                        // 0, so the chunk bookkeeping below is skipped for split
-                                        // rows in this path.
+                                        // With bSplit, ExecuteScalar is used and a completed insert
+                                        // sets iQry_Result to 1, so the chunk bookkeeping below
+                                        // also runs for split rows in this path.
                                         if (bSplit)
+                                        {
                                             catIDsp = Convert.ToInt64(cmd.ExecuteScalar());
+                                            iQry_Result = 1;
+                                        }
                                         else
                                             iQry_Result = cmd.ExecuteNonQuery();
 
