@@ -77,6 +77,7 @@ namespace VelreVel
             int intPatchCount = 0;
             int intPatchStatus = 0;
             string sLastBaseName = "";
+            bool bOwnSessionFlag = false;
 
             if (FTPQueueLimit > 0)
             {
@@ -298,8 +299,8 @@ namespace VelreVel
                         }
 
                         // Patch columns are read only for bit-level backup with the SQL temp
-                        // database. Each read is wrapped on its own, so a missing column leaves
-                        // the previous row's value in place.
+                        // database. Each read is wrapped on its own, so a missing or unreadable
+                        // column falls back to an empty or zero value.
                         if (ST_BitBackup)
                         {
                             if (IsSQLTempDatabase)
@@ -310,7 +311,7 @@ namespace VelreVel
                                 }
                                 catch
                                 {
-
+                                    sBasePatchName = "";
                                 }
                                 try
                                 {
@@ -318,7 +319,7 @@ namespace VelreVel
                                 }
                                 catch
                                 {
-
+                                    intPatchCount = 0;
                                 }
                                 try
                                 {
@@ -326,7 +327,7 @@ namespace VelreVel
                                 }
                                 catch
                                 {
-
+                                    intPatchStatus = 0;
                                 }
                                 try
                                 {
@@ -334,7 +335,7 @@ namespace VelreVel
                                 }
                                 catch
                                 {
-
+                                    sLastBaseName = "";
                                 }
                             }
                         }
@@ -445,11 +446,12 @@ namespace VelreVel
                     if (objDTtransfer != null && objDTtransfer.Rows.Count > 0)
                     {
                         // This flag keeps a second overlapping call from starting another set of
-                        // sessions. It is cleared only after the upload wait below, or it stays
-                        // set if an exception skips the reset.
+                        // sessions. It is cleared after the upload wait below, or by the exception
+                        // handler when this call set it.
                         if (!bSessionTransferinProgress)
                         {
                             bSessionTransferinProgress = true;
+                            bOwnSessionFlag = true;
 
                             //Sessions to be run simultaneously
                             int maxSession = NumberOfConcurrentSessions;
@@ -688,6 +690,7 @@ namespace VelreVel
                 WriteLogFile("DoTransfers(). --> Trans. ConnStr : " + MaskConnStrPassword(sTransConnStr), 0, 1, 0, "");
                 ST_TransferStatus = "Error";
                 sTransferProgress = string.Empty;
+                if (bOwnSessionFlag) bSessionTransferinProgress = false;
 
                 try
                 {
