@@ -840,7 +840,8 @@ namespace VelreVel
                                      catch (Exception)
                                      {
                                      }
-                                     orgEncrypKey = Convert.ToInt32(strKey);
+                                     if (bWKey)
+                                         orgEncrypKey = Convert.ToInt32(strKey);
 
                                      if (strNpLog == "True" || strNpLog == "Trans")
                                      {
@@ -908,7 +909,7 @@ namespace VelreVel
                                          catch (Exception)
                                          {
                                          }
-                                         orgEncrypKey = Convert.ToInt32(strKey);
+                                         orgEncrypKey = bWKey ? Convert.ToInt32(strKey) : encrypKey / 13;
                                          sUser = LibObj.stringEncrypt(sUser, Convert.ToString(orgEncrypKey));
                                          if (bWKey)
                                          {
