@@ -609,8 +609,8 @@ namespace VelreVel
         /// Resume attempt: waits FTPFileRetryAfter seconds, reads the current remote size and
         /// appends the rest of the local file from that offset. It sets the retry settings
         /// (intIntegrityMaxRetry, mlngFTPFileRetry, FTPFileRetryAfter) to 1 on every call,
-        /// overwriting any configured values. Returns false only if the exception path ends with
-        /// lngTryCount at or above FTPFileRetry, or if the backup was cancelled.
+        /// overwriting any configured values. Returns false if the attempt throws, if the
+        /// reconnect fails, or if the backup was cancelled.
         /// </summary>
         private bool Session_RetryTransferFiletoServer_Old(Dart.Ftp.Ftp ftp, string sFile, string sSubFolder, string sDestFileName, int Throttle, int Timeout, string sOrgFilename)        {
             long lngTryCount = 0;
@@ -758,8 +758,8 @@ namespace VelreVel
                         WriteLogFile("Session_RetryTransferFiletoServer(). --> Trying to reconnect ftp.", 0, 1, 0, "");
                     }
                     // After a reconnect, the same size-and-append sequence runs as on the
-                    // connected path. If the reconnect fails, that is only logged, and bFileSent
-                    // stays true.
+                    // connected path. If the reconnect fails, that is logged, and bFileSent
+                    // is set to false.
                     if (Session_ConnectHSFTP(ftp, "Session_RetryTransferFiletoServer"))
                     {
                         try
@@ -816,6 +816,7 @@ namespace VelreVel
                     {
                         WriteLogFile("Session_RetryTransferFiletoServer(). --> Re-try failed.", 0, 1, 0, "");
                         WriteLogFile("Session_RetryTransferFiletoServer(). File : " + sFile.ToString(), 0, 1, 0, "");
+                        bFileSent = false;
                     }
                 }
             }
@@ -828,8 +829,9 @@ namespace VelreVel
                     return false;
                 }
 
-                // Below the FTPFileRetry limit, bFileSent stays true even though this attempt
-                // threw. Only at or above the limit is false returned.
+                // A failed attempt always reports false. Below the FTPFileRetry limit, only the
+                // per-message handling runs.
+                bFileSent = false;
                 if (lngTryCount < FTPFileRetry)
                 {
                     if (ex.Message.ToString().Contains("150 Opening Binary mode data connection"))
