@@ -1305,6 +1305,7 @@ namespace VelreVel
                                                                 WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1, 0, "");
                                                             }
                                                         }
+                                                        break;
                                                     }
 
                                                     Int64 intSedChk = 0;
@@ -1384,7 +1385,7 @@ namespace VelreVel
 
                                                                     var rows = objDTpatch.AsEnumerable().Where(myRow => myRow.Field<string>("FileName") == sFilePathforBitBackup);
 
-                                                                    if (rows != null)
+                                                                    if (rows != null && rows.Any())
                                                                     {
                                                                         DataTable myNewTable = rows.CopyToDataTable();
                                                                         if (myNewTable != null && myNewTable.Rows.Count > 0)
@@ -1528,7 +1529,7 @@ namespace VelreVel
                                                                     {
                                                                         var rows = objDTpatch.AsEnumerable().Where(myRow => myRow.Field<string>("FileName") == sFilePathforBitBackup);
 
-                                                                        if (rows != null)
+                                                                        if (rows != null && rows.Any())
                                                                         {
                                                                             DataTable myNewTable = rows.CopyToDataTable();
                                                                             if (myNewTable != null && myNewTable.Rows.Count > 0)
@@ -2228,7 +2229,7 @@ namespace VelreVel
 
                                                         var rows = objDTpatch.AsEnumerable().Where(myRow => myRow.Field<string>("FileName") == sFilePathforBitBackup);
 
-                                                        if (rows != null)
+                                                        if (rows != null && rows.Any())
                                                         {
                                                             DataTable myNewTable = rows.CopyToDataTable();
                                                             if (myNewTable != null && myNewTable.Rows.Count > 0)
@@ -2345,7 +2346,7 @@ namespace VelreVel
                                                         {
                                                             var rows = objDTpatch.AsEnumerable().Where(myRow => myRow.Field<string>("FileName") == sFilePathforBitBackup);
 
-                                                            if (rows != null)
+                                                            if (rows != null && rows.Any())
                                                             {
                                                                 DataTable myNewTable = rows.CopyToDataTable();
                                                                 if (myNewTable != null && myNewTable.Rows.Count > 0)
