@@ -140,6 +140,23 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void PostgreSqlRestore_EndsWhenTheClientWritesMoreThanAPipeHolds()
+        {
+            // a database of 1500 tables: pg_restore --verbose writes some 150 KB to stderr while it loads them
+            string port = servers.Env["PGPORT"], pg = $"PGPASSWORD=rbtest '{servers.Env["PGBIN"]}/psql' -h 127.0.0.1 -p {port} -U postgres -v ON_ERROR_STOP=1 -Atq";
+            string dump = Path.Combine(work, "rbpg_many.pgsql");
+            DbServers.Sh($"{pg} -d postgres -c 'CREATE DATABASE rbpg_manysrc' && {pg} -d rbpg_manysrc -c \"DO \\$\\$ BEGIN FOR i IN 1..1500 LOOP EXECUTE format('CREATE TABLE t%s(id int)', i); END LOOP; END \\$\\$\"" +
+                         $" && PGPASSWORD=rbtest '{servers.Env["PGBIN"]}/pg_dump' -h 127.0.0.1 -p {port} -U postgres -Ft -f '{dump}' rbpg_manysrc", 300);
+
+            bool restored = false;
+            var run = new System.Threading.Thread(() => restored = Restore("PostgreSQL", dump, port, "postgres", "rbtest")) { IsBackground = true };
+            run.Start();
+            Assert.True(run.Join(TimeSpan.FromMinutes(5)), "the restore still waits for pg_restore");
+            Assert.True(restored, File.ReadAllText(Manager.LogFile));
+            Assert.Equal("1500", DbServers.Sh($"{pg} -d rbpg_many -c \"SELECT count(*) FROM pg_tables WHERE schemaname = 'public'\"").Trim());
+        }
+
+        [Fact]
         public void MySqlRestore_LoadsTheDumpIntoADatabaseOfItsName()
         {
             string port = servers.Env["MYPORT"], my = $"mariadb --no-defaults -h 127.0.0.1 -P {port} -u rbtest -prbtest -N";
@@ -215,6 +232,32 @@ namespace Tests.GarleVik
             Assert.True(log.Contains("Exchange 2010 detected") && log.Contains(@"strUser : corp.local\admin"), log);
             Assert.True(log.Contains("Error connecting to Exchange 2010: "), log);
             Assert.Contains("System.Management.Automation", log); // Windows PowerShell, which opens the runspace, is not here
+        }
+
+        [Fact]
+        public void ExchangeRestore_ToARedirectFolder_MovesThePst_AndFailsWhereItCannot()
+        {
+            // a redirect folder: the unpacked mailbox is moved there as a PST; a second restore finds the first one's PST in its way
+            string folder = Path.Combine(work, "pst"), unpacked = Path.Combine(work, "Bob.rbexag"), pst = Path.Combine(folder, "Bob.pst");
+            var item = new RestoreList { Plugin = "Exchange Server", File = "Bob", OrigName = @"C:\Temp\Exchange Server\MailBoxes\Bob.rbexag", DCMP_DEST = unpacked };
+            Filters.EXCH_REDIRECT_LOCATION = folder;
+            Counters.ExchRestoreCount = 1;
+            try
+            {
+                File.WriteAllText(unpacked, "first");
+                Assert.False(Restore(new Set_Names { SetID = 81 }, item, "ExchangeRestore", 7L)); // false: restored
+                Assert.Equal("first", File.ReadAllText(pst));
+
+                File.WriteAllText(unpacked, "second");
+                item.EXCH_STAGE = 0;
+                Assert.True(Restore(new Set_Names { SetID = 81 }, item, "ExchangeRestore", 7L)); // true: the move failed
+                Assert.Equal("first", File.ReadAllText(pst));
+            }
+            finally
+            {
+                Filters.EXCH_REDIRECT_LOCATION = "";
+                Counters.ExchRestoreCount = 0;
+            }
         }
 
         [Fact]

@@ -375,6 +375,21 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void EmptyFileThatCannotBeMade_FailsAndTheNextFileIsStillRestored()
+        {
+            StartServer();
+            var (data, prep) = Prepare(ServerRoot, "set10", "n.txt.rbx", 10000);
+            Directory.CreateDirectory(Out);
+            File.WriteAllText(Path.Combine(Out, "empty"), "");      // a file stands where the empty file's folder would go
+            using (var form = new RestoreProgress())
+            {
+                var list = Restore(form, Rows((1001, "set10", "z.txt.rbx", @"C:\empty\z.txt", 0, 0, "1000"), (1002, "set10", "n.txt.rbx", @"C:\data\n.txt", data.Length, prep, "1000")));
+                Assert.True(list[0].DOWNLOAD_FAILED);
+                Assert.Equal(data, Placed("n.txt"));        // the failed empty file does not hold up the downloads
+            }
+        }
+
+        [Fact]
         public void WrongKeyAndMissingFile_FailTheirItems()
         {
             StartServer();
