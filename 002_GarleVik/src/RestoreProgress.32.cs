@@ -360,9 +360,8 @@ namespace GarleVik
                                     bDecryptStatus = cCrypto3.DecryptFile(ref snBlockCipher, ref sEFilename, ref sDFilename, ref bDummy, ref sHKEY_VALUE, ref bDummy);
                                     Manager.WriteLog("bDecryptStatus(2) : " + bDecryptStatus.ToString());
 
-                                    // The flag is set whether or not the stored-key attempt
-                                    // worked.
-                                    if (bBase) item.bsInvalidDecryptionPasswordException = true; else item.InvalidDecryptionPasswordException = true;
+                                    // The flag is set only when the stored-key attempt worked.
+                                    if (!bDecryptStatus) { if (bBase) item.bsInvalidDecryptionPasswordException = true; else item.InvalidDecryptionPasswordException = true; }
                                 }
                                 if (bDecryptStatus)
                                 {
