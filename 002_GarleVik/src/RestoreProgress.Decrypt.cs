@@ -350,7 +350,7 @@ namespace GarleVik {
                         #region Decrypt with User Registered Key
 
                         if (item.InvalidDecryptionPasswordException || item.bsInvalidDecryptionPasswordException) {
-                            var sNewKey_N_ = item.HKEY_VALUE;
+                            var sNewKey_N_ = sNewKey;
                             Manager.WriteLog("sNewKey(N) - " + (string.IsNullOrEmpty(sNewKey_N_) ? "<empty>" : "<hidden>"), 4);
                             cCryptoSys tc = new cCryptoSys();
                             success = tc.DecryptFile(ref iEncMethod_N, ref sSource_N, ref sDestination_N,
@@ -374,7 +374,7 @@ namespace GarleVik {
                         // false is treated as success, so each further key is tried only while the
                         // result is still true.
                         if (success) {
-                            sNewKey_N = item.HKEY_VALUE;
+                            sNewKey_N = sNewKey;
 
                             Manager.WriteLog("sNewKey(N) - " + (string.IsNullOrEmpty(sNewKey_N) ? "<empty>" : "<hidden>"), 4);
                             cCryptoSys c_ = new cCryptoSys();
