@@ -297,9 +297,9 @@ namespace GarleVik
                                                 Manager.WriteLog("sNewKey(N) - ****", 3);
                                                 bDecryptStatus = oCrypto.DecryptFile(ref iMethod, ref sSourceFile, ref sDestFile, ref bRemoveExt, ref sNewKey, ref bRemoveExt);
                                                 Manager.WriteLog("bDecryptStatus(3) : " + bDecryptStatus);
-                                                if (bBase)
+                                                if (!bDecryptStatus && bBase)
                                                     rItem.bsInvalidDecryptionPasswordException = true;
-                                                else
+                                                else if (!bDecryptStatus)
                                                     rItem.InvalidDecryptionPasswordException = true;
                                             }
 
