@@ -406,11 +406,12 @@ namespace GarleVik
 							// Destinations longer than 238 characters are extracted under
 							// TempPath\LongPaths using StoreName. item.DestPathTooLong records
 							// this for later handling.
-							if (item.DCMP_DEST.Length > 238)
+							string sLongDest = bBase ? item.bsDCMP_DEST : item.DCMP_DEST;
+							if (sLongDest.Length > 238)
 							{
-								Manager.WriteLog(sLogPrefix + "Path exceeds 238 characters - " + item.DCMP_DEST);
+								Manager.WriteLog(sLogPrefix + "Path exceeds 238 characters - " + sLongDest);
 								SDestPathTemp = AppendBS(Preferences.TempPath) + "LongPaths";
-								skDestPath = item.StoreName;
+								skDestPath = bBase ? item.bsStoreName : item.StoreName;
 								item.DestPathTooLong = true;
 
 								Manager.WriteLog(sLogPrefix + "NewPath - " + SDestPathTemp);
@@ -418,8 +419,8 @@ namespace GarleVik
 							else if (item.LPathID > 0)
 							{
 								SDestPathTemp = AppendBS(Preferences.TempPath) + "LongPaths";
-								skDestPath = item.StoreName;
-								Manager.WriteLog(sLogPrefix + "LP-sDestPath - " + item.DCMP_DEST);
+								skDestPath = bBase ? item.bsStoreName : item.StoreName;
+								Manager.WriteLog(sLogPrefix + "LP-sDestPath - " + sLongDest);
 								Manager.WriteLog(sLogPrefix + "LP-Filename - " + skDestPath);
 							}
 
