@@ -129,9 +129,18 @@ namespace GarleVik
 
 						if (File.Exists(sDestinationFileName))
 						{
-							item.DECOMPESS_FAILED = false;
-							item.DCMP_STATUS = 2;
-							item.Stage = 6;
+							if (bBase)
+							{
+								item.bsDECOMPESS_FAILED = false;
+								item.bsDCMP_STATUS = 2;
+								item.bsStage = 6;
+							}
+							else
+							{
+								item.DECOMPESS_FAILED = false;
+								item.DCMP_STATUS = 2;
+								item.Stage = 6;
+							}
 						}
 
 						fCreated = true;
