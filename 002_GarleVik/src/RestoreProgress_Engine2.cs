@@ -626,10 +626,9 @@ namespace GarleVik
                                                     }
 
                                                     // A non-empty server status is taken as not ready.
-                                                    // The loop waits 500 ms and reconnects, and it has
-                                                    // no upper bound, so it only exits once the status
-                                                    // is cleared.
-                                                    while (!string.IsNullOrEmpty(objTransfer.ST_ServerStatus))
+                                                    // It waits 500 ms and reconnects once; the check
+                                                    // below then decides on the connection.
+                                                    if (!string.IsNullOrEmpty(objTransfer.ST_ServerStatus))
                                                     {
                                                         Do_While_Delay(500);
                                                         Manager.WriteLog("ST_ServerStatus - " + objTransfer.ST_ServerStatus, 0);
