@@ -354,6 +354,26 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void UnreadableCatalog_IsReadThreeMoreTimes_ThenTheLoadEnds()
+        {
+            Manager.LogFile = Path.Combine(Folder, "CatalogLog.log");
+            File.Delete(Manager.LogFile);
+            Counters.MDB_RETRY = 0;
+            Counters.RETRY_FAILED_ROUTINE = false;
+            try
+            {
+                using (var form = new RestoreProgress())
+                {
+                    // no reader: get_Data_MDB's result when the catalog (Access) can't be read, as here on each retry
+                    Call(form, "Add_To_Collection", new object[] { null });
+                    Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(Manager.LogFile), @"Excp\(get_Data_MDB\)").Count);
+                    Assert.True(Counters.RETRY_FAILED_ROUTINE);
+                }
+            }
+            finally { Counters.RETRY_FAILED_ROUTINE = false; }
+        }
+
+        [Fact]
         public void LocalAndHaveDiskCopies_AreRestoredWithoutTheServer()
         {
             Filters.Local_Location = Path.Combine(Folder, "local");
