@@ -100,6 +100,20 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void LatestVersionsView_OnOrBeforeADay_TakesTheWholeDay()
+        {
+            DateTime day = DateTime.Today.AddDays(-3);
+            var en = new System.Globalization.CultureInfo("en-US");
+            using (var form = Window())
+            {
+                Get<ComboBox>(form, "cmbDate").SelectedIndex = 2;          // on or before
+                Get<DateTimePicker>(form, "dtpFrom").Value = day;
+                Call(form, "Add_Dynamic_Views");
+                Assert.Contains("WHERE FC.[Status] = 2  AND  (FC.[DateStamp] <= #" + day.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(en) + "#) ", Logged);
+            }
+        }
+
+        [Fact]
         public void TreeFolders_AreMarkedForRestore_AndTheTopNodeTakesEveryDrive()
         {
             using (var form = Window())
@@ -199,6 +213,24 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void SelectAll_AfterTheHeaderBoxTickedEveryRow_KeepsThemMarked()
+        {
+            using (var form = Window())
+            {
+                Manager.RUN_Via_SourceCode = true;
+                Grid(form);
+                Manager.Grid_RowClick = false;
+                Get<CheckBox>(form, "checkboxHeader").Checked = true;      // mark all by the header box
+                File.Delete(Log);
+                Manager.Grid_RowClick = false;
+                Call(form, "Grid_CheckAll");        // then the select-all button, confirmed
+                Assert.Contains("UPDATE [CATALOG] SET [Restore] = -1 WHERE [ID] IN (71,72)", Logged);
+                Assert.Contains("UPDATE [CATALOG] SET [Restore] = -1 WHERE [BBCatID] IN (73)", Logged);
+                Assert.DoesNotContain("SET [Restore] = 0", Logged);
+            }
+        }
+
+        [Fact]
         public void NextAndPreviousBatch_PageTheCatalogByID()
         {
             using (var form = Window())
@@ -267,6 +299,30 @@ namespace Tests.GarleVik
                 Assert.True(Filters.Original_Location);
             }
         }
+        [Fact]
+        public void ResumeCheck_WithForceResumeSetTo1_EndsTheLoad()
+        {
+            using (var form = Window())
+            {
+                Manager.RUN_Via_SourceCode = true;
+                File.WriteAllText(Filters.ResumeRestore_INI, "[" + Filters.ResumeRestore_Section_Name + "]\r\nForceResume=1\r\n");
+                try
+                {
+                    Filters.Resume_Restore = false;             // nothing left half restored: the earlier marks are reset
+                    Manager.Status = "LOAD";
+                    Manager.SubStatus = "Resume Check";          // as BindBackupSets leaves it
+                    Raise(form, "tmrProgress_Tick");
+                    Assert.True(Filters.FORCE_RESUME);
+                    Assert.Equal("LOAD-End", Manager.SubStatus);
+                }
+                finally
+                {
+                    File.Delete(Filters.ResumeRestore_INI);
+                    Filters.FORCE_RESUME = false;
+                }
+            }
+        }
+
         static void Set(object target, string field, object value) =>
             target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
 
