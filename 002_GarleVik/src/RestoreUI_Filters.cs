@@ -406,7 +406,7 @@ namespace GarleVik
 							sTemp = " (([DateStamp] >= " + sFromDate + ")  AND ([DateStamp] <= " + sCurrDate + ")) ";
 							break;
 						case 2:
-							sTemp = " ([DateStamp] <= " + sFromDate + ") ";
+							sTemp = " ([DateStamp] <= " + sCurrDate + ") ";
 							break;
 						case 3:
 							sTemp = " ([DateStamp] >=" + sFromDate + ") ";
