@@ -114,6 +114,40 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void Search_OnOrBeforeADay_TakesTheWholeDay_AndLongPathFoldersOfTheSetOnly()
+        {
+            DateTime day = DateTime.Today.AddDays(-3);
+            var en = new System.Globalization.CultureInfo("en-US");
+            using (var form = Window())
+            {
+                Get<TextBox>(form, "txtSearchString").Text = "*.doc;report";
+                Get<ComboBox>(form, "cmbBackupset").SelectedIndex = 1;
+                Get<ComboBox>(form, "cmbDate").SelectedIndex = 2;          // on or before
+                Get<DateTimePicker>(form, "dtpFrom").Value = day;
+                string end = "#" + day.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(en) + "#";
+                Assert.Contains("([DateStamp] <= " + end + ")", (string)Call(form, "get_Filters_Info"));
+                Call(form, "get_LongPathFolders", 4L);                      // the long-path folders of the same search
+                Assert.Contains("From [LongPaths256]  WHERE ((([SourceFolder] LIKE '%.doc') OR ([SourceFile] LIKE '%.doc')) OR (([SourceFolder] LIKE '%report%') OR ([SourceFile] LIKE '%report%'))) AND  ([SetNameID] = 4)"
+                    + " AND [LPathID] IN (SELECT LPathID FROM [CATALOG] WHERE  ([DateStamp] <= " + end + ") )", Logged);
+            }
+        }
+
+        [Fact]
+        public void Reindex_EndsItsBatchLoop_WhenTheCatalogCannotBeRead()
+        {
+            using (var form = Window())
+            {
+                var next = typeof(RestoreUI).GetField("lngFileIndexCatID", BindingFlags.NonPublic | BindingFlags.Instance);
+                foreach (string batch in new[] { "Update_FileIndex_MDB", "Update_FileIndex_MDB_LongPath256" })
+                {
+                    next.SetValue(form, 500L);          // a batch up to ID 500 was done; the catalog can't be opened now
+                    Call(form, batch);
+                    Assert.Equal(0L, next.GetValue(form));      // else UpdateDefaultValues' do-while calls it again without end
+                }
+            }
+        }
+
+        [Fact]
         public void TreeFolders_AreMarkedForRestore_AndTheTopNodeTakesEveryDrive()
         {
             using (var form = Window())
@@ -146,6 +180,22 @@ namespace Tests.GarleVik
                 Call(form, "Try_New", tree, new List<global::GarleVik.Folders> { new global::GarleVik.Folders { FolderName = @"C:\Data" } }, "", false);
                 tree.Nodes[0].Nodes[0].Nodes[0].Checked = true;
                 Assert.Contains(@"UPDATE [CATALOG] SET [Restore] = -1 WHERE ([FileName] LIKE 'C:\Data\%')  AND (([Plugin] = '') Or ([Plugin] IS NULL)) AND (([Filename] LIKE '%.doc') OR ([Filename] LIKE '%.xls')) AND SetNameID = 4", Logged);
+            }
+        }
+
+        [Fact]
+        public void TopNode_WithASearch_MarksOnlyTheMatchingPlainFiles()
+        {
+            using (var form = Window())
+            {
+                Manager.RUN_Via_SourceCode = true;
+                Get<CheckBox>(form, "chkLatest").Checked = false;
+                Get<TextBox>(form, "txtSearchString").Text = "*.doc";
+                var tree = Get<TreeView>(form, "tvwSelection");
+                tree.PathSeparator = "\\";
+                Call(form, "Try_New", tree, new List<global::GarleVik.Folders> { new global::GarleVik.Folders { FolderName = @"C:\Data" } }, "", false);
+                tree.Nodes[0].Checked = true;            // Data Files: the search's files of every drive, no plug-in's
+                Assert.Contains(@"UPDATE [CATALOG] SET [Restore] = -1 WHERE (([Plugin] = '') Or ([Plugin] IS NULL)) AND (([Filename] LIKE '%.doc'))", Logged);
             }
         }
 
