@@ -51,7 +51,7 @@ namespace ScanLibrary.Tests
         }
 
         /// <summary>Queues one file as AddFilestoProcessedMDB does and prepares it with CompressFiles_New.</summary>
-        object Prepare(string source, int encryptMethod, bool split = false, long catId = 7)
+        object Prepare(string source, int encryptMethod, bool split = false, long catId = 7, bool run = true)
         {
             engine.EncryptMethod = encryptMethod;
             var type = typeof(ScanEngine).Assembly.GetType("ScanLibrary.cFile");
@@ -69,7 +69,7 @@ namespace ScanLibrary.Tests
             var items = global::Tests.Reflect.Get<ArrayList>(engine, "arrCompItems");
             items.Add(item);
             Set("FileCount", (long)items.Count);
-            global::Tests.Reflect.Call(engine, "CompressFiles_New", item);
+            if (run) global::Tests.Reflect.Call(engine, "CompressFiles_New", item);
             return item;
         }
 
@@ -160,6 +160,21 @@ namespace ScanLibrary.Tests
 
             Assert.False((bool)item.GetType().GetProperty("InProgress").GetValue(item));
             Assert.False(File.Exists(Path.Combine(root, "Cache", "gone.txt.rbx")));
+        }
+
+        [Fact]
+        public void ZipFileException_CountsAQueuedFileDeletedFromDiskAsNotPrepared()
+        {
+            string path = Source("deleted.txt", 10);
+            Prepare(path, 10, run: false);
+            File.Delete(path);
+
+            // The report the compressor gives for a source that is gone.
+            global::Tests.Reflect.Call(engine, "ZipFileException", path, "deleted.txt.rbx", DateTime.Now, "No File Exception", 1L);
+
+            Assert.Equal(1L, global::Tests.Reflect.Get<long>(engine, "lngWarnCount"));
+            Assert.Equal(1L, global::Tests.Reflect.Get<long>(engine, "mlngFilesNotPrepared"));
+            Assert.Equal(10L, global::Tests.Reflect.Get<long>(engine, "lngSkippedBytes"));
         }
 
         [Fact]
