@@ -127,6 +127,28 @@ namespace Tests.FenneFen
         }
 
         [Fact]
+        public void MultiSession_StillDeletesWhileAnEarlierQueueIsPending()
+        {
+            Filters.Local_Location = Path.Combine(Folder, "local");
+            string local = Stored(Filters.Local_Location, "set8", "Q1.zqx");
+            using (var form = new DeleteProgress())
+            {
+                Filters.IsMultipleSessionDelete = true;
+                Filters.SESSION_BATCH_COMPLETED = false;
+                var queue = Get<global::FenneFen.FtpSession>(form, "objSession").deleteQueue;      // an earlier batch's server item still queued
+                queue.Enqueue(new global::FenneFen.FtpDownload { RemotePath = "P1.zqx", SubFolder = "set8", lstItem = Item(80, "set8", "P1.zqx", server: true) });
+                try
+                {
+                    Get<System.Collections.Generic.List<DeleteList>>(form, "lstDelColl").Add(Item(81, "set8", "Q1.zqx", local: true));
+                    Call(form, "MultipleSessionDelete");
+                }
+                finally { while (queue.TryDequeue(out _)) { } }
+                Assert.False(File.Exists(local));
+                Assert.True(Filters.SESSION_BATCH_COMPLETED);
+            }
+        }
+
+        [Fact]
         public void LocalSharedAndHaveDiskCopies_AreDeleted()
         {
             Filters.Local_Location = Path.Combine(Folder, "local");
@@ -310,6 +332,55 @@ namespace Tests.FenneFen
                 Assert.Contains("UPDATE [CATALOG] SET [Delete] = -1 WHERE [BBCatID] IN (73)", log);
                 Assert.Contains("UPDATE [CATALOG] SET [Delete] = 0 WHERE [ID] = 72", log);
             }
+        }
+
+        /// <summary>Marks the rows of one tree node as the window's tree check does, with the filters of the search box; returns the log it writes.</summary>
+        static string Mark(DeleteUI form, string path, string plugIn)
+        {
+            Call(form, "get_Filters_Info");
+            Manager.SetNameID = 0;
+            File.WriteAllText(Manager.LogFile, "");
+            Call(form, "MarkFilesForRestore", path, true, plugIn);
+            return File.ReadAllText(Manager.LogFile);
+        }
+
+        [Fact]
+        public void TopNodeWithASearch_MarksNoPlugInRows()
+        {
+            using (var form = Window())
+            {
+                Get<TextBox>(form, "txtSearchString").Text = "*.doc";
+                Get<CheckBox>(form, "chkLatest").Checked = false;
+                // the top node keeps the plug-in rows out, and the search's filter is added to it
+                Assert.Contains("UPDATE [CATALOG] SET [Delete] = 1 WHERE (([Plugin] = '') Or ([Plugin] IS NULL)) AND ([FileName] LIKE N'%.doc%')", Mark(form, "", ""));
+            }
+        }
+
+        [Fact]
+        public void AllButLatest_MarksOnlyTheChosenFolder()
+        {
+            using (var form = Window())
+            {
+                Get<CheckBox>(form, "chkExceptLatest").Checked = true;
+                // on the SQL Server catalog the rows marked are the folder's, not the whole catalog's
+                Assert.Contains(" AND [ID] IN  (SELECT [ID] FROM [CATALOG]  WHERE ([FileName] LIKE N'C:\\Docs\\%') ", Mark(form, @"Data Files\C:\Docs", ""));
+            }
+        }
+
+        [Fact]
+        public void ReverseSplitLatest_MarksOnlyTheChosenChains()
+        {
+            Filters.REVERSE_SPLIT = true;
+            try
+            {
+                using (var form = Window())
+                {
+                    Get<CheckBox>(form, "chkLatest").Checked = true;
+                    // rows of the latest backup time are marked only in the folder's reverse-split chains
+                    Assert.Contains(" GROUP BY [BBCatID]) AND  BBCatID IN ( SELECT BBCatID FROM BBCatalog  WHERE ([FileName] LIKE N'C:\\Docs\\%') ) ", Mark(form, @"Data Files\C:\Docs", ""));
+                }
+            }
+            finally { Filters.REVERSE_SPLIT = false; }
         }
 
         [Fact]
