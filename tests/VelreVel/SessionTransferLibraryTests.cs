@@ -113,5 +113,19 @@ namespace Tests.VelreVel
             Assert.True(ok.ConnectFTP());
             ok.DisConnectFTP();
         }
+
+        /// <summary>With the key flag off no key is sent after the login, so both logins encrypt under the greeting's key, which the server reads.</summary>
+        [Fact]
+        public void With_the_key_flag_off_ConnectFTP_and_ConnectHSFTP_log_in_with_the_greeting_key()
+        {
+            var st = Client("backup");
+            st.ST_WKey = false;
+            Assert.True(st.ConnectFTP());
+            st.DisConnectFTP();
+            var hs = Client("backup");
+            hs.ST_WKey = false;
+            Assert.True(hs.ConnectHSFTP());
+            hs.DisConnectFTP();
+        }
     }
 }
