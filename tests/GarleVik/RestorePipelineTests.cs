@@ -240,6 +240,27 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void MultiSessionFtp_EmptyStoredFile_FailsAfterItsRetries()
+        {
+            StartServer();
+            Global.Ftpsessions = null;
+            Directory.CreateDirectory(Path.Combine(ServerRoot, "set5"));
+            File.WriteAllBytes(Path.Combine(ServerRoot, "set5", "z.bin.rbx"), new byte[0]);      // the stored file is empty, its catalog row says 1000 bytes
+            using (var form = new RestoreProgress())
+            {
+                var item = Load(form, Rows((503, "set5", "z.bin.rbx", @"C:\data\z.bin", 1000, 1000, "1000")))[0];
+                // the session and its queue entry as Download_Server_N makes them
+                var session = new global::GarleVik.FtpSession { sUName = "backup", sPassword = "backup", sAccount = "backup", sHost = "127.0.0.1", sPort = port.ToString(), str_MC_URL = "127.0.0.1", str_MC_Port = port.ToString() };
+                session.downloadQueue.Enqueue(new global::GarleVik.FtpDownload { lngCatID = 503, RemotePath = "z.bin.rbx", Filename = "z.bin", FileSize = 1000, SubFolder = "set5", Download = true,
+                    DownloadPath = Preferences.TempPath + "Cache\\z.bin.rbx.zqx", lstItem = item });
+                var run = new Thread(() => session.AddToSessionQueue(false)) { IsBackground = true };
+                run.Start();
+                Assert.True(run.Join(TimeSpan.FromMinutes(2)));     // the zero-length download is retried up to its limit, not without end
+                Assert.True(item.DOWNLOAD_FAILED);
+            }
+        }
+
+        [Fact]
         public void InterruptedDownload_ResumesFromWhatTheCacheHolds()
         {
             StartServer();
@@ -334,6 +355,24 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void AllVersionsOfAFile_LoadUnderDistinctNames_AndARepeatedRowEndsTheLoad()
+        {
+            Filters.Most_Recent_Version = false;        // all versions: each is renamed apart from the others
+            using (var form = new RestoreProgress())
+            {
+                // three versions of one file and a row the catalog gave twice, as getData_TempDB reads them
+                var rows = Rows((1101, "set7", "r.doc.rbx", @"C:\data\r.doc", 900, 900, "1000"), (1102, "set7", "r.doc.2.rbx", @"C:\data\r.doc", 900, 900, "1000"),
+                    (1103, "set7", "r.doc.3.rbx", @"C:\data\r.doc", 900, 900, "1000"), (1103, "set7", "r.doc.3.rbx", @"C:\data\r.doc", 900, 900, "1000"));
+                var load = new Thread(() => Call(form, "AppendList", rows)) { IsBackground = true };     // the loader's thread (thMain)
+                load.Start();
+                Assert.True(load.Join(TimeSpan.FromMinutes(1)));
+                var list = Get<List<RestoreList>>(form, "cRestoreList");
+                Assert.Equal(new long[] { 1101, 1102, 1103 }, list.Select(i => i.CatID).ToArray());
+                Assert.Equal(3, list.Select(i => i.OrigName).Distinct().Count());     // each version is placed under a name of its own
+            }
+        }
+
+        [Fact]
         public void SplitAndVersionedItems_GoToTheirCatalogLookups()
         {
             using (var form = new RestoreProgress())
@@ -406,6 +445,26 @@ namespace Tests.GarleVik
                 var list = Restore(form, Rows((1001, "set10", "z.txt.rbx", @"C:\empty\z.txt", 0, 0, "1000"), (1002, "set10", "n.txt.rbx", @"C:\data\n.txt", data.Length, prep, "1000")));
                 Assert.True(list[0].DOWNLOAD_FAILED);
                 Assert.Equal(data, Placed("n.txt"));        // the failed empty file does not hold up the downloads
+            }
+        }
+
+        [Fact]
+        public void ServerDown_FailsTheDownloadInsteadOfWaiting()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int closed = ((IPEndPoint)probe.LocalEndpoint).Port;        // no server listens there
+            probe.Stop();
+            Preferences.ServerURL = "127.0.0.1";
+            Preferences.FTPPort = closed.ToString();
+            Preferences.FTPLogin = Preferences.FTPPassword = Preferences.Authentication = "backup";
+            using (var form = new RestoreProgress())
+            {
+                var list = Load(form, Rows((303, "set3", "e.txt.rbx", @"C:\data\e.txt", 100, 100, "1000")));
+                var download = new Thread(() => Call(form, "Download_Routine")) { IsBackground = true };
+                download.Start();
+                Assert.True(download.Join(TimeSpan.FromMinutes(2)));    // the logins fail and are counted as retries
+                Assert.True(list[0].DOWNLOAD_FAILED);
             }
         }
 
