@@ -112,11 +112,11 @@ namespace GarleVik
         private void check_PlugIns_Exist()
         {
             // Every flag is cleared before the query so an empty catalog or a failed query leaves
-            // all types reported as absent. VMWare and HyperV are not cleared here and keep any
-            // earlier value.
+            // all types reported as absent.
             Prompts.SQLServer = false; Prompts.BMR = false; Prompts.EXCHANGE_MAILBOX = false; Prompts.FLAT_FILES = false;
             Prompts.PostgreSQL = false;
             Prompts.MySQL = false;
+            Prompts.VMWare = false; Prompts.HyperV = false;
 
             try
             {
