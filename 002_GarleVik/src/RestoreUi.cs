@@ -341,7 +341,14 @@ namespace GarleVik
                         }
                     }
                 }
-                catch(Exception) { }
+                catch(Exception ex)
+                {
+                    Manager.WriteLog("Excp(Load-Auth) - " + ex.Message.ToString(), Filters.LogType.File);
+                    try { System.Environment.Exit(1); } catch { }
+                    try { Application.ExitThread(); } catch { }
+                    try { Application.Exit(); } catch { }
+                    try { Close(); } catch { }
+                }
 
                 RegisterXceed();
                 Register_RBSysLibNet82();
