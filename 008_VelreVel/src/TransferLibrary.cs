@@ -11,6 +11,7 @@ using System.Data.Common;
 using System.Windows.Forms;
 using System.Diagnostics;
 using System.Security.Cryptography;
+using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -823,18 +824,18 @@ namespace VelreVel
                 Pos = sIn.LastIndexOf('.');
                 if (Pos >= 0)
                 {
-                    sOfn = sIn.Substring((int)Pos - 8, 2) //MM
-                            + sIn.Substring((int)Pos - 6, 2) //dd
+                    sOfn = sIn.Substring((int)Pos - 8, 2) + "/" //MM
+                            + sIn.Substring((int)Pos - 6, 2) + "/" //dd
                             + sIn.Substring((int)Pos - 12, 4); //yyyy
 
-                    ssOfn = sIn.Substring((int)Pos - 4, 2) //HH
+                    ssOfn = sIn.Substring((int)Pos - 4, 2) + ":" //HH
                             + sIn.Substring((int)Pos - 2, 2); //mm
 
                     // A string that does not parse falls back to the fixed default date instead of
                     // throwing.
                     try
                     {
-                        dtSignedDateTime = Convert.ToDateTime(sOfn + " " + ssOfn);
+                        dtSignedDateTime = Convert.ToDateTime(sOfn + " " + ssOfn, CultureInfo.InvariantCulture);
                     }
                     catch (Exception ex)
                     {
