@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -297,7 +298,7 @@ namespace VelreVel
 		/// <summary>
 		/// Reads a stamp from the twelve characters just before the last dot. Four characters at
 		/// dot-12 form the year part, dot-8 and dot-6 give two pairs, and dot-4 and dot-2 give two
-		/// more pairs. The text is rebuilt as pair, pair, year, a space, then the last two pairs.
+		/// more pairs. The text is rebuilt as pair/pair/year, a space, then pair:pair.
 		/// If the conversion fails, the fixed fallback value is returned, as it is for an empty,
 		/// null or dotless name.
 		/// </summary>
@@ -312,9 +313,9 @@ namespace VelreVel
 				LastIndex = sIn.LastIndexOf('.');
 				if (LastIndex >= 0)
 				{
-					StrOut = sIn.Substring(LastIndex - 8, 2) + sIn.Substring(LastIndex - 6, 2) + sIn.Substring(LastIndex - 12, 4);
-					StrDate = sIn.Substring(LastIndex - 4, 2) + sIn.Substring(LastIndex - 2, 2);
-					try { dtStrOut = Convert.ToDateTime(StrOut + " " + StrDate); }
+					StrOut = sIn.Substring(LastIndex - 8, 2) + "/" + sIn.Substring(LastIndex - 6, 2) + "/" + sIn.Substring(LastIndex - 12, 4);
+					StrDate = sIn.Substring(LastIndex - 4, 2) + ":" + sIn.Substring(LastIndex - 2, 2);
+					try { dtStrOut = Convert.ToDateTime(StrOut + " " + StrDate, CultureInfo.InvariantCulture); }
 					catch (Exception) { dtStrOut = Convert.ToDateTime("1/1/2000 1:00:00 PM"); }
 				}
 			}
