@@ -114,9 +114,9 @@ namespace VelreVel
                     if (sReply.StartsWith("\r"))
                     {
                         // A reply that starts with a line break is taken to be "\r\n" followed by
-                        // the code, so the code is at offset 3, not 2. A reply shorter than the
+                        // the code, so the code is at offset 2. A reply shorter than the
                         // expected offset plus three characters throws, and null is returned.
-                        sRetCode = sReply.Substring(3, 3);
+                        sRetCode = sReply.Substring(2, 3);
                     }
                     else
                     {
