@@ -15,8 +15,8 @@ namespace VelreVel
         /// Hands an upload that failed its integrity check to the external helper program. It
         /// deletes the remote copy, closes this client's session, writes the job to BCTransfer.ini,
         /// starts the helper if it is not running, and then polls the file about once a second. It
-        /// returns true on "Completed", false on "Error" or on a cancel during an exception, and
-        /// otherwise returns true.
+        /// returns true on "Completed", false on "Error", on a cancel or on an exception, and
+        /// otherwise whether the server size matches lngTraPrepSize.
         /// </summary>
         bool RetryIntegrityFailedFileswithOldClient(string sFile, string sSubFolder, string sDestFileName, 
                                       int Throttle, int Timeout,
@@ -330,6 +330,7 @@ namespace VelreVel
                     {
                         WriteLogFile("Calling RetryIntegrityFailedFileswithOldClient(). Step 8", 0, 1);
                     }
+                    if (BackupProgressStatus == "Cancel") return false;
                 }
 
 
@@ -342,7 +343,7 @@ namespace VelreVel
 
                 long lngServerSize = 0;
                 lngServerSize = VerifyServer((AppendFS(sFTPDirectory, sSubFolder) + sDestFileName), lngTraPrepSize);
-
+                rc = (lngServerSize == lngTraPrepSize);
 
             }
             catch (Exception ex)
@@ -350,12 +351,12 @@ namespace VelreVel
 
                 WriteLogFile("Excp(RetryIntegrityFailedFileswithOldClient). Ex : " + ex.Message.ToString(), 0, 1);
 
-                // On cancel the method returns false. Any other exception falls through to return
-                // rc, which is still true.
+                // On cancel, as on any other exception, the method returns false.
                 if (BackupProgressStatus == "Cancel")
                 {
                     return false;
                 }
+                return false;
             }
 
             return rc;
@@ -665,8 +666,8 @@ namespace VelreVel
                     WriteLogFile("RetryIntegrityFailedFileswithOldClient(). --> Trying to reconnect ftp.", 3, 1);
 
                     // When the session is down, one reconnect is tried and the same upload and
-                    // size check follow. If the reconnect fails, only log lines are written and
-                    // the method returns rc.
+                    // size check follow. If the reconnect fails, log lines are written and the
+                    // method returns false.
                     if (ConnectHSFTP())
                     {
 
@@ -875,6 +876,7 @@ namespace VelreVel
                     {
                         WriteLogFile("RetryIntegrityFailedFileswithOldClient(). --> Re-try failed.", 0, 1);
                         WriteLogFile("RetryIntegrityFailedFileswithOldClient(). File : " + sFile.ToString(), 0, 1);
+                        rc = false;
                     }
                 }
 
