@@ -630,7 +630,7 @@ namespace VelreVel
 
                     // ORDER BY [FileName] keeps the batch order stable between calls, and TOP
                     // limits each batch to NoofFiles rows.
-                    str = "SELECT TOP " + NoofFiles + " * FROM " + _DBTable + " WHERE [IsScan] = 1 AND [IsPrep] = 1 AND SetNameID = " + SetID + " ORDER BY [FileName]";
+                    str = "SELECT TOP " + NoofFiles + " * FROM " + _DBTable + " WHERE [IsScan] = 1 AND [IsPrep] = 1 AND ProcessStage In('2', '4') AND SetNameID = " + SetID + " ORDER BY [FileName]";
                     if (strNpLog == "True" || strNpLog == "Trans")
                     {
                         WriteLogFile("ST_GetTransDetails(). --> sSQL : " + str, 0, 1);
