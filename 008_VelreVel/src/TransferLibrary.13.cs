@@ -367,14 +367,13 @@ namespace VelreVel
 
                             try
                             {
-                                // A failure to open is swallowed here. The error then surfaces
-                                // from ExecuteNonQuery below, where the catch logs it and leaves
-                                // the loop.
+                                // A failure to open goes to the outer catch, which retries a
+                                // "placed in a state" error and otherwise returns false.
                                 con.Open();
                             }
                             catch
                             {
-
+                                throw;
                             }
 
                             // This loop follows the same rules as the split loop. Lock errors
@@ -479,7 +478,7 @@ namespace VelreVel
                 catch (Exception Excp)
                 {
                     // Besides the retried state error, this catch receives the rethrown inner
-                    // errors, SqlConnection open failures and INI read failures. Apart from the
+                    // errors, connection open failures and INI read failures. Apart from the
                     // retried case, each ends in false.
                     if (Excp.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
                     {
