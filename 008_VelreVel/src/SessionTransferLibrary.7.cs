@@ -429,11 +429,11 @@ namespace VelreVel
                                                 TotalChunckCount = 0;
                                                 TotalChunckTransferCount = 0;
                                                 BBOrigName = "";
-                                                // A null BBCatID counts as 0. Only rows with a
+                                                // A null or empty BBCatID is 0. Only rows with a
                                                 // positive ID are looked up here, before the insert,
                                                 // and only those take part in the chunk bookkeeping
                                                 // after it.
-                                                BBCatID = Convert.ToInt64((objdt.Rows[i]["BBCatID"] == DBNull.Value) ? 0 : objdt.Rows[i]["BBCatID"]);
+                                                BBCatID = string.IsNullOrEmpty(objdt.Rows[i]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(objdt.Rows[i]["BBCatID"]);
                                                 if (BBCatID > 0)
                                                 {
                                                     SelectFromBBCatalog(BBCatID, sTransConnString);
