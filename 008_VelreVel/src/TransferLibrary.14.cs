@@ -441,9 +441,9 @@ namespace VelreVel
                                         TotalChunckCount = 0;
                                         TotalChunckTransferCount = 0;
                                         BBOrigName = "";
-                                        // A DBNull BBCatID becomes 0. Only rows with a positive
-                                        // BBCatID touch the chunk bookkeeping.
-                                        BBCatID = Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]));
+                                        // A DBNull or empty BBCatID becomes 0. Only rows with a
+                                        // positive BBCatID touch the chunk bookkeeping.
+                                        BBCatID = string.IsNullOrEmpty(objDTtransfer.Rows[count]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]);
                                         if (BBCatID > 0)
                                         {
                                             SelectFromBBCatalog(BBCatID, sTransConnString);
