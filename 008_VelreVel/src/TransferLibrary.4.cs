@@ -453,9 +453,9 @@ namespace VelreVel
                                             TotalChunckCount = 0;
                                             TotalChunckTransferCount = 0;
                                             BBOrigName = "";
-                                            // A DBNull BBCatID is treated as 0, which skips all
-                                            // chunk tracking for this row.
-                                            BBCatID = Convert.ToInt64(dt.Rows[i]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(dt.Rows[i]["BBCatID"]));
+                                            // A DBNull or empty BBCatID is treated as 0, which skips
+                                            // all chunk tracking for this row.
+                                            BBCatID = string.IsNullOrEmpty(dt.Rows[i]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(dt.Rows[i]["BBCatID"]);
                                             if (BBCatID > 0)
                                             {
                                                 SelectFromBBCatalog(BBCatID, sTransConnString);
