@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 
 namespace VelreVel
@@ -105,7 +106,7 @@ namespace VelreVel
                                     // non-empty value that Convert.ToDateTime cannot parse throws,
                                     // which skips the whole row through the catch below.
                                     if (string.IsNullOrEmpty(dt.Rows[i]["DateStamp"].ToString()))
-                                        cmd.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt")));
+                                        cmd.Parameters.AddWithValue("@_DateStamp", DateTime.ParseExact(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), "MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
                                     else
                                         cmd.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(dt.Rows[i]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
                                     if (string.IsNullOrEmpty(dt.Rows[i]["SetNameID"].ToString()))
@@ -436,10 +437,9 @@ namespace VelreVel
                                     TotalChunckTransferCount = 0;
                                     BBOrigName = "";
 
-                                    // Unlike the parameter above, this reads the raw column. An
-                                    // empty string that is not DBNull would make Convert.ToInt64
-                                    // throw and skip the row.
-                                    BBCatID = Convert.ToInt64(dt.Rows[i]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(dt.Rows[i]["BBCatID"]));
+                                    // As for the parameter above, a DBNull or empty BBCatID counts
+                                    // as 0.
+                                    BBCatID = string.IsNullOrEmpty(dt.Rows[i]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(dt.Rows[i]["BBCatID"]);
                                     if (BBCatID > 0)
                                     {
                                         // The lookup runs before the insert, so the counters it
@@ -852,7 +852,7 @@ namespace VelreVel
                                     TotalChunckTransferCount = 0;
                                     BBOrigName = "";
 
-                                    BBCatID = Convert.ToInt64(dt.Rows[i]["BBCatID"] == DBNull.Value ? 0 : Convert.ToInt64(dt.Rows[i]["BBCatID"]));
+                                    BBCatID = string.IsNullOrEmpty(dt.Rows[i]["BBCatID"].ToString()) ? 0 : Convert.ToInt64(dt.Rows[i]["BBCatID"]);
                                     if (BBCatID > 0)
                                     {
                                         SelectFromBBCatalog(BBCatID, sTransConnectionString);
