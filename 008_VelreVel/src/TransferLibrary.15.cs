@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.Sql;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
@@ -106,7 +107,7 @@ namespace VelreVel
                                     // instead sent as a formatted string, so the server has to
                                     // parse that string.
                                     if (string.IsNullOrEmpty(objDTtransfer.Rows[count]["DateStamp"].ToString()))
-                                        sqlCmd.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt")));
+                                        sqlCmd.Parameters.AddWithValue("@_DateStamp", DateTime.ParseExact(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), "MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
                                     else
                                         sqlCmd.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(objDTtransfer.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
 
@@ -894,8 +895,8 @@ namespace VelreVel
                                     TotalChunckTransferCount = 0;
                                     BBOrigName = "";
 
-                                    BBCatID = Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"] == DBNull.Value ? 0
-                                        : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]));
+                                    BBCatID = string.IsNullOrEmpty(objDTtransfer.Rows[count]["BBCatID"].ToString()) ? 0
+                                        : Convert.ToInt64(objDTtransfer.Rows[count]["BBCatID"]);
 
                                     if (BBCatID > 0)
                                     {
