@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
+using System.Globalization;
 
 namespace VelreVel
 {
@@ -116,7 +117,7 @@ namespace VelreVel
                                     // sub-second part. A stored value is parsed with the current
                                     // culture and sent as a string in that same format.
                                     if (string.IsNullOrEmpty(dtCatTemp.Rows[i]["DateStamp"].ToString()))
-                                        command.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt")));
+                                        command.Parameters.AddWithValue("@_DateStamp", DateTime.ParseExact(DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture), "MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture));
                                     else
                                         command.Parameters.AddWithValue("@_DateStamp", Convert.ToDateTime(dtCatTemp.Rows[i]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
 
