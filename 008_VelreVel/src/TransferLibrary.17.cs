@@ -414,8 +414,8 @@ namespace VelreVel
 							sLastBitType = Convert.ToString(objDTtransfer.Rows[i]["Extension"].ToString());
 
 							// The patch columns exist only in the SQL temp table, so each read is
-							// wrapped in its own try. A missing column leaves the previous row's
-							// value.
+							// wrapped in its own try. A missing or unreadable column falls back to
+							// an empty or zero value.
 							if (ST_BitBackup)
 							{
 								if (IsSQLTempDatabase)
@@ -426,7 +426,7 @@ namespace VelreVel
 									}
 									catch
 									{
-
+										BasePatchName = "";
 									}
 									try
 									{
@@ -434,7 +434,7 @@ namespace VelreVel
 									}
 									catch
 									{
-
+										PatchCount = 0;
 									}
 									try
 									{
@@ -442,7 +442,7 @@ namespace VelreVel
 									}
 									catch
 									{
-
+										PatchStatus = 0;
 									}
 									try
 									{
@@ -450,7 +450,7 @@ namespace VelreVel
 									}
 									catch
 									{
-
+										LastBaseName = "";
 									}
 								}
 							}
