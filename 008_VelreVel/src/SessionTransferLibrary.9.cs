@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.OleDb;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Threading;
 
 namespace VelreVel
@@ -569,7 +570,7 @@ namespace VelreVel
                     // DBType 1 gets a fixed US-style pattern. Other types use the current
                     // culture's default format, so the text stored depends on machine settings.
                     if (DBType == 1)
-                        strDate = utcTimeNow.ToString("MM/dd/yyyy h:mm:ss tt");
+                        strDate = utcTimeNow.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
                     else
                         strDate = utcTimeNow.ToString();
                 }
@@ -579,7 +580,7 @@ namespace VelreVel
                     strDate = getModifiedFileDateTime(BBOriginalName);
                 }
                 // DateStamp uses local time while ModifiedDate for plugins uses UTC.
-                strTime = System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt");
+                strTime = System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
 
                 query = "UPDATE [Catalog]" +
                           " SET [Status] = 2" +
@@ -609,7 +610,7 @@ namespace VelreVel
                     DateTime utcTimeNow = DateTime.UtcNow;
                     utcTimeNow = utcTimeNow.ToUniversalTime();
                     if (DBType == 1)
-                        strDate = utcTimeNow.ToString("MM/dd/yyyy h:mm:ss tt");
+                        strDate = utcTimeNow.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
                     else
                         strDate = utcTimeNow.ToString();
                 }
