@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -116,7 +117,7 @@ namespace VelreVel
                     sVal = strVal.Substring(0, 3).ToString();
 
                     strQuery = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) " +
-                            "Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + iSetID + ",?,?,?,?," + sErrorCode + ", 1)"; //APRIL 2012
+                            "Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "'," + iSetID + ",?,?,?,?," + sErrorCode + ", 1)"; //APRIL 2012
 
                     if (this.strNpLog == "True" || this.strNpLog == "Trans")
                     {
@@ -271,7 +272,7 @@ namespace VelreVel
                     sVal = strVal.Substring(0, 3).ToString();
 
                     strQuery = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) " +
-                            "Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + iSetID + ",@Extension,@File,@Filename,@Exception," + sErrorCode + ", 1)"; //APRIL 2012
+                            "Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "'," + iSetID + ",@Extension,@File,@Filename,@Exception," + sErrorCode + ", 1)"; //APRIL 2012
 
                     if (this.strNpLog == "True" || this.strNpLog == "Trans")
                     {
