@@ -4,6 +4,7 @@ using System.IO;
 using System.Data;
 using System.Data.SqlClient;
 using System.Data.OleDb;
+using System.Globalization;
 using Xceed.Zip;
 using Xceed.FileSystem;
 using System.Linq;
@@ -97,7 +98,7 @@ namespace VelreVel
 
 					// OleDb binds "?" markers by position, so the four AddWithValue calls below
 					// must stay in column order. The names given to them are ignored.
-					query = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) Values ('" + DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + SetID + ",?,?,?,?," + sErrorCode + ", 1)";
+					query = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) Values ('" + DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "'," + SetID + ",?,?,?,?," + sErrorCode + ", 1)";
 
 					if (strNpLog == "True" || strNpLog == "Trans")
 					{
@@ -276,7 +277,7 @@ namespace VelreVel
 
 					// Named @ parameters bind by name here, unlike the positional OleDb form. The
 					// date and error code are concatenated into the text.
-					query = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) Values ('" + DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt") + "'," + SetID + ",@Extension,@File,@Filename,@Exception," + sErrorCode + ", 1)";
+					query = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) Values ('" + DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "'," + SetID + ",@Extension,@File,@Filename,@Exception," + sErrorCode + ", 1)";
 
 					if (strNpLog == "True" || strNpLog == "Trans")
 					{
