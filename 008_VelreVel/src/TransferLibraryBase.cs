@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.Globalization;
 using System.Threading;
 
 namespace VelreVel
@@ -395,7 +396,7 @@ namespace VelreVel
             // The SQL Server form looks like "03/07/2024 2:05:09 PM". The Access form follows the
             // machine's culture.
             if (DBType == 1)
-                strClientLastModified = dFileModifyDt.ToString("MM/dd/yyyy h:mm:ss tt");
+                strClientLastModified = dFileModifyDt.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture);
             else
                 strClientLastModified = dFileModifyDt.ToString();
 
