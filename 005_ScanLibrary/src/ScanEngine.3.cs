@@ -323,13 +323,13 @@ namespace ScanLibrary
                 
                 if (IsOneLocation)
                 {
-                    // SetNameID is written into the SQL text from the field lngSetID. SubFolder
+                    // SetNameID is written into the SQL text from the lSetID parameter. SubFolder
                     // and Filename are passed as parameters.
-                    strSql = "Delete From [Catalog] Where SetNameID=" + lngSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And Filename=?";
+                    strSql = "Delete From [Catalog] Where SetNameID=" + lSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And Filename=?";
                 }
                 else
                 {
-                    strSql = "Delete From [Catalog_Temp] Where SetNameID=" + lngSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And Filename=?";
+                    strSql = "Delete From [Catalog_Temp] Where SetNameID=" + lSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And Filename=?";
                 }
 
                 if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
@@ -545,13 +545,13 @@ namespace ScanLibrary
             string strSql = string.Empty;
             if (IsOneLocation)
             {
-                // The set is taken from the field lngSetID. Only rows at stage '0' or '1' with the
+                // The set is taken from the lSetID parameter. Only rows at stage '0' or '1' with the
                 // given subfolder and file name are removed.
-                strSql = "Delete From [Catalog] Where SetNameID=" + lngSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And Filename=?";
+                strSql = "Delete From [Catalog] Where SetNameID=" + lSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And Filename=?";
             }
             else
             {
-                strSql = "Delete From [Catalog_Temp] Where SetNameID=" + lngSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And Filename=?";
+                strSql = "Delete From [Catalog_Temp] Where SetNameID=" + lSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And Filename=?";
             }
 
             try
@@ -641,13 +641,13 @@ namespace ScanLibrary
             string strSql = string.Empty;
             if (IsOneLocation)
             {
-                // The set is taken from the field lngSetID. StoreName is bracketed and bound as
+                // The set is taken from the lSetID parameter. StoreName is bracketed and bound as
                 // the second parameter.
-                strSql = "Delete From [Catalog] Where SetNameID=" + lngSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And [StoreName]=?";
+                strSql = "Delete From [Catalog] Where SetNameID=" + lSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And [StoreName]=?";
             }
             else
             {
-               strSql = "Delete From [Catalog_Temp] Where SetNameID=" + lngSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And [StoreName]=?";
+               strSql = "Delete From [Catalog_Temp] Where SetNameID=" + lSetID + " And SubFolder=? And (ProcessStage='0' OR ProcessStage='1') And [StoreName]=?";
             }
 
             try
