@@ -78,11 +78,11 @@ namespace ScanLibrary
                     getDestinationPath();
 
                     // With more than one destination, each enabled destination is checked and none
-                    // of them cancels on its own. Only driveCheckFailed decides at the end. A
-                    // reachable drive clears the flag and a missing one sets it, so the outcome
-                    // follows the last destination checked.
+                    // of them cancels on its own. Only driveCheckFailed decides at the end: any
+                    // missing drive sets it, and a later reachable drive does not clear it.
                     if (DestCount > 1 && !bIsServerTrans)
                     {
+                        driveCheckFailed = false;
                         if (bIsLocalTrans == true)
                         {
                             string drive = Path.GetPathRoot(AppendBS(LocalPath));
@@ -106,7 +106,7 @@ namespace ScanLibrary
                             }
                             else
                             {
-                                driveCheckFailed = false;
+                                // A failure recorded for an earlier destination is kept.
                             }
                         }
                         if (bIsC2DTrans == true)
@@ -119,7 +119,7 @@ namespace ScanLibrary
                             }
                             else
                             {
-                                driveCheckFailed = false;
+                                // A failure recorded for an earlier destination is kept.
                             }
                         }
                     }
