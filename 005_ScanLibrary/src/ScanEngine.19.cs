@@ -396,7 +396,7 @@ namespace ScanLibrary
 							string sRFileName = "";
 							Int64 sLongPathID = 0;
 							// This reads Rows[0] without checking the count. An empty result
-							// throws here, the outer catch in this block logs nothing for it, and
+							// throws here, the outer catch in this block logs it, and
 							// the update and delete are skipped.
 							sFname = objNewdt.Rows[0]["FileName"].ToString();
 							sRFileName = objNewdt.Rows[0]["FileName"].ToString();
@@ -532,6 +532,7 @@ namespace ScanLibrary
 							sPrep_DBError = ex.Message.ToString();
                             WriteBackupErrorinSessioninfo(sPrep_DBError);
 						}
+						clsLog.WriteLog("[Debug Prep] - Copy_No_Enc_Comp_Files - Catalog Error = " + ex.ToString(), 0, 1);
 					}
 					if (strNpLog == "DB" || strNpLog == "DB-PrepComp" || strNpLog == "DB-Prep") {
 						swPrepDB.Stop();
@@ -624,6 +625,7 @@ namespace ScanLibrary
 								sPrep_DBError = ex.Message.ToString();
                             WriteBackupErrorinSessioninfo(sPrep_DBError);
                         }
+						clsLog.WriteLog("[Debug Prep] - Copy_No_Enc_Comp_Files - Catalog Error = " + ex.ToString(), 0, 1);
 					}
 				}
 
