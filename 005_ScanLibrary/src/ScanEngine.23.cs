@@ -3,6 +3,7 @@ using System.IO;
 using rbCompress;
 using System.Data;
 using System.Data.OleDb;
+using System.Globalization;
 using System.Security.AccessControl;
 using System.Windows.Forms;
 using System.Diagnostics;
@@ -103,7 +104,7 @@ namespace ScanLibrary
                     }
                     else
                     {
-                        strInsertQuery = strInsertQuery + "'" + Convert.ToDateTime(objDT.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt") + "', ";
+                        strInsertQuery = strInsertQuery + "'" + Convert.ToDateTime(objDT.Rows[count]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "', ";
                     }
 
                     // A numeric column that is empty, which includes DBNull since its ToString is
@@ -476,7 +477,7 @@ namespace ScanLibrary
                     }
                     else
                     {
-                        strInsertQuery = strInsertQuery + "'" + Convert.ToDateTime(objDT.Rows[count]["ModifiedDate"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt") + "', ";
+                        strInsertQuery = strInsertQuery + "'" + Convert.ToDateTime(objDT.Rows[count]["ModifiedDate"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "', ";
                     }
 
                     if (objDT.Rows[count]["PatchResult"].ToString() == "")
