@@ -649,7 +649,7 @@ namespace FenneFen
                 {
                     if (sReply.StartsWith("\r"))
                     {
-                        sCode = sReply.Substring(3, 3);
+                        sCode = sReply.Substring(2, 3);
                     }
                     else
                     {
