@@ -2501,7 +2501,7 @@ namespace CalreNor
             {
                 // The 64-bit view is read first. An empty result falls back to the 32-bit
                 // Wow6432Node view, where a 32-bit installer writes.
-                s = ReadRegistry(Registry.LocalMachine, "SOFTWARE\\" + Path, Key, sDefault);
+                s = ReadRegistry(Registry.LocalMachine, "SOFTWARE\\" + Path, Key, "");
 
                 if ((s == "") || (s == null))
                     s = ReadRegistry(Registry.LocalMachine, "SOFTWARE\\Wow6432Node\\" + Path, Key, sDefault);
