@@ -715,8 +715,8 @@ namespace GarleVik
 
                     Manager.WriteLog("DWN-2 => " + ST_CattCheck);
 
-                    // A connect is attempted only when the FTP session is down. The status loop
-                    // below then repeats the connect until the server status clears.
+                    // A connect is attempted only when the FTP session is down. The status check
+                    // below then reconnects once if the server status is still set.
                     if (!objTransfer.IsFTPConnected())
                     {
                         Manager.WriteLog("IsFTPConnected - " + objTransfer.IsFTPConnected().ToString(), 0);
@@ -728,10 +728,9 @@ namespace GarleVik
                         ConnectToServer();
                     }
 
-                    // This loop has no upper bound. While the transfer object reports a non-empty
-                    // server status, it waits half a second and reconnects, so a status that never
-                    // clears keeps the restore here indefinitely.
-                    while (!string.IsNullOrEmpty(objTransfer.ST_ServerStatus))
+                    // A non-empty server status is taken as not ready. It waits half a second and
+                    // reconnects once; the check below then decides on the connection.
+                    if (!string.IsNullOrEmpty(objTransfer.ST_ServerStatus))
                     {
                         Do_While_Delay(500);
                         Manager.WriteLog("ST_ServerStatus - " + objTransfer.ST_ServerStatus, 1);
