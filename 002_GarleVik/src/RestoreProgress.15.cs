@@ -39,7 +39,7 @@ namespace GarleVik
                 {
                     try
                     {
-                        List<RestoreList> myItems = (from a in cRestoreList where a.Patch == 2 && a.bsCatID > 0 && a.bsStage == 0 select a).ToList();
+                        List<RestoreList> myItems = (from a in cRestoreList where a.Patch == 2 && a.bsCatID > 0 && a.bsStage == 0 && !a.bsDOWNLOAD_FAILED select a).ToList();
 
                         if (myItems != null)
                         {
