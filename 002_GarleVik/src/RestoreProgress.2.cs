@@ -505,8 +505,8 @@ namespace GarleVik
                         strValue = GetIniFileString(Manager.BkupSetUp_INI_Path, "NGClient", "ReverseSplit", "True");
                         if (!string.IsNullOrEmpty(strValue))
                         {
-                            if (strValue.ToLower().ToString() == "true")
-                                Filters.REVERSE_SPLIT = true;
+                            if (strValue.ToLower().ToString() == "false")
+                                Filters.REVERSE_SPLIT = false;
                         }
                     }
                     catch
