@@ -114,11 +114,11 @@ namespace GarleVik
             {
                 if (Reply.StartsWith("\r"))
                 {
-                    // A reply that starts with "\r" is taken to carry three leading characters
-                    // before the code; the code is read from characters 3 to 5. A reply shorter
-                    // than six characters throws here, and nothing in this method catches it.
-                    mFTPReplyCode = Reply.Substring(3, 3);
-                    mFTPReplyString = Reply.Substring(3, (Reply.Length - 3));
+                    // A reply that starts with "\r" carries the two-character line break before
+                    // the code; the code is read from characters 2 to 4. A reply shorter than
+                    // five characters throws here, and nothing in this method catches it.
+                    mFTPReplyCode = Reply.Substring(2, 3);
+                    mFTPReplyString = Reply.Substring(2, (Reply.Length - 2));
                 }
                 else
                 {
