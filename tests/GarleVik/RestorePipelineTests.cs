@@ -448,9 +448,12 @@ namespace Tests.GarleVik
             }
         }
 
-        [Fact]
-        public void ServerDown_FailsTheDownloadInsteadOfWaiting()
+        [Theory]
+        [InlineData(true)]      // the .NET FTP client (DownloadFile_NET_FTP)
+        [InlineData(false)]     // the older client (DownloadFile_OLD_FTP)
+        public void ServerDown_FailsTheDownloadInsteadOfWaiting(bool netFtp)
         {
+            Manager.IsFTPDownload = netFtp;
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int closed = ((IPEndPoint)probe.LocalEndpoint).Port;        // no server listens there
