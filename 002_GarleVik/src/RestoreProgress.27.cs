@@ -92,7 +92,7 @@ namespace GarleVik
                         // executable. The same path is rebuilt into sfileName below so it can be
                         // run and deleted afterwards.
                         sBatchFile = AppendBS(Application.StartupPath) + sFilename + ".bat";
-                        System.IO.StreamWriter SW = new System.IO.StreamWriter(AppendBS(Application.StartupPath) + sFilename + ".bat");
+                        System.IO.StreamWriter SW = new System.IO.StreamWriter(sBatchFile);
                         string sPath = Path.GetDirectoryName(Filters.MYSQL_EXE_Path);
                         string[] sPath1 = sPath.Split('\\');
                         // This keeps only the first two path segments. For "C:\Program

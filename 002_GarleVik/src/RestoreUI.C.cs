@@ -85,6 +85,8 @@ namespace GarleVik
                             // the batch.
                             try
                             {
+                                // The resume point is taken from the last row of the batch,
+                                // whatever its path, so the caller's loop moves past it.
                                 if (i == MyDataset.Tables[0].Rows.Count - 1)
                                     lngFileIndexCatID = Convert.ToInt32(MyDataset.Tables[0].Rows[i]["ID"]);
 
@@ -98,11 +100,6 @@ namespace GarleVik
                                     {
                                         Int64 id = 0;
                                         int fileindex = 0;
-
-                                        // The resume point is taken from the last row of the batch
-                                        // only, and is also set above even when that row fails these checks.
-                                        if (i == MyDataset.Tables[0].Rows.Count - 1)
-                                            lngFileIndexCatID = Convert.ToInt32(MyDataset.Tables[0].Rows[i]["ID"]);
 
                                         // For long paths FileIndex is the full length of the
                                         // source folder, e.g. "C:\Data\Docs" gives 12.

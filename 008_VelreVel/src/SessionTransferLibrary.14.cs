@@ -263,11 +263,6 @@ namespace VelreVel
             catch (Exception exRetryIntegrityFailed)
             {
                 WriteLogFile("Excp(RetryIntegrityFailedFileswithOldClient). Ex : " + exRetryIntegrityFailed.Message.ToString(), 0, 1, 0, "");
-
-                if (BackupProgressStatus == "Cancel")
-                {
-                    return false;
-                }
                 return false;
             }
 

@@ -330,12 +330,7 @@ namespace VelreVel
                         }
 
                         //Execute the query to delete the Catalog_Temp record based on the id.
-                        try
-                        {
-                            conn.Open();
-                        }
-                        catch
-                        { throw; }
+                        conn.Open();
                         // The below While loop is to retry the execution if the database is currently locked by an different user.
 
                         while (true)

@@ -352,10 +352,6 @@ namespace VelreVel
                 WriteLogFile("Excp(RetryIntegrityFailedFileswithOldClient). Ex : " + ex.Message.ToString(), 0, 1);
 
                 // On cancel, as on any other exception, the method returns false.
-                if (BackupProgressStatus == "Cancel")
-                {
-                    return false;
-                }
                 return false;
             }
 

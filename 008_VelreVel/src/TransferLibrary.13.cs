@@ -365,16 +365,9 @@ namespace VelreVel
                                 WriteLogFile("ClearCatalogTempforServerTransfer_MDB() --> intFileID : " + intFileID.ToString(), 0);
                             }
 
-                            try
-                            {
-                                // A failure to open goes to the outer catch, which retries a
-                                // "placed in a state" error and otherwise returns false.
-                                con.Open();
-                            }
-                            catch
-                            {
-                                throw;
-                            }
+                            // A failure to open goes to the outer catch, which retries a
+                            // "placed in a state" error and otherwise returns false.
+                            con.Open();
 
                             // This loop follows the same rules as the split loop. Lock errors
                             // retry in place with the shared counter. The "placed in a state"
