@@ -107,7 +107,7 @@ namespace VelreVel
                                 WriteLogFile("Session_FileTransfer(" + intFileID.ToString() + ") S3 Upload Status: " + isUploaded.ToString(), 0, 1, 0, "");
                             }
                         }
-                        catch (Exception Ex) { }
+                        catch (Exception Ex) { WriteLogFile("Excp(Session_FileTransfer(" + intFileID.ToString() + ") S3). Ex -- " + Ex.Message.ToString(), 0, 1, 0, ""); }
 
                     if ((strNpLog == "True") || (strNpLog == "Trans"))
                     {
@@ -147,7 +147,7 @@ namespace VelreVel
                             WriteLogFile("Session_FileTransfer(" + intFileID.ToString() + ") Google Upload Status: " + GoogleDriveFileID.ToString(), 0, 1, 0, "");
                         }
                     }
-                    catch (Exception Ex) { }
+                    catch (Exception Ex) { WriteLogFile("Excp(Session_FileTransfer(" + intFileID.ToString() + ") Google). Ex -- " + Ex.Message.ToString(), 0, 1, 0, ""); }
                     if ((strNpLog == "True") || (strNpLog == "Trans"))
                     {
                         WriteLogFile("Session_FileTransfer(" + intFileID.ToString() + ") Google End: " + sOrgFilename.ToString(), 0, 1, 0, "");
@@ -170,10 +170,10 @@ namespace VelreVel
                     bool isUploaded = false;
                     try
                     {
-                        // The Dropbox upload counts as done only if the returned task has already
-                        // completed by the time it is checked.
+                        // The Dropbox upload counts as done once the returned task has run to
+                        // completion and answered true.
                         var task = plugins.UploadFileToDropboxAsync(sSubFolder, sSourcePath.ToString(), sOrgFilename);
-                        if (task.IsCompleted) { isUploaded = true; }
+                        if (task.GetAwaiter().GetResult()) { isUploaded = true; }
                         if (isUploaded)
                         {
                             WriteLogFile("STORED SIZE: " + sOrgFilename.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString() + " Bytes) To Dropbox", 2, 0, 0, "");
@@ -185,7 +185,7 @@ namespace VelreVel
                             WriteLogFile("Session_FileTransfer(" + intFileID.ToString() + ") Dropbox Upload Status: " + isUploaded.ToString(), 0, 1, 0, "");
                         }
                     }
-                    catch (Exception Ex) { }
+                    catch (Exception Ex) { WriteLogFile("Excp(Session_FileTransfer(" + intFileID.ToString() + ") Dropbox). Ex -- " + Ex.Message.ToString(), 0, 1, 0, ""); }
                     if ((strNpLog == "True") || (strNpLog == "Trans"))
                     {
                         WriteLogFile("Session_FileTransfer(" + intFileID.ToString() + ") Dropbox End: " + sOrgFilename.ToString(), 0, 1, 0, "");
@@ -463,7 +463,7 @@ namespace VelreVel
                 }
                 else
                 {
-                    if (ftp.Connected == true) { WriteLogFile("Session_RetryTransferFiletoServer(). --> Re-try failed.", 0, 1, 0, ""); WriteLogFile("Session_RetryTransferFiletoServer(). File : " + sFile.ToString(), 0, 1, 0, ""); }
+                    bDone = false; WriteLogFile("Session_RetryTransferFiletoServer(). --> Re-try failed.", 0, 1, 0, ""); WriteLogFile("Session_RetryTransferFiletoServer(). File : " + sFile.ToString(), 0, 1, 0, "");
                 }
             }
             catch (Exception Ex)
@@ -473,6 +473,7 @@ namespace VelreVel
                 // mlngFTPFileRetry.
                 if (mlngFileRetryCNT < FTPFileRetry)
                 {
+                    bDone = false;
                     // These messages are treated as connection drops, not file errors, and they
                     // decrement the counter so the attempt is not counted. Losing the control
                     // connection also logs the session out, which leaves the next attempt to
@@ -497,8 +498,8 @@ namespace VelreVel
                 }
                 else
                 {
-                    // bDone becomes false only on this path, once the count has reached
-                    // FTPFileRetry. An exception below that limit leaves bDone true.
+                    // bDone also becomes false on this path, once the count has reached
+                    // FTPFileRetry.
                     bDone = false;
                     if (Ex.Message.ToString().Contains("150 Opening Binary mode data connection")) { mlngFileRetryCNT--; }
                     else if (Ex.Message.ToString().Contains("Control connection unexpectedly closed")) { mlngFileRetryCNT--; Session_Logout(ftp); }
