@@ -12,8 +12,8 @@ namespace VelreVel
 		/// <summary>
 		/// Re-sends one file after its size check failed, calling itself again until the count
 		/// reaches FTPFileRetry. It returns false on cancel, and true when the session was dropped
-		/// and the caller should reconnect. Otherwise it returns true, or false once the retry
-		/// limit is hit inside the general error branch.
+		/// and the caller should reconnect. Otherwise it returns the nested retry's answer, true
+		/// once the size matches, or false once the retry limit is hit.
 		/// </summary>
 		private bool Session_RetryIntegrityFailedFiles(Dart.Ftp.Ftp ftp, int intFileID, string sFile, string sSubFolder, string sDestFileName, int Throttle, int Timeout, 
 			string sOrgFilename, long lngTraPrepSize, long mlngFileRetryCNT)
@@ -263,10 +263,11 @@ namespace VelreVel
 						// raised count. A decrement in this frame never reaches the caller.
 						if (mlngFileRetryCNT < FTPFileRetry)
 						{
-							Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
+							blnAgainTry = Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
 						}
 						else
 						{
+							blnAgainTry = false;
 							if (mlngFileRetryCNT > 0)
 							{
 								if(mlngFileRetryCNT > mlngFTPFileRetry)
@@ -422,10 +423,11 @@ namespace VelreVel
 							}
 							if (mlngFileRetryCNT < FTPFileRetry)
 							{
-								Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
+								blnAgainTry = Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
 							}
 							else
 							{
+								blnAgainTry = false;
 								if (mlngFileRetryCNT > 0)
 								{
 									if (mlngFileRetryCNT > mlngFTPFileRetry)
@@ -497,7 +499,7 @@ namespace VelreVel
 						{
 							// The recursive retry runs first; the checks on the message below act
 							// after it returns, in this frame only.
-							Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
+							blnAgainTry = Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
 							if (ex.Message.ToString().Contains("150 Opening Binary mode data connection"))
 							{
 								mlngFileRetryCNT--;
@@ -621,7 +623,7 @@ namespace VelreVel
 					}
 				}
 			}
-			// Reaches here with true after a normal pass or a handled error below the limit.
+			// Reaches here with the nested retry's result, false at the retry limit, or true after a pass whose size matched.
 			return blnAgainTry;
 		}
 	}
