@@ -288,7 +288,8 @@ namespace VelreVel
 			}
 			else
 			{
-                if (ftp.Connected)
+                bRetryReult = false;
+                if (!ftp.Connected)
                 {
                     WriteLogFile("Session_RetryTransferFiletoServer(). --> Re-try failed.");
                     WriteLogFile("Session_RetryTransferFiletoServer(). File : "+sFile.ToString());
@@ -352,6 +353,7 @@ namespace VelreVel
                         }
                     }
                 }
+                bRetryReult = false;
             }
             else
             {
