@@ -189,11 +189,12 @@ namespace VelreVel
 
                         if (mlngFileRetryCNT < this.FTPFileRetry)
                         {
-                            Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle,
+                            bReturn = Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle,
                                                 Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
                         }
                         else
                         {
+                            bReturn = false;
                             #region -- Log --
                             if (mlngFileRetryCNT > 0)
                             {
@@ -300,11 +301,12 @@ namespace VelreVel
                             #region -- Checking for FTP file retry count --
                             if (mlngFileRetryCNT < this.FTPFileRetry)
                             {
-                                Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle,
+                                bReturn = Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle,
                                                     Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
                             }
                             else
                             {
+                                bReturn = false;
                                 #region -- Log --
                                 if (mlngFileRetryCNT > 0)
                                 {
@@ -388,7 +390,7 @@ namespace VelreVel
                         return true;
                     }
 
-                    Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle,
+                    bReturn = Session_RetryIntegrityFailedFiles(ftp, intFileID, sFile, sSubFolder, sDestFileName, Throttle,
                                         Timeout, sOrgFilename, lngTraPrepSize, mlngFileRetryCNT);
 
                     if (ex.Message.ToString().Contains("150 Opening Binary mode data connection"))
@@ -694,6 +696,12 @@ namespace VelreVel
                 }
                 else if (ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                 {
+                    if (mdbLock_count < MDB_RETRY_COUNT)
+                    {
+                        System.Threading.Thread.Sleep(MDB_DELAY);
+                        mdbLock_count++;
+                        goto start;
+                    }
                     sTrans_DBError = ex.Message.ToString();
                     WriteBackupErrorinSessioninfo(this.sTrans_DBError);
                 }
