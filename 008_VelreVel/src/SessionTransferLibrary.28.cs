@@ -366,6 +366,7 @@ namespace VelreVel
                         {
                             OleDbCommand cmdSql = null;
                             OleDbDataAdapter mDataAdapter = null;
+                            bool bRetryLock = false;
 
                             try
                             {
@@ -411,6 +412,7 @@ namespace VelreVel
                                         iRetryCount2++;
                                         // Retries on the same connection without reopening it.
                                         // Only iRetryCount2 limits this path.
+                                        bRetryLock = true;
                                         continue;
                                     }
                                     else
@@ -434,8 +436,11 @@ namespace VelreVel
                             {
                                 cmdSql.Dispose();
                                 mDataAdapter.Dispose();
-                                con.Close();
-                                con.Dispose();
+                                if (!bRetryLock)
+                                {
+                                    con.Close();
+                                    con.Dispose();
+                                }
                                 try
                                 {
                                     ds.Dispose();
@@ -543,6 +548,9 @@ namespace VelreVel
                 DataTable dtCatalogInfo = new DataTable();
 
                 dtCatalogInfo = GetData_SQL(sSQL, SQLServerName, SQLUserName, SQLPassword, "RBBACKUP", "Catalog");
+                // GetData_SQL answers null when the query failed; that is an error, not "no match".
+                if (dtCatalogInfo == null)
+                    throw new Exception("GetData_SQL() failed.");
 
                 if (dtCatalogInfo != null && dtCatalogInfo.Rows.Count > 0)
                 {
@@ -581,7 +589,7 @@ namespace VelreVel
                     WriteLogFile("GetCatalogID_SQL() => End.", 0, 0, 0, "");
                     WriteLogFile(" ", 0, 0, 0, "");
                 }
-                return iCatalogID;
+                throw;
             }
         }
 
@@ -726,6 +734,8 @@ namespace VelreVel
             {
                 try
                 {
+                    bool bInsertFailed = false;
+
                     using (OleDbConnection con = new OleDbConnection(sConnString))
                     {
                         // The file name is escaped here from the caller's raw value, because this
@@ -798,8 +808,9 @@ namespace VelreVel
                                     WriteBackupErrorinSessioninfo(sTrans_DBError);
                                 }
                                 // Any insert error that was not retried is logged, and the loop
-                                // ends. The method then continues to the success path.
+                                // ends. The method then reports failure.
                                 WriteLogFile("Excp(InsertPatch_MDB(ExecuteNonQuery). Ex -- " + exp.Message.ToString(), 0, 1, 0, "");
+                                bInsertFailed = true;
                                 break;
                             }
                         }
@@ -836,9 +847,9 @@ namespace VelreVel
                         WriteLogFile(" ", 0, 0, 0, "");
                     }
 
-                    // false is returned only when an exception reaches the outer catch and is not
-                    // retried.
-                    return true;
+                    // false is returned when the insert failed without a retry, or when an
+                    // exception reaches the outer catch and is not retried.
+                    return !bInsertFailed;
                 }
                 catch (Exception exp)
                 {
