@@ -60,9 +60,9 @@ namespace VelreVel
                         using (SqlCommand command=new SqlCommand(sQry,con))
                         {
                             command.CommandTimeout = intCommandTimeOut;
-                            // A failure here is only logged, and the method still returns true. It
-                            // returns false only when the catalog lookup, the connection open or
-                            // code outside this inner try throws.
+                            // A failure here is logged and rethrown, so the outer catch returns
+                            // false. It also returns false when the catalog lookup, the connection
+                            // open or code outside this inner try throws.
                             command.ExecuteNonQuery();
                             command.Dispose();
                         }
@@ -78,6 +78,7 @@ namespace VelreVel
                             WriteBackupErrorinSessioninfo(sTrans_DBError);
                         }
                         WriteLogFile("Excp(InsertPatch_SQL(ExecuteNonQuery)). Ex -- " + ex.Message.ToString(), 0, 1, 0, "");
+                        throw;
                     }
                     try
                     {
@@ -176,6 +177,7 @@ namespace VelreVel
 						while (true)
 						{
 							OleDbCommand sq = null;
+							bool bLockRetry = false;
 							OleDbDataAdapter da = null;
 							try
 							{
@@ -218,6 +220,7 @@ namespace VelreVel
 									{
 										System.Threading.Thread.Sleep(MDB_DELAY) ;
 										intLockRetryCount ++;
+										bLockRetry = true;
 										continue;
 									}
 									else
@@ -236,8 +239,11 @@ namespace VelreVel
 							{
 								sq.Dispose();
 								da.Dispose();
+								if (!bLockRetry)
+								{
 	                            con.Close();
 	                            con.Dispose();
+								}
 								try
 								{
 								 
@@ -538,8 +544,8 @@ namespace VelreVel
 							    // query has no parameter, so none is added.
 							    if (!isCancel) can.Parameters.AddWithValue("?", SR_TempDBName ?? "");
 							    // Exceptions from this call are not caught inside the inner loop.
-							    // They go to the outer catch, where only the "placed in a state by
-							    // user" case is retried with a new connection.
+							    // They go to the outer catch, where the "placed in a state by user"
+							    // and "currently locked" cases are retried with a new connection.
 							    can.ExecuteNonQuery();
 							    can.Dispose();
 						    }
@@ -598,8 +604,9 @@ namespace VelreVel
                 }
                 catch (Exception ex)
                 {
-                    // A failure to open the file or run the update gets the bounded reopen retry.
-                    // Any other error returns false after logging the connection string and query.
+                    // A "placed in a state" or "currently locked" failure to open the file or run
+                    // the update gets the bounded reopen retry. Any other error returns false after
+                    // logging the connection string and query.
                     if (ex.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
                     {
                         if (iRetryCount < MDB_RETRY_COUNT)
@@ -612,6 +619,12 @@ namespace VelreVel
                         {
                             WriteLogFile("Excp(UpdateDBTemp_MDB(DB)).. Ex -- " + ex.Message.ToString(), 0, 1, 0, "");
                         }
+                    }
+                    else if (ex.Message.ToString().ToLower().Contains("could not update; currently locked") && intLockRetryCount < MDB_RETRY_COUNT)
+                    {
+                        System.Threading.Thread.Sleep(MDB_DELAY);
+                        intLockRetryCount++;
+                        continue;
                     }
                     else if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error") || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                     {
@@ -705,6 +718,7 @@ namespace VelreVel
 	                                    sTrans_DBError = ex.Message.ToString();
 	                                    WriteBackupErrorinSessioninfo(sTrans_DBError);
 	                                }
+	                                throw;
 	                            }
 	                        }
 	                        try
@@ -802,7 +816,7 @@ namespace VelreVel
 	                                con.Close();
 	                                bool bRetryDone = false;
 	                                // bRetryDone ends the reopen loop. It is set after a
-	                                // successful delete and after any error that is not retried.
+	                                // successful delete; an error that is not retried is rethrown.
 	                                while (!bRetryDone)
 	                                {
 	                                    //reopen connection
@@ -858,13 +872,11 @@ namespace VelreVel
 	                                                WriteBackupErrorinSessioninfo(sTrans_DBError);
 	                                                WriteLogFile("Excp(DeleteCatalogTempforTranspBatch_MDB()).. Ex -- " + ex.Message.ToString(), 0, 1, 0, "");
 	                                            }
-	                                            bRetryDone = true;
-	                                            break;
+	                                            throw;
 	                                        }
 	                                    }
 	                                }
-	                                // After the recovery attempt the command loop always ends,
-	                                // whatever that attempt's outcome was.
+	                                // After a successful recovery attempt the command loop ends.
 	                                break;
 	                            }
 	                        }
