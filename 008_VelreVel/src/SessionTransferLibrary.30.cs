@@ -846,7 +846,7 @@ namespace VelreVel
                                                     }
                                                     else if (eh.BackupProgressStatus == "Pause")
                                                     {
-                                                        i = i - 1;
+                                                        i = currentOperation.dtID;
                                                     }
                                                     // With server verification on, a size mismatch gets
                                                     // one recheck. If the size still differs, the part
@@ -1476,7 +1476,7 @@ namespace VelreVel
                                         }
                                         else if (eh.BackupProgressStatus == "Pause")
                                         {
-                                            i = i - 1;
+                                            i = currentOperation.dtID;
                                         }
                                         WriteLogFile("StartTransfer(" + intFileID + ") --> ST_VerifyFileinServer : " + eh.ST_VerifyFileinServer.ToString(), 3, 1);
                                         if (eh.ST_VerifyFileinServer)
