@@ -368,7 +368,6 @@ namespace VelreVel
                 gSQLConnectionString = "Server=" + strSerName + ";Integrated security=SSPI;database=" + strDBName + Conn_Timeout;
 				if(!String.IsNullOrEmpty(strUserName) && !string.IsNullOrEmpty(strPassword))
 					gSQLConnectionString = "Server=" + strSerName + ";database=" + strDBName + ";uid=" + strUserName + ";pwd=" + strPassword + ";Trusted_Connection=False" + Conn_Timeout;
-				DB_SQL_Connection.ConnectionString = gSQLConnectionString;
                 // For the rbbackup database, with IsSQLTempDatabase set, the same string is kept
                 // in SQLBTempConnString for use elsewhere.
                 if (strDBName.ToLower() == "rbbackup")
@@ -395,6 +394,7 @@ namespace VelreVel
 					}
 				}		
 				
+					DB_SQL_Connection.ConnectionString = gSQLConnectionString;
 					DB_SQL_Connection.Open();
 					if ((strNpLog == "True") || (strNpLog == "Trans"))
 					{
@@ -593,7 +593,7 @@ namespace VelreVel
                     }
                 }
 
-                return_value = cmd.ExecuteScalar().ToString();
+                return_value = Convert.ToString(cmd.ExecuteScalar());
 
                 DB_Error_String = string.Empty;
 
