@@ -150,10 +150,13 @@ namespace VelreVel
                                 }
                             }
 
-                            // Skips closing and reading the data set. The next outer pass opens a
-                            // new connection with the same dsData.
+                            // Closes this connection and skips reading the data set. The next
+                            // outer pass opens a new connection with the same dsData.
                             if (reopenConnection)
+                            {
+                                oledbConnect.Dispose();
                                 continue;
+                            }
 
                             try
                             {
@@ -796,6 +799,7 @@ namespace VelreVel
                 catch (Exception ex)
                 {
                     WriteLogFile("Excp(GetData_SQL()). Ex. -- " + ex.Message.ToString(), 0, 1, 0, "");
+                    connSQL.Dispose();
                     WriteLogFile("GetData_SQL(). --> Query : " + sSQL.ToString(), 0, 1, 0, "");
                     WriteLogFile("GetData_SQL(). --> Connectionstring : " + MaskConnectionPassword(gSQLConnectionString), 0, 1, 0, "");
                 }
