@@ -11,7 +11,7 @@ namespace VelreVel
         /// <summary>
         /// Moves every temporary catalog row of set setID from the batch database into the Catalog
         /// table of the transfer database, one row at a time. Each row's temp record is deleted
-        /// after its insert attempt. Returns true once the row list has been walked, even if single
+        /// only after its insert succeeds. Returns true once the row list has been walked, even if single
         /// inserts failed. Returns false when the temp table is null or empty, or when the outer
         /// catch gives up.
         /// </summary>
@@ -120,6 +120,7 @@ namespace VelreVel
                                     // connection is closed to decide whether the split catalog ID
                                     // is looked up.
                                     bool bSplit = false;
+                                    bool bInserted = false;
                                     // This inner loop repeats the insert of the current row only
                                     // while the database reports "could not update; currently
                                     // locked". Every other path leaves it through a break.
@@ -445,6 +446,7 @@ namespace VelreVel
                                                 // The chunk bookkeeping below runs only when the
                                                 // insert reports at least one affected row.
                                                 icommandsuccess = cmd.ExecuteNonQuery();
+                                                bInserted = icommandsuccess != 0;
                                                 if (icommandsuccess != 0)
                                                 {
                                                     if (BBCatID > 0)
@@ -563,10 +565,10 @@ namespace VelreVel
                                         }
                                     }
                                     catch (Exception) { }
-                                    // The temp row is deleted by its ID. If the first attempt
-                                    // returns false, it is tried once more and the second result
-                                    // is not checked.
-                                    if (!DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(objdt.Rows[i]["ID"].ToString())))
+                                    // The temp row is deleted by its ID once its insert has
+                                    // succeeded. If the first attempt returns false, it is tried
+                                    // once more and the second result is not checked.
+                                    if (bInserted && !DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(objdt.Rows[i]["ID"].ToString())))
                                     {
                                         DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(objdt.Rows[i]["ID"].ToString()));
                                     }
