@@ -380,8 +380,8 @@ namespace VelreVel
         }
 
         /// <summary>
-        /// Returns true whenever no exception reaches the outer catch, even if the command failed
-        /// twice or affected no rows. The row count is only logged.
+        /// Returns true whenever no exception reaches the outer catch, even if the command
+        /// affected no rows. The row count is only logged. A failed retry returns false.
         /// </summary>
         private bool InsertPrimaerySplitData(string sConnString, string query)
         {
@@ -426,8 +426,7 @@ namespace VelreVel
                         }
                         WriteLogFile("Excp(InsertPrimaerySplitData(command)). Ex -- " + ex1.Message.ToString(), 0, 1, 0, "");
                         conTrans.Close();
-                        conTrans.Dispose();
-                        // Reopens the same connection object after Dispose. An exception here
+                        // Reopens the same connection object after Close. An exception here
                         // escapes to the outer catch, which returns false.
                         conTrans.Open();
                         try
@@ -448,6 +447,7 @@ namespace VelreVel
                                 sTrans_DBError = ex1.Message.ToString();
                                 WriteBackupErrorinSessioninfo(sTrans_DBError);
                             }
+                            throw;
                         }
                     }
 
@@ -553,6 +553,7 @@ namespace VelreVel
             string query = "";
             string qryRetry = "";
             bool IsZeroRowAffected = false;
+            bool bFirstPassOk = false;
             string strTime = "";
             string strDate = "";
             // Single quotes are doubled because the extension is concatenated into a SQL string
@@ -591,7 +592,8 @@ namespace VelreVel
                         " AND [Extension] = '" + strExtension + "'";
 
                 // A second pass runs only for the catalog table, 2 seconds after the first. It
-                // touches only rows still in Status 3, and zero rows there counts as success.
+                // touches only rows still in Status 3, and zero rows there counts as success when
+                // the first pass updated a row.
                 // Example: if the first pass set 1 row and the retry matches 0, the result is
                 // true.
                 qryRetry = "UPDATE [Catalog]" +
@@ -702,10 +704,10 @@ namespace VelreVel
                                         }
 
                                         // On the retry pass, zero rows means the first pass
-                                        // already moved the row out of Status 3, so it is treated
-                                        // as success.
+                                        // already moved the row out of Status 3, so the first
+                                        // pass's result stands.
                                         if (IsZeroRowAffected)
-                                            if (retVal == 0) bRetVal = true;
+                                            if (retVal == 0) bRetVal = bFirstPassOk;
 
                                         cmdTrans.Dispose();
                                     }
@@ -791,6 +793,7 @@ namespace VelreVel
                             // reports true.
                             if (IsCatalogTable && (!IsZeroRowAffected))
                             {
+                                bFirstPassOk = bRetVal;
                                 IsZeroRowAffected = true;
                                 Thread.Sleep(2000);
                                 bRetryQuery = true;
@@ -862,7 +865,7 @@ namespace VelreVel
                             }
 
                             if (IsZeroRowAffected)
-                                if (retVal == 0) bRetVal = true;
+                                if (retVal == 0) bRetVal = bFirstPassOk;
 
                             cmdTrans.Dispose();
                         }
@@ -884,6 +887,7 @@ namespace VelreVel
                         // loop with the Status 3 query on a new connection.
                         if (IsCatalogTable && (!IsZeroRowAffected))
                         {
+                            bFirstPassOk = bRetVal;
                             IsZeroRowAffected = true;
                             Thread.Sleep(2000);
                             continue;
