@@ -28,6 +28,9 @@ using rbTransferPlugins;
 			}
             try
             {                
+                ftpClnt.Progress -= ftpClient_Progress;
+                ftpClnt.Trace    -= ftpClnt_Trace ;
+                ftpClnt.ConnectedChanged -= ftpClnt_ConnectedChanged ;
                 ftpClnt.Progress += ftpClient_Progress;
                 ftpClnt.Trace    += ftpClnt_Trace ;
                 ftpClnt.ConnectedChanged += ftpClnt_ConnectedChanged ;
@@ -139,7 +142,7 @@ using rbTransferPlugins;
 						WriteLogFile("TransferFiletoServer(). --> ftpClnt.Connected = True", 0, 1);
 						try
 						{
-							ftpClnt.StoreType = StoreType.Ascii;
+							ftpClnt.StoreType = StoreType.Binary;
 							ftpClnt.Put(sFile, AppendBS(sSubFolder) + sDestFileName);
                             
 							return true;
@@ -160,7 +163,7 @@ using rbTransferPlugins;
 							WriteLogFile("TransferFiletoServer(). --> Ftp is re-connected.", 0, 1);
 							try
 							{
-								ftpClnt.StoreType = StoreType.Ascii;
+								ftpClnt.StoreType = StoreType.Binary;
 								ftpClnt.Put(sFile, AppendBS(sSubFolder) + sDestFileName);
 
 								return true;
@@ -184,7 +187,7 @@ using rbTransferPlugins;
 				{
 					try
 					{
-						ftpClnt.StoreType = StoreType.Ascii;
+						ftpClnt.StoreType = StoreType.Binary;
 						WriteLogFile("TransferFiletoServer(). Retry the file again. Filename : " + sFile.ToString(), 0, 1);
 						ftpClnt.Put(sFile, AppendBS(sSubFolder) + sDestFileName);
 						return true;
@@ -223,6 +226,9 @@ using rbTransferPlugins;
 		{
 			try
 			{
+				ftpClnt.Progress -= ftpClient_Progress;
+				ftpClnt.Trace -= ftpClnt_Trace;
+				ftpClnt.ConnectedChanged -= ftpClnt_ConnectedChanged;
 				ftpClnt.Progress += ftpClient_Progress;
 				ftpClnt.Trace += ftpClnt_Trace;
 				ftpClnt.ConnectedChanged += ftpClnt_ConnectedChanged;
@@ -299,6 +305,7 @@ using rbTransferPlugins;
 					{
 						WriteLogFile("RetryTransferFiletoServer(). --> Re-try failed.", 0, 1);
 						WriteLogFile("RetryTransferFiletoServer(). File : " + sFile.ToString(), 0, 1);
+						Returnvalue = false;
 					}
 				}
 			}
@@ -306,7 +313,7 @@ using rbTransferPlugins;
 			{
 				if (mlngFileRetryCNT < FTPFileRetry)
 				{
-					RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
+					Returnvalue = RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
 				}
 				else
 				{
@@ -396,6 +403,7 @@ using rbTransferPlugins;
 					}
 					catch (Exception ExGoog1)
 					{
+						WriteLogFile("Excp(FileTransfer()) S3. Ex -- " + ExGoog1.Message.ToString(), 0, 1);
 					}
 
 					if ((strNpLog == "True") | (strNpLog == "Trans"))
@@ -501,6 +509,7 @@ using rbTransferPlugins;
 					}
 					catch (Exception ExGoog1)
 					{
+						WriteLogFile("Excp(FileTransfer()) Dropbox. Ex -- " + ExGoog1.Message.ToString(), 0, 1);
 					}
 
 					if ((strNpLog == "True") | (strNpLog == "Trans"))
