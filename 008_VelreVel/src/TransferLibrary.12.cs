@@ -1049,6 +1049,7 @@ namespace VelreVel
                         {
                             BatchStatus = "Completed";
                             TransCompleted = true;
+                            StopProcess = true;
                         }
                     }
                     else
@@ -1057,6 +1058,7 @@ namespace VelreVel
                         {
                             BatchStatus = "Completed";
                             TransCompleted = true;
+                            StopProcess = true;
                         }
                     }
                 }
