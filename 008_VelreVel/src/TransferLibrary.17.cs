@@ -64,6 +64,7 @@ namespace VelreVel
             int PatchCount = 0;
             int PatchStatus = 0;
             string LastBaseName = "";
+            bool bDisconnected = false;
 			if(FTPQueueLimit > 0)
 			{
 				intMaxFilQueue = FTPQueueLimit;
@@ -187,6 +188,7 @@ namespace VelreVel
 					else
 					{
 						ST_TransferStatus = "Disconnected";
+						bDisconnected = true;
 					}
 					objDTtransfer = null;
 				}
@@ -341,6 +343,7 @@ namespace VelreVel
 								else
 								{
 									ST_TransferStatus = "Disconnected";
+									bDisconnected = true;
 								}
 								break;
 							}
@@ -783,7 +786,7 @@ namespace VelreVel
 														}
 														else if (BackupProgressStatus == "Pause")
 														{
-															i--;
+															// The pause is honoured at the top of the row loop.
 														}
 
 														if (ST_VerifyFileinServer == true)
@@ -878,8 +881,8 @@ namespace VelreVel
 																				WriteException_MDB(ActiveSQLBackupConnDBConnString, Convert.ToInt32(objDTtransfer.Rows[i]["SetNameID"].ToString()), objDTtransfer.Rows[i]["Extension"].ToString(), objDTtransfer.Rows[i]["Filename"].ToString(), objDTtransfer.Rows[i]["Filename"].ToString(), "FILE INTEGRITY VERIFIED FAILED.", 504);
 																			else
 																				WriteException_SQL(ActiveSQLBackupConnDBConnString, Convert.ToInt32(objDTtransfer.Rows[i]["SetNameID"].ToString()), objDTtransfer.Rows[i]["Extension"].ToString(), objDTtransfer.Rows[i]["Filename"].ToString(), objDTtransfer.Rows[i]["Filename"].ToString(), "FILE INTEGRITY VERIFIED FAILED.", 504);
-																			break;
 																		}
+																		break;
 																	}
 																	else
 																	{
@@ -1816,7 +1819,7 @@ namespace VelreVel
 										}
 										else if (BackupProgressStatus == "Pause")
 										{
-											i--;
+											// The pause is honoured at the top of the row loop.
 										}
 										WriteLogFile("StartTransfer(). --> ST_VerifyFileinServer : " + ST_VerifyFileinServer.ToString(), 3, 1);
 										if (ST_VerifyFileinServer == true)
@@ -2349,9 +2352,10 @@ namespace VelreVel
                         
                 }
 
-                // Reached after the row loop ends for any reason, so a "Disconnected" or cancel
-                // status set inside the loop is replaced by "Completed".
-                ST_TransferStatus = "Completed";
+                // Reached after the row loop ends for any reason. A "Disconnected" status from a
+                // failed connection is kept; any other status is replaced by "Completed".
+                if (!bDisconnected)
+                    ST_TransferStatus = "Completed";
                 sTransferProgress = "";
             }
             catch (Exception ex)
