@@ -91,10 +91,9 @@ namespace VelreVel
 					string sTempExt = string.Empty;
 
 					sExt = sExtension.Replace("/", "");
-					// Needs at least three characters after "/" is removed. Otherwise Substring
-					// throws, the outer catch runs and false is returned. For example, "/html" is
+					// Keeps at most three characters after "/" is removed. For example, "/html" is
 					// stored as "htm".
-					sTempExt = sExt.Substring(0, 3).ToString();
+					sTempExt = sExt.Length > 3 ? sExt.Substring(0, 3) : sExt;
 
 					// OleDb binds "?" markers by position, so the four AddWithValue calls below
 					// must stay in column order. The names given to them are ignored.
@@ -272,7 +271,7 @@ namespace VelreVel
 					string sTempExt = string.Empty;
 
 					sExt = sExtension.Replace("/", "");
-					sTempExt = sExt.Substring(0, 3).ToString();
+					sTempExt = sExt.Length > 3 ? sExt.Substring(0, 3) : sExt;
 
 
 					// Named @ parameters bind by name here, unlike the positional OleDb form. The
@@ -410,8 +409,6 @@ namespace VelreVel
 
 					con.Open();
 
-				Retry:
-
 					OleDbCommand cmd = null;
 					OleDbDataAdapter adapter = null;
 
@@ -477,7 +474,7 @@ namespace VelreVel
 							{
 								Thread.Sleep(MDB_DELAY);
 								retryCount_Lock++;
-								goto Retry;
+								goto TryAgain;
 							}
 							else
 							{
@@ -955,6 +952,12 @@ namespace VelreVel
 					{
 						WriteLogFile("Excp(UpdatePatch_MDB(DB))" + ".. Ex -- " + ex.Message.ToString(), 0, 1);
 					}
+				}
+				else if (ex.Message.ToString().ToLower().Contains("could not update; currently locked") && retryCount_Lock < MDB_RETRY_COUNT)
+				{
+					Thread.Sleep(MDB_DELAY);
+					retryCount_Lock++;
+					goto TryAgain;
 				}
 				else
 				{
