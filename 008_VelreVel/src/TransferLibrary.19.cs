@@ -649,7 +649,7 @@ namespace VelreVel
 
         /// <summary>
         /// This is the SQL Server lookup by FileName in RBBACKUP. It is the lookup UpdatePatch_SQL
-        /// uses to fill CatalogID. Returns 0 on no match or error.
+        /// uses to fill CatalogID. Returns 0 on no match; an error is passed on to the caller.
         /// </summary>
         private long GetCatalogID_SQL(int intSetNameID, string sFileName, string sExtension)
         {
@@ -682,6 +682,9 @@ namespace VelreVel
                 }
                 DataTable ldt = new DataTable();
                 ldt = GetData_SQL(sSQL, SQLServerName, SQLUserName, SQLPassword, "RBBACKUP", "Catalog");
+                // GetData_SQL answers null when the query failed; that is an error, not "no match".
+                if (ldt == null)
+                    throw new Exception("GetData_SQL() failed.");
 
                 if (ldt != null && ldt.Rows.Count > 0)
                 {
@@ -721,7 +724,7 @@ namespace VelreVel
                     WriteLogFile("GetCatalogID_SQL() => End.", 0, 0);
                     WriteLogFile(" ", 0, 0);
                 }
-                return lCatID;
+                throw;
             }
         }
 
