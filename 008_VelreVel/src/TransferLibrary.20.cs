@@ -13,7 +13,7 @@ namespace VelreVel
         /// <summary>
         /// Inserts one Patch row for the file into an Access catalog, after first looking up its
         /// CatalogID. Lock and busy-state errors are retried after MDB_DELAY, up to MDB_RETRY_COUNT
-        /// times each. The method returns false only when an exception reaches the outer catch.
+        /// times each. The method returns false when an exception reaches the outer catch or the INSERT fails.
         /// sExtension is used only for the catalog lookup, and LastBaseName is never used.
         /// </summary>
         private bool InsertPatch_MDB(string sConnString, int intSetNameID, string sFileName, string sExtension, string BasePatchName, string LastBaseName, int PatchCount, int PatchStatus)
@@ -34,6 +34,7 @@ namespace VelreVel
             string query = "";
             int retryCount = 0;
             int retryCount1 = 0;
+            bool insertFailed = false;
             while (true)
             {
                 try
@@ -112,8 +113,8 @@ namespace VelreVel
                                 }
                                 WriteLogFile("Excp(InsertPatch_MDB(ExecuteNonQuery). Ex -- " + ex1.Message.ToString(), 0, 1);
                                 // After any other failure the inner loop ends without reconnect,
-                                // so the method still reaches return true below. A failed INSERT
-                                // is only written to the log and is not reported to the caller.
+                                // and the failed INSERT is reported to the caller as false.
+                                insertFailed = true;
                                 break;
                             }
                         }
@@ -144,9 +145,8 @@ namespace VelreVel
                         WriteLogFile("InsertPatch_MDB() => End.", 0, 0);
                         WriteLogFile(" ", 0, 0);
                     }
-                    // Success is reported whenever no exception escaped the inner handlers,
-                    // including when the INSERT itself failed and was only logged.
-                    return true;
+                    // Success is reported only when the INSERT itself succeeded.
+                    return !insertFailed;
                 }
                 catch (Exception ex1)
                 {
@@ -193,8 +193,8 @@ namespace VelreVel
 
         /// <summary>
         /// Inserts a Patch row into the SQL Server catalog. Unlike the Access version, it has no
-        /// retry loop, and a failed ExecuteNonQuery is only logged while the method still returns
-        /// true.
+        /// retry loop, and a failed ExecuteNonQuery is logged and makes the method return
+        /// false.
         /// </summary>
         private bool InsertPatch_SQL(string sConnString, int intSetNameID, string sFileName, string sExtension, string BasePatchName, string LastBaseName, int PatchCount, int PatchStatus)
         {
@@ -208,6 +208,7 @@ namespace VelreVel
                 WriteLogFile("Calling InsertPatch_SQL().", 0, 1);
             }
             string query = "";
+            bool insertFailed = false;
             try
             {
                 long catlogID = 0;
@@ -244,6 +245,7 @@ namespace VelreVel
                             WriteBackupErrorinSessioninfo(sTrans_DBError);
                         }
                         WriteLogFile("Excp(InsertPatch_SQL(ExecuteNonQuery)). Ex -- " + ex.Message.ToString(), 0, 1);
+                        insertFailed = true;
                     }
                     try
                     {
@@ -268,7 +270,7 @@ namespace VelreVel
                     WriteLogFile("InsertPatch_SQL() => End.", 0, 0);
                     WriteLogFile(" ", 0, 0);
                 }
-                return true;
+                return !insertFailed;
             }
             catch (Exception ex1)
             {
@@ -378,7 +380,8 @@ namespace VelreVel
                                         {
                                             System.Threading.Thread.Sleep(MDB_DELAY);
                                             retryCount1 = retryCount1 + 1;
-                                            continue;
+                                            reconnect = true;
+                                            break;
                                         }
                                         else
                                         {
@@ -683,8 +686,8 @@ namespace VelreVel
                         while (true)
                         {
                             // ExecuteNonQuery sits outside the inner try, so its exceptions go to
-                            // the outer catch. There only the "placed in a state by user" message
-                            // is retried.
+                            // the outer catch. There the "placed in a state by user" and "currently
+                            // locked" messages are retried with a new connection.
                             using (System.Data.OleDb.OleDbCommand myCommand = new System.Data.OleDb.OleDbCommand(query, con))
                             {
                                 myCommand.CommandTimeout = intCommandTimeOut;
@@ -758,6 +761,12 @@ namespace VelreVel
                         {
                             WriteLogFile("Excp(UpdateDBTemp_MDB(DB)).. Ex -- " + ex1.Message.ToString(), 0, 1);
                         }
+                    }
+                    else if (ex1.Message.ToString().ToLower().Contains("could not update; currently locked") && retryCount1 < MDB_RETRY_COUNT)
+                    {
+                        System.Threading.Thread.Sleep(MDB_DELAY);
+                        retryCount1 = retryCount1 + 1;
+                        continue;
                     }
                     else if (ex1.Message.ToString().ToLower().Contains("system resource exceeded") || ex1.Message.ToString().ToLower().Contains("unspecified error") || ex1.Message.ToString().ToLower().Contains("could not update; currently locked"))
                     {
