@@ -188,18 +188,18 @@ namespace VelreVel
                     foreach (ListEntry entry in entries)
                     {
                         // A set counts as existing only when an entry name holds "backup!" and
-                        // "}(B)." followed by the folder name; the first such entry decides the
-                        // result and the loop stops.
+                        // "}(B)." followed by the folder name; the first such entry without "mdf"
+                        // decides the result and the loop stops.
                         if (entry.Name.Contains("backup!"))
                         {
                             if (entry.Name.Contains("}(B)." + sFolderName))
                             {
-                                // A matching entry whose name also contains "mdf" reports the set
-                                // as absent, which lets sync_DeleteFolderinServerSync go ahead
-                                // with removal.
+                                // A matching entry whose name also contains "mdf" is skipped, so
+                                // the set is reported absent only when no other entry matches.
                                 if (entry.Name.Contains("mdf"))
                                 {
                                     bexist = false;
+                                    continue;
                                 }
                                 else
                                 {
@@ -373,12 +373,16 @@ namespace VelreVel
             }
             catch (System.Exception)
             {
+                lstEntriesNew = null;
                 if (SambaRetryCNT <= SambaRetry)
                 {
                     Thread.Sleep(3000);
                     // The recursive call's return value is discarded; the caller gets its effect
-                    // through the shared lstEntriesNew field, which the retry overwrites.
+                    // through the shared lstEntriesNew field, which the retry overwrites. A folder
+                    // spec is listed again after that reconnect.
                     sync_DoFTPListing_New("*.*");
+                    if (sListSpec != "*.*")
+                        sync_DoFTPListing_New(sListSpec);
                 }
             }
             return lstEntriesNew;
@@ -451,14 +455,13 @@ namespace VelreVel
             }
             catch (System.Exception)
             {
+                lstEntriesNew = null;
                 if (SambaRetryCNT <= SambaRetry)
                 {
                     Thread.Sleep(3000);
 
-                    // The retry lists the bare "*.*" spec instead of the original folder path, so
-                    // after a failure the result may come from the current server directory rather
-                    // than sFolderName.
-                    sync_DoFTPFileListing("*.*", sSearchCriteria);
+                    // The retry lists the original spec again.
+                    sync_DoFTPFileListing(sListSpec, sSearchCriteria);
                 }
             }
             return lstEntriesNew;
@@ -784,10 +787,13 @@ namespace VelreVel
 
             try
             {
-                // The handlers are added on every call and never removed here, so repeated uploads
-                // on the same client can raise each event several times.
+                // Any earlier subscription is removed before the handlers are added, so repeated
+                // uploads on the same client raise each event once.
+                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
+                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
+                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
             catch (System.Exception) { }
@@ -950,8 +956,11 @@ namespace VelreVel
 
             try
             {
+                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
+                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
+                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
             catch (System.Exception) { }
