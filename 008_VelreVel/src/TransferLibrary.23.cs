@@ -282,16 +282,19 @@ namespace VelreVel
                                                     if (itmFilenew.TimeStamp.IndexOf(":") > 0)
                                                     {
                                                         times = itmFilenew.TimeStamp.Split(' ');
-                                                        if (times.Length >= 2)
+                                                        if (times.Length >= 3)
                                                         {
                                                             // A timestamp holding a colon is treated as a
                                                             // month-day-time listing with no year, so the
                                                             // current year is inserted before the time, e.g.
                                                             // "Mar 05 14:22" becomes "Mar 05 <current year>
                                                             // 14:22". Only the first three space-separated parts
-                                                            // are used.
+                                                            // are used. A two-part one such as "2024-03-05
+                                                            // 14:22" holds its own date and is read as is.
                                                             strFileDate = times[0] + " " + times[1] + " " + DateTime.Now.Year.ToString() + " " + times[2];
                                                         }
+                                                        else if (times.Length == 2)
+                                                            strFileDate = itmFilenew.TimeStamp;
                                                         else
                                                             strFileDate = "Jan 01 1990 12:00";
                                                     }
@@ -370,10 +373,12 @@ namespace VelreVel
                                                     if (itmFilenew.TimeStamp.IndexOf(":") > 0)
                                                     {
                                                         times = itmFilenew.TimeStamp.Split(' ');
-                                                        if (times.Length >= 2)
+                                                        if (times.Length >= 3)
                                                         {
                                                             strFileDate = times[0] + " " + times[1] + " " + DateTime.Now.Year.ToString() + " " + times[2];
                                                         }
+                                                        else if (times.Length == 2)
+                                                            strFileDate = itmFilenew.TimeStamp;
                                                         else
                                                             strFileDate = "Jan 01 1990 12:00";
                                                     }
