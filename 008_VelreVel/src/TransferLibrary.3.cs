@@ -255,6 +255,7 @@ namespace VelreVel
                 {
                     // After an inner failure DataSetTemp stays null and the method goes on to
                     // dispose the DataSet and log the timing.
+                    sourceConnection.Dispose();
                     WriteLogFile("Excp(GetData_SQL()). Ex. -- " + Ex.Message.ToString(), 0, 1);
                     WriteLogFile("GetData_SQL(). --> Query : " + sSQL.ToString(), 0, 1);
                     WriteLogFile("GetData_SQL(). --> Connectionstring : " + MaskConnectionStringForLog(gSQLConnectionString), 0, 1);
