@@ -121,6 +121,8 @@ namespace VelreVel
                                     WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() --> query : " + sql, 0, 1);
                                 }
 
+                                bool rowInserted = false;
+
                                 // This loop exists only for lock retries. A "currently locked"
                                 // error rebuilds the command from scratch, and every other path
                                 // reaches the break at the bottom after one pass.
@@ -468,6 +470,7 @@ namespace VelreVel
                                             // Chunk tracking is updated only when the insert
                                             // reports at least one affected row.
                                             s = command.ExecuteNonQuery();
+                                            rowInserted = s != 0;
                                             if (s != 0)
                                             {
                                                 if (BBCatID > 0)
@@ -595,9 +598,10 @@ namespace VelreVel
 
 
                                 #region "Delete from catalogTemp table, done for each iteration"
-                                // The delete is attempted a second time if the first attempt
-                                // reports failure. Its result is not checked after that.
-                                if (!DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i]["ID"].ToString())))
+                                // The delete runs only after a successful insert, and is attempted
+                                // a second time if the first attempt reports failure. Its result is
+                                // not checked after that.
+                                if (rowInserted && !DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i]["ID"].ToString())))
                                 {
                                     DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i]["ID"].ToString()));
                                 }
