@@ -530,7 +530,10 @@ namespace VelreVel
                             break;
                         }
                         else
+                        {
                             WriteLogFile("Failed to establish connection to the server, Error: " + sFTPError, (int)enumNPMsgType.Normal, (int)enumNPLogType.RBError);
+                            break;
+                        }
                     }
 
                 }
