@@ -383,8 +383,11 @@ namespace VelreVel
             {
                 try
                 {
-                    // These handlers are attached again on every call, and any failure while
-                    // attaching them is ignored.
+                    // These handlers are detached before they are attached again, so repeated calls
+                    // add no further copies. Any failure while attaching them is ignored.
+                    ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
+                    ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
+                    ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                     ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                     ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                     ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -602,6 +605,9 @@ namespace VelreVel
                     {
                         try
                         {
+                            ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
+                            ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
+                            ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                             ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                             ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -661,6 +667,9 @@ namespace VelreVel
                         {
                             try
                             {
+                                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
+                                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
+                                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -697,6 +706,7 @@ namespace VelreVel
                         {
                             WriteLogFile("RetryTransferFiletoServer(). --> Re-try failed.", 0, 1);
                             WriteLogFile("RetryTransferFiletoServer(). File : " + sFile.ToString(), 0, 1);
+                            RetryTransferFiletoServer2 = false;
                         }
                     }
                 }
@@ -710,7 +720,7 @@ namespace VelreVel
                     {
                         // The nested retry runs before the error is classified, so the Logout or
                         // PASV step below takes place only after that deeper attempt has returned.
-                        RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
+                        RetryTransferFiletoServer2 = RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
 
                         if (ex.Message.ToString().Contains("150 Opening Binary mode data connection"))
                         {
@@ -807,9 +817,10 @@ namespace VelreVel
         /// <summary>
         /// Resends a file whose server copy failed the size check, then checks it again. A file is
         /// counted as intact only when VerifyServer returns exactly lngTraPrepSize. Any other size
-        /// leads to another resend, which calls this method again.
+        /// leads to another resend, which calls this method again while the shared count is below
+        /// FTPFileRetry.
         /// </summary>
-        private bool RetryIntegrityFailedFiles(string sFile, string sSubFolder, string sDestFileName, int Throttle, int Timeout, string sOrgFilename, long lngTraPrepSize)
+        private bool RetryIntegrityFailedFiles(string sFile, string sSubFolder, string sDestFileName, int Throttle, int Timeout, string sOrgFilename, long lngTraPrepSize, bool bNestedRetry = false)
         {
             bool bResult = true;
             
@@ -822,13 +833,14 @@ namespace VelreVel
                 else
                 {
                     // A positive intIntegrityMaxRetry replaces the limit shown in the log lines.
-                    // When it is zero or less, the shared count starts again from zero, so this
-                    // check does not inherit retries used up by the plain upload retries.
+                    // When it is zero or less, the shared count starts again from zero on the
+                    // outermost call, so this check does not inherit retries used up by the plain
+                    // upload retries.
                     if (intIntegrityMaxRetry > 0)
                     {
                         mlngFTPFileRetry = intIntegrityMaxRetry;
                     }
-                    else
+                    else if (!bNestedRetry)
                     {
                         mlngFileRetryCNT = 0;
                     }
@@ -863,6 +875,9 @@ namespace VelreVel
                     {
                         try
                         {
+                            ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
+                            ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
+                            ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                             ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                             ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -948,7 +963,14 @@ namespace VelreVel
                                 }
                             }
 
-                            RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                            if (mlngFileRetryCNT < FTPFileRetry)
+                            {
+                                bResult = RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, true);
+                            }
+                            else
+                            {
+                                bResult = false;
+                            }
                         }
 
                         if (strNpLog == "True" || strNpLog == "Trans")
@@ -968,6 +990,9 @@ namespace VelreVel
                         {                            
                             try
                             {
+                                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
+                                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
+                                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -1034,13 +1059,21 @@ namespace VelreVel
                                     }
                                 }
 
-                                RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                                if (mlngFileRetryCNT < FTPFileRetry)
+                                {
+                                    bResult = RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, true);
+                                }
+                                else
+                                {
+                                    bResult = false;
+                                }
                             }
                         }
                         else
                         {
                             WriteLogFile("RetryIntegrityFailedFiles(). --> Re-try failed.", 0, 1);
                             WriteLogFile("RetryIntegrityFailedFiles(). File : " + sFile.ToString(), 0, 1);
+                            bResult = false;
                         }
                     }
                 }
@@ -1053,7 +1086,7 @@ namespace VelreVel
                 }
                 else if (mlngFileRetryCNT < FTPFileRetry)
                 {
-                    RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                    bResult = RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, true);
 
                     if (ex.Message.ToString().Contains("150 Opening Binary mode data connection"))
                     {
