@@ -24,8 +24,8 @@ namespace VelreVel
             // copied to catID after each row, so catID ends up holding the identity of the last
             // row processed.
             long retID = 0;
-            // One output parameter instance is created for the whole method and attached to the
-            // stored procedure command on every iteration. Its Value is read back only when bSplit
+            // A new output parameter is attached to each row's stored procedure command, as a
+            // parameter can belong to one command only. Its Value is read back only when bSplit
             // is set.
             SqlParameter outputIdParam = new SqlParameter();
             // Once a row with a Plugin value is seen, this flag stays true for every later row,
@@ -75,6 +75,7 @@ namespace VelreVel
                             // Opened per row. The matching Close comes after the insert, whichever
                             // branch was taken.
                             con.Open();
+                            bool bInserted = false;
                             // Two insert paths exist. The stored procedure path substitutes a
                             // default for almost every empty column. The plain INSERT path
                             // converts most values to int or long and passes several text columns
@@ -93,6 +94,7 @@ namespace VelreVel
                                     cmd.CommandTimeout = intCommandTimeOut;
 
 
+                                    outputIdParam = new SqlParameter();
                                     outputIdParam.ParameterName = "@ID";
                                     // A size of 8 bytes fits the long that is read back through
                                     // Convert.ToInt64 when bSplit is set.
@@ -450,6 +452,7 @@ namespace VelreVel
                                     // With SET NOCOUNT ON in the procedure, this returns -1. That
                                     // is still nonzero and is treated as a successful insert.
                                     intID = cmd.ExecuteNonQuery();
+                                    bInserted = intID != 0;
 
                                     if (intID != 0)
                                     {
@@ -503,7 +506,7 @@ namespace VelreVel
                                 catch (Exception ex)
                                 {
                                     // A failure here affects only the current row. The loop
-                                    // continues, and the temporary row is still deleted below.
+                                    // continues, and the temporary row is kept.
                                     if ((ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error")) || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                     {
                                         sTrans_DBError = ex.Message.ToString();
@@ -865,13 +868,17 @@ namespace VelreVel
                                     lock (this)
                                     {
                                         command.CommandTimeout = intCommandTimeOut;
-                                        // In split mode only the identity is captured, and ID
-                                        // stays 0. The chunk update block below therefore does not
-                                        // run for split rows.
+                                        // In split mode the identity is captured, and ID is 1
+                                        // when one came back, so the chunk update block below
+                                        // runs for split rows too.
                                         if (bSplit)
+                                        {
                                             retID = Convert.ToInt64(command.ExecuteScalar());
+                                            ID = retID != 0 ? 1 : 0;
+                                        }
                                         else
                                             ID = command.ExecuteNonQuery();
+                                        bInserted = ID != 0;
 
                                         if (ID != 0)
                                         {
@@ -902,7 +909,7 @@ namespace VelreVel
                                 {
                                     // A failure on this row is logged along with the masked
                                     // connection strings and the generated query. The loop then
-                                    // carries on to close the connection and delete the temporary
+                                    // carries on to close the connection and keeps the temporary
                                     // row.
                                     if ((ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error")) || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                     {
@@ -957,10 +964,10 @@ namespace VelreVel
                                 }
                         }
                         catch (Exception) { }
-                        // The temporary row is deleted even when its insert failed, so a failed
-                        // row is not retried on a later pass. If the delete reports failure, it is
-                        // tried once more and the second result is ignored.
-                        if (!DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i]["ID"].ToString())))
+                        // The temporary row is deleted only after its insert succeeded. If the
+                        // delete reports failure, it is tried once more and the second result is
+                        // ignored.
+                        if (bInserted && !DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i]["ID"].ToString())))
                         {
                             DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dt.Rows[i]["ID"].ToString()));
                         }
