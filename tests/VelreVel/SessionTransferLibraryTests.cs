@@ -90,6 +90,42 @@ namespace Tests.VelreVel
             st.DisConnectFTP();
         }
 
+        /// <summary>The user pauses while the first file uploads and resumes later: that file's own row is marked sent, and the pass goes on.</summary>
+        [Fact]
+        public void A_pause_during_an_upload_marks_that_files_row_and_the_pass_resumes()
+        {
+            var st = Client("backup");
+            Assert.True(st.ConnectHSFTP());
+            Assert.True(st.DoMakeDirectory("p1"));
+            DataTable rows = Rows(st, "p1", 2);
+            Type itemType = typeof(SessionTransferLibrary).GetNestedType("FtpTransfer", BindingFlags.NonPublic);
+            object queue = Activator.CreateInstance(typeof(System.Collections.Concurrent.ConcurrentQueue<>).MakeGenericType(itemType));
+            for (int j = 0; j < 2; j++)
+            {
+                object item = Activator.CreateInstance(itemType);
+                itemType.GetField("dtID").SetValue(item, j);
+                itemType.GetField("StoreName").SetValue(item, "f" + j + ".dat");
+                queue.GetType().GetMethod("Enqueue").Invoke(queue, new[] { item });
+            }
+            var ftp = new Dart.Ftp.Ftp();
+            ftp.Progress += (s, e) => { if (e.Item.RemotePath.EndsWith("f0.dat")) st.BackupProgressStatus = "Pause"; };
+
+            MethodInfo start = typeof(SessionTransferLibrary).GetMethod("StartTransfer", Private, null,
+                new[] { typeof(Dart.Ftp.Ftp), queue.GetType(), typeof(string) }, null);
+            var session = (Task)start.Invoke(st, new object[] { ftp, queue, "/" });
+            for (int t = 0; t < 600 && !session.IsCompleted && rows.Rows[0]["ProcessStage"].ToString() != "4"; t++)
+                Thread.Sleep(100);
+            st.BackupProgressStatus = "";
+            Assert.True(session.Wait(60000));
+
+            for (int j = 0; j < 2; j++)
+            {
+                Assert.Equal("file number " + j, File.ReadAllText(Path.Combine(srv.Root, "ftp", "p1", "f" + j + ".dat")));
+                Assert.Equal("4", rows.Rows[j]["ProcessStage"].ToString());
+            }
+            st.DisConnectFTP();
+        }
+
         [Fact]
         public void A_refused_login_ends_the_pass_refused_with_nothing_uploaded()
         {
