@@ -425,9 +425,11 @@ namespace VelreVel
 
                     try
                     {
-                        // The handlers are added on every call. Each call adds another
-                        // subscription, and a repeated handler runs once per subscription on each
-                        // event.
+                        // The handlers are detached before they are added again, so repeated calls
+                        // add no further subscriptions.
+                        ftpClnt.Progress -= new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
+                        ftpClnt.Trace -= new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
+                        ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                         ftpClnt.Progress += new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
                         ftpClnt.Trace += new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
                         ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -566,11 +568,12 @@ namespace VelreVel
 
                         Thread.Sleep(2000);
 
-                        // Unlike the newer method, this loop has no cancel check and no process
-                        // check. It ends only when the helper writes "IsTransferCompleted" as
-                        // "True" together with an "Error" or "Completed" status.
+                        // This loop ends on a user cancel, when no helper process is found, or
+                        // when the helper writes "IsTransferCompleted" as "True" together with an
+                        // "Error" or "Completed" status.
                         do
                         {
+                            Boolean IsHelperRunning = IsProcessOpen("velrevel");
                             IsTraCom = obj.IniReadValue("Transfer", "IsTransferCompleted");
                             sTraStat = obj.IniReadValue("Transfer", "TransferStatus");
                             sTraByte = obj.IniReadValue("Transfer", "TransferredBytes");
@@ -599,6 +602,12 @@ namespace VelreVel
                             WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraStat : " + sTraStat.ToString(), 0, 1);
                             WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraByte : " + sTraByte.ToString(), 0, 1);
                             WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraErrMsg : " + sTraErrMsg.ToString(), 0, 1);
+
+                            if (BackupProgressStatus == "Cancel" || !IsHelperRunning)
+                            {
+                                rc = false;
+                                break;
+                            }
 
                         } while (!((IsTraCom == "True") && (sTraStat == "Error" || sTraStat == "Completed")));
 
@@ -671,6 +680,9 @@ namespace VelreVel
 
                         try
                         {
+                            ftpClnt.Progress -= new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
+                            ftpClnt.Trace -= new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
+                            ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                             ftpClnt.Progress += new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
                             ftpClnt.Trace += new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -788,6 +800,7 @@ namespace VelreVel
 
                             do
                             {
+                                Boolean IsHelperRunning = IsProcessOpen("velrevel");
                                 IsTraCom = obj.IniReadValue("Transfer", "IsTransferCompleted");
                                 sTraStat = obj.IniReadValue("Transfer", "TransferStatus");
                                 sTraByte = obj.IniReadValue("Transfer", "TransferredBytes");
@@ -816,6 +829,12 @@ namespace VelreVel
                                 WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraStat : " + sTraStat.ToString(), 0, 1);
                                 WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraByte : " + sTraByte.ToString(), 0, 1);
                                 WriteLogFile("RetryIntegrityFailedFileswithOldClient. --> sTraErrMsg : " + sTraErrMsg.ToString(), 0, 1);
+
+                                if (BackupProgressStatus == "Cancel" || !IsHelperRunning)
+                                {
+                                    rc = false;
+                                    break;
+                                }
 
                             } while (!((IsTraCom == "True") && (sTraStat == "Error" || sTraStat == "Completed")));
 
@@ -889,9 +908,8 @@ namespace VelreVel
                 // failures do not use up one of the retries.
                 if (mlngFileRetryCNT < FTPFileRetry)
                 {
-                    // The retry calls the newer hand-off method and ignores its result. The
-                    // outcome of this call is still rc.
-                    RetryIntegrityFailedFileswithOldClient(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                    // The retry calls the newer hand-off method, and its result becomes rc.
+                    rc = RetryIntegrityFailedFileswithOldClient(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
 
 
                     if (ex.Message.ToString().Contains("150 Opening Binary mode data connection"))
