@@ -184,6 +184,18 @@ namespace Tests.VelreVel
         }
 
         [Fact]
+        public void An_upload_that_fails_on_every_retry_is_reported_as_failed()
+        {
+            var t = Client();
+            t.FTPFileRetry = 3;
+            Assert.True(t.ConnectHSFTP());
+            string file = LocalFile("n.txt", "never sent");
+            Assert.False(t.TransferFiletoServer(file, "nofolder", "n.txt", 0, 60, file, 10));
+            Assert.False(File.Exists(Path.Combine(srv.Root, "ftp", "nofolder", "n.txt")));
+            t.DisConnectFTP();
+        }
+
+        [Fact]
         public void Rename_list_download_and_delete_on_the_server()
         {
             var t = Client();
