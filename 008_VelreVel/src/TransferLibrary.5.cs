@@ -45,9 +45,8 @@ namespace VelreVel
             long res;
 
             long lastID = 0;
-            // One output parameter object is created for the whole call and added to each row's
-            // stored-procedure command. When bSplit is set, its Value is read back after execution
-            // as the new catalog id.
+            // A fresh output parameter object is created for each row's stored-procedure command.
+            // When bSplit is set, its Value is read back after execution as the new catalog id.
             SqlParameter param = new SqlParameter();
 
             // Once any row carries a Plugin value, this flag is set to true and is never reset
@@ -98,6 +97,7 @@ namespace VelreVel
                             // that row is done, so only one open is outstanding at a time. If Open
                             // throws, the outer catch ends the whole batch and returns false.
                             con.Open();
+                            bool rowInserted = false;
                             if (IsSPInsert)
                             {
                                 try
@@ -107,6 +107,7 @@ namespace VelreVel
                                     command.CommandType = CommandType.StoredProcedure;
                                     command.CommandTimeout = intCommandTimeOut;
 
+                                    param = new SqlParameter();
                                     param.ParameterName = "@ID";
                                     param.Size = 8;
                                     param.Direction = ParameterDirection.Output;
@@ -488,6 +489,7 @@ namespace VelreVel
                                     // the third-from-last true, then the reverse. In every other
                                     // case a single update runs with both set to false.
                                     res = command.ExecuteNonQuery();
+                                    rowInserted = res != 0;
                                     if (res != 0)
                                     {
                                         if (BBCatID > 0)
@@ -606,7 +608,7 @@ namespace VelreVel
                                     {
                                         // This path gives DateStamp no default. An empty or
                                         // unparsable value throws, the row is only logged, and it
-                                        // is still deleted from the temp store afterwards.
+                                        // is kept in the temp store.
                                         command.Parameters.AddWithValue("@DateStamp", Convert.ToDateTime(dtCatTemp.Rows[i]["DateStamp"].ToString()).ToString("MM/dd/yyyy h:mm:ss tt"));
                                         if (dtCatTemp.Rows[i]["SetNameID"].ToString() == "")
                                         {
@@ -913,14 +915,18 @@ namespace VelreVel
                                         {
                                             command.CommandTimeout = intCommandTimeOut;
                                             if (bSplit)
+                                            {
                                                 lastID = Convert.ToInt64(command.ExecuteScalar());
+                                                res2 = lastID != 0 ? 1 : 0;
+                                            }
                                             else
                                                 res2 = command.ExecuteNonQuery();
+                                            rowInserted = res2 != 0;
 
                                             // When bSplit is set, the insert runs through
-                                            // ExecuteScalar and res2 stays 0. So the chunk-count
-                                            // and UpdateToBBCatalog steps below only run on the
-                                            // ExecuteNonQuery branch.
+                                            // ExecuteScalar and res2 is 1 when an id came back, so
+                                            // the chunk-count and UpdateToBBCatalog steps below run
+                                            // on both branches.
                                             if (res2 != 0)
                                             {
                                                 if (BBCatID > 0)
@@ -1016,12 +1022,11 @@ namespace VelreVel
                             catch (Exception)
                             {
                             }
-                            // The temp record is deleted after every pass of the loop, whether or
-                            // not its insert succeeded. A row that failed conversion or execution
-                            // is logged and then removed from the temp store all the same. If the
-                            // first delete reports false it is tried once more, and the second
-                            // result is not checked.
-                            if (!DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dtCatTemp.Rows[i]["ID"].ToString())))
+                            // The temp record is deleted only after a successful insert. A row
+                            // that failed conversion or execution is logged and kept in the temp
+                            // store. If the first delete reports false it is tried once more, and
+                            // the second result is not checked.
+                            if (rowInserted && !DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dtCatTemp.Rows[i]["ID"].ToString())))
                             {
                                 DeleteCatalogTempforTranspBatch_MDB(sBatchConnString, Convert.ToInt32(dtCatTemp.Rows[i]["ID"].ToString()));
                             }
