@@ -910,11 +910,14 @@ namespace VelreVel
                                     lock (this)
                                     {
                                         transCom.CommandTimeout = intCommandTimeOut;
-                                        // In split mode, ExecuteScalar is used and retVal stays 0.
-                                        // The block-backup progress update below is therefore
-                                        // never reached for split inserts on this path.
+                                        // In split mode, ExecuteScalar is used and retVal is 1
+                                        // when an id came back, so the block-backup progress
+                                        // update below runs for split inserts too.
                                         if (bSplit)
+                                        {
                                             lastValueTemp = Convert.ToInt64(transCom.ExecuteScalar());
+                                            retVal = lastValueTemp != 0 ? 1 : 0;
+                                        }
                                         else
                                             retVal = transCom.ExecuteNonQuery();
 
