@@ -250,6 +250,20 @@ namespace Tests.VelreVel
             t.DisConnectFTP();
         }
 
+        /// <summary>The upload pass (StartTransferThread) whose login is refused ends "Disconnected", not "Completed".</summary>
+        [Fact]
+        public void A_refused_login_ends_the_upload_pass_disconnected()
+        {
+            var t = Client();
+            t.Password = "wrong";
+            t.MDBPath = t.SR_TempDBLocation = Path.Combine(srv.Root, "logs");
+            t.StartTransferThread();
+            var thread = (System.Threading.Thread)typeof(TransferLibrary).GetField("SR_TransferThread",
+                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(t);
+            Assert.True(thread.Join(60000));
+            Assert.Equal("Disconnected", t.ST_TransferStatus);
+        }
+
         [Fact]
         public void The_session_info_file_goes_up_is_checked_and_comes_back()
         {
