@@ -171,6 +171,9 @@ namespace VelreVel
             { return false; }
             try
             {
+                ftpClnt.Progress -= new FtpProgressEventHandler(this.ftpClient_Progress);
+                ftpClnt.Trace -= new SegmentEventHandler(this.ftpClnt_Trace);
+                ftpClnt.ConnectedChanged -= new EventHandler(this.ftpClnt_ConnectedChanged);
                 ftpClnt.Progress += new FtpProgressEventHandler(this.ftpClient_Progress);
                 ftpClnt.Trace += new SegmentEventHandler(this.ftpClnt_Trace);
                 ftpClnt.ConnectedChanged += new EventHandler(this.ftpClnt_ConnectedChanged);
@@ -929,6 +932,7 @@ namespace VelreVel
                     { WriteLogFile("State Closed.", 0, DEBUG_LOG); }
                 }
 
+                DB_SQL_Connection.ConnectionString = gSQLConnectionString;
                 DB_SQL_Connection.Open();
                 if (strNpLog == "True" || strNpLog == "Trans")
                 { WriteLogFile("State Opened.", 0, DEBUG_LOG); }
