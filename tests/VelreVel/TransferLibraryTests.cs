@@ -233,6 +233,18 @@ namespace Tests.VelreVel
         }
 
         [Fact]
+        public void sync_DeleteFolderinServerSync_keeps_a_folder_whose_catalog_is_listed_before_its_base_backup()
+        {
+            var t = Client();
+            Assert.True(t.ConnectHSFTP());
+            ServerFile("b2/backup!mdf{1}(B).b2", "catalog");
+            string b = ServerFile("b2/backup!s}(B).b2", "base");
+            Assert.False(t.sync_DeleteFolderinServerSync("b2"));
+            Assert.True(File.Exists(b));
+            t.DisConnectFTP();
+        }
+
+        [Fact]
         public void GetServerLatestFolder_records_the_recovery_database_of_DR_ini()
         {
             var t = Client();
