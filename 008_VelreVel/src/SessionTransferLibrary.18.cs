@@ -1138,9 +1138,9 @@ namespace VelreVel
                                     }
                                     #endregion Do **1
 
-                                    // iResult stays 0 in split mode because ExecuteScalar is used
-                                    // there, so no chunk-progress update runs for split inserts in
-                                    // this path.
+                                    // In split mode ExecuteScalar is used, and iResult is 1 when
+                                    // an identity came back, so the chunk-progress update runs
+                                    // for split inserts too.
                                     int iResult = 0;
                                     lock (this)
                                     {
@@ -1148,7 +1148,10 @@ namespace VelreVel
                                         // for the lock does not count toward it.
                                         cmd.CommandTimeout = intCommandTimeOut;
                                         if (bSplit)
+                                        {
                                             iNewID = Convert.ToInt64(cmd.ExecuteScalar());
+                                            iResult = iNewID != 0 ? 1 : 0;
+                                        }
                                         else
                                             iResult = cmd.ExecuteNonQuery();
 
