@@ -114,7 +114,7 @@ namespace VelreVel
                     string sVal = string.Empty;
 
                     strVal = sExtension.Replace("/", "");
-                    sVal = strVal.Substring(0, 3).ToString();
+                    sVal = strVal.Length > 3 ? strVal.Substring(0, 3) : strVal;
 
                     strQuery = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) " +
                             "Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "'," + iSetID + ",?,?,?,?," + sErrorCode + ", 1)"; //APRIL 2012
@@ -269,7 +269,7 @@ namespace VelreVel
 
                     strVal = sExtension.Replace("/", "");
 
-                    sVal = strVal.Substring(0, 3).ToString();
+                    sVal = strVal.Length > 3 ? strVal.Substring(0, 3) : strVal;
 
                     strQuery = "INSERT INTO [BackupAuditLog] ([DateStamp], [SetNameID], [Extension], [File], [Filename], [Exception], [ExcepCode], [Status]) " +
                             "Values ('" + System.DateTime.Now.ToString("MM/dd/yyyy h:mm:ss tt", CultureInfo.InvariantCulture) + "'," + iSetID + ",@Extension,@File,@Filename,@Exception," + sErrorCode + ", 1)"; //APRIL 2012
@@ -390,7 +390,6 @@ namespace VelreVel
                     conn.Open();
                     try
                     {
-                    RetryFill:
                         OleDbCommand com = null;
                         OleDbDataAdapter da = null;
 
@@ -448,7 +447,7 @@ namespace VelreVel
                                 {
                                     System.Threading.Thread.Sleep(MDB_DELAY);
                                     MDB_RETRY++;
-                                    goto RetryFill;
+                                    goto Retry;
                                 }
                                 else
                                 {
