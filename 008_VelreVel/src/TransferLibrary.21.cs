@@ -94,10 +94,9 @@ namespace VelreVel
                             WriteLogFile("Excp(DeleteCatalogTempforTranspBatch_MDB(command)). Ex -- " + ex.Message.ToString());
 
                             // The second attempt reopens this same connection object after
-                            // Dispose. If Open throws here, the outer catch handles it and the
+                            // Close. If Open throws here, the outer catch handles it and the
                             // method returns false.
                             con.Close();
-                            con.Dispose();
 
                             con.Open();
                             try
@@ -120,6 +119,7 @@ namespace VelreVel
                                     sTrans_DBError = ex.Message.ToString();
                                     this.WriteBackupErrorinSessioninfo(sTrans_DBError);
                                 }
+                                throw;
                             }
                         }
                         try
@@ -233,7 +233,6 @@ namespace VelreVel
                             // The connection is then closed, reopened and the delete is tried once
                             // more.
                             con.Close();
-                            con.Dispose();
 
                             retryCon1:
 
@@ -296,6 +295,7 @@ namespace VelreVel
                                     WriteLogFile("Excp(DeleteCatalogTempforTranspBatch_MDB()).. Ex -- " + ex.Message.ToString());
 
                                 }
+                                throw;
                             }
                         }
                         try
