@@ -68,6 +68,9 @@ namespace VelreVel
             // EVENT HANDLER
             try
             {
+                ftpClnt.Progress -= new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
+                ftpClnt.Trace -= new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
+                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                 ftpClnt.Progress += new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
                 ftpClnt.Trace += new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
