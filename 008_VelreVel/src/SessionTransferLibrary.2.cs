@@ -598,9 +598,9 @@ namespace VelreVel
                             }
                             else
                             {
-                                // The handlers are attached only when a session array is first
-                                // stored. On later calls the kept array is reused, so the handlers
-                                // are not added again.
+                                // The handlers are attached when a new session array is stored.
+                                // They are detached first, so a client that already has them
+                                // does not get them twice.
                                 Ftpsessions = sessions;
                                 if (strNpLog == "True" || strNpLog == "Trans" || strNpLog == "Session")
                                 {
@@ -608,6 +608,10 @@ namespace VelreVel
                                 }
                                 try
                                 {
+                                    ftpClnt.Progress -= ftp_Progress;
+                                    ftpClnt.Error -= ftp_Error;
+                                    ftpClnt.Connection.StateChanged -= ftp_Connection_StateChanged;
+                                    ftpClnt.Connection.Log -= ftp_ControlConnection_Log;
                                     ftpClnt.Progress += ftp_Progress;
                                     ftpClnt.Error += ftp_Error;
                                     ftpClnt.Connection.StateChanged += ftp_Connection_StateChanged;
