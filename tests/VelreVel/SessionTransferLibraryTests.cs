@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -136,6 +137,24 @@ namespace Tests.VelreVel
             Assert.NotEqual("Completed", st.ST_TransferStatus);
             Assert.Equal("530 Login incorrect.", st.TC_ServerQuotaError);
             Assert.False(File.Exists(Path.Combine(srv.Root, "ftp", "r1", "f0.dat")));
+        }
+
+        /// <summary>After a traced upload pass (StartTransferThread) the client's QUIT is written to the trace file once.</summary>
+        [Fact]
+        public void After_a_traced_pass_the_trace_holds_the_clients_QUIT_once()
+        {
+            var st = Client("backup");
+            st.ST_LOGFolder = Path.Combine(srv.Root, "trace");
+            Directory.CreateDirectory(st.ST_LOGFolder);
+            st.ST_EnableTrace = true;
+            Rows(st, "t1", 1);
+            st.StartTransferThread();
+            Assert.True(((Thread)typeof(SessionTransferLibrary).GetField("SR_TransferThread", Private).GetValue(st)).Join(60000));
+            Assert.True(File.Exists(Path.Combine(srv.Root, "ftp", "t1", "f0.dat")));
+            string trace = Path.Combine(st.ST_LOGFolder, "Trace" + DateTime.Now.ToString("ddMMyyyy") + ".log");
+            int before = File.ReadAllLines(trace).Length;
+            st.DisConnectFTP();
+            Assert.Single(File.ReadAllLines(trace).Skip(before), l => l == "SEND: QUIT");
         }
 
         /// <summary>ConnectFTP logs in through Session_ConnectToServer: a refused login answers false, also on a second call, and the right password true.</summary>
