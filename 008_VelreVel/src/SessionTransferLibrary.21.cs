@@ -587,6 +587,10 @@ namespace VelreVel
 
                              try
                              {
+                                 ftp.Progress -= new EventHandler<ProgressEventArgs>(ftp_Progress);
+                                 ftp.Error -= new EventHandler<Dart.Ftp.ErrorEventArgs>(ftp_Error);
+                                 ftp.Connection.StateChanged -= new EventHandler(ftp_Connection_StateChanged);
+                                 ftp.Connection.Log -= new EventHandler<DataEventArgs>(ftp_ControlConnection_Log);
                                  ftp.Progress += new EventHandler<ProgressEventArgs>(ftp_Progress);
                                  ftp.Error += new EventHandler<Dart.Ftp.ErrorEventArgs>(ftp_Error);
                                  ftp.Connection.StateChanged += new EventHandler(ftp_Connection_StateChanged);
