@@ -157,6 +157,21 @@ namespace Tests.VelreVel
             Assert.Single(File.ReadAllLines(trace).Skip(before), l => l == "SEND: QUIT");
         }
 
+        /// <summary>An upload the server refuses (its folder isn't there) fails again in the retry, below the retry limit: the transfer answers false.</summary>
+        [Fact]
+        public void An_upload_that_fails_in_its_retry_answers_false()
+        {
+            var st = Client("backup");
+            st.FTPFileRetry = 3;
+            st.FTPFileRetryAfter = 0;
+            Assert.True(st.ConnectFTP());
+            var ftp = (Dart.Ftp.Ftp)typeof(SessionTransferLibrary).GetField("ftpClnt", Private).GetValue(st);
+            string file = Path.Combine(srv.Root, "refused.dat");
+            File.WriteAllText(file, "refused");
+            Assert.False(st.Session_TransferFiletoServer_Before_Resume_File(ftp, 1, file, "nofolder", "refused.dat", 0, 60, file, 7, 0));
+            st.DisConnectFTP();
+        }
+
         /// <summary>ConnectFTP logs in through Session_ConnectToServer: a refused login answers false, also on a second call, and the right password true.</summary>
         [Fact]
         public void ConnectFTP_answers_false_for_a_wrong_password_and_true_for_the_right_one()
