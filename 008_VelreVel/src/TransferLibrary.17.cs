@@ -784,10 +784,6 @@ namespace VelreVel
 															}
 															break;
 														}
-														else if (BackupProgressStatus == "Pause")
-														{
-															// The pause is honoured at the top of the row loop.
-														}
 
 														if (ST_VerifyFileinServer == true)
 														{
@@ -1816,10 +1812,6 @@ namespace VelreVel
 												}
 											}
 											break;
-										}
-										else if (BackupProgressStatus == "Pause")
-										{
-											// The pause is honoured at the top of the row loop.
 										}
 										WriteLogFile("StartTransfer(). --> ST_VerifyFileinServer : " + ST_VerifyFileinServer.ToString(), 3, 1);
 										if (ST_VerifyFileinServer == true)
