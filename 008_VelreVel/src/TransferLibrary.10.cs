@@ -427,9 +427,7 @@ namespace VelreVel
                     {
                         // The handlers are detached before they are added again, so repeated calls
                         // add no further subscriptions.
-                        ftpClnt.Progress -= new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
-                        ftpClnt.Trace -= new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
-                        ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+                        DetachFtpHandlers();
                         ftpClnt.Progress += new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
                         ftpClnt.Trace += new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
                         ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -680,9 +678,7 @@ namespace VelreVel
 
                         try
                         {
-                            ftpClnt.Progress -= new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
-                            ftpClnt.Trace -= new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
-                            ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+                            DetachFtpHandlers();
                             ftpClnt.Progress += new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
                             ftpClnt.Trace += new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);

@@ -28,9 +28,7 @@ using rbTransferPlugins;
 			}
             try
             {                
-                ftpClnt.Progress -= ftpClient_Progress;
-                ftpClnt.Trace    -= ftpClnt_Trace ;
-                ftpClnt.ConnectedChanged -= ftpClnt_ConnectedChanged ;
+                DetachFtpHandlers();
                 ftpClnt.Progress += ftpClient_Progress;
                 ftpClnt.Trace    += ftpClnt_Trace ;
                 ftpClnt.ConnectedChanged += ftpClnt_ConnectedChanged ;
@@ -226,9 +224,7 @@ using rbTransferPlugins;
 		{
 			try
 			{
-				ftpClnt.Progress -= ftpClient_Progress;
-				ftpClnt.Trace -= ftpClnt_Trace;
-				ftpClnt.ConnectedChanged -= ftpClnt_ConnectedChanged;
+				DetachFtpHandlers();
 				ftpClnt.Progress += ftpClient_Progress;
 				ftpClnt.Trace += ftpClnt_Trace;
 				ftpClnt.ConnectedChanged += ftpClnt_ConnectedChanged;

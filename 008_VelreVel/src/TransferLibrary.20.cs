@@ -835,6 +835,17 @@ namespace VelreVel
         }
 
         /// <summary>
+        /// Removes this library's three handlers from ftpClnt. Each place that adds them calls this
+        /// first, so a client that is used again holds each handler once.
+        /// </summary>
+        private void DetachFtpHandlers()
+        {
+            ftpClnt.Progress -= new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
+            ftpClnt.Trace -= new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
+            ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+        }
+
+        /// <summary>
         /// Keeps FTPBytesTransferred up to date from upload progress when the transfer is not
         /// split. Progress for the session info file is left out so it is not counted as
         /// transferred data. Any exception is swallowed, so progress handling cannot interrupt the

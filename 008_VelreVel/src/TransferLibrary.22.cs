@@ -789,11 +789,9 @@ namespace VelreVel
             {
                 // Any earlier subscription is removed before the handlers are added, so repeated
                 // uploads on the same client raise each event once.
-                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
+                DetachFtpHandlers();
                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
-                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
-                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
             catch (System.Exception) { }
@@ -956,11 +954,9 @@ namespace VelreVel
 
             try
             {
-                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
+                DetachFtpHandlers();
                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
-                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
-                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
             }
             catch (System.Exception) { }

@@ -68,9 +68,7 @@ namespace VelreVel
             // EVENT HANDLER
             try
             {
-                ftpClnt.Progress -= new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
-                ftpClnt.Trace -= new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
-                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+                DetachFtpHandlers();
                 ftpClnt.Progress += new Dart.PowerTCP.Ftp.FtpProgressEventHandler(ftpClient_Progress);
                 ftpClnt.Trace += new Dart.PowerTCP.Ftp.SegmentEventHandler(ftpClnt_Trace);
                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);

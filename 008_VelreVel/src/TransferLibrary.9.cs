@@ -385,9 +385,7 @@ namespace VelreVel
                 {
                     // These handlers are detached before they are attached again, so repeated calls
                     // add no further copies. Any failure while attaching them is ignored.
-                    ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
-                    ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
-                    ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+                    DetachFtpHandlers();
                     ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                     ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                     ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -605,9 +603,7 @@ namespace VelreVel
                     {
                         try
                         {
-                            ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
-                            ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
-                            ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+                            DetachFtpHandlers();
                             ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                             ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -667,9 +663,7 @@ namespace VelreVel
                         {
                             try
                             {
-                                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
-                                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
-                                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+                                DetachFtpHandlers();
                                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -875,9 +869,7 @@ namespace VelreVel
                     {
                         try
                         {
-                            ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
-                            ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
-                            ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+                            DetachFtpHandlers();
                             ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                             ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                             ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);
@@ -990,9 +982,7 @@ namespace VelreVel
                         {                            
                             try
                             {
-                                ftpClnt.Progress -= new FtpProgressEventHandler(ftpClient_Progress);
-                                ftpClnt.Trace -= new SegmentEventHandler(ftpClnt_Trace);
-                                ftpClnt.ConnectedChanged -= new EventHandler(ftpClnt_ConnectedChanged);
+                                DetachFtpHandlers();
                                 ftpClnt.Progress += new FtpProgressEventHandler(ftpClient_Progress);
                                 ftpClnt.Trace += new SegmentEventHandler(ftpClnt_Trace);
                                 ftpClnt.ConnectedChanged += new EventHandler(ftpClnt_ConnectedChanged);

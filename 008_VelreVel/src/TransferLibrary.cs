@@ -171,9 +171,7 @@ namespace VelreVel
             { return false; }
             try
             {
-                ftpClnt.Progress -= new FtpProgressEventHandler(this.ftpClient_Progress);
-                ftpClnt.Trace -= new SegmentEventHandler(this.ftpClnt_Trace);
-                ftpClnt.ConnectedChanged -= new EventHandler(this.ftpClnt_ConnectedChanged);
+                DetachFtpHandlers();
                 ftpClnt.Progress += new FtpProgressEventHandler(this.ftpClient_Progress);
                 ftpClnt.Trace += new SegmentEventHandler(this.ftpClnt_Trace);
                 ftpClnt.ConnectedChanged += new EventHandler(this.ftpClnt_ConnectedChanged);
