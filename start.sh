@@ -9,10 +9,9 @@ NAME=${1:?usage: ./start.sh DBConvert|GarleVik|FenneFen [args]}
 shift
 # Nimbus Sans stands in for the forms' Calibri (NGColors.ini): without it Mono draws no button text.
 fc-list 2>/dev/null | grep -q "Nimbus Sans" || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq fonts-urw-base35 >/dev/null; }
-EXE=$(ls "$ROOT"/0*/bin/Debug/net48/"$NAME".exe 2>/dev/null | head -1 || true)
-if [ -z "$EXE" ]; then
+EXE="$ROOT/$NAME/bin/Debug/net48/$NAME.exe"
+if [ ! -f "$EXE" ]; then
     dotnet build Backup.sln -nologo -v q -clp:ErrorsOnly
-    EXE=$(ls "$ROOT"/0*/bin/Debug/net48/"$NAME".exe | head -1)
 fi
 
 bash stubs/kernel32/build.sh

@@ -2,7 +2,7 @@
 // with the members that the restore side calls: License, FilesToProcess, ZipFilename,
 // UnzipToFolder, Unzip and GetErrorDescription. It unzips through the Xceed.Zip stand-in (on
 // DotNetZip). License grants no licence: it answers false whatever the key. The enums xcdError and
-// xcdValueType come from 006_ZalroVel (src/XceedZipLib), so it is built by XceedZipLib.csproj.
+// xcdValueType come from ZalroVel (src/XceedZipLib), so it is built by XceedZipLib.csproj.
 using System;
 using System.IO;
 using System.Linq;
