@@ -251,7 +251,7 @@ namespace GarleVik
                                         // An error during the transfer step drops the client and
                                         // restarts the outer loop, up to three times. After that
                                         // the method returns 1 so the caller moves on.
-                                        if (_retry < 3)//SV-23572
+                                        if (_retry < 3)
                                         {
                                             _retry++;
                                             Manager.WriteLog("set ftpClientNet null - babu(10)", 3);
