@@ -39,7 +39,7 @@ namespace GarleVik
                 // ---------------------------------------------
                 // Base File Decryption
                 // ---------------------------------------------
-                if ((bool)Filters.USE_MULTICORE)
+                if (Filters.USE_MULTICORE)
                 {
                     // With multicore on, a patch item whose base part is still downloading, while
                     // the patch itself is at or past decompressing, is switched to the base. Base
@@ -114,7 +114,7 @@ namespace GarleVik
                         sDecFilename = item.DCMP_SOURCE;
                         bSplit = item.Split;
 
-                        iEncryptMethod = (int)item.EncryptMethod;
+                        iEncryptMethod = item.EncryptMethod;
                         sEncAttributes = item.Attributes;
                         sHKEY_VALUE = item.HKEY_VALUE;
 
@@ -146,7 +146,7 @@ namespace GarleVik
                         sDecFilename = item.bsDCMP_SOURCE;
                         bSplit = item.bsSplit;
 
-                        iEncryptMethod = (int)item.bsEncryptMethod;
+                        iEncryptMethod = item.bsEncryptMethod;
                         sEncAttributes = item.bsAttributes;
                         sHKEY_VALUE = item.bsHKEY_VALUE;
 
@@ -388,7 +388,7 @@ namespace GarleVik
                     }
                     if (iTry == 2) break;
                     Manager.WriteLog("RETRY(DECRYPT) => " + sCatID + item.OrigName, 0);
-                    iTry = (int)(iTry + 1);
+                    iTry = iTry + 1;
                 }
 
                 if (!bDecrypted)
@@ -455,7 +455,7 @@ namespace GarleVik
                         {
                             if (iSlock < 3)
                             {
-                                iSlock = (int)(iSlock + 1);
+                                iSlock = iSlock + 1;
                                 Do_While_Delay(5000);
                                 continue;
                             }
@@ -576,12 +576,12 @@ namespace GarleVik
                     Manager.WriteLog("Excp - " + sDecryptSource, 0);
                     if (ex.Message.ToString().Contains("The provided password does not match the verifier key."))
                     {
-                        if (i < 3) { i = (int)(i + 1); Do_While_Delay(1000); bretry = true; Manager.WriteLog("Retry decrypt for 'password does not match the verifier key'", 0); continue; }
+                        if (i < 3) { i = i + 1; Do_While_Delay(1000); bretry = true; Manager.WriteLog("Retry decrypt for 'password does not match the verifier key'", 0); continue; }
                         else Manager.WriteLog(sCatID + "Excp(DecryptFile_XceedAES-3) => Error: " + ex.Message.ToString(), 0);
                     }
                     else if (ex.Message.ToString().Contains("The calculated authentication value does not match the reported value."))
                     {
-                        if (i < 3) { i = (int)(i + 1); Do_While_Delay(1000); Manager.WriteLog("Retry(" + i + ") => The calculated authentication value does not match the reported value => " + sDecryptSource, 0); continue; }
+                        if (i < 3) { i = i + 1; Do_While_Delay(1000); Manager.WriteLog("Retry(" + i + ") => The calculated authentication value does not match the reported value => " + sDecryptSource, 0); continue; }
                         else Manager.WriteLog("Excp(DecryptFile_XceedAES) " + sCatID + ex.Message.ToString(), 0);
                     }
                     else Manager.WriteLog("Excp(DecryptFile_XceedAES) " + sCatID + ex.Message.ToString(), 0);
@@ -654,7 +654,7 @@ namespace GarleVik
                 }
                 // ---------------------------------------------------------
 
-                if ((bool)DCompItem.Split)
+                if (DCompItem.Split)
                 {
                     // ==============================================================
                     // Multi-thread the chunked file decompression
@@ -708,9 +708,9 @@ namespace GarleVik
                     // When the most-recent-version filter is on, an existing destination is
                     // deleted before extraction. Files of the copy method are kept, because they
                     // were copied to this path already.
-                    if (File.Exists(DCompItem.DCMP_DEST) && (bool)Filters.Most_Recent_Version)
+                    if (File.Exists(DCompItem.DCMP_DEST) && Filters.Most_Recent_Version)
                     {
-                        if ((int)DCompItem.EncryptMethod != (int)RBCore.EncryptionMethod.EMUC)
+                        if (DCompItem.EncryptMethod != (int)RBCore.EncryptionMethod.EMUC)
                         {
                             Manager.WriteLog("DELE - " + DCompItem.DCMP_DEST);
                             File.Delete(DCompItem.DCMP_DEST);
@@ -836,7 +836,7 @@ namespace GarleVik
                 // -----------------------------------------
                 // Base File Decompress
                 // -----------------------------------------
-                if ((bool)Filters.USE_MULTICORE)
+                if (Filters.USE_MULTICORE)
                 {
                     // With multicore on, a patch item whose own stage is FINISHED or later, while
                     // its base is not yet finished, is switched to the base.
@@ -943,9 +943,9 @@ namespace GarleVik
 
                 try
                 {
-                    if (File.Exists(sDestPath) && (bool)Filters.Most_Recent_Version)
+                    if (File.Exists(sDestPath) && Filters.Most_Recent_Version)
                     {
-                        if ((int)item.EncryptMethod != (int)RBCore.EncryptionMethod.EMUC)
+                        if (item.EncryptMethod != (int)RBCore.EncryptionMethod.EMUC)
                         {
                             Manager.WriteLog("DELE - " + sDestPath);
                             File.Delete(sDestPath);

@@ -413,7 +413,7 @@ namespace GarleVik
                         gbUseAccount = Convert.ToBoolean(objKey);
 
                     objKey = rkSubKey.GetValue("SecuredLogin");
-                    gbSecuredLogin = (bool)Convert.ToBoolean(objKey);
+                    gbSecuredLogin = Convert.ToBoolean(objKey);
 
                     objKey = rkSubKey.GetValue("Timeout");
                     gFTPTimeout = Convert.ToInt32(objKey);

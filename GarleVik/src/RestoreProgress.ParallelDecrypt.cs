@@ -112,7 +112,7 @@ namespace GarleVik
 								thMain = new Thread(() =>
 								{
 									Parallel_Decrypt_Split(SplitItems, bSplitBase);
-								}, (int)Filters.MAX_STACK_SIZE);
+								}, Filters.MAX_STACK_SIZE);
 								thMain.Start();
 							}
 							else Parallel_Decrypt_Split(SplitItems, bSplitBase);
@@ -211,7 +211,7 @@ namespace GarleVik
 							thMain = new Thread(() =>
 							{
 								Parallel_Decompress_Split(Split_Items, bSplitBase);
-							}, (int)Filters.MAX_STACK_SIZE);
+							}, Filters.MAX_STACK_SIZE);
 							thMain.Start();
 						}
 						else Parallel_Decompress_Split(Split_Items, bSplitBase);

@@ -265,7 +265,7 @@ namespace GarleVik
 
                             if (Manager.RUN_Via_SourceCode == false)
                             {
-                                thMain = new Thread(() => AppendList(getData_TempDB(Curr_Item, false)), (int)Filters.MAX_STACK_SIZE);
+                                thMain = new Thread(() => AppendList(getData_TempDB(Curr_Item, false)), Filters.MAX_STACK_SIZE);
                                 thMain.Start();
                             }
                             else
@@ -401,7 +401,7 @@ namespace GarleVik
                                     this.Reset_Counters(0);
                                     this.log_Status();
                                     Manager.WriteLog("AL-2");
-                                    thMain = new Thread(() => AppendList(getData_TempDB(Curr_Item, false)), (int)Filters.MAX_STACK_SIZE);
+                                    thMain = new Thread(() => AppendList(getData_TempDB(Curr_Item, false)), Filters.MAX_STACK_SIZE);
                                     thMain.Start();
                                 }
                                 else
