@@ -314,7 +314,7 @@ namespace GarleVik
         {
             try
             {
-                long l_ = 0;
+                long lngDownloadDoneCount = 0;
                 long lngRestoreErrorCount = 0;
                 long lngRestoreDoneCount = 0;
                 double dblBytesRestored = 0;
@@ -329,8 +329,8 @@ namespace GarleVik
                     // An item counts as downloaded only when both Stage and bsStage are past stage
                     // 1. Example: Download_Done_Count_Overall = 40, with 3 items at Stage 4 /
                     // bsStage 4 and 1 item at Stage 4 / bsStage 0, gives 43.
-                    l_ = Counters.Download_Done_Count_Overall + cRestoreList.Count(item =>item.Stage > (int)CATSTAGE.STAGE_1_DOWNLOAD_IN_PROGRESS && item.bsStage > (int)CATSTAGE.STAGE_1_DOWNLOAD_IN_PROGRESS);
-                    Counters.Download_Done_Count = l_;
+                    lngDownloadDoneCount = Counters.Download_Done_Count_Overall + cRestoreList.Count(item =>item.Stage > (int)CATSTAGE.STAGE_1_DOWNLOAD_IN_PROGRESS && item.bsStage > (int)CATSTAGE.STAGE_1_DOWNLOAD_IN_PROGRESS);
+                    Counters.Download_Done_Count = lngDownloadDoneCount;
                 }
                 catch
                 {

@@ -39,8 +39,8 @@ namespace GarleVik {
         /// Rows are converted in parallel, so items reach cRestoreList in no fixed order;
         /// downstream code must not rely on catalog row order.
         /// </summary>
-        private IEnumerable<RestoreList> ParseEmployeeTable(DataTable dtFiles) {
-            var empBag = new ConcurrentBag<RestoreList>();
+        private IEnumerable<RestoreList> ParseCatalogTable(DataTable dtFiles) {
+            var itemBag = new ConcurrentBag<RestoreList>();
             Parallel.ForEach(dtFiles.AsEnumerable(), dr => {
                 #region ReadCatalog Database
                 // Each nullable column falls back to a default (0, "" or a fixed string), so a row
@@ -97,7 +97,7 @@ namespace GarleVik {
                 }
                 #endregion
             });
-            return empBag;
+            return itemBag;
         }
 
         #endregion
