@@ -481,8 +481,7 @@ namespace GarleVik
             // retry waits a second between tries and gives up after 30 tries.
             while (true)
             {
-                object x = sksubKey.GetValue("Priority", "0");
-                int i32NiceMode = Convert.ToInt32(x);
+                int i32NiceMode = Convert.ToInt32(sksubKey.GetValue("Priority", "0"));
                 try
                 {
                     Manager.WriteLog("Calling ApplyPatch()");

@@ -104,9 +104,7 @@ namespace GarleVik
                         // The remainder becomes a relative CD chain. "C:\Program Files\MySQL\bin"
                         // turns into "CD MySQL\bin", which is then split into "CD MySQL" and "CD
                         // bin" lines.
-                        string p5 = sPath.Replace(newPath + "\\", "CD ");
-
-                        StringBuilder p3 = new StringBuilder(p5);
+                        StringBuilder p3 = new StringBuilder(sPath.Replace(newPath + "\\", "CD "));
 
                         SW.WriteLine("@ECHO OFF");
                         SW.WriteLine("CD /D " + newPath);
