@@ -26,8 +26,8 @@ namespace ScanLibrary
         //############################# All Perpare functions ###################################
         /* Functions to save Catalog file into Prep */
 
-        // TFS-388 : June-13-2017 catSQL and catQueue files needs to be saved after split done by Plugin. Split needs to be added in Database catalog file. Else Restore will fail.
-        // TFS-155 : June-12-2017 -- Copy Function -- Convert to Locadid and catalog split
+        // June-13-2017 catSQL and catQueue files needs to be saved after split done by Plugin. Split needs to be added in Database catalog file. Else Restore will fail.
+        // June-12-2017 -- Copy Function -- Convert to Locadid and catalog split
         private bool InsertCatalogforPerpBatch_MDB(string sConnString, long BatchCount, long SetNameID, string Active_TransDB_Name, string sTempDBName, String DB_Path, bool IsScanCompleted)
         {
 
@@ -69,7 +69,7 @@ namespace ScanLibrary
                         clsLog.WriteLog("Calling InsertCatalogforPerpBatch_MDB()...IsResumeLast = " + IsResumeLast.ToString(), (int)enTrace.Detail, (int)enModule.ScanDll);
                     }
 
-                    // TFS-488 : Sept-27-2017 incremental values of bytes prepared were accumulating into lngBytesPrepared
+                    // Sept-27-2017 incremental values of bytes prepared were accumulating into lngBytesPrepared
                     if (IsResumeLast && mlngBytesPrepared <= 0)
                     {
                         // On resume, mlngBytesPrepared is seeded from lngBytesPrepared only while
@@ -100,7 +100,7 @@ namespace ScanLibrary
                                 clsLog.WriteLog("Debug InsertCatalogforPerpBatch_MDB(): sBackupProgressStatus --> " + sBackupProgressStatus.ToString(), (int)enTrace.Detail, (int)enModule.ScanDll);
                             }
 
-                            // TFS-259 : Parallel Data Transfer Thread [April-7-2017] -- Added update of LPathID, TrfResult and PrepResult in Catalog
+                            // Parallel Data Transfer Thread [April-7-2017] -- Added update of LPathID, TrfResult and PrepResult in Catalog
                             // Using only one global flag to track backup process status
                             if (sBackupProgressStatus != "Cancel")
                             {
@@ -112,7 +112,6 @@ namespace ScanLibrary
                                 String CatFilename = string.Empty;
                                 String CatSubFolder = string.Empty;
 
-                                // TFS-307 : Parallel-Scanning_Cancellation_data-loss_catalog-merge_restore
                                 if (dtCatTemp.Rows[i]["SetNameID"].ToString() == "")
                                     CatSetNameID = 0;
                                 else
@@ -274,7 +273,7 @@ namespace ScanLibrary
                                             }
                                         }
 
-                                        // TFS-259 : Parallel Data Transfer Thread [April-7-2017]
+                                        // Parallel Data Transfer Thread [April-7-2017]
                                         if (dtCatTemp.Rows[i]["PrepResult"].ToString() == "")
                                             objCommand.Parameters.AddWithValue("@PrepResult", 0);  // PrepResult
                                         else
@@ -351,7 +350,7 @@ namespace ScanLibrary
                                             clsLog.WriteLog("[Debug-Prep] - InsertCatalogforPerpBatch_MDB: @FullPFolder = " + dtCatTemp.Rows[i]["FullPFolder"].ToString(), (int)enTrace.Detail, (int)enModule.ScanDll);
                                         }
 
-                                        // TFS-487 : Sept-27-2017 Wasabi PV - where storage = aws s3, need to save Plugin if any in record.
+                                        // Sept-27-2017 Wasabi PV - where storage = aws s3, need to save Plugin if any in record.
                                         if (!String.IsNullOrEmpty(dtCatTemp.Rows[i]["Plugin"].ToString()))
                                         {
                                             objCommand.Parameters.AddWithValue("@Plugin", dtCatTemp.Rows[i]["Plugin"].ToString());
@@ -457,7 +456,7 @@ namespace ScanLibrary
                                         objCommand.Parameters.AddWithValue("@GoogleDriveFileID", dtCatTemp.Rows[i]["GoogleDriveFileID"].ToString());  // GoogleDriveFileID
                                         objCommand.Parameters.AddWithValue("@ExchFileName", dtCatTemp.Rows[i]["ExchFileName"].ToString());  // ExchFileName
 
-                                        // TFS-427, 1-May-2018, Added as in case of Semi & Multiple Scan - Semi Scan is not picking max MB value for Queue limit which is causing backup to run forever!
+                                        // 1-May-2018, Added as in case of Semi & Multiple Scan - Semi Scan is not picking max MB value for Queue limit which is causing backup to run forever!
                                         // TempSpaces comes from Common Key for Queue-limit.
                                         if (TempSpaces > 0)
                                         {

@@ -267,7 +267,6 @@ namespace ScanLibrary
                 czip.ClientVersion = strVersion;
                 /// to debug with DB log
                 czip.NPLog = strNpLog;
-                /// bugid:BUG67542
                 /// for catching log level, to enable & disable the log
                 czip.LogLevel = intLogLevel;
                 czip.LogSize = clsLog.dblLogSize;
@@ -422,7 +421,6 @@ namespace ScanLibrary
                     /// if datatable is null, an insert is executed instead of an update for backupauditlog
                     if (MyDataTable == null || MyDataTable.Rows.Count <= 0)
                     {
-                        /// bugID:Code Set 6.10
                         /// checking for multiprocessor
                         if (Multiprocessor == false)
                         {
@@ -450,7 +448,7 @@ namespace ScanLibrary
                             lngSkippedBytes += Convert.ToInt64(CompItem.OriginalSize.ToString());
                         }
                     }
-                    /// CODE SET : 6.13.0.0 Added for Proper MyDataTable DISPOSE
+                    /// Added for Proper MyDataTable DISPOSE
                     try
                     {
                         // MyDataTable can be null here, so Dispose is wrapped in its own try block
