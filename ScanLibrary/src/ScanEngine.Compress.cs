@@ -234,7 +234,7 @@ namespace ScanLibrary
                                         clsLog.WriteLog("[Debug-Prep] ZipFileException[1]: Invoke RemoveCatalogEntry --> [SetID] " + lngSetID + " [SubFolder] " + sSubFolderforCompress + " [FileName] " + Fitem.OriginalName, 0, 2);
                                     }
 
-                                    clsLog.WriteLog("[Debug-Prep] Invoke RemoveCatalogEntry[1] for SetID " + lngSetID + " [SubFolder] " + (string)sSubFolderforCompress + " [FileName] " + Fitem.OriginalName, 3, 2); //Make entry to LogFile
+                                    clsLog.WriteLog("[Debug-Prep] Invoke RemoveCatalogEntry[1] for SetID " + lngSetID + " [SubFolder] " + sSubFolderforCompress + " [FileName] " + Fitem.OriginalName, 3, 2); //Make entry to LogFile
                                     RemoveCatalogEntry_StoreName(lngSetID, sSubFolderforCompress, Fitem.EncryptedName);
 
                                     if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
@@ -298,7 +298,7 @@ namespace ScanLibrary
                                         clsLog.WriteLog("[Debug-Prep] ZipFileException[1]: Invoke RemoveCatalogEntry --> [SetID] " + lngSetID + " [SubFolder] " + sSubFolderforCompress + " [FileName] " + Fitem.OriginalName, 0, 2);
                                     }
 
-                                    clsLog.WriteLog("[Debug-Prep] Invoke RemoveCatalogEntry[1] for SetID " + lngSetID + " [SubFolder] " + (string)sSubFolderforCompress + " [FileName] " + Fitem.OriginalName, 3, 2); //Make entry to LogFile
+                                    clsLog.WriteLog("[Debug-Prep] Invoke RemoveCatalogEntry[1] for SetID " + lngSetID + " [SubFolder] " + sSubFolderforCompress + " [FileName] " + Fitem.OriginalName, 3, 2); //Make entry to LogFile
                                     RemoveCatalogEntry_StoreName(lngSetID, sSubFolderforCompress, Fitem.EncryptedName);
 
                                     if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
