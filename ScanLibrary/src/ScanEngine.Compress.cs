@@ -345,8 +345,7 @@ namespace ScanLibrary
                                         else
                                         {
                                             sPrepFile = slstMPProcessedFiles[k].ToString();
-                                            string f = FileNameOnly(slstMPProcessedFiles[k].ToString());
-                                            sPrepFile = sPrepFile.Replace(f, "");
+                                            sPrepFile = sPrepFile.Replace(FileNameOnly(slstMPProcessedFiles[k].ToString()), "");
 
                                             sPrepFile = sPrepFile.Replace(strsubfolder, "");
                                             //removing redundant backslash 
@@ -367,8 +366,7 @@ namespace ScanLibrary
                                     {
                                         if (File.Exists(sPrepFile.ToString()))
                                         {
-                                            var xxFile = (new FileInfo(sPrepFile.ToString()));
-                                            xxfileslen = xxFile.Length;
+                                            xxfileslen = new FileInfo(sPrepFile.ToString()).Length;
                                         }
                                     }
                                     catch (Exception ex)

@@ -694,8 +694,7 @@ namespace ScanLibrary
                     {
                         for (int i = 0; i <= lstFName.Length - 1; i++)
                         {
-                            string strFileName = lstFName[i];
-                            RemoveCatalogEntry_NOFILES(lngSetID, strFileName);
+                            RemoveCatalogEntry_NOFILES(lngSetID, lstFName[i]);
                         }
                     }
                 }

@@ -199,8 +199,7 @@ namespace ScanLibrary
                 if (this.mColOpenFiles.Count > 0)
                 {
                     cFile cf;
-                    bool status = mColOpenFiles.TryGetValue(cfileitem.OriginalName, out cf);
-                    if (status)
+                    if (mColOpenFiles.TryGetValue(cfileitem.OriginalName, out cf))
                     {
                         if (cf.VssBackupFinished)
                         {
@@ -284,8 +283,7 @@ namespace ScanLibrary
                     clsLog.WriteLog("[UpdateVssOpenFileList]: cFileItem.VssOriginalFilename = " + cfileitem.VssOriginalFilename.ToString(), 3, 2);
                     if (File.Exists(cfileitem.VssBackupFile))
                     {
-                        FileInfo fup2 = new FileInfo(cfileitem.VssBackupFile);
-                        long tempSize = fup2.Length;
+                        long tempSize = new FileInfo(cfileitem.VssBackupFile).Length;
                         clsLog.WriteLog("[UpdateVssOpenFileList]: cFileItem.VssBackupFile[Size] = " + tempSize.ToString(), 3, 2);
                         if (tempSize > 0)
                         {
