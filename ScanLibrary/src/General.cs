@@ -47,7 +47,7 @@ namespace ScanLibrary
             }
             catch (Exception e)
             {
-                clsLog.WriteLog("Excp(ResetArchive()): " + e.Message, 0, 1);
+                clsLog.WriteLog("Excp(ResetArchive()): " + e.Message, 0, BACKUP_LOG);
                 return false;
             }
         }
