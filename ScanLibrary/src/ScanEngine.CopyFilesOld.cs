@@ -472,11 +472,11 @@ namespace ScanLibrary
                         oleDBCom.CommandText = strSQLCom;
                         try
                         {
-                            int r;
-                            r = oleDBCom.ExecuteNonQuery();
+                            int rowsAffected;
+                            rowsAffected = oleDBCom.ExecuteNonQuery();
                             if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
                             {
-                                clsLog.WriteLog("[Debug-Prep] - Copy_No_Enc_Comp_Files : Update Result = " + r.ToString(), 0, 2);
+                                clsLog.WriteLog("[Debug-Prep] - Copy_No_Enc_Comp_Files : Update Result = " + rowsAffected.ToString(), 0, 2);
                             }
                         }
                         catch (Exception exCopyNoEncComp)
@@ -603,11 +603,11 @@ namespace ScanLibrary
                         oleDBCom.CommandText = strSQLCom;
                         try
                         {
-                            int r;
-                            r = oleDBCom.ExecuteNonQuery();
+                            int rowsAffected;
+                            rowsAffected = oleDBCom.ExecuteNonQuery();
                             if (strNpLog == "Prep" || strNpLog =="PrepP" || strNpLog =="True")
                             {
-                                clsLog.WriteLog("[Debug-Prep] - Copy_No_Enc_Comp_Files : Update Result = " + r.ToString(), 0, 2);
+                                clsLog.WriteLog("[Debug-Prep] - Copy_No_Enc_Comp_Files : Update Result = " + rowsAffected.ToString(), 0, 2);
                             }
                         }
                         catch (Exception exUpdateResult)

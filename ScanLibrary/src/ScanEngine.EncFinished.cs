@@ -26,7 +26,7 @@ namespace ScanLibrary
                 swCompDB = czip.swCompDB;
             }
 
-            bool bvartemp = false;
+            bool bIsPluginRow = false;
 
             if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
             {
@@ -346,17 +346,17 @@ namespace ScanLibrary
                                         // plain file, so its archive bit is left alone.
                                         if (string.IsNullOrEmpty(objNewdt.Rows[0]["Plugin"].ToString()))
                                         {
-                                            bvartemp = false;
+                                            bIsPluginRow = false;
                                         }
                                         else
                                         {
-                                            bvartemp = true;
+                                            bIsPluginRow = true;
 
                                         }
                                     }
                                     catch (Exception)
                                     {
-                                        bvartemp = false;
+                                        bIsPluginRow = false;
                                     }
                                 }
                                 string sPlugin = "";
@@ -381,7 +381,7 @@ namespace ScanLibrary
                                     // The archive bit is cleared only after the primary row
                                     // exists. If the insert fails, the file keeps its bit and will
                                     // be picked up again by the next bit-based backup.
-                                    if (!bvartemp)
+                                    if (!bIsPluginRow)
                                     {
                                         ResetArchieveBit(sFNameActual); //Reset the Archieve Bit after insering the record
                                     }
@@ -479,9 +479,9 @@ namespace ScanLibrary
                             {
                                 if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
                                 { clsLog.WriteLog("[Debug-Prep] - EncFinished : Update Result = ExecuteNonQuery-Invoke", 0, 2); }
-                                int u = objCom.ExecuteNonQuery();
+                                int rowsAffected = objCom.ExecuteNonQuery();
                                 if (strNpLog == "Prep" || strNpLog == "PrepP" || strNpLog == "True")
-                                { clsLog.WriteLog("[Debug-Prep] - EncFinished : Update Result = " + u.ToString(), 0, 2); }
+                                { clsLog.WriteLog("[Debug-Prep] - EncFinished : Update Result = " + rowsAffected.ToString(), 0, 2); }
                             }
                             catch (Exception exc)
                             {

@@ -664,13 +664,13 @@ namespace ScanLibrary
 			if (mColPluginItems == null)
 				mColPluginItems = new System.Collections.Generic.Dictionary<string, cPluginItem>();
 			// lngSetid is cast to int, so set IDs above Int32.MaxValue do not keep their value.
-			var x = new cPluginItem((int)lngSetid, sItem, sBkpType, sDepFolder, sPluginType, sPluginExt, sIncrList, sBackupType, sFilePath, strFile, strWriterId, strFullBackupStamp);
+			var pluginItem = new cPluginItem((int)lngSetid, sItem, sBkpType, sDepFolder, sPluginType, sPluginExt, sIncrList, sBackupType, sFilePath, strFile, strWriterId, strFullBackupStamp);
 
 			try
 			{
 				if (!mColPluginItems.ContainsKey(sItem))
 				{
-					mColPluginItems.Add(sItem, x);
+					mColPluginItems.Add(sItem, pluginItem);
 				}
 
 			}
@@ -695,14 +695,14 @@ namespace ScanLibrary
 			{
 				foreach (KeyValuePair<string, cPluginItem> goItem in mColPluginItems)
 				{
-					cPluginItem x = goItem.Value;
+					cPluginItem pluginItem = goItem.Value;
 
-					if (x.PluginName == sPluginName)
+					if (pluginItem.PluginName == sPluginName)
 					{
-						if (x.ItemName == sItem)
+						if (pluginItem.ItemName == sItem)
 						{
-							returnval = x.DependentFolder;
-							sBackupStamp = x.FullBackupStamp;
+							returnval = pluginItem.DependentFolder;
+							sBackupStamp = pluginItem.FullBackupStamp;
 
 						}
 					}

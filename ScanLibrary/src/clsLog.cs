@@ -159,17 +159,17 @@ namespace ScanLibrary
         /// </summary>
         public static void Split_Logfile(string sFilename)
         {
-            FileInfo fork = new FileInfo(sFilename);
+            FileInfo logFile = new FileInfo(sFilename);
             try
             {
-                if (fork.Length >= dblLogSize)
+                if (logFile.Length >= dblLogSize)
                 {
                     // Replace removes every occurrence of the extension text from the name, not
                     // just the one at the end.
-                    string sOriginalFilename = fork.Name.Replace((fork.Extension), string.Empty);
-                    string sPath = fork.Directory.FullName;
-                    string sExtension = fork.Extension;
-                    if (fork.Exists)
+                    string sOriginalFilename = logFile.Name.Replace((logFile.Extension), string.Empty);
+                    string sPath = logFile.Directory.FullName;
+                    string sExtension = logFile.Extension;
+                    if (logFile.Exists)
                     {
                         Int32 number = 0;
                         string sSuffix;
@@ -181,7 +181,7 @@ namespace ScanLibrary
                         } while (System.IO.File.Exists(sPath + "\\" + sOriginalFilename + sSuffix + sExtension));
                         sOriginalFilename = sOriginalFilename + sSuffix;
                     }
-                    fork.MoveTo(sPath + "\\" + sOriginalFilename + sExtension);
+                    logFile.MoveTo(sPath + "\\" + sOriginalFilename + sExtension);
                 }
             }
             catch (Exception)
