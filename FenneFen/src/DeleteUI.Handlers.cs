@@ -144,7 +144,7 @@ namespace FenneFen
                                 if (sPath == "Hyperv")
                                     sPath = sPath + "-" + Convert.ToString(sgFiles[2, e.RowIndex].Value);
                                 else if (sPath == "RSplit")
-                                    sPath = sPath + "-" + Convert.ToString(sgFiles[4, e.RowIndex].Value); // modified for HD465280
+                                    sPath = sPath + "-" + Convert.ToString(sgFiles[4, e.RowIndex].Value);
                                 else
                                     sPath = "";
                             }
@@ -197,7 +197,7 @@ namespace FenneFen
                                 if (sPath == "Hyperv")
                                     sPath = sPath + "-" + Convert.ToString(sgFiles[2, e.RowIndex].Value);
                                 else if (sPath == "RSplit")
-                                    sPath = sPath + "-" + Convert.ToString(sgFiles[4, e.RowIndex].Value); // modified for HD465280
+                                    sPath = sPath + "-" + Convert.ToString(sgFiles[4, e.RowIndex].Value);
                                 else
                                     sPath = "";
                             }
@@ -301,7 +301,7 @@ namespace FenneFen
                     sStatus = "0";
 
                 string sQuery = "";
-                if (sPath.Contains("RSplit-")) // Modified for HD453580 on ASM
+                if (sPath.Contains("RSplit-"))
                 {
                     string sTemp = sPath.Replace("RSplit-", "").Replace("'", "''");
                     if (DBConn.DB_Type == 0)
@@ -383,7 +383,7 @@ namespace FenneFen
                                 if (strPlugInTypeID == "Exchange Server")
                                     Prompts.EXCHANGE_MAILBOX = true;
                                 // The VMBackup plug-in name sets the VMWare flag.
-                                if (strPlugInTypeID == "VMBackup") // Added for HD455675 HyperV Support
+                                if (strPlugInTypeID == "VMBackup") // HyperV Support
                                     Prompts.VMWare = true;
                                 if (strPlugInTypeID == "PostgreSQL")
                                     Prompts.PostgreSQL = true;

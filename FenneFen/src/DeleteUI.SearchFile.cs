@@ -405,7 +405,7 @@ namespace FenneFen
   
                     this.BeginInvoke(((Action)(() =>
                     {
-                        //STAR 16303 - 'NEXT' BATCH NOT CLEARING/RESETTING ISSUE... REMOVE NEXT BATCH BUTTON..
+                        //'NEXT' BATCH NOT CLEARING/RESETTING ISSUE... REMOVE NEXT BATCH BUTTON..
                         this.btnNextBatch.Visible = false;
                         this.btnPrevBatch.Visible = false;
 
@@ -723,7 +723,7 @@ namespace FenneFen
 
             #region Checkbox...
 
-            //STAR 15948 - CHECKBOX PROPERTIES.. Data ->> Host(Ticks) ->> HostName ->> Disks(all disks)..
+            //CHECKBOX PROPERTIES.. Data ->> Host(Ticks) ->> HostName ->> Disks(all disks)..
             try
             {
                 iSelectedNode_ChildCount = 0;

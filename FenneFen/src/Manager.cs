@@ -1607,7 +1607,7 @@ namespace FenneFen
         private static System.Data.DataTable dsDTempPath = new System.Data.DataTable();
         private static string strDisAES256 = "";
         public static string strHaveDiskPath = "";
-        //BKR-3784 Reconnect issue
+        //Reconnect issue
         public static bool bSReConnect = true;
 
         public static string strVMBackupPath = "";
