@@ -376,8 +376,8 @@ namespace FenneFen
             this.Name = "DeleteProgress";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "RestoreProgress";
-            this.Activated += new System.EventHandler(this.RestoreProgress_Activated);
-            this.Load += new System.EventHandler(this.RestoreProgress_Load);
+            this.Activated += new System.EventHandler(this.DeleteProgress_Activated);
+            this.Load += new System.EventHandler(this.DeleteProgress_Load);
             this.pnlMain.ResumeLayout(false);
             this.pnlMain.PerformLayout();
             this.pnltopPanel.ResumeLayout(false);

@@ -73,7 +73,7 @@ namespace FenneFen
         }
 
         /// <summary>Sets up the job (settings, culture, logs, cloud clients) and starts the delete timer.</summary>
-        private void RestoreProgress_Load(object sender, EventArgs e)
+        private void DeleteProgress_Load(object sender, EventArgs e)
         {
             try
             {
@@ -133,7 +133,7 @@ namespace FenneFen
         private static readonly string[] DeleteLocationNames = { "All", "Local", "Cloud", "Server", "AmazonS3", "GDrive", "Wasabi", "HaveDisk", "Dropbox" };
 
         /// <summary>Refreshes the progress display each time the window regains focus.</summary>
-        private void RestoreProgress_Activated(object sender, EventArgs e)
+        private void DeleteProgress_Activated(object sender, EventArgs e)
         {
             try { if (!bFetchingItemsFromDB && Counters.Files_Selected > 0) Update_Progress(); } catch { }
         }

@@ -166,7 +166,7 @@ namespace FenneFen
             Controls.AddRange(new Control[] { pnlImageMain, statusStrip, pnltopPanel, lblLeft, lblRight, lblBottom });
 
             // events
-            Load += RestoreUI_Load;
+            Load += DeleteUI_Load;
             tmrProgress.Tick += tmrProgress_Tick;
             tmrRestore.Tick += tmrRestore_Tick;
             btnDelete.Click += btnDelete_Click; btnDelete.MouseEnter += btnRestore_MouseEnter; btnDelete.MouseLeave += btnRestore_MouseLeave;

@@ -131,7 +131,7 @@ namespace FenneFen
             return result + SystemInformation.VerticalScrollBarWidth;
         }
 
-        private void RestoreUI_Load(object sender, EventArgs e)
+        private void DeleteUI_Load(object sender, EventArgs e)
         {
             #region LOAD
 

@@ -240,7 +240,7 @@ namespace Tests.FenneFen
         {
             using (var form = new DeleteProgress())
             {
-                Raise(form, "RestoreProgress_Load");
+                Raise(form, "DeleteProgress_Load");
                 Assert.NotNull(Get<object>(form, "objAWS3"));
                 Assert.NotNull(Get<object>(form, "objGDrive"));
                 Assert.NotNull(Get<object>(form, "objDbx"));
