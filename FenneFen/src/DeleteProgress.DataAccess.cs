@@ -257,7 +257,7 @@ namespace FenneFen
                     return 0;
 
                 SqlConnection conn;
-                if (DBConn.DB_Type == 0)        //Acess
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)        //Acess
                 {
                     int iACount = 0;
                     try
@@ -320,7 +320,7 @@ namespace FenneFen
                         Manager.WriteLog("Excp(set_Data) - " + ex.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     try
                     {
@@ -389,7 +389,7 @@ namespace FenneFen
                     return 0;
 
                 SqlConnection conn;
-                if (DBConn.DB_Type == 0)        //Acess
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)        //Acess
                 {
                     try
                     {
@@ -419,7 +419,7 @@ namespace FenneFen
                         Manager.WriteLog("Excp(set_Data_TempDB) - " + ex.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     try
                     {
@@ -475,7 +475,7 @@ namespace FenneFen
                     return null;
 
                 SqlConnection conn;
-                if (DBConn.DB_Type == 0)        //Acess
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)        //Acess
                 {
                     try
                     {
@@ -510,7 +510,7 @@ namespace FenneFen
                             Manager.WriteLog("Excp(get_Data) - " + ex.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     try
                     {

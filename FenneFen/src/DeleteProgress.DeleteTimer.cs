@@ -467,7 +467,7 @@ namespace FenneFen
                         btnPause.Visible = true;
                         // DB_Type 1 reads the catalog from SQL Server, either directly or through
                         // a temporary database. Any other value reads from the MDB file.
-                        if (DBConn.DB_Type == 1)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                         {
                             if (!Filters.USE_TEMP_DB)
                             {
@@ -590,7 +590,7 @@ namespace FenneFen
                                 cPatchList.Clear();
                                 cChunksList.Clear();
 
-                                if (DBConn.DB_Type == 1)
+                                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                                 {
                                     if (!Manager.RUN_Via_SourceCode)
                                     {

@@ -34,7 +34,7 @@ namespace FenneFen
                     Manager.WriteLog("Update Patch - " + item.FullPFolder, Filters.LogType.DEBUG_LOG);
                     string sFilter = "";
                     DataTable dtSelPatches;
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                     {
                         // Patch Count has to be distinguished on origname and not filename for versions
                         sFilter = " AND FC.[OrigName] = '" + (item.OrigName ?? "").Replace("'", "''") + "'";
@@ -247,7 +247,7 @@ namespace FenneFen
                 Manager.WriteLog("DateStamp => " + item.DateStamp.ToString());
                 Manager.WriteLog("SubFolder => " + item.SubFolder.ToString());
                 // Select all versions/verivied versions dates
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 {
                     // Versions are grouped per DateStamp. One date counts as fully backed up when
                     // the number of its rows equals the BBChunkCount stored on them.
@@ -278,7 +278,7 @@ namespace FenneFen
                         string strHash = "#";
                         // The same delimiter is used when the dates are joined, so the list can go
                         // straight into an IN (...) clause of the matching database.
-                        if (DBConn.DB_Type == 1)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                             strHash = "'";
 
                         for (int i = 0; i < DelPatch_dt.Rows.Count; i++)
@@ -500,13 +500,13 @@ namespace FenneFen
                     Manager.WriteLog("gPIQ:D: " + sEligibleDates, Filters.LogType.FILE_AND_DEBUG_LOG);
                 if (!string.IsNullOrEmpty(sEligibleDates))
                     strFilter2 = " AND (FC.[DATESTAMP] IN (" + sEligibleDates + "))";
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 {
                     // LIKE is used with OrigName, so % or _ inside the name act as wildcards. Rows
                     // come out newest ID first.
                     strSQL = "SELECT FC.[ID], FC.[Extension], FC.[StoreName], FC.[Attributes], FC.OrigSize, FC.PrepSize, FC.EncryptMethod, " + "FC.[BackupLocation],  FC.OrigName, FC.[File], FC.[Filename], FC.[DateStamp],  FC.[SubFolder], " + "FC.BitBackupModule, P.BasePatchName, FC.[Split], FC.[SplitCount], FC.BBChunkCount,  FC.CloudBackupLocation, " + "FC.S3ID, FC.DBXID, FC.ODID, FC.GDID, FC.OneDriveFileID, FC.GoogleDriveFileID, FC.PatchName " + "FROM FULLCATALOG FC " + "LEFT JOIN [Patch] P ON FC.SetNameID = P.SetNameID AND P.CatalogID = FC.[ID] " + "WHERE FC.[Patch] = 2 AND FC.SetNameID = " + iSetID + " AND FC.OrigName LIKE '" + (sOrigName ?? "").Replace("'", "''") + "'" + " AND [FullPFolder] LIKE '/" + (sFullPFolder ?? "").Replace("'", "''") + "%'" + strFilter2 + " ORDER BY FC.[ID] DESC";
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     // OrigName is joined with a backslash in WHERE but with an empty string in the
                     // selected column. sOrigName is not null-guarded here and throws when null;
@@ -652,7 +652,7 @@ namespace FenneFen
             {
                 Manager.WriteLog("CALLING get_Patch_RS_EXE_CatID() => BBCatID => (" + lngBBCatID + ") => " + sDateStamp, Filters.LogType.DEBUG_LOG);
                 DataTable dtEXECatID = new DataTable();
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 {
                     // The date is matched exactly, with # delimiters on Access and quotes on SQL
                     // Server, and the match is limited to filenames ending in .EXE.

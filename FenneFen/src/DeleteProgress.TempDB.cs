@@ -378,7 +378,7 @@ namespace FenneFen
                 if (dTable == null)
                 {
                     string sQry = "";
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                     {
                         if (sTableName == "DCatalogDflt")
                         {
@@ -453,7 +453,7 @@ namespace FenneFen
         {
             try
             {
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     // These alter RCatalogDflt, not the DCatalogDflt table that this routine
                     // creates.
@@ -581,7 +581,7 @@ namespace FenneFen
         {
             try
             {
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     Alter_Column("[DCatalogDflt]", "Extension", "varchar(15)");
                     Alter_Column("[DCatalogDflt]", "LongPathID", "bigint");
@@ -654,7 +654,7 @@ namespace FenneFen
                 Manager.WriteLog("QUERY - " + sQuery);
                 // sQuery is built just above, so it is never empty at this point.
                 if (string.IsNullOrEmpty(sQuery)) return null;
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     try
                     {

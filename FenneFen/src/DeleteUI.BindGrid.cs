@@ -94,14 +94,14 @@ namespace FenneFen
                         // DB_Type 0 reads the FullCatalog source unaliased, so the ID column is
                         // unqualified. The other branch joins Catalog as C with LongPaths256, so
                         // ID must be qualified to avoid ambiguity.
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sFilter = " AND ([ID] < " + lngMinCatID + ") ";
                         else
                             sFilter = " AND (C.[ID] < " + lngMinCatID + ") ";
                     }
                     else
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sFilter = " AND ([ID] > " + lngMaxCatID + ") ";
                         else
                             sFilter = " AND (C.[ID] > " + lngMaxCatID + ") ";
@@ -112,7 +112,7 @@ namespace FenneFen
 
                 // Both queries return the same column order. The reverse-split rows added later
                 // fill columns by index 0 to 10, so that order must stay aligned.
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 {
                     // Here a marked row has Delete = -1. The other branch tests Delete = 1, so the
                     // flag's value depends on the database type. BBCatID = 0 leaves out members of
@@ -158,7 +158,7 @@ namespace FenneFen
                         // regular entries, and not paged by ID.
                         if (dtFiles.Rows.Count < Manager.Grid_BatchSize)
                         {
-                            if (DBConn.DB_Type == 0)
+                            if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             {
                                 // Groups members by BBCatID and sums their sizes, so one grid row
                                 // stands for a whole reverse-split group. Both Delete flag values

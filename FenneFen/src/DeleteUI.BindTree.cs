@@ -350,7 +350,7 @@ namespace FenneFen
                     string sJoin = (lngSetNameID > 0) ? " AND" : " WHERE";
                     // With DB_Type 0, Delete = -1 also counts as marked. Other database types only
                     // check for 1.
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         sQuery = sQuery + sJoin + " [LPathID] IN (SELECT LPathID FROM [CATALOG] WHERE (([Delete] = 1) OR ([Delete] = -1)))";
                     else
                         sQuery = sQuery + sJoin + " [LPathID] IN (SELECT LPathID FROM [CATALOG] WHERE ([Delete] = 1))";
@@ -416,14 +416,14 @@ namespace FenneFen
                 {
                     if (lngSetNameID > 0)
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sQuery = sQuery + " AND [BBCatID] IN (SELECT BBCatID FROM [CATALOG] WHERE (([Delete] = 1) OR ([Delete] = -1)))";
                         else
                             sQuery = sQuery + " AND [BBCatID] IN (SELECT BBCatID FROM [CATALOG] WHERE ([Delete] = 1))";
                     }
                     else
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sQuery = sQuery + " WHERE [BBCatID] IN (SELECT BBCatID FROM [CATALOG] WHERE (([Delete] = 1) OR ([Delete] = -1)))";
                         else
                             sQuery = sQuery + " WHERE [BBCatID] IN (SELECT BBCatID FROM [CATALOG] WHERE ([Delete] = 1))";

@@ -367,7 +367,7 @@ namespace FenneFen
                 
                 // DB_Type 0 is the Access/Jet path through OleDb and 1 is SQL Server. Any other
                 // value skips both branches and returns null.
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 {
                     try
                     {
@@ -399,7 +399,7 @@ namespace FenneFen
                             Manager.WriteLog("Excp(get_Data) - " + ex.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     try
                     {
@@ -455,7 +455,7 @@ namespace FenneFen
                 // around possibly long updates. It also allows re-entrant event handling.
                 Application.DoEvents();
 
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 {
                     try
                     {
@@ -488,7 +488,7 @@ namespace FenneFen
                             Manager.WriteLog("Excp(set_Data()DeleteUI()1) - " + ex.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     try
                     {

@@ -34,7 +34,7 @@ namespace FenneFen
                     // DB_Type 1 takes the SQL Server syntax (IDENTITY, dbo schema, ON [PRIMARY]).
                     // Every other value takes the Access syntax (Autoincrement, Text, Memo,
                     // Number).
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                     {
                         if (sTableName == "Split_Data")
                         {
@@ -125,7 +125,7 @@ namespace FenneFen
                 if (dTable == null)
                 {
                     string sQuery = "";
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                     {
                         sQuery = "CREATE TABLE [dbo].[CloudDrive]([CloudID] [int] IDENTITY(1,1) NOT NULL,[CloudType] [int] NOT NULL,[SetID] [int] NOT NULL,[AccessKey] [VARCHAR](255) NOT NULL,[SecretKey] [VARCHAR](255) NULL,[BucketName] [VARCHAR](255) NULL,[Region] [VARCHAR](255) NULL,[RootFolder] [VARCHAR](255) NULL,[VersionNo] [VARCHAR](255) NULL,[Status] [int] NOT NULL,[CreatedDate] [datetime] NULL,[UpdatedDate] [datetime] NULL,PRIMARY KEY (CloudID)) ON [PRIMARY]";
                     }
@@ -148,7 +148,7 @@ namespace FenneFen
                     {
                         if (!Manager.CheckColumnExists(dTable, "RStatus"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                                 sQuery1 = "ALTER TABLE [Split_Data] ADD RStatus int";
                             else
                                 sQuery1 = "ALTER TABLE [Split_Data] ADD RStatus Number";
@@ -190,7 +190,7 @@ namespace FenneFen
             {
                 // On the SQL Server side RCatalogDflt gets BBCatID and DBXID. The Access list has
                 // no RCatalogDflt entries.
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
 
                     // "NIL" means the integer argument is used as the fill value, so each of these
@@ -270,7 +270,7 @@ namespace FenneFen
         {
             try
             {
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
 
                     Add_Missing_Columns("[SETNAMES]", "RStatus", "int", "NIL", 0);

@@ -86,7 +86,7 @@ namespace FenneFen
                     string sQuery = "SELECT Count(*) As [Files], Sum(OrigSize) As [Bytes] FROM [Catalog]  WHERE ([Delete] = 1) AND ([Status] = 2) ";
                     // Access stores a true Boolean as -1, so the mark test differs by DB_Type: -1
                     // for 0 (Access), 1 otherwise.
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         sQuery = "SELECT Count(*) As [Files], Sum(OrigSize) As [Bytes] FROM [Catalog]  WHERE ([Delete] = -1) AND ([Status] = 2) ";
                     Manager.WriteLog("sQuery - " + sQuery);
                     DataTable dtDel = get_Data(sQuery);
@@ -445,7 +445,7 @@ namespace FenneFen
                         _IsLFilesUpdate = true;
                     }
 
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                     {
                         // These probes only log and set flags. The rebuild below runs only when
                         // REINDEX is set, so without it nothing is updated.
@@ -515,7 +515,7 @@ namespace FenneFen
                             }
                         }
                     }
-                    else if (DBConn.DB_Type == 0)               //MDB Special Case
+                    else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)               //MDB Special Case
                     {
                         //FileIndex zero records Count
                         if (!Filters.REINDEX)
@@ -626,7 +626,7 @@ namespace FenneFen
                 // Access may hold -1 for a set flag, while other back ends use 1. Both are cleared
                 // where -1 can occur.
                 string sQuery = "UPDATE [CATALOG] SET [Delete] = 0 WHERE (([Delete] = 1) OR ([Delete] = -1))";
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 {
                     sQuery = "UPDATE [CATALOG] SET [Delete] = 0 WHERE (([Delete] = 1) OR ([Delete] = -1))";
                 }
@@ -663,7 +663,7 @@ namespace FenneFen
                 _sDelete = "[Delete] = 0";
                 if (bStatus)
                 {
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         _sDelete = "[Delete] = -1";
                     else
                         _sDelete = "[Delete] = 1";
@@ -773,7 +773,7 @@ namespace FenneFen
                 _sDelete = "[Delete] = 0";
                 if (bStatus)
                 {
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         _sDelete = "[Delete] = -1";
                     else
                         _sDelete = "[Delete] = 1";

@@ -225,7 +225,7 @@ namespace FenneFen
                 SearchString = sStr.Split(';');
                 sStr = "";
 
-                if (DBConn.DB_Type == 0)// MSAccess
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)// MSAccess
                     sColumn = "[FileName]";
                 else
                     sColumn = "[FileName]";
@@ -252,7 +252,7 @@ namespace FenneFen
 
 
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sStr = sStr + "(" + sColumn + " LIKE '%" + sTemp.Replace("'", "''") + "%')";
                         else
                             sStr = sStr + "(" + sColumn + " LIKE N'%" + sTemp.Replace("'", "''") + "%')";
@@ -263,7 +263,7 @@ namespace FenneFen
                         if (!string.IsNullOrEmpty(sStr))
                             sStr = sStr + " OR ";
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sStr = sStr + "(" + sColumn + " LIKE '%" + sTemp.Replace("'", "''") + "%')";
                         else
                             sStr = sStr + "(" + sColumn + " LIKE N'%" + sTemp.Replace("'", "''") + "%')";
@@ -295,7 +295,7 @@ namespace FenneFen
 
                 // SQL Server takes dates as quoted strings while Access needs #...# literals; the
                 // invariant culture keeps the text the same whatever the machine's locale.
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     BeginDT = "'" + BeginDT + "'";
                     EndDT = "'" + EndDT + "'";
@@ -336,7 +336,7 @@ namespace FenneFen
                 // The name is misleading: this holds the substring function for the engine,
                 // SUBSTRING on SQL Server and MID on Access, not a date function.
                 sDatePart = "";
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                     sDatePart = "SUBSTRING";
                 else
                     sDatePart = "MID";
@@ -427,7 +427,7 @@ namespace FenneFen
                 // the prefix.
                 if (Manager.RestoreAll)
                 {
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         sWhereClause = sWhereClause.Replace("[", "FC.[");
                     else
                         sWhereClause = sWhereClause.Replace("[", "C.[");
@@ -464,7 +464,7 @@ namespace FenneFen
                 SearchString = sStr.Split(';');
                 sStr = "";
 
-                if (DBConn.DB_Type == 0)// MSAccess
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)// MSAccess
                     sColumn = "[Filename]";
                 else
                     sColumn = "[Filename]";
@@ -484,7 +484,7 @@ namespace FenneFen
                             sStr = sStr + " OR ";
 
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sStr = sStr + "(" + sColumn + " LIKE '%" + sTemp.Replace("'", "''") + "%')";
                         else
                             sStr = sStr + "(" + sColumn + " LIKE N'%" + sTemp.Replace("'", "''") + "%')";
@@ -495,7 +495,7 @@ namespace FenneFen
                         if (!string.IsNullOrEmpty(sStr))
                             sStr = sStr + " OR ";
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sStr = sStr + "(" + sColumn + " LIKE '%" + sTemp.Replace("'", "''") + "%')";
                         else
                             sStr = sStr + "(" + sColumn + " LIKE N'%" + sTemp.Replace("'", "''") + "%')";
@@ -508,7 +508,7 @@ namespace FenneFen
                 sEnd = dtpTo.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
                 sIncl = dtpFrom.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
 
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                 {
                     sBegin = "'" + sBegin + "'";
                     sEnd = "'" + sEnd + "'";
@@ -542,7 +542,7 @@ namespace FenneFen
                 }
 
                 sDatePart = "";
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                     sDatePart = "SUBSTRING";
                 else
                     sDatePart = "MID";
@@ -660,7 +660,7 @@ namespace FenneFen
                 {
                     // Access stores true as -1 and SQL Server bit stores 1, so Access checks both
                     // values.
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         giQuery += " AND (([Delete] = 1) OR ([Delete] = -1))";
                     else
                         giQuery += " AND ([Delete] = 1)";
@@ -859,14 +859,14 @@ namespace FenneFen
                 {
                     // The folder is the filename cut to FileIndex characters; DISTINCT then gives
                     // one row per folder and plugin.
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         sQuery_BindTree = "SELECT DISTINCT(Mid([Filename], 1, [FileIndex])) as FolderName, [PlugIn] AS IsPlugIn  FROM [Catalog] WHERE [Delete]= -1 AND (BBCatID = 0 OR BBCatID IS NULL) AND (LPATHID = 0 OR LPATHID IS NULL) ";
-                    else if (DBConn.DB_Type == 1)
+                    else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                         sQuery_BindTree = "SELECT DISTINCT(SubString([Filename], 1, [FileIndex])) as FolderName, [PlugIn] AS IsPlugIn  FROM [Catalog] WHERE [Delete]= 1 AND (BBCatID = 0 OR BBCatID IS NULL) AND (LPATHID = 0 OR LPATHID IS NULL)  ORDER BY FolderName ";
 
                     if (cmbBackupset.Text.Trim().ToLower() == "hyper-v" || cmbBackupset.Text.Trim().ToLower() == "vmware")
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         {
                             sQuery_BindTree = "SELECT DISTINCT([File]) as FolderName, [PlugIn] AS IsPlugIn  FROM [Catalog]  WHERE ([Delete] = -1 or [Delete] = 1) ";
                         }
@@ -891,10 +891,10 @@ namespace FenneFen
                         sQuery_BindTree = "SELECT DISTINCT([File]) as FolderName, [PlugIn] AS IsPlugIn  FROM [Catalog] WHERE [Status] = 2";
                     else
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                             sQuery_BindTree = "SELECT " + sTop + " DISTINCT(Mid([Filename], 1, [FileIndex])) as FolderName, [PlugIn] AS IsPlugIn  FROM [Catalog] ";
 
-                        else if (DBConn.DB_Type == 1)
+                        else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                             sQuery_BindTree = "SELECT " + sTop + " DISTINCT(SubString([Filename], 1, [FileIndex])) as FolderName, [PlugIn] AS IsPlugIn  FROM [Catalog] ";
                     }
 
@@ -919,7 +919,7 @@ namespace FenneFen
 
                     // ORDER BY must come after every WHERE part, so it is added last and only for
                     // SQL Server. Rows with a nonzero BBCatID or LPATHID are always left out.
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                         sQuery_BindTree = sQuery_BindTree + " ORDER BY FolderName";
 
                     // The joined-query alias is removed because this query reads [Catalog] with no

@@ -304,7 +304,7 @@ namespace FenneFen
                 if (sPath.Contains("RSplit-"))
                 {
                     string sTemp = sPath.Replace("RSplit-", "").Replace("'", "''");
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         sTemp = "#" + sTemp + "#";
                     else
                         sTemp = "'" + sTemp + "'";
@@ -354,7 +354,7 @@ namespace FenneFen
                 string sQuery = "SELECT [PlugIn] FROM [CATALOG] WHERE (([Delete] = 1) OR ([Delete] = -1)) GROUP BY [PlugIn] HAVING COUNT(*) > 0";
                 // For DB_Type 0, selected rows may hold 1 or -1, and both count as marked. For any
                 // other type, only 1 is counted.
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 {
                     sQuery = "SELECT [PlugIn] FROM [CATALOG] WHERE (([Delete] = 1) OR ([Delete] = -1)) GROUP BY [PlugIn] HAVING COUNT(*) > 0";
                 }

@@ -82,7 +82,7 @@ namespace FenneFen
                 // count during that query does not pick up the totals.
                 if (bShowProgress && bExecutingResumeQUery == false)
                 {
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                     {
                         if (Counters.Files_Selected == 0)
                         {
@@ -835,7 +835,7 @@ namespace FenneFen
 
                     Application.DoEvents();
 
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         Add_Dynamic_Views();
 
                     get_Resume_Info();
@@ -892,7 +892,7 @@ namespace FenneFen
                     // SQL Server cleanup runs only for DB_Type 1 with multicore on. Since
                     // USE_MULTICORE was set to false at the top, it runs only if something in
                     // between sets it again.
-                    if (DBConn.DB_Type == 1 && Filters.USE_MULTICORE)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL && Filters.USE_MULTICORE)
                     {
                         string sql = "";
                         int iRetVal1 = 0;

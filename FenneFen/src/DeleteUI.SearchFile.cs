@@ -62,7 +62,7 @@ namespace FenneFen
                 // DB_Type 0 reads the flat FullCatalog view, which marks rows for deletion with
                 // Delete = -1. The other branch joins Catalog with LongPaths256 and uses Delete =
                 // 1.
-                if (DBConn.DB_Type == 0) //SQL...
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS) //SQL...
                 {
                     // Single quotes are doubled so the typed text stays inside the LIKE literal.
                     // The % and _ characters still act as wildcards.

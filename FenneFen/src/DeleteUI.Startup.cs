@@ -47,7 +47,7 @@ namespace FenneFen
                 // Access stores a true Yes/No value as -1, so the Access query accepts both 1 and
                 // -1 as marked for deletion, while SQL Server Bit columns only hold 1. Both forms
                 // count only rows whose Status is 2.
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                     sQuery = "SELECT Count(*) As [Files], Sum(OrigSize) As [Bytes] FROM [Catalog]  WHERE (([Delete] = 1) OR ([Delete] = -1)) AND ([Status] = 2)";
                 else
                     sQuery = "SELECT Count(*) As [Files], Sum(OrigSize) As [Bytes] FROM [Catalog]  WHERE ([Delete] = 1) AND ([Status] = 2)";
@@ -524,7 +524,7 @@ namespace FenneFen
                 // Only the value "1" selects SQL Server; any other value leaves DB_Type as it was,
                 // which is 0 (Access) unless set elsewhere.
                 if (sValue == "1")
-                    DBConn.DB_Type = 1;
+                    DBConn.DB_Type = (int)DBConn.enumDBType.TYPE_SQL;
 
                 //Disable AES 256 Bit
                 RKey.DISABLE_AES256 = false;
@@ -570,7 +570,7 @@ namespace FenneFen
                 Manager.WriteLog("CALLING InitiateConnection(UI)...");
                 try
                 {
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                     {
                         if (bLoadCustom)
                             tsDBType.Text = getcultureText(langfile, "GarleVik", "RUI_tsDBType", "Database") + " : MSSQL";
@@ -586,7 +586,7 @@ namespace FenneFen
                             DBConn.Conn_String = "Data Source=" + DBConn.DB_Server + ";user id=" + DBConn.DB_User + ";password=" + DBConn.DB_Pass + ";Initial Catalog=" + DBConn.DB_Name_SQL + ";MultipleActiveResultSets=true;Connect Timeout=0;";
                         }
                     }
-                    else if (DBConn.DB_Type == 0)
+                    else if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                     {
                         if (bLoadCustom)
                             tsDBType.Text = getcultureText(langfile, "GarleVik", "RUI_tsDBType", "Database") + " : Access";
@@ -662,7 +662,7 @@ namespace FenneFen
                     Add_Dynamic_Columns();
 
 
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                         SetDefaultValue_RStatus();
 
                     sQuery = "Select * FROM SetNames ORDER BY [NAME]";
@@ -809,7 +809,7 @@ namespace FenneFen
                     {
                         if (!Manager.CheckColumnExists(dtSetNames, "PSQLInstance"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                                 sQuery = "ALTER TABLE [SetNames] ADD PSQLInstance nVarchar(200), PSQLPort Varchar(10), PSQLUser nVarchar(100), PSQLPass nVarchar(100), MySQLInstance nVarchar(200), MySQLPort Varchar(10), MySQLUser nVarchar(100), MySQLPass nVarchar(100)";
                             else
                                 sQuery = "ALTER TABLE [SetNames] ADD PSQLInstance Text(200), PSQLPort Text(10), PSQLUser Text(100), PSQLPass Text(100), MySQLInstance Text(200), MySQLPort Text(10), MySQLUser Text(100), MySQLPass Text(100)";
@@ -863,7 +863,7 @@ namespace FenneFen
                     {
                         if (!Manager.CheckColumnExists(dtSetNames, "DStatus"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                                 sQuery = "ALTER TABLE [SetNames] ADD DStatus int";
                             else
                                 sQuery = "ALTER TABLE [SetNames] ADD DStatus Number";
@@ -920,7 +920,7 @@ namespace FenneFen
                     {
                         if (!Manager.CheckColumnExists(dt, "GoogleDriveFileID"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                                 sQuery = "ALTER TABLE [Catalog] ADD RStatus int,  BitBackupModule int, [Split] Bit, SplitCount int, GoogleDriveFileID Varchar(255),  OneDriveFileID Varchar(255), CloudBackupLocation Varchar(50)";
                             else
                                 sQuery = "ALTER TABLE [Catalog] ADD RStatus Number,  BitBackupModule Number, [Split] Yes/No, SplitCount Number, GoogleDriveFileID Text(255),  OneDriveFileID Text(255), CloudBackupLocation Text(50)";
@@ -975,7 +975,7 @@ namespace FenneFen
                     {
                         if (!Manager.CheckColumnExists(dt, "SplitThreshold"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_SQL)
                                 sQuery = "ALTER TABLE [Schedule] ADD  SplitThreshold int, ChunkThreshold int, [Split] Bit, CloudBackupLocation Varchar(50)";
                             else
                                 sQuery = "ALTER TABLE [Schedule] ADD  SplitThreshold Number, ChunkThreshold Number, [Split] Yes/No, CloudBackupLocation Text(50)";

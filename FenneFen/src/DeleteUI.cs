@@ -318,7 +318,7 @@ namespace FenneFen
             if (Manager.RUN_Via_SourceCode)
                 MessageBox.Show("Threads-Mode disabled.");
 
-            if (DBConn.DB_Type == 0)
+            if (DBConn.DB_Type == (int)DBConn.enumDBType.TYPE_ACCESS)
                 Add_Dynamic_Views();
 
             UpdateDefaultValues();
