@@ -33,7 +33,7 @@ namespace VelreVel
         { Name = name; Size = size; Type = type; TimeStamp = timeStamp; Folder = folder; }
     }
 
-    /// <summary>Target of TransferLibrary.18's "using static VelreVel.S3Common".</summary>
+    /// <summary>Target of TransferLibrary.ExceptionLog.cs's "using static VelreVel.S3Common".</summary>
     public static class S3Common { }
 
     public static class RBCommon
