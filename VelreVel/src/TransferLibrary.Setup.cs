@@ -27,7 +27,7 @@ namespace VelreVel
         bool IsOneDriveDownloadFile = false;
         long catID = 0;
         System.Windows.Forms.Timer tFTPTransfer = new System.Windows.Forms.Timer();
-        int intTransCNTR = 0; // NFR_0262 - Resume transfer
+        int intTransCNTR = 0; // Resume transfer
         public int intDisconnectFTPAfter = 0;
         DateTime dtDisconnectFTPAfter = DateTime.Now;
         bool isTransFrRunning = false;
@@ -80,10 +80,9 @@ namespace VelreVel
         public string strBatchStatus = "Ready";
         public string strTransferError = "";
         public int intTransferProgress = 0;
-        // NFR_0106, NFR_0062
         public string strOriTransferStatus = "";
 
-        // NFR_0101 - Default Transfer Parameters.
+        // Default Transfer Parameters.
         public string serverURL = null;
         public string ServerPort = null;
         public string Username = null;
@@ -100,12 +99,12 @@ namespace VelreVel
         public string MDBPath = null;
         public string MDBName = null;
         
-        public long FileID = 0; // NFR_0041 - File Retry
+        public long FileID = 0; // File Retry
 
-        // NFR_0070 - Transfer Throttle
+        // Transfer Throttle
         public int Throttle = 0;
 
-        // NFR_0216 - NPTransfer Timeout
+        // NPTransfer Timeout
         public int Timeout = 0;
 
         //-- Copy to disk flags
@@ -133,7 +132,7 @@ namespace VelreVel
         public bool ST_IsDifferential = false;
         public bool ST_ArchieveBit = false;
 
-        //NFR_0034, File Retry
+        //File Retry
         long mlngFileRetryCNT = 0;
         int mlngFileRetryAfter = 0;
 
@@ -141,33 +140,33 @@ namespace VelreVel
 
         DataTable objDTpatch = new DataTable();
 
-        //NFR 0080 - Restore Usageover network
+        //Restore Usageover network
         public string SR_TempDBLocation = "";
         public string SR_TempDBName = "";
         Thread SR_TransferThread = null;
 
         public string strServerTransferStatus = "Ready";
 
-        //NFR_0200 - Server Transfer Timer
+        //Server Transfer Timer
         public string sAttemptWindow = "";
 
-        //NFR_0202 - Server Quota Error String
+        //Server Quota Error String
         public string sServerQuotaError = "";
 
-        //NFR_0127 - Server Transfer Status
+        //Server Transfer Status
         public string sServerStatus = "";
 
         //By Default UseNG is True So this override For Override to False
         public bool bOverrideNGTransfer = false;
 
-        //NFR_0222 - Product name
+        //Product name
         public string sProductName = "";
 
         //Flag used to check after Tapereader prepareblockversion completed transfer temp file to server
         public bool isPrepCompleted = false;
         string ST_SubFolder = "";
 
-        // NFR 0269 - Online Restore Client login trasaction id - LoginRcdID value for Append error
+        // Online Restore Client login trasaction id - LoginRcdID value for Append error
         public string sLoginRcdID = "";
 
         public string sAltSerialNo = "";
@@ -181,12 +180,12 @@ namespace VelreVel
         public string sServerURL = "";
         public string sPort = "";
 
-        //NFR_0223 - Integrity Check
+        //Integrity Check
         public bool bVerifyEach = false;
         public bool bVerifyBaseFileinServer = false;
         public bool bVerifyFileinServer = false;
 
-        //NFR_0233 - Server Passive mode
+        //Server Passive mode
         public bool bUsePassive = false;
         public string sWelcomeMessage = "";
         public string sLOGFolder = "";
@@ -206,7 +205,7 @@ namespace VelreVel
         int intConnectionTimeOut = 0;
         //Timeout changes -- END
 
-        // NFR_0254 - Trans and Compress for Task Plugins
+        // Trans and Compress for Task Plugins
         string IsTraCom = "";
         string sTraStat = "";
         string sTraByte = "";
