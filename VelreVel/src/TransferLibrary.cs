@@ -1225,7 +1225,7 @@ namespace VelreVel
                     { sqlSQLReaderCommand.Parameters.Add(DB_Param_Array[iCnt]); }
                 }
 
-                sqlSQLReader = (System.Data.SqlClient.SqlDataReader)sqlSQLReaderCommand.ExecuteReader(System.Data.CommandBehavior.Default);
+                sqlSQLReader = sqlSQLReaderCommand.ExecuteReader(System.Data.CommandBehavior.Default);
                 DB_Error_String = "";
 
                 return (sqlSQLReader);
