@@ -463,15 +463,15 @@ namespace VelreVel
                                                 SelectFromBBCatalog(BBCatID, sTransConnString);
                                             }
 
-                                            int s = 0;
+                                            int insertedRows = 0;
 
                                             command.CommandTimeout = intCommandTimeOut;
 
                                             // Chunk tracking is updated only when the insert
                                             // reports at least one affected row.
-                                            s = command.ExecuteNonQuery();
-                                            rowInserted = s != 0;
-                                            if (s != 0)
+                                            insertedRows = command.ExecuteNonQuery();
+                                            rowInserted = insertedRows != 0;
+                                            if (insertedRows != 0)
                                             {
                                                 if (BBCatID > 0)
                                                 {
@@ -627,8 +627,8 @@ namespace VelreVel
                             if (strNpLog == "DB" || strNpLog == "DB-Trans")
                             {
                                 swTransDB.Stop();
-                                string s = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                                WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => swTransDB : " + s, 0, 0);
+                                string sElapsedTime = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+                                WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => swTransDB : " + sElapsedTime, 0, 0);
                                 WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => End.", 0, 0);
                                 WriteLogFile(" ", 0, 0);
                             }
@@ -642,8 +642,8 @@ namespace VelreVel
                         if (strNpLog == "DB" || strNpLog == "DB-Trans")
                         {
                             swTransDB.Stop();
-                            string s = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                            WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => swTransDB : " + s, 0, 0);
+                            string sElapsedTime = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+                            WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => swTransDB : " + sElapsedTime, 0, 0);
                             WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() => End.", 0, 0);
                             WriteLogFile(" ", 0, 0);
                         }

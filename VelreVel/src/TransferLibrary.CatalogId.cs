@@ -467,12 +467,12 @@ namespace VelreVel
                 WriteLogFile("Calling GetCatalogID_MDB().", 0, 1);
             }
             string sSQL = "";
-            // rem counts retries for the "placed in a state by user" error, and rem1 counts
+            // retryCount counts retries for the "placed in a state by user" error, and retryCount_Lock counts
             // retries for "currently locked". Each is capped separately at MDB_RETRY_COUNT. With a
             // count of 3, the query can therefore run up to 1 + 3 + 3 = 7 times, each retry after
             // a MDB_DELAY sleep.
-            int rem = 0;
-            int rem1 = 0;
+            int retryCount = 0;
+            int retryCount_Lock = 0;
             // Each pass of the outer loop builds a fresh connection. A retry leaves the inner loop
             // with reconnect set, and the using block closes the old connection before the next
             // attempt.
@@ -525,10 +525,10 @@ namespace VelreVel
                                 // logs and falls through.
                                 if (ex.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
                                 {
-                                    if (rem < MDB_RETRY_COUNT)
+                                    if (retryCount < MDB_RETRY_COUNT)
                                     {
                                         Thread.Sleep(MDB_DELAY);
-                                        rem++;
+                                        retryCount++;
                                         reconnect = true;
                                         break;
                                     }
@@ -537,10 +537,10 @@ namespace VelreVel
                                 }
                                 else if (ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                 {
-                                    if (rem1 < MDB_RETRY_COUNT)
+                                    if (retryCount_Lock < MDB_RETRY_COUNT)
                                     {
                                         Thread.Sleep(MDB_DELAY);
-                                        rem1++;
+                                        retryCount_Lock++;
                                         reconnect = true;
                                         break;
                                     }
@@ -605,14 +605,14 @@ namespace VelreVel
                 catch (Exception ex)
                 {
                     // Exceptions raised outside the fill, such as from con.Open, get their own
-                    // retry for the exclusive-state message. That retry shares the rem counter
+                    // retry for the exclusive-state message. That retry shares the retryCount counter
                     // with the inner handler.
                     if (ex.Message.ToString().ToLower().Contains("the database has been placed in a state by user"))
                     {
-                        if (rem < MDB_RETRY_COUNT)
+                        if (retryCount < MDB_RETRY_COUNT)
                         {
                             Thread.Sleep(MDB_DELAY);
-                            rem++;
+                            retryCount++;
                             // This continue reopens the connection on the next loop pass without
                             // setting reconnect, because the outer loop always starts a new
                             // connection.

@@ -345,7 +345,7 @@ namespace VelreVel
             // retries. This bounds the total wait to about MDB_RETRY_COUNT × MDB_DELAY per kind of
             // error; with 5 retries of 1000 ms that is roughly 5 s for each.
             int i = 0; //first retry variable 
-            int t = 0;
+            int retryCount_Lock = 0;
             try
             {
                 string dbConn = null;
@@ -414,12 +414,12 @@ namespace VelreVel
                                     {
                                         // A lock during the fill is retried on the connection that
                                         // is already open, and only the fill is run again. Counter
-                                        // t is kept apart from i, so lock retries and reopen
+                                        // retryCount_Lock is kept apart from i, so lock retries and reopen
                                         // retries each get their own MDB_RETRY_COUNT budget.
-                                        if (t < MDB_RETRY_COUNT)
+                                        if (retryCount_Lock < MDB_RETRY_COUNT)
                                         {
                                             System.Threading.Thread.Sleep(MDB_DELAY);
-                                            t = t + 1;
+                                            retryCount_Lock = retryCount_Lock + 1;
                                             retryFill = true;
                                         }
                                         else
