@@ -33,7 +33,7 @@ namespace VelreVel
             catlogID = GetCatalogID_MDB(sConnString, intSetNameID, sFileName, sExtension);
             string query = "";
             int retryCount = 0;
-            int retryCount1 = 0;
+            int retryCount_Lock = 0;
             bool insertFailed = false;
             while (true)
             {
@@ -91,12 +91,12 @@ namespace VelreVel
                                 }
                                 else if (ex1.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                 {
-                                    // A lock is retried on the same open connection; retryCount1
+                                    // A lock is retried on the same open connection; retryCount_Lock
                                     // counts only these retries, independently of retryCount.
-                                    if (retryCount1 < MDB_RETRY_COUNT)
+                                    if (retryCount_Lock < MDB_RETRY_COUNT)
                                     {
                                         System.Threading.Thread.Sleep(MDB_DELAY);
-                                        retryCount1 = retryCount1 + 1;
+                                        retryCount_Lock = retryCount_Lock + 1;
                                         // continue re-runs the INSERT inside the inner loop
                                         // without reopening the connection.
                                         continue;
@@ -315,7 +315,7 @@ namespace VelreVel
             }
             string strSQL = "";
             int retryCount = 0;
-            int retryCount1 = 0;
+            int retryCount_Lock = 0;
             while (true)
             {
                 try
@@ -376,10 +376,10 @@ namespace VelreVel
                                     }
                                     else if (ex1.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                     {
-                                        if (retryCount1 < MDB_RETRY_COUNT)
+                                        if (retryCount_Lock < MDB_RETRY_COUNT)
                                         {
                                             System.Threading.Thread.Sleep(MDB_DELAY);
-                                            retryCount1 = retryCount1 + 1;
+                                            retryCount_Lock = retryCount_Lock + 1;
                                             reconnect = true;
                                             break;
                                         }
@@ -659,7 +659,7 @@ namespace VelreVel
                 WriteLogFile("Calling UpdateDBTemp_MDB().", 0, 1);
             }
             int retryCount = 0;
-            int retryCount1 = 0;
+            int retryCount_Lock = 0;
             while (true)
             {
                 try
@@ -720,10 +720,10 @@ namespace VelreVel
                                 }
                                 else if (ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                 {
-                                    if (retryCount1 < MDB_RETRY_COUNT)
+                                    if (retryCount_Lock < MDB_RETRY_COUNT)
                                     {
                                         System.Threading.Thread.Sleep(MDB_DELAY);
-                                        retryCount1 = retryCount1 + 1;
+                                        retryCount_Lock = retryCount_Lock + 1;
                                         // A continue here runs the update again on a connection
                                         // that has already been closed and disposed.
                                         continue;
@@ -762,10 +762,10 @@ namespace VelreVel
                             WriteLogFile("Excp(UpdateDBTemp_MDB(DB)).. Ex -- " + ex1.Message.ToString(), 0, 1);
                         }
                     }
-                    else if (ex1.Message.ToString().ToLower().Contains("could not update; currently locked") && retryCount1 < MDB_RETRY_COUNT)
+                    else if (ex1.Message.ToString().ToLower().Contains("could not update; currently locked") && retryCount_Lock < MDB_RETRY_COUNT)
                     {
                         System.Threading.Thread.Sleep(MDB_DELAY);
-                        retryCount1 = retryCount1 + 1;
+                        retryCount_Lock = retryCount_Lock + 1;
                         continue;
                     }
                     else if (ex1.Message.ToString().ToLower().Contains("system resource exceeded") || ex1.Message.ToString().ToLower().Contains("unspecified error") || ex1.Message.ToString().ToLower().Contains("could not update; currently locked"))
