@@ -44,7 +44,7 @@ namespace VelreVel
             // The whole transfer is retried when the database reports that it has been placed in a
             // state by a user. Each retry reads the temp rows again, so rows already moved and
             // deleted are not read a second time.
-            while (true)//-- Added For v8 Issues Fixes #138 --//
+            while (true)
             {
                 try
                 {
@@ -124,7 +124,7 @@ namespace VelreVel
                                     // This inner loop repeats the insert of the current row only
                                     // while the database reports "could not update; currently
                                     // locked". Every other path leaves it through a break.
-                                    while (true)//-- Added For v8 Issues Fixes #138 --//
+                                    while (true)
                                     {
                                         // A new command is built on each retry, so parameters are
                                         // never added twice to the same command.
@@ -376,7 +376,6 @@ namespace VelreVel
                                                 {
                                                     cmd.Parameters.AddWithValue("@S3ID", Convert.ToInt32(objdt.Rows[i]["S3ID"].ToString()));
                                                 }
-                                                //Github building 33 issue 3
                                                 if (objdt.Rows[i]["ODID"].ToString() == "")
                                                 {
                                                     cmd.Parameters.AddWithValue("@ODID", 0);
@@ -413,7 +412,7 @@ namespace VelreVel
                                                 {
                                                     cmd.Parameters.AddWithValue("@BBCatID", objdt.Rows[i]["BBCatID"].ToString());
                                                 }
-                                                //11408 issue - du3 issue : broken chunck of OneDrive file was maintaining for Google drive successful file
+                                                //broken chunck of OneDrive file was maintaining for Google drive successful file
                                                 if (string.IsNullOrEmpty(objdt.Rows[i]["OneDriveDownloadFileID"].ToString()))
                                                 {
                                                     cmd.Parameters.AddWithValue("@OneDriveDownloadFileID", "");
@@ -423,7 +422,7 @@ namespace VelreVel
                                                     cmd.Parameters.AddWithValue("@OneDriveDownloadFileID", objdt.Rows[i]["OneDriveDownloadFileID"].ToString());
                                                 }
 
-                                                //32002 | B42 | TC107_M3 | upload to google drive failed
+                                                //upload to google drive failed
                                                 //Update the catalogs
                                                 //Eload stacked table memory issue and failed 
                                                 BBCatID = 0;
@@ -493,7 +492,7 @@ namespace VelreVel
                                                     WriteLogFile("Excp(InsertPrimaryCatalogforTransBatch_MDB(command.Dispose)). Exx -- " + ex.Message.ToString(), 0, 1, 0, "");
                                                 }
                                                 // Leaves the retry loop after a completed attempt.
-                                                break;//-- Added For v8 Issues Fixes #138 --//
+                                                break;
                                             }
                                             catch (Exception iex)
                                             {
@@ -503,12 +502,12 @@ namespace VelreVel
                                                 // up.
                                                 if (iex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                                 {
-                                                    if (j < MDB_RETRY_COUNT)//-- Added For v8 Issues Fixes #138 --//
+                                                    if (j < MDB_RETRY_COUNT)
                                                     {
-                                                        System.Threading.Thread.Sleep(MDB_DELAY);//-- Added For v8 Issues Fixes #138 --//
-                                                        j++;//-- Added For v8 Issues Fixes #138 --//
+                                                        System.Threading.Thread.Sleep(MDB_DELAY);
+                                                        j++;
                                                         // continue builds a fresh command for the same row.
-                                                        continue; //-- Added For v8 Issues Fixes #138 --//
+                                                        continue;
                                                     }
                                                     if (iex.Message.ToString().ToLower().Contains("system resource exceeded") || iex.Message.ToString().ToLower().Contains("unspecified error") || iex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                                     {
@@ -535,7 +534,7 @@ namespace VelreVel
                                             }
                                             // Reached after any caught failure that is not
                                             // retried, so a failing row never loops forever.
-                                            break;//-- Added For v8 Issues Fixes #138 --//
+                                            break;
                                         }
                                     }
 
