@@ -133,12 +133,12 @@ namespace VelreVel
                             if (IsRestore == false)
                             {
                                 bool Flag = true;
-                                int ixx1 = 0;
+                                int iWaitSeconds = 0;
                                 while (Flag)
                                 {
                                     DelaySeconds(1.0);
-                                    ixx1 = ixx1 + 1;
-                                    if (!(ixx1 < 3))
+                                    iWaitSeconds = iWaitSeconds + 1;
+                                    if (!(iWaitSeconds < 3))
                                     {
                                         Flag = false;
                                     }
@@ -154,12 +154,12 @@ namespace VelreVel
                                 {
                                     if (intRestoreConnCNT > 6) intRestoreConnCNT = 6;
                                     bool Flag = true;
-                                    int ixx1 = 0;
+                                    int iWaitSeconds = 0;
                                     while (Flag)
                                     {
                                         DelaySeconds(1.0);
-                                        ixx1 = ixx1 + 1;
-                                        if (!(ixx1 < (intRestoreConnCNT * 5)))
+                                        iWaitSeconds = iWaitSeconds + 1;
+                                        if (!(iWaitSeconds < (intRestoreConnCNT * 5)))
                                         {
                                             Flag = false;
                                         }

@@ -458,8 +458,8 @@ namespace VelreVel
 				string strRet;
 				// FileInfo only parses the path, so the file does not need to exist for
 				// DirectoryName to be read.
-				FileInfo f11 = new FileInfo (strIn);
-				strRet = AppendBS (f11.DirectoryName);
+				FileInfo fi = new FileInfo (strIn);
+				strRet = AppendBS (fi.DirectoryName);
 				return strRet;
 			}
 			catch(Exception ex)
@@ -535,19 +535,19 @@ namespace VelreVel
 				        con.Open();
 				        while (true)
 				        {
-						    //can execute a query
-						    using(OleDbCommand can=new OleDbCommand(sQry,con))
+						    //execute a query
+						    using(OleDbCommand cmd=new OleDbCommand(sQry,con))
 						    {
-							    can.CommandTimeout=intCommandTimeOut;
+							    cmd.CommandTimeout=intCommandTimeOut;
 							    // The positional '?' gets the name, with null replaced by "". That
 							    // matches no row instead of passing a null parameter. The cancel
 							    // query has no parameter, so none is added.
-							    if (!isCancel) can.Parameters.AddWithValue("?", SR_TempDBName ?? "");
+							    if (!isCancel) cmd.Parameters.AddWithValue("?", SR_TempDBName ?? "");
 							    // Exceptions from this call are not caught inside the inner loop.
 							    // They go to the outer catch, where the "placed in a state by user"
 							    // and "currently locked" cases are retried with a new connection.
-							    can.ExecuteNonQuery();
-							    can.Dispose();
+							    cmd.ExecuteNonQuery();
+							    cmd.Dispose();
 						    }
 						    // The inner retry handling covers only closing the connection. A
 						    // successful close breaks out, and the method then returns true.

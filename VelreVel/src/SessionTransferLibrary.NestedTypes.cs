@@ -56,7 +56,7 @@ namespace VelreVel
 			public long CatID;
 		}
 
-		private sealed partial class p
+		private sealed partial class BitBackupRowMatch
 		{
 			internal SessionTransferLibrary eh;
 			internal string sFilePathforBitBackup;
@@ -80,10 +80,10 @@ namespace VelreVel
 				return myRow.Field<string>("FileName") == sFilePathforBitBackup;
 			}
 		}
-		private sealed class q
+		private sealed class TransferRowNameMatch
 		{
 			public int i;
-			public p er;
+			public BitBackupRowMatch rowMatch;
 			public Predicate<string> es;
 			public Predicate<string> et;
 			public Predicate<string> eu;
@@ -91,7 +91,7 @@ namespace VelreVel
 			public Predicate<string> ew;
 			public Predicate<string> ey;
 
-			public q()
+			public TransferRowNameMatch()
 			{
 			}
 
@@ -104,48 +104,48 @@ namespace VelreVel
 				// Reads objDTtransfer.Rows[i] again on every call, so i must be set to a valid row
 				// index before use as a predicate. A DBNull Filename gives an empty string from
 				// ToString, not null.
-				return element == er.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fa(string element)
 			{
-				return element == er.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fb(string element)
 			{
-				return element == er.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fc(string element)
 			{
-				return element == er.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fd(string element)
 			{
-				return element == er.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fe(string element)
 			{
-				return element == er.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 		}
 		[Serializable]
-		private sealed class r
+		private sealed class ZipProgressHolder
 		{
-			public static SessionTransferLibrary.ZipProgess fg;
-			public static readonly SessionTransferLibrary.r ff;
+			public static SessionTransferLibrary.ZipProgess OnZipProgress;
+			public static readonly SessionTransferLibrary.ZipProgressHolder Instance;
 
-			static r()
+			static ZipProgressHolder()
 			{
-				// Created once, when the type is first used, so ff always holds the same single
+				// Created once, when the type is first used, so Instance always holds the same single
 				// instance.
-				SessionTransferLibrary.r.ff = new SessionTransferLibrary.r();
+				SessionTransferLibrary.ZipProgressHolder.Instance = new SessionTransferLibrary.ZipProgressHolder();
 			}
 
-			public r()
+			public ZipProgressHolder()
 			{
 			}
 		}

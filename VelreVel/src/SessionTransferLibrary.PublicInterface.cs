@@ -540,26 +540,26 @@ namespace VelreVel
                         {
                             if (ST_BitBackup)
                             {
-                                DataTable dt1 = new DataTable();
+                                DataTable dtCatalogTemp = new DataTable();
 
                                 if (IsSQLTempDatabase)
                                 {
-                                    dt1 = GetCatalogTempRecordsforBatch_TempSQL(sBatchConnString, SetID);
+                                    dtCatalogTemp = GetCatalogTempRecordsforBatch_TempSQL(sBatchConnString, SetID);
                                 }
                                 else
                                 {
-                                    dt1 = GetCatalogTempRecordsforBatch(sBatchConnString, SetID);
+                                    dtCatalogTemp = GetCatalogTempRecordsforBatch(sBatchConnString, SetID);
                                 }
 
                                 int i = 0;
-                                while (i < dt1.Rows.Count)
+                                while (i < dtCatalogTemp.Rows.Count)
                                 {
                                     i = i + 1;
                                 }
 
                                 try {
                                     // Dispose the data table data...
-                                    dt1.Dispose();
+                                    dtCatalogTemp.Dispose();
                                 } catch (Exception exDispDT)
                                 {
                                     // Do nothing...

@@ -433,8 +433,8 @@ namespace VelreVel
                             if (strNpLog == "DB" || strNpLog == "DB-Trans")
                             {
                                 swTransDB.Stop();
-                                string strSK = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                                WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() => swTransDB : " + strSK, 0, 0);
+                                string ts = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+                                WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() => swTransDB : " + ts, 0, 0);
                                 WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() => End.", 0, 0);
                                 WriteLogFile(" ", 0, 0);
                             }
@@ -448,8 +448,8 @@ namespace VelreVel
                             if (strNpLog == "DB" || strNpLog == "DB-Trans")
                             {
                                 swTransDB.Stop();
-                                string strE = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
-                                WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() => swTransDB : " + strE, 0, 0);
+                                string ts = FormattedTimeFromMilliSecond(swTransDB.Elapsed);
+                                WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() => swTransDB : " + ts, 0, 0);
                                 WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() => End.", 0, 0);
                                 WriteLogFile(" ", 0, 0);
                             }

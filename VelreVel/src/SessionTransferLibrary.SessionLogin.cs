@@ -278,15 +278,15 @@ namespace VelreVel
                 Response = SendCommandToServer(ftp, "SYST");
                 if (Response != null && Response != "")
                 {
-                    // IndexOf(':') > 0 guarantees Split gives at least two parts, so temp[1]
+                    // IndexOf(':') > 0 guarantees Split gives at least two parts, so responseList[1]
                     // exists here.
                     if (Response.IndexOf(':') > 0)
                     {
-                        string[] temp = Response.Split(':');
-                        if (temp.Length > 0)
+                        string[] responseList = Response.Split(':');
+                        if (responseList.Length > 0)
                         {
-                            string temptemp = temp[1];
-                            char[] chars = temptemp.ToCharArray();
+                            string sSystPart = responseList[1];
+                            char[] chars = sSystPart.ToCharArray();
                             if (chars.Length >= 26)
                             {
                                 // The SYST reply is split at ':' and the character at index 25 of

@@ -80,11 +80,11 @@ namespace VelreVel
                     // The login name is built as username + "$V." + version. An alternate serial,
                     // when set, is prefixed with "$$$". A login record id, when set, is appended
                     // in square brackets.
-                    string bb = eh.sUsername.Trim() + "$V." + SessionTransferLibrary.strVersion;
+                    string sFinalLogin = eh.sUsername.Trim() + "$V." + SessionTransferLibrary.strVersion;
                     if (eh.ST_AltSerialNo.Trim() != "")
-                        bb = eh.ST_AltSerialNo + "$$$" + bb;
+                        sFinalLogin = eh.ST_AltSerialNo + "$$$" + sFinalLogin;
                     if (eh.ST_LoginRcdID.Trim() != "")
-                        bb = bb + "[" + eh.ST_LoginRcdID.Trim() + "]";
+                        sFinalLogin = sFinalLogin + "[" + eh.ST_LoginRcdID.Trim() + "]";
                     string strpass = eh.sPassword.Trim();
                     eh.ST_ServerStatus = "Connecting to server...";
                     int iSessionPort;
@@ -122,7 +122,7 @@ namespace VelreVel
                         // Converting back to a number drops the padding. For a salt of "00042",
                         // the encryption key and the suffix both use "42".
                         long longstrRandomSALT = Convert.ToInt32(strRandomSALT);
-                        string strUsername = eh.LibObj.stringEncrypt(bb, Convert.ToString(longstrRandomSALT));
+                        string strUsername = eh.LibObj.stringEncrypt(sFinalLogin, Convert.ToString(longstrRandomSALT));
                         // The server recovers the salt from the text after "x$$@$$". The same salt
                         // encrypts both the user name and the password.
                         strUsername = strUsername + "x$$@$$" + longstrRandomSALT.ToString();

@@ -19,7 +19,7 @@ namespace VelreVel
 			long lngLocalFileSize = 0;
 			long lngFtpFileSize = 0;
 			Response response = null;
-			long ii = 0;
+			long iRetry = 0;
 			string strHeader = "Session_TransferFiletoServer(" + intFileID.ToString() + ") => " + sDestFileName + "; ";
 			while (true)
 			{
@@ -106,9 +106,9 @@ namespace VelreVel
 							}
 							catch (Exception e1)
 							{
-								if (ii < 2)
+								if (iRetry < 2)
 								{
-									ii++;
+									iRetry++;
 									ftp = ExcpHandler(ftp, e1, intFileID, "STFS-B", sSubFolder);
 									if (ftp != null)
 									{
@@ -133,9 +133,9 @@ namespace VelreVel
 								}
 								catch (Exception e2)
 								{
-									if (ii < 2)
+									if (iRetry < 2)
 									{
-										ii++;
+										iRetry++;
 										ftp = ExcpHandler(ftp, e2, intFileID, "STFS-C", sSubFolder);
 										if (ftp != null)
 										{
@@ -183,12 +183,12 @@ namespace VelreVel
 										//--check at server after upload
 										try
 										{
-											if (ii < 2)
+											if (iRetry < 2)
 											{
 												DelaySeconds(2);
 												WriteLogFile(strHeader + " Check  Append ", 0, 1);
-												WriteLogFile(strHeader + " --> RETRY(CA)=> " + lngLocalFileSize + "; " + ii, 0, 1);
-												ii++;
+												WriteLogFile(strHeader + " --> RETRY(CA)=> " + lngLocalFileSize + "; " + iRetry, 0, 1);
+												iRetry++;
 												continue;
 											}
 											return false;
@@ -196,9 +196,9 @@ namespace VelreVel
 										catch (Exception e3)
 										{
 											//--try two times then return false
-											if (ii < 2)
+											if (iRetry < 2)
 											{
-												ii++;
+												iRetry++;
 												DelaySeconds(2);
 												ftp = ExcpHandler(ftp, e3, intFileID, "STFS-AppendSize", sSubFolder);
 												if (ftp != null)
@@ -217,9 +217,9 @@ namespace VelreVel
 								}
 								catch (Exception e4)
 								{
-									if (ii < 2)
+									if (iRetry < 2)
 									{
-										ii++;
+										iRetry++;
 										ftp = ExcpHandler(ftp, e4, intFileID, "STFS-E", sSubFolder);
 										if (ftp != null)
 										{
@@ -253,9 +253,9 @@ namespace VelreVel
 				}
 				catch (Exception ex1)
 				{
-					if (ii < 2)
+					if (iRetry < 2)
 					{
-						ii++;
+						iRetry++;
 						ftp = ExcpHandler(ftp, ex1, intFileID, "STFS-F", sSubFolder);
 						if (ftp != null)
 						{
@@ -272,7 +272,7 @@ namespace VelreVel
 		{
 			CallGC();
 			bool blnSendSessInfoFile = false;
-			int ii = 0;
+			int iRetry = 0;
 			//-----------
 			while (true)
 			{
@@ -309,7 +309,7 @@ namespace VelreVel
 					{
 						if (ex.Message.ToString().Contains("process cannot access the file")) break;
 
-						if (ii < 2)
+						if (iRetry < 2)
 						{
 							if (ftpClnt != null && ftpClnt.Connected) ftpClnt.Close();
 							ftpClnt = ExcpHandler(ftpClnt, ex, 0, "SSF");
@@ -318,7 +318,7 @@ namespace VelreVel
 							{
 								WriteLogFile("RETRY(SSF)...", 0, 1);
 								DelaySeconds(5);
-								ii++;
+								iRetry++;
 								continue;
 							}
 							//-----------
@@ -685,11 +685,11 @@ namespace VelreVel
 		{
 			try
 			{
-				DateTime d1 = DateTime.Now;
-				DateTime d2 = DateTime.Now.AddSeconds(sec);
-				while (d1 < d2)
+				DateTime dtNow = DateTime.Now;
+				DateTime dtEnd = DateTime.Now.AddSeconds(sec);
+				while (dtNow < dtEnd)
 				{
-					d1 = DateTime.Now;
+					dtNow = DateTime.Now;
 				}
 			}
 			catch { }
