@@ -406,7 +406,6 @@ namespace VelreVel
 			catch (SqlException SQLDB_ERROR)
 			{
 				Int32 exc_counter;
-				string macrosValue_b;
 
 				DB_Error_String = string.Empty;
 
@@ -415,8 +414,7 @@ namespace VelreVel
 				// block.
 				for (exc_counter = 0; exc_counter < SQLDB_ERROR.Errors.Count; exc_counter++)
 				{
-					macrosValue_b = DB_Error_String;
-					DB_Error_String = macrosValue_b + "Index #" + exc_counter + "\\nSQLException: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
+					DB_Error_String = DB_Error_String + "Index #" + exc_counter + "\\nSQLException: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
 				}
 
 				string strmessage;
@@ -540,15 +538,13 @@ namespace VelreVel
             catch (SqlException SQLDB_ERROR)
             {
                 Int32 exc_counter;
-                string macrosValue_b;
 
                 DB_Error_String = string.Empty;
 
                 exc_counter = 0;
                 for (exc_counter = 0; exc_counter < SQLDB_ERROR.Errors.Count; exc_counter++)
                 {
-                    macrosValue_b = DB_Error_String;
-                    DB_Error_String = macrosValue_b + "Index #" + exc_counter + "\\nSQLException: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
+                    DB_Error_String = DB_Error_String + "Index #" + exc_counter + "\\nSQLException: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
                 }
 
                 return_value = -1;
@@ -602,15 +598,13 @@ namespace VelreVel
             catch (SqlException SQLDB_ERROR)
             {
                 Int32 exc_counter;
-                string macrosValue_b;
 
                 DB_Error_String = string.Empty;
 
                 exc_counter = 0;
                 for (exc_counter = 0; exc_counter < SQLDB_ERROR.Errors.Count; exc_counter++)
                 {
-                    macrosValue_b = DB_Error_String;
-                    DB_Error_String = macrosValue_b + "Index #" + exc_counter + "\\nSQLException: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
+                    DB_Error_String = DB_Error_String + "Index #" + exc_counter + "\\nSQLException: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
                 }
                 return_value = "Error";
                 string strmessage;
@@ -659,15 +653,13 @@ namespace VelreVel
             catch (SqlException SQLDB_ERROR)
             {
                 Int32 exc_counter;
-                string macrosValue_b;
 
                 DB_Error_String = string.Empty;
 
                 exc_counter = 0;
                 for (exc_counter = 0; exc_counter < SQLDB_ERROR.Errors.Count; exc_counter++)
                 {
-                    macrosValue_b = DB_Error_String;
-                    DB_Error_String = macrosValue_b + "Index #" + exc_counter + "\\nSQLException: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
+                    DB_Error_String = DB_Error_String + "Index #" + exc_counter + "\\nSQLException: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
                 }
                 
                 return_value = -1;
@@ -733,15 +725,13 @@ namespace VelreVel
             catch (SqlException SQLDB_ERROR)
             {
                 Int32 exc_counter;
-                string macrosValue_b;
 
                 DB_Error_String = string.Empty;
 
                 exc_counter = 0;
                 for (exc_counter = 0; exc_counter < SQLDB_ERROR.Errors.Count; exc_counter++)
                 {
-                    macrosValue_b = DB_Error_String;
-                    DB_Error_String = macrosValue_b + "Index #" + exc_counter + "\\nError: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
+                    DB_Error_String = DB_Error_String + "Index #" + exc_counter + "\\nError: " + SQLDB_ERROR.Errors[exc_counter].ToString() + "\\n";
                 }
 
                 return_rs = null;

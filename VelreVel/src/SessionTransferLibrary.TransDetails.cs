@@ -165,8 +165,7 @@ namespace VelreVel
                                     // BatchStatus and TransCompleted are set only when this update
                                     // reports success. If it returns false, the batch stays
                                     // "Running" and a later call repeats the count and the update.
-                                    bool bl = UpdateDBTemp_SQL(SQLBTempConnString, false);
-                                    if (bl)
+                                    if (UpdateDBTemp_SQL(SQLBTempConnString, false))
                                     {
                                         BatchStatus = "Completed";
                                         TransCompleted = true;
@@ -349,8 +348,7 @@ namespace VelreVel
                                             // call finds it empty.
                                             if (objdt1.Rows[0].ItemArray[0].ToString() == "0")
                                             {
-                                                bool bl = UpdateDBTemp_MDB(ST_DBTempConnString, false);
-                                                if (bl)
+                                                if (UpdateDBTemp_MDB(ST_DBTempConnString, false))
                                                 {
                                                     BatchStatus = "Completed";
                                                     TransCompleted = true;
@@ -365,8 +363,7 @@ namespace VelreVel
                                     }
                                     else
                                     {
-                                        bool bl = UpdateDBTemp_MDB(ST_DBTempConnString, false);
-                                        if (bl)
+                                        if (UpdateDBTemp_MDB(ST_DBTempConnString, false))
                                         {
                                             BatchStatus = "Completed";
                                             TransCompleted = true;
