@@ -125,7 +125,7 @@ namespace CalreNor
                 
                 BackupSet_Info.SetNameID = lngSetNameID;
                 BackupSet_Info.Extension = sExt;
-                log.WriteLog("SetNameID - " + BackupSet_Info.SetNameID + "; Extension - " + BackupSet_Info.Extension, 0, 0, "SP");
+                log.WriteLog("SetNameID - " + BackupSet_Info.SetNameID + "; Extension - " + BackupSet_Info.Extension, LOG0, SESSION_LOG, "SP");
 
                 get_Schedule_Info();
 
@@ -2694,7 +2694,7 @@ namespace CalreNor
             try
             {
                 System.IO.FileInfo fli = new System.IO.FileInfo(mdwfilename);
-                log.WriteLog("Compacting Access DB... (Actual Size - " + fli.Length.ToString() + " Bytes).", 0, 0, "SP");
+                log.WriteLog("Compacting Access DB... (Actual Size - " + fli.Length.ToString() + " Bytes).", LOG0, SESSION_LOG, "SP");
 
                 object[] oParams;
                 Object oJetEngine = Activator.CreateInstance(Type.GetTypeFromProgID("JRO.JetEngine"));
@@ -2714,13 +2714,13 @@ namespace CalreNor
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(oJetEngine);
                 oJetEngine = null;
 
-                log.WriteLog("Compacting DB completed.", 0, 0, "SP");
+                log.WriteLog("Compacting DB completed.", LOG0, SESSION_LOG, "SP");
                 fli = new System.IO.FileInfo(mdwfilename);
-                log.WriteLog("Compacting Access DB... (Size after Compact - " + fli.Length.ToString() + " Bytes).", 0, 0, "SP");            
+                log.WriteLog("Compacting Access DB... (Size after Compact - " + fli.Length.ToString() + " Bytes).", LOG0, SESSION_LOG, "SP");            
             }
             catch (Exception Excp1)
             {
-                log.WriteLog("Error(CompactAccessDB) - " + (Excp1.InnerException != null ? Excp1.InnerException.Message : Excp1.Message).ToString(), 0, 0, "SP");
+                log.WriteLog("Error(CompactAccessDB) - " + (Excp1.InnerException != null ? Excp1.InnerException.Message : Excp1.Message).ToString(), LOG0, SESSION_LOG, "SP");
             }
         }
         #endregion 
