@@ -1,6 +1,6 @@
 // Stand-in for Delimon.Win32.IO (a third-party long-path Win32 file library; not served by any
 // registry). Only the members the product calls, over System.IO. Path splits on '\' as well as
-// '/', as the Win32 library does (Mono's System.SysIO.Path splits on '/' only); the Delete methods
+// '/', as the Win32 library does (Mono's System.IO.Path splits on '/' only); the Delete methods
 // return the Win32 result (false when nothing was removed) instead of throwing for that.
 using System;
 using SysIO = System.IO;
