@@ -662,30 +662,30 @@ namespace ZalroVel
             try
             {
                 int Leng = Strings.Len(input);
-                int gg = 0;
-                char[] cc = new char[Leng];
-                char aa = Convert.ToChar("_");
+                int iPos = 0;
+                char[] aChars = new char[Leng];
+                char cReplacement = Convert.ToChar("_");
 
                 foreach (char c in input.ToCharArray())
                 {
                     if (c > 255)
                     {
-                        cc[gg] = aa;
-                        gg = gg + 1;
+                        aChars[iPos] = cReplacement;
+                        iPos = iPos + 1;
                     }
                     else if (c == '\\' || c == '/' || c == ':' || c == '*' || c == '?' || c == '"' || c == '<' || c == '>' || c == '|')
                     {
-                        cc[gg] = aa;
-                        gg = gg + 1;
+                        aChars[iPos] = cReplacement;
+                        iPos = iPos + 1;
                     }
                     else
                     {
-                        cc[gg] = c;
-                        gg = gg + 1;
+                        aChars[iPos] = c;
+                        iPos = iPos + 1;
                     }
                 }
 
-                return new string(cc);
+                return new string(aChars);
             }
             catch (Exception ex)
             {
@@ -1064,30 +1064,30 @@ namespace ZalroVel
             try
             {
                 int Leng = Strings.Len(input);
-                int gg = 0;
-                char[] cc = new char[Leng];
-                char aa = Convert.ToChar("_");
+                int iPos = 0;
+                char[] aChars = new char[Leng];
+                char cReplacement = Convert.ToChar("_");
 
                 foreach (char c in input.ToCharArray())
                 {
                     if (c > 255)
                     {
-                        cc[gg] = aa;
-                        gg = gg + 1;
+                        aChars[iPos] = cReplacement;
+                        iPos = iPos + 1;
                     }
                     else if (c == '\\' || c == '/' || c == ':' || c == '*' || c == '?' || c == '"' || c == '<' || c == '>' || c == '|')
                     {
-                        cc[gg] = aa;
-                        gg = gg + 1;
+                        aChars[iPos] = cReplacement;
+                        iPos = iPos + 1;
                     }
                     else
                     {
-                        cc[gg] = c;
-                        gg = gg + 1;
+                        aChars[iPos] = c;
+                        iPos = iPos + 1;
                     }
                 }
 
-                return new string(cc);
+                return new string(aChars);
             }
             catch (Exception ex)
             {
