@@ -195,7 +195,7 @@ namespace RBExch2010
 
         private string GetExcludeString(string[] listitems)
         {
-            string strTest = "";
+            string strExcludeString = "";
             try
             {
                 string strResult = "";
@@ -203,13 +203,13 @@ namespace RBExch2010
                 {
                     strResult += "," + foldername;
                 }
-                strTest = "\"" + strResult + "\"";
+                strExcludeString = "\"" + strResult + "\"";
 
-                return strTest;
+                return strExcludeString;
             }
             catch
             {
-                return strTest;
+                return strExcludeString;
             }
         }
 
@@ -654,7 +654,7 @@ namespace RBExch2010
                 string[] tempText;
                 string mailbxName = "";
                 IList<Exchange.Mailbox.Backup.Mailbox> mailboxes = GetMailBoxes();
-                bool temp = false;
+                bool bMailboxExists = false;
 
                 AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Debug, "Mailbox Name : " + Mailboxname.ToString());
                 AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Debug, "Item : " + Item.ToString());
@@ -664,7 +664,7 @@ namespace RBExch2010
                     {
                         if (Item == mailboxes[i].Name.ToString())
                         {
-                            temp = true;
+                            bMailboxExists = true;
                         }
                     }
                 }
@@ -678,14 +678,14 @@ namespace RBExch2010
                             mailbxName = tempText[0];
                             if (mailbxName == mailboxes[i].Name.ToString())
                             {
-                                temp = true;
+                                bMailboxExists = true;
                             }
                         }
                     }
                 }
-                AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Debug, "Mailbox Exist : " + temp.ToString());
+                AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Debug, "Mailbox Exist : " + bMailboxExists.ToString());
 
-                if (temp)
+                if (bMailboxExists)
                 {
                     string strFilepath;
                     string strCommand = string.Empty;
