@@ -1093,7 +1093,7 @@ namespace DBConvert
             bool bResult = false;
             string sTblName = "";
             int iRecKey = 0;
-            string sT = "";
+            string sLastID = "";
             string sSQLqry = "";
             DataSet ds = new DataSet();
             try
@@ -1132,12 +1132,12 @@ namespace DBConvert
                             // batch that is 200,000,000 rows.
                             for (int l = 0; l < 1000; l++)
                             {
-                                // The first page has no ID filter; later pages use sT, the last ID
+                                // The first page has no ID filter; later pages use sLastID, the last ID
                                 // of the page before.
                                 if (l == 0)
                                     sSQLqry = "SELECT TOP " + iRowsPerBatch + " * FROM [CATALOG]";
                                 else
-                                    sSQLqry = "SELECT TOP " + iRowsPerBatch + " * FROM [CATALOG] WHERE [ID] > " + sT + "";
+                                    sSQLqry = "SELECT TOP " + iRowsPerBatch + " * FROM [CATALOG] WHERE [ID] > " + sLastID + "";
 
                                 var commandSourceData = new OleDbCommand(sSQLqry, srcConnection);
                                 // The connection is opened and closed once per page because it is
@@ -1158,7 +1158,7 @@ namespace DBConvert
                                         if (ds.Tables[0].Rows.Count < iRowsPerBatch)
                                             l = 1000;
                                         else
-                                            sT = Convert.ToString(ds.Tables[0].Rows[ds.Tables[0].Rows.Count - 1]["ID"]);
+                                            sLastID = Convert.ToString(ds.Tables[0].Rows[ds.Tables[0].Rows.Count - 1]["ID"]);
                                     }
                                     else
                                         l = 1000;
