@@ -25,7 +25,7 @@ namespace CalreNor
         private DataTable dtBackupAuditInfo = new System.Data.DataTable();
         private DataTable dtSchedule_Info = new System.Data.DataTable();
 
-        private Stopwatch sw1 = new Stopwatch();
+        private Stopwatch swPurge = new Stopwatch();
         private List<string> Purged_Extns = new List<string>();
 
         // properties...
@@ -135,7 +135,7 @@ namespace CalreNor
                 {
                     log.WriteLog("Purge Minutes - " + BackupSetUp_INI_Info.PurgeMinutes + " Minute(s).", LOG3, DEBUG_LOG, "SP");
 
-                    sw1.Start();
+                    swPurge.Start();
                 }
 
                 if (RKey.MaxSyncTransactions > 0)
@@ -180,7 +180,7 @@ namespace CalreNor
                 Update_Status_Message(Counter.Files_Purged + " file(s) purged successfully.");
 
                 if (BackupSetUp_INI_Info.PurgeMinutes > 0)
-                    sw1.Stop();
+                    swPurge.Stop();
 
                 // The flag is static and never reset, so after one successful run every later call
                 // returns true even if it fails early.
@@ -550,7 +550,7 @@ namespace CalreNor
                     // Break loop if Purge Minutes reached
                     if (BackupSetUp_INI_Info.PurgeMinutes > 0)
                     {
-                        TimeSpan tSpan = sw1.Elapsed;
+                        TimeSpan tSpan = swPurge.Elapsed;
                         if (BackupSetUp_INI_Info.PurgeMinutes <= tSpan.TotalMinutes)
                         {
                             log.WriteLog("PurgeMinutes limit reached.(" + RKey.MaxSyncTransactions + ")", LOG3, DEBUG_LOG, "SP");
@@ -683,7 +683,7 @@ namespace CalreNor
                             {
                                 if (BackupSetUp_INI_Info.PurgeMinutes > 0)
                                 {
-                                    TimeSpan tSpan = sw1.Elapsed;
+                                    TimeSpan tSpan = swPurge.Elapsed;
                                     if (BackupSetUp_INI_Info.PurgeMinutes <= tSpan.TotalMinutes)
                                     {
                                         log.WriteLog("PurgeMinutes limit reached.(" + RKey.MaxSyncTransactions + ")", LOG3, DEBUG_LOG, "SP");
@@ -779,7 +779,7 @@ namespace CalreNor
 
                             if (BackupSetUp_INI_Info.PurgeMinutes > 0)
                             {
-                                TimeSpan tSpan = sw1.Elapsed;
+                                TimeSpan tSpan = swPurge.Elapsed;
                                 if (BackupSetUp_INI_Info.PurgeMinutes <= tSpan.TotalMinutes)
                                 {
                                     log.WriteLog("PurgeMinutes limit reached.(" + RKey.MaxSyncTransactions + ")", LOG3, DEBUG_LOG, "SP");
@@ -1170,7 +1170,7 @@ namespace CalreNor
                         // version so that a file with many versions cannot run past it.
                         if (BackupSetUp_INI_Info.PurgeMinutes > 0)
                         {
-                            TimeSpan tSpan = sw1.Elapsed;
+                            TimeSpan tSpan = swPurge.Elapsed;
                             if (BackupSetUp_INI_Info.PurgeMinutes <= tSpan.TotalMinutes)
                             {
                                 log.WriteLog("PurgeMinutes limit reached.(" + RKey.MaxSyncTransactions + ")", LOG3, DEBUG_LOG, "SP");
@@ -1736,7 +1736,7 @@ namespace CalreNor
                         {
                             if (BackupSetUp_INI_Info.PurgeMinutes > 0)
                             {
-                                TimeSpan tSpan = sw1.Elapsed;
+                                TimeSpan tSpan = swPurge.Elapsed;
                                 if (BackupSetUp_INI_Info.PurgeMinutes <= tSpan.TotalMinutes)
                                 {
                                     log.WriteLog("PurgeMinutes limit reached.(" + RKey.MaxSyncTransactions + ")", LOG3, DEBUG_LOG, "SP");
@@ -1850,7 +1850,7 @@ namespace CalreNor
                         {
                             if (BackupSetUp_INI_Info.PurgeMinutes > 0)
                             {
-                                TimeSpan tSpan = sw1.Elapsed;
+                                TimeSpan tSpan = swPurge.Elapsed;
                                 if (BackupSetUp_INI_Info.PurgeMinutes <= tSpan.TotalMinutes)
                                 {
                                     log.WriteLog("PurgeMinutes limit reached.(" + RKey.MaxSyncTransactions + ")", LOG3, DEBUG_LOG, "SP");
@@ -1963,7 +1963,7 @@ namespace CalreNor
                 {
                     if (BackupSetUp_INI_Info.PurgeMinutes > 0)
                     {
-                        TimeSpan tSpan = sw1.Elapsed;
+                        TimeSpan tSpan = swPurge.Elapsed;
                         if (BackupSetUp_INI_Info.PurgeMinutes <= tSpan.TotalMinutes)
                         {
                             log.WriteLog("PurgeMinutes limit reached.(" + RKey.MaxSyncTransactions + ")", LOG3, DEBUG_LOG, "SP");
