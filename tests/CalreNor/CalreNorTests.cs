@@ -12,7 +12,7 @@ using VelreVel;
 using Xunit;
 using Engine = global::CalreNor.CalreNor;
 
-namespace Tests.Purge
+namespace Tests.CalreNor
 {
     /// <summary>The backup FTP server stand-in (stubs/FtpServer) on a free port, serving a folder of its own.</summary>
     public sealed class PurgeServer : IDisposable

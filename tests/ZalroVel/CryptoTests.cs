@@ -1,7 +1,8 @@
 using GarleVik;
 using Xunit;
+using ZalroVel;
 
-namespace ZalroVel.Tests
+namespace Tests.ZalroVel
 {
     public class CryptoTests
     {

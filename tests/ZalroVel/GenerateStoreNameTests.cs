@@ -2,8 +2,9 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
+using ZalroVel;
 
-namespace ZalroVel.Tests
+namespace Tests.ZalroVel
 {
     public class GenerateStoreNameTests
     {
