@@ -950,10 +950,8 @@ namespace RBExch2010
 
         private string GetDateTimeString()
         {
-            string tempString;
             DateTime Now = DateTime.Now;
-            tempString = "#" + Now.Month.ToString() + Now.Day.ToString() + Now.Year.ToString() + Now.Hour.ToString() + Now.Minute.ToString() + Now.Second.ToString() + "#";
-            return tempString;
+            return "#" + Now.Month.ToString() + Now.Day.ToString() + Now.Year.ToString() + Now.Hour.ToString() + Now.Minute.ToString() + Now.Second.ToString() + "#";
         }
 
         private void OnRestoreStatusCheck(object source, ElapsedEventArgs e)
