@@ -1469,8 +1469,7 @@ namespace DBConvert
             DataTable sqlSources = SqlDataSourceEnumerator.Instance.GetDataSources();
 
             DataTable table = new DataTable();
-            DataColumn col1 = new DataColumn("ServerInstance", System.Type.GetType("System.String"));
-            sqlSources.Columns.Add(col1);
+            sqlSources.Columns.Add(new DataColumn("ServerInstance", System.Type.GetType("System.String")));
             try
             {
                 log.WriteLog("Loading getInstanceName()...");
