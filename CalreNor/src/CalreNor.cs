@@ -2680,8 +2680,7 @@ namespace CalreNor
         protected string ReadCustomINIValues(string path, string section, string Key)
         {
             INIFile objINI_File = new INIFile(path);
-            string strRetValue = objINI_File.IniReadValue(section, Key);
-            return strRetValue;
+            return objINI_File.IniReadValue(section, Key);
         }
 
         /// <summary>
