@@ -891,10 +891,7 @@ namespace ZalroVel
             }
             string sCount = lCount.ToString("0000000");
 
-            string sCurrFolder;
-
-            sCurrFolder = strExt + "\\" + code8d + sCount + OnlyFileName(FileNameOnly(strFileName)) + FileExtensionOnly(strFileName) + "patch" + PatchCount.ToString() + ".rbp";
-            return sCurrFolder;
+            return strExt + "\\" + code8d + sCount + OnlyFileName(FileNameOnly(strFileName)) + FileExtensionOnly(strFileName) + "patch" + PatchCount.ToString() + ".rbp";
 
 
         }
