@@ -24,7 +24,7 @@ namespace DBConvert
         private long lngExcpCount = 0;
         static string sConnString_AccessDB = "";
         static string sRecCount = "";
-        static string sRecCount1 = "";
+        static string sRowsCopied = "";
         static string sConnString_SQLDB = "";
         static string sSQLInstanceName = "";
         static int iRowsPerBatch = 0;
@@ -1339,7 +1339,7 @@ namespace DBConvert
         /// </summary>
         private static void s_SqlRowsCopied(object sender, SqlRowsCopiedEventArgs e)
         {
-            sRecCount1 = e.RowsCopied.ToString();
+            sRowsCopied = e.RowsCopied.ToString();
         }
 
         /// <summary>
