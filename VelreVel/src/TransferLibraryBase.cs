@@ -10,7 +10,7 @@ namespace VelreVel
 {
     /// <summary>
     /// What TransferLibrary and SessionTransferLibrary share: the catalog and long-path methods
-    /// both call (the rest of them stand in SessionTransferLibrary.9.cs) and the settings and
+    /// both call (the rest of them stand in SessionTransferLibrary.CrudOperations.cs) and the settings and
     /// state those methods read. A catalog error still goes to the log of the class that ran it.
     /// </summary>
     public abstract partial class TransferLibraryBase

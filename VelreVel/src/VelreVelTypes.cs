@@ -58,7 +58,7 @@ namespace VelreVel
     /// <summary>[BTemp].[Status] values.</summary>
     public enum enumTransStatus { Completed = 4, CancelledByUser = 5 }
 
-    // The cloud classes that GarleVik's RestoreProgress.10.cs imports with "using static"; it
+    // The cloud classes that GarleVik's RestoreProgress.HyperV.cs imports with "using static"; it
     // calls none of their members.
     public static class RBWebClient { }
     public static class RBOneDrive { }

@@ -1,9 +1,10 @@
 using System;
 using System.IO;
 using Microsoft.Win32;
+using ScanLibrary;
 using Xunit;
 
-namespace ScanLibrary.Tests
+namespace Tests.ScanLibrary
 {
     /// <summary>
     /// The README's example: the host's part (its settings, then the timer's calls), which runs

@@ -4,9 +4,10 @@ using System.IO;
 using System.Linq;
 using Xceed.FileSystem;
 using Xceed.Zip;
+using ScanLibrary;
 using Xunit;
 
-namespace ScanLibrary.Tests
+namespace Tests.ScanLibrary
 {
     /// <summary>
     /// The preparation job as the engine runs it: CompressFiles_New hands one queued file to
