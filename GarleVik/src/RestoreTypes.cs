@@ -62,7 +62,7 @@ namespace GarleVik
 
     public enum SplitStatus { Waiting, WIP, FAILED }
 
-    /// <summary>   Sample row of RestoreUI's grid test (RestoreUI.11). </summary>
+    /// <summary>   Sample row of RestoreUI's grid test (AddEmployee, RestoreUI.TitleBar.cs). </summary>
     public class Employee
     {
         public string EmpName { get; set; }
