@@ -3840,9 +3840,9 @@ namespace GarleVik
 
                         sDecryptedText = new string(' ', sTCyphertext.Length);
                         sDecryptedText = CryptoSysAPI.Des.Decrypt(sTCyphertext, sTKey, CryptoSysAPI.Mode.ECB, null);
-                        string abc;
-                        abc = CryptoSysAPI.Cnv.StringFromHex(sDecryptedText);
-                        bReturn = abc.TrimEnd(trimChars);
+                        string sPlainText;
+                        sPlainText = CryptoSysAPI.Cnv.StringFromHex(sDecryptedText);
+                        bReturn = sPlainText.TrimEnd(trimChars);
                     }
                 }
 

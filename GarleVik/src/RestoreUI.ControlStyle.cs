@@ -273,16 +273,16 @@ namespace GarleVik
 
         /// <summary>
         /// Toggles between the saved size frmsize and the full primary-screen working area. The
-        /// saved location p is restored before shrinking back, so the window returns to where it
+        /// saved location frmLocation is restored before shrinking back, so the window returns to where it
         /// was.
         /// </summary>
         private void Win_Default_Location()
         {
             // This test runs before the size changes. A window that is currently maximised is
-            // moved back to p before it gets frmsize again.
+            // moved back to frmLocation before it gets frmsize again.
             if (this.Size != frmsize)
             {
-                this.Location = p;
+                this.Location = frmLocation;
             }
             this.Size = (this.Size == frmsize) ? new Size(Screen.PrimaryScreen.WorkingArea.Width, Screen.PrimaryScreen.WorkingArea.Height) : frmsize;
             // The second maximise link shows only while the window is enlarged.

@@ -338,7 +338,7 @@ namespace GarleVik
 
             try
             {
-                string sQuery = "", sQuery1 = "", sBkupLoc = "", sFrom, sTo, sFromTime;
+                string sQuery = "", sSetNameFilter = "", sBkupLoc = "", sFrom, sTo, sFromTime;
                 string sColName = "", sWild, sWild1, sCode;
                 string[] ssWildList;
                 string sFile = txtSearchString.Text.Trim();
@@ -411,7 +411,7 @@ namespace GarleVik
                     Manager.SetNameID = Convert.ToInt16(cmbBackupset.SelectedValue);
 
                 if (Manager.SetNameID > 0)
-                    sQuery1 = " ([SetNameID] = " + Manager.SetNameID + ")";
+                    sSetNameFilter = " ([SetNameID] = " + Manager.SetNameID + ")";
 
                 sFrom = dtpFrom.Value.Date.ToString(cEnglishCulture);
                 // The To date is pushed to 23:59:59 on the same day, so files stamped at any time
@@ -495,13 +495,13 @@ namespace GarleVik
                 }
 
                 Manager.Filters_SetName = "";
-                if (!String.IsNullOrEmpty(sQuery1))
+                if (!String.IsNullOrEmpty(sSetNameFilter))
                 {
-                    Manager.Filters_SetName = sQuery1;
+                    Manager.Filters_SetName = sSetNameFilter;
                     if (!String.IsNullOrEmpty(sFullQuery))
-                        sFullQuery = sFullQuery + " AND " + sQuery1;
+                        sFullQuery = sFullQuery + " AND " + sSetNameFilter;
                     else
-                        sFullQuery = sQuery1;
+                        sFullQuery = sSetNameFilter;
                 }
 
                 Manager.Filters_Date = "";

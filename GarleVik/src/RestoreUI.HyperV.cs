@@ -59,19 +59,19 @@ namespace GarleVik
                             if (!long.TryParse(sRowIDs, out lngRowID))
                                 continue;
                             sQuery = "SELECT HyperVCatID FROM [Catalog] WHERE [ID] = " + lngRowID.ToString();
-                            DataTable objat = new DataTable();
-                            objat = get_Data(sQuery);
+                            DataTable dtHyperVCatIDs = new DataTable();
+                            dtHyperVCatIDs = get_Data(sQuery);
 
-                            if (objat != null)
+                            if (dtHyperVCatIDs != null)
                             {
-                                WriteLog("Count: " + objat.Rows.Count);
-                                if (objat.Rows.Count > 0)
+                                WriteLog("Count: " + dtHyperVCatIDs.Rows.Count);
+                                if (dtHyperVCatIDs.Rows.Count > 0)
                                 {
                                     try
                                     {
                                         // Convert.ToInt32 throws on DBNull or values beyond int
                                         // range; the inner catch logs it and moves to the next ID.
-                                        long lngHypCatID = Convert.ToInt32(objat.Rows[0]["HyperVCatID"]);
+                                        long lngHypCatID = Convert.ToInt32(dtHyperVCatIDs.Rows[0]["HyperVCatID"]);
                                         // Only rows whose PlugIn matches 'Hyperv' are changed
                                         // here, but the follow-up update for the full backup has
                                         // no PlugIn filter.
@@ -139,22 +139,22 @@ namespace GarleVik
                 // Matches both 1 and -1 so it works for either database type; GROUP BY gives each
                 // HyperVCatID once.
                 string sQuery = "SELECT HyperVCatID FROM [Catalog] WHERE (([RESTORE] = 1) OR ([RESTORE] = -1)) AND HyperVCatID > 0 GROUP BY HyperVCatID ORDER BY HyperVCatID";
-                DataTable objat = get_Data(sQuery);
+                DataTable dtHyperVCatIDs = get_Data(sQuery);
 
-                if (objat != null)
+                if (dtHyperVCatIDs != null)
                 {
-                    if (objat.Rows.Count > 0)
+                    if (dtHyperVCatIDs.Rows.Count > 0)
                     {
                         string sValue = "[RESTORE] = 1";
                         if (DBConn.DB_Type == (short)SQL_TYPE.MSSQL) sValue = "[RESTORE] = -1";
 
                         // Full backups marked in this pass are not revisited, so a full reference
                         // that is itself differential is not followed further.
-                        for (int idx = 0; idx < objat.Rows.Count; idx++)
+                        for (int idx = 0; idx < dtHyperVCatIDs.Rows.Count; idx++)
                         {
                             try
                             {
-                                long lngHypCatID = Convert.ToInt32(objat.Rows[idx]["HyperVCatID"]);
+                                long lngHypCatID = Convert.ToInt32(dtHyperVCatIDs.Rows[idx]["HyperVCatID"]);
                                 if (lngHypCatID > 0)
                                 {
                                     if (lstHypeVCat.Count > 0)

@@ -14,7 +14,7 @@ namespace GarleVik
         private System.Timers.Timer timerStallCheck;
         private Size frmsize;
 
-        private Point p;
+        private Point frmLocation;
         private Rectangle sizeGripRectangle;
 
         private RBExch2010.session rExch2010;
@@ -449,12 +449,12 @@ namespace GarleVik
                 this.Width = Screen.PrimaryScreen.WorkingArea.Width;
                 this.Height = Screen.PrimaryScreen.WorkingArea.Height;
                 // Offset that would center a 1255 x 725 area in this window; with a working area
-                // of 1920 x 1040 it is (332, 157). It is kept in p alongside the full size in
+                // of 1920 x 1040 it is (332, 157). It is kept in frmLocation alongside the full size in
                 // frmsize.
                 int x = (this.Width - 1255) / 2;
                 int y = (this.Height - 725) / 2;
 
-                p = new Point(x, y);
+                frmLocation = new Point(x, y);
                 frmsize = this.Size;
 
 

@@ -442,7 +442,7 @@ namespace GarleVik
 
         /// <summary>
         /// The same drag logic as the top panel, but this handler also keeps the last position in
-        /// p. The size toggles restore that position.
+        /// frmLocation. The size toggles restore that position.
         /// </summary>
         private void tableLayoutPanel14_MouseDown(object sender, MouseEventArgs e)
         {
@@ -467,9 +467,9 @@ namespace GarleVik
                 Point newPoint = pnltopPanel.PointToScreen(new Point(e.X, e.Y));
                 newPoint.Offset(offset);
                 this.Location = newPoint;
-                // p only changes while dragging by this panel. The size toggles use it as the
+                // frmLocation only changes while dragging by this panel. The size toggles use it as the
                 // window's place in the small layout.
-                p = newPoint;
+                frmLocation = newPoint;
             }
         }
 
@@ -494,7 +494,7 @@ namespace GarleVik
             // The second assignment replaces the first, so the button ends up 110x87.
             btnRestore.Size = new System.Drawing.Size(110, 87);
             this.StartPosition = FormStartPosition.CenterScreen;
-            this.Location = p;
+            this.Location = frmLocation;
         }
 
         private void lbtnMaximize2_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -571,13 +571,13 @@ namespace GarleVik
                 btnRestore.Size = new System.Drawing.Size(190, 27);
                 btnRestore.Size = new System.Drawing.Size(110, 87);
                 this.StartPosition = FormStartPosition.CenterScreen;
-                this.Location = p;
+                this.Location = frmLocation;
             }
             else
             {
                 if (this.Size != frmsize)
                 {
-                    this.Location = p;
+                    this.Location = frmLocation;
                 }
                 this.Size = frmsize;
                 lbtnMaximize2.Visible = false;

@@ -715,10 +715,10 @@ namespace GarleVik
                     string HexValue = CryptoSysAPI.Cnv.ToHex(sIn);
                     string HexKey = CryptoSysAPI.Cnv.ToHex(sKey);
 
-                    string x = new string(' ', HexValue.Length);
-                    x = CryptoSysAPI.Des.Decrypt(HexValue, HexKey, CryptoSysAPI.Mode.ECB, null);
+                    string DecryptedHex = new string(' ', HexValue.Length);
+                    DecryptedHex = CryptoSysAPI.Des.Decrypt(HexValue, HexKey, CryptoSysAPI.Mode.ECB, null);
 
-                    string RetVal = CryptoSysAPI.Cnv.StringFromHex(x);
+                    string RetVal = CryptoSysAPI.Cnv.StringFromHex(DecryptedHex);
                     sRetVal = RetVal.TrimEnd(TrimChars.ToCharArray());
                 }
 

@@ -331,7 +331,7 @@ namespace GarleVik
 			{
 				string sQuery = "";
 
-				string stdt = "";
+				string sSetNameFilter = "";
 				string sWhrStr = "";
 
 				string sTemp = "";
@@ -378,7 +378,7 @@ namespace GarleVik
 					if (cmbBackupset.Text.Trim() == "All") Manager.SetNameID = 0;
 					else Manager.SetNameID = Convert.ToInt16(cmbBackupset.SelectedValue);
 
-					if (Manager.SetNameID > 0) stdt = " ([SetNameID] = " + Manager.SetNameID + ")";
+					if (Manager.SetNameID > 0) sSetNameFilter = " ([SetNameID] = " + Manager.SetNameID + ")";
 
 					DateTime sDT;
 					string sFromDate, sToDate, sCurrDate;
@@ -431,13 +431,13 @@ namespace GarleVik
 							sWhrDate = " WHERE (" + sWhrStr + ")";
 					}
 
-					if (!string.IsNullOrEmpty(stdt))
+					if (!string.IsNullOrEmpty(sSetNameFilter))
 					{
-						Manager.Filters_SetName = stdt;
+						Manager.Filters_SetName = sSetNameFilter;
 						if (!string.IsNullOrEmpty(sWhrDate))
-							sWhrDate = sWhrDate + " AND " + stdt;
+							sWhrDate = sWhrDate + " AND " + sSetNameFilter;
 						else
-							sWhrDate = " WHERE " + stdt;
+							sWhrDate = " WHERE " + sSetNameFilter;
 					}
 
 					if (!string.IsNullOrEmpty(sTemp))
