@@ -889,14 +889,14 @@ namespace GarleVik
                                                         if (ftpDownload.bBase)
                                                         {
                                                             Manager.WriteLog("DOWNLOADED(B)   : (Server) : " + ftpDownload.lstItem.OrigName + " => (" + sCatid + ")", 0);
-                                                            ftpDownload.lstItem.bsStage = 2;
+                                                            ftpDownload.lstItem.bsStage = (int)CATSTAGE.STAGE_2_DOWNLOAD_DONE;
                                                             ftpDownload.lstItem.bsDCRP_SOURCE = ftpDownload.DownloadPath;
                                                             ftpDownload.lstItem.bsDOWNLOAD_FAILED = false;
                                                         }
                                                         else
                                                         {
                                                             Manager.WriteLog("DOWNLOADED   : (Server) : " + ftpDownload.lstItem.OrigName + " => (" + sCatid + ")", 0);
-                                                            ftpDownload.lstItem.Stage = 2;
+                                                            ftpDownload.lstItem.Stage = (int)CATSTAGE.STAGE_2_DOWNLOAD_DONE;
                                                             ftpDownload.lstItem.DCRP_SOURCE = ftpDownload.DownloadPath;
                                                             ftpDownload.lstItem.DOWNLOAD_FAILED = false;
                                                         }

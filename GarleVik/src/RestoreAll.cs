@@ -810,7 +810,7 @@ namespace GarleVik
                         Manager.strHaveDiskPath = RKey.HaveDisk_Folder;
                         Manager.HaveADiskLoc_RestoreAll = RKey.HaveDisk_Folder;
                         Filters.HaveDisk_Location = RKey.HaveDisk_Folder;
-                        Filters.Backup_Location = 2;
+                        Filters.Backup_Location = (int)BACKUP_LOCATION.HAVE_A_DISK;
 
                         tempPath = Manager.strHaveDiskPath;
 
@@ -2462,10 +2462,10 @@ namespace GarleVik
                         Filters.Restore_Location = GetIniFileString(fileName, Filters.ResumeRestore_Section_Name, "RestoreLoc", "");
                         string sDateSearch = GetIniFileString(fileName, Filters.ResumeRestore_Section_Name, "DateSearch", "0");
                         Filters.Date_Search = Convert.ToInt32(sDateSearch);
-                        if(Filters.Date_Search != 0)
+                        if(Filters.Date_Search != (int)DATE_SEARCH.DISABLED)
                         {
                             Filters.Date_From = Convert.ToDateTime(GetIniFileString(fileName, Filters.ResumeRestore_Section_Name, "DateFrom", DateTime.Now.ToString()));
-                            if (Filters.Date_Search == 4)
+                            if (Filters.Date_Search == (int)DATE_SEARCH.RANGE)
                                 Filters.Date_To = Convert.ToDateTime(GetIniFileString(fileName, Filters.ResumeRestore_Section_Name, "DateTo", DateTime.Now.ToString()));
                         }
                         Filters.Most_Recent_Version = Convert.ToBoolean(GetIniFileString(fileName, Filters.ResumeRestore_Section_Name, "OMRV", "False"));                        
@@ -2577,10 +2577,10 @@ namespace GarleVik
                     MyIni.IniWriteValue(Filters.ResumeRestore_Section_Name, "HaveDiskLoc", Filters.HaveDisk_Location);
                 MyIni.IniWriteValue(Filters.ResumeRestore_Section_Name, "RestoreLoc", Filters.Restore_Location);
                 MyIni.IniWriteValue(Filters.ResumeRestore_Section_Name, "DateSearch", Filters.Date_Search.ToString());
-                if(Filters.Date_Search != 0)
+                if(Filters.Date_Search != (int)DATE_SEARCH.DISABLED)
                 {
                     MyIni.IniWriteValue(Filters.ResumeRestore_Section_Name, "DateFrom", Filters.Date_From.ToString());
-                    if (Filters.Date_Search == 4)
+                    if (Filters.Date_Search == (int)DATE_SEARCH.RANGE)
                         MyIni.IniWriteValue(Filters.ResumeRestore_Section_Name, "DateTo", Filters.Date_To.ToString());
                 }                               
                 MyIni.IniWriteValue(Filters.ResumeRestore_Section_Name, "OMRV",Filters.Most_Recent_Version.ToString());

@@ -136,7 +136,7 @@ namespace GarleVik
                             // Disk and server restores always force Backup_Location to 2 and take
                             // the have-disk folder from the registry key. Both override the values
                             // just read from the resume ini.
-                            Filters.Backup_Location = 2;
+                            Filters.Backup_Location = (int)BACKUP_LOCATION.HAVE_A_DISK;
                             Filters.HaveDisk_Location = RKey.HaveDisk_Folder;
 
                             // When the configured server temp path is set but does not exist,
@@ -447,14 +447,14 @@ namespace GarleVik
                         sValue = GetIniFileString(sIniFile, Filters.ResumeRestore_Section_Name, "DateSearch", "0");
                         Filters.Date_Search = Convert.ToInt32(sValue);
 
-                        if (Filters.Date_Search != 0)
+                        if (Filters.Date_Search != (int)DATE_SEARCH.DISABLED)
                         {
                             // A missing DateFrom falls back to the current time. The string is
                             // written and parsed with the current culture, so the file must be
                             // read under the same culture that wrote it.
                             Filters.Date_From = Convert.ToDateTime(GetIniFileString(sIniFile, Filters.ResumeRestore_Section_Name, "DateFrom", System.DateTime.Now.ToString()));
 
-                            if (Filters.Date_Search == 4)  // Custom Range
+                            if (Filters.Date_Search == (int)DATE_SEARCH.RANGE)  // Custom Range
                                 Filters.Date_To = Convert.ToDateTime(GetIniFileString(sIniFile, Filters.ResumeRestore_Section_Name, "DateTo", System.DateTime.Now.ToString()));
                         }
 
@@ -539,11 +539,11 @@ namespace GarleVik
 
                 // DateFrom is written only when a date filter is active, and DateTo only for a
                 // custom range (4). This mirrors the conditions get_Resume_Info reads them under.
-                if (Filters.Date_Search != 0)
+                if (Filters.Date_Search != (int)DATE_SEARCH.DISABLED)
                 {
                     objIniFile.IniWriteValue(Filters.ResumeRestore_Section_Name, "DateFrom", Filters.Date_From.ToString());
 
-                    if (Filters.Date_Search == 4)  // Custom Range
+                    if (Filters.Date_Search == (int)DATE_SEARCH.RANGE)  // Custom Range
                         objIniFile.IniWriteValue(Filters.ResumeRestore_Section_Name, "DateTo", Filters.Date_To.ToString());
                 }
 

@@ -886,7 +886,7 @@ namespace GarleVik
 							Application.DoEvents();
 							// Every path starts again from nNode, the root created in this call.
 							rNode = nNode;
-							rNode.ImageIndex = 0;
+							rNode.ImageIndex = (int)TVIMG.ROOT_CLOSE;
 
 							string[] sFolders;
 							sFolders = r.FolderName.Split('\\');
@@ -898,7 +898,7 @@ namespace GarleVik
 								// Drive segments (with ':') and the top node keep their own image,
 								// and other folders get image 1.
 								if ((!rNode.Text.Contains(":")) && (!(rNode.Text.Contains(strTopNode))))
-									rNode.ImageIndex = 1;
+									rNode.ImageIndex = (int)TVIMG.FOLDER_CLOSE;
 							}
 						}
 
