@@ -363,13 +363,13 @@ namespace GarleVik
 							if (!string.IsNullOrEmpty(sWhrStr)) sWhrStr += " OR ";
 							// Single quotes are doubled to keep the literal intact. DB_Type 0 uses
 							// plain literals, and other types use N'' Unicode literals.
-							if (DBConn.DB_Type == 0) sWhrStr += "(([SourceFolder] LIKE '" + (strCondition.Replace("'", "''")).Replace("*", "%") + "') OR ([SourceFile] LIKE '" + (strCondition.Replace("'", "''")).Replace("*", "%") + "'))";
+							if (DBConn.DB_Type == (int)DB_TYPE.Access) sWhrStr += "(([SourceFolder] LIKE '" + (strCondition.Replace("'", "''")).Replace("*", "%") + "') OR ([SourceFile] LIKE '" + (strCondition.Replace("'", "''")).Replace("*", "%") + "'))";
 							else sWhrStr += "(([SourceFolder] LIKE N'" + (strCondition.Replace("'", "''")).Replace("*", "%") + "') OR ([SourceFile] LIKE N'" + (strCondition.Replace("'", "''")).Replace("*", "%") + "'))";
 						}
 						else
 						{
 							if (!string.IsNullOrEmpty(sWhrStr)) sWhrStr += " OR ";
-							if (DBConn.DB_Type == 0) sWhrStr += "(([SourceFolder] LIKE '%" + (strCondition.Replace("'", "''")) + "%') OR ([SourceFile] LIKE '%" + strCondition.Replace("'", "''") + "%'))";
+							if (DBConn.DB_Type == (int)DB_TYPE.Access) sWhrStr += "(([SourceFolder] LIKE '%" + (strCondition.Replace("'", "''")) + "%') OR ([SourceFile] LIKE '%" + strCondition.Replace("'", "''") + "%'))";
 							else sWhrStr += "(([SourceFolder] LIKE N'%" + (strCondition.Replace("'", "''")) + "%') OR ([SourceFile] LIKE N'%" + strCondition.Replace("'", "''") + "%'))";
 						}
 					}
@@ -394,7 +394,7 @@ namespace GarleVik
 					sCurrDate = sDT.ToString(cEnglishCulture);
 
 					// DB_Type 1 quotes dates with ', and the other types use #...# date literals.
-					if (DBConn.DB_Type == 1) { sFromDate = "'" + sFromDate + "'"; sToDate = "'" + sToDate + "'"; sCurrDate = "'" + sCurrDate + "'"; }
+					if (DBConn.DB_Type == (int)DB_TYPE.SQL) { sFromDate = "'" + sFromDate + "'"; sToDate = "'" + sToDate + "'"; sCurrDate = "'" + sCurrDate + "'"; }
 					else { sFromDate = "#" + sFromDate + "#"; sToDate = "#" + sToDate + "#"; sCurrDate = "#" + sCurrDate + "#"; }
 
 					// cmbDate index 1 means on the from day, 2 on or before it, 3 on or after it,
@@ -679,52 +679,48 @@ namespace GarleVik
 							if (r.PlugInType == "SQL Server")
 							{
 								TreeNode hNode = new TreeNode();
-								TreeNode rZone = hNode;
-								rZone.Text = r.PlugInType;
-								rZone.Tag = r.PlugInType;
+								hNode.Text = r.PlugInType;
+								hNode.Tag = r.PlugInType;
 								treeView.Nodes.Add(hNode);
-								rZone.ImageIndex = 5;
+								hNode.ImageIndex = 5;
 								if ((!string.IsNullOrEmpty(strMask)) && (strMask != "*.*"))
 								{
-									rZone.Checked = true;
+									hNode.Checked = true;
 								}
 							}
 							else if (r.PlugInType == "PostgreSQL")
 							{
 								TreeNode hNode1 = new TreeNode();
-								TreeNode rZone1 = hNode1;
-								rZone1.Text = r.PlugInType;
-								rZone1.Tag = r.PlugInType;
+								hNode1.Text = r.PlugInType;
+								hNode1.Tag = r.PlugInType;
 								treeView.Nodes.Add(hNode1);
-								rZone1.ImageIndex = 5;
+								hNode1.ImageIndex = 5;
 								if ((!string.IsNullOrEmpty(strMask)) && (strMask != "*.*"))
 								{
-									rZone1.Checked = true;
+									hNode1.Checked = true;
 								}
 							}
 							else if (r.PlugInType == "MySQL")
 							{
 								TreeNode hNode2 = new TreeNode();
-								TreeNode rZone2 = hNode2;
-								rZone2.Text = r.PlugInType;
-								rZone2.Tag = r.PlugInType;
+								hNode2.Text = r.PlugInType;
+								hNode2.Tag = r.PlugInType;
 								treeView.Nodes.Add(hNode2);
-								rZone2.ImageIndex = 5;
+								hNode2.ImageIndex = 5;
 								if ((!string.IsNullOrEmpty(strMask)) && (strMask != "*.*"))
 								{
-									rZone2.Checked = true;
+									hNode2.Checked = true;
 								}
 							}
 							else if (r.PlugInType == "Full Image Backup")
 							{
 								TreeNode hNode3 = new TreeNode();
-								TreeNode rZone3 = hNode3;
-								rZone3.Text = r.PlugInType;
-								rZone3.Tag = r.PlugInType;
+								hNode3.Text = r.PlugInType;
+								hNode3.Tag = r.PlugInType;
 								treeView.Nodes.Add(hNode3);
 								if ((!string.IsNullOrEmpty(strMask)) && (strMask != "*.*"))
 								{
-									rZone3.Checked = true;
+									hNode3.Checked = true;
 								}
 							}
 							else if (r.PlugInType == "Hyper-V")
@@ -758,51 +754,47 @@ namespace GarleVik
 							else if (r.PlugInType == "Exchange Server-Database Level")
 							{
 								TreeNode hNode4 = new TreeNode();
-								TreeNode rZone4 = hNode4;
-								rZone4.Text = r.PlugInType;
-								rZone4.Tag = r.PlugInType;
+								hNode4.Text = r.PlugInType;
+								hNode4.Tag = r.PlugInType;
 								treeView.Nodes.Add(hNode4);
 								if ((!string.IsNullOrEmpty(strMask)) && (strMask != "*.*"))
 								{
-									rZone4.Checked = true;
+									hNode4.Checked = true;
 								}
 							}
 							else if (r.PlugInType == "System State")
 							{
 								TreeNode hNode5 = new TreeNode();
-								TreeNode rZone5 = hNode5;
-								rZone5.Text = r.PlugInType;
-								rZone5.Tag = r.PlugInType;
+								hNode5.Text = r.PlugInType;
+								hNode5.Tag = r.PlugInType;
 								treeView.Nodes.Add(hNode5);
-								rZone5.ImageIndex = 3;
+								hNode5.ImageIndex = 3;
 								if ((!string.IsNullOrEmpty(strMask)) && (strMask != "*.*"))
 								{
-									rZone5.Checked = true;
+									hNode5.Checked = true;
 								}
 							}
 							else if (r.PlugInType == "VMBackup")
 							{
 								TreeNode hNode5 = new TreeNode();
-								TreeNode rZone5 = hNode5;
-								rZone5.Text = r.FolderName;
-								rZone5.Tag = r.PlugInType;
+								hNode5.Text = r.FolderName;
+								hNode5.Tag = r.PlugInType;
 								treeView.Nodes.Add(hNode5);
 								if ((!string.IsNullOrEmpty(strMask)) && (strMask != "*.*"))
 								{
-									rZone5.Checked = true;
+									hNode5.Checked = true;
 								}
 							}
 							else if (r.PlugInType.Contains("Active Directory"))
 							{
 								TreeNode hNode5 = new TreeNode();
-								TreeNode rZone5 = hNode5;
-								rZone5.Text = r.PlugInType;
-								rZone5.Tag = r.PlugInType;
+								hNode5.Text = r.PlugInType;
+								hNode5.Tag = r.PlugInType;
 								treeView.Nodes.Add(hNode5);
-								rZone5.ImageIndex = 4;
+								hNode5.ImageIndex = 4;
 								if ((!string.IsNullOrEmpty(strMask)) && (strMask != "*.*"))
 								{
-									rZone5.Checked = true;
+									hNode5.Checked = true;
 								}
 							}
 
