@@ -739,7 +739,7 @@ namespace GarleVik
                 else
                     Manager.SKIP_SERVER_AUTH = false;
 
-                if(DBConn.DB_Type == 0)
+                if(DBConn.DB_Type == (int)DB_TYPE.Access)
                         Add_Dynamic_Views();
 
                 Filters.Restore_All = true;
@@ -1082,7 +1082,7 @@ namespace GarleVik
 
                 regValue = GetRegKeyValue(RKey.REMOTE_BACKUP_SETTINGS, "DBType", "0");
                 if (regValue == "1")
-                    DBConn.DB_Type = 1;
+                    DBConn.DB_Type = (int)DB_TYPE.SQL;
 
                 RKey.DISABLE_AES256 = false;
                 regValue = GetRegKeyValue(RKey.REMOTE_BACKUP_SETTINGS, "DisAES256", "False");
@@ -1125,7 +1125,7 @@ namespace GarleVik
                     DBConn.DB_Name_OLDB = "backup.mdb";
                     DBConn.DB_Name_SQL = "RBBACKUP";
 
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         DBConn.Conn_String = "Data Source=" + DBConn.DB_Server + ";Initial Catalog=" + DBConn.DB_Name_SQL + ";Integrated Security=SSPI;MultipleActiveResultSets=true;Connect Timeout=0;";
 
@@ -1142,7 +1142,7 @@ namespace GarleVik
                             DBConn.DB_Path = @"C:\Program Files\Remote Backup\" + DBConn.DB_Name_OLDB;
 
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             DBConn.Conn_String = @"Provider=Microsoft.Jet.OLEDB.4.0;User ID=Admin;Data Source=" + AppendBS(DBConn.DB_Path) + DBConn.DB_Name_OLDB;
 
                     }
@@ -1162,7 +1162,7 @@ namespace GarleVik
                         DBConn.DB_Path = @"C:\Program Files\Remote Backup\" + DBConn.DB_Name_OLDB;
 
 
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         DBConn.Conn_String = @"Provider=Microsoft.Jet.OLEDB.4.0;User ID=Admin;Data Source=" + DBConn.DB_Path;
 
                 }
@@ -1369,7 +1369,7 @@ namespace GarleVik
                     {
                         if (!Manager.CheckColumnExists(dtSetNames, "PSQLInstance"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [SetNames] ADD PSQLInstance nVarchar(200), PSQLPort Varchar(10), PSQLUser nVarchar(100), PSQLPass nVarchar(100), MySQLInstance nVarchar(200), MySQLPort Varchar(10), MySQLUser nVarchar(100), MySQLPass nVarchar(100)";
                             else
                                 sSQL = "ALTER TABLE [SetNames] ADD PSQLInstance Text(200), PSQLPort Text(10), PSQLUser Text(100), PSQLPass Text(100), MySQLInstance Text(200), MySQLPort Text(10), MySQLUser Text(100), MySQLPass Text(100)";
@@ -1413,7 +1413,7 @@ namespace GarleVik
                     {
                         if(!Manager.CheckColumnExists(dtSetNames, "RStatus"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [SetNames] ADD RStatus int";
                             else
                                 sSQL = "ALTER TABLE [SetNames] ADD RStatus Number";
@@ -1461,7 +1461,7 @@ namespace GarleVik
                     {
                         if (!Manager.CheckColumnExists(dtTemp, "GoogleDriveFileID"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [Catalog] ADD RStatus int,  BitBackupModule int, [Split] Bit, SplitCount int, GoogleDriveFileID Varchar(255),  OneDriveFileID Varchar(255), CloudBackupLocation Varchar(50)";
                             else
                                 sSQL = "ALTER TABLE [Catalog] ADD RStatus Number,  BitBackupModule Number, [Split] Yes/No, SplitCount Number, GoogleDriveFileID Text(255),  OneDriveFileID Text(255), CloudBackupLocation Text(50)";
@@ -1506,7 +1506,7 @@ namespace GarleVik
                     {
                         if (!Manager.CheckColumnExists(dtTemp, "SplitThreshold"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [Schedule] ADD  SplitThreshold int, ChunkThreshold int, [Split] Bit, CloudBackupLocation Varchar(50)";
                             else
                                 sSQL = "ALTER TABLE [Schedule] ADD  SplitThreshold Number, ChunkThreshold Number, [Split] Yes/No, CloudBackupLocation Text(50)";
@@ -1545,7 +1545,7 @@ namespace GarleVik
                 if (dtTemp == null)
                 {
                     string sQry = "";
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         if (sTableName == "Split_Data")
                         {
@@ -1738,7 +1738,7 @@ namespace GarleVik
         {
             try
             {
-                if(DBConn.DB_Type == 1)
+                if(DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     Add_Missing_Columns("[SETNAMES]", "RStatus", "int", "NIL", 0);
                     Add_Missing_Columns("[SETNAMES]", "PType", "int", "NIL", 0);
@@ -1812,7 +1812,7 @@ namespace GarleVik
         {
             try
             {
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     Add_Missing_Columns("[SETNAMES]", "RStatus", "int", "NIL", 0);
                     Add_Missing_Columns("[SETNAMES]", "PType", "int", "NIL", 0);
@@ -2294,7 +2294,7 @@ namespace GarleVik
                         else
                             AddStatus("Reset Marked Files...");
 
-                        if (DBConn.DB_Type == 1 && Filters.USE_MULTICORE)
+                        if (DBConn.DB_Type == (int)DB_TYPE.SQL && Filters.USE_MULTICORE)
                         {
                             string sQry = "";
                             int iRecCount = 0;
@@ -2499,7 +2499,7 @@ namespace GarleVik
 
                         Filters.USE_TEMP_DB = false; //SQL ONLY
                         Filters.USE_MULTICORE = false; //SQL ONLY
-                        if (DBConn.DB_Type == 1)
+                        if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                         {
                             sVal = GetIniFileString(Manager.BkupSetUp_INI_Path, "Restore", "UseTempDB", "False");
                             if (!string.IsNullOrEmpty(sVal))
@@ -2664,7 +2664,7 @@ namespace GarleVik
             try
             {
                 Manager.WriteLog("QUERY - " + sQuery);
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     try
                     {
@@ -2687,7 +2687,7 @@ namespace GarleVik
                     catch (Exception ex)
                     { Manager.WriteLog("Excp(get_Data) - " + ex.Message.ToString(), 0); }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     try
                     {
@@ -2744,7 +2744,7 @@ namespace GarleVik
 
                     Application.DoEvents();
 
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     {
                         try
                         {
@@ -2764,7 +2764,7 @@ namespace GarleVik
                         catch (Exception ex)
                         { Manager.WriteLog("Excp(set_Data) - " + ex.Message.ToString(), 0); }
                     }
-                    else if (DBConn.DB_Type == 1)
+                    else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         try
                         {
@@ -3156,7 +3156,7 @@ namespace GarleVik
 
                 sStartsDate = dtpFrom.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
 
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     sFDate = "'" + sFDate + "'";
                     sTDate = "'" + sTDate + "'";
@@ -3191,7 +3191,7 @@ namespace GarleVik
 
                 string sMID;
                 sMID = "";
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     sMID = "SUBSTRING";
                 else
                     sMID = "MID";
@@ -3222,7 +3222,7 @@ namespace GarleVik
 
                 Manager.Filters_BkupLoc = "";
 
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     sRetVal = sRetVal.Replace("[", "FCL.[");
                 else
                     sRetVal = sRetVal.Replace("[", "C.[");
@@ -3373,7 +3373,7 @@ namespace GarleVik
                 sTDate = dtpTo.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
                 sStartsDate = dtpFrom.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
 
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     sFDate = "'" + sFDate + "'";
                     sTDate = "'" + sTDate + "'";
@@ -3542,7 +3542,7 @@ namespace GarleVik
                         DBConn.RType = GetIniFileString(fileName, Filters.INI_ConfigDB_Section, "RType", "");
                         DBConn.ROOT_Folder = GetIniFileString(fileName, Filters.INI_ConfigDB_Section, "Root", "");
                         DBConn.IsLocal = GetIniFileString(fileName, Filters.INI_ConfigDB_Section, "IsLocal", "");
-                        if (DBConn.DB_Type == 1)
+                        if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                         {
                             DBConn.DB_Name_SQL = GetIniFileString(fileName, Filters.INI_ConfigDB_Section, "DBName", "");
                             DBConn.DB_Server = GetIniFileString(fileName, Filters.INI_ConfigDB_Section, "DBServer", "");

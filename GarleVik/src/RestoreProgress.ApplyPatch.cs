@@ -762,7 +762,7 @@ namespace GarleVik
                 if (string.IsNullOrEmpty(sQuery))
                     return 0;
 
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     try
                     {
@@ -780,7 +780,7 @@ namespace GarleVik
                         Manager.WriteLog("Excp(set_Data) - " + ex.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     try
                     {
@@ -822,7 +822,7 @@ namespace GarleVik
                 if (string.IsNullOrEmpty(sQuery))
                     return 0;
 
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     try
                     {
@@ -840,7 +840,7 @@ namespace GarleVik
                         Manager.WriteLog("Excp(set_Data_TempDB) - " + ex.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     try
                     {
@@ -878,7 +878,7 @@ namespace GarleVik
                 if (string.IsNullOrEmpty(sQuery))
                     return null;
 
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     try
                     {
@@ -918,7 +918,7 @@ namespace GarleVik
                             Manager.WriteLog("Excp(get_Data) - " + ex.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     try
                     {

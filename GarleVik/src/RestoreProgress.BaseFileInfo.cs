@@ -158,13 +158,13 @@ namespace GarleVik
                 // The trailing % makes it a prefix match, and any % or _ inside the folder or file
                 // name still act as LIKE wildcards.
                 string sSafeFolder = (sFullPFolder ?? "").Replace("'", "''");
-                if (DBConn.DB_Type==0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     // DB_Type 0 reads FULLCATALOG and takes OrigName directly from that table. Any
                     // DB_Type other than 0 or 1 leaves the query as an empty string.
                     funcReturnValue = "SELECT FC.[ID], FC.[Extension], FC.[StoreName], FC.[Attributes], FC.OrigSize, FC.PrepSize, FC.EncryptMethod, FC.[BackupLocation], " + " FC.[SubFolder], FC.BitBackupModule, P.BasePatchName, FC.[Split], FC.[SplitCount], " + " FC.CloudBackupLocation, FC.S3ID, FC.DBXID, FC.ODID, FC.GDID, FC.OneDriveFileID, FC.GoogleDriveFileID " + " FROM FULLCATALOG FC " + " LEFT JOIN [Patch] P ON FC.SetNameID = P.SetNameID AND P.CatalogID = FC.[ID] " + " WHERE FC.SetNameID = " + iSetID + " AND FC.OrigName LIKE '" + (sOrigName ?? "").Replace("'", "''") + "'"  + " AND [SubFolder] LIKE '" + sSafeFolder + "%'";
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     // DB_Type 1 rebuilds the original name from LongPaths256 when LPathID > 0 and
                     // the long-path row belongs to the same set. Otherwise it uses Filename.
@@ -274,13 +274,13 @@ namespace GarleVik
             try
             {
                 string sSafeFolder = (sDependentFolder ?? "").Replace("'", "''");
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     // The extra DependentFolder test has no wildcard, so LIKE 'Full' matches only
                     // the exact text.
                     funcReturnValue = "SELECT FC.[ID], FC.[Extension], FC.[StoreName], FC.[Attributes], FC.OrigSize, FC.PrepSize, FC.EncryptMethod, FC.[BackupLocation], " + " FC.[SubFolder], FC.BitBackupModule, P.BasePatchName, FC.[Split], FC.[SplitCount], " + " FC.CloudBackupLocation, FC.S3ID, FC.DBXID, FC.ODID, FC.GDID, FC.OneDriveFileID, FC.GoogleDriveFileID " + " FROM FULLCATALOG FC " + " LEFT JOIN [Patch] P ON FC.SetNameID = P.SetNameID AND P.CatalogID = FC.[ID] " + " WHERE FC.SetNameID = " + iSetID + " AND FC.OrigName LIKE '" + (sOrigName ?? "").Replace("'", "''") + "'" + " AND [SubFolder] LIKE '" + sSafeFolder + "%' AND FC.DependentFolder LIKE 'Full'";
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     funcReturnValue = "SELECT [ID], FC.[Extension], [SubFolder], BitBackupModule, P.BasePatchName, " + " CASE WHEN FC.LPathID > 0 AND FC.SetNameID = L.SetNameID THEN " + " (L.SourceFolder + '' + L.SourceFile) ELSE FC.Filename END AS [OrigName], " + " FC.[Filename], [StoreName], [Attributes], OrigSize, PrepSize, EncryptMethod, BackupLocation, BitBackupModule, [Split], " + " FC.[SplitCount], FC.CloudBackupLocation, FC.S3ID, FC.DBXID, FC.ODID, FC.GDID, FC.OneDriveFileID, FC.GoogleDriveFileID " + " FROM [RBBACKUP].DBO.[CATALOG] FC " + " LEFT OUTER JOIN [RBBACKUP].DBO.LongPaths256 L ON FC.LPathID = L.LPathID " + " LEFT OUTER JOIN [RBBACKUP].DBO.[Patch] P ON FC.SetNameID = P.SetNameID AND FC.[Filename] = P.[Filename] AND P.CatalogID = FC.[ID] " + " WHERE FC.SetNameID = " + iSetID + " AND CASE WHEN FC.LPathID > 0 AND FC.SetNameID = L.SetNameID THEN " + " (L.SourceFolder + '\\' + L.SourceFile) ELSE FC.Filename END LIKE N'" + sOrigName.Replace("'", "''") + "'" + " AND [SubFolder] LIKE '" + sSafeFolder + "%' AND FC.DependentFolder LIKE 'Full'";
                 }

@@ -40,7 +40,7 @@ namespace GarleVik
 				{
 					// Only connection type 1 (SqlClient) is queried here. For any other type the
 					// DataSet stays empty and the method returns null.
-					if (DBConn.DB_Type == 1)
+					if (DBConn.DB_Type == (int)DB_TYPE.SQL)
 					{
 						try
 						{

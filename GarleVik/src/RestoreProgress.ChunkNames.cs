@@ -79,7 +79,7 @@ namespace GarleVik
             {
                 Manager.WriteLog("Update_Status - " + USitem.OrigName + "; " + bStatus.ToString());
 
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     lock (this)
                     {

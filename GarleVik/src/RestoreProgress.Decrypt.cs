@@ -460,7 +460,7 @@ namespace GarleVik {
                     // or base file is not counted as failed: the stage is reset to 0 and the
                     // downloaded source is deleted, so the file is fetched again. A second failure
                     // falls through to the normal failure path.
-                    if (Filters.IsMultipleSessionTransfer && DBConn.DB_Type == 1) {
+                    if (Filters.IsMultipleSessionTransfer && DBConn.DB_Type == (int)DB_TYPE.SQL) {
                         Manager.WriteLog("NSDI => " + logcat + " => " + item.OrigName + " => SN: " + sStoreName, 0);
                         if (!bBase) {
                             if (!item.bNewServerDecryptIssue) {

@@ -373,7 +373,7 @@ namespace GarleVik {
                         string val = "[RESTORE] = 1";
                         // DB_Type 0 stores true as -1, so the update must write the same value the
                         // query above recognises.
-                        if (DBConn.DB_Type == 0) val = "[RESTORE] = -1";
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access) val = "[RESTORE] = -1";
                         for (int i = 0; i < dt_H.Rows.Count; i++) {
                             try {
                                 long lngHypCatID = Convert.ToInt32(dt_H.Rows[i]["HyperVCatID"]);

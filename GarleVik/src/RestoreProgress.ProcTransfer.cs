@@ -796,7 +796,7 @@ namespace GarleVik
                 // For DB_Type 0 the two updates run one after the other. The chunk row is updated
                 // only if the catalog update changed rows, and only in the non-base case. Other
                 // types send the built statement as one batch.
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     if (bBase == false && lngCatID > 0)
                     {

@@ -94,7 +94,7 @@ namespace GarleVik {
                             // into temp tables. Any other type loads from MDB. RUN_Via_SourceCode
                             // runs the loader on the UI thread instead of a thread with
                             // MAX_STACK_SIZE.
-                            if (DBConn.DB_Type == 1) {
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL) {
                                 if (!Filters.USE_TEMP_DB) {
                                     if (!Manager.RUN_Via_SourceCode) {
                                         thMain = new Thread(() => Add_To_Collection(get_Data_SQL()),
@@ -273,7 +273,7 @@ namespace GarleVik {
 
                                 Manager.WriteLog("After");
                                 log_counters();
-                                if (DBConn.DB_Type == 1) {
+                                if (DBConn.DB_Type == (int)DB_TYPE.SQL) {
                                     if (Filters.USE_TEMP_DB) {
 
                                         MoveToNextBatch(CURRENT_DB_NUMBER);
@@ -468,7 +468,7 @@ namespace GarleVik {
                                     Manager.WriteLog("RFF=> Restore_Done_Count_Overall - " + Counters.Restore_Done_Count_Overall, 3); ;
                                     Manager.WriteLog("RFF=> Bytes_Restored_Overall     - " + Counters.Bytes_Restored_Overall, 3); ;
 
-                                    if (DBConn.DB_Type == 1) {
+                                    if (DBConn.DB_Type == (int)DB_TYPE.SQL) {
                                         if (Filters.USE_TEMP_DB) {
                                             MoveToNextBatch(CURRENT_DB_NUMBER);
                                         }
@@ -812,7 +812,7 @@ namespace GarleVik {
 
                                     if (!bFetchingItemsFromDB && Counters.Files_Selected > 0 && !Filters.PAUSE_RESTORE) {
                                         if (Filters.IsMultipleSessionTransfer) {
-                                            if (DBConn.DB_Type == 0) {
+                                            if (DBConn.DB_Type == (int)DB_TYPE.Access) {
                                                 // With multiple session transfer, download runs here
                                                 // on the UI thread, and only for DB_Type 0. The flag
                                                 // is cleared when it returns.

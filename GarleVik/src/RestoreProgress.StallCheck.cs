@@ -29,7 +29,7 @@ namespace GarleVik
 
             // Stall checking is disabled for this database type. A branch further down also tests
             // DB_Type == 1, but this return means that branch is never reached.
-            if (DBConn.DB_Type == 1)
+            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 return;
             Manager.WriteLog("SC_Routine - START", 3);
             // Refresh the buffered counters first so the comparisons below use current values.
@@ -278,7 +278,7 @@ namespace GarleVik
                                 // they would be marked as long-path failures.
                                 Log_Counters_Info();
 
-                                if (DBConn.DB_Type == 1)
+                                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 {
                                     Manager.WriteLog("SC_Others => " + sc_Item.CatID + " => [S : " + sc_Item.Stage + "] => (" + SizeSuffix(Convert.ToInt64(sc_Item.OrigSize)) + ") => " + sc_Item.OrigName, 3);
                                     Manager.WriteLog("Temporarily put it as failed & proceed to next batch" + sc_Item.OrigName, 0);

@@ -985,7 +985,7 @@ namespace GarleVik
                 Manager.WriteLog("CALLING UpdateDB_For_RestoreAll()...");
 
                 // The database is shrunk only for database type 1.
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     Shrink_DB();
                 if (bLoadCustom)
                     AddStatus(getcultureText(langfile, "GarleVik", "statusMSG2", "Updating Database, Please wait") + "...");
@@ -1000,7 +1000,7 @@ namespace GarleVik
                 // match the query below.
                 if (!string.IsNullOrEmpty(Filters.RestoreAll_Filters.Trim()))
                 {
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         Filters.RestoreAll_Filters = " WHERE FCL.[Status] = 2 AND " + Filters.RestoreAll_Filters;
                     else
                         Filters.RestoreAll_Filters = " WHERE C.[Status] = 2 AND " + Filters.RestoreAll_Filters;
@@ -1016,7 +1016,7 @@ namespace GarleVik
 
                 // Type 0 marks rows with -1 and type 1 marks them with 1. The count query below
                 // accepts both values.
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     sQuery = "UPDATE [CATALOG] C SET C.[RESTORE] = -1 WHERE C.[ID] IN " +
                             " (SELECT FCL.[ID] FROM FCLatest FCL " + Filters.RestoreAll_Filters + ")";
@@ -1038,7 +1038,7 @@ namespace GarleVik
                 }
 
                 Manager.WriteLog("QUERY(Update) - " + sQuery);
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     intTemp = set_Data(sQuery);
                 else
                 {

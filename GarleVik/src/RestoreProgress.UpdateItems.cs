@@ -765,7 +765,7 @@ namespace GarleVik
             try
             {
                 // Database type 0 skips the per-item success writes and the count query.
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     return;
                 if (Filters.USE_MULTICORE)
                 {

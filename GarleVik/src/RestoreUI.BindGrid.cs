@@ -176,14 +176,14 @@ namespace GarleVik
                     if (bPrevClick)
                     {
                         sMinMax_Desc = " DESC ";
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             sNext_Filter = " AND ([ID] < " + lngMinCatID + ") ";
                         else
                             sNext_Filter = " AND (C.[ID] < " + lngMinCatID + ") ";
                     }
                     else
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             sNext_Filter = " AND ([ID] > " + lngMaxCatID + ") ";
                         else
                             sNext_Filter = " AND (C.[ID] > " + lngMaxCatID + ") ";
@@ -197,7 +197,7 @@ namespace GarleVik
                 // flag. The other type queries Catalog, which uses 1 and takes long paths from
                 // LongPaths256 when the row's LPathID and set name match. A batch size of 0 is
                 // replaced by a backend-specific cap so TOP never gets zero.
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     if (Manager.Grid_BatchSize == 0)
                         Manager.Grid_BatchSize = 1000000;
@@ -288,7 +288,7 @@ namespace GarleVik
                         {
                             #region -BBCatalog-
                             string sRSSQL = "";
-                            if (DBConn.DB_Type == 0)
+                            if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             {
 
                                 sRSSQL = @"SELECT C.BBCatID, BB.[FileName], SUM(C.[OrigSize]) AS [OrigSize], C.[DateStamp], C.[PlugIn], C.[BBChunkCount] " +

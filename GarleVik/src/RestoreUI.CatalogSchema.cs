@@ -50,7 +50,7 @@ namespace GarleVik
                     Add_Dynamic_Columns();
                     // Only the DB_Type 0 dialect gets the RStatus default pass. DB_Type 1 uses the
                     // SQL Server DDL branches throughout this file.
-                    if (DBConn.DB_Type == 0) SetDefaultValue_RStatus();
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access) SetDefaultValue_RStatus();
                     sSQL = "Select * FROM SetNames ORDER BY [NAME]";
                     dtSetNames = get_Data(sSQL);
                     if (dtSetNames != null)
@@ -167,7 +167,7 @@ namespace GarleVik
                     {
                         if (!Manager.CheckColumnExists(dtSetNames, "PSQLInstance"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [SetNames] ADD PSQLInstance nVarchar(200), PSQLPort Varchar(10), PSQLUser nVarchar(100), PSQLPass nVarchar(100), MySQLInstance nVarchar(200), MySQLPort Varchar(10), MySQLUser nVarchar(100), MySQLPass nVarchar(100)";
                             else
                                 sSQL = "ALTER TABLE [SetNames] ADD PSQLInstance Text(200), PSQLPort Text(10), PSQLUser Text(100), PSQLPass Text(100), MySQLInstance Text(200), MySQLPort Text(10), MySQLUser Text(100), MySQLPass Text(100)";
@@ -219,7 +219,7 @@ namespace GarleVik
                         {
                             // DB_Type 1 takes SQL Server type names. The other branch uses the
                             // Jet/Access DDL names, such as Number, Text(n) and Yes/No.
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [SetNames] ADD RStatus int";
                             else
                                 sSQL = "ALTER TABLE [SetNames] ADD RStatus Number";
@@ -267,7 +267,7 @@ namespace GarleVik
                         // covers columns one at a time instead.
                         if (!Manager.CheckColumnExists(dtCatalog, "GoogleDriveFileID"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [Catalog] ADD RStatus int,  BitBackupModule int, [Split] Bit, SplitCount int, GoogleDriveFileID Varchar(255),  OneDriveFileID Varchar(255), CloudBackupLocation Varchar(50)";
                             else
                                 sSQL = "ALTER TABLE [Catalog] ADD RStatus Number,  BitBackupModule Number, [Split] Yes/No, SplitCount Number, GoogleDriveFileID Text(255),  OneDriveFileID Text(255), CloudBackupLocation Text(50)";
@@ -312,7 +312,7 @@ namespace GarleVik
                         // SplitThreshold stands in for the four Schedule columns added together.
                         if (!Manager.CheckColumnExists(dtSchedule, "SplitThreshold"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [Schedule] ADD  SplitThreshold int, ChunkThreshold int, [Split] Bit, CloudBackupLocation Varchar(50)";
                             else
                                 sSQL = "ALTER TABLE [Schedule] ADD  SplitThreshold Number, ChunkThreshold Number, [Split] Yes/No, CloudBackupLocation Text(50)";
@@ -360,7 +360,7 @@ namespace GarleVik
                     // Each dialect has its own definition for every table name. A name outside the
                     // listed ones leaves sCreateSQL empty, and that empty string is what gets
                     // executed.
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         if (sTableName == "Split_Data")
                         {
@@ -440,7 +440,7 @@ namespace GarleVik
                 if (dtCloudDrive == null)
                 {
                     string sCreateSQL = "";
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         sCreateSQL = "CREATE TABLE [dbo].[CloudDrive]([CloudID] [int] IDENTITY(1,1) NOT NULL,[CloudType] [int] NOT NULL,[SetID] [int] NOT NULL,[AccessKey] [VARCHAR](255) NOT NULL,[SecretKey] [VARCHAR](255) NULL,[BucketName] [VARCHAR](255) NULL,[Region] [VARCHAR](255) NULL,[RootFolder] [VARCHAR](255) NULL,[VersionNo] [VARCHAR](255) NULL,[Status] [int] NOT NULL,[CreatedDate] [datetime] NULL,[UpdatedDate] [datetime] NULL,PRIMARY KEY (CloudID)) ON [PRIMARY]";
                     }
@@ -460,7 +460,7 @@ namespace GarleVik
                     {
                         if (!Manager.CheckColumnExists(dtCloudDrive, "RStatus"))
                         {
-                            if (DBConn.DB_Type == 1)
+                            if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                                 sSQL = "ALTER TABLE [Split_Data] ADD RStatus int";
                             else
                                 sSQL = "ALTER TABLE [Split_Data] ADD RStatus Number";
@@ -493,7 +493,7 @@ namespace GarleVik
         {
             try
             {
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     Add_Missing_Columns("[SETNAMES]", "RStatus", "int", "NIL", 0);
                     Add_Missing_Columns("[SETNAMES]", "PType", "int", "NIL", 0);

@@ -401,7 +401,7 @@ namespace GarleVik
             try
             {
                 Manager.WriteLog("QUERY - " + sQuery);
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     try
                     {
@@ -428,7 +428,7 @@ namespace GarleVik
                             Manager.WriteLog("Excp(get_Data) - " + e.Message.ToString(), 0);
                     }
                 }
-                else if (DBConn.DB_Type == 1)
+                else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     try
                     {
@@ -485,7 +485,7 @@ namespace GarleVik
                     Manager.WriteLog("QUERY - " + sQuery);
                     // Keeps the window responsive before a statement that may run for a long time.
                     Application.DoEvents();
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     {
                         try
                         {
@@ -513,7 +513,7 @@ namespace GarleVik
                                 Manager.WriteLog("Excp(set_Data) - " + e.Message.ToString(), 0);
                         }
                     }
-                    else if (DBConn.DB_Type == 1)
+                    else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         try
                         {

@@ -348,7 +348,7 @@ namespace GarleVik
                 ssWildList = sFile.Split(';');
 
                 sWild = "";
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     sColName = "[FileName]";
                 else
                     sColName = "[FileName]";
@@ -369,7 +369,7 @@ namespace GarleVik
                         if (sWild.Length > 0)
                             sWild += " OR ";
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         {
                             // '*' becomes the SQL '%' wildcard and single quotes are doubled. For
                             // example, "*.doc" becomes LIKE '%.doc' and "o'b*" becomes LIKE
@@ -384,7 +384,7 @@ namespace GarleVik
                         if (sWild.Length > 0)
                             sWild += " OR ";
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         {
                             // A term without '*' but with a dot is treated as a whole file name,
                             // so "a.txt" becomes LIKE 'a.txt'. A term without a dot matches
@@ -424,7 +424,7 @@ namespace GarleVik
                 // DB_Type 1 takes quoted date literals. The other type uses '#' delimiters. The
                 // invariant culture text keeps the date format the same whatever the user's
                 // locale.
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     sFrom = "'" + sFrom + "'";
                     sTo = "'" + sTo + "'";
@@ -461,7 +461,7 @@ namespace GarleVik
                 // SUBSTRING and MID are both 1-based, so the positions below are the same for both
                 // database types.
                 string sMid = "";
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     sMid = "SUBSTRING";
                 else
                     sMid = "MID";
@@ -530,7 +530,7 @@ namespace GarleVik
                 // for this to work.
                 if (Manager.RestoreAll)
                 {
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         sFullQuery = sFullQuery.Replace("[", "FC.[");
                     else
                         sFullQuery = sFullQuery.Replace("[", "C.[");
@@ -562,7 +562,7 @@ namespace GarleVik
                 ssWildList = sFile.Split(';');
 
                 sWild = "";
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     sColName = "[Filename]";
                 else
                     sColName = "[Filename]";
@@ -581,7 +581,7 @@ namespace GarleVik
                         if (sWild.Length > 0)
                             sWild += " OR ";
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             sWild += "(" + sColName + " LIKE '" + sWild1.Replace("'", "''").Replace("*", "%") + "')";
                         else
                             sWild += "(" + sColName + " LIKE N'" + sWild1.Replace("'", "''").Replace("*", "%") + "')";
@@ -591,7 +591,7 @@ namespace GarleVik
                         if (sWild.Length > 0)
                             sWild += " OR ";
 
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             sWild += "(" + sColName + " LIKE '%" + sWild1.Replace("'", "''") + "%')";
                         else
                             sWild += "(" + sColName + " LIKE N'%" + sWild1.Replace("'", "''") + "%')";
@@ -601,7 +601,7 @@ namespace GarleVik
                 sFrom = dtpFrom.Value.Date.ToString(cEnglishCulture);
                 sTo = dtpTo.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
                 sFromTime = dtpFrom.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59).ToString(cEnglishCulture);
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     sFrom = "'" + sFrom + "'";
                     sTo = "'" + sTo + "'";
@@ -634,7 +634,7 @@ namespace GarleVik
                 }
 
                 string sMid = "";
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     sMid = "SUBSTRING";
                 else
                     sMid = "MID";
@@ -921,10 +921,10 @@ namespace GarleVik
                 {
                     // FileIndex is the length of the folder part of the name. For example,
                     // "C:\Data\a.txt" with FileIndex 8 gives "C:\Data\".
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         sQuery_BindTree = "SELECT DISTINCT(Mid([Filename], 1, [FileIndex])) as FolderName, [PlugIn] AS IsPlugIn " +
                                                " FROM [Catalog] WHERE [Restore]= -1 AND (BBCatID = 0 OR BBCatID IS NULL) AND (LPATHID = 0 OR LPATHID IS NULL) ";
-                    else if (DBConn.DB_Type == 1)
+                    else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                         sQuery_BindTree = "SELECT DISTINCT(SubString([Filename], 1, [FileIndex])) as FolderName, [PlugIn] AS IsPlugIn " +
                                                " FROM [Catalog] WHERE ([Restore]= -1 or [Restore]= 1) AND (BBCatID = 0 OR BBCatID IS NULL) AND (LPATHID = 0 OR LPATHID IS NULL) " +
                                                " ORDER BY FolderName ";
@@ -944,14 +944,14 @@ namespace GarleVik
                                                " WHERE [Status] = 2";
                     else
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         {
                             // sQuery is empty here, so this produces "SELECT  DISTINCT ...".
                             sQuery_BindTree = "SELECT " + sQuery + " " +
                                                 "DISTINCT(Mid([OrigName], 1, [FileIndex])) as FolderName, [PlugIn] AS IsPlugIn " +
                                                " FROM [FullCatalog] ";
                         }
-                        else if (DBConn.DB_Type == 1)
+                        else if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                         {
                             sQuery_BindTree = "SELECT " + sQuery + " " +
                                                 "DISTINCT(SubString([Filename], 1, [FileIndex])) as FolderName, [PlugIn] AS IsPlugIn " +
@@ -985,7 +985,7 @@ namespace GarleVik
 
                     // ORDER BY is added only for DB_Type 1. For the other type, the LPATHID
                     // condition is removed.
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                         sQuery_BindTree += " ORDER BY FolderName";
                     else
                         sQuery_BindTree = sQuery_BindTree.Replace(" AND (LPATHID = 0 OR LPATHID IS NULL)", "");
@@ -993,7 +993,7 @@ namespace GarleVik
                     // Removes the FC. or C. alias that get_Filters_Info adds in RestoreAll mode, because
                     // this query reads the table without an alias.
                     sQuery_BindTree = sQuery_BindTree.Replace("FC.", "");
-                    if (Manager.RestoreAll && DBConn.DB_Type == 1)
+                    if (Manager.RestoreAll && DBConn.DB_Type == (int)DB_TYPE.SQL)
                         sQuery_BindTree = sQuery_BindTree.Replace("C.[", "[");
                     Manager.WriteLog("sQuery - " + sQuery_BindTree);
                 }

@@ -129,7 +129,7 @@ namespace GarleVik {
 
                                 // CatID is Int32 when DB_Type is 0 and Int64 otherwise. Field<T>
                                 // needs the exact type, so each database type gets its own query.
-                                if (DBConn.DB_Type == 0)
+                                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                                 {
                                     DataRow row = dtFiles.AsEnumerable().Where(r => r.Field<Int32>("CatID") == lngID).SingleOrDefault(r => r.Field<DateTime>("DateStamp") == sDtStamp);
 
@@ -210,7 +210,7 @@ namespace GarleVik {
                             {
                                 DateTime sDtStamp = Convert.ToDateTime(sgFiles[4, e.RowIndex].Value);
 
-                                if (DBConn.DB_Type == 0)
+                                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                                 {
                                     DataRow row = dtFiles.AsEnumerable().Where(r => r.Field<Int32>("CatID") == lngID).SingleOrDefault(r => r.Field<DateTime>("DateStamp") == sDtStamp);
 
@@ -370,7 +370,7 @@ namespace GarleVik {
 
                         // An Access-style date literal uses # delimiters when DB_Type is 0.
                         // Otherwise the date is a quoted string with embedded quotes doubled.
-                        if (DBConn.DB_Type == 0) 
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access) 
                             sTemp = "#" + sTemp + "#";
                         else
                             sTemp = "'" + sTemp.Replace("'", "''") + "'";

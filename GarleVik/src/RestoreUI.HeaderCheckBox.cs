@@ -153,7 +153,7 @@ namespace GarleVik
                                                 // CatID and DateStamp. SingleOrDefault throws when
                                                 // two records match, and that is also caught with dr
                                                 // left null.
-                                                if (DBConn.DB_Type == 0)
+                                                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                                                     dr = dtFiles.AsEnumerable().Where(r => r.Field<int>("CatID") == lngCatID).Where(r => r.Field<DateTime>("DateStamp") == sDtStamp).SingleOrDefault();
                                                 else
                                                     dr = dtFiles.AsEnumerable().Where(r => r.Field<long>("CatID") == lngCatID).Where(r => r.Field<DateTime>("DateStamp") == sDtStamp).SingleOrDefault();
@@ -400,7 +400,7 @@ namespace GarleVik
 
                                                 DateTime sDtStamp = Convert.ToDateTime(stamp_value.Value);
                                                 long lngCatID = Convert.ToInt32(catid_value.Value);
-                                                if (DBConn.DB_Type == 0)
+                                                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                                                     dr = dtFiles.AsEnumerable().Where(r => r.Field<int>("CatID") == lngCatID).Where(r => r.Field<DateTime>("DateStamp") == sDtStamp).SingleOrDefault();
                                                 else
                                                     dr = dtFiles.AsEnumerable().Where(r => r.Field<long>("CatID") == lngCatID).Where(r => r.Field<DateTime>("DateStamp") == sDtStamp).SingleOrDefault();
@@ -535,7 +535,7 @@ namespace GarleVik
                 {
                     if (dtFiles.Rows.Count > 0)
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         {
                             // The DB_Type 0 branch reads OrigSize as Double and the other branch
                             // reads it as Int64. Both are stored as double. A DBNull "Select" or

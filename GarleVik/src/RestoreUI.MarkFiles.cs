@@ -144,7 +144,7 @@ namespace GarleVik
                                     sSubFolders = oFolder + "\\";
                                 // DB_Type 0 omits the N prefix before the string literal. Any
                                 // other type uses N'...' Unicode literals.
-                                if (DBConn.DB_Type == 0)
+                                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                                     sFoldersNew = sFoldersNew + ("([FileName] LIKE '" + sSubFolders.Replace("'", "''") + "%') OR ");
                                 else
                                     sFoldersNew = sFoldersNew + ("([FileName] LIKE N'" + sSubFolders.Replace("'", "''") + "%') OR ");
@@ -160,7 +160,7 @@ namespace GarleVik
                         {
                             if (!sPath.EndsWith("\\"))
                                 sPath += "\\";
-                            if (DBConn.DB_Type == 0)
+                            if (DBConn.DB_Type == (int)DB_TYPE.Access)
                                 sPath = " WHERE ([FileName] LIKE '" + sPath.Replace("'", "''") + "%') ";
                             else
                                 sPath = " WHERE ([FileName] LIKE N'" + sPath.Replace("'", "''") + "%') ";
@@ -181,7 +181,7 @@ namespace GarleVik
                     sPlugIn = sPath;
                 // For DB_Type 0, the first result is replaced with the MDB form.
                 sFilters = get_Filters_Info();
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     sFilters = get_Filters_Info_MDB();
                 Manager.WriteLog("bStatus          => " + bStatus);
                 Manager.WriteLog("sFilters          => " + sFilters);
@@ -196,7 +196,7 @@ namespace GarleVik
                 {
                     // For DB_Type 0 without "latest", the filename filter is rewritten to
                     // [FileName] before it is appended. This changes the shared Manager value too.
-                    if (DBConn.DB_Type == 0 && !chkLatest.Checked)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access && !chkLatest.Checked)
                     {
                         if (!string.IsNullOrEmpty(Manager.Filters_Filename))
                         {
@@ -247,7 +247,7 @@ namespace GarleVik
                 sStatus = "[Restore] = 0";
                 if (bStatus)
                 {
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         sStatus = "[Restore] = -1";
                     else
                         sStatus = "[Restore] = 1";
@@ -263,7 +263,7 @@ namespace GarleVik
                 }
                 Manager.WriteLog("sStatus(1) : " + sStatus);
                 Manager.WriteLog("sPath(1) : " + sPath);
-                if (DBConn.DB_Type == 0)
+                if (DBConn.DB_Type == (int)DB_TYPE.Access)
                 {
                     if (!chkLatest.Checked)
                     {
@@ -572,7 +572,7 @@ namespace GarleVik
                     sStatus = "[Restore] = 0";
                     if (bStatus)
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             sStatus = "[Restore] = -1";
                         else
                             sStatus = "[Restore] = 1";
@@ -582,7 +582,7 @@ namespace GarleVik
                         sSubPath = " WHERE " + sRSFilter + sLongPathFilters;
                     // DB_Type 1 takes MAX(LPathID) per full path for "latest", and the other type
                     // takes Access Last(). Without "latest" every matching LPathID is updated.
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                         if (chkLatest.Checked)
                             sCmdText = "UPDATE [CATALOG] SET " + sStatus + " WHERE ([Status] = 2) AND LPathID IN " +
                                        "( SELECT MAX(LPathID) FROM LONGPATHS256 " + sSubPath + " GROUP BY (SourceFolder + '\\' + SourceFile)) " + sCatalogFilters;
@@ -665,7 +665,7 @@ namespace GarleVik
                     sStatus = "[RESTORE] = 0";
                     if (bStatus)
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             sStatus = "[RESTORE] = -1";
                         else
                             sStatus = "[RESTORE] = 1";
@@ -675,7 +675,7 @@ namespace GarleVik
                         sSubPath = " WHERE ([Status] = 2) AND " + sRSFilter + sLongPathFilters;
                     else
                         sSubPath = " WHERE ([Status] = 2) ";
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                         if (chkLatest.Checked)
                             sCmdText = "UPDATE [CATALOG] SET " + sStatus + " WHERE LPathID IN " +
                                        "( SELECT MAX(LPathID) FROM LONGPATHS256 " + sSubPath + " GROUP BY (SourceFolder + '\\' + SourceFile)) " + sCatalogFilters;
@@ -748,7 +748,7 @@ namespace GarleVik
                     sStatus = "[Restore] = 0";
                     if (bStatus)
                     {
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             sStatus = "[Restore] = -1";
                         else
                             sStatus = "[Restore] = 1";
@@ -812,7 +812,7 @@ namespace GarleVik
                             Manager.WriteLog("Excp- " + exPL.Message.ToString(), Manager.LogType.Error);
                         }
                     }
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         // "Latest" keeps the rows whose [DATESTAMP] equals the newest stamp of
                         // some BBCatID. It uses MAX for DB_Type 1 and Access Last() for the other

@@ -62,7 +62,7 @@ namespace GarleVik
                     Manager.WriteLog("Resume-1 : " + Counters.Files_Selected, 3);
                     // Only DB_Type 0 takes the stored totals when nothing is counted as selected.
                     // DB_Type 1 is read as MSSql in get_ConfigDB_INI_Info.
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     {
                         if (Counters.Files_Selected == 0)
                         {
@@ -739,7 +739,7 @@ namespace GarleVik
 
                         // Only 1 selects MSSql. Any other number is treated as a file database,
                         // and its server credentials are blanked.
-                        if (DBConn.DB_Type == 1)// MSSql
+                        if (DBConn.DB_Type == (int)DB_TYPE.SQL)// MSSql
                         {
                             DBConn.DB_Name_SQL = GetIniFileString(ini, Filters.INI_ConfigDB_Section, "DBName", "");
                             DBConn.DB_Server = GetIniFileString(ini, Filters.INI_ConfigDB_Section, "DBServer", "");

@@ -298,7 +298,7 @@ namespace GarleVik
                     }
 
                     // DB_Type 1 uses set-based SQL; DB_Type 0 uses the batched row loops below.
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         if (!Filters.REINDEX)
                         {
@@ -370,7 +370,7 @@ namespace GarleVik
                             }
                         }
                     }
-                    else if (DBConn.DB_Type == 0)
+                    else if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     {
                         if (!Filters.REINDEX)
                         {
@@ -1000,7 +1000,7 @@ namespace GarleVik
             if (Manager.RUN_Via_SourceCode) MessageBox.Show("Threads-Mode disabled.");
 
             // Only the Access catalogue needs the dynamic views added.
-            if (DBConn.DB_Type == 0) //Access
+            if (DBConn.DB_Type == (int)DB_TYPE.Access) //Access
                 Add_Dynamic_Views();
 
             // Runs on the UI thread, so a reindex blocks the form until it ends.

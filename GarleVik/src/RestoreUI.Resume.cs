@@ -36,7 +36,7 @@ namespace GarleVik
                 Filters.USE_MULTICORE = false;
                 Filters.USE_TEMP_DB = false;
 
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     // A missing key defaults to "True", so temp databases are used unless the ini
                     // says "false". Any value other than "false" counts as true.
@@ -124,7 +124,7 @@ namespace GarleVik
 
                         // Add_Dynamic_Views runs only for DB_Type 0 and must run before the resume
                         // info and counts are read.
-                        if (DBConn.DB_Type == 0)
+                        if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             Add_Dynamic_Views();
 
                         // The saved filters must be loaded before the disk/server check below,
@@ -190,7 +190,7 @@ namespace GarleVik
 
                             // For DB_Type 0 with nothing selected, the progress form takes the
                             // counts that get_Restored_Info stored from the catalog query.
-                            if (DBConn.DB_Type == 0)
+                            if (DBConn.DB_Type == (int)DB_TYPE.Access)
                             {
                                 if (Counters.Files_Selected == 0)
                                 {
@@ -271,7 +271,7 @@ namespace GarleVik
 
                         // Temp databases exist only in the DB_Type 1 multi-core mode, so only then
                         // are they looked up and dropped.
-                        if (DBConn.DB_Type == 1 && Filters.USE_MULTICORE)
+                        if (DBConn.DB_Type == (int)DB_TYPE.SQL && Filters.USE_MULTICORE)
                         {
                             string sQueryReset = "";
                             int iRet = 0;
@@ -680,7 +680,7 @@ namespace GarleVik
 
                     // The marked flag is -1 for DB_Type 0 and 1 otherwise, so the query must match
                     // the database type.
-                    if (DBConn.DB_Type == 0)
+                    if (DBConn.DB_Type == (int)DB_TYPE.Access)
                         sQuery = "SELECT Count(*) As [Files], Sum(OrigSize) As [Bytes] FROM [Catalog]  WHERE ([Restore] = -1) ";
 
 

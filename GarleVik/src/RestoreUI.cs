@@ -164,7 +164,7 @@ namespace GarleVik
 
                 // SQL Server takes date literals in single quotes, while Access/Jet needs them
                 // wrapped in # signs.
-                if (DBConn.DB_Type == 1)
+                if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                 {
                     sFromStart = "'" + sFromStart + "'";
                     sToEnd = "'" + sToEnd + "'";
@@ -765,7 +765,7 @@ namespace GarleVik
                 // Only "1" selects SQL Server. Any other value leaves DB_Type as it was, which is
                 // Access when that is the initial value.
                 if (sValue == "1")
-                    DBConn.DB_Type = 1;
+                    DBConn.DB_Type = (int)DB_TYPE.SQL;
                 #endregion DBTYPE                
 
                 #region AES256
@@ -818,7 +818,7 @@ namespace GarleVik
                 
                 try
                 {
-                    if (DBConn.DB_Type == 1)
+                    if (DBConn.DB_Type == (int)DB_TYPE.SQL)
                     {
                         if (bLoadCustom)
                             tsDBType.Text = getcultureText(langfile, "GarleVik", "RUI_tsDBType", "Database") + " : MSSQL";
@@ -836,7 +836,7 @@ namespace GarleVik
                                                ";Initial Catalog=" + DBConn.DB_Name_SQL + ";MultipleActiveResultSets=true;Connect Timeout=0;";
                         }
                     }
-                    else if (DBConn.DB_Type == 0)
+                    else if (DBConn.DB_Type == (int)DB_TYPE.Access)
                     {
                         if (bLoadCustom)
                             tsDBType.Text = getcultureText(langfile, "GarleVik", "RUI_tsDBType", "Database") + " : Access";
