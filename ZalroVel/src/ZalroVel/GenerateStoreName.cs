@@ -48,9 +48,8 @@ namespace ZalroVel
             string strdttm;
             string code8d;
             string sCount;  //"0000000"
-            string ext3;
-            string ext4;
-            string ext5;
+            string sSizeCode;
+            string sDriveCode;
 
             Charslen = intStoreNameChars;
         #region "Backup-Union added (10210)"
@@ -107,11 +106,10 @@ namespace ZalroVel
             {
                 sFname = "";
             }
-            ext3 = sExt;
-            string sCurrFolder;
+            string sStoreName;
             string BAKname;
             string backuptype2;
-            string op_sys;
+            string sPluginCode;
             string catflag;
          
 
@@ -140,14 +138,14 @@ namespace ZalroVel
             }
             // The size is zero-padded to twelve digits, so 1234 bytes gives "000000001234". Sizes
             // of 10^12 bytes or more widen the field.
-            ext4 = Strings.Format(FSize, "000000000000");
+            sSizeCode = Strings.Format(FSize, "000000000000");
             #endregion
 
             // The drive code is the character code of the first uppercased character before the
             // first ':', so "c:\data\a.txt" gives "67". A path with no ':' makes Substring throw,
             // and a leading ':' leaves an empty string, which Strings.Asc rejects.
             fpos = strOrigName.IndexOf(":");
-            ext5 = Strings.Asc(strOrigName.Substring(0, fpos).ToUpper()).ToString();
+            sDriveCode = Strings.Asc(strOrigName.Substring(0, fpos).ToUpper()).ToString();
             BAKname = BackupTypeDescription(BackupType);
 
             backuptype2 = "";
@@ -180,34 +178,34 @@ namespace ZalroVel
             switch (PluginType)
             {
                 case "System State":
-                    op_sys = "S";
+                    sPluginCode = "S";
                     break;
                 case "Active Directory":
-                    op_sys = "A";
+                    sPluginCode = "A";
                     break;
                 case "SQL Server":
-                    op_sys = "Q";
+                    sPluginCode = "Q";
                     break;
                 case "Exchange Server":
-                    op_sys = "X";
+                    sPluginCode = "X";
                     break;
                 case "SharePoint":
-                    op_sys = "P";
+                    sPluginCode = "P";
                     break;
                 case "Exchange Server(VSS)":
-                    op_sys = "C";
+                    sPluginCode = "C";
                     break;
                 case "Exchange Server-Database Level":
-                    op_sys = "C";
+                    sPluginCode = "C";
                     break;
                 case "Active Directory(VSS)":
-                    op_sys = "D";
+                    sPluginCode = "D";
                     break;
                 case "Outlook":
-                    op_sys = "O";
+                    sPluginCode = "O";
                     break;
                 default:
-                    op_sys = "N";
+                    sPluginCode = "N";
                     break;
             }
 
@@ -244,20 +242,20 @@ namespace ZalroVel
                 {
                     if (PluginType == "BMR")
                     {
-                        sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".vhd";
+                        sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".vhd";
                     }
                     else
                     {
-                        sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".rbx";
+                        sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".rbx";
                     }
                 }
                 else if (PluginType == "BMR")
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".vhd";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".vhd";
                 }
                 else
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".rbx";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".rbx";
                 }
             }
 
@@ -265,27 +263,27 @@ namespace ZalroVel
             {
                 if (PluginType == "BMR")
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".vhd";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".vhd";
                 }
                 else
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".rbx";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".rbx";
                 }
             }
             else
             {
                 if (PluginType == "BMR")
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".vhd";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".vhd";
                 }
                 else
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".rbx";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".rbx";
                 }
 
             }
             #endregion
-            return sCurrFolder;
+            return sStoreName;
         }
 
         #region "Added 20110308-0204"
@@ -303,9 +301,8 @@ namespace ZalroVel
             string strdttm;
             string code8d;
             string sCount;  //"0000000"
-            string ext3;
-            string ext4;
-            string ext5;
+            string sSizeCode;
+            string sDriveCode;
 
             Charslen = intStoreNameChars;
             Charslen = RKey.StoreNameChars;
@@ -352,11 +349,10 @@ namespace ZalroVel
             {
                 sFname = "";
             }
-            ext3 = sExt;
-            string sCurrFolder;
+            string sStoreName;
             string BAKname;
             string backuptype2;
-            string op_sys;
+            string sPluginCode;
             string catflag;
 
 
@@ -379,11 +375,11 @@ namespace ZalroVel
                 FSize = (Int64)(FSize + 2);
                 #endregion
             }
-            ext4 = Strings.Format(FSize, "000000000000");
+            sSizeCode = Strings.Format(FSize, "000000000000");
             #endregion
 
             fpos = strOrigName.IndexOf(":");
-            ext5 = Strings.Asc(strOrigName.Substring(0, fpos).ToUpper()).ToString();
+            sDriveCode = Strings.Asc(strOrigName.Substring(0, fpos).ToUpper()).ToString();
             BAKname = BackupTypeDescription(BackupType);
 
             backuptype2 = "";
@@ -411,34 +407,34 @@ namespace ZalroVel
             switch (PluginType)
             {
                 case "System State":
-                    op_sys = "S";
+                    sPluginCode = "S";
                     break;
                 case "Active Directory":
-                    op_sys = "A";
+                    sPluginCode = "A";
                     break;
                 case "SQL Server":
-                    op_sys = "Q";
+                    sPluginCode = "Q";
                     break;
                 case "Exchange Server":
-                    op_sys = "X";
+                    sPluginCode = "X";
                     break;
                 case "SharePoint":
-                    op_sys = "P";
+                    sPluginCode = "P";
                     break;
                 case "Exchange Server(VSS)":
-                    op_sys = "C";
+                    sPluginCode = "C";
                     break;
                 case "Exchange Server-Database Level":
-                    op_sys = "C";
+                    sPluginCode = "C";
                     break;
                 case "Active Directory(VSS)":
-                    op_sys = "D";
+                    sPluginCode = "D";
                     break;
                 case "Outlook":
-                    op_sys = "O";
+                    sPluginCode = "O";
                     break;
                 default:
-                    op_sys = "N";
+                    sPluginCode = "N";
                     break;
             }
 
@@ -469,20 +465,20 @@ namespace ZalroVel
                 {
                     if (PluginType == "BMR")
                     {
-                        sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".vhd";
+                        sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".vhd";
                     }
                     else
                     {
-                        sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".rbx";
+                        sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".rbx";
                     }
                 }
                 else if (PluginType == "BMR")
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".vhd";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".vhd";
                 }
                 else
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".rbx";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".rbx";
                 }
             }
 
@@ -490,27 +486,27 @@ namespace ZalroVel
             {
                 if (PluginType == "BMR")
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".vhd";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".vhd";
                 }
                 else
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".rbx";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".rbx";
                 }
             }
             else
             {
                 if (PluginType == "BMR")
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".vhd";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".vhd";
                 }
                 else
                 {
-                    sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + Strings.Right(ext3, 3) + ".rbx";
+                    sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + Strings.Right(sExt, 3) + ".rbx";
                 }
 
             }
             #endregion
-            return sCurrFolder;
+            return sStoreName;
         }
         #endregion
         /// <summary>
@@ -709,9 +705,8 @@ namespace ZalroVel
             string strdttm;
             string code8d;
             string sCount;  //"0000000"
-            string ext3;
-            string ext4;
-            string ext5;
+            string sSizeCode;
+            string sDriveCode;
 
             // VOL13.42x </0>
 
@@ -745,12 +740,11 @@ namespace ZalroVel
             {
                 sFname = "";
             }
-            ext3 = sExt;
 
-            string sCurrFolder;
+            string sStoreName;
             string BAKname;
             string backuptype2;
-            string op_sys;
+            string sPluginCode;
             string catflag;
             #region "Changed 20110425-0305"
             DateTime dtNow = System.DateTime.Now;
@@ -758,11 +752,11 @@ namespace ZalroVel
             #endregion
             sCount = lCount.ToString("0000000");
 
-            ext4 = "000000000000";
+            sSizeCode = "000000000000";
 
             // Same drive-code rule and preconditions as in StoreNameCreate.
             fpos = strOrigName.IndexOf(":");
-            ext5 = Strings.Asc(strOrigName.Substring(0, fpos).ToUpper()).ToString();
+            sDriveCode = Strings.Asc(strOrigName.Substring(0, fpos).ToUpper()).ToString();
 
             #region "ADDED 20080306"
             BAKname = BackupTypeDescription(BackupType);
@@ -793,34 +787,34 @@ namespace ZalroVel
             switch (PluginType)
             {
                 case "System State":
-                    op_sys = "S";
+                    sPluginCode = "S";
                     break;
                 case "Active Directory":
-                    op_sys = "A";
+                    sPluginCode = "A";
                     break;
                 case "SQL Server":
-                    op_sys = "Q";
+                    sPluginCode = "Q";
                     break;
                 case "Exchange Server":
-                    op_sys = "X";
+                    sPluginCode = "X";
                     break;
                 case "SharePoint":
-                    op_sys = "P";
+                    sPluginCode = "P";
                     break;
                 case "Exchange Server(VSS)":
-                    op_sys = "C";
+                    sPluginCode = "C";
                     break;
                 case "Exchange Server-Database Level":
-                    op_sys = "C";
+                    sPluginCode = "C";
                     break;
                 case "Active Directory(VSS)":
-                    op_sys = "D";
+                    sPluginCode = "D";
                     break;
                 case "Outlook":                 //Added 20151205-2-20
-                    op_sys = "O";
+                    sPluginCode = "O";
                     break;
                 default:
-                    op_sys = "N";
+                    sPluginCode = "N";
                     break;
             }
             catflag = "N";
@@ -830,9 +824,9 @@ namespace ZalroVel
             {
                 sFname = sFname + "_";
             }
-            sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + ext3 + ".rbx";
+            sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + sExt + ".rbx";
 
-            return sCurrFolder;
+            return sStoreName;
 
         }
 
@@ -856,17 +850,17 @@ namespace ZalroVel
                 }
                 string sCount = lCount.ToString("0000000");
 
-                string sCurrFolder;
+                string sBaseName;
                 if (OnlyName)
                 {
-                    sCurrFolder = code8d + sCount + OnlyFileName(FileNameOnly(strFileName)) + FileExtensionOnly(strFileName) + ".rbb";
+                    sBaseName = code8d + sCount + OnlyFileName(FileNameOnly(strFileName)) + FileExtensionOnly(strFileName) + ".rbb";
                 }
                 else
                 {
-                    sCurrFolder = strExt + "\\" + code8d + sCount + OnlyFileName(FileNameOnly(strFileName)) + FileExtensionOnly(strFileName) + ".rbb";
+                    sBaseName = strExt + "\\" + code8d + sCount + OnlyFileName(FileNameOnly(strFileName)) + FileExtensionOnly(strFileName) + ".rbb";
                 }
 
-                return sCurrFolder;
+                return sBaseName;
             }
             catch (Exception ex)
             {
@@ -905,9 +899,8 @@ namespace ZalroVel
             string strdttm;
             string code8d;
             string sCount;  //"0000000"
-            string ext3;
-            string ext4;
-            string ext5;
+            string sSizeCode;
+            string sDriveCode;
 
             // VOL13.42x </0>
 
@@ -941,12 +934,11 @@ namespace ZalroVel
             {
                 sFname = "";
             }
-            ext3 = sExt;
 
-            string sCurrFolder;
+            string sStoreName;
             string BAKname;
             string backuptype2;
-            string op_sys;
+            string sPluginCode;
             string catflag;
             #region "Changed 20110425-0305"
             DateTime dtNow = System.DateTime.Now;
@@ -954,10 +946,10 @@ namespace ZalroVel
             #endregion
             sCount = lCount.ToString("0000000");
 
-            ext4 = "000000000000";
+            sSizeCode = "000000000000";
 
             fpos = strOrigName.IndexOf(":");
-            ext5 = Strings.Asc(strOrigName.Substring(0, fpos).ToUpper()).ToString();
+            sDriveCode = Strings.Asc(strOrigName.Substring(0, fpos).ToUpper()).ToString();
 
             #region "ADDED 20080306"
             BAKname = BackupTypeDescription(BackupType);
@@ -988,34 +980,34 @@ namespace ZalroVel
             switch (PluginType)
             {
                 case "System State":
-                    op_sys = "S";
+                    sPluginCode = "S";
                     break;
                 case "Active Directory":
-                    op_sys = "A";
+                    sPluginCode = "A";
                     break;
                 case "SQL Server":
-                    op_sys = "Q";
+                    sPluginCode = "Q";
                     break;
                 case "Exchange Server":
-                    op_sys = "X";
+                    sPluginCode = "X";
                     break;
                 case "SharePoint":
-                    op_sys = "P";
+                    sPluginCode = "P";
                     break;
                 case "Exchange Server(VSS)":
-                    op_sys = "C";
+                    sPluginCode = "C";
                     break;
                 case "Exchange Server-Database Level":
-                    op_sys = "C";
+                    sPluginCode = "C";
                     break;
                 case "Active Directory(VSS)":
-                    op_sys = "D";
+                    sPluginCode = "D";
                     break;
                 case "Outlook":                 //Added 20151205-2-20
-                    op_sys = "O";
+                    sPluginCode = "O";
                     break;
                 default:
-                    op_sys = "N";
+                    sPluginCode = "N";
                     break;
             }
             catflag = "N";
@@ -1025,9 +1017,9 @@ namespace ZalroVel
             {
                 sFname = sFname + "_";
             }
-            sCurrFolder = sFname + strdttm + "." + code8d + ext4 + sCount + ext5 + backuptype2 + op_sys + catflag + ext3 + ".rbx";
+            sStoreName = sFname + strdttm + "." + code8d + sSizeCode + sCount + sDriveCode + backuptype2 + sPluginCode + catflag + sExt + ".rbx";
 
-            return sCurrFolder;
+            return sStoreName;
 
         }
         #endregion
