@@ -58,7 +58,7 @@ namespace VelreVel
 
 		private sealed partial class BitBackupRowMatch
 		{
-			internal SessionTransferLibrary eh;
+			internal SessionTransferLibrary owner;
 			internal string sFilePathforBitBackup;
 			internal bool en(DataRow myRow)
 			{
@@ -104,32 +104,32 @@ namespace VelreVel
 				// Reads objDTtransfer.Rows[i] again on every call, so i must be set to a valid row
 				// index before use as a predicate. A DBNull Filename gives an empty string from
 				// ToString, not null.
-				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.owner.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fa(string element)
 			{
-				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.owner.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fb(string element)
 			{
-				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.owner.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fc(string element)
 			{
-				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.owner.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fd(string element)
 			{
-				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.owner.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 
 			internal bool fe(string element)
 			{
-				return element == rowMatch.eh.objDTtransfer.Rows[i]["Filename"].ToString();
+				return element == rowMatch.owner.objDTtransfer.Rows[i]["Filename"].ToString();
 			}
 		}
 		[Serializable]

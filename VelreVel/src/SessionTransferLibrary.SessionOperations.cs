@@ -19,11 +19,11 @@ namespace VelreVel
     public partial class SessionTransferLibrary
     {
         /// <summary>
-        /// One upload session's state: the outer library (eh) and the item being transferred.
+        /// One upload session's state: the outer library (owner) and the item being transferred.
         /// </summary>
         private sealed class SessionOperations
         {
-            private readonly SessionTransferLibrary eh;
+            private readonly SessionTransferLibrary owner;
             internal int intFileID;
             private int iRecCount = 0;
             private long lngBBCatID = 0;
@@ -50,7 +50,7 @@ namespace VelreVel
             private string sLastBaseName = "";
             private string sBBOrigName = "";
 
-            public SessionOperations(SessionTransferLibrary eh) { this.eh = eh; }
+            public SessionOperations(SessionTransferLibrary owner) { this.owner = owner; }
 
         /// <summary>
         /// Drains transferQueue over one FTP session and uploads each queued file or split set.
@@ -66,34 +66,34 @@ namespace VelreVel
                 string sftpResult = null;
                 string strFTPCode = null;
                 string strCmdText = null;
-                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog =="Debug")
+                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog =="Debug")
                 {
-                    WriteLogFile("StartTransfer() => isExistingFTPConn : " + eh.isExistingFTPConn.ToString(), 0, 1);
+                    WriteLogFile("StartTransfer() => isExistingFTPConn : " + owner.isExistingFTPConn.ToString(), 0, 1);
                     WriteLogFile("StartTransfer() => ftp.Connected : " + ftp.Connected.ToString(), 0, 1);
-                    WriteLogFile("StartTransfer() --> sSession_URL : " + eh.sSession_URL, 0, 1);
-                    WriteLogFile("StartTransfer() --> sSession_Port : " + eh.sSession_Port, 0, 1);
+                    WriteLogFile("StartTransfer() --> sSession_URL : " + owner.sSession_URL, 0, 1);
+                    WriteLogFile("StartTransfer() --> sSession_Port : " + owner.sSession_Port, 0, 1);
                 }
                 // A new login runs when there is no existing session or the socket has dropped.
                 // Otherwise the queue is served on the current session.
-                if (!(eh.isExistingFTPConn) || !(ftp.Connected))
+                if (!(owner.isExistingFTPConn) || !(ftp.Connected))
                 {
                     // The login name is built as username + "$V." + version. An alternate serial,
                     // when set, is prefixed with "$$$". A login record id, when set, is appended
                     // in square brackets.
-                    string sFinalLogin = eh.sUsername.Trim() + "$V." + SessionTransferLibrary.strVersion;
-                    if (eh.ST_AltSerialNo.Trim() != "")
-                        sFinalLogin = eh.ST_AltSerialNo + "$$$" + sFinalLogin;
-                    if (eh.ST_LoginRcdID.Trim() != "")
-                        sFinalLogin = sFinalLogin + "[" + eh.ST_LoginRcdID.Trim() + "]";
-                    string strpass = eh.sPassword.Trim();
-                    eh.ST_ServerStatus = "Connecting to server...";
+                    string sFinalLogin = owner.sUsername.Trim() + "$V." + SessionTransferLibrary.strVersion;
+                    if (owner.ST_AltSerialNo.Trim() != "")
+                        sFinalLogin = owner.ST_AltSerialNo + "$$$" + sFinalLogin;
+                    if (owner.ST_LoginRcdID.Trim() != "")
+                        sFinalLogin = sFinalLogin + "[" + owner.ST_LoginRcdID.Trim() + "]";
+                    string strpass = owner.sPassword.Trim();
+                    owner.ST_ServerStatus = "Connecting to server...";
                     int iSessionPort;
                     // A missing or non-numeric port falls back to the standard FTP control port
                     // 21.
-                    try { iSessionPort = Convert.ToInt32(eh.sSession_Port); }
+                    try { iSessionPort = Convert.ToInt32(owner.sSession_Port); }
                     catch { iSessionPort = 21; }
-                    ((Dart.Ftp.Session)ftp.Session).RemoteEndPoint = new Dart.Ftp.IPEndPoint(eh.sSession_URL, iSessionPort);
-                    if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                    ((Dart.Ftp.Session)ftp.Session).RemoteEndPoint = new Dart.Ftp.IPEndPoint(owner.sSession_URL, iSessionPort);
+                    if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                         WriteLogFile("StartTransfer() => Session connect begin...", 0, 1);
                     response = ftp.Connect(((Dart.Ftp.Session)ftp.Session).RemoteEndPoint.HostNameOrAddress); //connect to server                    
                     // 220 is the FTP "service ready" greeting. Any other reply abandons this call
@@ -101,7 +101,7 @@ namespace VelreVel
                     if (response.Code == 220)
                     {
                         sftpResult = response.Text;
-                        eh.ST_ServerStatus = "";
+                        owner.ST_ServerStatus = "";
                         // "00000" stays the salt if NextSaltNumber throws, because the catch below
                         // swallows the error.
                         string strRandomSALT = "00000";
@@ -114,7 +114,7 @@ namespace VelreVel
                         }
                         catch (Exception ex)
                         { }
-                        if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                        if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                         {
                             WriteLogFile(" ", 0, 1);
                             WriteLogFile("StartTransfer() --> Step 1", 0, 1);
@@ -122,40 +122,40 @@ namespace VelreVel
                         // Converting back to a number drops the padding. For a salt of "00042",
                         // the encryption key and the suffix both use "42".
                         long longstrRandomSALT = Convert.ToInt32(strRandomSALT);
-                        string strUsername = eh.LibObj.stringEncrypt(sFinalLogin, Convert.ToString(longstrRandomSALT));
+                        string strUsername = owner.LibObj.stringEncrypt(sFinalLogin, Convert.ToString(longstrRandomSALT));
                         // The server recovers the salt from the text after "x$$@$$". The same salt
                         // encrypts both the user name and the password.
                         strUsername = strUsername + "x$$@$$" + longstrRandomSALT.ToString();
-                        string strPass = eh.LibObj.stringEncrypt(strpass, Convert.ToString(longstrRandomSALT));
+                        string strPass = owner.LibObj.stringEncrypt(strpass, Convert.ToString(longstrRandomSALT));
                         // REIN resets any earlier login state before USER, PASS and ACCT.
                         // strCmdText tracks the command in flight, and the reply codes are read
                         // but not tested here.
                         strCmdText = "REIN";
-                        sftpResult = eh.SendCommandToServer(ftp, "REIN");
-                        strFTPCode = eh.getFtpCode(sftpResult);
+                        sftpResult = owner.SendCommandToServer(ftp, "REIN");
+                        strFTPCode = owner.getFtpCode(sftpResult);
                         strCmdText = "USER";
-                        sftpResult = eh.SendCommandToServer(ftp, "USER " + strUsername);
-                        strFTPCode = eh.getFtpCode(sftpResult);
+                        sftpResult = owner.SendCommandToServer(ftp, "USER " + strUsername);
+                        strFTPCode = owner.getFtpCode(sftpResult);
                         strCmdText = "PASS";
-                        sftpResult = eh.SendCommandToServer(ftp, "PASS " + strPass);
-                        strFTPCode = eh.getFtpCode(sftpResult);
+                        sftpResult = owner.SendCommandToServer(ftp, "PASS " + strPass);
+                        strFTPCode = owner.getFtpCode(sftpResult);
                         strCmdText = "ACCT";
-                        sftpResult = eh.SendCommandToServer(ftp, "ACCT " + eh.sAccount);
-                        strFTPCode = eh.getFtpCode(sftpResult);
-                        sftpResult = eh.SendCommandToServer(ftp, "PWD");
-                        sftpResult = eh.SendCommandToServer(ftp, "SYST");
-                        if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                        sftpResult = owner.SendCommandToServer(ftp, "ACCT " + owner.sAccount);
+                        strFTPCode = owner.getFtpCode(sftpResult);
+                        sftpResult = owner.SendCommandToServer(ftp, "PWD");
+                        sftpResult = owner.SendCommandToServer(ftp, "SYST");
+                        if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                         {
-                            WriteLogFile("StartTransfer() --> ST_SubFolder : " + eh.ST_SubFolder, 0, 1);
+                            WriteLogFile("StartTransfer() --> ST_SubFolder : " + owner.ST_SubFolder, 0, 1);
                             WriteLogFile("StartTransfer() --> sTfrSubFolder : " + sTfrSubFolder, 0, 1);
                         }
                         // sTfrSubFolder still holds the previous item's folder at this point. The
                         // remote directory is created only when it differs from the one already
                         // selected.
-                        if (eh.ST_SubFolder != sTfrSubFolder)
+                        if (owner.ST_SubFolder != sTfrSubFolder)
                         {
-                            eh.ST_SubFolder = sTfrSubFolder;
-                            eh.DoMakeDirectory(sTfrSubFolder);
+                            owner.ST_SubFolder = sTfrSubFolder;
+                            owner.DoMakeDirectory(sTfrSubFolder);
                         }
                     }
                     else
@@ -164,7 +164,7 @@ namespace VelreVel
                         return;
                     }
                 }
-                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Debug")
+                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Debug")
                 {
                     WriteLogFile("StartTransfer() --> Step 2", 0, 1);
                     WriteLogFile("StartTransfer() --> ftp.Connected : " + ftp.Connected.ToString(), 0, 1);
@@ -173,15 +173,15 @@ namespace VelreVel
                 FtpTransfer currentOperation;
                 // A protocol error recorded on the shared state ends this call before any item is
                 // dequeued.
-                if (eh.bHasProtocolError)
+                if (owner.bHasProtocolError)
                 {
-                    WriteLogFile("StartTransfer() --> bHasProtocolError : " + eh.bHasProtocolError.ToString(), 0, 1);
+                    WriteLogFile("StartTransfer() --> bHasProtocolError : " + owner.bHasProtocolError.ToString(), 0, 1);
                     return;
                 }
                 if (!(ftp.Connected))
                 {
                     WriteLogFile("StartTransfer(.) => ftp.Connected is disconnected : return", 0, 1);
-                    eh.ST_ServerStatus = "Connecting to server...";
+                    owner.ST_ServerStatus = "Connecting to server...";
                     return;
                 }
                 // Each pass takes one item. Cancel breaks out of this loop, and a lost connection
@@ -193,7 +193,7 @@ namespace VelreVel
                         WriteLogFile("StartTransfer(..) => ftp.Connected is disconnected : return", 0, 1);
                         return;
                     }
-                    if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                    if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                     {
                         WriteLogFile("StartTransfer() --> Step 3", 0, 1);
                     }
@@ -204,16 +204,16 @@ namespace VelreVel
                         // there are concurrent sessions but the database still holds more pending
                         // records than the queue. It returns only if that logout left it
                         // disconnected.
-                        if (!eh.bOverrideMemoryThreshold)
+                        if (!owner.bOverrideMemoryThreshold)
                         {
                             if (transferQueue.Count > 0)
                             {
-                                if (transferQueue.Count < eh.NumberOfConcurrentSessions)
+                                if (transferQueue.Count < owner.NumberOfConcurrentSessions)
                                 {
-                                    iRecCount = eh.ST_GetTransDetailsCNT();
+                                    iRecCount = owner.ST_GetTransDetailsCNT();
                                     if (iRecCount > transferQueue.Count)
                                     {
-                                        eh.Session_Logout(ftp);
+                                        owner.Session_Logout(ftp);
                                         if (!(ftp.Connected))
                                         {
                                             return;
@@ -225,66 +225,66 @@ namespace VelreVel
                         // dtID is the row index into objDTtransfer. All later Rows[i] reads and
                         // writes depend on it.
                         i = currentOperation.dtID;
-                        if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                        if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                         {
                             WriteLogFile("StartTransfer() --> Step 4", 0, 1);
                         }
-                        if (eh.objDTtransfer == null || eh.objDTtransfer.Rows[i] == null)
+                        if (owner.objDTtransfer == null || owner.objDTtransfer.Rows[i] == null)
                         {
-                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                             {
                                 WriteLogFile("StartTransfer() --> (1)goto Next File. Because datatable is null or record count is 0.", 0, 1);
                             }
                         }
                         else
                         {
-                            sSourcePath = SessionTransferLibrary.AppendBS(eh.SR_TemPath) + eh.objDTtransfer.Rows[i]["StoreName"].ToString();
+                            sSourcePath = SessionTransferLibrary.AppendBS(owner.SR_TemPath) + owner.objDTtransfer.Rows[i]["StoreName"].ToString();
                             // ID, OrigSize, PrepSize and LPathID must parse as numbers. A blank or
                             // non-numeric value throws to the outer catch and ends the whole loop.
-                            intFileID = Convert.ToInt32(eh.objDTtransfer.Rows[i]["ID"].ToString());
-                            lngTraOrigSize = Convert.ToInt64(eh.objDTtransfer.Rows[i]["OrigSize"].ToString());
-                            lngTraPrepSize = Convert.ToInt64(eh.objDTtransfer.Rows[i]["PrepSize"].ToString());
-                            sorgFilePath = Convert.ToString(eh.objDTtransfer.Rows[i]["Filename"].ToString());
+                            intFileID = Convert.ToInt32(owner.objDTtransfer.Rows[i]["ID"].ToString());
+                            lngTraOrigSize = Convert.ToInt64(owner.objDTtransfer.Rows[i]["OrigSize"].ToString());
+                            lngTraPrepSize = Convert.ToInt64(owner.objDTtransfer.Rows[i]["PrepSize"].ToString());
+                            sorgFilePath = Convert.ToString(owner.objDTtransfer.Rows[i]["Filename"].ToString());
                             // A blank BBOrigName or BBCatID is stored as "" or 0. Later steps test
                             // those defaults: ResetArchieveBit runs only for an empty name, and
                             // Status 3 is used only for BBCatID > 0.
-                            if (string.IsNullOrEmpty(eh.objDTtransfer.Rows[i]["BBOrigName"].ToString()))
+                            if (string.IsNullOrEmpty(owner.objDTtransfer.Rows[i]["BBOrigName"].ToString()))
                             {
                                 sBBOrigName = "";
                             }
                             else
-                                sBBOrigName = Convert.ToString(eh.objDTtransfer.Rows[i]["BBOrigName"].ToString());
-                            if (string.IsNullOrEmpty(eh.objDTtransfer.Rows[i]["BBCatID"].ToString()))
+                                sBBOrigName = Convert.ToString(owner.objDTtransfer.Rows[i]["BBOrigName"].ToString());
+                            if (string.IsNullOrEmpty(owner.objDTtransfer.Rows[i]["BBCatID"].ToString()))
                             {
                                 lngBBCatID = 0;
                             }
                             else
-                                lngBBCatID = Convert.ToInt64(eh.objDTtransfer.Rows[i]["BBCatID"].ToString());
-                            sProcessStage = Convert.ToString(eh.objDTtransfer.Rows[i]["ProcessStage"].ToString());
-                            intLPathID = Convert.ToInt64(eh.objDTtransfer.Rows[i]["LPathID"].ToString());
-                            sFilePathforBitBackup = Convert.ToString(eh.objDTtransfer.Rows[i]["Filename"].ToString());
-                            Extension = Convert.ToString(eh.objDTtransfer.Rows[i]["Extension"].ToString());
-                            sTfrSubFolder = Convert.ToString(eh.objDTtransfer.Rows[i]["SubFolder"].ToString());
+                                lngBBCatID = Convert.ToInt64(owner.objDTtransfer.Rows[i]["BBCatID"].ToString());
+                            sProcessStage = Convert.ToString(owner.objDTtransfer.Rows[i]["ProcessStage"].ToString());
+                            intLPathID = Convert.ToInt64(owner.objDTtransfer.Rows[i]["LPathID"].ToString());
+                            sFilePathforBitBackup = Convert.ToString(owner.objDTtransfer.Rows[i]["Filename"].ToString());
+                            Extension = Convert.ToString(owner.objDTtransfer.Rows[i]["Extension"].ToString());
+                            sTfrSubFolder = Convert.ToString(owner.objDTtransfer.Rows[i]["SubFolder"].ToString());
                             // Forward slashes are removed, so "a/b" becomes "ab" both in the local
                             // cache path and in the remote folder name.
                             sTfrSubFolder = sTfrSubFolder.Replace("/", ""); //Remove forward slash
-                            sDestFileName = eh.objDTtransfer.Rows[i]["StoreName"].ToString();
+                            sDestFileName = owner.objDTtransfer.Rows[i]["StoreName"].ToString();
                             // The cache path is SR_TemPath\SubFolder\StoreName. This replaces the
                             // value assigned a few lines above.
-                            sSourcePath = SessionTransferLibrary.AppendBS(eh.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder) + eh.objDTtransfer.Rows[i]["StoreName"].ToString();
-                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                            sSourcePath = SessionTransferLibrary.AppendBS(owner.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder) + owner.objDTtransfer.Rows[i]["StoreName"].ToString();
+                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                             {
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> sBBOrigName: " + sBBOrigName, 0, 1);
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> lngBBCatID: " + lngBBCatID, 0, 1);
                             }
-                            if (eh.strNpLog == "MST")
+                            if (owner.strNpLog == "MST")
                             {
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Before transfer.", 0, 1, intFileID,sTfrSubFolder);
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> sSourcePath: " + sSourcePath, 0, 1, intFileID, sTfrSubFolder);
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> sorgFilePath: " + sorgFilePath, 0, 1, intFileID, sTfrSubFolder);
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> lngTraOrigSize: " + lngTraOrigSize, 0, 1, intFileID, sTfrSubFolder);
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> lngTraPrepSize: " + lngTraPrepSize, 0, 1, intFileID, sTfrSubFolder);
-                                WriteLogFile("StartTransfer(" + intFileID + ") --> objDTtransfer.Rows.Count: " + eh.objDTtransfer.Rows.Count, 0, 1, intFileID, sTfrSubFolder);
+                                WriteLogFile("StartTransfer(" + intFileID + ") --> objDTtransfer.Rows.Count: " + owner.objDTtransfer.Rows.Count, 0, 1, intFileID, sTfrSubFolder);
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> currentOperation.dtID: " + currentOperation.dtID, 0, 1, intFileID, sTfrSubFolder);
                             }
 
@@ -292,19 +292,19 @@ namespace VelreVel
                             // IsOneDriveDownloadFile is set only after the pause/cancel check.
                             try
                             {
-                                eh.sOneDriveDownloadFileID = "";
-                                eh.IsOneDriveDownloadFile = false;
-                                if (string.IsNullOrEmpty(eh.objDTtransfer.Rows[i]["OneDriveDownloadFileID"].ToString()))
+                                owner.sOneDriveDownloadFileID = "";
+                                owner.IsOneDriveDownloadFile = false;
+                                if (string.IsNullOrEmpty(owner.objDTtransfer.Rows[i]["OneDriveDownloadFileID"].ToString()))
                                 {
-                                    eh.sOneDriveDownloadFileID = "";
+                                    owner.sOneDriveDownloadFileID = "";
                                 }
                                 else
-                                    eh.sOneDriveDownloadFileID = Convert.ToString(eh.objDTtransfer.Rows[i]["OneDriveDownloadFileID"].ToString());
+                                    owner.sOneDriveDownloadFileID = Convert.ToString(owner.objDTtransfer.Rows[i]["OneDriveDownloadFileID"].ToString());
                             }
                             catch (Exception ex)
                             {
                             }
-                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                             {
                                 WriteLogFile("StartTransfer() --> Step 5", 0, 1);
                             }
@@ -312,31 +312,31 @@ namespace VelreVel
                             // temp database. The MDB path looks them up in objDTpatch after the
                             // upload. Each field is guarded separately, so a missing column keeps
                             // the previous value.
-                            if (eh.ST_BitBackup)
+                            if (owner.ST_BitBackup)
                             {
-                                if (eh.IsSQLTempDatabase)
+                                if (owner.IsSQLTempDatabase)
                                 {
                                     try
                                     {
-                                        sBasePatchName = Convert.ToString(eh.objDTtransfer.Rows[i]["BasePatchName"].ToString());
+                                        sBasePatchName = Convert.ToString(owner.objDTtransfer.Rows[i]["BasePatchName"].ToString());
                                     }
                                     catch
                                     { }
                                     try
                                     {
-                                        intPatchCount = Convert.ToInt32(eh.objDTtransfer.Rows[i]["PatchCount"].ToString());
+                                        intPatchCount = Convert.ToInt32(owner.objDTtransfer.Rows[i]["PatchCount"].ToString());
                                     }
                                     catch
                                     { }
                                     try
                                     {
-                                        intPatchStatus = Convert.ToInt32(eh.objDTtransfer.Rows[i]["PatchStatus"].ToString());
+                                        intPatchStatus = Convert.ToInt32(owner.objDTtransfer.Rows[i]["PatchStatus"].ToString());
                                     }
                                     catch
                                     { }
                                     try
                                     {
-                                        sLastBaseName = Convert.ToString(eh.objDTtransfer.Rows[i]["LastBaseName"].ToString());
+                                        sLastBaseName = Convert.ToString(owner.objDTtransfer.Rows[i]["LastBaseName"].ToString());
 
                                     }
                                     catch
@@ -347,7 +347,7 @@ namespace VelreVel
                             // never get their archive bit reset.
                             try
                             {
-                                if (string.IsNullOrEmpty(eh.objDTtransfer.Rows[i]["Plugin"].ToString()))
+                                if (string.IsNullOrEmpty(owner.objDTtransfer.Rows[i]["Plugin"].ToString()))
                                 {
                                     IsPluginFile = false;
                                 }
@@ -360,121 +360,121 @@ namespace VelreVel
                             }
                             try
                             {
-                                if (string.IsNullOrEmpty(eh.objDTtransfer.Rows[i]["Plugin"].ToString()))
+                                if (string.IsNullOrEmpty(owner.objDTtransfer.Rows[i]["Plugin"].ToString()))
                                 {
                                     sPlugin = "";
                                 }
                                 else
-                                    sPlugin = eh.objDTtransfer.Rows[i]["Plugin"].ToString();
+                                    sPlugin = owner.objDTtransfer.Rows[i]["Plugin"].ToString();
                             }
                             catch (Exception ex)
                             {
                                 sPlugin = "";
                             }
-                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                             {
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 6", 0, 1);
                             }
-                            if (eh.IsSQLTempDatabase)
+                            if (owner.IsSQLTempDatabase)
                             {
                                 // Windows authentication is used unless both the SQL user name and
                                 // password are set. Conn_Timeout is appended directly, so it must
                                 // start with its own ';'.
-                                sBatchConnStrMDB = "Server=" + eh.SQLServerName + ";Integrated security=SSPI;database=" + eh.SqlTempDatabaseName + eh.Conn_Timeout;
-                                if (!string.IsNullOrEmpty(eh.SQLUserName) && !string.IsNullOrEmpty(eh.SQLPassword))
-                                    sBatchConnStrMDB = "Server=" + eh.SQLServerName + ";database=" + eh.SqlTempDatabaseName + ";uid=" + eh.SQLUserName + ";pwd=" + eh.SQLPassword + ";Trusted_Connection=False" + eh.Conn_Timeout;
-                                eh.ActiveSQLTempDBConnString = sBatchConnStrMDB;
+                                sBatchConnStrMDB = "Server=" + owner.SQLServerName + ";Integrated security=SSPI;database=" + owner.SqlTempDatabaseName + owner.Conn_Timeout;
+                                if (!string.IsNullOrEmpty(owner.SQLUserName) && !string.IsNullOrEmpty(owner.SQLPassword))
+                                    sBatchConnStrMDB = "Server=" + owner.SQLServerName + ";database=" + owner.SqlTempDatabaseName + ";uid=" + owner.SQLUserName + ";pwd=" + owner.SQLPassword + ";Trusted_Connection=False" + owner.Conn_Timeout;
+                                owner.ActiveSQLTempDBConnString = sBatchConnStrMDB;
                             }
                             else
-                                sBatchConnStrMDB = @"Provider=Microsoft.Jet.Oledb.4.0; Data Source=" + SessionTransferLibrary.AppendBS(eh.SR_TempDBLocation) + eh.SR_TempDBName + "; Mode=16";
+                                sBatchConnStrMDB = @"Provider=Microsoft.Jet.Oledb.4.0; Data Source=" + SessionTransferLibrary.AppendBS(owner.SR_TempDBLocation) + owner.SR_TempDBName + "; Mode=16";
                             // DBType 0 means the main catalog is the Access file. Any other value
                             // targets the RBBACKUP database on SQL Server.
-                            if (eh.DBType == 0)
-                                sTransConnStr = @"Provider=Microsoft.Jet.Oledb.4.0; Data Source=" + SessionTransferLibrary.AppendBS(eh.MDBPath) + eh.MDBName + "; Mode=16";
+                            if (owner.DBType == 0)
+                                sTransConnStr = @"Provider=Microsoft.Jet.Oledb.4.0; Data Source=" + SessionTransferLibrary.AppendBS(owner.MDBPath) + owner.MDBName + "; Mode=16";
                             else
                             {
-                                sTransConnStr = "Server=" + eh.SQLServerName + ";Integrated security=SSPI;database=RBBACKUP" + eh.Conn_Timeout;
-                                if (!string.IsNullOrEmpty(eh.SQLUserName) && !string.IsNullOrEmpty(eh.SQLPassword))
-                                    sTransConnStr = "Server=" + eh.SQLServerName + ";database=RBBACKUP;uid=" + eh.SQLUserName + ";pwd=" + eh.SQLPassword + ";Trusted_Connection=False" + eh.Conn_Timeout;
+                                sTransConnStr = "Server=" + owner.SQLServerName + ";Integrated security=SSPI;database=RBBACKUP" + owner.Conn_Timeout;
+                                if (!string.IsNullOrEmpty(owner.SQLUserName) && !string.IsNullOrEmpty(owner.SQLPassword))
+                                    sTransConnStr = "Server=" + owner.SQLServerName + ";database=RBBACKUP;uid=" + owner.SQLUserName + ";pwd=" + owner.SQLPassword + ";Trusted_Connection=False" + owner.Conn_Timeout;
                             }
-                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                             {
-                                WriteLogFile("StartTransfer(" + intFileID + "). --> DBType : " + eh.DBType, 0, 1);
-                                WriteLogFile("StartTransfer(" + intFileID + "). --> IsSQLTempDatabase : " + eh.IsSQLTempDatabase, 0, 1);
+                                WriteLogFile("StartTransfer(" + intFileID + "). --> DBType : " + owner.DBType, 0, 1);
+                                WriteLogFile("StartTransfer(" + intFileID + "). --> IsSQLTempDatabase : " + owner.IsSQLTempDatabase, 0, 1);
                                 WriteLogFile("StartTransfer(" + intFileID + "). --> sTransConnStr : " + MaskConnectionPassword(sTransConnStr), 0, 1);
                             }
                             // With an SQL temp database, the main-catalog string is also stored as
                             // SQLBTempConnString. The cancel handling uses that value.
-                            if (eh.IsSQLTempDatabase)
-                                eh.SQLBTempConnString = sTransConnStr;
-                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                            if (owner.IsSQLTempDatabase)
+                                owner.SQLBTempConnString = sTransConnStr;
+                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                             {
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 7", 0, 1);
                             }
-                            eh.bSessionTransferinProgress = true;
+                            owner.bSessionTransferinProgress = true;
                         // This is the pause loop. While status is "Pause" control jumps back here
                         // without any wait, so the thread spins until the status changes.
                         cancelChk:
-                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                             {
                                 WriteLogFile("StartTransfer(" + intFileID + "). --> 3.1", 0, 1);
                             }
-                            eh.IsFileTransferred = false;
-                            if(eh.strNpLog == "True" || eh.strNpLog=="Trans")
-                                WriteLogFile("StartTransfer(" + intFileID + "). --> BackupProgressStatus : " + eh.BackupProgressStatus, 0, 1);
+                            owner.IsFileTransferred = false;
+                            if(owner.strNpLog == "True" || owner.strNpLog=="Trans")
+                                WriteLogFile("StartTransfer(" + intFileID + "). --> BackupProgressStatus : " + owner.BackupProgressStatus, 0, 1);
                             // Cancel drops the working table and marks the temp store before
                             // leaving the queue loop. ST_TransferStatus becomes "Completed" only
                             // when that update succeeds.
-                            if (eh.BackupProgressStatus == "Cancel")
+                            if (owner.BackupProgressStatus == "Cancel")
                             {
-                                eh.objDTtransfer = null;
-                                if (eh.IsSQLTempDatabase)
+                                owner.objDTtransfer = null;
+                                if (owner.IsSQLTempDatabase)
                                 {
                                     bool update;
-                                    update = eh.UpdateDBTemp_SQL(eh.SQLBTempConnString, true);
+                                    update = owner.UpdateDBTemp_SQL(owner.SQLBTempConnString, true);
                                     if (update)
                                     {
-                                        eh.ST_TransferStatus = "Completed";
+                                        owner.ST_TransferStatus = "Completed";
                                     }
                                 }
                                 else
                                 {
                                     bool update;
-                                    update = eh.UpdateDBTemp_MDB(eh.ST_DBTempConnString, true);
+                                    update = owner.UpdateDBTemp_MDB(owner.ST_DBTempConnString, true);
                                     if (update)
                                     {
-                                        eh.ST_TransferStatus = "Completed";
+                                        owner.ST_TransferStatus = "Completed";
                                     }
                                 }
                                 break;
                             }
-                            else if (eh.BackupProgressStatus == "Pause")
+                            else if (owner.BackupProgressStatus == "Pause")
                             {
                                 goto cancelChk;
                             }
-                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                             {
                                 WriteLogFile("StartTransfer(" + intFileID + "). --> 4.1", 0, 1);
                             }
-                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                             {
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 8", 0, 1);
                             }
-                            if (!string.IsNullOrEmpty(eh.sOneDriveDownloadFileID))
-                                eh.IsOneDriveDownloadFile = true;
-                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                            if (!string.IsNullOrEmpty(owner.sOneDriveDownloadFileID))
+                                owner.IsOneDriveDownloadFile = true;
+                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                             {
-                                WriteLogFile("StartTransfer(" + intFileID + ") --> sOneDriveDownloadFileID: " + eh.sOneDriveDownloadFileID, 0, 1);
-                                WriteLogFile("StartTransfer(" + intFileID + ") --> IsOneDriveDownloadFile: " + eh.IsOneDriveDownloadFile, 0, 1);
+                                WriteLogFile("StartTransfer(" + intFileID + ") --> sOneDriveDownloadFileID: " + owner.sOneDriveDownloadFileID, 0, 1);
+                                WriteLogFile("StartTransfer(" + intFileID + ") --> IsOneDriveDownloadFile: " + owner.IsOneDriveDownloadFile, 0, 1);
                             }
                             // The row is re-read after a possible pause, so values edited
                             // meanwhile are used.
-                            sProcessStage = Convert.ToString(eh.objDTtransfer.Rows[i]["ProcessStage"].ToString());
-                            sFilePathforBitBackup = Convert.ToString(eh.objDTtransfer.Rows[i]["Filename"].ToString());
-                            Extension = Convert.ToString(eh.objDTtransfer.Rows[i]["Extension"].ToString());
+                            sProcessStage = Convert.ToString(owner.objDTtransfer.Rows[i]["ProcessStage"].ToString());
+                            sFilePathforBitBackup = Convert.ToString(owner.objDTtransfer.Rows[i]["Filename"].ToString());
+                            Extension = Convert.ToString(owner.objDTtransfer.Rows[i]["Extension"].ToString());
                             try
                             {
-                                if (string.IsNullOrEmpty(eh.objDTtransfer.Rows[i]["Plugin"].ToString()))
+                                if (string.IsNullOrEmpty(owner.objDTtransfer.Rows[i]["Plugin"].ToString()))
                                 {
                                     IsPluginFile = false;
                                 }
@@ -487,40 +487,40 @@ namespace VelreVel
                             }
                             try
                             {
-                                if (string.IsNullOrEmpty(eh.objDTtransfer.Rows[i]["Plugin"].ToString()))
+                                if (string.IsNullOrEmpty(owner.objDTtransfer.Rows[i]["Plugin"].ToString()))
                                 {
                                     sPlugin = "";
                                 }
                                 else
-                                    sPlugin = eh.objDTtransfer.Rows[i]["Plugin"].ToString();
+                                    sPlugin = owner.objDTtransfer.Rows[i]["Plugin"].ToString();
                             }
                             catch (Exception ex)
                             {
                                 sPlugin = "";
                             }
-                            intLPathID = Convert.ToInt64(eh.objDTtransfer.Rows[i]["LPathID"].ToString());
+                            intLPathID = Convert.ToInt64(owner.objDTtransfer.Rows[i]["LPathID"].ToString());
                             // Paths longer than the normal column are kept in a separate table
                             // keyed by LPathID. They are fetched here from whichever catalog type
                             // is active.
                             if (intLPathID > 0)
                             {
-                                if (eh.DBType == 0)
+                                if (owner.DBType == 0)
                                 {
-                                    sorgFilePath = eh.ST_GetFileName_256_MDB(sTransConnStr, intLPathID);
+                                    sorgFilePath = owner.ST_GetFileName_256_MDB(sTransConnStr, intLPathID);
                                 }
                                 else
                                 {
-                                    sorgFilePath = eh.ST_GetFileName_256_SQL(intLPathID);
+                                    sorgFilePath = owner.ST_GetFileName_256_SQL(intLPathID);
                                 }
                             }
-                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                             {
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 9", 0, 1);
                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Before split", 0, 1);
                             }
                             // With the override set, every file takes stage-5 handling, which
                             // turns on the integrity retry flag.
-                            if (eh.ST_OverrideNGTransfer)
+                            if (owner.ST_OverrideNGTransfer)
                                 sProcessStage = "5";
 
                             if (sProcessStage == "5")
@@ -529,14 +529,14 @@ namespace VelreVel
                                 bRetryInteg = false;
                             string sOrgFileName = "";
                             string strSplitPath = string.Empty;
-                            if (Convert.ToBoolean(eh.objDTtransfer.Rows[i]["Split"]))
+                            if (Convert.ToBoolean(owner.objDTtransfer.Rows[i]["Split"]))
                             {
                                 long totCompSize = 0;
-                                eh.bSplit = true;
-                                if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                owner.bSplit = true;
+                                if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                 {
                                     WriteLogFile("StartTransfer(" + intFileID + "). --> 4.2", 0, 1);
-                                    WriteLogFile("StartTransfer(" + intFileID + ") --> bSplit : " + eh.bSplit, 0, 1);
+                                    WriteLogFile("StartTransfer(" + intFileID + ") --> bSplit : " + owner.bSplit, 0, 1);
                                 }
                                 string sDestFileName_Split = string.Empty;
                                 long lngSplitCompSize = 0;
@@ -547,32 +547,32 @@ namespace VelreVel
                                 {                                    
                                     // The SQL temp database keys split parts by the row ID, while
                                     // the Access temp file uses the CatID column.
-                                    if (eh.IsSQLTempDatabase)
-                                        CatID = Convert.ToInt64(eh.objDTtransfer.Rows[i]["ID"]);
+                                    if (owner.IsSQLTempDatabase)
+                                        CatID = Convert.ToInt64(owner.objDTtransfer.Rows[i]["ID"]);
                                     else
-                                        CatID = Convert.ToInt64(eh.objDTtransfer.Rows[i]["CatID"]);
+                                        CatID = Convert.ToInt64(owner.objDTtransfer.Rows[i]["CatID"]);
                                     // Only parts whose status is not 3 are selected. Parts
                                     // finished in an earlier run are not uploaded again.
                                     string qrySplt = "SELECT * from [Split] Where [status] <> '3' AND [CatID]= " + CatID + "";
-                                    if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                    if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                         WriteLogFile("StartTransfer(" + intFileID + ") --> SQL : " + qrySplt, 0, 1);
-                                    if (eh.IsSQLTempDatabase)
-                                        dtSplt = eh.GetData_TempSQL(eh.ActiveSQLTempDBConnString, qrySplt, "Split");
+                                    if (owner.IsSQLTempDatabase)
+                                        dtSplt = owner.GetData_TempSQL(owner.ActiveSQLTempDBConnString, qrySplt, "Split");
                                     else
-                                        dtSplt = eh.GetData_MDB(eh.SR_TempDBLocation, eh.SR_TempDBName, qrySplt, "Split");
-                                    if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                        dtSplt = owner.GetData_MDB(owner.SR_TempDBLocation, owner.SR_TempDBName, qrySplt, "Split");
+                                    if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                     {
                                         WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : CatID " + CatID, 0, 1);
                                         WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : QUERY " + qrySplt, 0, 1);
-                                        WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : SR_TempDBLocation  " + eh.SR_TempDBLocation, 0, 1);
-                                        WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : SR_TempDBName  " + eh.SR_TempDBName, 0, 1);
+                                        WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : SR_TempDBLocation  " + owner.SR_TempDBLocation, 0, 1);
+                                        WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : SR_TempDBName  " + owner.SR_TempDBName, 0, 1);
                                     }
-                                    if (eh.strNpLog == "MST")
+                                    if (owner.strNpLog == "MST")
                                     {
                                         WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : CatID " + CatID, 0, 1, intFileID, sTfrSubFolder);
                                         WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : QUERY " + qrySplt, 0, 1, intFileID, sTfrSubFolder);
-                                        WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : SR_TempDBLocation  " + eh.SR_TempDBLocation, 0, 1, intFileID, sTfrSubFolder);
-                                        WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : SR_TempDBName  " + eh.SR_TempDBName, 0, 1, intFileID, sTfrSubFolder);
+                                        WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : SR_TempDBLocation  " + owner.SR_TempDBLocation, 0, 1, intFileID, sTfrSubFolder);
+                                        WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : SR_TempDBName  " + owner.SR_TempDBName, 0, 1, intFileID, sTfrSubFolder);
                                     }
                                     if (dtSplt != null && dtSplt.Rows.Count > 0)
                                     {
@@ -583,7 +583,7 @@ namespace VelreVel
                                         if (!string.IsNullOrEmpty(strSplitPath))
                                         {
                                             strSplitPath = strSplitPath.Substring(0, strSplitPath.LastIndexOf(@"\"));
-                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                 WriteLogFile("[splittemp] " + strSplitPath, 0, 1);
                                         }
                                         // Parts are uploaded in the order the query returns them.
@@ -596,16 +596,16 @@ namespace VelreVel
                                             // already stored on the server, using listOfFiles. The
                                             // removal happens only after the temp store update
                                             // succeeds.
-                                            if (eh.BackupProgressStatus == "Cancel")
+                                            if (owner.BackupProgressStatus == "Cancel")
                                             {
-                                                if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                     WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup..", 0, 1);
                                                 i = 0;
-                                                eh.objDTtransfer = null;
-                                                if (eh.IsSQLTempDatabase)
+                                                owner.objDTtransfer = null;
+                                                if (owner.IsSQLTempDatabase)
                                                 {
                                                     bool update;
-                                                    update = eh.UpdateDBTemp_SQL(eh.SQLBTempConnString, true);
+                                                    update = owner.UpdateDBTemp_SQL(owner.SQLBTempConnString, true);
                                                     if (update)
                                                     {
                                                         WriteLogFile("StartTransfer(1) => Revert the deleted files in Server Location", 0, 1);
@@ -613,14 +613,14 @@ namespace VelreVel
                                                         {
                                                             try
                                                             {
-                                                                if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                     WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup.." + file.ToString(), 0, 1);
                                                                 if (ftp.Connected)
                                                                 {
                                                                     // Delete failures are logged per file, so one bad
                                                                     // delete does not stop the rest.
-                                                                    ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
-                                                                    if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                    ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
+                                                                    if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                         WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup.. Deleting File from Server" + file.ToString(), 0, 1);
                                                                 }
                                                                 else
@@ -628,9 +628,9 @@ namespace VelreVel
                                                                     // A dropped session is reconnected once just to
                                                                     // finish the removal. If that fails the file stays
                                                                     // on the server.
-                                                                    if (eh.Session_ConnectHSFTP(ftp, "StartTransfer(1)"))
+                                                                    if (owner.Session_ConnectHSFTP(ftp, "StartTransfer(1)"))
                                                                     {
-                                                                        ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
+                                                                        ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
                                                                     }
                                                                 }
                                                             }
@@ -639,13 +639,13 @@ namespace VelreVel
                                                                 WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                             }
                                                         }
-                                                        eh.ST_TransferStatus = "Completed";
+                                                        owner.ST_TransferStatus = "Completed";
                                                     }
                                                 }
                                                 else
                                                 {
                                                     bool update;
-                                                    update = eh.UpdateDBTemp_MDB(eh.ST_DBTempConnString, true);
+                                                    update = owner.UpdateDBTemp_MDB(owner.ST_DBTempConnString, true);
                                                     if (update)
                                                     {
                                                         WriteLogFile("StartTransfer(2) => Revert the deleted files in Server Location", 0, 1);
@@ -653,20 +653,20 @@ namespace VelreVel
                                                         {
                                                             try
                                                             {
-                                                                if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                     WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup.." + file.ToString(), 0, 1);
 
                                                                 if (ftp.Connected)
                                                                 {
-                                                                    ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
-                                                                    if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                    ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
+                                                                    if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                         WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup.. Deleting File from Server" + file.ToString(), 3, 1);
                                                                 }
                                                                 else
                                                                 {
-                                                                    if (eh.Session_ConnectHSFTP(ftp, "StartTransfer(2)"))
+                                                                    if (owner.Session_ConnectHSFTP(ftp, "StartTransfer(2)"))
                                                                     {
-                                                                        ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
+                                                                        ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
                                                                     }
                                                                 }
                                                             }
@@ -675,14 +675,14 @@ namespace VelreVel
                                                                 WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                             }
                                                         }
-                                                        eh.ST_TransferStatus = "Completed";
+                                                        owner.ST_TransferStatus = "Completed";
                                                     }
                                                 }
                                                 break;
                                             }
-                                            string sSourcePath_Split = SessionTransferLibrary.AppendBS(eh.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder) + dtSplt.Rows[j]["Storename"].ToString();
-                                            sTempPath = SessionTransferLibrary.AppendBS(eh.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder);
-                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                            string sSourcePath_Split = SessionTransferLibrary.AppendBS(owner.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder) + dtSplt.Rows[j]["Storename"].ToString();
+                                            sTempPath = SessionTransferLibrary.AppendBS(owner.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder);
+                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                             {
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [SplitID] " + dtSplt.Rows[j]["SplitID"].ToString(), 0, 1);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [CatID] " + dtSplt.Rows[j]["CatID"].ToString(), 0, 1);
@@ -690,9 +690,9 @@ namespace VelreVel
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [SplitName] " + dtSplt.Rows[j]["SplitName"].ToString(), 0, 1);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [SplitSize] " + dtSplt.Rows[j]["SplitSize"].ToString(), 0, 1);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [CreatedDate] " + dtSplt.Rows[j]["CreatedDate"].ToString(), 0, 1);
-                                                WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [Createdname] " + SessionTransferLibrary.AppendBS(eh.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder) + dtSplt.Rows[j]["Storename"].ToString(), 0, 1);
+                                                WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [Createdname] " + SessionTransferLibrary.AppendBS(owner.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder) + dtSplt.Rows[j]["Storename"].ToString(), 0, 1);
                                             }
-                                            if (eh.strNpLog == "MST")
+                                            if (owner.strNpLog == "MST")
                                             {
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [SplitID] " + dtSplt.Rows[j]["SplitID"].ToString(), 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [CatID] " + dtSplt.Rows[j]["CatID"].ToString(), 0, 1, intFileID, sTfrSubFolder);
@@ -700,7 +700,7 @@ namespace VelreVel
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [SplitName] " + dtSplt.Rows[j]["SplitName"].ToString(), 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [SplitSize] " + dtSplt.Rows[j]["SplitSize"].ToString(), 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [CreatedDate] " + dtSplt.Rows[j]["CreatedDate"].ToString(), 0, 1, intFileID, sTfrSubFolder);
-                                                WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [Createdname] " + SessionTransferLibrary.AppendBS(eh.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder) + dtSplt.Rows[j]["Storename"].ToString(), 0, 1, intFileID, sTfrSubFolder);
+                                                WriteLogFile("StartTransfer(" + intFileID + ") => Transfer Split Data : [Createdname] " + SessionTransferLibrary.AppendBS(owner.SR_TemPath) + SessionTransferLibrary.AppendBS(sTfrSubFolder) + dtSplt.Rows[j]["Storename"].ToString(), 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer() Checking source File => source : " + sSourcePath_Split, 0, 1);
                                             }
                                             if (System.IO.File.Exists(sSourcePath_Split))
@@ -708,20 +708,20 @@ namespace VelreVel
                                                 // The progress text is localized only for a
                                                 // non-"English US" culture with a culture file path.
                                                 // Otherwise the English text is used.
-                                                eh.ini_Culture = new INIFile(eh.sCulturePath);
-                                                if (eh.ini_Culture == null || string.IsNullOrEmpty(eh.sCulturePath))
-                                                    eh.sTransferProgress = "Transferring (" + FileSize(lngTraOrigSize) + ")";
+                                                owner.ini_Culture = new INIFile(owner.sCulturePath);
+                                                if (owner.ini_Culture == null || string.IsNullOrEmpty(owner.sCulturePath))
+                                                    owner.sTransferProgress = "Transferring (" + FileSize(lngTraOrigSize) + ")";
                                                 else
                                                 {
-                                                    if (eh.sCulture != "English US")
-                                                        eh.sTransferProgress = eh.sTransferProgress = eh.ini_Culture.IniReadValue("frmZalroVel", "sTransferProgress2", "Transferring") + " (" + FileSize(lngTraOrigSize) + ")";
+                                                    if (owner.sCulture != "English US")
+                                                        owner.sTransferProgress = owner.sTransferProgress = owner.ini_Culture.IniReadValue("frmZalroVel", "sTransferProgress2", "Transferring") + " (" + FileSize(lngTraOrigSize) + ")";
                                                     else
-                                                        eh.sTransferProgress = "Transferring (" + FileSize(lngTraOrigSize) + ")";
+                                                        owner.sTransferProgress = "Transferring (" + FileSize(lngTraOrigSize) + ")";
                                                 }
                                                 // BCTransfer.ini is deleted before each upload.
                                                 // Errors are ignored, including when the file does
                                                 // not exist.
-                                                try { System.IO.File.Delete(SessionTransferLibrary.AppendBS(eh.MDBPath) + "BCTransfer.ini"); } catch { }
+                                                try { System.IO.File.Delete(SessionTransferLibrary.AppendBS(owner.MDBPath) + "BCTransfer.ini"); } catch { }
                                                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(sSourcePath_Split);
                                                 // The actual cache file length takes priority over
                                                 // the SplitSize recorded in the table.
@@ -732,9 +732,9 @@ namespace VelreVel
                                                 sOrgFileName = sorgFilePath + System.IO.Path.GetExtension(dtSplt.Rows[j]["SplitName"].ToString()); //SplitName
                                                 // The part size is passed as both the prepared size
                                                 // and the original size.
-                                                if (eh.Session_FileTransfer(ftp, intFileID, sSourcePath_Split, sTfrSubFolder, dtSplt.Rows[j]["Storename"].ToString(), sorgFilePath, lngSplitCompSize, bRetryInteg, lngSplitCompSize))
+                                                if (owner.Session_FileTransfer(ftp, intFileID, sSourcePath_Split, sTfrSubFolder, dtSplt.Rows[j]["Storename"].ToString(), sorgFilePath, lngSplitCompSize, bRetryInteg, lngSplitCompSize))
                                                 {
-                                                    if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                    if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                     {
                                                         int counters = j + 1;
                                                         WriteLogFile("StartTransfer(" + intFileID + ") => Counters [J+1] " + counters, 0, 1);
@@ -747,7 +747,7 @@ namespace VelreVel
                                                         WriteLogFile("StartTransfer(" + intFileID + ") => bRetryInteg : " + bRetryInteg.ToString(), 0, 1);
                                                         WriteLogFile("StartTransfer(" + intFileID + ") => lngTraOrigSize : " + lngTraOrigSize.ToString(), 0, 1);
                                                     }
-                                                    if (eh.strNpLog == "MST")
+                                                    if (owner.strNpLog == "MST")
                                                     {
                                                         int counters = j + 1;
                                                         WriteLogFile("StartTransfer(" + intFileID + ") => Counters [J+1] " + counters, 0, 1, intFileID, sTfrSubFolder);
@@ -764,18 +764,18 @@ namespace VelreVel
                                                     // Only parts confirmed in this pass are listed. On
                                                     // cancel, only these are deleted from the server.
                                                     listOfFiles.Add(dtSplt.Rows[j]["Storename"].ToString());
-                                                    if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                    if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                         WriteLogFile("StartTransfer(" + intFileID + ") => Start Transfer SplitModule File Transferred Sucessfully..." + sSourcePath_Split, 0, 1);
-                                                    if (eh.BackupProgressStatus == "Cancel")
+                                                    if (owner.BackupProgressStatus == "Cancel")
                                                     {
-                                                        if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                        if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                             WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup..", 0, 1);
                                                         i = 0;
-                                                        eh.objDTtransfer = null;
-                                                        if (eh.IsSQLTempDatabase)
+                                                        owner.objDTtransfer = null;
+                                                        if (owner.IsSQLTempDatabase)
                                                         {
                                                            bool update;
-                                                           update = eh.UpdateDBTemp_SQL(eh.SQLBTempConnString, true);
+                                                           update = owner.UpdateDBTemp_SQL(owner.SQLBTempConnString, true);
                                                             if (update)
                                                             {
                                                                 WriteLogFile("StartTransfer(3) => Revert the deleted files in Server Location", 0, 1);
@@ -783,19 +783,19 @@ namespace VelreVel
                                                                 {
                                                                     try
                                                                     {
-                                                                        if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                        if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                             WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup.." + file.ToString(), 0, 1);
                                                                         if (ftp.Connected)
                                                                         {
-                                                                            ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
-                                                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                            ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
+                                                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup.. Deleting File from Server" + file.ToString(), 0, 1);
                                                                         }
                                                                         else
                                                                         {
-                                                                            if (eh.Session_ConnectHSFTP(ftp, "StartTransfer(3)"))
+                                                                            if (owner.Session_ConnectHSFTP(ftp, "StartTransfer(3)"))
                                                                             {
-                                                                                ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
+                                                                                ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
                                                                             }
                                                                         }
                                                                     }
@@ -804,13 +804,13 @@ namespace VelreVel
                                                                         WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                                     }
                                                                 }
-                                                                eh.ST_TransferStatus = "Completed";
+                                                                owner.ST_TransferStatus = "Completed";
                                                             }
                                                         }
                                                         else
                                                         {
                                                             bool update;
-                                                            update = eh.UpdateDBTemp_MDB(eh.ST_DBTempConnString, true);
+                                                            update = owner.UpdateDBTemp_MDB(owner.ST_DBTempConnString, true);
                                                             if (update)
                                                             {
                                                                 WriteLogFile("StartTransfer(4) => Revert the deleted files in Server Location", 0, 1);
@@ -818,19 +818,19 @@ namespace VelreVel
                                                                 {
                                                                     try
                                                                     {
-                                                                        if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                        if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                             WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup.." + file.ToString(), 3, 1);
                                                                         if (ftp.Connected)
                                                                         {
-                                                                            ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
-                                                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                            ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
+                                                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Split Cancel Backup.. Deleting File from Server" + file.ToString(), 3, 1);
                                                                         }
                                                                         else
                                                                         {
-                                                                            if (eh.Session_ConnectHSFTP(ftp, "StartTransfer(4)"))
+                                                                            if (owner.Session_ConnectHSFTP(ftp, "StartTransfer(4)"))
                                                                             {
-                                                                                ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
+                                                                                ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + file); //delete file in Server
                                                                             }
                                                                         }
                                                                     }
@@ -839,39 +839,39 @@ namespace VelreVel
                                                                         WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                                     }
                                                                 }
-                                                                eh.ST_TransferStatus = "Completed";
+                                                                owner.ST_TransferStatus = "Completed";
                                                             }
                                                         }
                                                         break;
                                                     }
-                                                    else if (eh.BackupProgressStatus == "Pause")
+                                                    else if (owner.BackupProgressStatus == "Pause")
                                                     {
                                                         i = currentOperation.dtID;
                                                     }
                                                     // With server verification on, a size mismatch gets
                                                     // one recheck. If the size still differs, the part
                                                     // is uploaded once more.
-                                                    if (eh.ST_VerifyFileinServer)
+                                                    if (owner.ST_VerifyFileinServer)
                                                     {
                                                         sDestFileName_Split = dtSplt.Rows[j]["Storename"].ToString();
                                                         long verServerfile_split = 0;
-                                                        verServerfile_split = eh.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName_Split, intFileID, 0);
+                                                        verServerfile_split = owner.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName_Split, intFileID, 0);
                                                         if (verServerfile_split != lngSplitCompSize)
                                                         {
-                                                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") Recheck(S)--> lngFileSize: " + verServerfile_split + " - " + lngSplitCompSize, 0, 1);
-                                                            verServerfile_split = eh.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
+                                                            verServerfile_split = owner.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
                                                         }
                                                         if (verServerfile_split != lngSplitCompSize)
                                                         {
-                                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                             {
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Start Transfer SplitModule File Size [sDestFileName_Split] ..." + sDestFileName_Split.ToString(), 0, 1);
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Start Transfer SplitModule File Size [sDestFileName] ..." + sDestFileName.ToString(), 0, 1);
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Start Transfer SplitModule File Size [lngFileSize] ..." + verServerfile_split.ToString(), 0, 1);
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Start Transfer SplitModule File Size [lngSplitCompSize] ..." + lngSplitCompSize.ToString(), 0, 1);
                                                             }
-                                                            if (eh.strNpLog == "MST")
+                                                            if (owner.strNpLog == "MST")
                                                             {
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Start Transfer SplitModule File Size [sDestFileName_Split] ..." + sDestFileName_Split.ToString(), 0, 1, intFileID, sTfrSubFolder);
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => Start Transfer SplitModule File Size [sDestFileName] ..." + sDestFileName.ToString(), 0, 1, intFileID, sTfrSubFolder);
@@ -881,10 +881,10 @@ namespace VelreVel
                                                             // Without any FTP session collection the transfer
                                                             // state is dropped. isExistingFTPConn is cleared so
                                                             // the next call logs in again.
-                                                            if (eh.Ftpsessions == null)
+                                                            if (owner.Ftpsessions == null)
                                                             {
-                                                                eh.objDTtransfer = null;
-                                                                eh.isExistingFTPConn = false;
+                                                                owner.objDTtransfer = null;
+                                                                owner.isExistingFTPConn = false;
                                                                 return;
                                                             }
                                                             // A server copy larger than the part is deleted
@@ -895,12 +895,12 @@ namespace VelreVel
                                                                 {
                                                                     if (ftp.Connected)
                                                                     {
-                                                                        ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName_Split); //delete file in Server
+                                                                        ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName_Split); //delete file in Server
                                                                     }
                                                                     else
                                                                     {
-                                                                        if (eh.Session_ConnectHSFTP(ftp, "StartTransfer(5)"))
-                                                                            ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName_Split); //delete file in Server
+                                                                        if (owner.Session_ConnectHSFTP(ftp, "StartTransfer(5)"))
+                                                                            ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName_Split); //delete file in Server
                                                                     }
                                                                 }
                                                                 catch (Exception ex)
@@ -908,9 +908,9 @@ namespace VelreVel
                                                                     WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                                 }
                                                             }
-                                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => StartTransfer(). --> Retry filetransfer...", 0, 1);
-                                                            if (eh.strNpLog == "MST")
+                                                            if (owner.strNpLog == "MST")
                                                             {
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") => StartTransfer(). --> Retry filetransfer...", 0, 1, intFileID, sTfrSubFolder);
                                                             }
@@ -920,28 +920,28 @@ namespace VelreVel
                                                             // A part that fails again after the retry jumps to
                                                             // Next. It stays pending in the Split table and is
                                                             // picked up on a later run.
-                                                            if (eh.Session_FileTransfer(ftp, intFileID, sSourcePath_Split, sTfrSubFolder, dtSplt.Rows[j]["Storename"].ToString(), sorgFilePath, lngSplitCompSize, bRetrysplt, lngSplitCompSize))
+                                                            if (owner.Session_FileTransfer(ftp, intFileID, sSourcePath_Split, sTfrSubFolder, dtSplt.Rows[j]["Storename"].ToString(), sorgFilePath, lngSplitCompSize, bRetrysplt, lngSplitCompSize))
                                                             {
-                                                                verServerfile_split = eh.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName_Split, intFileID, 0);
+                                                                verServerfile_split = owner.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName_Split, intFileID, 0);
                                                                 if (verServerfile_split != lngSplitCompSize)
                                                                 {
-                                                                    if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                                    if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                                         WriteLogFile("StartTransfer(" + intFileID + ") Recheck(S)--> lngFileSize: " + verServerfile_split + " - " + lngSplitCompSize, 0, 1);
-                                                                    verServerfile_split = eh.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
+                                                                    verServerfile_split = owner.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
                                                                 }
                                                                 if (verServerfile_split != lngSplitCompSize)
                                                                 {
-                                                                    if (eh.Ftpsessions == null)
+                                                                    if (owner.Ftpsessions == null)
                                                                     {
-                                                                        eh.objDTtransfer = null;
-                                                                        eh.isExistingFTPConn = false;
+                                                                        owner.objDTtransfer = null;
+                                                                        owner.isExistingFTPConn = false;
                                                                         return;
                                                                     }
                                                                     goto Next;
                                                                 }
                                                                 // The cache copy of the part is removed only after
                                                                 // its server size matched.
-                                                                eh.IsFileTransferred = true;
+                                                                owner.IsFileTransferred = true;
                                                                 try
                                                                 {
                                                                     if (Delimon.Win32.IO.File.Delete(sSourcePath_Split))
@@ -958,39 +958,39 @@ namespace VelreVel
                                                                 // two add bytes and part three counts the file.
                                                                 if (dtSplt.Rows.Count == 1)
                                                                 {
-                                                                    eh.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
+                                                                    owner.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
                                                                 }
                                                                 else if ((j + 1) == dtSplt.Rows.Count)
                                                                 {
-                                                                    eh.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
+                                                                    owner.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
                                                                 }
                                                                 else
                                                                 {
-                                                                    eh.FTPBytesTransferred = eh.FTPBytesTransferred + lngSplitCompSize;
+                                                                    owner.FTPBytesTransferred = owner.FTPBytesTransferred + lngSplitCompSize;
                                                                 }
                                                                 // ProcessStage "4" marks the row as transferred.
                                                                 // Status is 3 when a BB catalog id exists and 2
                                                                 // otherwise.
-                                                                eh.objDTtransfer.Rows[i]["ProcessStage"] = "4";
+                                                                owner.objDTtransfer.Rows[i]["ProcessStage"] = "4";
                                                                 if (lngBBCatID > 0)
                                                                 {
-                                                                    eh.objDTtransfer.Rows[i]["Status"] = 3;
+                                                                    owner.objDTtransfer.Rows[i]["Status"] = 3;
                                                                 }
                                                                 else
                                                                 {
-                                                                    eh.objDTtransfer.Rows[i]["Status"] = 2;
+                                                                    owner.objDTtransfer.Rows[i]["Status"] = 2;
                                                                 }
-                                                                eh.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
-                                                                eh.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
+                                                                owner.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
+                                                                owner.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
                                                                 WriteLogFile("STORED as : " + SessionTransferLibrary.AppendBS(sTfrSubFolder) + sDestFileName.ToString() + " - (Comp.Size: " + lngSplitCompSize.ToString() + " Bytes)", 3, 1);
                                                                 WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngSplitCompSize + " Bytes)", 3, 1);
                                                                 WriteLogFile("STORED SIZE: " + sOrgFileName + " - (Comp.Size: " + lngSplitCompSize + " Bytes)", 2, 0);
-                                                                if (eh.IsOneDriveDownloadFile)
-                                                                    WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFileName + " - (Orig.Size: " + lngSplitCompSize + " Bytes)" + eh.sOneDriveDownloadFileText, 1, 0);
+                                                                if (owner.IsOneDriveDownloadFile)
+                                                                    WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFileName + " - (Orig.Size: " + lngSplitCompSize + " Bytes)" + owner.sOneDriveDownloadFileText, 1, 0);
                                                                 else
                                                                     WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFileName + " - (Orig.Size: " + lngSplitCompSize + " Bytes)", 1, 0);
                                                                 WriteLogFile("Trans.Size : " + verServerfile_split, 3, 1);
-                                                                WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + eh.mlngFilesTransferred + "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
+                                                                WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + owner.mlngFilesTransferred + "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
                                                             }
                                                             else
                                                             {
@@ -999,7 +999,7 @@ namespace VelreVel
                                                         }
                                                         else
                                                         {
-                                                            eh.IsFileTransferred = true;
+                                                            owner.IsFileTransferred = true;
                                                             try
                                                             {
                                                                 if (Delimon.Win32.IO.File.Delete(sSourcePath_Split))
@@ -1012,41 +1012,41 @@ namespace VelreVel
                                                             }
                                                             if (dtSplt.Rows.Count == 1)
                                                             {
-                                                                eh.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
+                                                                owner.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
                                                             }
                                                             else if ((j + 1) == dtSplt.Rows.Count)
                                                             {
-                                                                eh.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
+                                                                owner.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
                                                             }
                                                             else
                                                             {
-                                                                eh.FTPBytesTransferred = eh.FTPBytesTransferred + lngSplitCompSize;
+                                                                owner.FTPBytesTransferred = owner.FTPBytesTransferred + lngSplitCompSize;
                                                             }
-                                                            eh.objDTtransfer.Rows[i]["ProcessStage"] = "4";
+                                                            owner.objDTtransfer.Rows[i]["ProcessStage"] = "4";
                                                             if (lngBBCatID > 0)
                                                             {
-                                                                eh.objDTtransfer.Rows[i]["Status"] = 3;
+                                                                owner.objDTtransfer.Rows[i]["Status"] = 3;
                                                             }
                                                             else
                                                             {
-                                                                eh.objDTtransfer.Rows[i]["Status"] = 2;
+                                                                owner.objDTtransfer.Rows[i]["Status"] = 2;
                                                             }
-                                                            eh.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
-                                                            eh.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
+                                                            owner.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
+                                                            owner.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
                                                             WriteLogFile("STORED as : " + SessionTransferLibrary.AppendBS(sTfrSubFolder) + sDestFileName.ToString() + " - (Comp.Size: " + lngSplitCompSize.ToString() + " Bytes)", 3, 1);
                                                             WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngSplitCompSize + " Bytes)", 3, 1);
                                                             WriteLogFile("STORED SIZE: " + sOrgFileName + " - (Comp.Size: " + lngSplitCompSize + " Bytes)", 2, 0);
-                                                            if (eh.IsOneDriveDownloadFile)
-                                                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFileName + " - (Orig.Size: " + lngSplitCompSize + " Bytes)" + eh.sOneDriveDownloadFileText, 1, 0);
+                                                            if (owner.IsOneDriveDownloadFile)
+                                                                WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFileName + " - (Orig.Size: " + lngSplitCompSize + " Bytes)" + owner.sOneDriveDownloadFileText, 1, 0);
                                                             else
                                                                 WriteLogFile("FILE INTEGRITY VERIFIED: " + sOrgFileName + " - (Orig.Size: " + lngSplitCompSize + " Bytes)", 1, 0);
                                                             WriteLogFile("Trans.Size : " + verServerfile_split, 3, 1);
-                                                            WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + eh.mlngFilesTransferred + "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
+                                                            WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + owner.mlngFilesTransferred + "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        eh.IsFileTransferred = true;
+                                                        owner.IsFileTransferred = true;
                                                         try
                                                         {
                                                             if (Delimon.Win32.IO.File.Delete(sSourcePath_Split))
@@ -1059,39 +1059,39 @@ namespace VelreVel
                                                         }
                                                         if (dtSplt.Rows.Count == 1)
                                                         {
-                                                            eh.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
+                                                            owner.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
                                                         }
                                                         else if ((j + 1) == dtSplt.Rows.Count)
                                                         {
-                                                            eh.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
+                                                            owner.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
                                                         }
                                                         else
                                                         {
-                                                            eh.FTPBytesTransferred = eh.FTPBytesTransferred + lngSplitCompSize;
+                                                            owner.FTPBytesTransferred = owner.FTPBytesTransferred + lngSplitCompSize;
                                                         }
-                                                        eh.objDTtransfer.Rows[i]["ProcessStage"] = "4";
+                                                        owner.objDTtransfer.Rows[i]["ProcessStage"] = "4";
                                                         if (lngBBCatID > 0)
                                                         {
-                                                            eh.objDTtransfer.Rows[i]["Status"] = 3;
+                                                            owner.objDTtransfer.Rows[i]["Status"] = 3;
                                                         }
                                                         else
                                                         {
-                                                            eh.objDTtransfer.Rows[i]["Status"] = 2;
+                                                            owner.objDTtransfer.Rows[i]["Status"] = 2;
                                                         }
-                                                        eh.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
-                                                        eh.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
+                                                        owner.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
+                                                        owner.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
                                                         WriteLogFile("STORED as : " + SessionTransferLibrary.AppendBS(sTfrSubFolder) + sDestFileName.ToString() + " - (Comp.Size: " + lngSplitCompSize.ToString() + " Bytes)", 3, 1);
                                                         WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngSplitCompSize + " Bytes)", 3, 1);
                                                         WriteLogFile("STORED SIZE: " + sOrgFileName + " - (Comp.Size: " + lngSplitCompSize + " Bytes)", 2, 0);
                                                         WriteLogFile("TRANSFERRED: " + sOrgFileName + " - (Orig.Size: " + lngSplitCompSize + " Bytes)", 1, 0);
-                                                        WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + eh.mlngFilesTransferred + "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
+                                                        WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + owner.mlngFilesTransferred + "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
                                                     }
-                                                    if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
-                                                        WriteLogFile("StartTransfer(...) => IsFileTransferred : " + eh.IsFileTransferred.ToString(), 0, 1);
+                                                    if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
+                                                        WriteLogFile("StartTransfer(...) => IsFileTransferred : " + owner.IsFileTransferred.ToString(), 0, 1);
                                                     // Each confirmed part is marked status 3 in the temp
                                                     // Split table, which is what keeps it out of the
                                                     // pending query on the next run.
-                                                    if (eh.IsFileTransferred)
+                                                    if (owner.IsFileTransferred)
                                                     {
                                                         try
                                                         {
@@ -1100,14 +1100,14 @@ namespace VelreVel
                                                             // "O'Neil" becomes "O''Neil". The same escaping is
                                                             // used in the inserts below.
                                                             string strSplitUpdate = "UPDATE [Split] SET GoogleDriveFileID = '" + SessionTransferLibrary.GoogleDriveFileID.Replace("'", "''") + "',OneDriveFileID='" + SessionTransferLibrary.OneDriveFileID.Replace("'", "''") + "', [Status] = 3 WHERE [SplitName] = '" + dtSplt.Rows[j]["SplitName"].ToString().Replace("'", "''") + "'";
-                                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                 WriteLogFile("StartTransfer(...) => Query : " + strSplitUpdate, 0, 1);
                                                             // The cloud ids are copied into the in-memory part
                                                             // row because the Access insert reads them from
                                                             // dtSplt.
                                                             dtSplt.Rows[j]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
                                                             dtSplt.Rows[j]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
-                                                            eh.Docrudoperation(sBatchConnStrMDB, strSplitUpdate);
+                                                            owner.Docrudoperation(sBatchConnStrMDB, strSplitUpdate);
                                                         }
                                                         catch (Exception ex)
                                                         {
@@ -1119,27 +1119,27 @@ namespace VelreVel
                                                     // The upload failed: cancel is handled as above.
                                                     // Otherwise the split set is abandoned for this
                                                     // pass.
-                                                    if (eh.BackupProgressStatus == "Cancel")
+                                                    if (owner.BackupProgressStatus == "Cancel")
                                                     {
                                                         i = 0;
-                                                        eh.objDTtransfer = null;
-                                                        if (eh.IsSQLTempDatabase)
+                                                        owner.objDTtransfer = null;
+                                                        if (owner.IsSQLTempDatabase)
                                                         {
                                                             bool update;
-                                                            update = eh.UpdateDBTemp_SQL(eh.SQLBTempConnString, true);
+                                                            update = owner.UpdateDBTemp_SQL(owner.SQLBTempConnString, true);
                                                             if (update)
-                                                                eh.ST_TransferStatus = "Completed";
+                                                                owner.ST_TransferStatus = "Completed";
                                                         }
                                                         else
                                                         {
                                                             bool update;
-                                                            update = eh.UpdateDBTemp_MDB(eh.ST_DBTempConnString, true);
+                                                            update = owner.UpdateDBTemp_MDB(owner.ST_DBTempConnString, true);
                                                             if (update)
-                                                                eh.ST_TransferStatus = "Completed";
+                                                                owner.ST_TransferStatus = "Completed";
                                                         }
                                                         break;
                                                     }
-                                                    else if (eh.BackupProgressStatus == "Pause")
+                                                    else if (owner.BackupProgressStatus == "Pause")
                                                     {
                                                         i = i - 1;
                                                     }
@@ -1151,22 +1151,22 @@ namespace VelreVel
                                                 // pending parts selected.
                                                 if (lngSplitFilesDone == dtSplt.Rows.Count)
                                                 {
-                                                    if (eh.DBType == 0)
+                                                    if (owner.DBType == 0)
                                                     {
-                                                        // The primary catalog insert sets eh.catID, which
+                                                        // The primary catalog insert sets owner.catID, which
                                                         // every SPLIT_DATA row then references.
-                                                        if (eh.InsertPrimaryCatalogforServerTransfer_MDB(sTransConnStr, i))
+                                                        if (owner.InsertPrimaryCatalogforServerTransfer_MDB(sTransConnStr, i))
                                                         {
                                                             for (int k = 0; k < dtSplt.Rows.Count; k++)
                                                             {
                                                                 string strSplitInsert = "INSERT INTO [SPLIT_DATA] (CatID,SplitName,StoreName,SplitSize,SplitType,CreatedDate,GoogleDriveFileID,OneDriveFileID) VALUES (";
-                                                                strSplitInsert = strSplitInsert + "'" + eh.catID + "','" + dtSplt.Rows[k]["SplitName"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["StoreName"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["SplitSize"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["SplitType"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["CreatedDate"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["GoogleDriveFileID"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["OneDriveFileID"].ToString().Replace("'", "''") + "')";
-                                                                if (eh.Docrudoperation(sTransConnStr, strSplitInsert))
+                                                                strSplitInsert = strSplitInsert + "'" + owner.catID + "','" + dtSplt.Rows[k]["SplitName"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["StoreName"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["SplitSize"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["SplitType"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["CreatedDate"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["GoogleDriveFileID"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["OneDriveFileID"].ToString().Replace("'", "''") + "')";
+                                                                if (owner.Docrudoperation(sTransConnStr, strSplitInsert))
                                                                     lngSplitRowsInserted++;
                                                             }
                                                             // catID is cleared so the next file cannot reuse
                                                             // this file's catalog id.
-                                                            eh.catID = 0;
+                                                            owner.catID = 0;
                                                             try
                                                             {
                                                                 // A plain delete is tried first. If it reports
@@ -1180,7 +1180,7 @@ namespace VelreVel
                                                             }
                                                             if (!string.IsNullOrEmpty(sSourcePath))
                                                             {
-                                                                if (eh.IsFileTransferred)
+                                                                if (owner.IsFileTransferred)
                                                                 {
                                                                     // The source archive bit is reset only for
                                                                     // non-plugin files without a BB original name.
@@ -1188,7 +1188,7 @@ namespace VelreVel
                                                                     {
                                                                         if (string.IsNullOrEmpty(sBBOrigName))
                                                                         {
-                                                                            eh.ResetArchieveBit(sorgFilePath);
+                                                                            owner.ResetArchieveBit(sorgFilePath);
                                                                         }
                                                                     }
                                                                 }
@@ -1205,7 +1205,7 @@ namespace VelreVel
                                                                 WriteLogFile("Excp(StartTransfer(File.Exists)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                                 WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath.ToString(), 0, 1);
                                                             }
-                                                            if (eh.ST_BitBackup && sPlugin != "Exchange Server")
+                                                            if (owner.ST_BitBackup && sPlugin != "Exchange Server")
                                                             {
                                                                 #region... BIT IDENTIFICATION ...
                                                                 string sBasePatchName1 = "";
@@ -1215,7 +1215,7 @@ namespace VelreVel
                                                                 // Patch data is matched on SplitId equal to the
                                                                 // source file name. Without a match, empty values
                                                                 // lead to the update path.
-                                                                EnumerableRowCollection<DataRow> queryBitPatchName = eh.objDTpatch.AsEnumerable().Where(x => x["SplitId"].ToString() == sFilePathforBitBackup);
+                                                                EnumerableRowCollection<DataRow> queryBitPatchName = owner.objDTpatch.AsEnumerable().Where(x => x["SplitId"].ToString() == sFilePathforBitBackup);
                                                                 if (queryBitPatchName != null && queryBitPatchName.Any())
                                                                 {
                                                                     DataTable dt = queryBitPatchName.CopyToDataTable();
@@ -1231,63 +1231,63 @@ namespace VelreVel
                                                                 // patch row. Any other value updates the existing
                                                                 // row.
                                                                 if (slaseBaseName1.ToUpper() == "INS")
-                                                                    eh.InsertPatch_MDB(sTransConnStr, eh.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1);
+                                                                    owner.InsertPatch_MDB(sTransConnStr, owner.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1);
                                                                 else
-                                                                    eh.UpdatePatch_MDB(sTransConnStr, eh.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1, sFilePathforBitBackup);
+                                                                    owner.UpdatePatch_MDB(sTransConnStr, owner.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1, sFilePathforBitBackup);
                                                                 #endregion
                                                             }
                                                             // This is true whenever the temp database name is
                                                             // non-empty, even if the file is absent.
-                                                            if (System.IO.File.Exists(SessionTransferLibrary.AppendBS(eh.SR_TempDBLocation) + eh.SR_TempDBName) || !string.IsNullOrEmpty(eh.SR_TempDBName))
+                                                            if (System.IO.File.Exists(SessionTransferLibrary.AppendBS(owner.SR_TempDBLocation) + owner.SR_TempDBName) || !string.IsNullOrEmpty(owner.SR_TempDBName))
                                                             {
-                                                                eh.ClearCatalogTempforServerTransfer_MDB(sBatchConnStrMDB, intFileID, true, false, 0);
+                                                                owner.ClearCatalogTempforServerTransfer_MDB(sBatchConnStrMDB, intFileID, true, false, 0);
                                                             }
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        if (eh.strNpLog == "MST")
+                                                        if (owner.strNpLog == "MST")
                                                         {
                                                             WriteLogFile("StartTransfer (" + intFileID + ") --> sTransConnStr : " + MaskConnectionPassword(sTransConnStr), 0, 1, intFileID, sTfrSubFolder);
                                                             WriteLogFile("StartTransfer (" + intFileID + ") --> i : " + i, 0, 1, intFileID, sTfrSubFolder);
-                                                            WriteLogFile("StartTransfer (" + intFileID + ") --> FileName : " + eh.objDTtransfer.Rows[i]["Filename"].ToString(), 0, 1, intFileID, sTfrSubFolder);
-                                                            WriteLogFile("StartTransfer (" + intFileID + ") --> File : " + eh.objDTtransfer.Rows[i]["File"].ToString(), 0, 1, intFileID, sTfrSubFolder);
+                                                            WriteLogFile("StartTransfer (" + intFileID + ") --> FileName : " + owner.objDTtransfer.Rows[i]["Filename"].ToString(), 0, 1, intFileID, sTfrSubFolder);
+                                                            WriteLogFile("StartTransfer (" + intFileID + ") --> File : " + owner.objDTtransfer.Rows[i]["File"].ToString(), 0, 1, intFileID, sTfrSubFolder);
                                                             WriteLogFile("StartTransfer(" + intFileID + ") --> sorgFilePath: " + sorgFilePath, 0, 1, intFileID, sTfrSubFolder);
                                                             WriteLogFile("StartTransfer(" + intFileID + ") --> lngTraPrepSize: " + lngTraPrepSize, 0, 1, intFileID, sTfrSubFolder);
                                                         }
                                                         if (intLPathID > 0)
                                                         {
-                                                            sorgFilePath = eh.objDTtransfer.Rows[i]["Filename"].ToString();
+                                                            sorgFilePath = owner.objDTtransfer.Rows[i]["Filename"].ToString();
                                                         }
-                                                        if (eh.InsertPrimaryCatalogforServerTransfer_SQL(sTransConnStr, i, intFileID, sDestFileName, sorgFilePath, sTfrSubFolder, lngTraPrepSize.ToString()))
+                                                        if (owner.InsertPrimaryCatalogforServerTransfer_SQL(sTransConnStr, i, intFileID, sDestFileName, sorgFilePath, sTfrSubFolder, lngTraPrepSize.ToString()))
                                                         {
-                                                            if (eh.IsSQLTempDatabase)
-                                                                CatID = Convert.ToInt64(eh.objDTtransfer.Rows[i]["ID"]);
+                                                            if (owner.IsSQLTempDatabase)
+                                                                CatID = Convert.ToInt64(owner.objDTtransfer.Rows[i]["ID"]);
                                                             // All parts, including those finished in earlier
                                                             // runs, are re-read for SPLIT_DATA. dtSplt is
                                                             // replaced only with an SQL temp database.
                                                             string qrySplitAll = "SELECT * from [Split] Where [CatID] = " + CatID;
-                                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> SQL1 : " + qrySplitAll, 0, 1);
-                                                            if (eh.IsSQLTempDatabase)
-                                                                dtSplt = eh.GetData_TempSQL(eh.ActiveSQLTempDBConnString, qrySplitAll, "Split");
+                                                            if (owner.IsSQLTempDatabase)
+                                                                dtSplt = owner.GetData_TempSQL(owner.ActiveSQLTempDBConnString, qrySplitAll, "Split");
                                                             for (int k = 0; k < dtSplt.Rows.Count; k++)
                                                             {
                                                                 string strSplitInsert = "INSERT INTO [SPLIT_DATA] (CatID,SplitName,StoreName,SplitSize,SplitType,CreatedDate,GoogleDriveFileID,OneDriveFileID) VALUES (";
                                                                 // The N prefix makes names and ids Unicode literals
                                                                 // on SQL Server.
-                                                                strSplitInsert = strSplitInsert + "'" + eh.catID + "',N'" + dtSplt.Rows[k]["SplitName"].ToString().Replace("'", "''") + "',N'" + dtSplt.Rows[k]["StoreName"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["SplitSize"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["SplitType"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["CreatedDate"].ToString().Replace("'", "''") + "',N'" + dtSplt.Rows[k]["GoogleDriveFileID"].ToString().Replace("'", "''") + "',N'" + dtSplt.Rows[k]["OneDriveFileID"].ToString().Replace("'", "''") + "')";
-                                                                if (eh.Docrudoperation_SQL(sTransConnStr, strSplitInsert))
+                                                                strSplitInsert = strSplitInsert + "'" + owner.catID + "',N'" + dtSplt.Rows[k]["SplitName"].ToString().Replace("'", "''") + "',N'" + dtSplt.Rows[k]["StoreName"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["SplitSize"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["SplitType"].ToString().Replace("'", "''") + "','" + dtSplt.Rows[k]["CreatedDate"].ToString().Replace("'", "''") + "',N'" + dtSplt.Rows[k]["GoogleDriveFileID"].ToString().Replace("'", "''") + "',N'" + dtSplt.Rows[k]["OneDriveFileID"].ToString().Replace("'", "''") + "')";
+                                                                if (owner.Docrudoperation_SQL(sTransConnStr, strSplitInsert))
                                                                     lngSplitRowsInserted++;
                                                             }
-                                                            if (eh.IsSQLTempDatabase)
-                                                                CatID = Convert.ToInt64(eh.objDTtransfer.Rows[i]["ID"]);
+                                                            if (owner.IsSQLTempDatabase)
+                                                                CatID = Convert.ToInt64(owner.objDTtransfer.Rows[i]["ID"]);
                                                             string qrySplitPending = "SELECT * from [Split] Where [status] <> '3' AND [CatID]= " + CatID;
-                                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> SQL2 : " + qrySplitPending, 0, 1);
-                                                            if (eh.IsSQLTempDatabase)
-                                                                dtSplt = eh.GetData_TempSQL(eh.ActiveSQLTempDBConnString, qrySplitPending, "Split");
-                                                            eh.catID = 0;
+                                                            if (owner.IsSQLTempDatabase)
+                                                                dtSplt = owner.GetData_TempSQL(owner.ActiveSQLTempDBConnString, qrySplitPending, "Split");
+                                                            owner.catID = 0;
                                                             try
                                                             {
                                                                 if (!Delimon.Win32.IO.Directory.Delete(strSplitPath))
@@ -1298,13 +1298,13 @@ namespace VelreVel
                                                             }
                                                             if (!string.IsNullOrEmpty(sSourcePath))
                                                             {
-                                                                if (eh.IsFileTransferred)
+                                                                if (owner.IsFileTransferred)
                                                                 {
                                                                     if (!IsPluginFile)
                                                                     {
                                                                         if (string.IsNullOrEmpty(sBBOrigName))
                                                                         {
-                                                                            eh.ResetArchieveBit(sorgFilePath);
+                                                                            owner.ResetArchieveBit(sorgFilePath);
                                                                         }
                                                                     }
                                                                 }
@@ -1321,7 +1321,7 @@ namespace VelreVel
                                                                 WriteLogFile("Excp(StartTransfer(File.Exists)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                                 WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath.ToString(), 0, 1);
                                                             }
-                                                            if (eh.ST_BitBackup && sPlugin != "Exchange Server")
+                                                            if (owner.ST_BitBackup && sPlugin != "Exchange Server")
                                                             {
                                                                 #region... BIT IDENTIFICATION ...
                                                                 string sBasePatchName1 = "";
@@ -1329,7 +1329,7 @@ namespace VelreVel
                                                                 int iPatchCount1 = 0;
                                                                 int iPatchStatus1 = 0;
 
-                                                                if (eh.IsSQLTempDatabase)
+                                                                if (owner.IsSQLTempDatabase)
                                                                 {
                                                                     sBasePatchName1 = sBasePatchName;
                                                                     iPatchCount1 = intPatchCount;
@@ -1338,7 +1338,7 @@ namespace VelreVel
                                                                 }
                                                                 else
                                                                 {
-                                                                    EnumerableRowCollection<DataRow> queryBitPatchName = eh.objDTpatch.AsEnumerable().Where(x => x["SplitId"].ToString() == sFilePathforBitBackup);
+                                                                    EnumerableRowCollection<DataRow> queryBitPatchName = owner.objDTpatch.AsEnumerable().Where(x => x["SplitId"].ToString() == sFilePathforBitBackup);
                                                                     if (queryBitPatchName != null && queryBitPatchName.Any())
                                                                     {
                                                                         DataTable dt = queryBitPatchName.CopyToDataTable();
@@ -1352,24 +1352,24 @@ namespace VelreVel
                                                                     }
                                                                 }
                                                                 if (slaseBaseName1.ToUpper() == "INS")
-                                                                    eh.InsertPatch_SQL(sTransConnStr, eh.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1);
+                                                                    owner.InsertPatch_SQL(sTransConnStr, owner.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1);
                                                                 else
-                                                                    eh.UpdatePatch_SQL(eh.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1, sFilePathforBitBackup);
+                                                                    owner.UpdatePatch_SQL(owner.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1, sFilePathforBitBackup);
                                                                 #endregion
                                                             }
-                                                            if (System.IO.File.Exists(SessionTransferLibrary.AppendBS(eh.SR_TempDBLocation) + eh.SR_TempDBName) || !string.IsNullOrEmpty(eh.SR_TempDBName))
+                                                            if (System.IO.File.Exists(SessionTransferLibrary.AppendBS(owner.SR_TempDBLocation) + owner.SR_TempDBName) || !string.IsNullOrEmpty(owner.SR_TempDBName))
                                                             {
-                                                                eh.ClearCatalogTempforServerTransfer_MDB(sBatchConnStrMDB, intFileID, true, false, 0);
+                                                                owner.ClearCatalogTempforServerTransfer_MDB(sBatchConnStrMDB, intFileID, true, false, 0);
                                                                 try
                                                                 {
                                                                     // Temp Split rows for this file are removed only
                                                                     // after the catalog insert succeeded.
                                                                     string strSpCat = "Delete from [Split] Where [CatID]=" + CatID;
-                                                                    if (eh.Docrudoperation(sBatchConnStrMDB, strSpCat))
+                                                                    if (owner.Docrudoperation(sBatchConnStrMDB, strSpCat))
                                                                     {
-                                                                        if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                                        if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                                         {
-                                                                            WriteLogFile("StartTransfer(" + intFileID + ") => Transfer [Split] IsFileTransferred " + eh.IsFileTransferred.ToString(), 0, 1);
+                                                                            WriteLogFile("StartTransfer(" + intFileID + ") => Transfer [Split] IsFileTransferred " + owner.IsFileTransferred.ToString(), 0, 1);
                                                                             WriteLogFile("StartTransfer(" + intFileID + ") => Transfer [Split] query " + strSpCat, 0, 1);
                                                                             WriteLogFile("StartTransfer(" + intFileID + ") => Transfer [Split] Status Split temp data cleared sucessfully ", 0, 1);
                                                                         }
@@ -1391,7 +1391,7 @@ namespace VelreVel
                                         }
                                         // Cancel inside the part loop only leaves that loop. This
                                         // break also leaves the queue loop.
-                                        if (eh.BackupProgressStatus == "Cancel" && eh.bSplit)
+                                        if (owner.BackupProgressStatus == "Cancel" && owner.bSplit)
                                         {
                                             break;
                                         }
@@ -1413,85 +1413,85 @@ namespace VelreVel
                             }
                             else
                             {
-                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 10", 0, 1);
                                 if (System.IO.File.Exists(sSourcePath))
                                 {
-                                    if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                    if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                         WriteLogFile("StartTransfer(" + intFileID + ") --> Step 11", 0, 1);
                                     // ST_FileID collects processed ids as a comma list, such as
                                     // "12,15".
-                                    if (string.IsNullOrEmpty(eh.ST_FileID))
-                                        eh.ST_FileID = intFileID.ToString();
+                                    if (string.IsNullOrEmpty(owner.ST_FileID))
+                                        owner.ST_FileID = intFileID.ToString();
                                     else
-                                        eh.ST_FileID = eh.ST_FileID + "," + intFileID;
-                                    if (eh.ST_SubFolder != sTfrSubFolder)
+                                        owner.ST_FileID = owner.ST_FileID + "," + intFileID;
+                                    if (owner.ST_SubFolder != sTfrSubFolder)
                                     {
-                                        eh.ST_SubFolder = sTfrSubFolder;
-                                        eh.DoMakeDirectory(sTfrSubFolder);
+                                        owner.ST_SubFolder = sTfrSubFolder;
+                                        owner.DoMakeDirectory(sTfrSubFolder);
                                     }
-                                    eh.ini_Culture = new INIFile(eh.sCulturePath);
-                                    if (eh.ini_Culture == null || string.IsNullOrEmpty(eh.sCulturePath))
-                                        eh.sTransferProgress = "Transferring (" + FileSize(lngTraOrigSize) + ")";
+                                    owner.ini_Culture = new INIFile(owner.sCulturePath);
+                                    if (owner.ini_Culture == null || string.IsNullOrEmpty(owner.sCulturePath))
+                                        owner.sTransferProgress = "Transferring (" + FileSize(lngTraOrigSize) + ")";
                                     else
                                     {
-                                        if (eh.sCulture != "English US")
-                                            eh.sTransferProgress = eh.sTransferProgress = eh.ini_Culture.IniReadValue("frmZalroVel", "sTransferProgress2", "Transferring") + " (" + FileSize(lngTraOrigSize) + ")";
+                                        if (owner.sCulture != "English US")
+                                            owner.sTransferProgress = owner.sTransferProgress = owner.ini_Culture.IniReadValue("frmZalroVel", "sTransferProgress2", "Transferring") + " (" + FileSize(lngTraOrigSize) + ")";
                                         else
-                                            eh.sTransferProgress = "Transferring (" + FileSize(lngTraOrigSize) + ")";
+                                            owner.sTransferProgress = "Transferring (" + FileSize(lngTraOrigSize) + ")";
                                     }
-                                    try { System.IO.File.Delete(SessionTransferLibrary.AppendBS(eh.MDBPath) + "BCTransfer.ini"); } catch { }
-                                    if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                    try { System.IO.File.Delete(SessionTransferLibrary.AppendBS(owner.MDBPath) + "BCTransfer.ini"); } catch { }
+                                    if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                         WriteLogFile("StartTransfer(" + intFileID + ") --> Step 12", 0, 1);
                                     // The prepared (stored) size is what the server copy is
                                     // checked against. The original size is used for progress and
                                     // logs.
-                                    if (eh.Session_FileTransfer(ftp, intFileID, sSourcePath, sTfrSubFolder, sDestFileName, sorgFilePath, lngTraPrepSize, bRetryInteg, lngTraOrigSize))
+                                    if (owner.Session_FileTransfer(ftp, intFileID, sSourcePath, sTfrSubFolder, sDestFileName, sorgFilePath, lngTraPrepSize, bRetryInteg, lngTraOrigSize))
                                     {
-                                        if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                        if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                             WriteLogFile("StartTransfer(" + intFileID + ") --> Step 13", 0, 1);
-                                        if (eh.BackupProgressStatus == "Cancel")
+                                        if (owner.BackupProgressStatus == "Cancel")
                                         {
                                             i = 0;
-                                            eh.objDTtransfer = null;
-                                            if (eh.IsSQLTempDatabase)
+                                            owner.objDTtransfer = null;
+                                            if (owner.IsSQLTempDatabase)
                                             {
                                                 bool update;
-                                                update = eh.UpdateDBTemp_SQL(eh.SQLBTempConnString, true);
+                                                update = owner.UpdateDBTemp_SQL(owner.SQLBTempConnString, true);
                                                 if (update)
                                                 {
-                                                    eh.ST_TransferStatus = "Completed";
+                                                    owner.ST_TransferStatus = "Completed";
                                                 }
                                             }
                                             else
                                             {
                                                 bool update;
-                                                update = eh.UpdateDBTemp_MDB(eh.ST_DBTempConnString, true);
+                                                update = owner.UpdateDBTemp_MDB(owner.ST_DBTempConnString, true);
                                                 if (update)
                                                 {
-                                                    eh.ST_TransferStatus = "Completed";
+                                                    owner.ST_TransferStatus = "Completed";
                                                 }
                                             }
                                             break;
                                         }
-                                        else if (eh.BackupProgressStatus == "Pause")
+                                        else if (owner.BackupProgressStatus == "Pause")
                                         {
                                             i = currentOperation.dtID;
                                         }
-                                        WriteLogFile("StartTransfer(" + intFileID + ") --> ST_VerifyFileinServer : " + eh.ST_VerifyFileinServer.ToString(), 3, 1);
-                                        if (eh.ST_VerifyFileinServer)
+                                        WriteLogFile("StartTransfer(" + intFileID + ") --> ST_VerifyFileinServer : " + owner.ST_VerifyFileinServer.ToString(), 3, 1);
+                                        if (owner.ST_VerifyFileinServer)
                                         {
                                             long lngFileSize = 0;
-                                            lngFileSize = eh.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
+                                            lngFileSize = owner.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
                                             // A mismatch is rechecked once before a retry, to
                                             // allow for a size report that lags the upload.
                                             if (lngFileSize != lngTraPrepSize)
                                             {
-                                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                     WriteLogFile("StartTransfer(" + intFileID + ") Recheck--> lngFileSize: " + lngFileSize + " - " + lngTraPrepSize, 0, 1);
-                                                lngFileSize = eh.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
+                                                lngFileSize = owner.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
                                             }
-                                            if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                            if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                             {
                                                 WriteLogFile("StartTransfer(" + intFileID + "). --> sSourcePath : " + sSourcePath, 0, 1);
                                                 WriteLogFile("StartTransfer(" + intFileID + "). --> sorgFilePath : " + sorgFilePath, 0, 1);
@@ -1500,7 +1500,7 @@ namespace VelreVel
                                                 WriteLogFile("StartTransfer(" + intFileID + "). --> lngFileSize : " + lngFileSize, 0, 1);
                                                 WriteLogFile("StartTransfer(" + intFileID + "). --> lngTraPrepSize : " + lngTraPrepSize, 0, 1);
                                             }
-                                            if (eh.strNpLog == "MST")
+                                            if (owner.strNpLog == "MST")
                                             {
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Before Verify server.", 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + "). --> sSourcePath : " + sSourcePath, 0, 1, intFileID, sTfrSubFolder);
@@ -1512,10 +1512,10 @@ namespace VelreVel
                                             }
                                             if (lngFileSize != lngTraPrepSize)
                                             {
-                                                if (eh.Ftpsessions == null)
+                                                if (owner.Ftpsessions == null)
                                                 {
-                                                    eh.objDTtransfer = null;
-                                                    eh.isExistingFTPConn = false;
+                                                    owner.objDTtransfer = null;
+                                                    owner.isExistingFTPConn = false;
                                                     return;
                                                 }
                                                 if (lngFileSize > lngTraPrepSize)
@@ -1524,12 +1524,12 @@ namespace VelreVel
                                                     {
                                                         if (ftp.Connected)
                                                         {
-                                                            ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName); //delete file in Server
+                                                            ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName); //delete file in Server
                                                         }
                                                         else
                                                         {
-                                                            if (eh.Session_ConnectHSFTP(ftp, "StartTransfer"))
-                                                                ftp.Delete(SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName); //delete file in Server
+                                                            if (owner.Session_ConnectHSFTP(ftp, "StartTransfer"))
+                                                                ftp.Delete(SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName); //delete file in Server
                                                         }
                                                     }
                                                     catch (Exception ex)
@@ -1537,67 +1537,67 @@ namespace VelreVel
                                                         WriteLogFile("Excp(StartTransfer(ftpClnt)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                     }
                                                 }
-                                                if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                     WriteLogFile("StartTransfer(" + intFileID + "). --> Retry filetransfer...", 0, 1);
                                                 bool bRetry = true;
                                                 // The retry passes false for the retry flag, so the
                                                 // transfer layer does not start its own retries.
                                                 bRetry = false;
-                                                if (eh.Session_FileTransfer(ftp, intFileID, sSourcePath, sTfrSubFolder, sDestFileName, sorgFilePath, lngTraPrepSize, bRetry, lngTraOrigSize))
+                                                if (owner.Session_FileTransfer(ftp, intFileID, sSourcePath, sTfrSubFolder, sDestFileName, sorgFilePath, lngTraPrepSize, bRetry, lngTraOrigSize))
                                                 {
-                                                    lngFileSize = eh.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
+                                                    lngFileSize = owner.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
                                                     if (lngFileSize != lngTraPrepSize)
                                                     {
-                                                        if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                        if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                             WriteLogFile("StartTransfer(" + intFileID + ") Recheck--> lngFileSize: " + lngFileSize + " - " + lngTraPrepSize, 0, 1);
-                                                        lngFileSize = eh.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(eh.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
+                                                        lngFileSize = owner.Session_VerifyServer(ftp, SessionTransferLibrary.AppendFS(owner.sFTPDirectory, sTfrSubFolder) + sDestFileName, 0, intFileID);
                                                     }
-                                                    if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                    if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                         WriteLogFile("StartTransfer(" + intFileID + ") --> lngFileSize: " + lngFileSize + " - " + lngTraPrepSize, 0, 1);
                                                     if (lngFileSize != lngTraPrepSize)
                                                     {
-                                                        if (eh.Ftpsessions == null || eh.bHasProtocolError)
+                                                        if (owner.Ftpsessions == null || owner.bHasProtocolError)
                                                         {
-                                                            eh.objDTtransfer = null;
-                                                            eh.isExistingFTPConn = false;
+                                                            owner.objDTtransfer = null;
+                                                            owner.isExistingFTPConn = false;
                                                             return;
                                                         }
-                                                        eh.IsFileTransferred = false;
+                                                        owner.IsFileTransferred = false;
                                                         // A file still mismatched after the retry keeps its
                                                         // row unmarked and is not catalogued. The loop moves
                                                         // to the next queued item.
                                                         continue;
                                                     }
-                                                    if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                    if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                         WriteLogFile("StartTransfer(" + intFileID + "). ---> Size matched", 0, 1);
-                                                    eh.IsFileTransferred = true;
-                                                    eh.objDTtransfer.Rows[i]["ProcessStage"] = "4";
+                                                    owner.IsFileTransferred = true;
+                                                    owner.objDTtransfer.Rows[i]["ProcessStage"] = "4";
                                                     if (lngBBCatID > 0)
                                                     {
-                                                        eh.objDTtransfer.Rows[i]["Status"] = 3;
+                                                        owner.objDTtransfer.Rows[i]["Status"] = 3;
                                                     }
                                                     else
                                                     {
-                                                        eh.objDTtransfer.Rows[i]["Status"] = 2;
+                                                        owner.objDTtransfer.Rows[i]["Status"] = 2;
                                                     }
-                                                    eh.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
-                                                    eh.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
+                                                    owner.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
+                                                    owner.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
                                                     WriteLogFile("STORED as : " + SessionTransferLibrary.AppendBS(sTfrSubFolder) + sDestFileName.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString() + " Bytes)", 3, 1);
                                                     WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)", 3, 1);
                                                     WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString() + " Bytes)", 2, 0);
-                                                    if (eh.IsOneDriveDownloadFile)
-                                                        WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)" + eh.sOneDriveDownloadFileText, 1, 0);
+                                                    if (owner.IsOneDriveDownloadFile)
+                                                        WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)" + owner.sOneDriveDownloadFileText, 1, 0);
                                                     else
                                                         WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)", 1, 0);
                                                     WriteLogFile("Trans.Size : " + lngFileSize.ToString(), 3, 1);
-                                                    WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + eh.mlngFilesTransferred+ "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
+                                                    WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + owner.mlngFilesTransferred+ "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
                                                 }
                                                 else
                                                 {
                                                     if (!(ftp.Connected))
                                                     {
                                                         WriteLogFile("StartTransfer(). --> ftp.Connected : " + ftp.Connected.ToString(), 3, 1);
-                                                        if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                        if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                             WriteLogFile("StartTransfer(" + intFileID + ") --> (2)goto Next File.", 0, 1);
                                                         // A failed retry skips cataloguing whether or not
                                                         // the session dropped. The connection check at the
@@ -1609,34 +1609,34 @@ namespace VelreVel
                                             }
                                             else
                                             {
-                                                if (eh.strNpLog == "True" || eh.strNpLog == "Trans")
+                                                if (owner.strNpLog == "True" || owner.strNpLog == "Trans")
                                                     WriteLogFile("StartTransfer(" + intFileID + "). --> Size matched", 0, 1);
-                                                eh.IsFileTransferred = true;
+                                                owner.IsFileTransferred = true;
                                                 // The table may have been nulled by a cancel from
                                                 // elsewhere, so the row is marked only while it
                                                 // still exists.
-                                                if (eh.objDTtransfer != null && eh.objDTtransfer.Rows[i] != null)
+                                                if (owner.objDTtransfer != null && owner.objDTtransfer.Rows[i] != null)
                                                 {
-                                                    eh.objDTtransfer.Rows[i]["ProcessStage"] = "4";
+                                                    owner.objDTtransfer.Rows[i]["ProcessStage"] = "4";
                                                     if (lngBBCatID > 0)
                                                     {
-                                                        eh.objDTtransfer.Rows[i]["Status"] = 3;
+                                                        owner.objDTtransfer.Rows[i]["Status"] = 3;
                                                     }
                                                     else
                                                     {
-                                                        eh.objDTtransfer.Rows[i]["Status"] = 2;
+                                                        owner.objDTtransfer.Rows[i]["Status"] = 2;
                                                     }
-                                                    eh.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
-                                                    eh.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
+                                                    owner.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
+                                                    owner.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
                                                     WriteLogFile("STORED as : " + SessionTransferLibrary.AppendBS(sTfrSubFolder) + sDestFileName.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString() + " Bytes)", 3, 1);
                                                     WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)", 3, 1);
                                                     WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString() + " Bytes)", 2, 0);
-                                                    if (eh.IsOneDriveDownloadFile)
-                                                        WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)" + eh.sOneDriveDownloadFileText, 1, 0);
+                                                    if (owner.IsOneDriveDownloadFile)
+                                                        WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)" + owner.sOneDriveDownloadFileText, 1, 0);
                                                     else
                                                         WriteLogFile("FILE INTEGRITY VERIFIED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)", 1, 0);
                                                     WriteLogFile("Trans.Size : " + lngFileSize.ToString(), 3, 1);
-                                                    WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + eh.mlngFilesTransferred+ "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
+                                                    WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + owner.mlngFilesTransferred+ "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
                                                 }
                                             }
                                         }
@@ -1644,69 +1644,69 @@ namespace VelreVel
                                         {
                                             // Without server verification, a successful upload
                                             // call alone counts as transferred.
-                                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 14", 0, 1);
-                                            eh.IsFileTransferred = true;
-                                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                            owner.IsFileTransferred = true;
+                                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 14-0", 0, 1);
-                                            if (eh.objDTtransfer != null && eh.objDTtransfer.Rows[i] != null)
+                                            if (owner.objDTtransfer != null && owner.objDTtransfer.Rows[i] != null)
                                             {
-                                                eh.objDTtransfer.Rows[i]["ProcessStage"] = "4";
-                                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                owner.objDTtransfer.Rows[i]["ProcessStage"] = "4";
+                                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 14-1", 0, 1);
                                                 if (lngBBCatID > 0)
                                                 {
-                                                    eh.objDTtransfer.Rows[i]["Status"] = 3;
+                                                    owner.objDTtransfer.Rows[i]["Status"] = 3;
                                                 }
                                                 else
                                                 {
-                                                    eh.objDTtransfer.Rows[i]["Status"] = 2;
+                                                    owner.objDTtransfer.Rows[i]["Status"] = 2;
                                                 }
-                                                eh.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
-                                                eh.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
-                                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                owner.objDTtransfer.Rows[i]["GoogleDriveFileID"] = SessionTransferLibrary.GoogleDriveFileID;
+                                                owner.objDTtransfer.Rows[i]["OneDriveFileID"] = SessionTransferLibrary.OneDriveFileID;
+                                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 14-2", 0, 1);
                                                 WriteLogFile("STORED as : " + SessionTransferLibrary.AppendBS(sTfrSubFolder) + sDestFileName.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString() + " Bytes)", 3, 1);
                                                 WriteLogFile("TRANSFERRED : " + sSourcePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)", 3, 1);
                                                 WriteLogFile("STORED SIZE: " + sorgFilePath.ToString() + " - (Comp.Size: " + lngTraPrepSize.ToString() + " Bytes)", 2, 0);
                                                 WriteLogFile("TRANSFERRED: " + sorgFilePath.ToString() + " - (Orig.Size: " + lngTraOrigSize + " Bytes)", 1, 0);
-                                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 14-3", 0, 1);
-                                                WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + eh.mlngFilesTransferred+ "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
-                                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                WriteLogFile("File Transferred - [F.ID] = " + intFileID + " - [FileName] = " + sorgFilePath + "[" + owner.mlngFilesTransferred+ "] - [Size] = " + lngTraOrigSize + " - [P.Stage] = " + sProcessStage, 3, 1);
+                                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 15", 0, 1);
                                             }
                                         }
                                     }
                                     else
                                     {
-                                        if (eh.BackupProgressStatus == "Cancel")
+                                        if (owner.BackupProgressStatus == "Cancel")
                                         {
                                             i = 0;
-                                            eh.objDTtransfer = null;
-                                            if (eh.IsSQLTempDatabase)
+                                            owner.objDTtransfer = null;
+                                            if (owner.IsSQLTempDatabase)
                                             {
                                                 bool update;
-                                                update = eh.UpdateDBTemp_SQL(eh.SQLBTempConnString, true);
+                                                update = owner.UpdateDBTemp_SQL(owner.SQLBTempConnString, true);
                                                 if (update)
-                                                    eh.ST_TransferStatus = "Completed";
+                                                    owner.ST_TransferStatus = "Completed";
                                             }
                                             else
                                             {
                                                 bool update;
-                                                update = eh.UpdateDBTemp_MDB(eh.ST_DBTempConnString, true);
+                                                update = owner.UpdateDBTemp_MDB(owner.ST_DBTempConnString, true);
                                                 if (update)
-                                                    eh.ST_TransferStatus = "Completed";
+                                                    owner.ST_TransferStatus = "Completed";
                                             }
                                             break;
                                         }
-                                        else if (eh.BackupProgressStatus == "Pause")
+                                        else if (owner.BackupProgressStatus == "Pause")
                                         {
                                             i = i - 1;
                                         }
                                         if (!(ftp.Connected))
                                         {
-                                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> (3)goto Next File.", 0, 1);
                                             continue;
                                         }
@@ -1716,36 +1716,36 @@ namespace VelreVel
                                     // transferred while the integrity retry flag was set.
                                     if (intLPathID > 0)
                                     {
-                                        if (!eh.IsFileTransferred)
+                                        if (!owner.IsFileTransferred)
                                         {
                                             if (bRetryInteg)
                                             {
-                                                if (eh.DBType == 0)
-                                                    eh.DeleteLongPath256_MDB(sTransConnStr, intLPathID);
+                                                if (owner.DBType == 0)
+                                                    owner.DeleteLongPath256_MDB(sTransConnStr, intLPathID);
                                                 else
-                                                    eh.DeleteLongPath256_SQL(intLPathID);
+                                                    owner.DeleteLongPath256_SQL(intLPathID);
                                             }
                                         }
                                     }
-                                    if (eh.IsFileTransferred)
+                                    if (owner.IsFileTransferred)
                                     {
-                                        if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                        if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                             WriteLogFile("StartTransfer(" + intFileID + ") --> Step 16", 0, 1);
                                         // The Access catalog path does not call
                                         // IncrementFilesTransferred here. The SQL path below does.
-                                        if (eh.DBType == 0)
+                                        if (owner.DBType == 0)
                                         {
-                                            if (eh.InsertPrimaryCatalogforServerTransfer_MDB(sTransConnStr, i))
+                                            if (owner.InsertPrimaryCatalogforServerTransfer_MDB(sTransConnStr, i))
                                             {
                                                 if (!string.IsNullOrEmpty(sSourcePath))
                                                 {
-                                                    if (eh.IsFileTransferred)
+                                                    if (owner.IsFileTransferred)
                                                     {
                                                         if (!IsPluginFile)
                                                         {
                                                             if (string.IsNullOrEmpty(sBBOrigName))
                                                             {
-                                                                eh.ResetArchieveBit(sorgFilePath);
+                                                                owner.ResetArchieveBit(sorgFilePath);
                                                             }
                                                         }
                                                     }
@@ -1765,14 +1765,14 @@ namespace VelreVel
                                                     WriteLogFile("Excp(StartTransfer(File.Exists)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                     WriteLogFile("StartTransfer(" + intFileID + "). -- sSourcePath : " + sSourcePath.ToString(), 0, 1);
                                                 }
-                                                if (eh.ST_BitBackup && sPlugin != "Exchange Server")
+                                                if (owner.ST_BitBackup && sPlugin != "Exchange Server")
                                                 {
                                                     #region... BIT IDENTIFICATION ...
                                                     string sBasePatchName1 = "";
                                                     string slaseBaseName1 = "";
                                                     int iPatchCount1 = 0;
                                                     int iPatchStatus1 = 0;
-                                                    EnumerableRowCollection<DataRow> queryBitPatchName = eh.objDTpatch.AsEnumerable().Where(x => x["SplitId"].ToString() == sFilePathforBitBackup);
+                                                    EnumerableRowCollection<DataRow> queryBitPatchName = owner.objDTpatch.AsEnumerable().Where(x => x["SplitId"].ToString() == sFilePathforBitBackup);
                                                     if (queryBitPatchName != null && queryBitPatchName.Any())
                                                     {
                                                         DataTable dt = queryBitPatchName.CopyToDataTable();
@@ -1785,34 +1785,34 @@ namespace VelreVel
                                                         }
                                                     }
                                                     if (slaseBaseName1.ToUpper() == "INS")
-                                                        eh.InsertPatch_MDB(sTransConnStr, eh.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1);
+                                                        owner.InsertPatch_MDB(sTransConnStr, owner.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1);
                                                     else
-                                                        eh.UpdatePatch_MDB(sTransConnStr, eh.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1, sFilePathforBitBackup);
+                                                        owner.UpdatePatch_MDB(sTransConnStr, owner.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1, sFilePathforBitBackup);
                                                     #endregion
                                                 }
-                                                if (System.IO.File.Exists(SessionTransferLibrary.AppendBS(eh.SR_TempDBLocation) + eh.SR_TempDBName) || !string.IsNullOrEmpty(eh.SR_TempDBName))
+                                                if (System.IO.File.Exists(SessionTransferLibrary.AppendBS(owner.SR_TempDBLocation) + owner.SR_TempDBName) || !string.IsNullOrEmpty(owner.SR_TempDBName))
                                                 {
-                                                    eh.ClearCatalogTempforServerTransfer_MDB(sBatchConnStrMDB, intFileID, true, false, 0);
+                                                    owner.ClearCatalogTempforServerTransfer_MDB(sBatchConnStrMDB, intFileID, true, false, 0);
                                                 }
                                             }
                                         }
                                         else
                                         {
-                                            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                             {
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 17", 0, 1);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> sTransConnStr : " + MaskConnectionPassword(sTransConnStr), 0, 1);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> i : " + i, 0, 1);
                                             }
-                                            if (eh.strNpLog == "MST")
+                                            if (owner.strNpLog == "MST")
                                             {
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Before MainDB Insert.", 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 17", 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> sTransConnStr : " + MaskConnectionPassword(sTransConnStr), 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> i : " + i, 0, 1, intFileID, sTfrSubFolder);
-                                                WriteLogFile("StartTransfer(" + intFileID + ") --> objDTtransfer.Rows.Count : " + eh.objDTtransfer.Rows.Count, 0, 1, intFileID, sTfrSubFolder);
-                                                WriteLogFile("StartTransfer (" + intFileID + ") --> FileName : " + eh.objDTtransfer.Rows[i]["Filename"].ToString(), 0, 1, intFileID, sTfrSubFolder);
-                                                WriteLogFile("StartTransfer (" + intFileID + ") --> File : " + eh.objDTtransfer.Rows[i]["File"].ToString(), 0, 1, intFileID, sTfrSubFolder);
+                                                WriteLogFile("StartTransfer(" + intFileID + ") --> objDTtransfer.Rows.Count : " + owner.objDTtransfer.Rows.Count, 0, 1, intFileID, sTfrSubFolder);
+                                                WriteLogFile("StartTransfer (" + intFileID + ") --> FileName : " + owner.objDTtransfer.Rows[i]["Filename"].ToString(), 0, 1, intFileID, sTfrSubFolder);
+                                                WriteLogFile("StartTransfer (" + intFileID + ") --> File : " + owner.objDTtransfer.Rows[i]["File"].ToString(), 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> sorgFilePath: " + sorgFilePath, 0, 1, intFileID, sTfrSubFolder);
                                                 WriteLogFile("StartTransfer(" + intFileID + ") --> lngTraPrepSize: " + lngTraPrepSize, 0, 1, intFileID, sTfrSubFolder);
                                             }
@@ -1820,22 +1820,22 @@ namespace VelreVel
                                             // not the long path fetched earlier.
                                             if (intLPathID > 0)
                                             {
-                                                sorgFilePath = eh.objDTtransfer.Rows[i]["Filename"].ToString();
+                                                sorgFilePath = owner.objDTtransfer.Rows[i]["Filename"].ToString();
                                             }
-                                            if (eh.InsertPrimaryCatalogforServerTransfer_SQL(sTransConnStr, i, intFileID, sDestFileName, sorgFilePath, sTfrSubFolder, lngTraPrepSize.ToString()))
+                                            if (owner.InsertPrimaryCatalogforServerTransfer_SQL(sTransConnStr, i, intFileID, sDestFileName, sorgFilePath, sTfrSubFolder, lngTraPrepSize.ToString()))
                                             {
-                                                eh.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
-                                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                owner.IncrementFilesTransferred(lngTraOrigSize, lngTraPrepSize);
+                                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 18", 0, 1);
                                                 if (!string.IsNullOrEmpty(sSourcePath))
                                                 {
-                                                    if (eh.IsFileTransferred)
+                                                    if (owner.IsFileTransferred)
                                                     {
                                                         if (!IsPluginFile)
                                                         {
                                                             if (string.IsNullOrEmpty(sBBOrigName))
                                                             {
-                                                                eh.ResetArchieveBit(sorgFilePath);
+                                                                owner.ResetArchieveBit(sorgFilePath);
                                                             }
                                                         }
                                                     }
@@ -1852,7 +1852,7 @@ namespace VelreVel
                                                     WriteLogFile("Excp(StartTransfer(File.Exists)). Ex -- " + ex.Message.ToString(), 0, 1);
                                                     WriteLogFile("StartTransfer(). -- sSourcePath : " + sSourcePath.ToString(), 0, 1);
                                                 }
-                                                if (eh.ST_BitBackup && sPlugin != "Exchange Server")
+                                                if (owner.ST_BitBackup && sPlugin != "Exchange Server")
                                                 {
                                                     #region... BIT IDENTIFICATION ...
                                                     string sBasePatchName1 = "";
@@ -1863,7 +1863,7 @@ namespace VelreVel
                                                     // With an SQL temp database, the patch values read
                                                     // from the row before the upload are used instead of
                                                     // objDTpatch.
-                                                    if (eh.IsSQLTempDatabase)
+                                                    if (owner.IsSQLTempDatabase)
                                                     {
                                                         sBasePatchName1 = sBasePatchName;
                                                         iPatchCount1 = intPatchCount;
@@ -1872,7 +1872,7 @@ namespace VelreVel
                                                     }
                                                     else
                                                     {
-                                                        EnumerableRowCollection<DataRow> queryBitPatchName = eh.objDTpatch.AsEnumerable().Where(x => x["SplitId"].ToString() == sFilePathforBitBackup);
+                                                        EnumerableRowCollection<DataRow> queryBitPatchName = owner.objDTpatch.AsEnumerable().Where(x => x["SplitId"].ToString() == sFilePathforBitBackup);
                                                         if (queryBitPatchName != null && queryBitPatchName.Any())
                                                         {
                                                             DataTable dt = queryBitPatchName.CopyToDataTable();
@@ -1886,16 +1886,16 @@ namespace VelreVel
                                                         }
                                                     }
                                                     if (slaseBaseName1.ToUpper() == "INS")
-                                                        eh.InsertPatch_SQL(sTransConnStr, eh.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1);
+                                                        owner.InsertPatch_SQL(sTransConnStr, owner.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1);
                                                     else
-                                                        eh.UpdatePatch_SQL(eh.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1, sFilePathforBitBackup);
+                                                        owner.UpdatePatch_SQL(owner.SetID, sFilePathforBitBackup, Extension, sBasePatchName1, slaseBaseName1, iPatchCount1, iPatchStatus1, sFilePathforBitBackup);
                                                     #endregion
                                                 }
-                                                if (System.IO.File.Exists(SessionTransferLibrary.AppendBS(eh.SR_TempDBLocation) + eh.SR_TempDBName) || !string.IsNullOrEmpty(eh.SR_TempDBName))
+                                                if (System.IO.File.Exists(SessionTransferLibrary.AppendBS(owner.SR_TempDBLocation) + owner.SR_TempDBName) || !string.IsNullOrEmpty(owner.SR_TempDBName))
                                                 {
-                                                    eh.ClearCatalogTempforServerTransfer_MDB(sBatchConnStrMDB, intFileID, true, false, 0);
+                                                    owner.ClearCatalogTempforServerTransfer_MDB(sBatchConnStrMDB, intFileID, true, false, 0);
                                                 }
-                                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                 {
                                                     WriteLogFile("StartTransfer(" + intFileID + ") --> intFileID : " + intFileID, 0, 1);
                                                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 19", 0, 1);
@@ -1903,7 +1903,7 @@ namespace VelreVel
                                             }
                                             else
                                             {
-                                                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 17.1", 0, 1);
                                             }
                                         }
@@ -1911,7 +1911,7 @@ namespace VelreVel
                                 }
                                 else
                                 {
-                                    if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                                    if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                                         WriteLogFile("StartTransfer(" + intFileID + ") --> Step 20", 0, 1);
                                 }
                             }
@@ -1925,7 +1925,7 @@ namespace VelreVel
             }
             catch (Exception ex)
             {
-                if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+                if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                     WriteLogFile("StartTransfer(" + intFileID + ") --> Step 24", 0, 1);
                 // Errors are sorted by message text, so these checks match only English framework
                 // messages. A refused connection aborts the control and data channels, then logs
@@ -1936,7 +1936,7 @@ namespace VelreVel
                     catch { }
                     try { ftp.AbortData(); }
                     catch { }
-                    eh.Session_Logout(ftp);
+                    owner.Session_Logout(ftp);
                 }
                 else if(ex.Message.Contains("Index was out of range") || ex.Message.Contains("Index was outside the bounds of the array") || ex.Message.Contains("Object reference not set to an instance of an object"))
                 { }
@@ -1948,8 +1948,8 @@ namespace VelreVel
             // Early returns inside the try skip this reset, so bSessionTransferinProgress stays
             // true after them. The returns include a failed connect, a protocol error, a lost
             // connection and a null Ftpsessions.
-            eh.bSessionTransferinProgress = false;
-            if ((eh.strNpLog == "True" || eh.strNpLog == "Trans") || eh.strNpLog == "Session")
+            owner.bSessionTransferinProgress = false;
+            if ((owner.strNpLog == "True" || owner.strNpLog == "Trans") || owner.strNpLog == "Session")
                 WriteLogFile("StartTransfer(" + intFileID + ") --> Step 25", 0, 1);
         }
         }
