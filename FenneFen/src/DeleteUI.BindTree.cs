@@ -876,7 +876,7 @@ namespace FenneFen
         public void UpdateFiles(TreeNode tn, bool bStatus, string sPlugIn)
         {
             // Collects the child node names of tn, joined by ';', and passes them to
-            // MarkFilesForRestore. The names are collected only when tn is the top node and no
+            // MarkFilesForDelete. The names are collected only when tn is the top node and no
             // search mask is set. With a search mask an empty path is passed instead.
             try
             {
@@ -901,7 +901,7 @@ namespace FenneFen
                             sName = sName.Replace("TreeNode: ", strTopNode + "\\");
 
                             // For any node other than the top node, sFilPath stays empty.
-                            // MarkFilesForRestore then receives "" with the check state.
+                            // MarkFilesForDelete then receives "" with the check state.
                             if (tn.Text == strTopNode)
                             {
                                 sFilPath = sFilPath + sName + ";";
@@ -915,14 +915,14 @@ namespace FenneFen
 
                     // Removes the trailing separator, so "A;B;" becomes "A;B".
                     sFilPath = sFilPath.TrimEnd(';');
-                    MarkFilesForRestore(sFilPath, bStatus, sPlugIn);
+                    MarkFilesForDelete(sFilPath, bStatus, sPlugIn);
                 }
                 else
                 {
                     try
                     {
                         Manager.WriteLog("SearchString is not empty - " + selectedFolder);
-                        MarkFilesForRestore("", bStatus, sPlugIn);
+                        MarkFilesForDelete("", bStatus, sPlugIn);
                     }
                     catch (Exception ex)
                     {

@@ -158,12 +158,12 @@ namespace FenneFen
                             if (!Manager.RUN_Via_SourceCode)
                             {
                                 thMain = new Thread(() =>
-                                    MarkFilesForRestore(sPath, e.Node.Checked, sPlugIn));
+                                    MarkFilesForDelete(sPath, e.Node.Checked, sPlugIn));
 
                                 thMain.Start();
                             }                            
                             else
-                                MarkFilesForRestore(sPath, e.Node.Checked, sPlugIn);
+                                MarkFilesForDelete(sPath, e.Node.Checked, sPlugIn);
 
                             Application.DoEvents();
                         }

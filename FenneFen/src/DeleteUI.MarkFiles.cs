@@ -16,7 +16,7 @@ namespace FenneFen
         /// arrives as a tree path or plug-in name and is rewritten in place into a WHERE fragment,
         /// so its meaning changes partway through the method.
         /// </summary>
-        private void MarkFilesForRestore(string sPath, bool bStatus, string sPlugIn)
+        private void MarkFilesForDelete(string sPath, bool bStatus, string sPlugIn)
         {
             string strUpdateQry = "";
             string strProdFilter = "";

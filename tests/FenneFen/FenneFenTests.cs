@@ -340,7 +340,7 @@ namespace Tests.FenneFen
             Call(form, "get_Filters_Info");
             Manager.SetNameID = 0;
             File.WriteAllText(Manager.LogFile, "");
-            Call(form, "MarkFilesForRestore", path, true, plugIn);
+            Call(form, "MarkFilesForDelete", path, true, plugIn);
             return File.ReadAllText(Manager.LogFile);
         }
 
