@@ -55,10 +55,8 @@ namespace VelreVel
         /// <summary>
         /// Retry transferring a file to the server
         /// </summary>
-        private bool RetryTransferFiletoServer(string sFile, string sSubFolder, string sDestFileName, int Throttle, int Timeout, string sOrgFilename)
+        private bool RetryTransferFiletoServer(string sFile, string sSubFolder, string sDestFileName, int Throttle, int Timeout, string sOrgFilename, Int64 FTPFileRetry_Value = 0)
         {
-            //RB PE 14 - Declared local variable
-            Int64 FTPFileRetry_Value = 0;
             // A cancelled session is checked before the delay and before any FTP work, so a cancel
             // requested between retries stops the chain.
             if (this.BackupProgressStatus == "Cancel")
@@ -69,9 +67,9 @@ namespace VelreVel
             bool functionReturnValue = true;
             try
             {
-                // FTPFileRetry_Value is a local that starts at 0 on every call, so it is always 1
-                // at this point. The recursive retry below does not pass the count along, so each
-                // nested attempt logs "1 out of N" and compares 1 against FTPFileRetry.
+                // FTPFileRetry_Value is the number of attempts made before this call: 0 on the
+                // first call, and the recursive retry below passes its own count along, so the
+                // nested attempt logs "2 out of N" and so on.
                 FTPFileRetry_Value += 1;
 
                 if (this.FTPFileRetryAfter > 0)
@@ -189,16 +187,15 @@ namespace VelreVel
                     return false;
                 }
 
-                // Retries continue while the local count is below FTPFileRetry. The count is 1 on
-                // every call, so with FTPFileRetry greater than 1 each failure calls this method
-                // again. Recursion stops only when a Put succeeds, the session is cancelled, or
-                // FTPFileRetry is 1 or less.
+                // Retries continue while the attempt count is below FTPFileRetry. Recursion stops
+                // when a Put succeeds, the session is cancelled, or FTPFileRetry attempts have
+                // been made.
                 if (FTPFileRetry_Value < this.FTPFileRetry)
                 {
                     // The nested retry runs before the message checks below. The decrements and
-                    // Logout calls therefore happen after that retry has already finished, and the
-                    // nested call's return value is not used.
-                    this.RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename);
+                    // Logout calls therefore happen after that retry has already finished. The
+                    // nested call's answer is this call's answer.
+                    functionReturnValue = this.RetryTransferFiletoServer(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, FTPFileRetry_Value);
                     // The -1 adjustments in these branches change only this frame's local count,
                     // which is not read again after the catch. Only the Logout calls and the PASV
                     // command have an effect beyond this frame.
@@ -246,8 +243,8 @@ namespace VelreVel
                 }
                 else
                 {
-                    // The last allowed attempt failed. Only this path returns false. The branches
-                    // below repeat the cleanup without calling again.
+                    // The last allowed attempt failed, so this call answers false, and so do the
+                    // calls above it. The branches below repeat the cleanup without calling again.
                     functionReturnValue = false;
 
                     if (Excep.Message.ToString().Contains("150 Opening Binary mode data connection"))

@@ -172,6 +172,31 @@ namespace Tests.VelreVel
             st.DisConnectFTP();
         }
 
+        /// <summary>An upload the server keeps refusing, with a retry limit of 2: RetryTransferFiletoServer gives up after the second attempt and answers false.</summary>
+        [Fact]
+        public void RetryTransferFiletoServer_stops_at_the_retry_limit_and_answers_false()
+        {
+            var st = Client("backup");
+            st.FTPFileRetry = 2;
+            st.FTPFileRetryAfter = 1;
+            Assert.True(st.ConnectFTP());
+            string file = Path.Combine(srv.Root, "refused.dat");
+            File.WriteAllText(file, "refused");
+            object answer = null;
+            var retry = new Thread(() =>
+            {
+                try { answer = Reflect.Call(st, "RetryTransferFiletoServer", file, "nofolder", "refused.dat", 0, 60, file, 0L); }
+                catch (Exception e) { answer = e; }
+            });
+            retry.Start();
+            bool ended = retry.Join(10000);
+            st.BackupProgressStatus = "Cancel";
+            retry.Join(10000);
+            st.DisConnectFTP();
+            Assert.True(ended);
+            Assert.Equal(false, answer);
+        }
+
         /// <summary>ConnectFTP logs in through Session_ConnectToServer: a refused login answers false, also on a second call, and the right password true.</summary>
         [Fact]
         public void ConnectFTP_answers_false_for_a_wrong_password_and_true_for_the_right_one()
