@@ -634,11 +634,10 @@ namespace VelreVel
         #region Integrity Retry
 
         // Retry FTP upload after an integrity failure
-        private bool RetryIntegrityFailedFiles(string sFile, string sSubFolder, string sDestFileName, int Throttle, int Timeout, string sOrgFilename, long lngTraPrepSize)
+        private bool RetryIntegrityFailedFiles(string sFile, string sSubFolder, string sDestFileName, int Throttle, int Timeout, string sOrgFilename, long lngTraPrepSize, long FTPFileRetry_Value = 0)
         {
-            // The retry counter is local and starts at 0 on each call, so each recursive call
-            // counts as attempt 1.
-            long FTPFileRetry_Value = 0;
+            // FTPFileRetry_Value is the number of attempts made before this call: 0 on the first
+            // call, and each recursive retry below passes its own count along.
             bool functionReturnValue = true;
             try
             {
@@ -653,10 +652,6 @@ namespace VelreVel
                 if (this.intIntegrityMaxRetry > 0)
                 {
                     mlngFTPFileRetry = intIntegrityMaxRetry;
-                }
-                else
-                {
-                    FTPFileRetry_Value = 0;
                 }
 
                 FTPFileRetry_Value += 1;
@@ -743,11 +738,13 @@ namespace VelreVel
                                 // doesn't matter if the file is not there
                             }
                         }
-                        // A size mismatch leads straight to a recursive retry with no count passed
-                        // along. This path keeps recursing until the sizes match, the Put throws,
-                        // or the session is cancelled. The nested result is not used, and this
-                        // frame still returns true.
-                        this.RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize); // Recursively call itself until either everything works out or it will fail in all leaf
+                        // A size mismatch leads to a recursive retry that gets this call's count,
+                        // until FTPFileRetry attempts have been made. The nested result is this
+                        // call's answer, and false once the attempts are used up.
+                        if (FTPFileRetry_Value < this.FTPFileRetry)
+                            functionReturnValue = this.RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, FTPFileRetry_Value); // Recursively call itself until either everything works out or it will fail in all leaf
+                        else
+                            functionReturnValue = false;
                     }
                     if (this.strNpLog == "True" || this.strNpLog == "Trans")
                     {
@@ -806,7 +803,10 @@ namespace VelreVel
                                     // doesn't matter if the file is not there
                                 }
                             }
-                            this.RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize); // Recursively call 
+                            if (FTPFileRetry_Value < this.FTPFileRetry)
+                                functionReturnValue = this.RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, FTPFileRetry_Value); // Recursively call 
+                            else
+                                functionReturnValue = false;
                         }
                     }
                     else
@@ -828,7 +828,7 @@ namespace VelreVel
                 // the retries.
                 if (FTPFileRetry_Value < this.FTPFileRetry)
                 {
-                    this.RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize);
+                    functionReturnValue = this.RetryIntegrityFailedFiles(sFile, sSubFolder, sDestFileName, Throttle, Timeout, sOrgFilename, lngTraPrepSize, FTPFileRetry_Value);
                     if (Excep.Message.ToString().Contains("150 Opening Binary mode data connection"))
                     {
                         FTPFileRetry_Value -= 1;
