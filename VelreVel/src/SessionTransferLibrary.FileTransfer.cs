@@ -147,7 +147,7 @@ namespace VelreVel
                     WriteLogFile("RetryTransferFiletoServer(). --> Trying to reconnect ftp.", 3, 1, 0, "");
 
                     // Reconnects through ConnectHSFTP before a single Put. If reconnecting fails,
-                    // nothing is thrown, so the method returns true even though no file was sent.
+                    // nothing is thrown and no file was sent, so the method answers false.
                     if (this.ConnectHSFTP() == true)
                     {
                         try
@@ -172,6 +172,7 @@ namespace VelreVel
                     else
                     {
                         WriteLogFile("RetryTransferFiletoServer(). --> Re-try failed.", 0, 1, 0, "");
+                        functionReturnValue = false;
                         WriteLogFile("RetryTransferFiletoServer(). File : " + sFile.ToString(), 0, 1, 0, "");
                     }
                 }
@@ -812,6 +813,7 @@ namespace VelreVel
                     else
                     {
                         WriteLogFile("RetryIntegrityFailedFiles(). --> Re-try failed.", 0, 1, 0, "");
+                        functionReturnValue = false;
                         WriteLogFile("RetryIntegrityFailedFiles(). File : " + sFile.ToString(), 0, 1, 0, "");
                     }
                 }
