@@ -533,10 +533,9 @@ namespace VelreVel
                 {
                 }
 
-                // bIntegrityRetry and bTransferwithOldClient are both forced to false here, so the
-                // branch below that runs is always TransferFiletoServer. The old-client and
-                // integrity-retry branches only run if these two assignments are removed.
-                bIntegrityRetry = false;
+                // bTransferwithOldClient is reset to false here, so the first branch below never
+                // runs. The caller's bIntegrityRetry picks the integrity-retry branch, which uses
+                // the old client when bOverrideTransfer is off.
                 TransferProgress = 10;
                 this.bTransferwithOldClient = false;
                 if (this.bTransferwithOldClient)

@@ -196,8 +196,6 @@ namespace VelreVel
                 {
                 }
 
-                bIntegrityRetry = false;
-
                 // Progress moves in fixed steps: 10 before the FTP step, 90 after it and 100 at
                 // the end.
                 TransferProgress = 10;

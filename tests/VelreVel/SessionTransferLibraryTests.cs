@@ -197,6 +197,22 @@ namespace Tests.VelreVel
             Assert.Equal(false, answer);
         }
 
+        /// <summary>With the integrity retry flag, Session_FileTransfer checks the server copy against the prepared size: a cache file shorter than its prepared size answers false.</summary>
+        [Fact]
+        public void Session_FileTransfer_with_the_integrity_flag_checks_the_prepared_size()
+        {
+            var st = Client("backup");
+            st.FTPFileRetry = 2;
+            st.FTPFileRetryAfter = 0;
+            Assert.True(st.ConnectFTP());
+            Assert.True(st.DoMakeDirectory("i1"));
+            var ftp = (Dart.Ftp.Ftp)typeof(SessionTransferLibrary).GetField("ftpClnt", Private).GetValue(st);
+            string file = Path.Combine(srv.Root, "short.dat");
+            File.WriteAllText(file, "short");
+            Assert.False((bool)Reflect.Call(st, "Session_FileTransfer", ftp, 1, file, "i1", "short.dat", file, 9L, true, 9L));
+            st.DisConnectFTP();
+        }
+
         /// <summary>ConnectFTP logs in through Session_ConnectToServer: a refused login answers false, also on a second call, and the right password true.</summary>
         [Fact]
         public void ConnectFTP_answers_false_for_a_wrong_password_and_true_for_the_right_one()
