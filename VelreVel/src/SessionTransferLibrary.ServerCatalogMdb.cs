@@ -9,8 +9,9 @@ namespace VelreVel
     {
         /// <summary>
         /// Inserts row "count" of objDTtransfer into the Catalog table. Returns false when the
-        /// transfer table is null or empty, or when the outer catch gives up. Otherwise it returns
-        /// true once the insert block has run. count must be a valid row index in objDTtransfer.
+        /// transfer table is null or empty, when the insert itself failed, or when the outer catch
+        /// gives up. Otherwise it returns true once the row was inserted. count must be a valid
+        /// row index in objDTtransfer.
         /// </summary>
         private bool InsertPrimaryCatalogforServerTransfer_MDB(string sTransConnString, Int32 count)
         {
@@ -71,6 +72,7 @@ namespace VelreVel
                             if (strNpLog == "True" || strNpLog == "Trans")
                                 WriteLogFile("InsertPrimaryCatalogforTransBatch_MDB() --> query : " + strInsertQuery, 0, 1);
                             int r = 0;
+                            bool bInserted = false;
                             // Inner retry loop. A lock error jumps back here through "continue",
                             // and the break at the end leaves after success or after any other
                             // failure. A new command is built on each pass, so parameters are
@@ -311,6 +313,7 @@ namespace VelreVel
                                             cmd.CommandTimeout = intCommandTimeOut;
                                             Trans = cmd.ExecuteNonQuery();
                                         }
+                                        bInserted = true;
 
                                         // Chunk progress is counted only when the insert affected
                                         // at least one row.
@@ -354,7 +357,8 @@ namespace VelreVel
                                         // limit is MDB_RETRY_COUNT retries with MDB_DELAY between
                                         // them, so MDB_RETRY_COUNT + 1 attempts in all. Any other
                                         // error is logged once, and the loop exits through the
-                                        // break.
+                                        // break. Either way no row was inserted, so the method
+                                        // answers false.
                                         if (exc.Message.ToString().ToLower().Contains("could not update; currently locked"))
                                         {
                                             if (r < MDB_RETRY_COUNT)
@@ -439,7 +443,7 @@ namespace VelreVel
                                 WriteLogFile(" ", 0, 0);
                             }
 
-                            return true;
+                            return bInserted;
                         }
                         else
                         {
