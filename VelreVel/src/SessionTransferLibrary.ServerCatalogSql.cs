@@ -53,6 +53,7 @@ namespace VelreVel
             long iNewID = 0;
             SqlParameter outputIdParam1 = new SqlParameter();
             long iInsertResult=0;
+            bool bInserted = false;
             int arrIndex = 0, arrRecord;
 
             // The stopwatch starts only for these log modes, and the same modes stop it on every
@@ -619,6 +620,7 @@ namespace VelreVel
                                 {
                                     iInsertResult = cmd.ExecuteNonQuery();
                                 }
+                                bInserted = true;
 
                                 // Chunk progress advances only when the insert reported affected
                                 // rows. A failed or zero-row insert leaves the block-backup
@@ -1154,6 +1156,7 @@ namespace VelreVel
                                         }
                                         else
                                             iResult = cmd.ExecuteNonQuery();
+                                        bInserted = true;
 
                                         // The block-backup update runs while the lock is held, so
                                         // the catalog updates for this chunk cannot interleave
@@ -1244,11 +1247,11 @@ namespace VelreVel
                             WriteLogFile(" ", 0, 0, 0, "");
                         }
 
-                        // Once a row was found, true comes back even when the insert step logged
-                        // an exception, because every exception inside the insert branches is
-                        // caught there. A false return therefore only means a failed pre-check, an
-                        // empty table or an exception thrown outside those inner handlers.
-                        return true;
+                        // Once a row was found, true comes back only when the insert ran without an
+                        // exception. An insert that failed and was logged by the inner handlers
+                        // answers false, as do a failed pre-check, an empty table and an exception
+                        // thrown outside those handlers.
+                        return bInserted;
                     }
 
                     if ((strNpLog == "True" || strNpLog == "DB") || strNpLog == "DB-Trans")

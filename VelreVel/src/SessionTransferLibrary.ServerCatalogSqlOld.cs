@@ -25,11 +25,10 @@ namespace VelreVel
         /// <summary>
         /// Writes one catalog row for the transfer row at index count of objDTtransfer, through
         /// Catalog_Insert_SP when IsSPInsert is set, or otherwise through an INSERT built here. The
-        /// dt argument is only read for MST diagnostics. The method returns true whenever
-        /// objDTtransfer has rows and no exception reaches the outer catch, even if the insert
-        /// itself failed and was logged. It returns false when there are no rows or when an
-        /// exception reaches the outer catch. When bSplit is set, the new catalog ID is left in
-        /// catID.
+        /// dt argument is only read for MST diagnostics. The method returns true when
+        /// objDTtransfer has rows and the insert ran without an exception. It returns false when
+        /// there are no rows, when the insert itself failed and was logged, or when an exception
+        /// reaches the outer catch. When bSplit is set, the new catalog ID is left in catID.
         /// </summary>
         private bool InsertPrimaryCatalogforServerTransfer_SQL_Old(string sTransConnectionString, int count, int intFileID, DataTable dt)
         {
@@ -37,6 +36,7 @@ namespace VelreVel
             // then passed to every UpdateToBBCatalog call.
             bool cloudFlag = false;
             long catIDsp = 0;
+            bool bInserted = false;
             // The stopwatch is started only in these log modes. Every exit below stops it under
             // the same mode test, so the start and stop conditions must stay in step.
             if (strNpLog == "True" || strNpLog == "DB" || strNpLog == "DB-Trans")
@@ -473,6 +473,7 @@ namespace VelreVel
                                 {
                                     iSP_Result = cmdSP.ExecuteNonQuery();
                                 }
+                                bInserted = true;
                                 // Chunk bookkeeping runs only when the procedure reports affected
                                 // rows. If it runs with SET NOCOUNT ON, the result is -1, which
                                 // still counts as non-zero.
@@ -951,6 +952,7 @@ namespace VelreVel
                                         }
                                         else
                                             iQry_Result = cmd.ExecuteNonQuery();
+                                        bInserted = true;
 
                                         // Without bSplit, a plain INSERT reports 1 affected row,
                                         // which triggers the chunk count update for rows with a
@@ -998,7 +1000,7 @@ namespace VelreVel
                             }
                         }
                         // A failure while closing is logged on its own and does not change the
-                        // true result.
+                        // result.
                         try
                         {
                             con.Close();
@@ -1031,8 +1033,8 @@ namespace VelreVel
                             WriteLogFile("InsertPrimaryCatalogforServerTransfer_SQL(" + intFileID + ") => End.", 0, 0);
                             WriteLogFile(" ", 0, 0);
                         }
-                        // true means that the row was attempted, not that it was stored.
-                        return true;
+                        // true means that the row was stored.
+                        return bInserted;
                     }
                     if (strNpLog == "True" || strNpLog == "DB" || strNpLog == "DB-Trans")
                     {
