@@ -722,6 +722,7 @@ namespace FenneFen
             long FV;
             long vRetVersion;
             bool retval = false;
+            bool bLoggedIn = false;
             string username = "";
             string password = "";
             Response crs = null;
@@ -863,7 +864,7 @@ namespace FenneFen
                                     }
                                 }
 
-                                Login(strURL, intPort, encUsername, encPassword, sAccount);
+                                bLoggedIn = Login(strURL, intPort, encUsername, encPassword, sAccount);
                             }
                             else
                             {
@@ -905,17 +906,17 @@ namespace FenneFen
                                     username = cryp.DxxDecrypt(username, Convert.ToString(vRetVersion));
                                     password = cryp.DxxDecrypt(password, Convert.ToString(vRetVersion));
 
-                                    Login(strURL, intPort, username, password, sAccount);
+                                    bLoggedIn = Login(strURL, intPort, username, password, sAccount);
                                 }
                                 else if (itPosKey < 0)
                                 {
-                                    Login(strURL, intPort, username, password, sAccount);
+                                    bLoggedIn = Login(strURL, intPort, username, password, sAccount);
                                 }
                             }
                         }
                         else
                         {
-                            Login(strURL, intPort, username, password, sAccount);
+                            bLoggedIn = Login(strURL, intPort, username, password, sAccount);
                         }
                     }
                     else
@@ -934,7 +935,7 @@ namespace FenneFen
                         // Force Passive connection enabled for few clients to avoid server busy messages
                         if (gbForcePassive) ftp.Passive = true;
 
-                        Login(strURL, intPort, username, password, "");
+                        bLoggedIn = Login(strURL, intPort, username, password, "");
                     }
                 }
                 else
@@ -955,14 +956,14 @@ namespace FenneFen
 
                     ftpClient.Close();
 
-                    Login(strURL, intPort, username, password, "");
+                    bLoggedIn = Login(strURL, intPort, username, password, "");
                 }
 
 
                 sFTPDirectory = "/";
 
                 if (sFTPDirectory != "")
-                    retval = true;
+                    retval = bLoggedIn;
             }
             catch (Exception exc)
             {

@@ -236,6 +236,22 @@ namespace Tests.FenneFen
         }
 
         [Fact]
+        public void Login_WithAWrongPasswordIsNotConnected()
+        {
+            StartServer();
+            Preferences.FTPPassword = "wrong";      // the server answers the ACCT with 530
+            try
+            {
+                using (var form = new DeleteProgress())
+                {
+                    Call(form, "SetFtpProperties");
+                    Assert.False(form.ConnectToServer("127.0.0.1", Port));
+                }
+            }
+            finally { Preferences.FTPPassword = "backup"; }
+        }
+
+        [Fact]
         public void Load_PreparesTheCloudClientsAndStartsTheTimer()
         {
             using (var form = new DeleteProgress())
