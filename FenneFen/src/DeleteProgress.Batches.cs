@@ -272,13 +272,24 @@ namespace FenneFen
                                         }
 
                                         #region "Files to be Deleted"
-                                        // A CatID already present in cDeleteList is not counted
-                                        // again. The count drives the "Loading files(n)" status
-                                        // text.
+                                        // A CatID already present in cDeleteList is not added or
+                                        // counted again. The count drives the "Loading files(n)"
+                                        // status text. The places that hold the file are read as
+                                        // Add_To_Collection reads them.
                                         if (!cDeleteList.Any(x => (x.CatID == CatID)))
                                         {
                                             iCount++;
                                             Manager.WriteLog("=>(" + iCount + ") " + _File + " : [" + CatID + "] - " + sOrigName);
+                                            if (string.IsNullOrEmpty(sBackupLocation.Trim())) sBackupLocation = "1111";
+                                            sCloudBackupLocation = sCloudBackupLocation.PadRight(5, '0');
+                                            Func<string, int, bool> flag = (s, i) => s.Length > i && s[i] == '1';
+                                            bool bServer = flag(sBackupLocation, 0) || flag(sBackupLocation, 3);
+                                            cDeleteList.Add(new DeleteList(CatID, lngLongPathID, lngLPathID, dtLastBackup, dtLastModified, iSetNameID, sFileExtension, sSubFolder, sBackupLocation,
+                                                false, true, iRestoreStatus, sAttributes, iStoreMethod, iEncryptMethod, sFile, sFilename == "" ? sFile : sFilename, sStoreName, sOrigName,
+                                                sPlugInName.Trim(), 0, 0, iPatch, sPatchName, sFullPatch, sDependentFolder, sBasePatchName, "", dblOriginalSize, dblPreparedSize, iBitBackupModule,
+                                                bSplit, iSplitCount, sCloudBackupLocation, sGoogleDriveFileID, sOneDriveFileID, iS3ID, iDBXID, iODID, iGDID, iBBCatID,
+                                                flag(sBackupLocation, 1), flag(sBackupLocation, 2), bServer, bServer && !string.IsNullOrEmpty(Filters.HaveDisk_Location),
+                                                flag(sCloudBackupLocation, 0), flag(sCloudBackupLocation, 1), flag(sCloudBackupLocation, 4), flag(sCloudBackupLocation, 3), 0, 0, 0, 0, 0));
                                         }
                                         #endregion
                                     }

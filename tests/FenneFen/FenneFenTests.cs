@@ -198,6 +198,25 @@ namespace Tests.FenneFen
         }
 
         [Fact]
+        public void TempDBBatch_IsLoadedIntoTheDeleteList()
+        {
+            var dt = new DataTable();       // the columns of getData_TempDB's query
+            foreach (string c in ("ID SetNameID Extension File Attributes Filename OrigName StoreName LongPathID OrigSize PrepSize EncryptMethod SubFolder Patch PatchName FullPFolder " +
+                "Plugin BackupLocation DependentFolder LPathID Split BitBackupModule RStatus SplitCount CloudBackupLocation S3ID DBXID ODID GDID OneDriveFileID GoogleDriveFileID BasePatchName BBCatID").Split(' '))
+                dt.Columns.Add(c);
+            dt.Rows.Add("91", "1", ".txt", "a.txt", null, "a.txt", @"C:\d\a.txt", "T1.zqx", "0", "10", "10", "0", "/s/", "0", "", "", "", "0100", "", "0", "false", "0", "0", "0", "00010", "0", "0", "0", "0", "", "", "", "0");
+            dt.Rows.Add("92", "1", ".txt", "b.txt", null, "b.txt", @"C:\d\b.txt", "T2.zqx", "0", "10", "10", "0", "/s/", "0", "", "", "", "1000", "", "0", "false", "0", "0", "0", "", "0", "0", "0", "0", "", "", "", "0");
+            using (var form = new DeleteProgress())
+            {
+                Call(form, "AppendList", dt);
+                var list = Get<System.Collections.Generic.List<DeleteList>>(form, "cDeleteList");
+                Assert.Equal(new long[] { 91, 92 }, list.Select(x => x.CatID));
+                Assert.True(list[0].Local && list[0].Wasabi && !list[0].Server && list[0].StoreName == "T1.zqx");
+                Assert.True(list[1].Server && !list[1].Local);
+            }
+        }
+
+        [Fact]
         public void Pause_StopsTheDeleteTimer()
         {
             using (var form = new DeleteProgress())
