@@ -288,10 +288,10 @@ namespace GarleVik
                             try
                             {
                                 List<Split_List> oChunkList = SplitRestoreList.ToList();
-                                // SplitRestoreList holds chunks of every catalog loaded so far.
-                                // Any chunk not at Status 1 triggers a download; otherwise the
-                                // entry is marked failed.
-                                if (oChunkList.Count(x => x.RStatus != 1) > 0)
+                                // SplitRestoreList holds chunks of every catalog loaded so far;
+                                // only this catalog's are counted. Any of them not at Status 1
+                                // triggers a download; otherwise the entry is marked failed.
+                                if (oChunkList.Count(x => x.SplitCatID == lngCatID && x.RStatus != 1) > 0)
                                 {
                                     lock (obj)
                                     {

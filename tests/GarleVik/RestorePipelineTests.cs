@@ -393,6 +393,24 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void SplitItemWithoutChunks_FailsWhileAnotherCatalogsChunksDownload()
+        {
+            using (var form = new RestoreProgress())
+            {
+                var rows = Rows((701, "set7", "s.pst.rbx", @"C:\data\s.pst", 9000, 9000, "1000"));
+                rows.Rows[0]["Split"] = "True"; rows.Rows[0]["SplitCount"] = 3;
+                var list = Load(form, rows);
+                // another catalog's chunk, still to download, and its chunk download running
+                Get<List<Split_List>>(form, "SplitRestoreList").Add(new Split_List(8901, "o.pst.rbx.z01.zip", "o.pst.rbx.z01", 100, 890, 0, "", ""));
+                Filters.DOWNLOAD_CHUNK_IN_PROGRESS = true;
+                try { Call(form, "Download_Routine"); }
+                finally { Filters.DOWNLOAD_CHUNK_IN_PROGRESS = false; }
+                Assert.True(list[0].DOWNLOAD_FAILED);       // its own chunks are not in [Split_Data] (the catalog: Access, which fails here)
+                Assert.Contains("No split data found for ID => (701)", File.ReadAllText(Manager.LogFile));
+            }
+        }
+
+        [Fact]
         public void UnreadableCatalog_IsReadThreeMoreTimes_ThenTheLoadEnds()
         {
             Manager.LogFile = Path.Combine(Folder, "CatalogLog.log");
