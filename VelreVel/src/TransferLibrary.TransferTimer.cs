@@ -106,11 +106,11 @@ namespace VelreVel
             }
         }////
 
-        private void IncrementSplitFilesTransferred()
+        private void IncrementSplitFilesTransferred(long lngSplitCompSize)
         {
             try
             {
-                FTPBytesTransferred = this.FTPBytesTransferred + FTPBytesTransferred;
+                FTPBytesTransferred = this.FTPBytesTransferred + lngSplitCompSize;
             }
             catch (Exception exp)
             {

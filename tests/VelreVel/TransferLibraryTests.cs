@@ -277,6 +277,16 @@ namespace Tests.VelreVel
         }
 
         [Fact]
+        public void IncrementSplitFilesTransferred_adds_the_part_to_the_bytes_transferred()
+        {
+            var t = Client();
+            t.FTPBytesTransferred = 100;
+            typeof(TransferLibrary).GetMethod("IncrementSplitFilesTransferred", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
+                null, new[] { typeof(long) }, null).Invoke(t, new object[] { 40L });
+            Assert.Equal(140, t.FTPBytesTransferred);
+        }
+
+        [Fact]
         public void The_session_info_file_goes_up_is_checked_and_comes_back()
         {
             var t = Client();
