@@ -85,8 +85,8 @@ namespace VelreVel
 
         /// <summary>
         /// Same as sync_DeleteFolderinServer, except the folder is removed only when IsBaseExist
-        /// reports no live backup set under it; if one is found the method returns false and leaves
-        /// sync_Errormsg empty.
+        /// reports no live backup set under it; if one is found, or the folder cannot be listed, the
+        /// method returns false and leaves sync_Errormsg empty.
         /// </summary>
         public bool sync_DeleteFolderinServerSync(string sSubFolder)
         {
@@ -168,11 +168,12 @@ namespace VelreVel
         /// <summary>
         /// Reports whether a backup set for sFolderName is still present on the server.
         /// bwithFileSize and bAllFiles are passed through unchanged to retries and do not affect
-        /// the match. Returns false on any listing error once retries run out.
+        /// the match. Returns true on any listing error once retries run out, so a caller that
+        /// deletes the folder on false keeps it when the server could not be read.
         /// </summary>
         public bool IsBaseExist(string sFolderName, bool bwithFileSize, bool bAllFiles)
         {
-            bool bexist = false;
+            bool bexist = true;
             Listing entries = null;
 
             try
@@ -185,6 +186,7 @@ namespace VelreVel
 
                 if (entries != null)
                 {
+                    bexist = false;
                     foreach (ListEntry entry in entries)
                     {
                         // A set counts as existing only when an entry name holds "backup!" and
@@ -214,6 +216,7 @@ namespace VelreVel
             catch (System.Exception ex)
             {
                 WriteLogFile("Excp(IsBaseExist()). -- Ex : " + ex.Message.ToString(), 0, 1);
+                bexist = true;
             }
 
             // Retry runs only while the listing came back null and SambaFileRetryCNT is below 5;

@@ -244,6 +244,58 @@ namespace Tests.VelreVel
             t.DisConnectFTP();
         }
 
+        /// <summary>A relay to the FTP stand-in that answers every LIST and NLST itself with 550, as a server whose listing fails.</summary>
+        private TcpListener ListingRefusingRelay()
+        {
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient c = relay.AcceptTcpClient(), s = new TcpClient("127.0.0.1", srv.Port);
+                        new System.Threading.Thread(() => { try { s.GetStream().CopyTo(c.GetStream()); } catch { } c.Close(); }) { IsBackground = true }.Start();
+                        new System.Threading.Thread(() =>
+                        {
+                            try
+                            {
+                                var r = new StreamReader(c.GetStream(), System.Text.Encoding.GetEncoding(28591));
+                                for (string line; (line = r.ReadLine()) != null; )
+                                {
+                                    bool list = line.StartsWith("LIST") || line.StartsWith("NLST");
+                                    byte[] b = System.Text.Encoding.GetEncoding(28591).GetBytes(list ? "550 Listing failed.\r\n" : line + "\r\n");
+                                    (list ? c.GetStream() : s.GetStream()).Write(b, 0, b.Length);
+                                }
+                            }
+                            catch { }
+                            s.Close();
+                        }) { IsBackground = true }.Start();
+                    }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+            return relay;
+        }
+
+        [Fact]
+        public void sync_DeleteFolderinServerSync_keeps_a_folder_it_cannot_list_once_the_retries_are_spent()
+        {
+            TcpListener relay = ListingRefusingRelay();
+            var t = Client();
+            t.ServerPort = ((IPEndPoint)relay.LocalEndpoint).Port.ToString();
+            Assert.True(t.ConnectHSFTP());
+            string b = ServerFile("b3/backup!c}(B).b3", "base");
+            // Both retry counts spent, as after earlier failed or empty listings on this connection.
+            foreach (string counter in new[] { "SambaFileRetryCNT", "SambaRetryCNT" })
+                typeof(TransferLibrary).GetField(counter, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(t, 5);
+            Assert.False(t.sync_DeleteFolderinServerSync("b3"));
+            Assert.True(File.Exists(b));
+            t.DisConnectFTP();
+            relay.Stop();
+        }
+
         [Fact]
         public void GetServerLatestFolder_records_the_recovery_database_of_DR_ini()
         {
