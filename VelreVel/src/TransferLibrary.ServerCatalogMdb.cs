@@ -21,9 +21,9 @@ namespace VelreVel
         #region InsertPrimaryCatalogforServerTransfer_MDB(string sTransConnString, int count)
         /// <summary>
         /// Inserts the row at index count of objDTtransfer into the Catalog table. It returns true
-        /// once the insert step has run, even when the insert itself failed after its retries. It
-        /// returns false when objDTtransfer is null or empty, or when opening the connection or
-        /// building the query throws. An index past the last row throws inside the outer try and
+        /// only when the insert wrote the row, and false when the insert failed after its retries.
+        /// It also returns false when objDTtransfer is null or empty, or when opening the connection
+        /// or building the query throws. An index past the last row throws inside the outer try and
         /// ends in false.
         /// </summary>
         private bool InsertPrimaryCatalogforServerTransfer_MDB(string sTransConnString, int count)
@@ -110,6 +110,8 @@ namespace VelreVel
                             // Counts retries for "currently locked" errors on this single insert.
                             // The cap is MDB_RETRY_COUNT, with a pause of MDB_DELAY between tries.
                             int SqlTryCount = 0;
+                            // Set once the insert has written the row; this is what the method returns.
+                            bool rowInserted = false;
                             // This loop only goes round again through the continue in the
                             // lock-retry branch. Every other path reaches the break after the
                             // using block, whether or not the insert succeeded.
@@ -456,6 +458,7 @@ namespace VelreVel
                                             command.CommandTimeout = intCommandTimeOut;
                                             iResult = command.ExecuteNonQuery();
                                         }
+                                        rowInserted = iResult != 0;
                                         // The chunk bookkeeping only runs when the insert reported
                                         // at least one affected row. This chunk is counted on top
                                         // of the transfer count loaded for the BBCatID.
@@ -510,7 +513,7 @@ namespace VelreVel
                                         }
                                         // Resource, unspecified and lock failures are also written
                                         // to the session info. All failures are logged, and the
-                                        // method then still returns true after the break.
+                                        // method then returns false after the break.
                                         if ((exp.Message.ToString().ToLower().Contains("system resource exceeded")
                                             || exp.Message.ToString().ToLower().Contains("unspecified error"))
                                             || (exp.Message.ToString().ToLower().Contains("could not update; currently locked")))
@@ -569,7 +572,7 @@ namespace VelreVel
                                 WriteLogFile("InsertPrimaryCatalogforServerTransfer_MDB() => End.", 0, 0);
                                 WriteLogFile(" ", 0, 0);
                             }
-                            return true;
+                            return rowInserted;
                         }
                         else
                         {

@@ -26,9 +26,9 @@ namespace VelreVel
         /// <summary>
         /// Writes one row of objDTtransfer, picked by count, into the Catalog table. It uses the
         /// Catalog_Insert_SP stored procedure when IsSPInsert is set and a built INSERT statement
-        /// otherwise. It returns true whenever the table has rows, even if the insert itself threw,
-        /// because the inner catch blocks log the error and carry on. It returns false only when
-        /// the table is null or empty, or when opening the connection or another outer step fails.
+        /// otherwise. It returns true only when the insert wrote the row; an insert that threw is
+        /// logged by the inner catch blocks and gives false. It also returns false when the table
+        /// is null or empty, or when opening the connection or another outer step fails.
         /// When bSplit is set, the new record id is stored in catID.
         /// </summary>
         private bool InsertPrimaryCatalogforServerTransfer_SQL(string sTransConnectionString, int count)
@@ -43,6 +43,8 @@ namespace VelreVel
             // still be read after ExecuteNonQuery when bSplit is set.
             SqlParameter p = new SqlParameter();
             Int64 retValue = 0;
+            // Set once the insert has written the row; this is what the method returns.
+            bool rowInserted = false;
 
             // swTransDB is started only for the "DB" and "DB-Trans" modes. Every exit path below
             // stops it under the same check, so the start and the stops must keep matching
@@ -466,6 +468,7 @@ namespace VelreVel
                                     // actually written. A value of 0 affected rows skips the
                                     // block-backup update.
                                     retValue = sqlCmd.ExecuteNonQuery();
+                                    rowInserted = retValue != 0;
 
                                     if (retValue != 0)
                                     {
@@ -920,6 +923,7 @@ namespace VelreVel
                                         }
                                         else
                                             retVal = transCom.ExecuteNonQuery();
+                                        rowInserted = retVal != 0;
 
                                         if (retVal != 0)
                                         {
@@ -966,7 +970,7 @@ namespace VelreVel
                         try
                         {
                             // An explicit close inside the using block. A failure is only logged,
-                            // and the method still goes on to return true.
+                            // and the method still goes on to return whether the row was written.
                             transCon.Close();
                             transCon.Dispose();
                         }
@@ -1008,8 +1012,8 @@ namespace VelreVel
                         }
 
                         // Reached whether or not the insert succeeded, because the inner catch
-                        // blocks do not rethrow.
-                        return true;
+                        // blocks do not rethrow; the result tells the two apart.
+                        return rowInserted;
                     }
                     else
                     {
