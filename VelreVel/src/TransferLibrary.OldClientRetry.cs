@@ -106,7 +106,9 @@ namespace VelreVel
                 obj.IniWriteValue("Backup", "port", ST_Port.ToString());
                 obj.IniWriteValue("Backup", "username", sUsername.ToString());
                 // The password is written to the settings file as plain text. The file is deleted
-                // after a "Completed" or "Error" result but stays on disk on every other exit.
+                // once the helper has ended, and after a "Completed" or "Error" result. It stays on
+                // disk after a cancel, which the running helper reads from it, and after an
+                // exception.
                 obj.IniWriteValue("Backup", "password", sPassword.ToString());
                 obj.IniWriteValue("Backup", "accountgroup", sAccount.ToString());
                 obj.IniWriteValue("Backup", "filename", sFile.ToString());
@@ -260,6 +262,13 @@ namespace VelreVel
                     Boolean IsProcRunning = IsProcessOpen("velrevel");
                     if (IsProcRunning == false)
                     {
+                        // No helper reads the settings file any more, so it is removed with the
+                        // password in it. The status read above still decides the result.
+                        try
+                        {
+                            File.Delete(AppendBS(MDBPath) + "BCTransfer.ini");
+                        }
+                        catch { }
                         break;
                     }
 
@@ -604,6 +613,16 @@ namespace VelreVel
                             if (BackupProgressStatus == "Cancel" || !IsHelperRunning)
                             {
                                 rc = false;
+                                // A helper that has ended reads the settings file no more, so it
+                                // is removed with the password in it.
+                                if (!IsHelperRunning)
+                                {
+                                    try
+                                    {
+                                        File.Delete(AppendBS(MDBPath) + "BCTransfer.ini");
+                                    }
+                                    catch { }
+                                }
                                 break;
                             }
 
@@ -829,6 +848,16 @@ namespace VelreVel
                                 if (BackupProgressStatus == "Cancel" || !IsHelperRunning)
                                 {
                                     rc = false;
+                                    // A helper that has ended reads the settings file no more, so
+                                    // it is removed with the password in it.
+                                    if (!IsHelperRunning)
+                                    {
+                                        try
+                                        {
+                                            File.Delete(AppendBS(MDBPath) + "BCTransfer.ini");
+                                        }
+                                        catch { }
+                                    }
                                     break;
                                 }
 

@@ -338,6 +338,20 @@ namespace Tests.VelreVel
             Assert.Equal(140, t.FTPBytesTransferred);
         }
 
+        /// <summary>The integrity retry hands the file to the helper program through BCTransfer.ini, which holds the password.</summary>
+        [Fact]
+        public void An_integrity_retry_whose_helper_has_ended_leaves_no_password_file()
+        {
+            var t = Client();
+            t.MDBPath = Path.Combine(srv.Root, "bc");
+            Directory.CreateDirectory(t.MDBPath);
+            Assert.True(t.ConnectHSFTP());
+            string file = LocalFile("i.txt", "integrity");
+            Reflect.Call(t, "RetryIntegrityFailedFileswithOldClient", file, "", "i.txt", 0, 60, file, 9L);
+            Assert.False(File.Exists(Path.Combine(t.MDBPath, "BCTransfer.ini")));
+            t.DisConnectFTP();
+        }
+
         [Fact]
         public void The_session_info_file_goes_up_is_checked_and_comes_back()
         {
