@@ -194,6 +194,20 @@ namespace VelreVel
                     if (!isPRocess) break;
                 }
 
+                // rbTransfer has exited, so nothing reads BCTransfer.ini any more and the file,
+                // which holds the server password, is deleted whatever status it left. After a
+                // cancel rbTransfer may still be running and reading IsCancelled, so it stays.
+                if (!isPRocess)
+                {
+                    try
+                    {
+                        System.IO.File.Delete(AppendBS(MDBPath) + "BCTransfer.ini");
+                    }
+                    catch
+                    {
+                    }
+                }
+
                 if (strNpLog == "True" || strNpLog == "Trans")
                 {
                     WriteLogFile("Calling RetryIntegrityFailedFileswithOldClient(). Step 5", 0, 1, 0, "");

@@ -213,6 +213,22 @@ namespace Tests.VelreVel
             st.DisConnectFTP();
         }
 
+        /// <summary>The old-client integrity retry hands the login to rbTransfer in BCTransfer.ini; once rbTransfer is gone (here it never starts), the file with the password is deleted.</summary>
+        [Fact]
+        public void The_old_client_retry_deletes_BCTransfer_ini_once_rbTransfer_has_exited()
+        {
+            var st = Client("backup");
+            Assert.True(st.ConnectHSFTP());
+            string ini = Path.Combine(st.MDBPath, "BCTransfer.ini");
+            string file = Path.Combine(srv.Root, "old.dat");
+            File.WriteAllText(file, "old client");
+            var retry = new Thread(() => Reflect.Call(st, "RetryIntegrityFailedFileswithOldClient", file, "", "old.dat", 0, 60, file, 10L));
+            retry.Start();
+            Assert.True(retry.Join(60000));
+            st.DisConnectFTP();
+            Assert.False(File.Exists(ini));
+        }
+
         /// <summary>ConnectFTP logs in through Session_ConnectToServer: a refused login answers false, also on a second call, and the right password true.</summary>
         [Fact]
         public void ConnectFTP_answers_false_for_a_wrong_password_and_true_for_the_right_one()
