@@ -935,8 +935,9 @@ namespace RBExch2010
                 }
                 else
                 {
+                    strSessionError = "Mailbox not found: " + Item;
+                    bBackupHasErrors = true;
                     bBackupInProgress = false;
-                    bBackupSuccessful = true;
                 }
             }
             catch (Exception Ex)

@@ -130,6 +130,18 @@ namespace Tests.RBExch2010
         }
 
         [Fact]
+        public void StartBackup_MailboxNotOnTheServer_ReportsAFailure()
+        {
+            var exchange = new FakeExchange();
+            var s = Open(exchange);
+            s.StartBackup("Ann Lee", @"Exchange Server\MailBoxes\Ann Lee");
+            WaitFor(() => !s.isBackupRunning());
+            Assert.False(s.isBackupSuccess());
+            Assert.True(s.hasBackupErrors);
+            Assert.DoesNotContain(exchange.Commands, c => c.StartsWith("New-"));
+        }
+
+        [Fact]
         public void RunBackup_Incremental_ExportsTheFolderFromTheLastBackupTime()
         {
             var exchange = new FakeExchange();
