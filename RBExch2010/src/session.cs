@@ -564,6 +564,7 @@ namespace RBExch2010
                                 }
                                 else
                                 {
+                                    oClsIniFile.IniWriteValue("Exchange", "Password", null);
                                     bRestoreHasErrors = true;
                                     bRestoreInProgress = false;
                                     strSessionError = "Restore could not start for Mailbox: " + sItem;
@@ -1021,6 +1022,7 @@ namespace RBExch2010
                     bRestoreInProgress = false;
                     bRestoreSucessful = true;
                     StatusCheckTimer.Enabled = false;
+                    oClsIniFile.IniWriteValue("Exchange", "Password", null);
                     AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Session, "Mailbox Restore Completed");
                 }
                 else if (sStatus == "Failed")
@@ -1029,6 +1031,7 @@ namespace RBExch2010
                     bRestoreSucessful = false;
                     bRestoreHasErrors = true;
                     StatusCheckTimer.Enabled = false;
+                    oClsIniFile.IniWriteValue("Exchange", "Password", null);
                     AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Session, "Mailbox Restore Failed");
                 }
             }

@@ -195,6 +195,33 @@ namespace Tests.RBExch2010
         }
 
         [Fact]
+        public void StartRestore_WithTheAlternateRestore_TakesThePasswordOutOfImportStatusWhenDone()
+        {
+            // beside the plug-in: the override on, and rbExchStatus.exe's stand-in, which starts the request and finds it done
+            string dir = Path.GetDirectoryName(typeof(session).Assembly.Location);
+            string setup = Path.Combine(dir, "BackupSetUp.ini"), tool = Path.Combine(dir, "rbExchStatus.exe"), status = Path.Combine(dir, "ImportStatus.ini");
+            File.WriteAllText(setup, "[NGClient]\r\nExchResOverride=true\r\n");
+            File.WriteAllText(tool, "#!/bin/sh\nprintf 'RequestID=1\\nItemStatus=Completed\\n' >> \"$(dirname \"$0\")/ImportStatus.ini\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
+            try
+            {
+                var s = Open(new FakeExchange());
+                Directory.CreateDirectory(Share + "/MailBoxes/Bob Smith");
+                s.StartRestore(@"Exchange Server\MailBoxes\Bob Smith", ExchTemp + @"MailBoxes\Bob Smith", "bob#1#.rbexag");
+                WaitFor(() => !s.isRestoreRunning());
+                Assert.True(s.isRestoreSucessful(), s.sessionerror());
+                Assert.Contains("ServerName=" + Server, File.ReadAllText(status));
+                Assert.DoesNotContain("Password", File.ReadAllText(status));
+            }
+            finally
+            {
+                File.Delete(setup);
+                File.Delete(tool);
+                File.Delete(status);
+            }
+        }
+
+        [Fact]
         public void StartRestore_WithoutTheFolderOnTheShare_ReportsIt()
         {
             var s = Open(new FakeExchange());
