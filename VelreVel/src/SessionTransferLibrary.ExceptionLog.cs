@@ -41,11 +41,11 @@ namespace VelreVel
         }
 
         #region Process Statiscs
-        private void IncrementSplitFilesTransferred()
+        private void IncrementSplitFilesTransferred(long lngSplitCompSize)
         {
             try
             {
-                this.FTPBytesTransferred += FTPBytesTransferred;
+                this.FTPBytesTransferred += lngSplitCompSize;
             }
             catch (Exception)
             {

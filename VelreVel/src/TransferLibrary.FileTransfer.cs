@@ -519,7 +519,6 @@ using rbTransferPlugins;
 				bool bIntegrityFailedFilesRetried = false;
 
 				bTransferwithOldClient = false;
-				bIntegrityRetry = false;
 				if (bTransferwithOldClient)
 				{
 					if (RetryIntegrityFailedFileswithOldClient(sSourcePath, sSubFolder, sDestFileName, Throttle, Timeout, 
