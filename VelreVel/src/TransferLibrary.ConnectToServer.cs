@@ -356,7 +356,7 @@ namespace VelreVel
 
                             if (strNpLog == "True" || strNpLog == "Trans")
                             {
-                                WriteLogFile("ConnectToServer(). --> welcomMess : " + welcomMso1.ToString(), 0, 1);
+                                WriteLogFile("ConnectToServer(). --> welcomMess : " + welcomMso1, 0, 1);
                             }
 
                             if (welcomMso1 != null)

@@ -115,6 +115,41 @@ namespace Tests.VelreVel
             Assert.False(t.ConnectHSFTP());
         }
 
+        /// <summary>A server that greets with 530 and answers every command with 530; the commands it got are kept.</summary>
+        private TcpListener RefusingServer(System.Collections.Concurrent.ConcurrentQueue<string> got)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    using (TcpClient c = l.AcceptTcpClient())
+                    {
+                        var w = new StreamWriter(c.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                        var r = new StreamReader(c.GetStream());
+                        w.WriteLine("530 Not logged in.");
+                        for (string line; (line = r.ReadLine()) != null; ) { got.Enqueue(line); w.WriteLine("530 Not logged in."); }
+                    }
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+            return l;
+        }
+
+        [Fact]
+        public void A_530_greeting_with_logging_on_keeps_its_message_and_still_tries_the_login()
+        {
+            var got = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            TcpListener l = RefusingServer(got);
+            var t = Client();
+            t.ServerPort = ((IPEndPoint)l.LocalEndpoint).Port.ToString();
+            Assert.False(t.ConnectHSFTP());
+            Assert.Equal("530 Login incorrect.", t.TC_ServerQuotaError);
+            Assert.Contains("REIN", got);
+            l.Stop();
+        }
+
         [Fact]
         public void A_suspended_account_gets_the_message_of_the_culture_file()
         {
