@@ -533,9 +533,9 @@ namespace VelreVel
             }
             catch (Exception ex)
             {
-                // On any error the prep size is returned, so a size comparison by the caller
-                // matches the local file.
-                lngSize = PrepSize;
+                // On any error 0 is returned, as when the reconnect fails, so a size comparison
+                // by the caller does not match a file the server could not size.
+                lngSize = 0;
                 String VerifyMessage = ex.Message;
 
                 WriteLogFile("Excp(VerifyServer()). -- Ex : " + VerifyMessage);

@@ -229,6 +229,18 @@ namespace Tests.VelreVel
             Assert.False(File.Exists(ini));
         }
 
+        /// <summary>The old-client retry ends (rbTransfer never starts) with no file on the server: the server can't size it, so the retry answers false.</summary>
+        [Fact]
+        public void The_old_client_retry_answers_false_when_the_server_has_no_file()
+        {
+            var st = Client("backup");
+            Assert.True(st.ConnectHSFTP());
+            string file = Path.Combine(srv.Root, "gone.dat");
+            File.WriteAllText(file, "old client");
+            Assert.Equal(false, Reflect.Call(st, "RetryIntegrityFailedFileswithOldClient", file, "", "gone.dat", 0, 60, file, 10L));
+            st.DisConnectFTP();
+        }
+
         /// <summary>ConnectFTP logs in through Session_ConnectToServer: a refused login answers false, also on a second call, and the right password true.</summary>
         [Fact]
         public void ConnectFTP_answers_false_for_a_wrong_password_and_true_for_the_right_one()
