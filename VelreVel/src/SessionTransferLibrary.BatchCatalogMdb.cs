@@ -321,10 +321,13 @@ namespace VelreVel
                                                 // FileIndex is the trimmed length of the file's
                                                 // directory path. For example, "C:\Data\a.txt" gives
                                                 // "C:\Data", so the index is 7. A drive root such as
-                                                // "C:\" has length 3 and is stored as 2 instead.
-                                                FileInfo f = new FileInfo(objdt.Rows[i]["FileName"].ToString());
-                                                String directoryName = f.DirectoryName;
-                                                if (iStored > 0)
+                                                // "C:\" has length 3 and is stored as 2 instead. An
+                                                // empty FileName or a root path (no directory) gives
+                                                // 0, and the row is still inserted.
+                                                String directoryName = null;
+                                                try { directoryName = new FileInfo(objdt.Rows[i]["FileName"].ToString()).DirectoryName; }
+                                                catch (Exception) { }
+                                                if (iStored > 0 || directoryName == null)
                                                 {
                                                     cmd.Parameters.AddWithValue("@FileIndex", Convert.ToInt32("0"));
                                                 }

@@ -757,14 +757,16 @@ namespace VelreVel
                                     command.Parameters.AddWithValue("@PartialPurge", dt.Rows[i]["PartialPurge"].ToString());
                                     command.Parameters.AddWithValue("@ProcessStage", dt.Rows[i]["ProcessStage"].ToString());
 
-                                    // intLPathID stays 0 in this path, so FileIndex always comes
-                                    // from the directory length. A root directory such as "C:\"
-                                    // has a null DirectoryName, which throws on Trim and skips the
-                                    // row.
+                                    // intLPathID stays 0 in this path, so FileIndex comes from
+                                    // the directory length. An empty FileName (FileInfo throws) or
+                                    // a root path such as "C:\" (no DirectoryName) gives FileIndex
+                                    // 0, as in the stored procedure path, and the row is still
+                                    // inserted.
                                     int intLPathID = 0;
-                                    var di = new FileInfo(dt.Rows[i]["FileName"].ToString());
-                                    var fileIndex = di.DirectoryName;
-                                    if (intLPathID > 0)
+                                    string fileIndex = null;
+                                    try { fileIndex = new FileInfo(dt.Rows[i]["FileName"].ToString()).DirectoryName; }
+                                    catch (Exception) { }
+                                    if (intLPathID > 0 || fileIndex == null)
                                     {
                                         command.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
                                     }

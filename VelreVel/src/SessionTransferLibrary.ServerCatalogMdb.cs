@@ -197,10 +197,11 @@ namespace VelreVel
                                         // FileIndex comes from the directory part of FileName. For
                                         // "C:\a.txt" the directory is "C:\", length 3, which is
                                         // stored as 2. For "C:\Data\x.txt" it is "C:\Data", length
-                                        // 7. If FileName has no directory, DirectoryName is null
-                                        // and Trim throws into the inner catch.
-                                        System.IO.FileInfo fi = new System.IO.FileInfo(objDTtransfer.Rows[count]["FileName"].ToString());
-                                        string sFIndex = fi.DirectoryName;
+                                        // 7. An empty FileName or one with no directory gives 0,
+                                        // and the row is still inserted.
+                                        string sFIndex = null;
+                                        try { sFIndex = new System.IO.FileInfo(objDTtransfer.Rows[count]["FileName"].ToString()).DirectoryName; }
+                                        catch (Exception) { }
                                         try
                                         {
                                             // This block guards only the FileIndex choice. A bad
@@ -227,7 +228,7 @@ namespace VelreVel
 
                                         // Any positive LPathID forces FileIndex to 0, whatever the
                                         // path.
-                                        if (iLPathID > 0)
+                                        if (iLPathID > 0 || sFIndex == null)
                                         {
                                             cmd.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
                                         }

@@ -991,9 +991,12 @@ namespace VelreVel
 
                                      arrRecord = 0;
 
-                                    // Create a new FileInfo object. 
-                                    FileInfo fi = new FileInfo(dt.Rows[count]["FileName"].ToString());
-                                    string folderPath = fi.DirectoryName;
+                                    // Create a new FileInfo object. An empty FileName or one
+                                    // with no directory gives FileIndex 0, as in the procedure
+                                    // path, and the row is still inserted.
+                                    string folderPath = null;
+                                    try { folderPath = new FileInfo(dt.Rows[count]["FileName"].ToString()).DirectoryName; }
+                                    catch (Exception) { }
 
                                     try
                                     {
@@ -1017,7 +1020,7 @@ namespace VelreVel
                                          arrRecord = 0;
                                      }
                     
-                                    if (arrRecord > 0)
+                                    if (arrRecord > 0 || folderPath == null)
                                     {
                                         cmd.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
                                     }

@@ -811,11 +811,12 @@ namespace VelreVel
 
                                     //get dir separators to determine fileindex (level on clientOS)
                                     int fileInx = 0;
-                                    // This is created outside the try below. A Filename that
-                                    // FileInfo rejects therefore aborts the whole insert in this
-                                    // path, rather than defaulting FileIndex.
-                                    System.IO.FileInfo fi = new System.IO.FileInfo(objDTtransfer.Rows[count]["FileName"].ToString());
-                                    string fnm = fi.DirectoryName;
+                                    // A Filename that FileInfo rejects, or one with no
+                                    // directory, gives FileIndex 0 as in the procedure path, and
+                                    // the row is still inserted.
+                                    string fnm = null;
+                                    try { fnm = new System.IO.FileInfo(objDTtransfer.Rows[count]["FileName"].ToString()).DirectoryName; }
+                                    catch (Exception) { }
                                     try
                                     {
                                         if (objDTtransfer.Rows[count]["LPathID"].ToString() == "")
@@ -840,7 +841,7 @@ namespace VelreVel
                                     // This follows the same FileIndex rule as the procedure path,
                                     // except that the directory name is trimmed before its length
                                     // is taken.
-                                    if (fileInx > 0) cmd.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
+                                    if (fileInx > 0 || fnm == null) cmd.Parameters.AddWithValue("@FileIndex", Convert.ToInt32(0));
                                     else
                                     {
                                         if (fnm.Trim().Length == 3)
