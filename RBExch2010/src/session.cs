@@ -1080,7 +1080,7 @@ namespace RBExch2010
                         foreach (Exchange.Mailbox.Backup.MailboxRequest backupReqs in m_RExec.GetAllBackupRequest())
                         {
                             AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Debug, "OnStatusCheck --> sMailBxName : " + sMailBxName);
-                            if (backupReqs.Mailbox.Contains(sMailBxName))
+                            if (backupReqs.Mailbox.Contains(sMailBxName.Split('\\')[0]))
                             {
                                 AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Debug, "OnStatusCheck --> item.Mailbox : " + backupReqs.Mailbox);
                                 AddDebugMessage(Exchange.Mailbox.Backup.TraceType.Debug, "OnStatusCheck --> item.Status : " + backupReqs.Status);

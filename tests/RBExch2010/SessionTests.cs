@@ -179,6 +179,32 @@ namespace Tests.RBExch2010
         }
 
         [Fact]
+        public void UKIncremental_OfAFolder_FindsTheMailboxsRequestAndEnds()
+        {
+            // rbRunPSScript.exe's stand-in: it has made the export request and says so in ExchUK.ini
+            string dir = Path.GetDirectoryName(typeof(session).Assembly.Location);
+            string tool = Path.Combine(dir, "rbRunPSScript.exe"), uk = Path.Combine(dir, "ExchUK.ini");
+            File.WriteAllText(tool, "#!/bin/sh\nprintf '[BackupStatus]\\nExchBackupStatus=Running\\n' >> \"$(dirname \"$0\")/ExchUK.ini\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + tool + "\"").WaitForExit();
+            try
+            {
+                var s = Open(new FakeExchange { Status = "Completed" }, tzone: "uk");
+                s.TempPathShared = @"\\" + Server + @"\ExchTemp";
+                s.GetMailBoxes("MailBoxes", "");
+                Call(s, "getMailboxName", @"Bob Smith\Inbox");
+                typeof(session).GetField("sMailBxName", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(s, @"Bob Smith\Inbox");
+                Call(s, "RunBackup", "bob", @"Bob Smith\Inbox", false, DateTime.Today);
+                WaitFor(() => s.isBackupSuccess());
+                Assert.Equal(FakeExchange.Request, s.RequestGUID);
+            }
+            finally
+            {
+                File.Delete(tool);
+                File.Delete(uk);
+            }
+        }
+
+        [Fact]
         public void StartRestore_ImportsTheFileFromTheShare_AndReportsSuccess()
         {
             var exchange = new FakeExchange { Status = "Completed" };
