@@ -396,8 +396,8 @@ namespace ScanLibrary
 							string sRFileName = "";
 							Int64 sLongPathID = 0;
 							// This reads Rows[0] without checking the count. An empty result
-							// throws here, the outer catch in this block logs it, and
-							// the update and delete are skipped.
+							// throws here, the catch of this block logs it and passes it on to
+							// the outer catch, which counts the file as not prepared.
 							sFname = objNewdt.Rows[0]["FileName"].ToString();
 							sRFileName = objNewdt.Rows[0]["FileName"].ToString();
 							sLongPathID = System.Convert.ToInt64(objNewdt.Rows[0]["LPathID"].ToString());
@@ -533,6 +533,7 @@ namespace ScanLibrary
                             WriteBackupErrorinSessioninfo(sPrep_DBError);
 						}
 						clsLog.WriteLog("[Debug Prep] - Copy_No_Enc_Comp_Files - Catalog Error = " + ex.ToString(), 0, 1);
+						throw;
 					}
 					if (strNpLog == "DB" || strNpLog == "DB-PrepComp" || strNpLog == "DB-Prep") {
 						swPrepDB.Stop();

@@ -331,8 +331,8 @@ namespace ScanLibrary
                             string BasePatchName = "";
                             Int64 iLPath = 0;
                             // Rows[0] is read here even when the count check above found no rows.
-                            // In that case the IndexOutOfRange is caught by the surrounding catch,
-                            // and the catalog is not updated.
+                            // In that case the IndexOutOfRange is passed on by the surrounding
+                            // catch to the outer one, which counts the file as not prepared.
                             strFname = objNewdt.Rows[0]["FileName"].ToString();
                             BasePatchName = objNewdt.Rows[0]["FileName"].ToString();
                             iLPath = System.Convert.ToInt64(objNewdt.Rows[0]["LPathID"].ToString());
@@ -535,6 +535,7 @@ namespace ScanLibrary
                             WriteBackupErrorinSessioninfo(sPrep_DBError);
                         }
                         clsLog.WriteLog("[Debug Prep] - Copy_No_Enc_Comp_Files - Catalog Error = " + exlocalTrans.ToString(), 0, 1);
+                        throw;
                     }
                 }
 

@@ -223,5 +223,22 @@ namespace Tests.ScanLibrary
             Assert.Equal(1, engine.FilesSelected);
             Assert.Equal(42, engine.BytesSelected);
         }
+
+        [Theory]
+        [InlineData("Copy_No_Enc_Comp_Files_old1")]
+        [InlineData("Copy_No_Enc_Comp_Files")]
+        public void CopyNoEncComp_CountsAFileItCouldNotCatalogAsNotPrepared(string method)
+        {
+            engine.bIsServerTrans = false;
+            engine.bIsLocalTrans = true;
+            engine.LocalPath = root;
+            object item = Prepare(Source("plain.txt", 10), 1, run: false);
+
+            // no catalog database here: the pending row is not found and the catalog is not written
+            global::Tests.Reflect.Call(engine, method, item);
+
+            Assert.Equal(0L, global::Tests.Reflect.Get<long>(engine, "mlngFilesPrepared"));
+            Assert.Equal(1L, global::Tests.Reflect.Get<long>(engine, "mlngFilesNotPrepared"));
+        }
     }
 }
