@@ -57,14 +57,16 @@ namespace ScanLibrary
                         catch (Exception ex)
                         {
                             // Only these Access-style messages are recorded as a session DB error.
-                            // Any other failure of the update is dropped silently, and the file
-                            // still counts as prepared afterwards.
+                            // Any failure of the update is logged, and the file is not counted as
+                            // prepared, as when the SQL Server update throws.
                             if (ex.Message.ToString().ToLower().Contains("system resource exceeded") || ex.Message.ToString().ToLower().Contains("unspecified error")
                                 || ex.Message.ToString().ToLower().Contains("could not update; currently locked"))
                             {
                                 sPrep_DBError = ex.Message.ToString();
                                 WriteBackupErrorinSessioninfo(sPrep_DBError);
                             }
+                            clsLog.WriteLog("(NoEnc_NoComp)" + ex.Message, 0, 2);
+                            return;
                         }
                         finally
                         {
