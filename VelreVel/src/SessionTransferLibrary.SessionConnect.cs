@@ -741,7 +741,7 @@ namespace VelreVel
 
                              if (strNpLog == "True" || strNpLog == "Trans")
                              {
-                                 WriteLogFile("Session_ConnectToServer(). --> welcomMess : " + strWelcMess.ToString());
+                                 WriteLogFile("Session_ConnectToServer(). --> welcomMess : " + strWelcMess);
                              }
 
                              if (strWelcMess != null)

@@ -253,6 +253,21 @@ namespace Tests.VelreVel
             ok.DisConnectFTP();
         }
 
+        /// <summary>A 530 greeting with logging on: ConnectFTP keeps the server's message and still tries the login.</summary>
+        [Fact]
+        public void A_530_greeting_with_logging_on_keeps_its_message_and_still_tries_the_login()
+        {
+            var got = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            var l = TransferLibraryTests.RefusingServer(got);
+            var st = Client("backup");
+            st.strNpLog = "True";
+            st.ServerPort = ((System.Net.IPEndPoint)l.LocalEndpoint).Port.ToString();
+            Assert.False(st.ConnectFTP());
+            Assert.Equal("530 Login incorrect.", st.TC_ServerQuotaError);
+            Assert.Contains("REIN", got);
+            l.Stop();
+        }
+
         /// <summary>With the key flag off no key is sent after the login, so both logins encrypt under the greeting's key, which the server reads.</summary>
         [Fact]
         public void With_the_key_flag_off_ConnectFTP_and_ConnectHSFTP_log_in_with_the_greeting_key()

@@ -116,7 +116,7 @@ namespace Tests.VelreVel
         }
 
         /// <summary>A server that greets with 530 and answers every command with 530; the commands it got are kept.</summary>
-        private TcpListener RefusingServer(System.Collections.Concurrent.ConcurrentQueue<string> got)
+        internal static TcpListener RefusingServer(System.Collections.Concurrent.ConcurrentQueue<string> got)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
