@@ -281,9 +281,9 @@ namespace VelreVel
             }
             catch (Exception ex)
             {
-                // On any failure the caller's expected size is returned, so a failed size check
-                // reads as a match.
-                lSize = PrepSize;
+                // On any failure 0 is returned, as when the reconnect fails, so a size comparison
+                // by the caller does not match a file the server could not size.
+                lSize = 0;
                 string strMsg = ex.Message;
                 WriteLogFile("Excp(VerifyServer()). -- Ex : " + strMsg, 0, 1);
                 WriteLogFile("VerifyServer(). --> sFileName : " + sFileName, 0, 1);

@@ -387,6 +387,19 @@ namespace Tests.VelreVel
             t.DisConnectFTP();
         }
 
+        /// <summary>The integrity retry ends (the helper never starts) with no file on the server: the server can't size it, so the retry answers false.</summary>
+        [Fact]
+        public void An_integrity_retry_answers_false_when_the_server_has_no_file()
+        {
+            var t = Client();
+            t.MDBPath = Path.Combine(srv.Root, "bc");
+            Directory.CreateDirectory(t.MDBPath);
+            Assert.True(t.ConnectHSFTP());
+            string file = LocalFile("gone.txt", "integrity");
+            Assert.Equal(false, Reflect.Call(t, "RetryIntegrityFailedFileswithOldClient", file, "", "gone.txt", 0, 60, file, 9L));
+            t.DisConnectFTP();
+        }
+
         [Fact]
         public void The_session_info_file_goes_up_is_checked_and_comes_back()
         {
