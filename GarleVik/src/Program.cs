@@ -15,7 +15,7 @@ namespace GarleVik
         #region Native Methods
 
         [DllImport("KERNEL32.DLL", EntryPoint = "GetPrivateProfileStringW", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
-        public static extern int GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, string lpReturnString, int nSize, string lpFilename);
+        public static extern int GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, StringBuilder lpReturnString, int nSize, string lpFilename);
 
         #endregion
 
@@ -119,14 +119,11 @@ namespace GarleVik
         {
             try
             {
-                // The API writes a null-terminated value into this 1024-character buffer.
-                // Splitting on '\0' keeps only the value and drops the terminator and the leftover
-                // space padding.
-                string tmpString = new string(' ', 1024);
+                // The API writes a null-terminated value into this 1024-character buffer, and
+                // the buffer's text is that value: a stored value of "ra" returns "ra".
+                StringBuilder tmpString = new StringBuilder(1024);
                 GetPrivateProfileString(category, key, defaultValue, tmpString, 1024, iniFile);
-                // A stored value of "ra" comes back as "ra\0" followed by spaces, so this returns
-                // "ra".
-                return tmpString.Split('\0')[0];
+                return tmpString.ToString();
             }
             catch (Exception ex)
             {

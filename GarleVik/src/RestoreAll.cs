@@ -103,7 +103,7 @@ namespace GarleVik
         #region GetRegistryValue
 
         [DllImport("KERNEL32.DLL", EntryPoint = "GetPrivateProfileStringW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        public static extern int GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, string lpReturnString, int nSize, string lpFilename);
+        public static extern int GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, StringBuilder lpReturnString, int nSize, string lpFilename);
 
         [DllImport("KERNEL32.DLL", EntryPoint = "WritePrivateProfileStringW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
         public static extern int WritePrivateProfileString(string lpAppName, string lpKeyName, string lpString, string lpFilename);
@@ -3087,9 +3087,9 @@ namespace GarleVik
         {
             try
             {
-                string s = new string(' ', 1024);
+                StringBuilder s = new StringBuilder(1024);
                 GetPrivateProfileString(category, key, defaultValue, s, 1024, iniFile);
-                return s.Split((char)0)[0];
+                return s.ToString();
             }
             catch (Exception )
             {

@@ -453,11 +453,10 @@ namespace GarleVik
         {
             try
             {
-                string returnValue = new string(' ', 1024);
+                StringBuilder returnValue = new StringBuilder(1024);
 
                 GetPrivateProfileString(category, key, defaultValue, returnValue, 1024, iniFile);
-                string[] values = returnValue.Split('\0');
-                return values[0];
+                return returnValue.ToString();
             }
             catch (Exception ex) { return ""; }
         }

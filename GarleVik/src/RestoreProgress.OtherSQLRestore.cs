@@ -653,12 +653,12 @@ namespace GarleVik
             {
                 try
                 {
-                    // The buffer holds 1024 characters. The result is cut at the first NUL, so
-                    // values longer than the buffer come back truncated.
+                    // The buffer holds 1024 characters, so values longer than the buffer come
+                    // back truncated.
                     const int ChunkSize = 1024;
-                    var ret = new string(' ', ChunkSize);
+                    var ret = new StringBuilder(ChunkSize);
                     GetPrivateProfileString(category, key, defaultValue, ret, ChunkSize, iniFile);
-                    return ret.Split('\0')[0];
+                    return ret.ToString();
                 }
                 catch (Exception)
                 {

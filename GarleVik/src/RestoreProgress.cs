@@ -40,7 +40,7 @@ namespace GarleVik
 		/// characters copied, not counting the terminating null.
 		/// </summary>
 		[DllImport("KERNEL32.DLL", EntryPoint = "GetPrivateProfileStringW", SetLastError=true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-		public static extern int GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, string lpReturnString, int nSize, string lpFilename);
+		public static extern int GetPrivateProfileString(string lpAppName, string lpKeyName, string lpDefault, System.Text.StringBuilder lpReturnString, int nSize, string lpFilename);
 		
 		//for AD Restore
 		[DllImport("ADDLL.dll", EntryPoint="hasActiveDirectory")]

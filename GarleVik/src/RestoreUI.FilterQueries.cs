@@ -882,13 +882,12 @@ namespace GarleVik
             try
             {
                 // The 1024-character buffer caps the length of a value. The API writes a
-                // null-terminated value, and only the text before the first '\0' is kept. The
-                // default is returned for a missing key.
-                var sb = new string(' ', 1024);
+                // null-terminated value into it. The default is returned for a missing key.
+                var sb = new System.Text.StringBuilder(1024);
 
                 GetPrivateProfileString(category, key, defaultValue, sb, 1024, iniFile);
 
-                return sb.Split('\0')[0];
+                return sb.ToString();
 
             }
             catch (Exception)

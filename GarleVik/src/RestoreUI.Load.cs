@@ -135,7 +135,7 @@ namespace GarleVik
         [DllImport("KERNEL32.DLL",EntryPoint = "GetPrivateProfileStringW",SetLastError = true,CharSet = CharSet.Unicode,ExactSpelling = true,CallingConvention = CallingConvention.StdCall)]
         public static extern int GetPrivateProfileString(
                       string lpAppName, string lpKeyName, string lpDefault,
-                      string lpReturnString, int nSize, string lpFilename);
+                      System.Text.StringBuilder lpReturnString, int nSize, string lpFilename);
         [DllImport("KERNEL32.DLL",EntryPoint = "WritePrivateProfileStringW",SetLastError = true,CharSet = CharSet.Unicode,ExactSpelling = true,CallingConvention = CallingConvention.StdCall)]
         public static extern int WritePrivateProfileString(
                       string lpAppName, string lpKeyName, string lpString, string lpFilename);
