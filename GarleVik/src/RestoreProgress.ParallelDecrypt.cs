@@ -337,9 +337,9 @@ namespace GarleVik
                                     catch { }
 
 									var task = Delete_Data(update_Item, 12);
-									// The task is not awaited. Stage becomes 12 only if
-									// Delete_Data has already finished. Otherwise the item stays
-									// at 8 and comes back through this path later.
+									// The task is waited on, so the united set leaves Stage 8
+									// for 12 and is not united again on a later call.
+									task.Wait();
 									if (task.IsCompleted)
 									{
 										update_Item.Stage = 12;
@@ -590,7 +590,7 @@ namespace GarleVik
 							if (Counters.RETRY_FAILED_ROUTINE || Counters.Files_Selected < 5000)
 							{
 								var task = Delete_Data(update_Item, 12);
-								// As above, Stage 12 is only set when the delete task has already
+								// Stage 12 is only set when the delete task has already
 								// completed. Otherwise the item returns here on a later call.
 								if (task.IsCompleted)
 								{
