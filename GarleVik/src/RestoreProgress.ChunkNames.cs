@@ -13,9 +13,10 @@ namespace GarleVik
 
         /// <summary>
         /// Escapes text for XML as decimal character references: code units below 32, the five
-        /// markup characters (" ' &amp; &lt; &gt;) and anything above 127. For example "é&lt;"
-        /// becomes "&amp;#233;&amp;#60;". Any exception is swallowed and "" is returned, because
-        /// the result is only assigned after the loop finishes.
+        /// markup characters (" ' &amp; &lt; &gt;) and anything above 127, a surrogate pair as one
+        /// reference to its code point. For example "é&lt;" becomes "&amp;#233;&amp;#60;". Any
+        /// exception is swallowed and "" is returned, because the result is only assigned after
+        /// the loop finishes.
         /// </summary>
         public string UnicodeToAscii(string sText)
         {
@@ -35,8 +36,8 @@ namespace GarleVik
                 // VB string functions are 1-based, so n runs from 1 to Len inclusive.
                 for (int n = 1; n <= Strings.Len(sText); n++)
                 {
-                    // AscW yields a UTF-16 code unit, so a character outside the BMP is handled as
-                    // two code units.
+                    // AscW yields a UTF-16 code unit. A character outside the BMP is a surrogate
+                    // pair, and it takes one reference to its code point.
                     nIn = Strings.AscW(Strings.Mid(sText, n, 1));
                     if (nIn < 0)
                     {
@@ -52,6 +53,7 @@ namespace GarleVik
                     }
                     else if (nIn > 127)
                     {
+                        if (char.IsSurrogatePair(sText, n - 1)) { nIn = char.ConvertToUtf32(sText, n - 1); n++; }
                         sIn = sIn + "&#" + nIn + ";";
                     }
                     else

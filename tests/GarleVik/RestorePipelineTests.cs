@@ -505,5 +505,12 @@ namespace Tests.GarleVik
                 Assert.False(Directory.Exists(Out) && Directory.GetFiles(Out, "*.txt", SearchOption.AllDirectories).Any());
             }
         }
+
+        [Fact]
+        public void UnicodeToAscii_WritesACharacterOutsideTheBmpAsOneReference()
+        {
+            using (var form = new RestoreProgress())
+                Assert.Equal("&#233;&#128512;.txt", form.UnicodeToAscii("\u00e9\U0001F600.txt"));     // a placed file's new name
+        }
     }
 }
