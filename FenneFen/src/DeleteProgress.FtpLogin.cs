@@ -588,15 +588,18 @@ namespace FenneFen
                 sReply = SendCommandToServer("PASS " + sPass);
                 sCode = getFtpCode(sReply);
 
-                if (sCode != "332")
+                if (sCode != "332" && sCode != "230")
                 {
                     Manager.WriteLog("Server did not respond Properly, Response: " + sReply, 0);
                     return false;
                 }
 
                 strPhase = "ACCT";
-                sReply = SendCommandToServer("ACCT " + sAcct);
-                sCode = getFtpCode(sReply);
+                if (sCode == "332")
+                {
+                    sReply = SendCommandToServer("ACCT " + sAcct);
+                    sCode = getFtpCode(sReply);
+                }
 
                 if (sCode != "230")
                 {

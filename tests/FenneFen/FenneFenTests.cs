@@ -270,6 +270,32 @@ namespace Tests.FenneFen
             finally { Preferences.FTPPassword = "backup"; }
         }
 
+        /// <summary>A server that takes the login at PASS (230), asking no account; returns its port.</summary>
+        static int NoAccountServer()
+        {
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (var c = listener.AcceptTcpClient())
+                {
+                    var r = new StreamReader(c.GetStream());
+                    var w = new StreamWriter(c.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    w.WriteLine("220 ready");
+                    for (string l; (l = r.ReadLine()) != null;) w.WriteLine(l.StartsWith("USER") ? "331 password" : l.StartsWith("PASS") ? "230 logged in" : "200 ok");
+                }
+                listener.Stop();
+            }) { IsBackground = true }.Start();
+            return ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        [Fact]
+        public void Login_WithoutAnAccountIsTakenAtThePassword()
+        {
+            using (var form = new DeleteProgress())
+                Assert.True((bool)Call(form, "Login", "127.0.0.1", NoAccountServer(), "backup", "backup", ""));
+        }
+
         [Fact]
         public void Load_PreparesTheCloudClientsAndStartsTheTimer()
         {
