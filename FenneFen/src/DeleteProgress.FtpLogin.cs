@@ -1034,7 +1034,7 @@ namespace FenneFen
             object s;
             try
             {
-                if (hklmSubKey.SubKeyCount > 0)
+                if (hklmSubKey.ValueCount > 0)
                 {
                      //***** Set the Registry Entry keys in section Plug In
                      //Read the contents of the registry entries.

@@ -48,7 +48,7 @@ namespace Tests.FenneFen
             Preferences.ServerURL = "127.0.0.1";
             Preferences.FTPPort = Port.ToString();
             Preferences.FTPLogin = Preferences.FTPPassword = Preferences.Authentication = "backup";
-            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings\Plugins")) { }
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings")) key.SetValue("ClientDB", Folder);     // as an installed client's
             if (server != null && !server.HasExited) return;
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FtpServer.exe");
             server = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" port=" + Port + " \"root=" + ServerRoot + "\" user=backup;backup;backup") { UseShellExecute = false });
@@ -294,6 +294,19 @@ namespace Tests.FenneFen
         {
             using (var form = new DeleteProgress())
                 Assert.True((bool)Call(form, "Login", "127.0.0.1", NoAccountServer(), "backup", "backup", ""));
+        }
+
+        [Fact]
+        public void FtpSettings_AreReadFromTheSettingsKeyValues()
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings"))
+            using (var form = new DeleteProgress())
+            {
+                key.SetValue("Timeout", 90);     // the key holds values and no subkeys
+                try { Call(form, "LoadRegValues"); }
+                finally { key.DeleteValue("Timeout"); }
+                Assert.Equal(90, Get<int>(form, "gFTPTimeout"));
+            }
         }
 
         [Fact]
