@@ -65,7 +65,7 @@ namespace FenneFen
         #endregion
 
         [DllImport("KERNEL32.DLL", EntryPoint = "GetPrivateProfileStringW", SetLastError = true, CharSet = CharSet.Unicode, ExactSpelling = true, CallingConvention = CallingConvention.StdCall)]
-        private static extern Int32 GetPrivateProfileString(String lpAppName, String lpKeyName, String lpDefault, String lpReturnString, Int32 nSize, String lpFilename);
+        private static extern Int32 GetPrivateProfileString(String lpAppName, String lpKeyName, String lpDefault, System.Text.StringBuilder lpReturnString, Int32 nSize, String lpFilename);
 
         public DeleteProgress()
         {

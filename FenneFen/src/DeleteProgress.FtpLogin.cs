@@ -1085,10 +1085,10 @@ namespace FenneFen
         {
             try
             {
-                string sTemp = new string(' ', 1024);
+                StringBuilder sTemp = new StringBuilder(1024);
 
                 GetPrivateProfileString(category, key, defaultValue, sTemp, 1024, iniFile);
-                return sTemp.Split((char)(0))[0];
+                return sTemp.ToString();
             }
             catch (Exception e)
             {

@@ -827,11 +827,10 @@ namespace FenneFen
         {
             try
             {
-                // The buffer is filled by the native call. Text after the first NUL is padding and
-                // is cut off.
-                string returnString = new string(' ', 1024);
+                // The buffer is filled by the native call, up to its first NUL.
+                System.Text.StringBuilder returnString = new System.Text.StringBuilder(1024);
                 GetPrivateProfileString(category, key, defaultValue, returnString, 1024, iniFile);
-                return returnString.Split('\0')[0];
+                return returnString.ToString();
             }
             catch (Exception)
             {

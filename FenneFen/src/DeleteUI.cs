@@ -486,7 +486,7 @@ namespace FenneFen
         CallingConvention = CallingConvention.StdCall)]
 
         public static extern Int32 GetPrivateProfileString(String lpAppName, String lpKeyName, String lpDefault,
-            String lpReturnString,Int32 nSize, String lpFilename);
+            System.Text.StringBuilder lpReturnString,Int32 nSize, String lpFilename);
 
         [DllImport("KERNEL32.DLL", EntryPoint = "WritePrivateProfileStringW", SetLastError = true,
         CharSet = CharSet.Unicode, ExactSpelling = true,
