@@ -85,8 +85,8 @@ namespace FenneFen
                 if (Manager.SetNameID > 0)
                     Cond = "AND " + SQLQ1 + "[SetNameID] = " + Manager.SetNameID + Cond + ", " + SQLQ1 + "[SetNameID]";
 
-                // Max is taken separately for DateStamp and ID, and First for the other columns,
-                // so a row's fields need not all come from the same catalog record.
+                // Only each group's latest record (its highest ID) is read, so Max and First
+                // take every column from that one catalog record.
                 SQLQ = "SELECT Max(" + SQLQ1 + "[DateStamp]) AS [DateStamp], Max(" + SQLQ1 + "[ID]) AS [ID], First(" + SQLQ1 + "[OrigName]) AS [OrigName], " +
                     " First(" + SQLQ1 + "[SetNameID]) as [SetNameID], First(" + SQLQ1 + "[Extension]) as [Extension], First(" + SQLQ1 + "[File]) as [File], First(" + SQLQ1 + "[Delete]) as [Delete], " +
                     " First(" + SQLQ1 + "[Status]) as [Status], First(" + SQLQ1 + "[Attributes]) as [Attributes], First(" + SQLQ1 + "[Filename]) as [Filename], " +
@@ -99,7 +99,7 @@ namespace FenneFen
                     " as [GoogleDriveFileID], First(" + SQLQ1 + "[SplitCount]) as [SplitCount], First(" + SQLQ1 + "[Split]) as [Split], First(" + SQLQ1 + "[BBCatID]) as [BBCatID], " +
                     " First(" + SQLQ1 + "[HyperVCatID]) as [HyperVCatID] " +
                     " FROM FullCatalog FC " +
-                    " WHERE " + SQLQ1 + "[Status] = 2 " + Cond;
+                    " WHERE " + SQLQ1 + "[Status] = 2 AND " + SQLQ1 + "[ID] IN (SELECT Max(F2.[ID]) FROM FullCatalog F2 WHERE F2.[Status] = 2 " + Cond.Replace(SQLQ1, "F2.") + ") " + Cond;
 
                 SQLQ = "CREATE VIEW FCLatest AS " + SQLQ;
                 if (set_Data(SQLQ) > 0) Manager.WriteLog("VIEW FCLatest Created.");

@@ -364,6 +364,17 @@ namespace Tests.FenneFen
         }
 
         [Fact]
+        public void LatestView_TakesAFilesFieldsFromItsLatestRecordOnly()
+        {
+            using (var form = Window())
+            {
+                File.WriteAllText(Manager.LogFile, "");
+                Call(form, "Add_Dynamic_Views");
+                Assert.Contains("FC.[ID] IN (SELECT Max(F2.[ID]) FROM FullCatalog F2 WHERE F2.[Status] = 2  GROUP BY F2.[OrigName], F2.[LPathID], F2.[HyperVCatID] )", File.ReadAllText(Manager.LogFile));
+            }
+        }
+
+        [Fact]
         public void HaveDiskLocation_IsKeptWhenTheSearchStarts()
         {
             RKey.HaveDisk_Folder = Path.Combine(Folder, "disk");
