@@ -392,15 +392,12 @@ namespace FenneFen
                         }
                         else
                         {
-                            // The text box was just emptied, so this queued check finds no text
-                            // unless new text has been typed before it runs.
+                            // The list is read again from the database, where the emptied box
+                            // matches every row.
                             this.BeginInvoke(new System.Action(() =>
                             {
-                                if (txtSearchFile.Text.Trim() != "")
-                                {
-                                    Manager.Status = "GRID-FILTER";
-                                    Manager.SubStatus = "Search From DB";
-                                }
+                                Manager.Status = "GRID-FILTER";
+                                Manager.SubStatus = "Search From DB";
                             }
                             ));
                         }

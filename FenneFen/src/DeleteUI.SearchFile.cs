@@ -453,6 +453,7 @@ namespace FenneFen
                 }
             }
             catch (Exception ex) { Manager.WriteLog("Excp(SearchFile_InGrid) - " + ex.Message.ToString()); }
+            bGridSearchEvent = false;
         }
 
 

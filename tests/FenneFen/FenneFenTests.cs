@@ -375,6 +375,24 @@ namespace Tests.FenneFen
         }
 
         [Fact]
+        public void ClearWithAPartialList_ReadsTheListAgainFromTheCatalog()
+        {
+            using (var form = Window())
+            {
+                form.Handle.ToString();
+                var dt = new DataTable();
+                dt.Columns.Add("FullPath").Table.Rows.Add(@"C:\d\a.doc");
+                typeof(DeleteUI).GetField("dtFiles", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(form, dt);
+                Counters.Files_Selected = 2;        // one of the two selected files is in memory
+                try { Raise(form, "btnGridClear_Click"); Application.DoEvents(); }
+                finally { Counters.Files_Selected = 0; }
+                string status = Manager.Status + "; " + Manager.SubStatus;
+                Manager.Status = Manager.SubStatus = "";
+                Assert.Equal("GRID-FILTER; Search From DB", status);
+            }
+        }
+
+        [Fact]
         public void HaveDiskLocation_IsKeptWhenTheSearchStarts()
         {
             RKey.HaveDisk_Folder = Path.Combine(Folder, "disk");
