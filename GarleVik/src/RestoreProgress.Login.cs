@@ -1201,7 +1201,7 @@ namespace GarleVik
 
         /// <summary>
         /// Logs in through ftpClient with explicit USER/PASS/ACCT commands. Returns true only once
-        /// the account step answered 230. Errors raised after that point, during PWD, SYST or the
+        /// the password or account step answered 230. Errors raised after that point, during PWD, SYST or the
         /// config download, still return true and are not logged.
         /// </summary>
         private bool Login(string strURL, int intPort, string sUser, string sPass, string sAcct)
@@ -1234,7 +1234,7 @@ namespace GarleVik
                 Manager.WriteLog("L-2.2");
 
                 // The login is a strict USER, PASS, ACCT sequence, and any reply code other than
-                // the expected one ends it with false. Only a 230 after ACCT counts as connected.
+                // the expected one ends it with false. Only a 230 counts as connected.
                 if (sCode != "331")
                 {
                     Manager.WriteLog("Server did not respond Properly, Response: " + strLoginReply, 0);
@@ -1252,9 +1252,9 @@ namespace GarleVik
 
                 Manager.WriteLog("L-3.2");
 
-                // This step expects 332 (account needed) after PASS before sending ACCT. A server
-                // that answers 230 directly is treated as a failed login here.
-                if (sCode != "332")
+                // A 332 (account needed) after PASS is answered with ACCT. A server that answers
+                // 230 directly has logged the user in without an account.
+                if (sCode != "332" && sCode != "230")
                 {
                     Manager.WriteLog("Server did not respond Properly, Response: " + strLoginReply, 0);
                     return false;
@@ -1263,11 +1263,14 @@ namespace GarleVik
                 Manager.WriteLog("L-4");
 
                 commad = "ACCT";
-                strLoginReply = SendCommandToServer("ACCT " + sAcct);
+                if (sCode == "332")
+                {
+                    strLoginReply = SendCommandToServer("ACCT " + sAcct);
 
-                Manager.WriteLog("L-4.1");
+                    Manager.WriteLog("L-4.1");
 
-                sCode = getFtpCode(strLoginReply);
+                    sCode = getFtpCode(strLoginReply);
+                }
 
                 Manager.WriteLog("L-4.2");
 

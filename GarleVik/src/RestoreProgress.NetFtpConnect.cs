@@ -902,7 +902,7 @@ namespace GarleVik
 
                 strRetCode = getFtpCode_Net(ftpClientNet.FtpReplyMessage);
 
-                if (strRetCode != "332")
+                if (strRetCode != "332" && strRetCode != "230")
                 {
                     Manager.WriteLog("Server did not respond Properly, Response: " + strResponse, 0);
 
@@ -910,9 +910,12 @@ namespace GarleVik
                 }
 
                 strFTPCommand = "ACCT";
-                strResponse = SendCommandToServer_Net("ACCT " + sAcct);
+                if (strRetCode == "332")
+                {
+                    strResponse = SendCommandToServer_Net("ACCT " + sAcct);
 
-                strRetCode = getFtpCode_Net(ftpClientNet.FtpReplyMessage);
+                    strRetCode = getFtpCode_Net(ftpClientNet.FtpReplyMessage);
+                }
 
                 if (strRetCode != "230")
                 {

@@ -271,7 +271,7 @@ namespace Tests.FenneFen
         }
 
         /// <summary>A server that takes the login at PASS (230), asking no account; returns its port.</summary>
-        static int NoAccountServer()
+        internal static int NoAccountServer()
         {
             var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
             listener.Start();

@@ -105,6 +105,17 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void Login_WithoutAnAccountIsTakenAtThePassword()
+        {
+            Settings();
+            using (var form = new RestoreProgress())
+            {
+                typeof(RestoreProgress).GetField("ftpClient", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, new Dart.PowerTCP.Ftp.Ftp());
+                Assert.True((bool)Call(form, "Login", "127.0.0.1", Tests.FenneFen.FenneFenTests.NoAccountServer(), "backup", "backup", ""));
+            }
+        }
+
+        [Fact]
         public void Switch_LocksTheModule_WhenItsLockCharacterIsSet()
         {
             Preferences.HowHeardLocks = "000001000000000000000";
