@@ -1668,6 +1668,12 @@ namespace GarleVik
                             Thread.Sleep(500);
                         }
 
+                        // connect and log in to this server as ReConnectFTP does; PWD's 257 shows the login was taken
+                        str_MC_URL = strAddress; str_MC_Port = strPort; sUName = Username;
+                        ReConnectFTP(ftp);
+                        sFTPError = SendCommandToServer(ftp, "PWD") ?? "Not connected to " + strAddress;
+                        success = getFtpCode(sFTPError) == "257";
+
                         Manager.WriteLog("Session_ConnectHSFTP() --> Connected to server, Result : " + success.ToString(), 3);
                         if (!success)
                         {

@@ -129,6 +129,16 @@ namespace Tests.GarleVik
             Preferences.HowHeardLocks = "";
         }
 
+        [Fact]
+        public void Session_ConnectHSFTP_ConnectsAndLogsIn()
+        {
+            typeof(RestorePipelineTests).GetMethod("StartServer", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);     // the stand-in server (backup/backup/backup)
+            var session = new global::GarleVik.FtpSession { serverURL = "127.0.0.1", ServerPort = Preferences.FTPPort, Username = "backup", Password = "backup", AccountGroup = "backup" };
+            var ftp = new Dart.Ftp.Ftp();
+            try { Assert.True(session.Session_ConnectHSFTP(ftp)); }
+            finally { ftp.Close(); }
+        }
+
         /// <summary>The visible X windows with this name (Mono gives each control a window named by its text).</summary>
         static string[] Windows(string name) =>
             DbServers.Sh("xdotool search --onlyvisible --name '" + name + "' || true").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
