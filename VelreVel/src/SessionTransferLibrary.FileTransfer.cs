@@ -497,11 +497,10 @@ namespace VelreVel
                     bool IsUploadSuccessfull = false;
                     try
                     {
-                        // The task is not awaited. Success is recorded only if the upload task has
-                        // already completed by the time IsCompleted is checked, and the task's
-                        // bool result is not read.
+                        // The upload counts as done once the task has run to its end and answered
+                        // true. A faulted task throws here and goes to the catch below.
                         Task<bool> tskHandler = clsrbTransferPlugin.UploadFileToDropboxAsync(sSubFolder, sSourcePath.ToString(), sOrgFilename);
-                        if (tskHandler.IsCompleted)
+                        if (tskHandler.GetAwaiter().GetResult())
                         {
                             IsUploadSuccessfull = true;
                         }
@@ -520,7 +519,9 @@ namespace VelreVel
                         }
                     }
                     catch (Exception EXSEC)
-                    { }
+                    {
+                        WriteLogFile("Excp(FileTransfer()) Dropbox. Ex -- " + EXSEC.Message.ToString(), 0, 1, 0, "");
+                    }
 
                     if (this.strNpLog == "True" || this.strNpLog == "Trans")
                     {

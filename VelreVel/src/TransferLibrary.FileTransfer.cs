@@ -484,7 +484,7 @@ using rbTransferPlugins;
 					try
 					{
 						Task<bool> task1 =xferlib.UploadFileToDropboxAsync(sSubFolder, sSourcePath.ToString(), sOrgFilename);
-						if (task1.IsCompleted)
+						if (task1.GetAwaiter().GetResult())
 						{
 							bDropxferrr = true;
 						}

@@ -213,6 +213,22 @@ namespace Tests.VelreVel
             st.DisConnectFTP();
         }
 
+        /// <summary>A Dropbox upload that fails (no Dropbox login is set) before the FTP upload is logged as not done.</summary>
+        [Fact]
+        public void A_failed_Dropbox_upload_is_logged_as_not_done()
+        {
+            var st = Client("backup");
+            st.strNpLog = "Trans";
+            Assert.True(st.ConnectFTP());
+            Assert.True(st.DoMakeDirectory("x1"));
+            string file = Path.Combine(srv.Root, "x.dat");
+            File.WriteAllText(file, "dropbox");
+            SessionTransferLibrary.IsDropboxTransfer = true;
+            try { Reflect.Call(st, "FileTransfer", file, "x1", "x.dat", file, 7L, false, 7L); }
+            finally { SessionTransferLibrary.IsDropboxTransfer = false; st.DisConnectFTP(); }
+            Assert.Contains(File.ReadAllLines(Path.Combine(srv.Root, "stlogs", "Transfer.log")), l => l.EndsWith("Dropbox Upload Status: False"));
+        }
+
         /// <summary>The old-client integrity retry hands the login to rbTransfer in BCTransfer.ini; once rbTransfer is gone (here it never starts), the file with the password is deleted.</summary>
         [Fact]
         public void The_old_client_retry_deletes_BCTransfer_ini_once_rbTransfer_has_exited()

@@ -400,6 +400,20 @@ namespace Tests.VelreVel
             t.DisConnectFTP();
         }
 
+        /// <summary>A Dropbox upload that fails (no Dropbox login is set) before the FTP upload is logged as not done.</summary>
+        [Fact]
+        public void A_failed_Dropbox_upload_is_logged_as_not_done()
+        {
+            var t = Client();
+            Assert.True(t.ConnectHSFTP());
+            t.DoMakeDirectory("dbx");
+            string file = LocalFile("x.txt", "dropbox");
+            TransferLibrary.IsDropboxTransfer = true;
+            try { Reflect.Call(t, "FileTransfer", file, "dbx", "x.txt", file, 7L, false, 7L); }
+            finally { TransferLibrary.IsDropboxTransfer = false; t.DisConnectFTP(); }
+            Assert.Contains(File.ReadAllLines(Path.Combine(srv.Root, "logs", "Transfer.log")), l => l.EndsWith("Dropbox Upload Status: False"));
+        }
+
         [Fact]
         public void The_session_info_file_goes_up_is_checked_and_comes_back()
         {
