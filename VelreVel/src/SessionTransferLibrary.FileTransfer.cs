@@ -463,7 +463,9 @@ namespace VelreVel
 
                     }
                     catch (Exception Exx)
-                    { }
+                    {
+                        WriteLogFile("Excp(FileTransfer()) Google. Ex -- " + Exx.Message.ToString(), 0, 1, 0, "");
+                    }
 
                     if (this.strNpLog == "True" || this.strNpLog == "Trans")
                     {

@@ -449,6 +449,7 @@ using rbTransferPlugins;
 					}
 					catch (Exception ExGoog1)
 					{
+						WriteLogFile("Excp(FileTransfer()) Google. Ex -- " + ExGoog1.Message.ToString(), 0, 1);
 					}
 
 					if ((strNpLog == "True") | (strNpLog == "Trans"))
