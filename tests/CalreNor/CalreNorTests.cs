@@ -108,6 +108,25 @@ namespace Tests.CalreNor
         }
 
         [Fact]
+        public void A_non_numeric_LogLevel_still_gives_an_engine_that_runs_the_set_through()
+        {
+            string settings = @"SOFTWARE\" + RKey.REMOTE_BACKUP_SETTINGS;
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(settings))
+                key.SetValue("LogLevel", "high");
+            try
+            {
+                var e = new Engine();
+                e.Start_Sync(1, "003");
+                Assert.EndsWith("file(s) purged successfully.", e.get_Status_Message());
+            }
+            finally
+            {
+                using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(settings))
+                    key.DeleteValue("LogLevel");
+            }
+        }
+
+        [Fact]
         public void A_catalog_delete_that_cannot_reach_the_catalog_counts_no_row() =>
             Assert.Equal(0, CalreNorDAL.delete_Entry("DELETE FROM [CATALOG] WHERE [ID] = 1"));
 
