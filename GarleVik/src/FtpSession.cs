@@ -1669,7 +1669,9 @@ namespace GarleVik
                         }
 
                         // connect and log in to this server as ReConnectFTP does; PWD's 257 shows the login was taken
-                        str_MC_URL = strAddress; str_MC_Port = strPort; sUName = Username;
+                        str_MC_URL = strAddress;
+                        str_MC_Port = strPort;
+                        sUName = Username;
                         ReConnectFTP(ftp);
                         sFTPError = SendCommandToServer(ftp, "PWD") ?? "Not connected to " + strAddress;
                         success = getFtpCode(sFTPError) == "257";

@@ -104,7 +104,7 @@ namespace rbTransferPlugins
             return Newtonsoft.Json.JsonConvert.SerializeObject(o, new Newtonsoft.Json.JsonSerializerSettings { StringEscapeHandling = Newtonsoft.Json.StringEscapeHandling.EscapeNonAscii });
         }
 
-        /// <summary>Runs to its end before it returns (008 reads IsCompleted at once): a single upload, or an upload session in Dropbox_ChunkSize pieces.</summary>
+        /// <summary>Runs to its end before it returns: a single upload, or an upload session in Dropbox_ChunkSize pieces.</summary>
         public Task<bool> UploadFileToDropboxAsync(string sSubFolder, string sSourceFile, string sOrigName)
         {
             bool bOk = false;
