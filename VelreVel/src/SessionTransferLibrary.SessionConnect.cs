@@ -465,7 +465,7 @@ namespace VelreVel
 						Thread.Sleep(1000);
 						continue;
 					}
-					Session_VerifyServer_Old = PrepSize;
+					Session_VerifyServer_Old = 0;
 					string exception = ex.Message;
 					WriteLogFile("Excp(Session_VerifyServer()). -- Ex : " + exception);
 				    WriteLogFile("Session_VerifyServer(). --> sFileName : " + sFileName);

@@ -986,9 +986,8 @@ namespace VelreVel
 
         /// <summary>
         /// Returns the remote size of sFileName for comparison with PrepSize. It returns 0 when
-        /// disconnected, when no size is found, or after a passive-mode message. Any other
-        /// exception returns PrepSize itself, so a size check that compares the two sees them as
-        /// equal.
+        /// disconnected, when no size is found, after a passive-mode message, or after any other
+        /// exception, so a size check does not match a file the server could not size.
         /// </summary>
         private long Session_VerifyServer(Dart.Ftp.Ftp ftp, string sFileName, long PrepSize, long lngFileID = 0)
         {
@@ -1040,9 +1039,9 @@ namespace VelreVel
                 }
                 else
                 {
-                    // Reporting the prepared size here means an error during verification does not
-                    // by itself mark the upload as short.
-                    lngSize = PrepSize;
+                    // On any other error 0 is returned, so a size comparison by the caller does
+                    // not match a file the server could not size.
+                    lngSize = 0;
 
                     string strex = ex.Message;
                     WriteLogFile("Excp(Session_VerifyServer(" + lngFileID + ")). -- Ex : " + strex, 0, 1, 0, "");

@@ -257,6 +257,17 @@ namespace Tests.VelreVel
             st.DisConnectFTP();
         }
 
+        /// <summary>Session_VerifyServer answers 0, not the size it was given, when the server can't size a file it does not have.</summary>
+        [Fact]
+        public void Session_VerifyServer_answers_0_when_the_server_has_no_file()
+        {
+            var st = Client("backup");
+            Assert.True(st.ConnectFTP());
+            var ftp = (Dart.Ftp.Ftp)typeof(SessionTransferLibrary).GetField("ftpClnt", Private).GetValue(st);
+            Assert.Equal(0L, Reflect.Call(st, "Session_VerifyServer", ftp, "gone2.dat", 10L, 0L));
+            st.DisConnectFTP();
+        }
+
         /// <summary>ConnectFTP logs in through Session_ConnectToServer: a refused login answers false, also on a second call, and the right password true.</summary>
         [Fact]
         public void ConnectFTP_answers_false_for_a_wrong_password_and_true_for_the_right_one()
