@@ -478,6 +478,7 @@ namespace VelreVel
                 string strmessage;
                 strmessage = "Excp(SQLDB_Commit()). Ex. : " + SQLDB_ERROR.Message.ToString();
                 WriteLogFile(strmessage, 0, 1);
+                throw;
             }
         }
 

@@ -989,8 +989,7 @@ namespace VelreVel
         }
 
         /// <summary>
-        /// A failed commit is only logged, not rethrown, so callers cannot tell it apart from
-        /// success.
+        /// A failed commit is logged and rethrown, so callers do not take it for success.
         /// </summary>
         private void SQLDB_Commit()
         {
@@ -1002,6 +1001,7 @@ namespace VelreVel
             {
                 string strErrLogMsg = "Excp(SQLDB_Commit()). Ex. : " + ex.Message.ToString();
                 WriteLogFile(strErrLogMsg, 0, DEBUG_LOG);
+                throw;
             }
         }
 
