@@ -97,7 +97,7 @@ namespace GarleVik
             string strTemp = "";
             int i = 0;
             // The loop stops on the first free name. A name like "a_b" whose last part after "_"
-            // is not a number is returned even if it exists, so the caller can overwrite it.
+            // is not a number gets a counter added, as a name without "_" does.
             while (true)
             {
                 if (!File.Exists(strFilePath + strFileName + strExtension))
@@ -119,7 +119,10 @@ namespace GarleVik
                                 strFileName = strFileName.Substring(0, strFileName.LastIndexOf("_") + 1) + i.ToString();
                             }
                             else
-                                break;
+                            {
+                                i = i + 1;
+                                strFileName = strFileName + "_" + i.ToString();
+                            }
                         }
                         else break;
                     }

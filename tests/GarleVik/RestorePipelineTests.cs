@@ -507,6 +507,15 @@ namespace Tests.GarleVik
         }
 
         [Fact]
+        public void CheckFileNameExists_GivesATakenNameWithAWordAfterItsUnderscoreACounter()
+        {
+            Directory.CreateDirectory(Out);
+            File.WriteAllText(Path.Combine(Out, "my_notes.txt"), "kept");        // a file already at the split file's destination
+            using (var form = new RestoreProgress())
+                Assert.Equal("my_notes_1.txt", Call(form, "CheckFileNameExists", Path.Combine(Out, "my_notes.txt")));
+        }
+
+        [Fact]
         public void UnicodeToAscii_WritesACharacterOutsideTheBmpAsOneReference()
         {
             using (var form = new RestoreProgress())
