@@ -91,9 +91,8 @@ namespace GarleVik
         {
             string strFileName = Path.GetFileNameWithoutExtension(fName);
             string strExtension = Path.GetExtension(fName);
-            // The path part is found by removing the file name text, so every copy of that text in
-            // the path is removed too, not only the final one.
-            string strFilePath = fName.Replace((strFileName + strExtension), "");
+            // The path part is what comes before the file name.
+            string strFilePath = fName.Substring(0, fName.Length - (strFileName + strExtension).Length);
             string strTemp = "";
             int i = 0;
             // The loop stops on the first free name. A name like "a_b" whose last part after "_"

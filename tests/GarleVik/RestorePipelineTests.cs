@@ -507,12 +507,16 @@ namespace Tests.GarleVik
         }
 
         [Fact]
-        public void CheckFileNameExists_GivesATakenNameWithAWordAfterItsUnderscoreACounter()
+        public void CheckFileNameExists_GivesATakenNameACounter()
         {
-            Directory.CreateDirectory(Out);
-            File.WriteAllText(Path.Combine(Out, "my_notes.txt"), "kept");        // a file already at the split file's destination
+            Directory.CreateDirectory(Path.Combine(Out, "log"));
+            File.WriteAllText(Path.Combine(Out, "my_notes.txt"), "kept");        // files already at the split file's destination
+            File.WriteAllText(Path.Combine(Out, "log", "log"), "kept");
             using (var form = new RestoreProgress())
+            {
                 Assert.Equal("my_notes_1.txt", Call(form, "CheckFileNameExists", Path.Combine(Out, "my_notes.txt")));
+                Assert.Equal("log_1", Call(form, "CheckFileNameExists", Path.Combine(Out, "log", "log")));      // its name is in its folder's path too
+            }
         }
 
         [Fact]
