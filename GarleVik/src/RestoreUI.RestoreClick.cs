@@ -873,6 +873,7 @@ namespace GarleVik
                                 if (DialogResult.OK == fldrChangeLocation.ShowDialog())
                                 {
                                     Filters.Restore_Location = fldrChangeLocation.SelectedPath;
+                                    Filters.Original_Location = false;
                                 }
                             }
                             else
@@ -907,6 +908,7 @@ namespace GarleVik
                                 if (DialogResult.OK == fldrChangeLocation.ShowDialog())
                                 {
                                     Filters.Restore_Location = fldrChangeLocation.SelectedPath;
+                                    Filters.Original_Location = false;
                                 }
                             }
                             else
