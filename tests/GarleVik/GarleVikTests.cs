@@ -132,7 +132,7 @@ namespace Tests.GarleVik
         [Fact]
         public void Session_ConnectHSFTP_ConnectsAndLogsIn()
         {
-            typeof(RestorePipelineTests).GetMethod("StartServer", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);     // the stand-in server (backup/backup/backup)
+            RestorePipelineTests.StartServer();     // the stand-in server (backup/backup/backup)
             var session = new global::GarleVik.FtpSession { serverURL = "127.0.0.1", ServerPort = Preferences.FTPPort, Username = "backup", Password = "backup", AccountGroup = "backup" };
             var ftp = new Dart.Ftp.Ftp();
             try { Assert.True(session.Session_ConnectHSFTP(ftp)); }

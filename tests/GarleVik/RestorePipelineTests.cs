@@ -54,7 +54,7 @@ namespace Tests.GarleVik
         }
 
         /// <summary>The stand-in backup server on 127.0.0.1 (account backup/backup/backup) and the client's settings for it.</summary>
-        static void StartServer()
+        internal static void StartServer()
         {
             if (server == null || server.HasExited)
             {
